@@ -1,0 +1,20 @@
+namespace DataRecoveryPro.Core.Recovery;
+
+/// <summary>What happened to one file's recovery.</summary>
+public enum RecoveryOutcome
+{
+    /// <summary>The whole file was copied.</summary>
+    Recovered,
+
+    /// <summary>
+    /// Only part of the file was copied - a named sector range is missing
+    /// (see <see cref="RecoveryReport.MissingRanges"/>).
+    /// </summary>
+    Partial,
+
+    /// <summary>Nothing was recovered; see <see cref="RecoveryReport.Failure"/>.</summary>
+    Failed,
+
+    /// <summary>Recognized but skipped (existing output, unsupported, etc.).</summary>
+    Skipped,
+}
