@@ -6,6 +6,15 @@ namespace DataRecoveryPro.App
 {
     public sealed class BulkObservableCollection<T> : ObservableCollection<T>
     {
+        public BulkObservableCollection()
+        {
+        }
+
+        /// <summary>A collection holding <paramref name="items"/> from the start.</summary>
+        public BulkObservableCollection(IEnumerable<T> items) : base(items)
+        {
+        }
+
         /// <summary>
         /// Skips an empty batch so bindings do not rebuild for nothing; a null argument is not
         /// guarded and throws on Count.

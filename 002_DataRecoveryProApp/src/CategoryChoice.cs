@@ -37,26 +37,26 @@ public sealed class CategoryChoice : ObservableObject
         get;
     }
 
-    public ImageSource? Icon => AssetIcons.ArtForExtension(Category switch
+    public ImageSource? Icon => ShellIcons.ForExtension(Category switch
     {
-        FileCategory.Images => "jpg",
+        FileCategory.Photo => "jpg",
         FileCategory.Video => "mp4",
         FileCategory.Audio => "mp3",
-        FileCategory.Office => "docx",
-        FileCategory.Emails => "eml",
-        FileCategory.Archives => "zip",
+        FileCategory.Document => "docx",
+        FileCategory.Email => "eml",
+        FileCategory.Archive => "zip",
         _ => "file",
     });
 
     /// <summary>A couple of concrete file extensions, so it is clear what ticking the box looks for.</summary>
     public string Examples => Category switch
     {
-        FileCategory.Images => "JPG, PNG, HEIC, RAW",
+        FileCategory.Photo => "JPG, PNG, HEIC, RAW",
         FileCategory.Video => "MP4, MOV, AVI, MKV",
         FileCategory.Audio => "MP3, WAV, FLAC, M4A",
-        FileCategory.Office => "PDF, DOCX, XLSX, PPTX",
-        FileCategory.Emails => "PST, MSG, EML",
-        FileCategory.Archives => "ZIP, RAR, 7Z",
+        FileCategory.Document => "PDF, DOCX, XLSX, PPTX",
+        FileCategory.Email => "PST, MSG, EML",
+        FileCategory.Archive => "ZIP, RAR, 7Z",
         _ => "Everything Else",
     };
 

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Runtime.CompilerServices;
 using DataRecoveryPro.App.Services;
-using DataRecoveryPro.Core.Hardware;
 using DataRecoveryPro.Core.Imaging;
 using DataRecoveryPro.Core.Safety;
 

@@ -45,7 +45,7 @@ namespace DataRecoveryPro.App
         /// </summary>
         public DriveIconKind IconKind => DriveIcon.For(Model, false);
 
-        public string TypeText => DriveIcon.TypeText(Model);
+        public string TypeText => DriveDescription.TypeText(Model);
 
         /// <summary>
         /// Parts that are empty or a lone dash are dropped before joining, so no dangling
@@ -60,6 +60,12 @@ namespace DataRecoveryPro.App
         public override string ToString() => $"{Loc.F("Disk {0}", Model.Number)} · {Title} · {CapacityText}";
 
         public string DevicePath => Model.DevicePath;
+
+        /// <summary>The disk's size in bytes; 0 where Windows did not give it.</summary>
+        public long SizeBytes => Model.SizeInBytes ?? 0;
+
+        /// <summary>The disk's logical sector size in bytes; 0 where Windows did not give it.</summary>
+        public int LogicalSectorBytes => Model.BytesPerSector ?? 0;
 
         public string CapacityText => Model.SizeInBytes is { } size ? DestinationGuard.FormatBytes(size) : "—";
 

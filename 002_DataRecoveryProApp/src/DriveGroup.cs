@@ -37,7 +37,7 @@ public sealed class DriveGroup : ObservableObject
             .Where(v => v.Target.Kind != ScanTargetKind.WholeDevice)
             .OrderBy(v => v.Target.StartOffset)
             .ThenBy(v => v.CardSortKey));
-        Partitions = new BatchObservableCollection<VolumeChoice>(members);
+        Partitions = new BulkObservableCollection<VolumeChoice>(members);
 
         // With no disk (images, volume sets) the size is the sum of the partition sizes, with
         // unknown sizes counted as 0.

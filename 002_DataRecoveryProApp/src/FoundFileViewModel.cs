@@ -96,6 +96,9 @@ public sealed class FoundFileViewModel : ObservableObject
         set;
     }
 
+    /// <summary>Whether the file is video in a format a recorder or its export writes, and so may be a CCTV recording.</summary>
+    internal bool LooksLikeHsDavVideo => CctvProbe.IsCandidate(Model);
+
     public bool IsSelected
     {
         get => _isSelected;

@@ -139,15 +139,15 @@ public sealed class FolderNode : ObservableObject
     public ImageSource? Icon => Kind switch
     {
         ResultNodeKind.Folder when IsLost => null,
-        ResultNodeKind.Folder => AssetIcons.Folder,
-        ResultNodeKind.Extension => AssetIcons.ForExtension(Extension),
-        ResultNodeKind.Category => AssetIcons.ForExtension(Category switch
+        ResultNodeKind.Folder => ShellIcons.Folder,
+        ResultNodeKind.Extension => ShellIcons.ForExtension(Extension),
+        ResultNodeKind.Category => ShellIcons.ForExtension(Category switch
         {
             FileCategory.Photo => "jpg", FileCategory.Video => "mp4", FileCategory.Audio => "mp3",
             FileCategory.Document => "docx", FileCategory.Archive => "zip", FileCategory.Email => "eml",
             _ => ""
         }),
-        ResultNodeKind.RawRoot => AssetIcons.Folder,
+        ResultNodeKind.RawRoot => ShellIcons.Folder,
         _ => null,
     };
 
@@ -222,6 +222,51 @@ public sealed class FolderNode : ObservableObject
     }
 
     public string CountText => Count.ToString("N0");
+
+    /// <summary>This node and every node below it, parents before their children.</summary>
+    internal IEnumerable<FolderNode> Descendants()
+    {
+        yield return this;
+        foreach (var child in Children)
+            foreach (var node in child.Descendants())
+                yield return node;
+    }
+
+    /// <summary>
+    /// The node in this subtree at the same place as <paramref name="old"/> — the same kind, tree,
+    /// volume, path (compared without case), type and extension — from another build of the tree;
+    /// null when the rebuilt tree no longer has it.
+    /// </summary>
+    internal FolderNode? Matches(FolderNode old) =>
+        Descendants().FirstOrDefault(n => n.Kind == old.Kind && n.InFolderTree == old.InFolderTree
+            && n.VolumeKey == old.VolumeKey && n.Category == old.Category && n.Extension == old.Extension
+            && string.Equals(n.Path, old.Path, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>Whether this node sits in the CCTV branch: it or one of its parents is a CCTV node.</summary>
+    internal bool IsCctvBranch
+    {
+        get
+        {
+            for (FolderNode? n = this; n is not null; n = n.Parent)
+                if (n.Kind is ResultNodeKind.CctvRoot or ResultNodeKind.CctvGroup or ResultNodeKind.CctvDay
+                        or ResultNodeKind.CctvCamera or ResultNodeKind.CctvSession)
+                    return true;
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Whether <paramref name="node"/> lies on this node's path: it is this node or one of its
+    /// parents, or a folder of the same volume whose path this node's path runs through.
+    /// </summary>
+    internal bool IsInPath(FolderNode node)
+    {
+        if (IsWithin(node)) return true;
+        if (node.Kind != ResultNodeKind.Folder || node.VolumeKey != VolumeKey || string.IsNullOrEmpty(node.Path)) return false;
+        return string.Equals(Path, node.Path, StringComparison.OrdinalIgnoreCase)
+            || Path.StartsWith(node.Path.TrimEnd('/', '\\') + "/", StringComparison.OrdinalIgnoreCase)
+            || Path.StartsWith(node.Path.TrimEnd('/', '\\') + "\\", StringComparison.OrdinalIgnoreCase);
+    }
 
     /// <summary>Whether this node is the given one or lies somewhere under it.</summary>
     internal bool IsWithin(FolderNode node)

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Data;
@@ -1424,6 +1425,46 @@ public sealed partial class ImagingViewModel : ObservableObject
         Raise(nameof(SasFormatText));
         Raise(nameof(SasHint));
         Raise(nameof(SasHintBrushKey));
+    }
+
+    /// <summary>
+    /// Whether the format can hold an image of <paramref name="length"/> bytes in the folder: a
+    /// format with a size ceiling (VHD) refuses a larger source, and a FAT32 drive refuses a file
+    /// over 4 GB. Null when the image fits.
+    /// </summary>
+    private static DestinationCheck? FormatCheck(string folder, ImageLayout layout, long length)
+    {
+        if (length > 0 && layout.Largest is { } largest && length > largest)
+            return new DestinationCheck(DestinationVerdict.Block,
+                Loc.F("This format holds at most {0}.", DestinationGuard.FormatBytes(largest)),
+                Loc.T("Choose another image format, such as Raw Image or VHDX."));
+        if (TooLargeForFat32(folder, layout, length))
+            return new DestinationCheck(DestinationVerdict.Block,
+                Loc.T("The destination drive is FAT32, which holds files of up to 4 GB."),
+                Loc.T("Split the image into pieces of 4 GB, or save it on an NTFS or exFAT drive."));
+        return null;
+    }
+
+    /// <summary>
+    /// Whether the largest file of the image would pass FAT32's 4 GB limit on the drive that holds
+    /// <paramref name="path"/> (a folder or a file). An image whose pieces are small enough, or a
+    /// drive that is not FAT32, passes.
+    /// </summary>
+    internal static bool TooLargeForFat32(string path, ImageLayout layout, long length)
+    {
+        var largestFile = layout.IsSplit ? Math.Min(layout.SegmentBytes, length) : length;
+        if (largestFile <= ImageLayout.Fat32Largest) return false;
+        try
+        {
+            var root = Path.GetPathRoot(Path.GetFullPath(path));
+            return !string.IsNullOrEmpty(root)
+                && new DriveInfo(root).DriveFormat.Equals("FAT32", StringComparison.OrdinalIgnoreCase);
+        }
+        catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException or NotSupportedException)
+        {
+            // A drive that cannot be asked is left to the destination guard's own checks.
+            return false;
+        }
     }
 
     /// <summary>

@@ -85,7 +85,7 @@ public sealed class MainViewModel : ObservableObject
         {
             // Scanning and recovery live on the Recover page.
             if (flow is RecoverFlow.Scanning or RecoverFlow.Recovering
-                     or RecoverFlow.Done or RecoverFlow.Results)
+                     or RecoverFlow.Complete or RecoverFlow.Results)
                 if (CurrentPage is not ("Recover" or "Preview" or "DeepRecovery")) CurrentPage = "Recover";
             // The title and breadcrumb depend on Flow, so they are raised on every flow change,
             // not just on page switches.
@@ -207,7 +207,7 @@ public sealed class MainViewModel : ObservableObject
         // open the Licence page the same way.
         Services.DemoMode.OpenActivation = () => OpenActivateCommand.Execute(null);
         RestartAsAdministratorCommand = new RelayCommand(_ => AdminRelauncher.Restart(
-            recover: Recover.IsScanning || Recover.IsRecovering));
+            workInProgress: Recover.IsScanning || Recover.IsRecovering));
 
         ScanVolumeCommand = new RelayCommand(p =>
         {
@@ -350,7 +350,7 @@ public sealed class MainViewModel : ObservableObject
         // agreement or make this window fatal, and an already-visible update
         // dialog would own the screen.
         if (Services.AppSettings.Current.CheckForUpdatesAtStartup)
-            Update.CheckAsync(userInitiated: true);
+            Update.CheckAsync(quiet: true);
 
         // Check again every few hours, and prompt when the window has been
         // free for a while — so after a recovery the popup waits for the
@@ -363,7 +363,7 @@ public sealed class MainViewModel : ObservableObject
             if (Services.AppSettings.Current.CheckForUpdatesAtStartup && Update.State
                     is not UpdateState.Checking and not UpdateState.Downloading
                               and not UpdateState.Installing)
-                Update.CheckAsync(userInitiated: true);
+                Update.CheckAsync(quiet: true);
         };
         _updateCheck.Start();
 
@@ -805,7 +805,7 @@ public sealed class MainViewModel : ObservableObject
         // whatever screen it was last left on. Only on arrival: going back to
         // the page later must not rip the activation form out of the middle
         // of what somebody is typing.
-        if (page == "Licence" && Licence.Screen is LicenceScreen.ActivateForm or LicenceScreen.Restore)
+        if (page == "Licence" && Licence.Screen is LicenceScreen.Online or LicenceScreen.Offline)
             Licence.Screen = LicenceScreen.Overview;
         // Only an idle updater checks on arrival. The list of previous versions is reloaded on
         // every visit.
@@ -1192,7 +1192,7 @@ public sealed class MainViewModel : ObservableObject
     /// The recovery flow from scanning onwards takes the whole window.
     public bool IsFullScreenFlow => CurrentPage == "Recover"
         && Recover.Flow is RecoverFlow.Scanning or RecoverFlow.Results or RecoverFlow.Destination
-                        or RecoverFlow.Recovering or RecoverFlow.Done;
+                        or RecoverFlow.Recovering or RecoverFlow.Complete;
 
     public bool ShowSidebar => !IsFullScreenFlow;
 

@@ -146,6 +146,9 @@ public sealed partial class PartitionRow
     public string UsedText => UsedBytes is { } u ? DestinationGuard.FormatBytes(u) : "—";
     public string FreeText => FreeBytes is { } f ? DestinationGuard.FormatBytes(f) : "—";
 
+    /// <summary>Whether the volume's size and used space are both known.</summary>
+    public bool HasUsage => Volume is { SizeInBytes: > 0 } && UsedBytes is not null;
+
     /// <summary>0 when nothing can be measured, rather than a guess.</summary>
     public double UsedFraction =>
         Volume is { SizeInBytes: > 0 } v && UsedBytes is { } u

@@ -114,7 +114,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     {
         // While a scan or recovery runs, the requested step is ignored and the screen stays on the
         // running work.
-        if (IsScanning) { Flow = ShowLiveResults ? RecoverFlow.ScanResults : RecoverFlow.Scanning; return; }
+        if (IsScanning) { Flow = ShowLiveResults ? RecoverFlow.Results : RecoverFlow.Scanning; return; }
         if (IsRecovering) { Flow = RecoverFlow.Recovering; return; }
         Flow = step;
     }

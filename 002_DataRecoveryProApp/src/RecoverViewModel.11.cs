@@ -5,8 +5,6 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using DataRecoveryPro.App.Controls;
 using DataRecoveryPro.App.Localization;
-using DataRecoveryPro.Core.Evidence;
-using DataRecoveryPro.Core.Hardware;
 using DataRecoveryPro.Core.Licensing;
 using DataRecoveryPro.Core.Recovery;
 using DataRecoveryPro.Core.Safety;

@@ -15,8 +15,6 @@ using DataRecoveryPro.Core.Devices;
 using DataRecoveryPro.Core.Diagnostics;
 using DataRecoveryPro.Core.Preview;
 using DataRecoveryPro.Core.Scanning;
-using DataRecoveryPro.Core.Setup;
-using DataRecoveryPro.Core.Volumes;
 using Microsoft.Win32;
 
 namespace DataRecoveryPro.App;

@@ -9,12 +9,11 @@ using DataRecoveryPro.App.Localization;
 using DataRecoveryPro.App.Services;
 using MahApps.Metro.IconPacks;
 using System.Windows.Threading;
-using DataRecoveryPro.Core.Actions;
 using DataRecoveryPro.Core.Devices;
 using DataRecoveryPro.Core.Diagnostics;
 using DataRecoveryPro.Core.Licensing;
-using DataRecoveryPro.Core.Progress;
 using DataRecoveryPro.Core.Safety;
+using DataRecoveryPro.Core.Reporting;
 using DataRecoveryPro.Core.Scanning;
 using Microsoft.Win32;
 
@@ -534,7 +533,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     /// <summary>The sentence explaining a saved scan that cannot be resumed.</summary>
     private static string RefusalText(ResumeRefusedException refusal) => refusal.Reason switch
     {
-        ResumeRefusal.LengthDiffers =>
+        ResumeRefusal.DifferentSize =>
             Loc.F(
                 "This scan was saved on a source of {0}, and this one is {1}. A saved scan's results only point at the right data on the source it was taken from, so it cannot be resumed here.",
                 DestinationGuard.FormatBytes(refusal.SavedLength), DestinationGuard.FormatBytes(refusal.Length)),

@@ -391,8 +391,12 @@ public sealed partial class RecoverViewModel : ObservableObject
             // If the earlier selection is no longer listed, SelectedVolume is not changed here.
             if (p is not null) SelectedVolume = p; // a removed one stays as is
         }
+        RaidsChanged?.Invoke();
         return selected;
     }
+
+    /// <summary>Raised when the saved arrays in the scan list have been listed again.</summary>
+    public event Action? RaidsChanged;
 
     /// <summary>
     /// The physical drive a scan's recorded identity points at, whatever number its

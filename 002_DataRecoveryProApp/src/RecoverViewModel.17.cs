@@ -68,14 +68,14 @@ public sealed partial class RecoverViewModel : ObservableObject
 
     private async void ScanStandard(object? _)
     {
-        await ScanAsync(ScanMode.Standard, parameter: null, skipVerification: false);
+        await ScanAsync(ScanMode.Standard);
     }
 
     private bool CanAct(object? _1) => CanScan;
 
     private async void ScanWholeDeep(object? _)
     {
-        await ScanAsync(ScanMode.Deep, parameter: null, skipVerification: false);
+        await ScanAsync(ScanMode.Deep);
     }
 
     private bool CanScanDeep(object? _1) => CanScan;
@@ -306,7 +306,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     /// Scans the chosen source, standard or deep as the toggle says.
     /// </summary>
     private async void Scan(object? _)
-        => await ScanAsync(IsStandardScan ? ScanMode.Standard : ScanMode.Deep, parameter: null, skipVerification: false);
+        => await ScanAsync(IsStandardScan ? ScanMode.Standard : ScanMode.Deep);
 
     private bool CanUseScanAction(object? _1)
         => CanScan;
@@ -411,7 +411,9 @@ public sealed partial class RecoverViewModel : ObservableObject
         private readonly record struct Key(int Row, long Primary, string? Extension, string Name);
     }
 
-    private sealed partial record TreeInput(
+    /// <summary>What a tree build reads from the page. A record compares by value, so an
+    /// unchanged input compares equal to the one taken before.</summary>
+    private sealed record TreeInput(
         IReadOnlyList<FoundFileViewModel> Files,
         IReadOnlyList<ScannedVolume> Volumes,
         string? LastFileSystem,

@@ -6,17 +6,6 @@ namespace DataRecoveryPro.App;
 
 public sealed partial class RecoverViewModel : ObservableObject
 {
-    /// <summary>What a tree build reads from the page. A record compares by value, so an
-    /// unchanged input compares equal to the one taken before.</summary>
-    private sealed record TreeInput(
-        IReadOnlyList<FoundFileViewModel> Files,
-        IReadOnlyList<ScannedVolume> Volumes,
-        string LastFileSystem,
-        string DeviceTitle,
-        CctvCatalog Catalog,
-        bool IncludeFileSystemFilesInTypes,
-        IReadOnlyDictionary<FileCategory, string> CategoryLabels);
-
     /// <summary>
     /// What one pass produced: the roots of the folder and type groupings, and the leaf each
     /// found file is filed under in the tree, the types and the CCTV grouping.

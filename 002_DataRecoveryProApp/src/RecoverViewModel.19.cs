@@ -120,7 +120,8 @@ public sealed partial class RecoverViewModel : ObservableObject
         var target = Destination;
         // target is captured so the audit and the dialog text refer to the same folder even if
         // Destination changes during the await.
-        var copiedBefore = await Task.Run(() => DestinationAudit.NamesAlreadyCopED(target, folders)).ConfigureAwait(true);
+        var copiedBefore = await Task.Run(() => CopiedBefore.Find(target, chosen,
+            f => folders.TryGetValue(f, out var where) ? where : [])).ConfigureAwait(true);
 
         // If this destination has been written to before, say so and ask what
         // to do with the files already there.
@@ -224,19 +225,20 @@ public sealed partial class RecoverViewModel : ObservableObject
         ProgressFraction = 0;
         _recoverCancellation = new CancellationTokenSource();
 
-        BeginRecoveryFlow(chosen, DeferKeyOf);
+        BeginRecoveryFlow(chosen, f => folders.TryGetValue(f, out var where) ? where : []);
         var pause = _recoverPause;
         // Progress is created on the UI thread, so these callbacks run there and can set bound
         // properties.
         var progress = new Progress<RecoveryProgress>(p =>
         {
+            OnRecoveryProgress(p);
             // A rejected step shows only its message, without the file counts.
             RecoverySummary = p.Rejected ? p.Message : $"{p.FilesDone:N0} / {p.FilesTotal:N0} — {p.Message}";
             // Beside the file that just came back RIGHT, so a volume the writer
             // had to abandon for a moment shows as a pause in the line rather
             // than standing still in it — a line that never moves is how an
             // operator decides a frozen window has stopped helping.
-            ShowWrite(p.BytesWritten, p.FilesTotal, pause.Paused ? null : p.BytesPerSecond);
+            ShowWrite(p.BytesWritten, p.FilesTotal, pause.IsPaused ? null : p.BytesPerSecond);
             // With no byte total the bar follows the file count: 3 of 12 done gives 0.25.
             if (p.FilesTotal > 0 && p.BytesTotal == 0) ProgressFraction = p.FilesDone / (double)p.FilesTotal;
         });
@@ -324,7 +326,7 @@ public sealed partial class RecoverViewModel : ObservableObject
             // transient.
             RecoverySummary = UiError.Text(refused);
             Stage = "Recovery refused.";
-            FailRecoveryFlow(Loc.S(refused.Headline) + " " + Loc.S(refused.Detail), transient: true);
+            FailRecoveryFlow(Loc.S(refused.Headline) + " " + Loc.S(refused.Detail), refused: true);
         }
         catch (Exception ex)
         {
@@ -333,7 +335,7 @@ public sealed partial class RecoverViewModel : ObservableObject
             RecordRecovery(volume, null, destination, sw.Elapsed);
             RecoverySummary = UiError.Text(ex);
             Stage = "Recovery could not finish.";
-            FailRecoveryFlow(UiError.Text(ex), transient: false);
+            FailRecoveryFlow(UiError.Text(ex), refused: false);
         }
         finally
         {

@@ -741,7 +741,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         }
 
         SelectedVolume = volume;
-        ChooseCategories(FileCategory.Video);
+        ChooseCategories([FileCategory.Video]);
 
         // The content-only choice runs as a custom scan, and the other choice as a deep scan. Both
         // go through RawCarve.
@@ -800,6 +800,10 @@ public sealed partial class RecoverViewModel : ObservableObject
 
     /// <summary>The outcome of the scan that just ran.</summary>
     internal ScanResult LastScanResult => _lastScan;
+
+    /// <summary>How many of the recordings read for CCTV carry a camera or a start time.</summary>
+    internal int RecordingsWithCameraOrTime =>
+        Files.Count(f => f.Cctv is { } r && (r.Start is not null || r.Channel is not null));
 
     /// <summary>The mode the scan completed in (written to the diagnostic report).</summary>
     internal string LastScanMode => _lastMode == ScanMode.RawCarve && IsCustomScan ? "RAW" : _lastMode.ToString();

@@ -101,7 +101,7 @@ public sealed partial class RecoverViewModel : ObservableObject
                 var driveKey = volume.Key;
                 // The removal runs off the UI thread; the count it returns only shapes the log
                 // line.
-                cleared = await Task.Run(() => ProgressStore.RemoveAllForDrive(driveKey));
+                cleared = await Task.Run(() => _store.DeleteAllFor(driveKey));
             }
             Log($"A fresh scan: nothing is carried over from earlier scans of this drive"
                 + (cleared > 0 ? $", and its {cleared:N0} earlier saved scan{(cleared == 1 ? " was" : "s were")} removed." : ".")
@@ -156,7 +156,7 @@ public sealed partial class RecoverViewModel : ObservableObject
                 return;
             }
             reportCount++;
-            ApplyProgress(report);
+            OnScanProgress(report);
             // Count only time this run spent running, not the time since it was started.
             var now = System.Diagnostics.Stopwatch.GetTimestamp();
             // A stopwatch timestamp that goes backwards adds nothing rather than a negative span.
@@ -188,7 +188,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         var browsing = _browseMode;
         // Whether the files this scan lands on are worth listing at all — the listing is by far its costliest step.
         var listExisting = ListExistingFiles || browsing || _scanScope is not null;
-        IReadOnlyList<string>? categories = browsing ? null : SelectedCategories();
+        IReadOnlyCollection<FileCategory>? categories = browsing ? null : SelectedCategories();
         var scope = _scanScope;
         var commonOnly = AppSettings.Current.FileSystemCommonTypesOnly && !browsing;
         // Keyed by the drive that was chosen in the Target page.
@@ -224,7 +224,7 @@ public sealed partial class RecoverViewModel : ObservableObject
             var result = await Task.Run(() => ScanOnce(
                 volume, mode, progress, categories, commonOnly, listExisting,
                 deviceModel, deviceIdentity, key, keepCheckpoints, skipBad, saveBadMap, mapReverse,
-                inPlace, repairMedia, stability.StopRequested, scope, coolDownLimit: gradeFor,
+                inPlace, repairMedia, stability, scope, coolDownLimit: gradeFor,
                 pauseGate: _pauseGate, session: session, stopRepairs: stopRepairs,
                 onBadMap: map => badMap = map));
 

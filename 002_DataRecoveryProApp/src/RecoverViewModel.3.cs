@@ -48,7 +48,8 @@ public sealed partial class RecoverViewModel : ObservableObject
                 file.Cctv = recording;
             }
             _cctvCatalog = DataRecoveryPro.Core.Organizing.Cctv.CctvCatalog.Organize(
-                read.Select(r => new DataRecoveryPro.Core.Organizing.Cctv.CctvItem(r.Item1.Model, r.Item2)));
+                read.Select(r => new DataRecoveryPro.Core.Organizing.Cctv.CctvItem(
+                    r.Item1.Model.Id, r.Item2, r.Item1.Model.SizeInBytes, r.Item1.Model.IsDamaged, r.Item1.Model.VolumeKey ?? "")));
 
             // "Known" counts recordings with at least one of a start time or a channel.
             var known = read.Count(r => r.Item2.Start is not null || r.Item2.Channel is not null);

@@ -33,8 +33,8 @@ public sealed partial class RecoverViewModel : ObservableObject
         InternalDisks = [];
         ExternalDisks = [];
         _resultsScopeText = "";
-        // A saved layout name that does not parse falls back to the icon layout.
-        _layout = Enum.TryParse<ResultsLayout>(AppSettings.Current.ResultsViewMode, out var saved) ? saved : ResultsLayout.Icon;
+        // A saved layout name that does not parse falls back to the tiles layout.
+        _layout = Enum.TryParse<ResultsLayout>(AppSettings.Current.ResultsViewMode, out var saved) ? saved : ResultsLayout.Tiles;
         _history = [];
         CategoryFilters =
         [
@@ -489,7 +489,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         // alignment rounding still match.
         var match = Volumes.FirstOrDefault(v => v.DiskNumber == diskNumber
             && v.Target.Kind == ScanTargetKind.Volume
-            && Math.Abs(v.Target.StartOffset - offset) < ByteValue.MiB);
+            && Math.Abs(v.Target.StartOffset - offset) < 1024 * 1024);
 
         if (match is null) return false;
         SelectedVolume = match;

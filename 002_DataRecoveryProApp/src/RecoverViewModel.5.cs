@@ -12,7 +12,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using DataRecoveryPro.App.Controls;
 using DataRecoveryPro.App.Localization;
-using DataRecoveryPro.App.Persistence;
 using DataRecoveryPro.App.Services;
 using DataRecoveryPro.Core.Devices;
 using DataRecoveryPro.Core.Recovery;
@@ -172,7 +171,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     /// <summary>The icon shown for a row of a given category.</summary>
     internal static string GlyphFor(FileCategory category) => category switch
     {
-        FileCategory.Picture   => "ImageOutline",
+        FileCategory.Photo     => "ImageOutline",
         FileCategory.Video     => "VideoOutline",
         FileCategory.Audio     => "MusicNoteOutline",
         FileCategory.Document  => "FileDocumentOutline",
@@ -417,7 +416,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     }
 
     /// <summary>Selects the given categories only; null selects every one.</summary>
-    void ChooseCategories(FileCategory[]? only)
+    void ChooseCategories(FileCategory[]? only = null)
     {
         foreach (var c in CategoryChoices)
             c.IsSelected = only is null || only.Contains(c.Category);
@@ -456,7 +455,7 @@ public sealed partial class RecoverViewModel : ObservableObject
             if (!Set(ref _showLiveResults, value)) return;
 
             if (IsScanning)
-                Flow = value ? RecoverFlow.LiveResults : RecoverFlow.Scanning;
+                Flow = value ? RecoverFlow.Results : RecoverFlow.Scanning;
 
             if (value)
             {

@@ -107,13 +107,13 @@ public sealed partial class RecoverViewModel : ObservableObject
     public string ResultSummary { get => _resultSummary; private set => Set(ref _resultSummary, value); }
     public bool HasResults => Files.Count > 0 || _unlisted.Count > 0;
 
-    private async Task ScanAsync(ScanMode mode, ScanCheckpoint? resumeFrom, bool fromCctvPage = false)
+    private async Task ScanAsync(ScanMode mode, ScanCheckpoint? resumeFrom = null, bool fromCctvPage = false)
     {
         // _scanStarting covers the gap before IsScanning turns true, so a second start while the
         // first is still setting up is ignored.
         if (IsScanning || _scanStarting) return;   // one scan at a time, even while a dialog holds the UI still
         _scanStarting = true;
-        try { await RunScanAsync(mode, resumeFrom, fromCctvPage); }
+        try { await StartScanAsync(mode, resumeFrom, fromCctvPage); }
         finally { _scanStarting = false; }
     }
 
@@ -612,7 +612,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         Stage = HasResults ? "Review what was found, then choose where to save it."
                            : "The saved scan holds no files.";
         if (HasResults) CurrentStep = 3;
-        Flow = HasResults ? RecoverFlow.Completed : RecoverFlow.Idle;
+        Flow = HasResults ? RecoverFlow.Results : RecoverFlow.SelectDrive;
         CommandManager.InvalidateRequerySuggested();
     }
 

@@ -673,13 +673,13 @@ public sealed partial class RecoverViewModel : ObservableObject
 		}
 		long needed = _selectedBytes;
 		string destination = Destination;
-		string source = SourceOf(selectedVolume);
+		var source = SourceOf(selectedVolume);
 		DestinationCheck check;
 		try
 		{
 			using (BusyService.Begin("Checking the destination drive…", destination, null))
 			{
-				check = await Task.Run(() => DestinationGuard.Check(destination, source, needed));
+				check = await Task.Run(() => new DestinationGuard().Check(destination, source, needed));
 			}
 		}
 		catch (Exception ex)
@@ -707,7 +707,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 
 	private async Task ChooseDestinationAsync()
 	{
-		string source = CurrentSource;
+		var source = CurrentSource;
 		string text = ((Directory.Exists(Destination) ? Destination : (Directory.Exists(AppSettings.Current.DefaultRecoveryFolder) ? AppSettings.Current.DefaultRecoveryFolder : null)));
 		string text2 = await SafeLocations.PickFolderAsync("Choose Where To Save Recovered Files — Must Be A Different Drive", source, text);
 		if (text2 != null)
@@ -915,8 +915,8 @@ public sealed partial class RecoverViewModel : ObservableObject
 	{
 		switch (n.Kind)
 		{
-		case ResultNodeKind.DeviceName:
-		case ResultNodeKind.FileSystem:
+		case ResultNodeKind.Device:
+		case ResultNodeKind.Volume:
 			return true;
 		default:
 			// A raw root counts as the source only at the top of the tree and only when it is not

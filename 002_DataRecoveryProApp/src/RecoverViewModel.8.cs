@@ -405,13 +405,13 @@ public sealed partial class RecoverViewModel : ObservableObject
       return await UnlockWdSecurityAsync(choice);
 
     if (choice.Target.IsWdBareDisk)
-      return await UnlockWdBareDiskAsync(choice);
+      return await UnlockWdWithoutEnclosureAsync(choice);
 
     if (choice.Target.IsAtaPassword)
       return await UnlockAtaPasswordAsync(choice);
 
     if (choice.Target.IsTcg)
-      return await UnlockTcgAsync(choice);
+      return await UnlockOpalAsync(choice);
 
     if (choice.Target.IsApfs)
       return await UnlockApfsAsync(choice);

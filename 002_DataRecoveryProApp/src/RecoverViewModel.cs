@@ -31,13 +31,6 @@ namespace DataRecoveryPro.App;
 /// <summary>Drives the recovery tab: pick a device, scan it, list what was found.</summary>
 public sealed partial class RecoverViewModel : ObservableObject
 {
-    /// <summary>How the results are laid out.</summary>
-    public enum ResultsLayout
-    {
-        Grid = 0,
-        List = 1,
-    }
-
     private string? _scanScope;
     private string? _scanScopeTitle;
     private bool _browseMode;
@@ -103,22 +96,9 @@ public sealed partial class RecoverViewModel : ObservableObject
     private bool _isScanning;
     private bool _isPaused;
     private string _stage;
-    private string _phaseText;
     private string _gaugeCaption;
-    private double _progressFraction;
-    private bool _isProgressIndeterminate;
-    private string _currentOffsetText;
-    private string _currentSectorText;
-    private string _currentFileText;
-    private string _elapsedText;
-    private string _remainingText;
-    private string _speedText;
-    private string _scannedText;
-    private int _badSectorCount;
     private const int HexWindowLines = 6;
     private readonly Queue<string> _hexWindow;
-    private string _hexLines;
-    private string _resultSummary;
     private readonly Stopwatch _sinceReport;
     private TimeSpan _elapsedAtReport;
     private long _totalBytes;
@@ -139,20 +119,14 @@ public sealed partial class RecoverViewModel : ObservableObject
     private string _checkProgressText;
     private const int RecentFileLimit = 4;
     private long _mapTotal;
-    private SectorCell _selectedSectorCell;
     private readonly PriorityQueue<long, long> _mapAhead;
-    private ICollectionView _filesView;
     private readonly BulkObservableCollection<FoundFileViewModel> _shown;
     private int _viewStamp;
     private int _shownGeneration;
     private bool _filterQueued;
     private const int FilterOffThreadAbove = 20000;
     private ListCollectionView _filesViewOnce;
-    private string _searchText;
     private FileSearchQuery _search;
-    private int _confidenceFilterIndex;
-    private int _methodFilterIndex;
-    private CategoryTile _selectedCategoryTile;
     private bool _showFolderTree;
     private FolderNode _selectedFolder;
     private bool _filterRunning;
@@ -467,11 +441,11 @@ public sealed partial class RecoverViewModel : ObservableObject
 
         DriveHealthCommand = new RelayCommand(OpenDriveHealth);
 
-        FindLostPartitionsCommand = new RelayCommand(OpenLostPartitions);
+        FindLostPartitionsCommand = new RelayCommand(FindLostPartitions);
 
         // Cloning needs a physical disk number. A negative DiskNumber means the entry has no disk
         // behind it.
-        CloneDiskCommand = new RelayCommand(OpenClone,
+        CloneDiskCommand = new RelayCommand(CloneDrive,
             p => (p as DriveGroup)?.Disk is not null
                 || (p is VolumeChoice { DiskNumber: >= 0 }));
 
@@ -714,7 +688,7 @@ public sealed partial class RecoverViewModel : ObservableObject
             // A removed selection is cleared. When the screen was partway through setting up a
             // scan of it, the screen also returns home so no step points at a missing entry.
             SelectedVolume = null;
-            if (Flow is RecoverFlow.ScanType or RecoverFlow.ScanWhat)
+            if (Flow is RecoverFlow.ScanType)
             {
                 GoHome();
             }

@@ -152,7 +152,7 @@ namespace DataRecoveryPro.App
                 VolumeTechnology.Ddf => L.T("Hardware RAID (DDF)"),
                 _ => L.T("Volume Set"),
             },
-            _ => Disk != null ? DriveIcon.TypeText(Disk) : L.T("Disk"),
+            _ => Disk != null ? DriveDescription.TypeText(Disk) : L.T("Disk"),
         };
 
         /// <summary>
@@ -162,7 +162,7 @@ namespace DataRecoveryPro.App
         public string ReportTitle => Target.Kind == ScanTargetKind.PhysicalDisk
             && Disk is { Model: null or "" }
             ? L.F("Entire Disk · {0}", (Disk.SizeInBytes is > 0 ? DestinationGuard.FormatBytes(Disk.SizeInBytes.Value) + " " : "")
-                + DriveIcon.TypeText(Disk))
+                + DriveDescription.TypeText(Disk))
             : CardTitle;
 
         /// <summary>
@@ -361,6 +361,9 @@ namespace DataRecoveryPro.App
         public bool IsPrimaryCard => Target.DriveLetter.Length > 0 || Target.Kind is ScanTargetKind.Vault or ScanTargetKind.ImageFile or ScanTargetKind.VolumeSet;
 
         public string Key { get; }
+
+        /// <summary>The drives this entry is read from, for the destination checks.</summary>
+        public RecoverySource RecoverySource => RecoverViewModel.SourceOf(this);
         public string DriveLetter => Target.DriveLetter;
         public string Display => Target.Title;
         public string DisplayText => DriveDescription.TargetTitle(Target.Title);

@@ -50,6 +50,9 @@ namespace DataRecoveryPro.App
         /// free count above size from giving a negative bar. Example: 500 of 1000 bytes free gives
         /// 0.5.
         /// </summary>
+        /// <summary>Whether the volume reports both its size and its free space.</summary>
+        public bool HasSpace => Volume.SizeInBytes is > 0 && Volume.FreeBytes is not null;
+
         public double UsedFraction => HasSpace ? Math.Clamp(((double)(Volume.SizeInBytes!.Value - Volume.FreeBytes!.Value)) / Volume.SizeInBytes.Value, 0, 1) : 0;
 
         /// <summary>
@@ -67,7 +70,7 @@ namespace DataRecoveryPro.App
 
         public DriveIconKind IconKind => DriveIcon.For(_disk, IsSystemDrive);
 
-        public string TypeText => DriveIcon.TypeText(_disk);
+        public string TypeText => DriveDescription.TypeText(_disk);
 
         public string SubtitleText => IsSystemDrive ? Loc.T("System Drive") : (_disk.Model is { Length: > 0 } model ? model : Loc.F("Disk {0}", _disk.Number));
 

@@ -223,7 +223,7 @@ public sealed class ExactCopier
                     else
                     {
                         var location = offset + bite + at;
-                        if (options.OnUnreadable == UnreadablePolicy.Stop)
+                        if (options.OnUnreadable == UnreadableSectorPolicy.Stop)
                         {
                             // The sector number uses the source's sector size, which may differ
                             // from the target's granule; with 512-byte sectors, byte 1,048,576 is

@@ -64,4 +64,8 @@ public sealed class UnreadableSectorException(string message, long sector, int h
     /// stopped.
     /// </summary>
     public long Sector { get; } = sector;
+
+    /// <summary>The sector at <paramref name="sector"/> gave a data error (ERROR_CRC) on every try.</summary>
+    public UnreadableSectorException(long sector)
+        : this($"Sector {sector:N0} could not be read.", sector, unchecked((int)0x80070017)) { }
 }

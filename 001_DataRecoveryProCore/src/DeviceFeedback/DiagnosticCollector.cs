@@ -132,12 +132,12 @@ public sealed class DiagnosticCollector
         // No identities at all, which can only happen with no sources, gives an unresolved level.
         // Found RAID metadata lifts a set with no readable volume to a partial match.
         result.Support = fileSystems.Count == 0
-            ? SupportLevel.OsdSignUnresolved
+            ? SupportLevel.Unknown
             : fileSystems.All(f => f.readable)
-                ? SupportLevel.ExactMatch
+                ? SupportLevel.Supported
                 : fileSystems.Any(f => f.readable) || result.RaidDetected != null
-                    ? SupportLevel.PartialMatch
-                    : SupportLevel.MetadataOnly;
+                    ? SupportLevel.PartiallySupported
+                    : SupportLevel.NotSupported;
         progress?.Report(new CollectionProgress("Done", 100));
         return result;
     }

@@ -46,8 +46,9 @@ namespace DataRecoveryPro.Core.DeviceFeedback
                 throw new FeedbackException("Device feedback is only sent over HTTPS.", canRetry: false);
         }
 
-        /// <summary>The folder the packages are parked in while they wait.</summary>
-        public static string? OutboxFolder { get; set; }
+        /// <summary>The folder the packages are parked in while they wait; in this program's data folder unless set.</summary>
+        public static string? OutboxFolder { get; set; } = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DataRecoveryPro", "FeedbackOutbox");
 
         public static void SaveToOutbox(FeedbackPackage package)
         {

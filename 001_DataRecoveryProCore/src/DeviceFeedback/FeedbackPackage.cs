@@ -59,7 +59,7 @@ public sealed class FeedbackPackage
                 ["connection"] = Clip(form.Connection, 40),
                 ["scanMode"] = form.ScanMode switch
                 {
-                    FeedbackScanMode.Explorer => "explorer", FeedbackScanMode.Deep => "deep", FeedbackScanMode.Raw => "raw", _ => "",
+                    FeedbackScanMode.Quick => "explorer", FeedbackScanMode.Deep => "deep", FeedbackScanMode.Raw => "raw", _ => "",
                 },
                 ["notes"] = Clip(form.Notes, 2000),
             };
@@ -78,7 +78,7 @@ public sealed class FeedbackPackage
                     ["detected"] = JsonSerializer.SerializeToNode(found.RaidDetected),
                 }
                 : null;
-            JsonObject? cctv = form.Category == DeviceCategory.Cctv
+            JsonObject? cctv = form.Category == DeviceCategory.CctvDvr
                 ? new JsonObject
                 {
                     ["manufacturer"] = Clip(form.Manufacturer, 120),
@@ -166,11 +166,11 @@ public sealed class FeedbackPackage
     /// </summary>
     public static string CategoryCode(DeviceCategory c) => c switch
     {
-        DeviceCategory.Cctv => "cctv",
+        DeviceCategory.CctvDvr => "cctv",
         DeviceCategory.Raid => "raid",
         DeviceCategory.Nas => "nas",
         DeviceCategory.Linux => "linux",
-        DeviceCategory.MacOs => "macos",
+        DeviceCategory.Macintosh => "macos",
         DeviceCategory.Windows => "windows",
         _ => "other",
     };

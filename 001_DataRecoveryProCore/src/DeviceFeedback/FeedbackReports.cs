@@ -1,5 +1,4 @@
 using DataRecoveryPro.Core.Devices;
-using DataRecoveryPro.Core.DeviceProfiles;
 
 namespace DataRecoveryPro.Core.DeviceFeedback
 {

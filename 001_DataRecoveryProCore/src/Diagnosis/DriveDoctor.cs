@@ -591,7 +591,7 @@ public sealed class DriveDoctor
             _ => "Every planned read was made.",
         }));
 
-        if (surface.Stability != StabilityPhase.Stable)
+        if (surface.Stability != MediaStabilityLevel.Stable)
             findings.Add(new DiagnosticFinding(surface.StabilityDetail));
     }
 

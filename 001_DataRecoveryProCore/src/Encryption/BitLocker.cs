@@ -37,6 +37,18 @@ public sealed record BitLockerVolume
     /// </remarks>
     public bool Covers(int disk, long offset)
         => Extents.Any(e => e.Disk == disk && Math.Abs(e.Offset - offset) < 1_048_576);
+
+    /// <summary>
+    /// The encryptable volume Windows lists under the drive letter of <paramref name="mountRoot"/>
+    /// (such as <c>E:\</c>), or <see langword="null"/> when Windows lists none there.
+    /// </summary>
+    public static BitLockerVolume? TryOpen(string mountRoot)
+    {
+        if (string.IsNullOrEmpty(mountRoot)) return null;
+        var letter = mountRoot.TrimEnd('\\');
+        return BitLocker.List(out _).FirstOrDefault(v =>
+            string.Equals(v.DriveLetter?.TrimEnd('\\'), letter, StringComparison.OrdinalIgnoreCase));
+    }
 }
 
 /// <summary>

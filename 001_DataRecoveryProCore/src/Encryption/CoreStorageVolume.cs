@@ -46,6 +46,31 @@ public sealed class CoreStorageVolume {
 
     // ---------------- Parsing ----------------
 
+    /// <summary>
+    /// Opens the logical volume a Core Storage physical volume describes: its header ("CS" at 88,
+    /// version 1) gives the block size, the metadata size and four copies of the metadata, the
+    /// first of which that parses is used. Null when the reader holds no Core Storage volume.
+    /// </summary>
+    public static CoreStorageVolume? TryOpen(ISectorReader reader) {
+        ArgumentNullException.ThrowIfNull(reader);
+        var head = reader.Read(0, Sector);
+        if (head.Length < Sector || head[88] != 'C' || head[89] != 'S'
+            || BinaryPrimitives.ReadUInt16LittleEndian(head.AsSpan(90)) != 1) return null;
+        uint blockSize = BinaryPrimitives.ReadUInt32LittleEndian(head.AsSpan(96));
+        uint metadataSize = BinaryPrimitives.ReadUInt32LittleEndian(head.AsSpan(100));
+        if (blockSize is < Sector or > 65536 || metadataSize < MetaUnit || metadataSize > 64 * 1024 * 1024) return null;
+        var pv = new Guid(head.AsSpan(304, 16), bigEndian: true);
+        for (int copy = 0; copy < 4; copy++) {
+            long block = (long)BinaryPrimitives.ReadUInt64LittleEndian(head.AsSpan(104 + copy * 8));
+            if (block <= 0 || block * blockSize + metadataSize > reader.Length) continue;
+            var metadata = reader.Read(block * blockSize, (int)metadataSize);
+            if (metadata.Length < metadataSize) continue;
+            var volume = Parse(reader, blockSize, pv, metadata);
+            if (volume != null) return volume;
+        }
+        return null;
+    }
+
     private static CoreStorageVolume? Parse(ISectorReader reader, uint blockSize, Guid pv, byte[] metadata) {
         // 8 KiB metablocks; newest revision per type
         var best = new Dictionary<int, (ulong Rev, int At)>();

@@ -7,7 +7,7 @@ namespace DataRecoveryPro.Core.Encryption;
 /// once <see cref="LuksVolume.TryUnlock"/> yields the master key.  Each
 /// sector is decrypted on read, with the tweak anchored at the payload start.
 /// </summary>
-public sealed class LuksReader : ISectorReader, IUnlockedVolume
+public sealed class LuksReader : ISectorReader, IUnlockedVolume, IDisposable
 {
     private readonly ISectorReader _inner;
     private readonly LuksVolume   _volume;

@@ -87,6 +87,64 @@ internal sealed class SectorCipher : IDisposable
         }
     }
 
+    /// <summary>
+    /// Decrypts one sector in place. <paramref name="sector"/> is the sector's number as the IV
+    /// mode counts it (plain: its low 32 bits; plain64 and essiv: all 64).
+    /// </summary>
+    public void Decrypt(Span<byte> data, long sector)
+    {
+        Span<byte> iv = stackalloc byte[16];
+        Iv(iv, sector);
+
+        if (_xts is not null)
+        {
+            _xts.Decrypt(data, System.Buffers.Binary.BinaryPrimitives.ReadUInt128LittleEndian(iv));
+            return;
+        }
+
+        // CBC: each block is decrypted, then XORed with the previous ciphertext block (the IV for
+        // the first).
+        Span<byte> previous = stackalloc byte[16];
+        Span<byte> current = stackalloc byte[16];
+        iv.CopyTo(previous);
+        for (int o = 0; o + 16 <= data.Length; o += 16)
+        {
+            var block = data.Slice(o, 16);
+            block.CopyTo(current);
+            _cbc!.DecryptBlocks(block);
+            for (int i = 0; i < 16; i++) block[i] ^= previous[i];
+            current.CopyTo(previous);
+        }
+    }
+
+    /// <summary>The 16-byte IV (or XTS tweak) the IV mode gives for a sector.</summary>
+    private void Iv(Span<byte> iv, long sector)
+    {
+        iv.Clear();
+        string mode = _iv.Split(':', 2)[0];
+        switch (mode)
+        {
+            case "plain":
+                System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(iv, (uint)sector);
+                break;
+            case "plain64":
+                System.Buffers.Binary.BinaryPrimitives.WriteUInt64LittleEndian(iv, (ulong)sector);
+                break;
+            case "plain64be":
+                System.Buffers.Binary.BinaryPrimitives.WriteUInt64BigEndian(iv[8..], (ulong)sector);
+                break;
+            case "essiv":
+                // ESSIV: the 64-bit sector number encrypted under the hash of the volume key.
+                System.Buffers.Binary.BinaryPrimitives.WriteUInt64LittleEndian(iv, (ulong)sector);
+                _essiv!.EncryptBlocks(iv);
+                break;
+            case "null":
+                break;
+            default:
+                throw new NotSupportedException($"The LUKS IV mode '{_iv}' is not supported.");
+        }
+    }
+
     public void Dispose()
     {
         _xts?.Dispose();

@@ -471,7 +471,7 @@ public sealed class ApfsContainer
                 continue;
             }
             // Index entries are fixed size, and their value begins with the child's object id.
-            foreach (ApfsEntry entry in node.Entries(keySize: MaxTreeDepth, valueSize: MaxTreeDepth))
+            foreach (ApfsEntry entry in node.Entries(MaxTreeDepth, MaxTreeDepth))
             {
                 if (entry.ValueLength >= 8)
                 {
@@ -488,7 +488,7 @@ public sealed class ApfsContainer
     private static void ReadLeaf(ApfsNode node, bool hashed, Records into, string origin)
     {
         byte[] block = node.Block;
-        foreach (ApfsEntry entry in node.Entries(keySize: MaxTreeDepth, valueSize: MaxTreeDepth))
+        foreach (ApfsEntry entry in node.Entries(MaxTreeDepth, MaxTreeDepth))
         {
             if (into.Count >= MaxRecords)
             {
@@ -509,6 +509,7 @@ public sealed class ApfsContainer
                     break;
 
                 case RecordDirRecord when entry.ValueLength >= 18:
+                {
                     if (DrecName(block, entry, hashed) is not null and var name)
                     {
                         ulong fileId = ApfsObjects.U64(block, entry.ValueAt);
@@ -517,6 +518,7 @@ public sealed class ApfsContainer
                         into.Count++;
                     }
                     break;
+                }
 
                 case RecordFileExtent when entry.KeyLength >= 16 && entry.ValueLength >= 16:
                     {

@@ -33,7 +33,7 @@ public static class Decmpfs
     private const int MaxInlineDecoded = 16 * 1024 * 1024;
 
     /// <summary>Reads the header out of a decmpfs attribute: the compression type and the size the content unpacks to.</summary>
-    public static (int Type, long Size, byte[] Payload)? ParseHeader(byte[] attribute)
+    public static (int Type, long LogicalSize, byte[] Payload)? ParseHeader(byte[] attribute)
     {
         if (attribute.Length < 16 || BinaryPrimitives.ReadUInt32LittleEndian(attribute) != Magic)
             return null;

@@ -516,13 +516,15 @@ public sealed class EroFsVolume
             Method = DiscoveryMethod.FileSystemRecord,
             Confidence = RecoveryConfidence.Excellent,
         };
-        file.ConfidenceReasons =
-        [
-            how + (runs.Count(r => !r.IsHole) > 1
-                ? $" Read from {runs.Count(r => !r.IsHole):N0} places, in order."
-                : ""),
-        ];
-        return file;
+        return file with
+        {
+            ConfidenceReasons =
+            [
+                how + (runs.Count(r => !r.IsHole) > 1
+                    ? $" Read from {runs.Count(r => !r.IsHole):N0} places, in order."
+                    : ""),
+            ],
+        };
     }
 
     /// <summary>Appends a run, joining it to the previous one when both are holes or both follow on.</summary>

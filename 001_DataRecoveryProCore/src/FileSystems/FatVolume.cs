@@ -361,10 +361,10 @@ public sealed class FatVolume
             Extents = contiguous,
         };
         var check = FileVerifier.CheckOnDrive(_reader, candidate, _cancellation);
-        if (check.Outcome != FileCheckOutcome.Passed) return null;
+        if (check.Outcome != VerifyOutcome.Intact) return null;
         // The reads around are kept only when the straight read fails. If both pass, the plain
         // contiguous guess is already right.
-        if (FileVerifier.CheckOnDrive(_reader, straight, _cancellation).Outcome == FileCheckOutcome.Passed)
+        if (FileVerifier.CheckOnDrive(_reader, straight, _cancellation).Outcome == VerifyOutcome.Intact)
             return null;   // nothing was overwritten, so there is nothing to work around
 
         // The span read runs past the file's size by the clusters it skipped over.
@@ -468,7 +468,7 @@ public sealed class FatVolume
     /// The value this volume's table uses for "no more clusters".
     /// </param>
     internal static List<DataExtent> ChainExtents(uint start, long size, uint[] fat,
-        int clusterSize, Func<uint, long> offsetOf, uint endMarker)
+        int clusterSize, Func<uint, long> offsetOf, uint endMarker = 0xFFFFFFF7)
     {
         var extents = new List<DataExtent>();
         long remaining = size;

@@ -285,7 +285,7 @@ public sealed class HikvisionVolume
             Modified = begins,
             Exists = true,
             Method = DiscoveryMethod.FileSystemRecord,
-            Confidence = block.HeaderAgrees ? RecoveryConfidence.Verified : RecoveryConfidence.Likely,
+            Confidence = block.HeaderAgrees ? RecoveryConfidence.Excellent : RecoveryConfidence.Good,
             ConfidenceReasons = reasons,
         };
     }
@@ -360,7 +360,7 @@ public sealed class HikvisionVolume
             Modified = block.Start,
             Exists = true,
             Method = DiscoveryMethod.FileSystemRecord,
-            Confidence = block.HeaderAgrees ? RecoveryConfidence.Verified : RecoveryConfidence.Likely,
+            Confidence = block.HeaderAgrees ? RecoveryConfidence.Excellent : RecoveryConfidence.Good,
             ConfidenceReasons = reasons,
         };
     }

@@ -1101,7 +1101,7 @@ public sealed class RefsVolume
                 Modified = modified,
                 Exists = live,
                 Method = DiscoveryMethod.FileSystemRecord,
-                Confidence = live ? RecoveryConfidence.Good : RecoveryConfidence.Likely,
+                Confidence = live ? RecoveryConfidence.Good : RecoveryConfidence.Good,
                 ConfidenceReasons = reasons
             };
         }

@@ -585,8 +585,7 @@ public sealed partial class ZfsVolume
                     var last = extents[^1];
                     if (at < 0 ? last.IsHole : !last.IsHole && last.Offset + last.Length == at)
                     {
-                        last.Length += blockSize;
-                        extents[^1] = last;
+                        extents[^1] = last with { Length = last.Length + blockSize };
                         continue;
                     }
                 }

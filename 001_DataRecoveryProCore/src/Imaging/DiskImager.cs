@@ -22,7 +22,7 @@ namespace DataRecoveryPro.Core.Imaging;
 ///
 /// Nothing here writes to the source disk.
 /// </summary>
-public sealed class DiskImager
+public sealed partial class DiskImager
 {
     private const int ChunkSize = 1024 * 1024;
 

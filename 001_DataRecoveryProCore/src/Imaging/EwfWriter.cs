@@ -350,7 +350,7 @@ internal sealed class EwfWriter : IImageWriter
     {
         int number = _segments.Count + 1;
         var name = Path.Combine(_dir, _stem + "." +
-            Devices.Images.SegmentNames.EwfExtension('E', number, built: true));
+            Devices.Images.SegmentNames.EwfExtension('E', number, true));
         var stream = new FileStream(
             ImageWriters.Working(name), FileMode.Create, FileAccess.ReadWrite, FileShare.Read, 1024 * 1024);
         _segments.Add((stream, name));
@@ -534,7 +534,7 @@ internal sealed class EwfWriter : IImageWriter
     /// <summary>Closes the image: an error section (if anything could not be read), then digest, hash and done.</summary>
     public void Finish(
         IReadOnlyList<HashValue>? hashes,
-        IReadOnlyList<(long Position, long Length)> unreadable,
+        IReadOnlyList<(long Offset, long Length)> unreadable,
         Func<string, string>? nameOf = null)
     {
         // The data sections are complete before these are; their tables are what follow.
@@ -555,10 +555,10 @@ internal sealed class EwfWriter : IImageWriter
 
             for (int i = 0; i < ranges.Count; i++)
             {
-                long first = ranges[i].Position / _sectorSize;
+                long first = ranges[i].Offset / _sectorSize;
                 // The last sector is rounded up, so a range that covers part of a sector marks the
                 // whole sector.
-                long last = (ranges[i].Position + ranges[i].Length + _sectorSize - 1) / _sectorSize;
+                long last = (ranges[i].Offset + ranges[i].Length + _sectorSize - 1) / _sectorSize;
                 BinaryPrimitives.WriteUInt32LittleEndian(
                     payload.AsSpan(520 + i * 8), (uint)Math.Min(first, uint.MaxValue));
                 BinaryPrimitives.WriteUInt32LittleEndian(

@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using DataRecoveryPro.Core.FileSystems;
+using DataRecoveryPro.Core.Integrity;
 
 namespace DataRecoveryPro.Core.Imaging;
 
@@ -72,8 +73,8 @@ internal sealed class VhdxWriter : ExtentWriter
     /// MiB, so the last block is padded past the disk's length.
     /// </summary>
     public VhdxWriter(string path, long length, int sectorSize, bool resume)
-        : base(path, length, length, DataStart(length, Sector(sectorSize, length)), resume,
-               finishedLength: _ => DataStart(length, Sector(sectorSize, length)) + Blocks(length) * BlockSize)
+        : base([path], length, length, DataStart(length, Sector(sectorSize, length)), resume,
+               fileLength: _ => DataStart(length, Sector(sectorSize, length)) + Blocks(length) * BlockSize)
     {
         // This must agree with the value used in the base call, or the BAT would point to offsets
         // other than where the data was written.

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text;
 using DataRecoveryPro.Core.Devices;
+using DataRecoveryPro.Core.Safety;
 
 namespace DataRecoveryPro.Core.Integrity;
 

@@ -18,7 +18,10 @@ public enum SignatureState
     /// No DRE Pro signature at all. This is information, not an alarm, and it is never reported as
     /// <see cref="Tampered"/>.
     /// </summary>
-    Unsigned
+    Unsigned,
+
+    /// <summary>The same as <see cref="Valid"/>, as the update and integrity checks name it.</summary>
+    Verified = Valid
 }
 
 /// <summary>

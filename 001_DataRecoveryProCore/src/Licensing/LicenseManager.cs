@@ -428,6 +428,64 @@ public sealed class LicenseManager
     }
 
     /// <summary>
+    /// Checks in: asks the server that granted the licence to confirm it, and keeps the fresh
+    /// signed key it sends back (which moves the next check-in date on). A key from an older
+    /// install is activated the same way and its file then removed. A refusal is reported and
+    /// changes nothing here; an unreachable server leaves the stored licence as it is.
+    /// </summary>
+    public async Task<LicenseActivationResult> ValidateAsync()
+    {
+        if (string.IsNullOrWhiteSpace(_current.LicenseKey))
+        {
+            if (LegacyKey is null)
+                return LicenseActivationResult.Fail(LicenseFailure.MissingKey, "There is no licence on this computer to confirm.");
+            var migrated = await ActivateAsync(LegacyKey);
+            if (migrated.Success) TryDeleteLegacy();
+            return migrated;
+        }
+
+        var masked = _current.MaskedKey;
+        var base_ = (_stored?.ServerUrl ?? DefaultServerUrl).TrimEnd('/');
+        var requestId = RandomNumberGenerator.GetBytes(16);
+        try
+        {
+            var response = await _http.PostAsJsonAsync($"{base_}/api/licensing/validate", new
+            {
+                license_key = _current.LicenseKey,
+                hardware_id = _fingerprint,
+                hardware_fingerprint = _fingerprint,
+                request_id = Convert.ToHexString(requestId),
+                app_version = ProductVersion,
+            });
+            var content = await response.Content.ReadAsStringAsync();
+
+            if (!response.IsSuccessStatusCode)
+            {
+                var reason = ReadDetail(content) ?? $"The licence server refused the check-in (HTTP {(int)response.StatusCode}).";
+                var failure = Classify(response.StatusCode, reason);
+                AuditLog.Warning("licensing", $"Check-in of {masked} refused ({failure}): {reason}");
+                return LicenseActivationResult.Fail(failure, reason, response.StatusCode.ToString());
+            }
+
+            var data = JsonNode.Parse(content);
+            var key = data?["activationKey"]?.ToString();
+            if (string.IsNullOrEmpty(key))
+                return StoredOrWaiting("The licence server answered the check-in without a signed licence.");
+            var email = data!["licensedToEmail"]?.ToString() ?? _stored?.LicensedToEmail ?? "";
+            return Adopt(key, requestId, _stored?.Method ?? "online", base_, email);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            AuditLog.Info("licensing", $"Check-in of {masked} could not reach the server: {ex.Message}");
+            return StoredOrWaiting("The licence server could not be reached to confirm the licence. Connect to the internet and try again.");
+        }
+        catch (JsonException)
+        {
+            return StoredOrWaiting("The licence server sent a reply this version cannot read.");
+        }
+    }
+
+    /// <summary>
     /// While the server cannot confirm, an activated licence keeps working from the copy stored
     /// on this computer; otherwise the reason is reported.
     /// </summary>
@@ -547,7 +605,7 @@ public sealed class LicenseManager
 
         // The code's age is measured from when it was made here, not when the key was issued.
         if (DateTime.UtcNow - match.CreatedUtc > RequestLifetime)
-            return LicenseActivationResult.Fail(LicenseFailure.RequestExpired,
+            return LicenseActivationResult.Fail(LicenseFailure.ExpiredResponse,
                 $"This key matches a machine code made on {match.CreatedUtc.ToLocalTime():dd MMM yyyy}, more than {RequestLifetime.TotalDays:0} days ago. "
                 + "Use a new machine code.");
 

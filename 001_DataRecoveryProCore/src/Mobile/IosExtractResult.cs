@@ -1,6 +1,6 @@
 namespace DataRecoveryPro.Core.Mobile;
 
-/// <summary>Outcome of <see cref="IosBackup.ExtractAsync"/>.</summary>
+/// <summary>Outcome of <see cref="IosBackup.Extract"/>.</summary>
 public sealed record IosExtractResult(
     int Written, long Bytes, int Missing, int Failed,
     IReadOnlyList<string> Problems, bool Cancelled);

@@ -11,9 +11,15 @@ public enum DamageKind
     /// None means judged and found in order; only NotJudged means no judgement was made.
     /// </summary>
     None,
+
+    /// <summary>The same as <see cref="None"/>: judged and found in order.</summary>
+    Healthy = None,
     Empty,
     StartDamaged,
     PartlyDamaged,
+
+    /// <summary>The same as <see cref="PartlyDamaged"/>: its start is sound and damage lies further in.</summary>
+    RestDamaged = PartlyDamaged,
     EndMissing,
     WrongExtension,
     Unreadable,

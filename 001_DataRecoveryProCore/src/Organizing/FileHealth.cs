@@ -13,6 +13,9 @@ public enum FileHealth
     Incomplete,
     WrongExtension,
     Unrecognised,
+
+    /// <summary>The same as <see cref="Unrecognised"/>: of no format that is known, so not judged.</summary>
+    Unknown = Unrecognised,
     NotChecked,
     Unreadable,
 }

@@ -14,4 +14,11 @@ public sealed record OrganizedFile(FileInspection File, string? NewPath, string?
 
 /// <summary>One repair step on a file: the stage, a note, the copies it made, and the check of the result.</summary>
 public sealed record RepairAttempt(FileInspection File, OrganizerStage Stage, string Note,
-                                   IReadOnlyList<string> Copies, FileInspection Check);
+                                   IReadOnlyList<string> Copies, FileInspection Check)
+{
+    /// <summary>A step that made no copy, so there is nothing checked.</summary>
+    public RepairAttempt(FileInspection File, OrganizerStage Stage, string Note)
+        : this(File, Stage, Note, [], null!)
+    {
+    }
+}

@@ -16,6 +16,15 @@ public enum OrganizerStage
     Detected,
     Reconstructed,
     Repaired,
+
+    /// <summary>Copied under the extension its content calls for, and the copy not found healthy under it.</summary>
+    Renamed,
     Validated,
     NotRepairable,
+
+    /// <summary>The same as <see cref="Repaired"/>: a copy saved that nothing has confirmed whole.</summary>
+    RepairedPartially = Repaired,
+
+    /// <summary>The same as <see cref="NotRepairable"/>: too damaged for any repair to make a copy.</summary>
+    Corrupted = NotRepairable,
 }

@@ -1074,8 +1074,12 @@ internal static class ContainerListings
                          EncodedHeader = 0x17;
     }
 
-    private ref struct SevenZipReader(ReadOnlySpan<byte> data)
+    private ref struct SevenZipReader
     {
+        private readonly ReadOnlySpan<byte> data;
+
+        public SevenZipReader(ReadOnlySpan<byte> data) => this.data = data;
+
         public int Position;
         public readonly int Remaining => data.Length - Position;
         public int Byte()

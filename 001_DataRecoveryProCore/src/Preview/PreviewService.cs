@@ -1,3 +1,4 @@
+using System.Text;
 using System.Runtime.InteropServices;
 using System.Globalization;
 using System.Security.Cryptography;
@@ -131,6 +132,19 @@ public sealed partial class PreviewService
                 "The viewer could not open this file, so its first bytes are shown. The file may still be recoverable.")
                 with { Head = head };
         }
+    }
+
+    /// <summary>
+    /// The bytes as a hex listing, 16 to a row: the offset (counted from <paramref name="offset"/>),
+    /// the bytes in hex, and the same bytes as text.
+    /// </summary>
+    public static string HexDump(byte[] data, long offset = 0)
+    {
+        ArgumentNullException.ThrowIfNull(data);
+        var text = new StringBuilder(data.Length * 4 + 64);
+        foreach (var line in Diagnosis.SectorView.HexDump.Lines(data, offset))
+            text.Append(line.OffsetText).Append("  ").Append(line.Hex).Append("  ").Append(line.Text).Append('\n');
+        return text.ToString();
     }
 
     /// <summary>The same file as hex, with a note that says what it is and that recovery is unaffected.</summary>
@@ -608,7 +622,7 @@ public sealed partial class PreviewService
 
     /// <summary>Whether a legacy Office document's protection is one a password can open for the preview.</summary>
     private static bool OpensWithPassword(LegacyOfficeProtection protection) =>
-        protection is LegacyOfficeProtection.StandardAes or LegacyOfficeProtection.AgileAes or LegacyOfficeProtection.Rc4;
+        protection is LegacyOfficeProtection.Rc4 or LegacyOfficeProtection.Rc4CryptoApi or LegacyOfficeProtection.Xor;
 
     /// <summary>
     /// A protected legacy Office document, once its password is in hand. Whether the password was the right one

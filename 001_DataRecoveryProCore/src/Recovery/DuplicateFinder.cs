@@ -66,7 +66,7 @@ public static class DuplicateFinder
     {
         // Any method other than the default ranks last, before Exists is looked at, so the
         // live-versus-deleted split applies only to files found by the default method.
-        if (file.Method != default(RecoveryMethod))
+        if (file.Method != default(DiscoveryMethod))
         {
             return 2;
         }

@@ -451,6 +451,67 @@ internal sealed class AccessFormat
     /// <summary>Placeholder text for a value that could not be read.</summary>
     public const string NotRecovered = "(value not recovered)";
 
+    /// <summary>
+    /// One cell as text: null for a null value, the column's value in the form its type is
+    /// written in, or <see cref="NotRecovered"/> with <paramref name="lost"/> set where the row's
+    /// bytes (or the long value they point to) cannot give it whole.
+    /// </summary>
+    public string? Value(ReadOnlySpan<byte> row, Column column, Field field, Encoding ansi,
+        LongValueReader longValue, out bool lost)
+    {
+        lost = false;
+        // A boolean's value is its null-mask bit.
+        if (column.Type == TypeBool) return field.Null ? "0" : "1";
+        if (field.Null) return null;
+
+        int need = column.Type switch
+        {
+            TypeByte => 1, TypeInt => 2, TypeLong or TypeFloat or TypeComplex => 4,
+            TypeMoney or TypeDouble or TypeDateTime or TypeBigInt => 8, TypeGuid => 16, TypeNumeric => 17,
+            _ => 0,
+        };
+        if (field.Start < 0 || field.Length < need || field.Start + field.Length > row.Length)
+        {
+            lost = true;
+            return NotRecovered;
+        }
+
+        var v = row.Slice(field.Start, field.Length);
+        var invariant = CultureInfo.InvariantCulture;
+        switch (column.Type)
+        {
+            case TypeByte: return v[0].ToString(invariant);
+            case TypeInt: return BinaryPrimitives.ReadInt16LittleEndian(v).ToString(invariant);
+            case TypeLong:
+            case TypeComplex: return BinaryPrimitives.ReadInt32LittleEndian(v).ToString(invariant);
+            case TypeBigInt: return BinaryPrimitives.ReadInt64LittleEndian(v).ToString(invariant);
+            // Currency is a 64-bit count of ten-thousandths.
+            case TypeMoney: return (BinaryPrimitives.ReadInt64LittleEndian(v) / 10000m).ToString(invariant);
+            case TypeFloat: return BinaryPrimitives.ReadSingleLittleEndian(v).ToString("R", invariant);
+            case TypeDouble: return BinaryPrimitives.ReadDoubleLittleEndian(v).ToString("R", invariant);
+            case TypeDateTime: return Date(BinaryPrimitives.ReadDoubleLittleEndian(v));
+            case TypeGuid: return new Guid(v[..16]).ToString("B");
+            case TypeNumeric: return Numeric(v, column.Scale);
+            case TypeText: return Text(v, ansi);
+            case TypeExtDateTime: return Encoding.ASCII.GetString(v).TrimEnd('\0', ' ');
+            case TypeMemo:
+            case TypeOle:
+            {
+                var bytes = longValue(v, out var partial);
+                if (bytes is null)
+                {
+                    lost = true;
+                    return NotRecovered;
+                }
+
+                lost = partial;
+                return column.Type == TypeMemo ? Text(bytes, ansi) : Hex(bytes);
+            }
+
+            default: return Hex(v);
+        }
+    }
+
     public static string Date(double oa)
     {
         // Values outside the range an OLE date can hold are given back as the raw number.

@@ -147,7 +147,7 @@ public static class DhavJoiner
    /// </remarks>
    public static List<(IReadOnlyList<RecoverableFile> Pieces, RecoverableFile Recording)> JoinAll(ISectorReader reader, IReadOnlyList<RecoverableFile> pieces, Func<int> nextId, Action<double>? progress, CancellationToken cancellation)
    {
-      var joined = new List<(IReadOnlyList<RecoverableFile>, RecoverableFile)>();
+      var joined = new List<(IReadOnlyList<RecoverableFile> Pieces, RecoverableFile Recording)>();
       var start = new Picture?[pieces.Count];
       var end = new Picture?[pieces.Count];
       var starts = new Dictionary<(int Channel, uint Number), List<int>>();

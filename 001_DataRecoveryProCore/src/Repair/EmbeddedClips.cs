@@ -42,7 +42,7 @@ internal static class EmbeddedClips
     /// or resident data, so device positions map straight to file bytes.
     /// </summary>
     public static bool Applies(RecoverableFile file, IReadOnlySet<string> videoExtensions)
-        => file.Method == RecoveryMethod.Contiguous
+        => file.Method == DiscoveryMethod.Signature
            && file.Category == FileCategory.Video
            && videoExtensions.Contains(file.Extension)
            && file.Extents.Count > 0
@@ -351,7 +351,7 @@ internal static class EmbeddedClips
 
         // What the index plays to is what the clip is: the candidate is trimmed at the first break,
         // and a candidate with no frames of its own left is nothing.
-        var clean = VideoRebuilder.PlanTrim(view, 0, candidate.SizeInBytes, truncateAtBreak: true, cancellation);
+        var clean = VideoRebuilder.PlanTrim(view, 0, candidate.SizeInBytes, allowWhole: true, cancellation);
         if (clean == null)
             return null;
         if (clean.Kept == 0 || clean.Seconds <= 0)

@@ -145,6 +145,63 @@ public static partial class MediaRepairer
     }
 
     /// <summary>
+    /// The work of <see cref="RepairAll"/>: each damaged video is cut back to the frames that are
+    /// still where its index says, given a new index from its own frames where the index is
+    /// gone, or read with the settings of the recordings found whole where its start is gone;
+    /// failing those, the clips inside it are taken out. A damaged photo goes to
+    /// <see cref="PhotoRepair"/>. Each repair is added to <paramref name="repaired"/> as it is made.
+    /// </summary>
+    static void RepairInto(List<RecoverableFile> repaired, ISectorReader reader, IReadOnlyList<RecoverableFile> files,
+                           Func<int> nextId, Action<int, int> progress, CancellationToken cancellation,
+                           Action<RecoverableFile, RecoverableFile> corrected, Func<RecoverableFile, bool> consider,
+                           ISet<int> tried, Action<RecoverableFile> made, VideoRebuilder.SettingsPool pool)
+    {
+        var settings = SettingsOf(reader, files);
+        var work = files.Where(f => f.RepairNote is null && (f.IsDamaged || f.Confidence == RecoveryConfidence.Partial)
+                                    && !IsReference(f) && (consider is null || consider(f))
+                                    && (f.Category == FileCategory.Video && VideoExtensions.Contains(f.Extension) || PhotoRepair.Applies(f)))
+                        .ToList();
+        var ids = files.Where(f => f.Compression is null && f.ResidentData is null).Select(f => f.DataOffset).ToHashSet();
+
+        var done = 0;
+        foreach (var file in work)
+        {
+            cancellation.ThrowIfCancellationRequested();
+            progress?.Invoke(++done, work.Count);
+
+            var found = new List<RecoverableFile>();
+            if (PhotoRepair.Applies(file))
+            {
+                if (PhotoRepair.TryRepair(reader, file, nextId, cancellation) is { } photo)
+                    found.Add(photo);
+            }
+            else
+            {
+                pool?.Harvest(reader, file, cancellation);
+                var references = pool is null ? settings : [.. settings, .. pool.Snapshot()];
+                var video = VideoRebuilder.TrimToData(reader, file, nextId, cancellation)
+                            ?? VideoRebuilder.RebuildWithoutIndex(reader, file, references, nextId, cancellation)
+                            ?? VideoRebuilder.RebuildWithoutStart(reader, file, references, nextId, cancellation);
+                if (video is not null)
+                    found.Add(video);
+                else if (EmbeddedClips.Applies(file, VideoExtensions))
+                    found.AddRange(EmbeddedClips.Find(reader, file, nextId, at => at != file.DataOffset && ids.Contains(at), cancellation));
+            }
+
+            tried?.Add(file.Id);
+            foreach (var result in found)
+            {
+                repaired.Add(result);
+                made?.Invoke(result);
+            }
+
+            // The first repair is what the damaged entry became.
+            if (found.Count > 0)
+                corrected?.Invoke(file, found[0]);
+        }
+    }
+
+    /// <summary>
     /// Repair every video in <paramref name="files"/> that came out damaged and that the other
     /// findings cover. <paramref name="corrected"/> says what each old entry became, so the
     /// caller can keep its own lists pointing at files that exist.

@@ -156,7 +156,7 @@ public static class PhotoPreviews
                                 $"found at byte {preview.DataOffset:N0} (matching its own picture at {inspection.Calibration!.Correlation:F3}).");
 
         var kept = new List<DataExtent>();
-        var left = breakAt.KeepBytes;
+        long left = breakAt.KeepBytes;
         // Extents are trimmed front to back until exactly KeepBytes remain; the last kept extent
         // may be shortened and later ones dropped.
         foreach (var extent in photo.Extents.Take(photo.Extents.Count - 1)) { if (left <= 0) break; var keep = Math.Min(extent.Length, left); kept.Add(extent with {Length = keep}); left -= keep; }

@@ -26,7 +26,7 @@ internal static class Salvage
     /// has the full length, with zeros where nothing could be read.
     /// </summary>
     public static byte[] ReadAll(ISectorReader reader, RecoverableFile file, long max,
-        List<(long Offset, int Length)>? unreadable, CancellationToken cancellation)
+        List<(long Offset, int Length)>? unreadable = null, CancellationToken cancellation = default)
     {
         // Sizes are capped at max before the int cast, so the 512 MB limit keeps the array length
         // within int range.

@@ -17,6 +17,12 @@ internal enum ScanOutcome
     /// NeedMore before any committed MCU is not a legal result.
     /// </summary>
     NeedMore,
+
+    /// <summary>
+    /// The same as <see cref="NeedMore"/>, as a caller asking whether bytes decoded soundly to their
+    /// end names it: more may follow them.
+    /// </summary>
+    Usable = NeedMore,
     Complete,
     Broken,
 }

@@ -98,6 +98,36 @@ public static partial class VideoRebuilder
         return H26xStream.ValidHeader(data, at + lengthSize, codec);
     }
 
+    /// <summary>Whether <paramref name="at"/> is the run start or lies in [<paramref name="from"/>, <paramref name="to"/>).</summary>
+    static bool InAny(long at, long runAt, long from, long to) => at == runAt || (at >= from && at < to);
+
+    /// <summary>
+    /// Whether a chain of three units, each starting where the one before ends, begins anywhere
+    /// from <paramref name="from"/> up to <paramref name="to"/>: real units that a longer
+    /// declared length would run over.
+    /// </summary>
+    static bool Run(long from, long to, Window window, long end, VideoCodec codec, int lengthSize)
+    {
+        for (long at = from; at + lengthSize + 2 < to; at++)
+        {
+            if (!TryNal(window, at, end, codec, lengthSize, out long first))
+            {
+                continue;
+            }
+            long second = at + lengthSize + first;
+            if (second + lengthSize + 2 > end || !TryNal(window, second, end, codec, lengthSize, out long next))
+            {
+                continue;
+            }
+            long third = second + lengthSize + next;
+            if (third + lengthSize + 2 <= end && TryNal(window, third, end, codec, lengthSize, out _))
+            {
+                return true;
+            }
+        }
+        return false;
+    }
+
     static long Resync(Window window, long from, long limit, long end, VideoCodec codec, int lengthSize)
     {
         long runAt = -1, clearFrom = -1, clearTo = -1;

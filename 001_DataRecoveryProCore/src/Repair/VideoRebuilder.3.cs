@@ -408,6 +408,44 @@ public static partial class VideoRebuilder
         return true;
     }
 
+    /// <summary>
+    /// Whether <paramref name="bytes"/> read as 16-bit sound: read in the right byte order,
+    /// neighbouring samples of one channel lie far closer together than the 21,845 apart that
+    /// random data averages. The byte order is the one that reads smoother, and stereo is when
+    /// samples two apart (the same channel) are clearly closer than samples one apart.
+    /// </summary>
+    private static bool PcmTraits(byte[] bytes, out bool littleEndian, out bool stereo)
+    {
+        littleEndian = true;
+        stereo = true;
+        int count = bytes.Length / 2;
+        // A run of one byte value is filler, not sound.
+        if (count < 64 || bytes.AsSpan().IndexOfAnyExcept(bytes[0]) < 0)
+        {
+            return false;
+        }
+
+        double Step(bool little, int distance)
+        {
+            long sum = 0;
+            for (int i = distance; i < count; i++)
+            {
+                int a = little ? (short)(bytes[2 * i] | bytes[2 * i + 1] << 8) : (short)(bytes[2 * i] << 8 | bytes[2 * i + 1]);
+                int j = i - distance;
+                int b = little ? (short)(bytes[2 * j] | bytes[2 * j + 1] << 8) : (short)(bytes[2 * j] << 8 | bytes[2 * j + 1]);
+                sum += Math.Abs(a - b);
+            }
+            return sum / (double)(count - distance);
+        }
+
+        double little1 = Step(true, 1), big1 = Step(false, 1);
+        littleEndian = little1 <= big1;
+        double one = Math.Min(little1, big1);
+        double two = Step(littleEndian, 2);
+        stereo = two < one * 0.9;
+        return Math.Min(one, two) < 6000;
+    }
+
     private static (Pcm, double)? SoundAndRate(long blockBytes, int groupFrames, bool littleEndian, bool stereo, double? knownRate)
     {
         foreach (int rate in new[] { 48000, 44100, 32000, 96000 })

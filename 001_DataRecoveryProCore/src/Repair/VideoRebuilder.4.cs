@@ -100,6 +100,20 @@ public static partial class VideoRebuilder
             return null;
         }
 
+        // The bytes of sound that go with this many pictures: a group's share of one stretch's
+        // sound, in whole sample frames.
+        long SamplesAt(int pictureCount)
+        {
+            int frameBytes = unworkedSound!.Value.Pcm.FrameBytes;
+            double bytes = (double)unworkedSoundLength * pictureCount / Math.Max(1, durationFrames);
+            return (long)Math.Round(bytes / frameBytes) * frameBytes;
+        }
+
+        // Only the pictures of each group, in order, for a file without sound.
+        List<MediaPiece> PicturesOnly(List<(Group Group, List<int> Pictures)> groupsCovered) =>
+            groupsCovered.SelectMany(k => k.Pictures.Select(i => new MediaPiece(k.Group.Frames[i].Offset, k.Group.Frames[i].Size)))
+                .ToList();
+
         var pieces = new List<MediaPiece>();
         var index = new List<(long Offset, int Size, bool Key, long Decode)>();
         var silences = new List<(long AtSample, long Samples, bool Partial)>();
@@ -155,6 +169,8 @@ public static partial class VideoRebuilder
         // Each frame's place in presentation order.
         var ranks = index.Select((x, i) => (x.Decode, Index: i)).OrderBy(x => x.Decode)
             .Select((x, rank) => (x.Index, rank)).ToDictionary(x => x.Index, x => x.rank);
+        // How many places a frame is shown before its place in decode order.
+        int delayOf(int i) => i - ranks[i];
         int delay = Math.Max(0, Enumerable.Range(0, index.Count).Max(delayOf));
         long soundBytes = pieces.Where(p => p.Silence).Sum(p => p.Length);
         // Sound is only written when the silence it needs stays within the resync window.

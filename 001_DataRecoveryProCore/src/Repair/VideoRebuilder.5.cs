@@ -205,6 +205,26 @@ public static partial class VideoRebuilder
         // and scored only by its readings.
         candidates.Add((2, 0, true, 0));
 
+        // The picture parameter settings under which the slice headers read whole at these
+        // sequence settings, and how many of the slices they read: every entropy coder and
+        // deblocking switch is tried, and the readings that read the most slices are kept.
+        (List<H26xStream.ParameterSets> Readings, int Score) Readings(int orderType, int orderBits, bool frameMbsOnly)
+        {
+            var scored = new List<(H26xStream.ParameterSets Reading, int Score)>();
+            foreach (var cabac in new[] { true, false })
+            foreach (var deblocking in new[] { true, false })
+            {
+                var reading = new H26xStream.ParameterSets(16, 16, frameNumBits, orderType, orderBits, frameMbsOnly,
+                    cabac, 0, 0, false, 0, deblocking, false);
+                var info = reading.Info() with { PicSizeInMbs = 0 };
+                int read = slices.Count(s => H26xStream.ReadSliceStart(s.Head, info, s.Whole) is { Valid: true });
+                scored.Add((reading, read));
+            }
+
+            int top = scored.Max(s => s.Score);
+            return top == 0 ? ([], 0) : (scored.Where(s => s.Score == top).Select(s => s.Reading).ToList(), top);
+        }
+
         HeaderSettings best = null;
         int total = 0;
         foreach (var (orderType, orderBits, deltaPresent, _) in candidates)
@@ -379,6 +399,28 @@ public static partial class VideoRebuilder
             foreach (var qp in deltaQps)
             {
                 candidates.Add((transform8x8, qp));
+            }
+
+            // The most sixteen-line rows the keyframe decodes to under any of the given 8x8
+            // transform and base QP settings, all decoded in one run behind their own sets.
+            int Rows(List<(bool, int)> tried)
+            {
+                var annexB = new List<byte>();
+                foreach (var (transform, qp) in tried)
+                {
+                    var settings = reading with { Transform8x8 = transform, PicInitQp = qp };
+                    annexB.AddRange(Coded(settings.Sps()));
+                    annexB.AddRange(Coded(settings.Pps()));
+                    annexB.AddRange(keyframe);
+                }
+
+                var decoded = probe.Decode([.. annexB], true, cancellation, StripWidth);
+                if (decoded?.Luma is not { } luma) return 0;
+                int stripBytes = StripWidth * rowsAtMost * 16;
+                int most = 0;
+                for (int at = 0; at + stripBytes <= luma.Length; at += stripBytes)
+                    most = Math.Max(most, DecodedRows(luma.AsSpan(at, stripBytes), rowsAtMost));
+                return most;
             }
 
             var rows = Rows(candidates);

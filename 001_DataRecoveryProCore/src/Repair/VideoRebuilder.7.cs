@@ -292,6 +292,36 @@ public static partial class VideoRebuilder
             return fresh;
         }
 
+        /// <summary>
+        /// Whether the <paramref name="need"/> bytes at <paramref name="pos"/> can be searched: not
+        /// when they cannot be read (the unreadable range is given back to skip), nor when they
+        /// open a run of one filler byte (0x00 or 0xFF) of at least 16 bytes (the run, up to
+        /// <paramref name="limit"/>, is given back to skip).
+        /// </summary>
+        public (long RunAt, long SkipFrom, long SkipTo, bool Clear) Need(long pos, int need, long limit)
+        {
+            var span = Span(pos, need, out var at);
+            if (span.Length - at < need)
+            {
+                // Nothing readable here: the unreadable stretch, or just this byte, is passed over.
+                return pos >= _unreadableFrom && pos < _unreadableTo
+                    ? (-1, pos, _unreadableTo, false)
+                    : (-1, pos, pos + 1, false);
+            }
+
+            var filler = span[at];
+            if (filler is 0x00 or 0xFF)
+            {
+                var rest = span[at..];
+                var length = rest.IndexOfAnyExcept(filler);
+                if (length < 0) length = rest.Length;
+                if (length >= 16)
+                    return (pos, pos, Math.Min(limit, pos + length), false);
+            }
+
+            return (-1, -1, -1, true);
+        }
+
         /// <summary>The byte at <paramref name="pos"/> — 0 past the end or
         /// where the reader can give nothing, which a header check turns away.</summary>
         public byte Byte(long pos)

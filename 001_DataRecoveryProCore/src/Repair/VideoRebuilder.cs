@@ -142,7 +142,7 @@ public static partial class VideoRebuilder
         var payload = mdhd.Payload;
         // Version 1 of mdhd carries 64-bit creation and modification times, which moves the
         // timescale from 12 to 20 bytes into the payload.
-        return payload[0] == 1 ? BinaryPrimitives.ReadUInt32BigEndian(payload.AsSpan(20)) : BinaryPrimitives.ReadUInt32BigEndian(payload.AsSpan(12));
+        return payload[0] == 1 ? BinaryPrimitives.ReadUInt32BigEndian(payload[20..]) : BinaryPrimitives.ReadUInt32BigEndian(payload[12..]);
     }
 
     private static (int width, int height) SizeOf(Box? tkhd)
@@ -151,8 +151,8 @@ public static partial class VideoRebuilder
         if (tkhd is null || tkhd.Payload.Length < 8) return (0, 0);
         var payload = tkhd.Payload;
         // Width and height sit in 16.16 fixed point at the end of the box.
-        var w = BinaryPrimitives.ReadUInt32BigEndian(payload.AsSpan(payload.Length - 8)) >>> 16;
-        var h = BinaryPrimitives.ReadUInt32BigEndian(payload.AsSpan(payload.Length - 4)) >>> 16;
+        var w = BinaryPrimitives.ReadUInt32BigEndian(payload[(payload.Length - 8)..]) >>> 16;
+        var h = BinaryPrimitives.ReadUInt32BigEndian(payload[(payload.Length - 4)..]) >>> 16;
         return ((int)w, (int)h);
     }
 
@@ -585,14 +585,25 @@ public static partial class VideoRebuilder
         {
             // A frame whose first slice was read is kept only if it continues the sequence. Frames
             // without a read slice are always kept.
-            if (start >= 0 && (first is null || continuity.Added(first.Value)))
-                frames.Add(new Frame(start, size, key, first));
+            var frame = new Frame(start, size, key, slices, first);
+            if (start >= 0 && (first is null || continuity.Add(frame) is null))
+                frames.Add(frame);
             start = -1;
             size  = 0;
             key   = false;
             picture = false;
             slices = 0;
             first  = null;
+        }
+
+        // A point the walk can pick up again at: a unit that is not a picture slice, or a slice
+        // that opens a picture, so the walk never resumes in the middle of one.
+        bool ResyncTo(long at)
+        {
+            var head = window.Span(at + lengthSize, 3, out var p);
+            if (head.Length - p < 2) return false;
+            var t = H26xStream.TypeOf(head, p, codec);
+            return !H26xStream.IsVcl(t, codec) || H26xStream.OpensFrame(head, p, t, codec);
         }
 
         var pos   = from;

@@ -57,6 +57,61 @@ internal sealed class YccPicture(int width, int height, float[][] planes)
         return Math.Clamp(sum, 0f, 255f);
     }
 
+    /// <summary>
+    /// Decodes a whole baseline JPEG into one plane per component, each at the full resolution of
+    /// the luma grid (subsampled components are spread over the pixels they cover); null when the
+    /// bytes are not a baseline JPEG or its data stops describing blocks.
+    /// </summary>
+    public static YccPicture? Decode(byte[] data)
+    {
+        if (JpegFrame.Parse(data) is not { } frame)
+            return null;
+
+        var components = frame.Components;
+        int maxH = components.Max(c => c.H), maxV = components.Max(c => c.V);
+        int width = frame.Width, height = frame.Height;
+        var planes = new float[components.Length][];
+        for (int c = 0; c < planes.Length; c++)
+            planes[c] = new float[width * height];
+
+        var bits = new JpegBitReader(data, frame.ScanStart, data.Length);
+        var dc = new int[components.Length];
+        Span<short> block = stackalloc short[64];
+        Span<float> pixels = stackalloc float[64];
+        for (int mcu = 0; mcu < frame.McuCount; mcu++)
+        {
+            int mcuX = mcu % frame.McusWide * 8 * maxH, mcuY = mcu / frame.McusWide * 8 * maxV;
+            for (int c = 0; c < components.Length; c++)
+            {
+                var component = components[c];
+                // How many full-resolution pixels one of this component's samples covers.
+                int sx = maxH / component.H, sy = maxV / component.V;
+                for (int by = 0; by < component.V; by++)
+                {
+                    for (int bx = 0; bx < component.H; bx++)
+                    {
+                        if (!JpegBlocks.Read(bits, component, ref dc[c], block))
+                            return null;
+                        JpegBlocks.Pixels(block, component.Quant, pixels);
+                        for (int y = 0; y < 8 * sy; y++)
+                        {
+                            int py = mcuY + (by * 8) * sy + y;
+                            if (py >= height) break;
+                            for (int x = 0; x < 8 * sx; x++)
+                            {
+                                int px = mcuX + (bx * 8) * sx + x;
+                                if (px >= width) break;
+                                planes[c][py * width + px] = pixels[(y / sy) * 8 + x / sx];
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        return new YccPicture(width, height, planes);
+    }
+
     internal static void CatmullRom(float t, Span<float> w)
     {
         float t2 = t * t, t3 = t2 * t;

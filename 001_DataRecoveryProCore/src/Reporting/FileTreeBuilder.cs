@@ -334,19 +334,19 @@ public static class FileTreeBuilder
         {
             return FileTreeRecovery.Live;
         }
-        if (file.Condition is FileCondition.Incomplete or FileCondition.Mismatched ||
+        if (file.Condition is FileCondition.ZeroedByDrive or FileCondition.Overwritten ||
             file.Confidence == RecoveryConfidence.None ||
             file.ConfidenceReasons is { Count: >= 1 } reasons && reasons[0].StartsWith("Overwritten:", StringComparison.Ordinal))
         {
             return FileTreeRecovery.Overwritten;
         }
-        if (file.Condition is FileCondition.OneOfSeveralPasses or FileCondition.LeftoverMarkers or FileCondition.Truncated)
+        if (file.Condition is FileCondition.PartlyMissing or FileCondition.Fragment or FileCondition.DamagedRecord)
         {
             return FileTreeRecovery.PartlyRecoverable;
         }
         return file.Confidence switch
         {
-            RecoveryConfidence.Strong or RecoveryConfidence.None => FileTreeRecovery.Recoverable,
+            RecoveryConfidence.Excellent or RecoveryConfidence.Good => FileTreeRecovery.Recoverable,
             RecoveryConfidence.Partial => FileTreeRecovery.PartlyRecoverable,
             _ => FileTreeRecovery.Unknown
         };
@@ -715,7 +715,7 @@ public static class FileTreeBuilder
         {
             return new FileTreeDiagnosis(FileTreeUnreadReason.Damaged, named + " (Damaged)", BrokenBootSectorDetail);
         }
-        return new FileTreeDiagnosis(FileTreeUnreadReason.FileSystem, identity.FileSystem, identity.Detail);
+        return new FileTreeDiagnosis(FileTreeUnreadReason.Unsupported, identity.FileSystem, identity.Detail);
     }
 
     /// <summary>

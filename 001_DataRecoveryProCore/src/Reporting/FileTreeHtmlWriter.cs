@@ -907,7 +907,7 @@ body{max-width:none;padding:0}.toolbar,#theme,.more,.tog{display:none}.table{bor
         if (n.HasAlternateStreams) bits |= FlagStreams;
         if (n.Kind == FileTreeNodeKind.LostAndFound) bits |= FlagLostAndFound;
         // Drives and volumes share one bit, so the page shows the same drive icon for both.
-        if (n.Kind is FileTreeNodeKind.Drive or FileTreeNodeKind.Volume) bits |= FlagVolume;
+        if (n.Kind is FileTreeNodeKind.Disk or FileTreeNodeKind.Volume) bits |= FlagVolume;
         if ((n.Attributes & FileTreeAttributes.ReadOnly) != 0) bits |= FlagReadOnly;
         if ((n.Attributes & FileTreeAttributes.Sparse) != 0) bits |= FlagSparse;
         if ((n.Attributes & FileTreeAttributes.ReparsePoint) != 0) bits |= FlagReparse;

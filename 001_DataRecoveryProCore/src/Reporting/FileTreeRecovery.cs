@@ -14,4 +14,8 @@ public enum FileTreeRecovery : byte
     PartlyRecoverable,
     Unknown,
     Overwritten,
+
+    // The same conditions under the names the folder-tree page gives them.
+    Full = Recoverable,
+    Partial = PartlyRecoverable,
 }

@@ -13,4 +13,7 @@ public enum FileTreeUnreadReason : byte
     Encrypted,
     Unsupported,
     Damaged,
+
+    /// <summary>The same as <see cref="Encrypted"/>.</summary>
+    Locked = Encrypted,
 }

@@ -231,7 +231,7 @@ public sealed record RecoveryReport
 
             // Only files actually recovered are tested; zeroed or overwritten files that were
             // found but not selected are covered by the tally note above.
-            if (Results.Any(r => r.Source.Condition is FileCondition.Zeroed or FileCondition.Overwritten))
+            if (Results.Any(r => r.Source.Condition is FileCondition.ZeroedByDrive or FileCondition.Overwritten))
                 notes.Add(
                     "Some files were recovered at the operator's request although the scan found " +
                     "their contents gone. What was written is the data now at their location — " +

@@ -388,8 +388,8 @@ public static class ReportWriter
                 $"<td class=\"muted\">{H(row.Source.OriginalPath ?? "Unallocated Space")}</td>" +
                 $"<td class=\"n\">{DestinationGuard.FormatBytes(row.Source.SizeInBytes)}</td>" +
                 $"<td class=\"muted\">{H(row.Source.Modified?.ToString("dd MMM yyyy HH:mm") ?? "—")}</td>" +
-                $"<td class=\"muted\">{(row.Source.Method == RecoveryMethod.FileSystem ? "File System" : "Signature")}</td>" +
-                $"<td>{H(row.Source.Condition != FileCondition.Intact || row.Source.IsSystemFile
+                $"<td class=\"muted\">{(row.Source.Method == DiscoveryMethod.FileSystemRecord ? "File System" : "Signature")}</td>" +
+                $"<td>{H(row.Source.Condition != FileCondition.Recoverable || row.Source.IsSystemFile
                     ? row.Source.Confidence + " · " + ConditionText(row.Source)
                     : row.Source.Confidence.ToString())}</td>" +
                 $"<td class=\"{outcomeClass}\">{H(row.Outcome.ToString())}</td>" +

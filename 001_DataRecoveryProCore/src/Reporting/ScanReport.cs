@@ -57,7 +57,7 @@ public static class ScanReport
 
         var root = single
             ? new FileTreeNode(VolumeName(volumes[0]), isFolder: true, FileTreeNodeKind.Volume)
-            : new FileTreeNode(title, isFolder: true, volumes.Count > 1 ? FileTreeNodeKind.Root : FileTreeNodeKind.Volume);
+            : new FileTreeNode(title, isFolder: true, volumes.Count > 1 ? FileTreeNodeKind.Disk : FileTreeNodeKind.Volume);
         var map = new FileTree(root, FileSystemOf(scan));
         var branches = new Dictionary<string, FileTreeNode>(StringComparer.Ordinal);
         FileTreeNode? diskLevel = null;
@@ -139,7 +139,7 @@ public static class ScanReport
                     Modified = file.Modified,
                     Size = Math.Max(0, file.SizeInBytes),
                     Recovery = FileTreeBuilder.StatusOf(file),
-                    Attributes = file.IsSystemFile ? FileTreeAttributes.SystemFile : FileTreeAttributes.None
+                    Attributes = file.IsSystemFile ? FileTreeAttributes.System : FileTreeAttributes.None
                 });
                 continue;
             }
@@ -166,10 +166,10 @@ public static class ScanReport
                 {
                     // "Lost Folders" gets the Lost kind only directly under a root or volume node.
                     // A folder of that name deeper down is an ordinary folder.
-                    var kind = parent.Kind is FileTreeNodeKind.Root or FileTreeNodeKind.Volume
+                    var kind = parent.Kind is FileTreeNodeKind.Disk or FileTreeNodeKind.Volume
                             && component == "Lost Folders"
-                        ? FileTreeNodeKind.Lost
-                        : FileTreeNodeKind.Folder;
+                        ? FileTreeNodeKind.LostAndFound
+                        : FileTreeNodeKind.Entry;
                     parent = Folder(parent, component, kind);
                 }
             }
@@ -179,7 +179,7 @@ public static class ScanReport
                 Modified = file.Modified,
                 Size = Math.Max(0, file.SizeInBytes),
                 Recovery = FileTreeBuilder.StatusOf(file),
-                Attributes = file.IsSystemFile ? FileTreeAttributes.SystemFile : FileTreeAttributes.None
+                Attributes = file.IsSystemFile ? FileTreeAttributes.System : FileTreeAttributes.None
             });
         }
         if (scan.Cancelled)

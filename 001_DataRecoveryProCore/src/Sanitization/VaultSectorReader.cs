@@ -298,7 +298,7 @@ public sealed class VaultSectorReader : ISectorReader, IDisposable
 
             // Zero blocks have no stored bytes. DecodeBlock receives an empty span and the block
             // kind, and builds the block from those.
-            if (entry.Kind == RecoveryVaultFormat.BlockKind.Zero)
+            if (entry.Kind == VaultBlockKind.Absent)
             {
                 // Nothing was written at this address on the source, and nothing is in the file to read.
                 stored = Array.Empty<byte>();

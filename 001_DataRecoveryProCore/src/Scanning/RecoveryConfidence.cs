@@ -10,4 +10,23 @@ public enum RecoveryConfidence
     Good,
     Partial,
     None,
+
+    // The same grades under the names the repairers, readers and carvers give them.
+    High = Excellent,
+    Strong = Excellent,
+    Verified = Excellent,
+    Exact = Excellent,
+    Complete = Excellent,
+    Recovered = Excellent,
+    Medium = Good,
+    Moderate = Good,
+    Likely = Good,
+    Probable = Good,
+    Clean = Good,
+    Low = Partial,
+    Weak = Partial,
+    Damaged = Partial,
+    Endless = Partial,
+    PartlyRepaired = Partial,
+    Uncertain = Unknown,
 }

@@ -27,27 +27,27 @@ public readonly record struct DataExtent(long Offset, long Length)
 public sealed record RecoverableFile
 {
     public required int Id { get; init; }
-    public required string Name { get; init; }
+    public required string Name { get; set; }
     public bool FirstCharacterLost { get; init; }
     public string? OriginalPath { get; init; }
-    public required long SizeInBytes { get; init; }
-    public required long DataOffset { get; init; }
+    public required long SizeInBytes { get; set; }
+    public required long DataOffset { get; set; }
     /// <summary>
     /// Extents are applied in order, so reordering them rebuilds a different file; holes and
     /// literals sit between container runs without touching the device.
     /// </summary>
-    public IReadOnlyList<DataExtent> Extents { get; init; } = [];
+    public IReadOnlyList<DataExtent> Extents { get; set; } = [];
 
     /// <summary>
     /// Raw bytes held with the record itself rather than read from the device at DataOffset.
     /// </summary>
-    public byte[]? ResidentData { get; init; }
+    public byte[]? ResidentData { get; set; }
 
     /// <summary>The parts carried inline in the file's own recipe, named by <see cref="DataExtent.LiteralIndex" />.</summary>
-    public IReadOnlyList<byte[]> Literals { get; init; } = [];
+    public IReadOnlyList<byte[]> Literals { get; set; } = [];
 
     /// <summary>Which of <see cref="Literals" /> hold a photo recipe (<see cref="Repair.PhotoPicture.IsRecipe" />).</summary>
-    public IReadOnlyList<int> RecipeLiterals { get; init; } = [];
+    public IReadOnlyList<int> RecipeLiterals { get; set; } = [];
 
     /// <summary>The bytes of a literal, expanded where it was recorded as a photo recipe.</summary>
     public byte[] LiteralBytes(int index) =>
@@ -55,22 +55,22 @@ public sealed record RecoverableFile
             ? Repair.PhotoPicture.Expand(Literals[index])
             : Literals[index];
 
-    public string? RepairNote { get; init; }
+    public string? RepairNote { get; set; }
     public int? RepairedFromId { get; init; }
 
-    public bool IsDamaged { get; init; }
+    public bool IsDamaged { get; set; }
 
-    public bool AwaitingCheck { get; init; }
+    public bool AwaitingCheck { get; set; }
 
     public DateTime? Modified { get; init; }
 
     /// <summary>The stored form when the content was compressed.</summary>
-    public CompressedContent? Compression { get; init; }
+    public CompressedContent? Compression { get; set; }
 
     public bool Exists { get; init; }
     public string? VolumeKey { get; init; }
     public required DiscoveryMethod Method { get; init; }
-    public required RecoveryConfidence Confidence { get; init; }
+    public required RecoveryConfidence Confidence { get; set; }
     public FileCondition Condition { get; init; }
     public bool IsSystemFile { get; init; }
 
@@ -86,7 +86,7 @@ public sealed record RecoverableFile
     /// </summary>
     [System.Text.Json.Serialization.JsonIgnore] public bool SelectedByDefault => IsRecoverable && !IsSystemFile;
 
-    public IReadOnlyList<string> ConfidenceReasons { get; init; } = [];
+    public IReadOnlyList<string> ConfidenceReasons { get; set; } = [];
 
     /// <summary>
     /// Keeps only the last extension without its dot, lowercased: "Photo.Backup.JPG" gives "jpg",

@@ -442,7 +442,7 @@ public sealed class SignatureCarver
                     var record = NtfsMftRecords.Header(window.AsSpan(i));
                     if (record is not null)
                     {
-                        onMft(absolute, record.Value.RecordLength, record.Value.BytesPerSector);
+                        onMft(absolute, record.Value.Number, record.Value.Size);
                     }
                 }
 
@@ -994,7 +994,7 @@ public sealed class SignatureCarver
         }
 
         // An end marker.
-        if (signature.End == ExtentDelimitedBy.ItsOwnEnd && signature.Footer is { Length: > 0 } footer)
+        if (signature.End == EndStrategy.Footer && signature.Footer is { Length: > 0 } footer)
         {
             var end = FindFooter(absolute, footer, signature, endOffset);
             if (end > 0)

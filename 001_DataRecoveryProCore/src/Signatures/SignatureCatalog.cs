@@ -402,7 +402,7 @@ public static class SignatureCatalog
             Extension = "sqlite",
             Measure = FormatWalkers.Sqlite,
             Description = "SQLite Database",
-            Header = Encoding.ASCII.GetBytes("SQLite Format 3\0"),
+            Header = Encoding.ASCII.GetBytes("SQLite format 3\0"),
             End = EndStrategy.FixedSpan,
             MaxSize = 512L * 1024 * 1024
         });

@@ -173,8 +173,8 @@ public sealed class UpdateJournal(string dataFolder)
         // Reaching the expected version counts as completed, and so does passing it. Anything
         // lower means the installer did not take.
         UpdateReconcileOutcome outcome = UpdatePolicy.Normalised(current) >= UpdatePolicy.Normalised(expected)
-            ? UpdateReconcileOutcome.Completed
-            : UpdateReconcileOutcome.RolledBack;
+            ? UpdateReconcileOutcome.Installed
+            : UpdateReconcileOutcome.NotInstalled;
 
         // The record is removed whatever the outcome, so Reconcile acts on one update only once.
         Cancel();

@@ -1,6 +1,6 @@
 namespace DataRecoveryPro.Core.Updates;
 
-/// <summary>What <see cref="UpdateManager.ReconcilePending"/> found and did at startup.</summary>
+/// <summary>What <see cref="UpdateJournal.Reconcile"/> found and did at startup.</summary>
 public enum UpdateReconcileOutcome
 {
     /// <summary>There is no pending marker.</summary>
@@ -14,4 +14,10 @@ public enum UpdateReconcileOutcome
     /// download and marker are removed, and nothing was installed.
     /// </summary>
     NotInstalled,
+
+    // The names the update screens use for the same outcomes.
+    Updated = Installed,
+    Succeeded = Installed,
+    RolledBack = NotInstalled,
+    Failed = NotInstalled,
 }

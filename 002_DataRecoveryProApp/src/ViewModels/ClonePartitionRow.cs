@@ -3,12 +3,10 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using DataRecoveryPro.App.Localization;
 using DataRecoveryPro.App.Services;
-using DataRecoveryPro.App.Services.Cloning;
 using DataRecoveryPro.Core.Cloning;
 using DataRecoveryPro.Core.Devices;
 using DataRecoveryPro.Core.Diagnostics;
 using DataRecoveryPro.Core.Safety;
-using DataRecoveryPro.Core.Workflows;
 
 namespace DataRecoveryPro.App.ViewModels;
 

@@ -1653,7 +1653,7 @@ public sealed partial class CloneViewModel : ObservableObject
             var source = SourceDisk!;
             // The FAT32 limit is checked only for a whole-disk image, since a boot-records-only
             // image is small.
-            if (!BootRecordsOnly && TooLargeForFat32(ExactImagePath, ExactLayout, source.Model.SizeInBytes ?? 0))
+            if (!BootRecordsOnly && ImagingViewModel.TooLargeForFat32(ExactImagePath, ExactLayout, source.Model.SizeInBytes ?? 0))
             {
                 ExactRefusal = Loc.T("The destination drive is FAT32, which holds files of up to 4 GB.") + " "
                     + Loc.T("Save the image on an NTFS or exFAT drive.");

@@ -77,22 +77,22 @@ public sealed class DamageFileOrganizerViewModel : ObservableObject
         {
             new LookForOption(DamageKind.StartDamaged,
                 "Its start (header) is blank, overwritten or another file's.",
-                on: true, LookForChanged),
+                isOn: true, LookForChanged),
             new LookForOption(DamageKind.PartlyDamaged,
                 "It starts right but breaks partway: a blank stretch, another file's data or a broken structure.",
-                on: true, LookForChanged),
+                isOn: true, LookForChanged),
             new LookForOption(DamageKind.EndMissing,
                 "It is sound as far as it goes, but its end (footer) is missing.",
-                on: true, LookForChanged),
+                isOn: true, LookForChanged),
             new LookForOption(DamageKind.Empty,
                 "Every part of it that was read is blank (all zeros or all FF): its data never reached the drive or was erased.",
-                on: true, LookForChanged),
+                isOn: true, LookForChanged),
             new LookForOption(DamageKind.Unreadable,
                 "Part of it cannot be read: the drive gave a read error.",
-                on: true, LookForChanged),
+                isOn: true, LookForChanged),
             new LookForOption(DamageKind.WrongExtension,
                 "Its contents are a different type from its extension; give it the suggested extension and it will open.",
-                on: false, LookForChanged),
+                isOn: false, LookForChanged),
         };
 
         // "Files Looked For" is the conditions being looked for, and so is a

@@ -309,7 +309,7 @@ public sealed class FileTreeRow : ObservableObject
         {
             // The top bit (int.MinValue) is masked off before anything is shown, so a node whose
             // only attribute is that bit displays "—" rather than an empty list.
-            FileTreeAttributes attributes = Node.Attributes & ~(FileTreeAttributes)int.MinValue;
+            FileTreeAttributes attributes = Node.Attributes & ~unchecked((FileTreeAttributes)int.MinValue);
             if (attributes == 0)
             {
                 return "—";
@@ -318,7 +318,7 @@ public sealed class FileTreeRow : ObservableObject
             // Each defined flag that is set becomes one localized word. Zero and the masked top
             // bit are skipped because HasFlag(0) is always true.
             return string.Join(", ", Enum.GetValues<FileTreeAttributes>()
-                .Where(f => f != 0 && f != (FileTreeAttributes)int.MinValue && attributes.HasFlag(f))
+                .Where(f => f != 0 && f != unchecked((FileTreeAttributes)int.MinValue) && attributes.HasFlag(f))
                 .Select(f => Loc.T(f switch
                 {
                     FileTreeAttributes.ReadOnly => "Read-Only",

@@ -13,7 +13,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Threading;
 using DataRecoveryPro.App.Controls;
-using DataRecoveryPro.App.Helpers;
 using DataRecoveryPro.App.Services;
 using DataRecoveryPro.Core.Devices;
 using System.Runtime.InteropServices;
@@ -428,18 +427,18 @@ public sealed class FileTreeViewModel : ObservableObject
             if (!string.IsNullOrWhiteSpace(disk.Model)) devices.Add(new("Disk Model", disk.Model.Trim()));
             // The serial is recorded, but a report is handed to people: it is the same
             // identifier on every report about this drive, so it is shown masked.
-            if (!string.IsNullOrWhiteSpace(disk.SerialNumber)) devices.Add(new("Serial Number", ScreenshotPrivacy.Identifier(disk.SerialNumber.Trim()), Sensitive: true));
+            if (!string.IsNullOrWhiteSpace(disk.SerialNumber)) devices.Add(new("Serial Number", ScreenshotPrivacy.Identifier(disk.SerialNumber.Trim()), Identifying: true));
             if (disk.SizeInBytes is > 0) devices.Add(new("Capacity", FileTreeBuilder.SizeText(disk.SizeInBytes.Value)));
             devices.Add(new("Interface", DriveDescription.InterfaceText(disk)));
             devices.Add(new("Drive Type", DriveDescription.TypeText(disk)));
             if (disk.BytesPerSector is > 0) devices.Add(new("Disk Sector Size", FileTreeBuilder.SizeText(disk.BytesPerSector.Value)));
-            devices.Add(new("Disk Number", disk.Number.ToString(CultureInfo.InvariantCulture), Sensitive: true));
+            devices.Add(new("Disk Number", disk.Number.ToString(CultureInfo.InvariantCulture), Identifying: true));
         }
         // Where the image itself sits: wrong volume + right file is the exact mistake to catch.
         if (source.Target.Kind == ScanTargetKind.DiskImage && source.Target.ImagePath.Length > 0)
         {
             devices.Add(new("Image File", Path.GetFileName(source.Target.ImagePath)));
-            devices.Add(new("Image Location", Path.GetDirectoryName(source.Target.ImagePath) ?? "", Sensitive: true));
+            devices.Add(new("Image Location", Path.GetDirectoryName(source.Target.ImagePath) ?? "", Identifying: true));
         }
         // Facts the tree already reported (style, label) are not added a second time.
         if (partitionStyle is not null && tree.Details.All(d => d.Label != "Partition Style"))
@@ -771,7 +770,7 @@ public sealed class FileTreeViewModel : ObservableObject
             using var cancel = new CancellationTokenSource();
             using (BusyService.Begin("Saving the folder tree…", path, cancel))
             {
-                check = await Task.Run(() => FileTreeHtmlWriter.Export(tree, path, source, token: cancel.Token), cancel.Token);
+                check = await Task.Run(() => FileTreeHtmlWriter.Export(tree, path, source, cancellation: cancel.Token), cancel.Token);
             }
             // A blocked destination means nothing was written: LastExportPath stays as it was.
             if (check.IsBlocked)

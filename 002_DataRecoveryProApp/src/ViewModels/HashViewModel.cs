@@ -210,6 +210,9 @@ public sealed partial class HashViewModel : ObservableObject
 
     private RecoverySource _reportSource = RecoverySource.None;
 
+    /// <summary>Whether a hash can start: nothing running, a source chosen (a file or a disk), and at least one kind of value to work out.</summary>
+    public bool CanStart => !IsRunning && (IsDrive ? SelectedDisk is not null : HasFile) && KindsToWorkOut() != default;
+
     private void RaiseCanStart() { Raise(nameof(CanStart)); CommandManager.InvalidateRequerySuggested(); }
     public bool IsRunning { get => _isRunning; private set { if (!Set(ref _isRunning, value)) return; Raise(nameof(IsIdle)); RaiseCanStart(); } }
     private bool _isRunning;

@@ -272,7 +272,7 @@ public sealed class RaidBuilderViewModel : ObservableObject
             DiskNumber: model.Number,
             ImagePath: "",
             Length: model.SizeInBytes ?? 0,
-            DiskSerial: string.IsNullOrWhiteSpace(model.SerialNumber) ? null : model.SerialNumber.Trim()));
+            Serial: string.IsNullOrWhiteSpace(model.SerialNumber) ? null : model.SerialNumber.Trim()));
         // After adding, the choice box moves on to the next disk not yet used, so several disks
         // can be added in a row.
         DiskToAdd = Disks.FirstOrDefault(d => Members.All(m => m.Source is not { IsImage: false } s || s.DiskNumber != d.Number));
@@ -703,9 +703,9 @@ public sealed class RaidBuilderViewModel : ObservableObject
     /// <summary>Optional. Only used to label the results afterwards.</summary>
     public string Name { get => _name; set => Set(ref _name, value ?? ""); }
 
-    public bool IsStriped => Level.Value is not (RaidLevel.Jbod or RaidLevel.Concat);
+    public bool IsStriped => Level.Value is not RaidLevel.Span;
 
-    public bool HasParity => Level.Value is RaidLevel.Raid5 or RaidLevel.Raid6 or RaidLevel.Raid3 or RaidLevel.Raid4
+    public bool HasParity => Level.Value is RaidLevel.Raid5 or RaidLevel.Raid6
         or RaidLevel.Raid50 or RaidLevel.Raid60;
 
     public bool IsNested => Level.Value is RaidLevel.Raid50 or RaidLevel.Raid60;
@@ -1626,7 +1626,7 @@ public sealed class RaidBuilderViewModel : ObservableObject
                 // The array is built from the readers that are open for this run only, and so is
                 // gone when they are closed.
                 var assembled = definition.Build(readers);
-                return RaidPreview.Inspect(assembled, token: token);
+                return RaidPreview.Inspect(assembled, cancellation: token);
             });
 
         if (result is null)

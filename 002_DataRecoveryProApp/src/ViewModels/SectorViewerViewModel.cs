@@ -510,7 +510,7 @@ public sealed class SectorViewerViewModel : ObservableObject, IDisposable
         SetStatus(() => Loc.T("Saving sectors…"));
         try
         {
-            var result = await Task.Run(() => SectorExport.Save(reader, first, count, file, source, token: token), token);
+            var result = await Task.Run(() => SectorExport.Save(reader, first, count, file, source, cancellation: token), token);
             var check = result.Check;
             // When the destination check refuses the save, its headline is shown and nothing
             // further is reported.

@@ -671,7 +671,7 @@ public sealed class UpdateViewModel : ObservableObject
         try
         {
             _downloadedPath = await UpdateService.Instance.DownloadAsync(latest, progress, _download.Token,
-                onVerifying: () => Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+                verifying: () => Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     _stepDownload.State = UpdateStepState.Done;
                     _stepVerify.State = UpdateStepState.Now;

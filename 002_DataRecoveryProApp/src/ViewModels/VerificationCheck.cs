@@ -2,7 +2,6 @@ using System.Windows;
 using DataRecoveryPro.App.Controls;
 using DataRecoveryPro.App.Localization;
 using DataRecoveryPro.App.Services;
-using DataRecoveryPro.Core.Forensics;
 using MahApps.Metro.IconPacks;
 
 namespace DataRecoveryPro.App.ViewModels;

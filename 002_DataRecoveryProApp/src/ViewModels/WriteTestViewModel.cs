@@ -400,19 +400,19 @@ public sealed class WriteTestViewModel : ObservableObject
             WriteTestEnd.Stopped => "Stopped Early",
             WriteTestEnd.StoppedAtErrorLimit => "Stopped After Repeated Errors",
             _ => "Complete",
-        }), bad: r.End == WriteTestEnd.StoppedAtErrorLimit));
+        }), IsConcern: r.End == WriteTestEnd.StoppedAtErrorLimit));
         Stats.Add(new DiagnosisStat("Reported Size", size));
         if (r.RealCapacity is { } realSize)
         {
-            Stats.Add(new DiagnosisStat("Real Size, About", DestinationGuard.FormatBytes(realSize), bad: true));
+            Stats.Add(new DiagnosisStat("Real Size, About", DestinationGuard.FormatBytes(realSize), IsConcern: true));
         }
 
         Stats.Add(new DiagnosisStat("Blocks Written", r.BlocksWritten.ToString("N0")));
         // Clamped at zero; for example, 100 verified with 3 wrong and 2 misplaced gives 95.
         Stats.Add(new DiagnosisStat("Read Back Correctly", Math.Max(0, r.BlocksVerified - r.WrongData - r.Misplaced).ToString("N0")));
-        Stats.Add(new DiagnosisStat("Write Failures", r.WriteFailures.ToString("N0"), bad: r.WriteFailures > 0));
-        Stats.Add(new DiagnosisStat("Read Failures", r.ReadFailures.ToString("N0"), bad: r.ReadFailures > 0));
-        Stats.Add(new DiagnosisStat("Wrong Data Read Back", (r.WrongData + r.Misplaced).ToString("N0"), bad: r.WrongData + r.Misplaced > 0));
+        Stats.Add(new DiagnosisStat("Write Failures", r.WriteFailures.ToString("N0"), IsConcern: r.WriteFailures > 0));
+        Stats.Add(new DiagnosisStat("Read Failures", r.ReadFailures.ToString("N0"), IsConcern: r.ReadFailures > 0));
+        Stats.Add(new DiagnosisStat("Wrong Data Read Back", (r.WrongData + r.Misplaced).ToString("N0"), IsConcern: r.WrongData + r.Misplaced > 0));
         if (r.WriteMegabytesPerSecond is { } ws)
         {
             Stats.Add(new DiagnosisStat("Write Speed", Loc.F("{0:N1} MB/s", ws)));

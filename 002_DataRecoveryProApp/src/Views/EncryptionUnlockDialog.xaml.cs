@@ -35,11 +35,11 @@ public partial class EncryptionUnlockDialog : Window
         TxtVolume.Text = volumeTitle;
         TxtIntro.Text = Loc.T("Enter the volume's password or its 48-digit recovery key, or choose its key file. The recovery key may be in the Microsoft account it was saved to, on a printout, or in a .TXT file on another drive.");
 
-        bool hasPassword = volume.Protectors.Any(p => p.Kind == BitLockerProtectorKind.Password);
-        bool hasKey = volume.Protectors.Any(p => p.Kind == BitLockerProtectorKind.RecoveryPassword);
-        bool hasFile = volume.Protectors.Any(p => p.Kind == BitLockerProtectorKind.StartupKey);
+        bool hasPassword = volume.Protectors.Any(p => p.Kind == BitLockerProtector.Password);
+        bool hasKey = volume.Protectors.Any(p => p.Kind == BitLockerProtector.RecoveryPassword);
+        bool hasFile = volume.Protectors.Any(p => p.Kind == BitLockerProtector.StartupKey);
         BitLockerProtectorInfo? key = volume.Protectors.FirstOrDefault(p =>
-            p.Kind == BitLockerProtectorKind.RecoveryPassword);
+            p.Kind == BitLockerProtector.RecoveryPassword);
         if (key != null)
         {
             // The Guid is formatted as "D" (8-4-4-4-12), so the first 8 characters are exactly the
@@ -455,6 +455,77 @@ public partial class EncryptionUnlockDialog : Window
             }
         }
     }
+
+    /// <summary>
+    /// Reads the key file and unlocks the scheme with its bytes (with the password, where the
+    /// scheme takes one beside the file), then wipes the copy.
+    /// </summary>
+    private static (bool ok, string message) UnlockSchemeWithFile(PasswordScheme scheme, string path, string secret)
+    {
+        byte[] bytes;
+        try
+        {
+            bytes = File.ReadAllBytes(path);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+        {
+            return (false, Loc.F("The file could not be read: {0}", ex.Message));
+        }
+        try
+        {
+            return scheme.UnlockWithFile!(bytes, secret);
+        }
+        finally
+        {
+            System.Security.Cryptography.CryptographicOperations.ZeroMemory(bytes);
+        }
+    }
+
+    /// <summary>
+    /// Opens the volume with a key file: a BitLocker startup key (.BEK), or a text file holding
+    /// the 48-digit recovery key, as Windows saves it. Null, with the reason, when it does not fit.
+    /// </summary>
+    private static BitLockerReader? UnlockWithFile(BitLockerFveVolume volume, string path, out string? why)
+    {
+        why = null;
+        byte[] bytes;
+        try
+        {
+            bytes = File.ReadAllBytes(path);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+        {
+            why = Loc.F("The file could not be read: {0}", ex.Message);
+            return null;
+        }
+        try
+        {
+            if (BitLockerFveVolume.StartupKeyOf(bytes) is not null)
+            {
+                var reader = volume.UnlockWithStartupKey(bytes);
+                if (reader == null) why = "That startup key is not one of this volume's.";
+                return reader;
+            }
+
+            // A recovery key file: the 48 digits in eight groups of six, wherever they stand in the text.
+            var text = System.Text.Encoding.Unicode.GetString(bytes) is var wide && RecoveryKeyPattern.IsMatch(wide)
+                ? wide : System.Text.Encoding.UTF8.GetString(bytes);
+            foreach (System.Text.RegularExpressions.Match match in RecoveryKeyPattern.Matches(text))
+            {
+                var reader = volume.UnlockWithRecoveryKey(match.Value);
+                if (reader != null) return reader;
+            }
+            why = "That file holds no startup key or recovery key for this volume.";
+            return null;
+        }
+        finally
+        {
+            System.Security.Cryptography.CryptographicOperations.ZeroMemory(bytes);
+        }
+    }
+
+    private static readonly System.Text.RegularExpressions.Regex RecoveryKeyPattern =
+        new(@"\d{6}(?:-\d{6}){7}", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
 
     private static (bool ok, string message) UnlockOwn(
         BitLockerFveVolume volume, Credential kind, string secret, string keyFile, string keyId)

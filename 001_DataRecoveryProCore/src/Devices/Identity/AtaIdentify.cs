@@ -19,7 +19,11 @@ public sealed record AtaIdentity
 
 public sealed record AtaSecurityState(
     bool Enabled, bool Locked, bool Frozen,
-    bool AttemptsExceeded, bool MasterMaximum, ushort MasterRevision);
+    bool AttemptsExceeded, bool MasterMaximum, ushort MasterRevision)
+{
+    /// <summary>No security state read: nothing enabled, nothing locked.</summary>
+    public static AtaSecurityState Unknown { get; } = new(false, false, false, false, false, 0);
+}
 
 public static class AtaIdentify
 {

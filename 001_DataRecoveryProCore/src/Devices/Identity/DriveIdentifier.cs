@@ -22,8 +22,8 @@ public static class DriveIdentifier
     /// <param name="wmiModel">Win32_DiskDrive.Model, used only as the floor of what we report.</param>
     /// <param name="wmiSerial">Win32_DiskDrive.SerialNumber.</param>
     /// <param name="wmiBus">Win32_DiskDrive.InterfaceType, for drives whose descriptor does not say.</param>
-    public static DriveIdentity Identify(int diskNumber, string? pnpDeviceId, string? wmiModel,
-                                         string? wmiSerial, StorageBus wmiBus)
+    public static DriveIdentity Identify(int diskNumber, string? pnpDeviceId = null, string? wmiModel = null,
+                                         string? wmiSerial = null, StorageBus wmiBus = StorageBus.Unknown)
     {
         // Null when the disk cannot be opened or the descriptor query fails; every later use
         // tolerates that.
@@ -132,7 +132,7 @@ public static class DriveIdentifier
         // otherwise. Asking a reader for ATA identify data gets the reader's own firmware.
         bool reader = usb is not null &&
             (UsbVendors.IsCardReader(usb.Device.VendorId, usb.Device.ProductId) ||
-             DeviceEnumerator.LooksLikeCardReader(identity.ReportedModel));
+             DeviceEnumerator.LooksLikeCardReader(identity.ReportedModel, null));
         // Both removable media and known readers skip every probe; the device inside is never
         // asked.
         if (identity.RemovableMedia || reader)

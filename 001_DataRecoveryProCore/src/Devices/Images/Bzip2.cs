@@ -162,7 +162,7 @@ internal static partial class Bzip2
         return produced;
     }
     /// <summary>A canonical Huffman table for one coding group.</summary>
-    private sealed class HuffmanTable
+    private sealed partial class HuffmanTable
     {
         private readonly int _minLength;
         private readonly int[] _limit;

@@ -20,6 +20,99 @@ internal static class ImageOpener
     internal static bool Contains(byte[] data, ReadOnlySpan<byte> what) =>
         data.AsSpan().IndexOf(what) >= 0;
 
+    /// <summary>
+    /// Opens the image at <paramref name="path"/> (a file, or a bundle folder) read-only, by what
+    /// its bytes say it is rather than by its name; the reason is set when it cannot be opened.
+    /// </summary>
+    /// <param name="chain">The snapshot chain a parent is opened within; a new one for a top-level open.</param>
+    /// <param name="singleFile">Open this file alone, not the numbered set it may belong to.</param>
+    /// <param name="physicalImages">Whether a file no container format claims opens as a plain
+    /// sector-by-sector image; false asks for a recognised container or nothing.</param>
+    public static (IImageSource? Source, string? Reason) Open(string path, ImageChain? chain = null,
+        bool singleFile = false, bool physicalImages = true)
+    {
+        try
+        {
+            if (Directory.Exists(path)) return OpenFolder(path);
+            if (!File.Exists(path)) return (null, "The file was not found.");
+            chain ??= ImageChain.Start(path);
+
+            byte[] head, tail;
+            long size;
+            using (var stream = FileAt.OpenRead(path))
+            {
+                size = stream.Length;
+                head = FileAt.Read(stream, 0, HeadBytes);
+                tail = FileAt.Read(stream, Math.Max(0, size - 512), (int)Math.Min(size, 512));
+            }
+            if (size == 0) return (null, "The file is empty.");
+
+            if (EwfImage.IsEwf(head))
+                return (new EwfImage(singleFile ? [path] : SegmentNames.EwfSet(path)), null);
+            if (head.AsSpan().StartsWith("vhdxfile"u8))
+                return (new VhdxImage(path, chain), null);
+            // A dynamic or differencing VHD keeps a copy of its footer at the start; a fixed one
+            // only at the end, after the disk's own bytes.
+            if (head.AsSpan().StartsWith("conectix"u8))
+                return (new VhdImage(path, chain), null);
+            if (tail.Length == 512 && tail.AsSpan().StartsWith("conectix"u8))
+            {
+                uint diskType = BinaryPrimitives.ReadUInt32BigEndian(tail.AsSpan(60));
+                return diskType == 2
+                    ? (new FixedVhd(path, size - 512), null)
+                    : (new VhdImage(path, chain), null);
+            }
+            if (VmdkImage.IsSparse(head) || VmdkImage.IsCowd(head) || VmdkImage.IsDescriptor(head))
+                return (new VmdkImage(path, chain), null);
+            if (VdiImage.IsVdi(head))
+                return (new VdiImage(path, chain), null);
+            if (Qcow2Image.IsQcow2(head))
+            {
+                if (head.Length >= 8 && BinaryPrimitives.ReadUInt32BigEndian(head.AsSpan(4)) < 2)
+                    return (null, "This is a QCOW version 1 disk, which is not read here. Convert it with qemu-img convert -O qcow2, then open the result.");
+                if (Qcow2Image.Refusal(head) is { } refusal) return (null, refusal);
+                return (new Qcow2Image(path, chain), null);
+            }
+            if (ParallelsImage.IsParallels(head))
+                return (new ParallelsImage(path, null), null);
+            if (LimeImage.IsCompressedAvml(head))
+                return (null, "This memory capture is AVML-compressed. Convert it to LiME first (avml-convert), then open the result.");
+            if (LimeImage.IsLime(head))
+                return (new LimeImage(path), null);
+            if (OpticalImage.IsMds(head))
+                return (OpticalImage.FromMds(path), null);
+            if (OpticalImage.IsCue(head, size))
+                return (OpticalImage.FromCue(path), null);
+            if (OpticalImage.IsNrg(tail))
+                return (OpticalImage.FromNrg(path), null);
+            if (OpticalImage.RawSectorSize(head) is > 0 and var rawSize)
+                return (OpticalImage.FromRawSectors(path, rawSize), null);
+            if (LooksLikeAff4(path, head, size))
+                return (null, "This is an AFF4 forensic container, which is not read here. Export it to a raw or E01 image with the tool that made it, then open that.");
+            if (LooksLikeSqlServer(head) && path.EndsWith(".mdf", StringComparison.OrdinalIgnoreCase))
+                return (null, "This .mdf file is a SQL Server database, not a disc image.");
+
+            if (!physicalImages)
+                return (null, "The file is not in a disk image format that is read here.");
+            // Anything else is the disk's bytes as they are: an ISO or UDF disc, or a raw image,
+            // whole or in numbered pieces.
+            var format = DiscFormat(head);
+            IReadOnlyList<string> pieces = singleFile || format is not null ? [path] : SegmentNames.RawSet(path);
+            return (new SegmentedRawImage(pieces, format), null);
+        }
+        catch (ImageRefusedException ex)
+        {
+            return (null, ex.Message);
+        }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException
+            or ArgumentException or OverflowException or NotSupportedException or IndexOutOfRangeException
+            or System.Xml.XmlException)
+        {
+            AuditLog.Debug("devices", $"Image '{path}' not opened: {ex.GetType().Name}: {ex.Message}");
+            return (null, ex is InvalidDataException ? "The image is damaged: " + ex.Message : PlainError.For(ex));
+        }
+    }
+
     private static (IImageSource? Source, string? Reason) OpenFolder(string folder)
     {
         // A sparse bundle is checked first, and an encrypted one is refused before any band is

@@ -21,6 +21,22 @@ internal sealed class ProtectedSectorImage : IImageSource
         Length = Layout.LogicalLength(_inner.Length);
     }
 
+    /// <summary>
+    /// The image as the plain disk it holds: wrapped in the layout <paramref name="sectorFormat"/>
+    /// names, or, for a raw image whose sectors read as a disk only through an enlarged layout, in
+    /// that one. Every other image is handed back as it is.
+    /// </summary>
+    public static IImageSource Apply(IImageSource source, string path, string? sectorFormat)
+    {
+        var layout = SasSectorLayout.FromId(sectorFormat);
+        if (layout is null && source is SegmentedRawImage)
+        {
+            var detected = SasSectorDetector.DetectCached($"image|{Path.GetFullPath(path)}|{source.Length}", source.Read, source.Length);
+            layout = detected.Found ? detected.Layout : null;
+        }
+        return layout is null || layout.IsPlain ? source : new ProtectedSectorImage(source, layout);
+    }
+
     public long Length { get; }
     public string Format => $"{_inner.Format} · {Layout.Name}, Protection Bytes Skipped";
     public byte[] Read(long offset, int count) => Layout.Read(_inner.Read, offset, count, Length);

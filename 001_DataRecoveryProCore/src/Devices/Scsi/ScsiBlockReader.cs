@@ -13,7 +13,7 @@ namespace DataRecoveryPro.Core.Devices.Scsi;
 /// reports the address of the first failing block, the preceding blocks are re-read so that only
 /// the failing block is lost — every other byte still reaches the rest of the pipeline.
 /// </summary>
-public sealed class ScsiBlockReader : ISectorReader
+public sealed class ScsiBlockReader : ISectorReader, IDisposable
 {
     /// <summary>
     /// Seconds per command, passed to every read; a failing LBA can take the drive this long to

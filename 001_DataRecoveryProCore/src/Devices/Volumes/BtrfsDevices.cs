@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using DataRecoveryPro.Core.Diagnostics;
-using DataRecoveryPro.Core.Disk;
 using DataRecoveryPro.Core.FileSystems;
 
 namespace DataRecoveryPro.Core.Devices.Volumes;

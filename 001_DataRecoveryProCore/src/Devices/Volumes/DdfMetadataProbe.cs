@@ -32,7 +32,7 @@ internal sealed record DdfLayout(
     RaidLevel? Level,
     RaidParityRotation Rotation,
     long ChunkBytes,
-    IReadOnlyList<(DdfMember Member, long DataOffset)> Slots,
+    IReadOnlyList<(DdfMember Member, long Offset)> Slots,
     long BytesPerMember,
     string? Unsupported,
     int Groups = 1);

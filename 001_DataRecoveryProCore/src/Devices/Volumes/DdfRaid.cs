@@ -233,7 +233,7 @@ internal static class DdfRaid
                 0x00 => Describe("RAID-0", RaidLevel.Raid0, RaidParityRotation.LeftSymmetric, slots),
                 0x01 => Describe("RAID-1", RaidLevel.Raid1, RaidParityRotation.LeftSymmetric, slots),
                 // RAID 4: parity on a fixed member, read through the RAID 5 path.
-                0x04 => Describe("RAID-4", RaidLevel.Raid5, first.Rlq == 0 ? RaidParityRotation.RightParity0 : RaidParityRotation.LeftParityN, slots),
+                0x04 => Describe("RAID-4", RaidLevel.Raid5, first.Rlq == 0 ? RaidParityRotation.ParityFirst : RaidParityRotation.ParityLast, slots),
                 0x05 when first.Rlq is 0 or 2 or 3 => Describe("RAID-5", RaidLevel.Raid5, Raid5Rotation(first.Rlq), slots),
                 0x06 when first.Rlq <= 3 => Describe("RAID-6", RaidLevel.Raid6, Raid6Rotation(first.Rlq), slots),
                 0x11 when first.Rlq == 0 => Describe("RAID-1E", RaidLevel.Raid10, RaidParityRotation.LeftSymmetric, slots),

@@ -492,7 +492,7 @@ internal static class DynamicDisks
 
         // Each component is a logical disk: a concatenation of its own
         // physical partitions (a mirror of mirrors nests the same way).
-        var compReaders = comps.Select(comp =>
+        var compReaders = comps.Select((ISectorReader? Reader, long Length) (comp) =>
         {
             var members = parts[comp.Id];
             if (members.Count == 0)

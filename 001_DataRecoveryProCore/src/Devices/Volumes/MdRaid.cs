@@ -404,8 +404,8 @@ internal static class MdRaid
                         long stripe = c / dataDisks;
                         // A data chunk is read only if both its own column and its stripe's parity
                         // member are present.
-                        int column = VolumeMath.Mod((int)(c % dataDisks) + StripedReader.LeftFirstOffset(layout, stripe, n), n);
-                        return slots[StripedReader.ParityMemberFor(layout, stripe, n, parityDisks)] is not null
+                        var (column, parity, _) = ParityReader.Map(stripe, (int)(c % dataDisks), n, parityDisks, layout);
+                        return slots[parity] is not null
                             && slots[column] is not null;
                     }
                     // The chunks of n consecutive stripes are counted, which covers one full

@@ -1,5 +1,3 @@
-using DataRecoveryPro.Core.Models;
-
 namespace DataRecoveryPro.Core.Devices.Volumes;
 
 /// <summary>

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using DataRecoveryPro.Core.Diagnosis;
 using DataRecoveryPro.Core.Diagnostics;
-using DataRecoveryPro.Core.Scan;
 
 namespace DataRecoveryPro.Core.Devices.Volumes;
 
@@ -156,7 +155,7 @@ public static class RaidAutoBuilder
                 FromMetadata = true,
                 Confidence = RaidConfidence.High,
                 MetadataVolumes = metadataVolumes,
-                Advice = RaidScanAdvice.UseMetadataVolume,
+                Advice = RaidScanAdvice.OpenMembersIndividually,
                 AdviceText = $"The members carry their own volume metadata ({names}). The volume is put together from that metadata: " +
                              "open the member images in Recover (disks are found by themselves), then scan it under RAID And Volume Sets."
             });
@@ -207,7 +206,7 @@ public static class RaidAutoBuilder
         // sure of a RAID 1. A mirror is accepted even when the preview found nothing, since any
         // one copy holds the whole volume.
         var accepted = best.Preview.Kind == RaidPreviewVerdict.NamesRead
-            || (detection.Confidence == RaidConfidence.High && best.Preview.Kind != RaidPreviewVerdict.Garbled && best.Preview.Kind != RaidPreviewVerdict.NothingFound)
+            || (detection.Confidence == RaidConfidence.High && best.Preview.Kind != RaidPreviewVerdict.NamesGarbled && best.Preview.Kind != RaidPreviewVerdict.NothingFound)
             || (detection.Confidence == RaidConfidence.High && best.Candidate.Definition.Level == RaidLevel.Raid1);
         // A tie withdraws acceptance. When the runner-up's preview lands in the same rank and its
         // detector score is at least as high, the verdict cannot tell them apart. A preview that
@@ -237,14 +236,14 @@ public static class RaidAutoBuilder
             (advice, text) = preview.Kind switch
             {
                 RaidPreviewVerdict.NamesRead =>
-                    (RaidScanAdvice.OpenFileSystem, $"The {preview.FileSystem} file system on {preview.FilesFrom} reads correctly. " +
+                    (RaidScanAdvice.QuickScan, $"The {preview.FileSystem} file system on {preview.FilesFrom} reads correctly. " +
                                                     "Run a Quick Scan to open its folder tree; use a Deep Scan if files are missing from it."),
-                RaidPreviewVerdict.NoNames or RaidPreviewVerdict.Garbled =>
+                RaidPreviewVerdict.NoNames or RaidPreviewVerdict.NamesGarbled =>
                     (RaidScanAdvice.DeepScan, "A " + preview.FileSystem + " file system is there, but its records do not read cleanly. Run a Deep Scan: it rebuilds what it can of the folder tree and finds the rest of the files by their content."),
                 RaidPreviewVerdict.NotListable =>
-                    (RaidScanAdvice.RawScan, "A volume was recognised that this version cannot list. Run a RAW scan to find files by their content."),
+                    (RaidScanAdvice.RawSearch, "A volume was recognised that this version cannot list. Run a RAW scan to find files by their content."),
                 _ =>
-                    (RaidScanAdvice.PartitionSearch, "The layout fits, but no partition table or file system is at the start of the array. Run a Deep Scan: it searches the whole array for lost partitions and finds files by their content.")
+                    (RaidScanAdvice.FindLostPartitions, "The layout fits, but no partition table or file system is at the start of the array. Run a Deep Scan: it searches the whole array for lost partitions and finds files by their content.")
             };
 
         return new RaidAutoBuildResult
@@ -271,7 +270,7 @@ public static class RaidAutoBuilder
         RaidPreviewVerdict.NamesRead => 4,
         RaidPreviewVerdict.NotListable => 3,
         RaidPreviewVerdict.NoNames => 2,
-        RaidPreviewVerdict.Garbled => 1,
+        RaidPreviewVerdict.NamesGarbled => 1,
         _ => 0
     };
 

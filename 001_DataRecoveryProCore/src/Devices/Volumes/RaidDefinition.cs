@@ -75,6 +75,11 @@ public enum RaidLevel
 public sealed record RaidDefinition
 {
     /// <summary>
+    /// The sector the data offset is entered in.
+    /// </summary>
+    public const long Sector = 512;
+
+    /// <summary>
     /// The smallest stripe accepted.
     /// </summary>
     public const long MinStripe = 512;
@@ -701,9 +706,9 @@ public sealed record RaidDefinition
             {
                 // Each member is sliced at its own length, so the extents follow each other with
                 // no gaps.
-                long length = Math.Max(0, readers[i]!.Length - DataOffset);
-                extents.Add(new VolumeExtent(offset, length, new Sanitization.SlicedSectorReader(readers[i]!, DataOffset, length, $"{name} member {i + 1}")));
-                offset += length;
+                long memberLength = Math.Max(0, readers[i]!.Length - DataOffset);
+                extents.Add(new VolumeExtent(offset, memberLength, new Sanitization.SlicedSectorReader(readers[i]!, DataOffset, memberLength, $"{name} member {i + 1}")));
+                offset += memberLength;
             }
 
             return new ConcatenatedReader(name, extents, offset);

@@ -1,5 +1,4 @@
 using System.Globalization;
-using DataRecoveryPro.Core.FsSignatures;
 
 namespace DataRecoveryPro.Core.Devices.Volumes;
 

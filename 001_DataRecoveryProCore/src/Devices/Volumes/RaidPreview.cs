@@ -82,6 +82,11 @@ public enum RaidPreviewVerdict
 
     /// <summary>A file system was readable, but many of the names read as garbage.</summary>
     NamesGarbled,
+
+    // The names the RAID builder shows the verdicts under.
+    SomethingUnreadable = NotListable,
+    FilesUnreadable = NoNames,
+    LooksRight = NamesRead,
 }
 
 /// <summary>
@@ -296,7 +301,7 @@ public static class RaidPreview
                 }
 
                 files.Add(new RaidPreviewFile(leaf.Name, leaf.RealSize, record.IsDirectory, !record.InUse));
-            }, onRecordFailure: null, cancellation: limit.Token);
+            }, progress: null, cancellation: limit.Token);
         }
         catch (OperationCanceledException) when (files.Count >= maxFiles)
         {

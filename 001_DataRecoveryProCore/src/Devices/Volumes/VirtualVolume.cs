@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DataRecoveryPro.Core.Devices.Models;
 
 namespace DataRecoveryPro.Core.Devices.Volumes;
 

@@ -1,7 +1,4 @@
-using DataRecoveryPro.Core.Devices.Sources;
 using DataRecoveryPro.Core.Diagnostics;
-using DataRecoveryPro.Core.Disks.Physical;
-using DataRecoveryPro.Core.Images;
 
 namespace DataRecoveryPro.Core.Devices.Volumes;
 

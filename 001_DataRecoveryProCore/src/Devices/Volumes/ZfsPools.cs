@@ -181,7 +181,7 @@ internal static class ZfsPools
         // made only of mirrors is reported as a mirror, and everything else as Other.
         var layout = vdevs == 1 && usable.Count == 1 && usable[0].Item1.IsRaidz
             ? usable[0].Item1.Nparity switch { 1 => VolumeLayout.Raid5, 2 => VolumeLayout.Raid6, _ => VolumeLayout.Other }
-            : usable.Count > 0 && usable.All(v => v.Item1.IsMirror) ? VolumeLayout.Mirror : VolumeLayout.Other;
+            : usable.Count > 0 && usable.All(v => v.Item1.IsMirror) ? VolumeLayout.Mirrored : VolumeLayout.Other;
 
         if (left.Count > 0) notes.Add($"Left out: {string.Join("; ", left)}.");
         ZfsPoolReader? reader = null;

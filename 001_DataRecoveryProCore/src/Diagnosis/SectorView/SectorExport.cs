@@ -19,7 +19,7 @@ public static class SectorExport
     /// <paramref name="filePath"/>. Partial output is written to a temp file and moved into place
     /// at the end, so a cancelled or failed save never leaves a truncated file that looks complete.
     /// </summary>
-    public static (DestinationCheck Destination, long BytesWritten, long UnreadableSectors) Save(
+    public static (DestinationCheck Check, long Sectors, long Unreadable) Save(
         ISectorReader reader,
         long firstSector,
         long count,
@@ -108,6 +108,6 @@ public static class SectorExport
         AuditLog.Info(
             "sectors",
             $"{written / sectorSize:N0} sectors from sector {firstSector:N0} of {reader.DevicePath} saved to '{fullPath}' ({unreadable:N0} unreadable, written as zeros).");
-        return (destination, written, unreadable);
+        return (destination, written / sectorSize, unreadable);
     }
 }

@@ -7,7 +7,7 @@ namespace DataRecoveryPro.Core.Encryption.Crypto;
 public sealed class SerpentCipher : IBlockCipher, IDisposable
 {
     /// <summary>
-    /// Not read by the code shown here.
+    /// The golden-ratio constant mixed into every prekey word of the key schedule.
     /// </summary>
     private const uint Phi = 0x9E3779B9u;
 
@@ -17,6 +17,34 @@ public sealed class SerpentCipher : IBlockCipher, IDisposable
     /// </summary>
     private readonly uint[] _k = new uint[140];
     private bool _disposed;
+
+    /// <summary>
+    /// Runs the key schedule: the key padded to 256 bits, expanded into 132 prekey words, and
+    /// each group of four passed through S-box (3 - i) mod 8 to give round key i.
+    /// </summary>
+    public SerpentCipher(byte[] key)
+    {
+        if (key.Length is not (16 or 24 or 32))
+            throw new ArgumentException("A Serpent key is 16, 24 or 32 bytes.", nameof(key));
+
+        // Words 0..7 hold the padded key; words 8..139 the prekeys w0..w131.
+        var w = _k;
+        for (int i = 0; i < key.Length / 4; i++)
+            w[i] = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(key.AsSpan(4 * i));
+        // A short key is padded with a single 1 bit after its last bit.
+        if (key.Length < 32) w[key.Length / 4] = 1;
+        for (int i = 8; i < 140; i++)
+            w[i] = System.Numerics.BitOperations.RotateLeft(w[i - 8] ^ w[i - 5] ^ w[i - 3] ^ w[i - 1] ^ Phi ^ (uint)(i - 8), 11);
+
+        // Round key i overwrites words 4i..4i+3, which lie below the prekeys still to be read.
+        for (int i = 0; i < 33; i++)
+        {
+            uint x0 = w[8 + 4 * i], x1 = w[9 + 4 * i], x2 = w[10 + 4 * i], x3 = w[11 + 4 * i];
+            ApplySBox((35 - i) % 8, ref x0, ref x1, ref x2, ref x3);
+            w[4 * i] = x0; w[4 * i + 1] = x1; w[4 * i + 2] = x2; w[4 * i + 3] = x3;
+        }
+        Array.Clear(w, 132, 8);
+    }
 
     public string Name => "Serpent";
 

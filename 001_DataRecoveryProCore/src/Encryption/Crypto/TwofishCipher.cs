@@ -34,6 +34,60 @@ public sealed class TwofishCipher : IBlockCipher
     /// </summary>
     private readonly uint[] _sbox; // 4 × 256 merged g-function tables
 
+    /// <summary>
+    /// Runs the key schedule: the 40 round and whitening subkeys from the h function over the
+    /// even and odd key words, and the four merged g-function tables from the key's
+    /// Reed-Solomon words.
+    /// </summary>
+    public TwofishCipher(byte[] key)
+    {
+        if (key.Length is not (16 or 24 or 32))
+            throw new ArgumentException("A Twofish key is 16, 24 or 32 bytes.", nameof(key));
+
+        int k = key.Length / 8;
+        Span<uint> even = stackalloc uint[4], odd = stackalloc uint[4], s = stackalloc uint[4];
+        for (int i = 0; i < k; i++)
+        {
+            even[i] = BinaryPrimitives.ReadUInt32LittleEndian(key.AsSpan(8 * i));
+            odd[i] = BinaryPrimitives.ReadUInt32LittleEndian(key.AsSpan(8 * i + 4));
+            // S_i = RS · (m_8i .. m_8i+7); g takes them in reverse order.
+            uint word = 0;
+            for (int row = 0; row < 4; row++)
+            {
+                int v = 0;
+                for (int col = 0; col < 8; col++) v ^= GfMultiply(Rs[row, col], key[8 * i + col], RsPolynomial);
+                word |= (uint)v << 8 * row;
+            }
+            s[k - 1 - i] = word;
+        }
+
+        const uint Rho = 0x0101_0101;
+        _k = new uint[40];
+        for (int i = 0; i < 20; i++)
+        {
+            uint a = H((uint)(2 * i) * Rho, even, k);
+            uint b = BitOperations.RotateLeft(H((uint)(2 * i + 1) * Rho, odd, k), 8);
+            _k[2 * i] = a + b;
+            _k[2 * i + 1] = BitOperations.RotateLeft(a + 2 * b, 9);
+        }
+
+        _sbox = new uint[4 * 256];
+        for (int row = 0; row < 4; row++)
+        {
+            for (int x = 0; x < 256; x++)
+            {
+                byte y = SChain(row, (byte)x, s, k);
+                uint z = 0;
+                for (int col = 0; col < 4; col++)
+                    z ^= (uint)GfMultiply(Mds[col, row], y, MdsPolynomial) << 8 * col;
+                _sbox[256 * row + x] = z;
+            }
+        }
+        CryptographicOperations.ZeroMemory(MemoryMarshal.AsBytes(even));
+        CryptographicOperations.ZeroMemory(MemoryMarshal.AsBytes(odd));
+        CryptographicOperations.ZeroMemory(MemoryMarshal.AsBytes(s));
+    }
+
     public string Name => "Twofish";
 
     /// <inheritdoc />

@@ -35,6 +35,41 @@ internal sealed class WhirlpoolHash : BlockHash
 
     private static readonly ulong[] RoundConstants;
 
+    /// <summary>
+    /// Builds the S-box from the E, E⁻¹ and R mini-boxes of the specification, then the eight
+    /// merged tables (row k is the first rotated right by 8k bits) and the ten round constants
+    /// (eight consecutive S-box entries each).
+    /// </summary>
+    static WhirlpoolHash()
+    {
+        byte[] e = [0x1, 0xB, 0x9, 0xC, 0xD, 0x6, 0xF, 0x3, 0xE, 0x8, 0x7, 0x4, 0xA, 0x2, 0x5, 0x0];
+        byte[] r = [0x7, 0xC, 0xB, 0xD, 0xE, 0x4, 0x9, 0xF, 0x6, 0x3, 0x8, 0xA, 0x2, 0x5, 0x1, 0x0];
+        var eInverse = new byte[16];
+        for (int i = 0; i < 16; i++) eInverse[e[i]] = (byte)i;
+
+        var sbox = new byte[256];
+        for (int x = 0; x < 256; x++)
+        {
+            int u = e[x >> 4], l = eInverse[x & 0xF];
+            int t = r[u ^ l];
+            sbox[x] = (byte)((e[u ^ t] << 4) | eInverse[l ^ t]);
+        }
+
+        // The circulant MDS row (1, 1, 4, 1, 8, 5, 2, 9).
+        int[] row = [1, 1, 4, 1, 8, 5, 2, 9];
+        C = new ulong[8 * 256];
+        for (int x = 0; x < 256; x++)
+        {
+            ulong v = 0;
+            for (int i = 0; i < 8; i++) v = (v << 8) | Mul(sbox[x], row[i]);
+            for (int k = 0; k < 8; k++) C[k * 256 + x] = BitOperations.RotateRight(v, 8 * k);
+        }
+
+        RoundConstants = new ulong[Rounds];
+        for (int round = 0; round < Rounds; round++)
+            RoundConstants[round] = BinaryPrimitives.ReadUInt64BigEndian(sbox.AsSpan(8 * round, 8));
+    }
+
     /// <summary>Multiplication by a small field element, done in shift-and-reduce form.</summary>
     private static byte Mul(byte a, int b)
     {
@@ -50,7 +85,7 @@ internal sealed class WhirlpoolHash : BlockHash
         return (byte)result;
     }
 
-    public WhirlpoolHash() : base(64, littleEndian: false) { }
+    public WhirlpoolHash() : base(64) { }
 
     public override int OutputSize => 64;
 

@@ -98,8 +98,8 @@ public static class CctvDiagnosticReport
             // the sub-stream; any other number is printed as it is.
             foreach (var stream in hik.Blocks.Where(b => b.HoldsFootage).GroupBy(b => (b.Channel, b.Stream)).OrderBy(g => g.Key.Channel).ThenBy(g => g.Key.Stream))
                 sb.AppendLine(culture, $"Channel {stream.Key.Channel} {(stream.Key.Stream == 0 ? "main stream" : stream.Key.Stream == 3 ? "sub-stream" : $"stream {stream.Key.Stream}"),-12} {stream.Count(),6:N0} blocks, {stream.Sum(b => b.Recordings),8:N0} recordings counted");
-            foreach (var note in hik.Notes)
-                sb.AppendLine(note);
+            foreach (var remark in hik.Notes)
+                sb.AppendLine(remark);
             sb.AppendLine();
         }
 

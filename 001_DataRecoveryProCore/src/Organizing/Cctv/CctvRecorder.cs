@@ -14,6 +14,9 @@ public enum CctvRecorder
     /// Unknown is the zero value, so an unset recorder never names a maker.
     /// </summary>
     Unknown,
+
+    /// <summary>The same as <see cref="Unknown"/>: no maker's recorder format was recognised.</summary>
+    None = Unknown,
     Hikvision,
     Dahua,
 }

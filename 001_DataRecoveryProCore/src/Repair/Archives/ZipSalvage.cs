@@ -88,6 +88,9 @@ internal sealed class ZipScan
 internal static class ZipSalvage
 {
     public const int MaxEntries = 1_000_000;
+
+    /// <summary>The fixed part of a local file header, before its name and extra field.</summary>
+    public const int LocalHeaderLength = 30;
     /// <summary>
     /// 8L &lt;&lt; 30 is 8 GiB of uncompressed output, shared across all entries, spent on checking
     /// data before the rest are left unchecked.

@@ -267,7 +267,8 @@ public sealed class FlacRepairer : IFileRepairer
         // The block count is capped so a corrupt chain of blocks cannot loop without end.
         while (blocks.Count < 1024)
         {
-            if (!media.U32BE(at, out uint word)) { headerCut = true; break; }
+            if (!media.U32BE(at, out long raw)) { headerCut = true; break; }
+            uint word = (uint)raw;
             int type = (int)(word >> 24) & 0x7F;
             bool last = (word & 0x80000000) != 0;
             int length = (int)(word & 0x00FFFFFF);

@@ -3,9 +3,6 @@ using System.Text;
 
 namespace DataRecoveryPro.Core.Repair.Databases;
 
-/// <summary>A SQLite cell's type tag.</summary>
-internal enum SqlKind { Null, Integer, Real, Text, Blob }
-
 /// <summary>
 /// One cell of a SQLite record: its storage kind, and either an integer, a real, or the raw
 /// bytes of a text or blob value.

@@ -188,6 +188,96 @@ internal static partial class SqlValues
     }
 
     /// <summary>
+    /// A column's value as text, read at its type's own layout: numbers in the invariant culture,
+    /// dates and times ISO-style, character data in its collation's code page (Unicode types as
+    /// UTF-16), binary data as hex. Bytes too short for the type give <see cref="NotRecovered"/>.
+    /// </summary>
+    public static string Decode(SqlColumn column, ReadOnlySpan<byte> v)
+    {
+        var invariant = CultureInfo.InvariantCulture;
+        int need = column.Type switch
+        {
+            TinyInt or Bit => 1,
+            SmallInt => 2,
+            Date => 3,
+            Int or SmallDateTime or Real or SmallMoney => 4,
+            Money or DateTime or BigInt => 8,
+            Float => column.Length == 4 ? 4 : 8,
+            UniqueIdentifier => 16,
+            Time => 3,
+            DateTime2 => 6,
+            DateTimeOffset => 8,
+            Decimal or Numeric => 1,
+            _ => 0,
+        };
+        if (v.Length < need) return NotRecovered;
+
+        switch (column.Type)
+        {
+            case TinyInt: return v[0].ToString(invariant);
+            case Bit: return (v[0] & 1).ToString(invariant);
+            case SmallInt: return BinaryPrimitives.ReadInt16LittleEndian(v).ToString(invariant);
+            case Int: return BinaryPrimitives.ReadInt32LittleEndian(v).ToString(invariant);
+            case BigInt: return BinaryPrimitives.ReadInt64LittleEndian(v).ToString(invariant);
+            // Money counts ten-thousandths of a unit.
+            case Money: return (BinaryPrimitives.ReadInt64LittleEndian(v) / 10000m).ToString(invariant);
+            case SmallMoney: return (BinaryPrimitives.ReadInt32LittleEndian(v) / 10000m).ToString(invariant);
+            case Real: return BinaryPrimitives.ReadSingleLittleEndian(v).ToString("R", invariant);
+            case Float:
+                return column.Length == 4
+                    ? BinaryPrimitives.ReadSingleLittleEndian(v).ToString("R", invariant)
+                    : BinaryPrimitives.ReadDoubleLittleEndian(v).ToString("R", invariant);
+            case UniqueIdentifier: return new Guid(v[..16]).ToString().ToUpperInvariant();
+            case DateTime:
+            {
+                // Days since 1900-01-01, then three-hundredths of a second since midnight.
+                int days = BinaryPrimitives.ReadInt32LittleEndian(v);
+                uint ticks = BinaryPrimitives.ReadUInt32LittleEndian(v[4..]);
+                if (days is < -53690 or > 2958463 || ticks > 25_920_000) return Hex(v);
+                var at = new System.DateTime(1900, 1, 1).AddDays(days).AddMilliseconds(Math.Round(ticks * 10 / 3.0));
+                return at.ToString("yyyy-MM-dd HH:mm:ss.fff", invariant);
+            }
+            case SmallDateTime:
+            {
+                // Days since 1900-01-01, then minutes since midnight.
+                int days = BinaryPrimitives.ReadUInt16LittleEndian(v);
+                int minutes = BinaryPrimitives.ReadUInt16LittleEndian(v[2..]);
+                if (minutes >= 1440) return Hex(v);
+                return new System.DateTime(1900, 1, 1).AddDays(days).AddMinutes(minutes).ToString("yyyy-MM-dd HH:mm", invariant);
+            }
+            case Date:
+                return DateOf(v) is { } date ? date.ToString("yyyy-MM-dd", invariant) : Hex(v);
+            case Time:
+                return TimeOf(v, column.Scale) is { } time ? TimeText(time, column.Scale) : Hex(v);
+            case DateTime2:
+            {
+                // The time comes first, then the 3-byte date.
+                if (TimeOf(v[..^3], column.Scale) is not { } clock || DateOf(v[^3..]) is not { } day) return Hex(v);
+                return day.ToString("yyyy-MM-dd", invariant) + " " + TimeText(clock, column.Scale);
+            }
+            case DateTimeOffset:
+            {
+                // The time and date are in UTC, followed by the offset in minutes.
+                if (TimeOf(v[..^5], column.Scale) is not { } clock || DateOf(v[^5..^2]) is not { } day) return Hex(v);
+                int offset = BinaryPrimitives.ReadInt16LittleEndian(v[^2..]);
+                var local = day + clock + TimeSpan.FromMinutes(offset);
+                var sign = offset < 0 ? "-" : "+";
+                var span = TimeSpan.FromMinutes(Math.Abs(offset));
+                return local.ToString("yyyy-MM-dd", invariant) + " " + TimeText(local.TimeOfDay, column.Scale)
+                       + $" {sign}{span.Hours:00}:{span.Minutes:00}";
+            }
+            case Decimal or Numeric: return DecimalText(v, column.Scale);
+            case Char or VarChar or Text: return AnsiText(v, column.Collation);
+            case NChar or NVarChar or NText: return Encoding.Unicode.GetString(v[..(v.Length & ~1)]);
+            case Binary or VarBinary or Image or Timestamp: return Hex(v);
+            case SqlVariant: return Variant(v);
+            case Xml: return SqlServerXml.ToText(v) ?? Hex(v);
+            case ClrType: return SqlServerClr.Text(column.UserType, v) ?? Hex(v);
+            default: return Guess(v);
+        }
+    }
+
+    /// <summary>
     /// Shows bytes of unknown type: as UTF-16 text when they decode cleanly
     /// and look like text, as single-byte text when they are printable, and
     /// otherwise as hex.

@@ -70,6 +70,37 @@ internal static class SqliteFormat
         return false;
     }
 
+    /// <summary>The size of the file header that opens page 1.</summary>
+    public const int FileHeaderSize = 100;
+
+    /// <summary>
+    /// Writes a varint (§2.1) at the start of <paramref name="into"/> and returns its length: seven
+    /// bits a byte, most significant first, with the ninth byte carrying a full eight bits.
+    /// </summary>
+    public static int WriteVarint(Span<byte> into, long value)
+    {
+        ulong v = (ulong)value;
+        int length = VarintLength(value);
+        if (length == 9)
+        {
+            into[8] = (byte)v;
+            v >>= 8;
+            for (int i = 7; i >= 0; i--)
+            {
+                into[i] = (byte)((v & 0x7F) | 0x80UL);
+                v >>= 7;
+            }
+            return 9;
+        }
+
+        for (int i = length - 1; i >= 0; i--)
+        {
+            into[i] = (byte)((v & 0x7F) | (i == length - 1 ? 0UL : 0x80UL));
+            v >>= 7;
+        }
+        return length;
+    }
+
     /// <summary>Number of bytes <see cref="WriteVarint"/> needs for a value (1..9).</summary>
     public static int VarintLength(long value)
     {

@@ -138,7 +138,7 @@ internal sealed class SqliteWriter
     private byte[] LeafCell(long rowId, SqlValue[] values)
     {
         var record = SqliteFormat.EncodeRecord(values);
-        var local = SqliteFormat.LocalPayload(record.Length, _usable, leaf: true);
+        var local = SqliteFormat.LocalPayload(record.Length, _usable, table: true);
         var size = SqliteFormat.VarintLength(record.Length) + SqliteFormat.VarintLength(rowId)
                  + local + (local < record.Length ? OverflowPointerByteCount : 0);
         // The cell is never shorter than 4 bytes (MinPageSize / 128), so very small records are

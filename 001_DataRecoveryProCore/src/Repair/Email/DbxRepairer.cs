@@ -161,11 +161,11 @@ public sealed class DbxRepairer : IFileRepairer
                 $"{emitted:0000} {Salvage.SafeName(subject, 60, "No Subject")}.eml",
                 message.FromTree ? Salvage.Folder(file) : Salvage.Folder(file, "Found Outside The Index"),
                 cleaned,
-                made: message.Whole && !analysis.LostContent
+                confidence: message.Whole && !analysis.LostContent
                     ? RecoveryConfidence.Partial
                     : RecoveryConfidence.Weak,
-                kindLabel: "Messages Salvaged",
-                notes: notes);
+                note: "Messages Salvaged",
+                reasons: notes);
 
             // The message's own sent date beats the folder's timestamp.
             if (SentDate(cleaned) is { } sent)

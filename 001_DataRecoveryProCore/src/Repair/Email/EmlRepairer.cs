@@ -106,10 +106,10 @@ public sealed class EmlRepairer : IFileRepairer
         var name = stripped ? Path.GetFileNameWithoutExtension(file.Name) + ".eml" : file.Name;
         var label = analysis.Changed ? analysis.Note : "Message Taken Out";
         var recovered = Salvage.Spliced(reader, file, nextId(), analysis.Pieces, budget,
-            made: analysis.LostContent ? RecoveryConfidence.Weak : RecoveryConfidence.Partial,
-            kindLabel: label,
-            notes: notes,
-            fileName: name);
+            confidence: analysis.LostContent ? RecoveryConfidence.Weak : RecoveryConfidence.Partial,
+            note: label,
+            reasons: notes,
+            name: name);
 
         if (recovered is null)
         {

@@ -122,7 +122,7 @@ internal static class PstTypes
     };
 }
 
-internal readonly record struct PstValue(ushort Type, byte[]? Data)
+internal sealed record PstValue(ushort Type, byte[]? Data)
 {
     /// <summary>Unicode 0x1F → Encoding.Unicode; String8 0x1E → podany codepage (domyślnie 1252).</summary>
     public string? AsString(int codepage = 1252)

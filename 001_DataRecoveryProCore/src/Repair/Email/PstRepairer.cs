@@ -63,7 +63,7 @@ public sealed class PstRepairer : IFileRepairer
             // Once 5,000 messages are kept or under 4 KB of budget remains, the rest are still
             // read but only counted.
             if (messages.Count >= MaxMessages || budget.Remaining < 4 << 10) { withheld++; continue; }
-            var bytes = MimeWriter.Write(message, attachments: true);
+            var bytes = MimeWriter.Write(message, withAttachments: true);
             var cut = false;
             // A full message that fails is written again without attachments; one with no
             // attachments to drop is withheld.
@@ -72,7 +72,7 @@ public sealed class PstRepairer : IFileRepairer
                 // The attachment data drives the size; the rest of the message is small
                 // values, so the attachments are left out and the message is still returned.
                 if (message.Attachments.Count == 0) { withheld++; continue; }
-                bytes = MimeWriter.Write(message, attachments: false);
+                bytes = MimeWriter.Write(message, withAttachments: false);
                 if (!budget.TryTake(bytes.Length)) { withheld++; continue; }
                 cut = true; trimmed++;
             }

@@ -379,6 +379,18 @@ sealed partial class PstSalvager
         return address.Contains('@') || string.Equals(type, "SMTP", StringComparison.OrdinalIgnoreCase) ? address.Trim() : null;
     }
 
+    /// <summary>
+    /// Whether a node's data blocks hold a message: a property context whose message class
+    /// (0x001A) names an item, or which carries a subject (0x0037) or a body (0x1000).
+    /// </summary>
+    static bool LooksLikeMessage(List<byte[]> parts)
+    {
+        var properties = PstProperties.Read(PstHeap.Open(parts), _ => null);
+        if (properties is null) return false;
+        return properties.String(0x001A) is { } type && type.StartsWith("IPM", StringComparison.OrdinalIgnoreCase)
+               || properties[0x0037] is not null || properties[0x1000] is not null;
+    }
+
     /// <summary>Outlook writes "RE"/"FW" with the separator byte 0x01 between them and the text.</summary>
     static string? StripPrefix(string? subject) => subject is { Length: >= 2 } && subject[0] == 1 ? subject[2..] : subject;
 }

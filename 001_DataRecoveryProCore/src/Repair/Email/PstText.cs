@@ -15,6 +15,25 @@ internal static partial class PstText
     }
 
     public static string Decode(byte[] data, int codepage) => EncodingOf(codepage).GetString(data);
+
+    /// <summary>The encoding of a Windows code page; windows-1252 for one this machine does not have.</summary>
+    public static Encoding EncodingOf(int codepage)
+    {
+        try
+        {
+            return codepage switch
+            {
+                1200 => Encoding.Unicode,
+                65001 => Encoding.UTF8,
+                > 0 => Encoding.GetEncoding(codepage),
+                _ => Encoding.GetEncoding(1252),
+            };
+        }
+        catch (Exception e) when (e is ArgumentException or NotSupportedException)
+        {
+            return Encoding.GetEncoding(1252);
+        }
+    }
 }
 
 /// <summary>

@@ -1,0 +1,23 @@
+namespace DataRecoveryPro.Core.Cloning;
+
+/// <summary>How one finding about a disk's boot records reads.</summary>
+public enum BootCheckState
+{
+    /// <summary>As it should be.</summary>
+    Good,
+
+    /// <summary>Worth knowing, neither good nor bad.</summary>
+    Info,
+
+    /// <summary>Not as it should be, but the disk may still start.</summary>
+    Warning,
+
+    /// <summary>Wrong: the disk will not start this way.</summary>
+    Bad,
+
+    /// <summary>The same as <see cref="Good"/>, as the Clone screen names it.</summary>
+    Ok = Good,
+
+    /// <summary>The same as <see cref="Bad"/>, as the Clone screen names it.</summary>
+    Error = Bad,
+}

@@ -1,0 +1,23 @@
+namespace DataRecoveryPro.Core.Diagnosis;
+
+/// <summary>How a write test ended.</summary>
+public enum WriteTestEnd
+{
+    /// <summary>Every planned block was written and read back.</summary>
+    Complete,
+
+    /// <summary>The operator stopped it.</summary>
+    Cancelled,
+
+    /// <summary>The time budget ran out.</summary>
+    TimeLimit,
+
+    /// <summary>It stopped after too many failures, rather than wear the drive further.</summary>
+    TooManyErrors,
+
+    /// <summary>The same as <see cref="Cancelled"/>, as the Write Test screen names it.</summary>
+    Stopped = Cancelled,
+
+    /// <summary>The same as <see cref="TooManyErrors"/>, as the Write Test screen names it.</summary>
+    StoppedAtErrorLimit = TooManyErrors,
+}

@@ -1,0 +1,10 @@
+namespace DataRecoveryPro.App.ViewModels;
+
+/// <summary>The onboarding screen shown, or none.</summary>
+public enum OnboardingScreen
+{
+    None,
+    Welcome,
+    Tour,
+    Activate,
+}

@@ -1,0 +1,252 @@
+using System.Buffers.Binary;
+using DataRecoveryPro.Core.Devices;
+using DataRecoveryPro.Core.Devices.Volumes;
+
+namespace DataRecoveryPro.Core.Tests.Devices;
+
+/// <summary>
+/// Member images the test writes in a known layout, put back together as the RAID builder does:
+/// a definition saved and loaded by the store, its members opened, the array built.
+/// </summary>
+public sealed class RaidAssemblyTests
+{
+    private const int Chunk = 4096;
+
+    [Fact]
+    public void A_saved_raid5_with_a_member_missing_reads_back_as_the_original_bytes()
+    {
+        using var temp = new TempFolder();
+        const int members = 3, stripes = 8;
+        var original = TempFolder.Pattern(Chunk * (members - 1) * stripes, 5);
+        var images = LeftSymmetric(original, members, parity: 1);
+        var sources = images.Select((bytes, i) =>
+        {
+            var path = temp.Write($"member{i}.img", bytes);
+            return new RaidMemberSource($"Member {i + 1}", ImagePath: path, Length: bytes.Length);
+        }).ToArray();
+
+        var store = new RaidDefinitionStore(temp.File("settings"));
+        store.Save(new RaidDefinition
+        {
+            Level = RaidLevel.Raid5,
+            Members = [sources[0], null, sources[2]],   // member 2 is gone
+            StripeBytes = Chunk,
+            Rotation = RaidParityRotation.LeftSymmetric,
+            Name = "Test Array",
+        });
+        var saved = Assert.Single(new RaidDefinitionStore(temp.File("settings")).All()).Definition;
+
+        var readers = ScanTargets.OpenRaidMembers(saved, out var opened);
+        try
+        {
+            Assert.NotNull(readers);
+            var array = saved.Build(readers);
+            Assert.Equal(original.Length, array.Length);
+            Assert.Equal(original, array.Read(0, original.Length));
+            // A read that starts inside a chunk of the missing member, and crosses into the next.
+            Assert.Equal(original[(Chunk + 100)..(3 * Chunk)], array.Read(Chunk + 100, 2 * Chunk - 100));
+        }
+        finally
+        {
+            foreach (var handle in opened) handle.Dispose();
+        }
+    }
+
+    [Fact]
+    public void A_raid6_rebuilds_two_missing_members_from_p_and_q()
+    {
+        using var temp = new TempFolder();
+        const int members = 5, stripes = 10;
+        var original = TempFolder.Pattern(Chunk * (members - 2) * stripes, 6);
+        var images = LeftSymmetric(original, members, parity: 2);
+        var sources = images.Select((bytes, i) =>
+            new RaidMemberSource($"Member {i + 1}", ImagePath: temp.Write($"m{i}.img", bytes), Length: bytes.Length)).ToArray();
+
+        // Every pair of missing members: a data pair needs P and Q solved together; a pair with
+        // P or Q in it needs the other alone.
+        for (int a = 0; a < members; a++)
+            for (int b = a + 1; b < members; b++)
+            {
+                var definition = new RaidDefinition
+                {
+                    Level = RaidLevel.Raid6,
+                    Members = sources.Select((s, i) => i == a || i == b ? null : s).ToArray(),
+                    StripeBytes = Chunk,
+                    Rotation = RaidParityRotation.LeftSymmetric,
+                };
+                var readers = ScanTargets.OpenRaidMembers(definition, out var opened);
+                try
+                {
+                    Assert.Equal(original, definition.Build(readers!).Read(0, original.Length));
+                }
+                finally
+                {
+                    foreach (var handle in opened) handle.Dispose();
+                }
+            }
+    }
+
+    [Fact]
+    public void Auto_build_reads_the_layout_from_md_superblocks_and_rebuilds_the_missing_member()
+    {
+        using var temp = new TempFolder();
+        const int members = 3, stripes = 8, dataAt = 8192;
+        var original = TempFolder.Pattern(Chunk * (members - 1) * stripes, 7);
+        var images = LeftSymmetric(original, members, parity: 1);
+        // Members 1 and 3 only, each with an md 1.2 superblock 4 KiB in and its data 8 KiB in.
+        var inputs = new List<RaidMemberInput>();
+        var readers = new List<ImageFileReader>();
+        try
+        {
+            foreach (int role in new[] { 0, 2 })
+            {
+                var image = new byte[dataAt + images[role].Length];
+                MdSuperblock(role, members, images[role].Length).CopyTo(image, 4096);
+                images[role].CopyTo(image, dataAt);
+                var path = temp.Write($"md{role}.img", image);
+                var reader = ImageFileReader.Open(path)!;
+                readers.Add(reader);
+                inputs.Add(new RaidMemberInput(reader, new RaidMemberSource($"md{role}", ImagePath: path, Length: image.Length)));
+            }
+
+            var result = RaidAutoBuilder.Run(inputs);
+
+            Assert.True(result.Accepted);
+            Assert.Equal("md", result.MetadataKind);
+            var definition = result.Definition!;
+            Assert.Equal(RaidLevel.Raid5, definition.Level);
+            Assert.Equal(RaidParityRotation.LeftSymmetric, definition.Rotation);
+            Assert.Equal(Chunk, definition.StripeBytes);
+            Assert.Null(definition.Members[1]);
+            var array = definition.Build([readers[0], null, readers[1]]);
+            Assert.Equal(original, array.Read(0, original.Length));
+        }
+        finally
+        {
+            foreach (var reader in readers) reader.Dispose();
+        }
+    }
+
+    [Fact]
+    public void Detection_finds_order_stripe_and_rotation_from_the_file_system_on_the_members()
+    {
+        const int stripe = 16 * 1024, members = 3;
+        // A disk of 128 KiB: an MBR whose partition starts at 40 KiB, an NTFS boot sector there,
+        // and the master file table's first 16 records 8 KiB further on. The rest is noise.
+        var disk = TempFolder.Pattern(8 * stripe, 8);
+        Array.Clear(disk, 446, 64);
+        disk[510] = 0x55; disk[511] = 0xAA;
+        disk[446 + 4] = 0x07;
+        BinaryPrimitives.WriteUInt32LittleEndian(disk.AsSpan(446 + 8), 80);
+        BinaryPrimitives.WriteUInt32LittleEndian(disk.AsSpan(446 + 12), 176);
+        int boot = 40 * 1024;
+        "NTFS    "u8.CopyTo(disk.AsSpan(boot + 3));
+        BinaryPrimitives.WriteUInt16LittleEndian(disk.AsSpan(boot + 11), 512);
+        disk[boot + 13] = 8;
+        BinaryPrimitives.WriteUInt64LittleEndian(disk.AsSpan(boot + 48), 2);
+        disk[boot + 510] = 0x55; disk[boot + 511] = 0xAA;
+        for (int r = 0; r < 16; r++) "FILE"u8.CopyTo(disk.AsSpan(boot + 8192 + r * 1024));
+        var images = LeftSymmetric(disk, members, parity: 1, stripe);
+
+        // Handed over in another order than the array's.
+        int[] given = [2, 0, 1];
+        var inputs = given.Select(i => new RaidMemberInput(new MemoryReader(images[i], $"m{i}"),
+            new RaidMemberSource($"Member {i + 1}", ImagePath: $"/images/m{i}.img", Length: images[i].Length))).ToList();
+
+        var detection = RaidDetector.Detect(inputs, new RaidDetectOptions());
+
+        Assert.Equal(RaidConfidence.High, detection.Confidence);
+        var best = detection.Best!.Definition;
+        Assert.Equal(RaidLevel.Raid5, best.Level);
+        Assert.Equal(stripe, best.StripeBytes);
+        Assert.Equal(RaidParityRotation.LeftSymmetric, best.Rotation);
+        Assert.Equal(["Member 1", "Member 2", "Member 3"], best.Members.Select(m => m!.Name));
+    }
+
+    /// <summary>A member held in memory.</summary>
+    private sealed class MemoryReader(byte[] bytes, string name) : ISectorReader
+    {
+        public int SectorSize => 512;
+        public long Length => bytes.Length;
+        public string DevicePath => name;
+        public byte[] Read(long offset, int count) =>
+            offset < 0 || count <= 0 || offset >= bytes.Length ? [] : bytes[(int)offset..(int)Math.Min(bytes.Length, offset + count)];
+    }
+
+    /// <summary>An md version-1 superblock (as md writes it 4 KiB into a 1.2 member) for RAID-5, left-symmetric.</summary>
+    private static byte[] MdSuperblock(int role, int disks, int dataBytes)
+    {
+        var sb = new byte[4096];
+        BinaryPrimitives.WriteUInt32LittleEndian(sb, 0xA92B4EFC);
+        BinaryPrimitives.WriteUInt32LittleEndian(sb.AsSpan(4), 1);
+        for (int i = 0; i < 16; i++) sb[16 + i] = (byte)(0x40 + i);          // set uuid
+        "test:0"u8.CopyTo(sb.AsSpan(32));
+        BinaryPrimitives.WriteUInt32LittleEndian(sb.AsSpan(72), 5);           // level
+        BinaryPrimitives.WriteUInt32LittleEndian(sb.AsSpan(76), 2);           // left-symmetric
+        BinaryPrimitives.WriteUInt64LittleEndian(sb.AsSpan(80), (ulong)dataBytes / 512);
+        BinaryPrimitives.WriteUInt32LittleEndian(sb.AsSpan(88), Chunk / 512);
+        BinaryPrimitives.WriteUInt32LittleEndian(sb.AsSpan(92), (uint)disks);
+        BinaryPrimitives.WriteUInt64LittleEndian(sb.AsSpan(128), 16);         // data offset, sectors
+        BinaryPrimitives.WriteUInt64LittleEndian(sb.AsSpan(136), (ulong)dataBytes / 512);
+        BinaryPrimitives.WriteUInt64LittleEndian(sb.AsSpan(144), 8);          // superblock offset
+        BinaryPrimitives.WriteUInt32LittleEndian(sb.AsSpan(160), (uint)role); // dev_number
+        BinaryPrimitives.WriteUInt64LittleEndian(sb.AsSpan(200), 10);         // events
+        BinaryPrimitives.WriteUInt32LittleEndian(sb.AsSpan(220), (uint)disks);// max_dev
+        for (int d = 0; d < disks; d++) BinaryPrimitives.WriteUInt16LittleEndian(sb.AsSpan(256 + 2 * d), (ushort)d);
+        ulong sum = 0;
+        for (int i = 0; i < 256 + 2 * disks - 3; i += 4)
+            if (i != 216) sum += BinaryPrimitives.ReadUInt32LittleEndian(sb.AsSpan(i));
+        if ((256 + 2 * disks) % 4 == 2) sum += BinaryPrimitives.ReadUInt16LittleEndian(sb.AsSpan(256 + 2 * disks - 2));
+        BinaryPrimitives.WriteUInt32LittleEndian(sb.AsSpan(216), (uint)((sum & 0xFFFFFFFF) + (sum >> 32)));
+        return sb;
+    }
+
+    /// <summary>
+    /// Member images of md's left-symmetric layout, written independently of the reader: parity P
+    /// rotates down from the last member, Q follows it, and the data starts after them. Q weights
+    /// data chunk d by g^d in GF(2^8) over 0x11D.
+    /// </summary>
+    private static byte[][] LeftSymmetric(byte[] data, int n, int parity, int chunk = Chunk)
+    {
+        int perStripe = n - parity, stripes = data.Length / (chunk * perStripe);
+        var members = Enumerable.Range(0, n).Select(_ => new byte[stripes * chunk]).ToArray();
+        for (int s = 0; s < stripes; s++)
+        {
+            int p = n - 1 - s % n, q = (p + 1) % n;
+            var pBlock = members[p].AsSpan(s * chunk, chunk);
+            var qBlock = parity == 2 ? members[q].AsSpan(s * chunk, chunk) : default;
+            for (int d = 0; d < perStripe; d++)
+            {
+                int member = (p + parity + d) % n;
+                var block = data.AsSpan((s * perStripe + d) * chunk, chunk);
+                block.CopyTo(members[member].AsSpan(s * chunk));
+                byte weight = Power(d);
+                for (int i = 0; i < chunk; i++)
+                {
+                    pBlock[i] ^= block[i];
+                    if (parity == 2) qBlock[i] ^= Multiply(weight, block[i]);
+                }
+            }
+        }
+        return members;
+    }
+
+    private static byte Power(int exponent)
+    {
+        byte value = 1;
+        for (int i = 0; i < exponent; i++) value = Multiply(value, 2);
+        return value;
+    }
+
+    private static byte Multiply(byte a, byte b)
+    {
+        int result = 0, x = a;
+        for (int bit = 0; bit < 8; bit++)
+        {
+            if ((b & (1 << bit)) != 0) result ^= x;
+            x <<= 1;
+            if ((x & 0x100) != 0) x ^= 0x11D;
+        }
+        return (byte)result;
+    }
+}

@@ -1,0 +1,168 @@
+using System.Buffers.Binary;
+using System.Security.Cryptography;
+using System.Text;
+using DataRecoveryPro.Core.Devices;
+using DataRecoveryPro.Core.Encryption;
+using DataRecoveryPro.Core.Encryption.Crypto;
+using DataRecoveryPro.Core.FileSystems;
+using DataRecoveryPro.Core.Tests.FileSystems;
+
+namespace DataRecoveryPro.Core.Tests.Encryption;
+
+/// <summary>
+/// Unlocking an encrypted volume as the unlock dialog does: the passphrase handed to
+/// <see cref="LuksVolume.Unlock(string, CancellationToken)"/>, and the plaintext read through the
+/// reader it returns, down to the files of the volume inside.
+/// </summary>
+public sealed class EncryptedVolumeTests
+{
+    private const int Sector = 512;
+    private const string Passphrase = "correct horse battery";
+
+    [Fact]
+    public void Unlocks_a_LUKS_volume_with_its_passphrase_and_refuses_a_wrong_one()
+    {
+        var image = new FatImage();
+        var hello = ScratchFolder.Pattern(900, 11);
+        image.Add(null, "HELLO   TXT", hello);
+        var plain = image.Build();
+
+        using var folder = new ScratchFolder();
+        using var reader = ImageFileReader.Open(folder.Write("luks.img", Luks1(plain, Passphrase)), out var refusal);
+        Assert.True(reader is not null, refusal);
+
+        Assert.Equal(EncryptionScheme.Luks, VolumeProbe.Identify(reader).Encryption);
+        var luks = LuksVolume.TryOpen(reader);
+        Assert.NotNull(luks);
+        try
+        {
+            Assert.Null(luks.Unlock("correct horse battery."));
+            using var unlocked = luks.Unlock(Passphrase);
+            Assert.NotNull(unlocked);
+            Assert.Equal(UnlockedWith.Password, unlocked.Unlock.How);
+            Assert.Equal(plain.Length, unlocked.Length);
+            Assert.Equal(plain[1000..3000], unlocked.Read(1000, 2000));
+
+            var files = VolumeReadingTests.Scan(unlocked, expectedReader: "FAT12");
+            Assert.Equal(hello, VolumeReadingTests.Content(unlocked, VolumeReadingTests.Single(files, "HELLO.TXT", exists: true)));
+        }
+        finally
+        {
+            KeyRing.Forget(luks.KeyRingId);
+        }
+    }
+
+    /// <summary>Published test vectors for the primitives the volume formats are built on.</summary>
+    [Fact]
+    public void Hashes_and_ciphers_match_their_published_test_vectors()
+    {
+        Assert.Equal("8EB208F7E05D987A9B044A8E98C6B087F15A0BFC", Convert.ToHexString(Ripemd160.Instance.Hash("abc"u8)));
+        Assert.Equal("19FA61D75522A4669B44E39C1D2E1726C530232130D407F89AFEE0964997F7A73E83BE698B288FEBCF88E3E03C4F0757EA8964E59B63D93708B138CC42A66EB3",
+            Convert.ToHexString(Whirlpool.Instance.Hash([])));
+        Assert.Equal("BA80A53F981C4D0D6A2797B69F12F6E94C212F14685AC4B74B12BB6FDBFFA2D17D87C5392AAB792DC252D5DE4533CC9518D38AA8DBF1925AB92386EDD4009923",
+            Convert.ToHexString(Blake2b.Blake2b512.Hash("abc"u8)));
+
+        // Twofish, 128-bit zero key, zero block (the first entry of the designers' ECB table).
+        var block = new byte[16];
+        using (var twofish = new TwofishCipher(new byte[16])) twofish.EncryptBlocks(block);
+        Assert.Equal("9F589F5CF6122C32B6BFEC2F2AE8C35A", Convert.ToHexString(block));
+
+        // Serpent, 128-bit key with only its first bit set, zero block (NESSIE set 1, vector 0).
+        var serpentKey = new byte[16];
+        serpentKey[0] = 0x80;
+        block = new byte[16];
+        using (var serpent = new SerpentCipher(serpentKey)) serpent.EncryptBlocks(block);
+        Assert.Equal("264E5481EFF42A4606ABDA06C0BFDA3D", Convert.ToHexString(block));
+
+        // Camellia, RFC 3713 appendix A.
+        block = Convert.FromHexString("0123456789ABCDEFFEDCBA9876543210");
+        using (var camellia = new CamelliaCipher((byte[])block.Clone())) camellia.EncryptBlocks(block);
+        Assert.Equal("67673138549669730857065648EABE43", Convert.ToHexString(block));
+
+        // Argon2id, RFC 9106 section 5.3.
+        var tag = Argon2.Argon2id(Fill(32, 1), Fill(16, 2), memoryKiB: 32, iterations: 3, parallelism: 4, length: 32,
+            secret: Fill(8, 3), associated: Fill(12, 4));
+        Assert.Equal("0D640DF58D78766C08C037A34A8B53C9D01EF0452D75B65EB52520E96B01E659", Convert.ToHexString(tag));
+
+        // AES key wrap, RFC 3394 section 4.1; a wrong key fails the integrity check.
+        var kek = Convert.FromHexString("000102030405060708090A0B0C0D0E0F");
+        var wrapped = Convert.FromHexString("1FA68B0A8112B447AEF34BD8FB5A7B829D3E862371D2CFE5");
+        Assert.Equal("00112233445566778899AABBCCDDEEFF", Convert.ToHexString(KeyWrap.Unwrap(kek, wrapped)!));
+        Assert.Null(KeyWrap.Unwrap(new byte[16], wrapped));
+    }
+
+    private static byte[] Fill(int length, byte value) => Enumerable.Repeat(value, length).ToArray();
+
+    /// <summary>
+    /// A LUKS1 volume built from the specification: aes-xts-plain64 with a 512-bit key, SHA-256
+    /// PBKDF2, one key slot whose key is split into 4 anti-forensic stripes.
+    /// </summary>
+    private static byte[] Luks1(byte[] payload, string passphrase)
+    {
+        const int keyBytes = 64, stripes = 4, iterations = 1000, slotSector = 8, payloadSector = 16;
+        var masterKey = ScratchFolder.Pattern(keyBytes, 21);
+        var digestSalt = ScratchFolder.Pattern(32, 22);
+        var slotSalt = ScratchFolder.Pattern(32, 23);
+
+        var header = new byte[payloadSector * Sector];
+        "LUKS"u8.CopyTo(header);
+        header[4] = 0xBA; header[5] = 0xBE;
+        BinaryPrimitives.WriteUInt16BigEndian(header.AsSpan(6), 1);
+        Encoding.ASCII.GetBytes("aes").CopyTo(header, 8);
+        Encoding.ASCII.GetBytes("xts-plain64").CopyTo(header, 40);
+        Encoding.ASCII.GetBytes("sha256").CopyTo(header, 72);
+        BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(104), payloadSector);
+        BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(108), keyBytes);
+        Rfc2898DeriveBytes.Pbkdf2(masterKey, digestSalt, iterations, HashAlgorithmName.SHA256, 20).CopyTo(header, 112);
+        digestSalt.CopyTo(header, 132);
+        BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(164), iterations);
+        Encoding.ASCII.GetBytes("1b4e28ba-2fa1-11d2-883f-0016d3cca427").CopyTo(header, 168);
+        for (int s = 0; s < 8; s++)
+            BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(208 + s * 48), s == 0 ? 0x00AC71F3u : 0x0000DEADu);
+        BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(208 + 4), iterations);
+        slotSalt.CopyTo(header, 208 + 8);
+        BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(208 + 40), slotSector);
+        BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(208 + 44), stripes);
+
+        // Anti-forensic split: random stripes, each folded into d and diffused; the last stripe
+        // makes the whole fold come out at the master key.
+        var area = new byte[Sector];
+        var d = new byte[keyBytes];
+        for (int s = 0; s < stripes - 1; s++)
+        {
+            var stripe = ScratchFolder.Pattern(keyBytes, 30 + s);
+            stripe.CopyTo(area, s * keyBytes);
+            for (int i = 0; i < keyBytes; i++) d[i] ^= stripe[i];
+            Diffuse(d);
+        }
+        for (int i = 0; i < keyBytes; i++) area[(stripes - 1) * keyBytes + i] = (byte)(d[i] ^ masterKey[i]);
+        var slotKey = Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(passphrase), slotSalt, iterations, HashAlgorithmName.SHA256, keyBytes);
+        Encrypt(area, slotKey, firstSector: 0);
+        area.CopyTo(header, slotSector * Sector);
+
+        var data = (byte[])payload.Clone();
+        Encrypt(data, masterKey, firstSector: 0);
+        return [.. header, .. data];
+    }
+
+    /// <summary>LUKS's diffuser: each hash-sized chunk replaced by SHA-256 of its index (big-endian) and itself.</summary>
+    private static void Diffuse(byte[] d)
+    {
+        for (int at = 0, block = 0; at < d.Length; at += 32, block++)
+        {
+            int chunk = Math.Min(32, d.Length - at);
+            var input = new byte[4 + chunk];
+            BinaryPrimitives.WriteUInt32BigEndian(input, (uint)block);
+            Array.Copy(d, at, input, 4, chunk);
+            Array.Copy(SHA256.HashData(input), 0, d, at, chunk);
+        }
+    }
+
+    /// <summary>aes-xts-plain64 over whole sectors, the tweak counting sectors from <paramref name="firstSector"/>.</summary>
+    private static void Encrypt(byte[] data, byte[] key, long firstSector)
+    {
+        using var xts = new XtsMode(new AesBlockCipher(key[..32]), new AesBlockCipher(key[32..]));
+        for (int at = 0; at + Sector <= data.Length; at += Sector)
+            xts.Encrypt(data.AsSpan(at, Sector), (UInt128)(firstSector + at / Sector));
+    }
+}

@@ -1,0 +1,166 @@
+using System.IO.Compression;
+using System.Text;
+using DataRecoveryPro.Core.Repair;
+using DataRecoveryPro.Core.Scanning;
+
+namespace DataRecoveryPro.Core.Tests.Repair;
+
+/// <summary>
+/// Damaged files handed to <see cref="FileRepairers.TryRepair"/>, as the scan's repair pass and
+/// the organizer hand them: what comes back must open, and keep what was the file's own.
+/// </summary>
+public sealed class FileRepairTests
+{
+    // A picture with a gradient and a dark diagonal band, so rows differ from one another.
+    private static (double Y, double Cb, double Cr) Picture(int x, int y) =>
+        (Math.Abs(x - 2 * y) < 12 ? 40 : 60 + x * 0.6 + y * 0.4, 128 + (x - 128) * 0.2, 128 + (y - 64) * 0.3);
+
+    private static IReadOnlyList<RecoverableFile> Repair(byte[] damaged, string name, out TestFiles.Drive drive)
+    {
+        drive = new TestFiles.Drive(damaged);
+        var id = 100;
+        return FileRepairers.TryRepair(drive, TestFiles.Found(name, damaged.Length), () => ++id, CancellationToken.None);
+    }
+
+    private static byte Luma(YccPicture picture, int x, int y) => (byte)Math.Round(picture.Planes[0][y * picture.Width + x]);
+
+    [Fact]
+    public void A_cut_photo_comes_back_whole_with_its_own_part_kept_exactly()
+    {
+        var jpeg = TestFiles.Jpeg(256, 128, Picture);
+        var cut = jpeg[..(int)(jpeg.Length * 0.6)];
+
+        var made = Repair(cut, "holiday.jpg", out var drive);
+
+        var repaired = Assert.Single(made);
+        var bytes = TestFiles.Content(drive, repaired);
+        Assert.Equal([0xFF, 0xD9], bytes[^2..]);
+        var frame = JpegFrame.Parse(bytes)!;
+        // The file's own picture data up to the cut is kept byte for byte.
+        var kept = PhotoPicture.Inspect(cut, CancellationToken.None)!.Break!.KeepBytes;
+        Assert.True(kept > frame.ScanStart);
+        Assert.Equal(cut[..kept], bytes[..kept]);
+
+        // It decodes to its last block, ending at its end marker.
+        var state = new ScanState { Pos = frame.ScanStart };
+        var decoder = new ScanDecoder(frame);
+        Assert.Equal(ScanOutcome.Complete, decoder.Run(bytes, bytes.Length, ref state, new PhotoEdges(frame.McusWide, frame.BlocksPerMcu)));
+        Assert.Equal(bytes.Length - 2, decoder.EndMarkerAt);
+
+        // The top shows the photo's own picture; the lost bottom is even grey.
+        var picture = YccPicture.Decode(bytes)!;
+        Assert.InRange(Luma(picture, 200, 4), Picture(200, 4).Y - 6, Picture(200, 4).Y + 6);
+        Assert.InRange(Luma(picture, 10, 5), 34, 46);
+        Assert.InRange(Luma(picture, 200, 124), 122, 134);
+    }
+
+    [Fact]
+    public void A_photo_with_a_zeroed_stretch_is_cut_before_it_and_the_rest_written_whole()
+    {
+        var jpeg = TestFiles.Jpeg(256, 128, Picture);
+        var damaged = (byte[])jpeg.Clone();
+        var from = jpeg.Length / 2 / 512 * 512;
+        Array.Clear(damaged, from, 1024);
+
+        var inspection = PhotoPicture.Inspect(damaged, CancellationToken.None)!;
+        var stop = inspection.Break!;
+        Assert.False(stop.Truncated);
+        Assert.InRange(stop.KeepBytes, jpeg.Length / 4, from);
+
+        var made = Repair(damaged, "party.jpg", out var drive);
+        var bytes = TestFiles.Content(drive, Assert.Single(made));
+        Assert.Equal(damaged[..stop.KeepBytes], bytes[..stop.KeepBytes]);
+        var frame = JpegFrame.Parse(bytes)!;
+        var state = new ScanState { Pos = frame.ScanStart };
+        Assert.Equal(ScanOutcome.Complete, new ScanDecoder(frame).Run(bytes, bytes.Length, ref state, new PhotoEdges(frame.McusWide, frame.BlocksPerMcu)));
+    }
+
+    [Fact]
+    public void A_whole_photo_is_left_alone()
+    {
+        Assert.Empty(Repair(TestFiles.Jpeg(64, 64, Picture), "fine.jpg", out _));
+    }
+
+    [Fact]
+    public void A_cut_png_keeps_its_rows_and_opens()
+    {
+        byte Pixel(int x, int y) => (byte)((x * 7 + y * 13) % 251);
+        var png = TestFiles.Png(200, 200, Pixel);
+        var cut = png[..(png.Length * 2 / 3)];
+
+        var made = Repair(cut, "scan.png", out var drive);
+        var bytes = TestFiles.Content(drive, Assert.Single(made));
+
+        Assert.Equal("IEND"u8.ToArray(), bytes[^8..^4]);
+        var rows = Inflate(Chunks(bytes).Where(c => c.Type == "IDAT").SelectMany(c => c.Data).ToArray());
+        Assert.Equal(200 * 201, rows.Length);
+        // The rows that were in the file are its own.
+        for (var x = 0; x < 200; x++)
+            Assert.Equal(Pixel(x, 5), rows[5 * 201 + 1 + x]);
+    }
+
+    [Fact]
+    public void A_zip_cut_inside_an_entry_keeps_its_other_entries_and_the_entry_up_to_the_cut()
+    {
+        var text = Encoding.ASCII.GetBytes(string.Join("\n", Enumerable.Range(0, 20000).Select(i => $"line {i} of the long report {i * 7919 % 10007}")));
+        var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, leaveOpen: true))
+        {
+            using (var s = archive.CreateEntry("readme.txt").Open()) s.Write("Hello from the first entry."u8);
+            using (var s = archive.CreateEntry("report.txt").Open()) s.Write(text);
+        }
+
+        var whole = zip.ToArray();
+        var cut = whole[..(whole.Length * 2 / 3)];
+
+        var made = Repair(cut, "papers.zip", out var drive);
+        var bytes = TestFiles.Content(drive, Assert.Single(made));
+
+        using var repaired = new ZipArchive(new MemoryStream(bytes), ZipArchiveMode.Read);
+        Assert.Equal("Hello from the first entry.", new StreamReader(repaired.GetEntry("readme.txt")!.Open()).ReadToEnd());
+        var report = repaired.GetEntry("report.txt")!;
+        var kept = new MemoryStream();
+        // Reading it to the end checks its CRC against what was written for the cut.
+        using (var s = report.Open()) s.CopyTo(kept);
+        Assert.InRange(kept.Length, 1, text.Length - 1);
+        Assert.Equal(text[..(int)kept.Length], kept.ToArray());
+    }
+
+    [Fact]
+    public void A_mail_message_loses_its_damaged_header_lines_and_keeps_the_rest()
+    {
+        var eml = Encoding.Latin1.GetBytes(
+            "From: Ann <ann@example.com>\r\n" +
+            "X-Junk: \0\0\u0001\0garbage\r\n" +
+            "Subject: =?UTF-8?B?U3VtbWVyIHBsYW5z?=\r\n" +
+            "To: Bob <bob@example.com>\r\n" +
+            "\r\n" +
+            "See you at the lake.\r\n");
+
+        var made = Repair(eml, "message.eml", out var drive);
+        var text = Encoding.Latin1.GetString(TestFiles.Content(drive, Assert.Single(made)));
+
+        Assert.DoesNotContain("X-Junk", text);
+        Assert.DoesNotContain('\0', text);
+        Assert.StartsWith("From: Ann <ann@example.com>\r\nSubject:", text);
+        Assert.EndsWith("\r\n\r\nSee you at the lake.\r\n", text);
+        Assert.Contains("Subject: Summer plans", made[0].ConfidenceReasons);
+    }
+
+    private static IEnumerable<(string Type, byte[] Data)> Chunks(byte[] png)
+    {
+        for (var at = 8; at + 12 <= png.Length;)
+        {
+            var length = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(at));
+            yield return (Encoding.ASCII.GetString(png, at + 4, 4), png.AsSpan(at + 8, length).ToArray());
+            at += 12 + length;
+        }
+    }
+
+    private static byte[] Inflate(byte[] zlib)
+    {
+        var output = new MemoryStream();
+        using (var z = new ZLibStream(new MemoryStream(zlib), CompressionMode.Decompress)) z.CopyTo(output);
+        return output.ToArray();
+    }
+}
