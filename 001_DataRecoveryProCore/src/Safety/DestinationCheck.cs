@@ -45,6 +45,9 @@ public sealed record DestinationCheck(
     /// </summary>
     public bool IsBlocked => Verdict == DestinationVerdict.Blocked;
 
+    /// <summary>Whether writing may go ahead: any verdict but a block, a warning included.</summary>
+    public bool CanProceed => !IsBlocked;
+
     /// <summary>
     /// A <see cref="DestinationVerdict.Blocked"/> verdict that is only blocking
     /// because the volume is too full — not because the path was unsafe.

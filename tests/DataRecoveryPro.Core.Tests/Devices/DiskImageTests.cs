@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Text;
 using DataRecoveryPro.Core.Devices;
+using DataRecoveryPro.Core.Imaging;
 
 namespace DataRecoveryPro.Core.Tests.Devices;
 
@@ -57,6 +58,38 @@ public sealed class DiskImageTests
             // A read that starts mid-sector and runs across the end is cut at the end.
             Assert.Equal(expected[^700..], reader.Read(expected.Length - 700, 4096));
         }
+    }
+
+    [Theory]
+    [InlineData(ImageFormat.Ewf, "E01")]
+    [InlineData(ImageFormat.Vhdx, "VHDX")]
+    [InlineData(ImageFormat.Vmdk, "VMDK")]
+    [InlineData(ImageFormat.Vdi, "VDI")]
+    [InlineData(ImageFormat.Vhd, "VHD")]
+    public void An_image_the_imager_wrote_opens_and_reads_back_the_drive(ImageFormat format, string named)
+    {
+        using var temp = new TempFolder();
+        // Two megabytes and a bit: more than one EWF chunk and one VHDX block, with a short tail.
+        var drive = TempFolder.Pattern(2 * 1024 * 1024 + 3 * 512, 9);
+        var layout = ImageLayout.Default with { Format = format };
+        var path = temp.File("drive" + layout.Extension);
+        IReadOnlyList<string> files;
+        using (var writer = ImageWriters.Create(layout, path, drive.Length, 512, resume: false, "test drive"))
+        {
+            for (int at = 0; at < drive.Length; at += 256 * 1024)
+                writer.Write(at, drive[at..Math.Min(drive.Length, at + 256 * 1024)]);
+            writer.Finish([], [], name => name);
+            files = writer.Files;
+        }
+        // As the imager does at the end: each file takes its final name.
+        foreach (var file in files)
+            if (File.Exists(ImageWriters.Working(file))) File.Move(ImageWriters.Working(file), file, overwrite: true);
+
+        using var reader = ImageFileReader.Open(files[0], out var refusal);
+        Assert.True(reader is not null, refusal);
+        Assert.Contains(named, reader.Format, StringComparison.OrdinalIgnoreCase);
+        Assert.Equal(drive.Length, reader.Length);
+        Assert.Equal(drive, reader.Read(0, drive.Length));
     }
 
     [Fact]

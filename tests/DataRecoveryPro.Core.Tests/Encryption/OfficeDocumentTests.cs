@@ -49,6 +49,84 @@ public sealed class OfficeDocumentTests
         Assert.Contains("Quarterly figures, strictly confidential", opened.Text);
     }
 
+    [Fact]
+    public void Decrypts_an_RC4_protected_Excel_97_workbook_and_leaves_its_clear_records_alone()
+    {
+        const string password = "Budget-97";
+        var salt = ScratchFolder.Pattern(16, 51);
+        var verifier = ScratchFolder.Pattern(16, 52);
+        var trunc = Rc4Truncated(salt, password);
+
+        var filePass = new List<byte> { 1, 0, 1, 0, 1, 0 };       // RC4, header version 1.1
+        filePass.AddRange(salt);
+        filePass.AddRange(Rc4(BlockKey(trunc, 0), [.. verifier, .. MD5.HashData(verifier)]));
+
+        var plain = new List<byte>();
+        void Record(ushort id, byte[] data)
+        {
+            plain.AddRange(BitConverter.GetBytes(id));
+            plain.AddRange(BitConverter.GetBytes((ushort)data.Length));
+            plain.AddRange(data);
+        }
+        Record(0x0809, new byte[16]);                                  // BOF
+        Record(0x002F, filePass.ToArray());                            // FILEPASS
+        Record(0x0085, [0x10, 0x20, 0x30, 0x40, 0, 0, 6, 0, .. "Sheet1"u8]); // BOUNDSHEET: offset stays clear
+        Record(0x005C, ScratchFolder.Pattern(1500, 53));               // spans an RC4 block boundary
+        Record(0x000A, []);                                            // EOF
+        var clear = plain.ToArray();
+
+        // Encrypted: every record's data but BOF's, FILEPASS's and BOUNDSHEET's first 4 bytes,
+        // XORed with the keystream at its stream offset, one RC4 key per 1024-byte block.
+        var book = (byte[])clear.Clone();
+        for (int at = 0; at + 4 <= book.Length;)
+        {
+            ushort id = BinaryPrimitives.ReadUInt16LittleEndian(book.AsSpan(at));
+            int length = BinaryPrimitives.ReadUInt16LittleEndian(book.AsSpan(at + 2));
+            int from = at + 4 + (id == 0x0085 ? 4 : 0);
+            if (id is not (0x0809 or 0x002F))
+                for (int n = from; n < at + 4 + length; n++)
+                    book[n] ^= Rc4(BlockKey(trunc, (uint)(n / 1024)), new byte[1024])[n % 1024];
+            at += 4 + length;
+        }
+        var container = CompoundFile.Open(CompoundFileBuilder.Build(("Workbook", book)));
+        Assert.NotNull(container);
+
+        Assert.Equal(LegacyOfficeProtection.Rc4, LegacyOfficeEncryption.ProtectionOf(container));
+        Assert.Null(LegacyOfficeEncryption.Decrypt(container, "budget-97"));
+        var streams = LegacyOfficeEncryption.Decrypt(container, password);
+        Assert.NotNull(streams);
+        Assert.Equal(clear, streams["Workbook"]);
+    }
+
+    private static byte[] Rc4Truncated(byte[] salt, string password)
+    {
+        var h = MD5.HashData(Encoding.Unicode.GetBytes(password));
+        var work = new List<byte>();
+        for (int i = 0; i < 16; i++) { work.AddRange(h.Take(5)); work.AddRange(salt); }
+        return MD5.HashData(work.ToArray())[..5];
+    }
+
+    private static byte[] BlockKey(byte[] truncated, uint block) => MD5.HashData([.. truncated, .. BitConverter.GetBytes(block)]);
+
+    private static byte[] Rc4(byte[] key, byte[] data)
+    {
+        var s = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
+        for (int i = 0, j = 0; i < 256; i++)
+        {
+            j = (j + s[i] + key[i % key.Length]) & 255;
+            (s[i], s[j]) = (s[j], s[i]);
+        }
+        var output = new byte[data.Length];
+        for (int n = 0, i = 0, j = 0; n < data.Length; n++)
+        {
+            i = (i + 1) & 255;
+            j = (j + s[i]) & 255;
+            (s[i], s[j]) = (s[j], s[i]);
+            output[n] = (byte)(data[n] ^ s[(s[i] + s[j]) & 255]);
+        }
+        return output;
+    }
+
     /// <summary>
     /// ECMA-376 Standard encryption (MS-OFFCRYPTO 2.3.4.5): AES-128-ECB under a key from 50,000
     /// rounds of salted SHA-1, a verifier and its hash encrypted under the same key, all in a

@@ -11,15 +11,15 @@ public sealed class SanitizationTests
 
     /// <summary>
     /// The Recover screen opens a recovery vault: it refuses a wrong passphrase and an altered
-    /// header, and once open it reads back the drive the vault was taken of, zero blocks included.
+    /// header, and once open it reads back the drive the vault was taken of, empty blocks
+    /// included, and lists the drive's volumes to scan.
     /// </summary>
     [Fact]
     public void A_vault_opens_with_its_passphrase_and_reads_back_the_drive()
     {
         using var folder = new TempFolder();
-        var drive = TestDisks.Pattern(5 * Block + 1000, 5);
-        Array.Clear(drive, 2 * Block, Block);                       // an empty block, stored as none
-        Array.Fill(drive, (byte)0x41, 3 * Block, Block);           // a block that deflates well
+        var drive = TestDisks.SystemDisk()[..((15 << 20) + 1000)];   // its last, short block is empty: stored as none
+        Array.Fill(drive, (byte)0x41, 40 * Block, Block);            // a block that deflates well
         var path = folder.File("drive" + RecoveryVaultFormat.FileExtension);
         WriteVault(path, drive, "correct horse");
 
@@ -35,6 +35,11 @@ public sealed class SanitizationTests
             Assert.Equal(drive.AsSpan(Block - 100, 300).ToArray(), vault.Read(Block - 100, 300));
             Assert.Empty(vault.Read(drive.Length, 10));
             Assert.True(vault.Header.Flags.HasFlag(RecoveryVaultFormat.VaultFlags.Complete));
+
+            var volumes = VaultVolumes.Enumerate(vault);
+            Assert.Equal(3, volumes.Count);
+            Assert.Equal(4096 * 512L, volumes[1].StartOffset);
+            Assert.Equal("NTFS    ", Encoding.ASCII.GetString(volumes[1].Reader.Read(0, 512), 3, 8));
         }
 
         var bytes = File.ReadAllBytes(path);

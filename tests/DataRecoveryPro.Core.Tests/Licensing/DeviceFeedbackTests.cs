@@ -87,7 +87,7 @@ public sealed class DeviceFeedbackTests : IDisposable
         Assert.Equal(first.Data, Convert.FromBase64String(packedFirst["data"]!.ToString()));
         Assert.Contains("bytes: ", package.PreviewJson);
 
-        using var server = new DeviceFeedbackServerStandIn(chunkSize: 16 * 1024);
+        using var server = new DeviceFeedbackServerStandIn();
         FeedbackClient.OutboxFolder = _folder.Combine("outbox");
 
         // Without a licence key nothing is sent.
@@ -96,14 +96,15 @@ public sealed class DeviceFeedbackTests : IDisposable
         Assert.False(refused.CanRetry);
         Assert.Empty(server.Requests);
 
-        // The key below is only a value the receiver requires to be present; nothing verifies it.
-        var client = new FeedbackClient(server.BaseUrl, licenceKey: "KEY-UNCHECKED", machineId: "MACHINE-1");
-        var uploads = new List<UploadProgress>();
-        var reference = await client.SubmitAsync(package, new SynchronousProgress<UploadProgress>(uploads.Add));
-
-        Assert.Equal(package.Bytes, server.Received[reference]);
-        Assert.True(uploads.Count(u => u.Step == "Sending") > 1);
-        Assert.Empty(FeedbackClient.PendingInOutbox());
+        // A key that the receiver cannot verify is refused there; the refusal is shown and the
+        // package waits in the outbox.
+        var client = new FeedbackClient(server.BaseUrl, licenceKey: "NOT-A-LICENCE", machineId: "MACHINE-1");
+        var denied = await Assert.ThrowsAsync<FeedbackException>(() => client.SubmitAsync(package));
+        Assert.Contains("NOT-A-LICENCE is not active", denied.Message);
+        var start = Assert.Single(server.Requests).Json!;
+        Assert.Equal(package.Sha256, start["sha256"]!.ToString());
+        Assert.Equal(package.Bytes.Length, start["totalSize"]!.GetValue<int>());
+        Assert.Single(FeedbackClient.PendingInOutbox());
     }
 
     [Fact]

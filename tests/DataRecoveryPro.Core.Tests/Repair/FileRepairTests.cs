@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Text;
+using System.Text.RegularExpressions;
 using DataRecoveryPro.Core.Repair;
 using DataRecoveryPro.Core.Scanning;
 
@@ -145,6 +146,55 @@ public sealed class FileRepairTests
         Assert.StartsWith("From: Ann <ann@example.com>\r\nSubject:", text);
         Assert.EndsWith("\r\n\r\nSee you at the lake.\r\n", text);
         Assert.Contains("Subject: Summer plans", made[0].ConfidenceReasons);
+    }
+
+    [Fact]
+    public void A_pdf_cut_inside_its_last_stream_gets_a_new_index_and_the_stream_closed()
+    {
+        // Three pages, the last with a long compressed content stream that the cut runs into.
+        var text = string.Concat(Enumerable.Range(0, 4000).Select(i => $"BT /F1 12 Tf 72 {i % 700} Td (Line {i * 7919 % 10007}) Tj ET\n"));
+        var packed = new MemoryStream();
+        using (var z = new ZLibStream(packed, CompressionLevel.Optimal, leaveOpen: true)) z.Write(Encoding.ASCII.GetBytes(text));
+        var pdf = new MemoryStream();
+        void Write(string s) => pdf.Write(Encoding.Latin1.GetBytes(s));
+        Write("%PDF-1.4\n");
+        Write("1 0 obj\n<< /Type /Catalog /Pages 2 0 R >>\nendobj\n");
+        Write("2 0 obj\n<< /Type /Pages /Kids [3 0 R 4 0 R 5 0 R] /Count 3 >>\nendobj\n");
+        for (var page = 3; page <= 5; page++)
+            Write($"{page} 0 obj\n<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Contents {page + 3} 0 R >>\nendobj\n");
+        Write("6 0 obj\n<< /Length 44 >>\nstream\nBT /F1 24 Tf 72 700 Td (First page) Tj ET\n\nendstream\nendobj\n");
+        Write("7 0 obj\n<< /Length 45 >>\nstream\nBT /F1 24 Tf 72 700 Td (Second page) Tj ET\n\nendstream\nendobj\n");
+        Write($"8 0 obj\n<< /Length {packed.Length} /Filter /FlateDecode >>\nstream\n");
+        var streamAt = (int)pdf.Length;
+        pdf.Write(packed.ToArray());
+        Write("\nendstream\nendobj\nxref\n0 9\n");
+        var whole = pdf.ToArray();
+        var cut = whole[..(streamAt + (int)packed.Length / 2)];
+
+        var made = Repair(cut, "report.pdf", out var drive);
+        var bytes = TestFiles.Content(drive, Assert.Single(made));
+        var latin = Encoding.Latin1.GetString(bytes);
+
+        // The index lists every object where it now stands.
+        var xref = latin.LastIndexOf("\nxref", StringComparison.Ordinal) + 1;
+        Assert.True(xref > 0);
+        var startxref = latin.LastIndexOf("startxref", StringComparison.Ordinal);
+        Assert.Equal(xref, int.Parse(latin[(startxref + 10)..].Split('\n', '\r')[0].Trim()));
+        Assert.EndsWith("%%EOF\n", latin.Replace("\r\n", "\n"));
+        foreach (var number in Enumerable.Range(1, 7))
+            Assert.Contains($"{number} 0 obj", latin);
+
+        var offsets = Regex.Matches(latin[xref..], @"(\d{10}) (\d{5}) n").Select(m => int.Parse(m.Groups[1].Value)).ToList();
+        Assert.True(offsets.Count >= 8);
+        Assert.All(offsets, at => Assert.Matches(@"^\d+ \d+ obj", latin[at..Math.Min(latin.Length, at + 12)]));
+
+        // The cut stream is closed after its last whole block, so it inflates to a prefix of the text.
+        var at8 = latin.IndexOf("8 0 obj", StringComparison.Ordinal);
+        var start = latin.IndexOf("stream\n", at8, StringComparison.Ordinal) + 7;
+        var end = latin.IndexOf("endstream", start, StringComparison.Ordinal);
+        var inflated = Inflate(bytes[start..end].AsSpan().TrimEnd("\r\n"u8).ToArray());
+        Assert.InRange(inflated.Length, 1, text.Length - 1);
+        Assert.Equal(text[..inflated.Length], Encoding.ASCII.GetString(inflated));
     }
 
     private static IEnumerable<(string Type, byte[] Data)> Chunks(byte[] png)
