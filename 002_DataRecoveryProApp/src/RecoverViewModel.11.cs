@@ -279,7 +279,7 @@ public sealed partial class RecoverViewModel : ObservableObject
                 if (_lastReport != null
                     && !SafeLocations.Check(destination, CurrentSource, null).IsBlocked)
                     ReportPath = DataRecoveryPro.Core.Reporting.ReportWriter.Write(
-                        _lastReport, DataRecoveryPro.Core.Reporting.ReportFormat.PlainText, ReportFolder);
+                        _lastReport, DataRecoveryPro.Core.Reporting.ReportFormat.Html, ReportFolder);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
@@ -339,7 +339,7 @@ public sealed partial class RecoverViewModel : ObservableObject
                 string? folder = await ResolveReportFolderAsync();
                 if (folder == null) return;
                 ReportPath = DataRecoveryPro.Core.Reporting.ReportWriter.Write(
-                    _lastReport, DataRecoveryPro.Core.Reporting.ReportFormat.PlainText, folder);
+                    _lastReport, DataRecoveryPro.Core.Reporting.ReportFormat.Html, folder);
             }
             // UseShellExecute opens the file in whatever viewer is registered for its type.
             Process.Start(new ProcessStartInfo(ReportPath) { UseShellExecute = true });
@@ -525,7 +525,8 @@ public sealed partial class RecoverViewModel : ObservableObject
                     or RecoverySessionStatus.RecoveryFailed
                     || copy.FilesFound > 0)
                 {
-                    string verb = copy.RecordKind == RecoveryRecordKind.RecordedDrive ? Loc.T("recorded") :
+                    // A drive a CCTV recorder formatted (its own file system) holds recordings.
+                    string verb = copy.FileSystem is "DHFS" or "Hikvision" ? Loc.T("recorded") :
                         copy.FilesRecovered + copy.FilesPartial > 0 ? Loc.T("recovered") : Loc.T("found");
                     FriendlyLog.Log(copy.FilesFound > 0
                         ? Loc.F("The files {0} from {1}.{2}", verb, copy.DriveTitle, RemovedData.EndOfScanNote(copy))

@@ -449,7 +449,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     /// Archives show their listing as text, so they share this flag with plain text.
     /// </summary>
     public bool HasPreviewText =>
-        PreviewTextContent.Length > 0 && CurrentPreviewKind is PreviewKind.Text or PreviewKind.Archive;
+        PreviewTextContent.Length > 0 && CurrentPreviewKind is PreviewKind.Text or PreviewKind.Details;
 
     /// <summary>
     /// The reading of a document. A document that was read as a table is

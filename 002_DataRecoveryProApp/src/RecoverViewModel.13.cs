@@ -251,7 +251,7 @@ public sealed partial class RecoverViewModel
                 AuditLog.Debug("preview", $"Preview failed for '{file.Name}': {ex.Message}");
                 // If the header bytes were already dumped before the failure, the pane falls back
                 // to hex instead of showing nothing.
-                CurrentPreviewKind = HexText.Length > 0 ? PreviewKind.Hex : PreviewKind.None;
+                CurrentPreviewKind = HexText.Length > 0 ? PreviewKind.Hex : PreviewKind.Unavailable;
                 PreviewNote = Loc.T("Preview unavailable — the file may still be partially recoverable.");
             }
             finally
@@ -341,8 +341,8 @@ public sealed partial class RecoverViewModel
                     break;
                 }
 
-                case PreviewKind.Table:
-                    CurrentPreviewKind = PreviewKind.Table;
+                case PreviewKind.Document:
+                    CurrentPreviewKind = PreviewKind.Document;
                     PreviewTextContent = result.Text ?? "";
                     PreviewTable = result.Table is { Count: > 0 } rows ? ToDataView(rows) : null;
                     if (result.Thumbnail is { Length: > 0 } preview) PreviewImage = DecodeImage(preview);
@@ -358,7 +358,7 @@ public sealed partial class RecoverViewModel
                     break;
 
                 case PreviewKind.Text:
-                case PreviewKind.Report:
+                case PreviewKind.Details:
                     CurrentPreviewKind = result.Kind;
                     PreviewTextContent = result.Text ?? "";
                     PreviewNote = result.Note ?? "";
@@ -369,7 +369,7 @@ public sealed partial class RecoverViewModel
                     break;
 
                 default:
-                    CurrentPreviewKind = PreviewKind.None;
+                    CurrentPreviewKind = PreviewKind.Unavailable;
                     PreviewNote = result.Note ?? Loc.T("Preview unavailable — the file may still be recoverable.");
                     break;
             }
@@ -382,7 +382,7 @@ public sealed partial class RecoverViewModel
         {
             // Without header bytes there is nothing to show as hex, so the kind becomes None and
             // only the note remains.
-            CurrentPreviewKind = result.Head is { Length: > 0 } ? PreviewKind.Hex : PreviewKind.None;
+            CurrentPreviewKind = result.Head is { Length: > 0 } ? PreviewKind.Hex : PreviewKind.Unavailable;
             PreviewImage = null;
             PreviewNote = note;
         }
@@ -403,7 +403,7 @@ public sealed partial class RecoverViewModel
             if (reader is null)
             {
                 owned?.Dispose();
-                CurrentPreviewKind = HexText.Length > 0 ? PreviewKind.Hex : PreviewKind.None;
+                CurrentPreviewKind = HexText.Length > 0 ? PreviewKind.Hex : PreviewKind.Unavailable;
                 PreviewNote = Loc.T("The drive could not be opened to read this file.");
                 return;
             }

@@ -316,7 +316,7 @@ public sealed partial class RecoverViewModel : ObservableObject
             try
             {
                 var check = await Task.Run(() =>
-                    ScanReport.Write(file, rows, scan, title, "Recovery", mode, warnings, source), cancel.Token);
+                    ScanReport.Export(scan, mode, title, file, source, warnings, cancellation: cancel.Token), cancel.Token);
                 // The writer checks the target again itself; a blocked result means nothing was
                 // written.
                 if (check.IsBlocked)
@@ -620,7 +620,7 @@ public sealed partial class RecoverViewModel : ObservableObject
                     _ => category,
                 }))),
 
-        ResumeSetting.DestinationFolder =>
+        ResumeSetting.PathScope =>
             value == "Whole Source"
                 ? Loc.T("Whole Source") : value,
 

@@ -4,6 +4,7 @@ using System.Windows.Input;
 using DataRecoveryPro.App.Controls;
 using DataRecoveryPro.App.Localization;
 using DataRecoveryPro.App.Services;
+using DataRecoveryPro.Core.Devices;
 using DataRecoveryPro.Core.Diagnostics;
 using DataRecoveryPro.Core.Licensing;
 using DataRecoveryPro.Core.Recovery;
@@ -251,35 +252,21 @@ public sealed partial class RecoverViewModel : ObservableObject
         {
             // Recovery runs off the UI thread; only the progress callbacks
             // marshal back.
-            var writer = new FileRecoveryWriter();
+            var writer = new FileRecoveryWriter { Existing = existing };
             var results = await Task.Run(() =>
             {
-                // The writer calls this on its own thread and blocks there through GetResult until
-                // the operator answers. The dialog runs inside Task.Run with
-                // ConfigureAwait(false), so its continuation does not queue behind that blocked
-                // thread.
-                return writer.RecoverFiles(source, chosen, destination, progress, token, layout: folders, existing: existing, name: n => Task.Run(async () =>
+                // The source is opened read-only for the writer, and let go of once it is done.
+                var reader = ScanTargets.Open(volume.Target, out var owned, token)
+                    ?? throw new IOException(Loc.F("{0} could not be opened for reading.", volume.CardTitle));
+                try
                 {
-                    var reason = await DialogService.ChooseAsync(new ConfirmRequest
-                    {
-                        Title = "This Name Is Taken", Message = Loc.F("“{0}” is already in the destination with a different kind of content from the file being recovered.", n),
-                        Consequence = Loc.T("The new file cannot both be saved and be the resume marker for the old one, so the name has to change (.2, .3 — the existing file is never touched) or the new bytes go to a file of their own that carries the origin in its name."),
-                        PrimaryText = Loc.T("Save With A New Name"), SecondaryText = Loc.T("Save To A Neutral Folder (ToRecheck)"), CancelText = Loc.T("Cancel This File"), Glyph = PackIconMaterialKind.FileReplaceOutline,
-                    }).ConfigureAwait(false);
-                    return reason switch
-                    {
-                        DialogChoice.Primary => RecoveryNameClash.PickANewName,
-                        DialogChoice.Secondary => RecoveryNameClash.Quarantine,
-                        _ => RecoveryNameClash.Cancel,
-                    };
-                }).GetAwaiter().GetResult(), pauseGate: pause, whileWritePauses: () => Task.Run(async () =>
+                    return writer.Recover(reader, volume.CardTitle, source, chosen, destination, progress, token,
+                        f => folders.TryGetValue(f, out var where) ? where : null);
+                }
+                finally
                 {
-                    // The writer stays blocked on .Result until the operator answers. Continue and
-                    // Open The Remote both return true (keep waiting); Cancel returns false.
-                    var c = await DialogService.ChooseAsync(new ConfirmRequest { Title = Loc.T("The Drive Cannot Be Reached Right Now"), Message = Loc.F("The destination has not answered a write for at least {0}.", OperationalPatience.DebounceFor(true).Describe()), Consequence = Loc.T("Open the Remote to watch the fill and what each file is doing, or Cancel to stop after the files already copied. If the drive was badly damaged, its software can cease to refer to the drive — there is nothing DRE Pro can fake-around: be certain of the physical status of the Hard Drive Connection first."), PrimaryText = "Continue Waiting", SecondaryText = "Open The Remote", CancelText = "Cancel", Glyph = PackIconMaterialKind.HarddiskAlert }).ConfigureAwait(false);
-                    if (c == DialogChoice.Secondary) { RemoteControl.Open(); return true; }
-                    return c == DialogChoice.Primary;
-                }).Result);
+                    owned?.Dispose();
+                }
             });
             var succeeded = results.Count(r => r.Outcome == RecoveryOutcome.Success);
             var partial = results.Count(r => r.Outcome == RecoveryOutcome.Partial);

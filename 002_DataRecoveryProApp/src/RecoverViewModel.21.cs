@@ -67,7 +67,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 
         // A resumed scan shows the figures it had gathered up to its last checkpoint — the map, the list of
         // finds and the bad-sector count — rather than starting them again from zero.
-        if (resumeFrom is { Phase: ScanPhase.Carving } saved)
+        if (resumeFrom is { Phase: ScanPhase.Deep } saved)
         {
             _totalBytes = saved.DeviceLength;
             if (_totalBytes > 0)
@@ -147,11 +147,9 @@ public sealed partial class RecoverViewModel : ObservableObject
         var reportFrom = System.Diagnostics.Stopwatch.GetTimestamp();
         var progress = new Progress<ScanProgress>(report =>
         {
-            // A report that arrives after the scan was stopped, from an earlier session, or for a mode that is not
-            // the one being scanned, is dropped.
+            // A report that arrives after the scan was stopped, or from an earlier session, is dropped.
             if (!_acceptProgress
-                || session != _scanSession
-                || !ScanEpochIsCurrent(report.Epoch, report.Mode, _lastModeRequested))
+                || session != _scanSession)
             {
                 return;
             }
@@ -164,19 +162,9 @@ public sealed partial class RecoverViewModel : ObservableObject
                 ? System.Diagnostics.Stopwatch.GetElapsedTime(reportFrom, now)
                 : TimeSpan.Zero;
             reportFrom = now;
-            if (report.Checkpoint is { } checkpoint)
-            {
-                // The checkpoint's elapsed time is the time carried over from the resumed run plus
-                // this run's reported time. For example, 10 minutes resumed plus 3 minutes
-                // reported gives Elapsed 13 minutes, and Started is set 13 minutes before now.
-                var at = _elapsedAtReport + reportAccumulated;
-                RecordCheckpoint(checkpoint with
-                {
-                    Started = DateTimeOffset.Now - at,
-                    Elapsed = at,
-                    StatePath = statePath
-                });
-            }
+            // Checkpoints do not ride on the reports: the engine hands them to ScanOnce's
+            // OnCheckpoint, which records them here on the UI thread (RecordCheckpoint), with the
+            // elapsed time the engine counts across a resume.
             // The counts and the note are pulled together once every half second.
             if (_sinceReport.ElapsedMilliseconds >= 500)
             {
@@ -210,10 +198,8 @@ public sealed partial class RecoverViewModel : ObservableObject
         var inPlace = mode == ScanMode.Signatures && !browsing;
         var repairMedia = RepairMedia && inPlace;
 
-        // Browse mode is capped at 30 seconds and a Manifest scan at 60 seconds; every other scan
-        // runs with no limit.
-        TimeSpan? gradeFor = browsing ? TimeSpan.FromSeconds(30)
-            : mode == ScanMode.Manifest ? TimeSpan.FromSeconds(60) : null;
+        // Browse mode is capped at 30 seconds; every other scan runs with no limit.
+        TimeSpan? gradeFor = browsing ? TimeSpan.FromSeconds(30) : null;
         var signaturesOnly = IsCustomScan && mode == ScanMode.Signatures && !browsing && scope is null;
         ChooseTabForScan(signaturesOnly);
         BadSectorMap? badMap = null;

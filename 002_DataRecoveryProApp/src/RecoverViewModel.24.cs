@@ -238,30 +238,6 @@ public sealed partial class RecoverViewModel : ObservableObject
     // The scan itself
     // ------------------------------------------------------------------------
 
-    /// <summary>The run whose reports the epoch check last saw, and the newest epoch they carried.</summary>
-    private int _epochSession = -1;
-    private int _latestEpoch;
-
-    /// <summary>
-    /// Whether a progress report belongs to the pass being shown: it must be for the mode this run
-    /// asked for, and not from an earlier pass of the engine than one already reported (a sweep
-    /// started again after a reconnect reports a newer epoch; the old one's stragglers are
-    /// dropped).
-    /// </summary>
-    private bool ScanEpochIsCurrent(int epoch, ScanMode mode, ScanMode requested)
-    {
-        if (mode != requested) return false;
-        if (_epochSession != _scanSession)
-        {
-            _epochSession = _scanSession;
-            _latestEpoch = epoch;
-            return true;
-        }
-        if (epoch < _latestEpoch) return false;
-        _latestEpoch = epoch;
-        return true;
-    }
-
     /// <summary>Serialises the writes of saved progress, so a slow save is never overtaken by the next.</summary>
     private readonly SemaphoreSlim _checkpointWrite = new(1, 1);
 
@@ -535,5 +511,152 @@ public sealed partial class RecoverViewModel : ObservableObject
         return (true, reader.IsHidden
             ? $"The hidden {reader.Unlock.Scheme} volume is unlocked ({reader.Cipher}). DRE Pro reads it decrypted, read-only."
             : $"Unlocked ({reader.Unlock.Scheme}, {reader.Cipher}). DRE Pro reads it decrypted, read-only.");
+    }
+
+    // ------------------------------------------------------------------------
+    // Unlocking: eCryptfs
+    // ------------------------------------------------------------------------
+
+    /// <summary>The salt eCryptfs mounts with unless told otherwise.</summary>
+    private static readonly byte[] EcryptfsDefaultSalt = [0x00, 0x11, 0x22, 0x33, 0x44, 0x55, 0x66, 0x77];
+
+    /// <summary>
+    /// Puts the folder key (FEKEK) a mount passphrase stands for on the key ring, as eCryptfs
+    /// derives it: SHA-512 over the salt and the passphrase, hashed again to 65,536 rounds in all;
+    /// the key's signature is the first eight bytes of one more SHA-512 of it. Returns the signature.
+    /// </summary>
+    private static string PutEcryptfsPassphrase(ReadOnlySpan<byte> passphrase, UnlockedWith how)
+    {
+        var input = new byte[EcryptfsDefaultSalt.Length + passphrase.Length];
+        EcryptfsDefaultSalt.CopyTo(input, 0);
+        passphrase.CopyTo(input.AsSpan(EcryptfsDefaultSalt.Length));
+        var key = System.Security.Cryptography.SHA512.HashData(input);
+        try
+        {
+            for (var i = 1; i < 65536; i++) key = System.Security.Cryptography.SHA512.HashData(key);
+            var signature = Convert.ToHexString(System.Security.Cryptography.SHA512.HashData(key), 0, 8).ToLowerInvariant();
+            KeyRing.Put(Ecryptfs.KeyRingId(signature), 0, key, how, "eCryptfs");
+            return signature;
+        }
+        finally
+        {
+            System.Security.Cryptography.CryptographicOperations.ZeroMemory(input);
+            System.Security.Cryptography.CryptographicOperations.ZeroMemory(key);
+        }
+    }
+
+    /// <summary>
+    /// Opens every eCryptfs row the key ring can now decrypt, read-only, adding each with its
+    /// decrypted listing to <paramref name="opened"/>; how many opened.
+    /// </summary>
+    private int OpenEcryptfsRows(IReadOnlyList<FoundFileViewModel> rows, List<(FoundFileViewModel Row, RecoverableFile File)> opened)
+    {
+        if (SelectedVolume is not { } volume) return 0;
+        var reader = ScanTargets.Open(volume.Target, out var owned);
+        if (reader is null) return 0;
+        try
+        {
+            var count = 0;
+            foreach (var row in rows)
+            {
+                if (opened.Any(o => ReferenceEquals(o.Row, row))) continue;
+                try
+                {
+                    if (Ecryptfs.Open(reader, row.Model) is { } file)
+                    {
+                        opened.Add((row, file));
+                        count++;
+                    }
+                }
+                catch (Exception ex) when (ex is IOException or InvalidDataException)
+                {
+                    AuditLog.Debug("ecryptfs", $"{row.Name} could not be read: {ex.Message}");
+                }
+            }
+            return count;
+        }
+        finally
+        {
+            owned?.Dispose();
+        }
+    }
+
+    /// <summary>Unlocks the eCryptfs files with the folder's mount passphrase.</summary>
+    private (bool Ok, string Result) UnlockEcryptfsWithPassphrase(IReadOnlyList<FoundFileViewModel> rows,
+        List<(FoundFileViewModel Row, RecoverableFile File)> opened, string passphrase)
+    {
+        var bytes = System.Text.Encoding.UTF8.GetBytes(passphrase);
+        try
+        {
+            var signature = PutEcryptfsPassphrase(bytes, UnlockedWith.Password);
+            var count = OpenEcryptfsRows(rows, opened);
+            if (count > 0)
+                return (true, Loc.F("{0:N0} eCryptfs files unlocked: they are listed with their real names and recovered decrypted.", opened.Count));
+            KeyRing.Forget(Ecryptfs.KeyRingId(signature));
+            return (false, "That passphrase does not open these files. For an Ubuntu encrypted home, use the mount passphrase, not the login password.");
+        }
+        finally
+        {
+            System.Security.Cryptography.CryptographicOperations.ZeroMemory(bytes);
+        }
+    }
+
+    /// <summary>
+    /// Unlocks the eCryptfs files with a key file holding the folder's passphrase (its text, or
+    /// its bytes as they stand), with the typed passphrase tried as well where one was given.
+    /// </summary>
+    private (bool Ok, string Result) UnlockEcryptfsWithKeyFile(IReadOnlyList<FoundFileViewModel> rows,
+        List<(FoundFileViewModel Row, RecoverableFile File)> opened, byte[] keyFile, string passphrase)
+    {
+        foreach (var candidate in PassphrasesIn(keyFile))
+        {
+            var signature = PutEcryptfsPassphrase(candidate, UnlockedWith.KeyFile);
+            if (OpenEcryptfsRows(rows, opened) > 0)
+                return (true, Loc.F("{0:N0} eCryptfs files unlocked with the key file: they are listed with their real names and recovered decrypted.", opened.Count));
+            KeyRing.Forget(Ecryptfs.KeyRingId(signature));
+        }
+        return passphrase.Length > 0
+            ? UnlockEcryptfsWithPassphrase(rows, opened, passphrase)
+            : (false, "That key file does not open these files.");
+    }
+
+    /// <summary>
+    /// Tries each small .key file found on the drive as the folder's key file, without asking;
+    /// the name of the one that opened the files, or null.
+    /// </summary>
+    private string? UnlockEcryptfsWithKeyFilesOnDrive(VolumeChoice volume, IReadOnlyList<FoundFileViewModel> rows,
+        IReadOnlyList<RecoverableFile> keyFiles, List<(FoundFileViewModel Row, RecoverableFile File)> opened)
+    {
+        var reader = ScanTargets.Open(volume.Target, out var owned);
+        if (reader is null) return null;
+        try
+        {
+            foreach (var keyFile in keyFiles)
+            {
+                byte[] content;
+                try { content = FileContent.ReadHead(reader, keyFile, (int)Math.Min(keyFile.SizeInBytes, KeyFileLimit)); }
+                catch (Exception ex) when (ex is IOException or InvalidDataException) { continue; }
+                foreach (var candidate in PassphrasesIn(content))
+                {
+                    var signature = PutEcryptfsPassphrase(candidate, UnlockedWith.KeyFileOnDrive);
+                    if (OpenEcryptfsRows(rows, opened) > 0) return keyFile.Name;
+                    KeyRing.Forget(Ecryptfs.KeyRingId(signature));
+                }
+            }
+            return null;
+        }
+        finally
+        {
+            owned?.Dispose();
+        }
+    }
+
+    /// <summary>The passphrases a key file may hold: its text without the line break, and its bytes as they stand.</summary>
+    private static IEnumerable<byte[]> PassphrasesIn(byte[] keyFile)
+    {
+        var text = System.Text.Encoding.UTF8.GetString(keyFile).TrimEnd('\r', '\n', '\0');
+        if (text.Length > 0 && text.All(c => !char.IsControl(c)))
+            yield return System.Text.Encoding.UTF8.GetBytes(text);
+        yield return keyFile;
     }
 }

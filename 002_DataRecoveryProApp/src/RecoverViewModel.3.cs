@@ -271,8 +271,8 @@ public sealed partial class RecoverViewModel : ObservableObject
         };
         var from = camera.ChannelFrom switch
         {
-            DataRecoveryPro.Core.Organizing.Cctv.CctvEvidence.Atom => Loc.T("Channel from the recording"),
-            DataRecoveryPro.Core.Organizing.Cctv.CctvEvidence.Index => Loc.T("Channel from the recorder's index"),
+            DataRecoveryPro.Core.Organizing.Cctv.CctvEvidence.RecorderStream => Loc.T("Channel from the recording"),
+            DataRecoveryPro.Core.Organizing.Cctv.CctvEvidence.RecorderIndex => Loc.T("Channel from the recorder's index"),
             DataRecoveryPro.Core.Organizing.Cctv.CctvEvidence.FileName => Loc.T("Channel from file names"),
             _ => Loc.T("No camera number in the recordings"),
         };

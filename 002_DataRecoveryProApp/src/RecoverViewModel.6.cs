@@ -146,10 +146,10 @@ public sealed partial class RecoverViewModel : ObservableObject
     {
         // The change from listing to the sector sweep wipes the map, so the second pass paints the
         // drive from the start instead of over the listing's marks.
-        if (_phase == ScanPhase.Blocking && progress.Phase == ScanPhase.Categorizing)
+        if (_phase == ScanPhase.FileSystem && progress.Phase == ScanPhase.Deep)
             RestartMapForSweep();
         _phase = progress.Phase;
-        _listingFraction = progress.Phase == ScanPhase.Blocking ? progress.Fraction : null;
+        _listingFraction = progress.Phase == ScanPhase.FileSystem ? progress.Fraction : null;
         // Both flags must agree before the page shows paused; when only one side says paused, the
         // stage text is left alone until they catch up.
         if (progress.IsPaused && IsPaused)
@@ -167,17 +167,17 @@ public sealed partial class RecoverViewModel : ObservableObject
 
         PhaseText = progress.Phase switch
         {
-            ScanPhase.Blocking =>
+            ScanPhase.FileSystem =>
                 _lastModeRequested == ScanMode.Full ? "Step 1 of 2 · Reading the drive's files: each one is checked, and repaired in place if damaged" :
                 _browseMode ? "Explore · Reading the file tables" :
                 "Quick Scan · Reading the file tables and partitions",
-            ScanPhase.Categorizing =>
+            ScanPhase.Deep =>
                 "Step 2 of 2 · Searching every sector, first to last, for lost files — each is repaired as it is found",
             _ => "Finishing"
         };
         GaugeCaption = _lastModeRequested == ScanMode.Full && !_browseMode &&
-                       progress.Phase is ScanPhase.Blocking or ScanPhase.Categorizing
-            ? Loc.F("Step {0} Of {1}", progress.Phase == ScanPhase.Blocking ? 1 : 2, 2)
+                       progress.Phase is ScanPhase.FileSystem or ScanPhase.Deep
+            ? Loc.F("Step {0} Of {1}", progress.Phase == ScanPhase.FileSystem ? 1 : 2, 2)
             : "";
         CurrentOffsetText = $"0x{progress.CurrentOffset:X10}";
         CurrentSectorText = $"{progress.CurrentOffset / _sectorSize:N0}";
@@ -186,13 +186,13 @@ public sealed partial class RecoverViewModel : ObservableObject
             IsProgressIndeterminate = false;
             ProgressFraction = Math.Clamp(fraction, 0, 1);
         }
-        else if (progress.Phase == ScanPhase.Blocking)
+        else if (progress.Phase == ScanPhase.FileSystem)
             IsProgressIndeterminate = true;
         // Cell ranges are recomputed only when the drive size becomes known or changes, not on
         // every report.
         if (progress.TotalBytes > 0 && progress.TotalBytes != _mapTotal) SetMapRanges(progress.TotalBytes);
         _totalBytes = progress.TotalBytes;
-        if (progress.Phase == ScanPhase.Categorizing)
+        if (progress.Phase == ScanPhase.Deep)
             UpdateSpeed(progress.BytesRead);
         _elapsedAtReport = progress.Elapsed;
         _sinceReport.Restart();
@@ -233,9 +233,9 @@ public sealed partial class RecoverViewModel : ObservableObject
             while (RecentFiles.Count > 4) RecentFiles.RemoveAt(RecentFiles.Count - 1);
         }
         if (progress.BadRegionOffset is { } bad) MarkCell(bad, progress.TotalBytes, "DangerBrush");
-        if (progress.Phase == ScanPhase.Categorizing && progress.TotalBytes > 0)
+        if (progress.Phase == ScanPhase.Deep && progress.TotalBytes > 0)
             AdvanceMap(progress.BytesRead, progress.TotalBytes);
-        else if (progress.Phase == ScanPhase.Blocking && progress.TotalBytes > 0 && progress.CurrentOffset > 0)
+        else if (progress.Phase == ScanPhase.FileSystem && progress.TotalBytes > 0 && progress.CurrentOffset > 0)
             MarkReading(progress.CurrentOffset, progress.TotalBytes);
     }
 
@@ -303,7 +303,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 
         // Directory listing gives no byte rate. Count down only from a known listing fraction;
         // otherwise say so.
-        if (_phase != ScanPhase.Categorizing || _totalBytes <= 0)
+        if (_phase != ScanPhase.Deep || _totalBytes <= 0)
         {
             ScannedText = _totalBytes > 0
                 ? Loc.F("Reading The File System · {0} Drive", DestinationGuard.FormatBytes(_totalBytes))
@@ -313,7 +313,7 @@ public sealed partial class RecoverViewModel : ObservableObject
                 // The time left is extrapolated from elapsed time and listing fraction: 20 seconds
                 // at 25% gives 20 × 0.75 / 0.25 = 60 seconds. Fractions of 1% or less, or under
                 // five seconds of elapsed time, are too noisy and show "Calculating…" instead.
-                RemainingText = _phase != ScanPhase.Blocking
+                RemainingText = _phase != ScanPhase.FileSystem
                     ? "—"
                     : _listingFraction is { } fraction
                         && fraction > 0.01 && fraction < 1 && total.TotalSeconds >= 5
@@ -324,7 +324,7 @@ public sealed partial class RecoverViewModel : ObservableObject
             var listed = AllTile.Count;
             // Listing speed is files per second averaged over the whole elapsed time, shown only
             // after two seconds so the first few files do not give a huge figure.
-            SpeedText = _phase == ScanPhase.Blocking && listed > 0 && total.TotalSeconds >= 2
+            SpeedText = _phase == ScanPhase.FileSystem && listed > 0 && total.TotalSeconds >= 2
                 ? Loc.F("{0:N0} Files/s", listed / total.TotalSeconds)
                 : "—";
             return;
@@ -366,7 +366,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         ScannedText = "—"; PhaseText = "";
         BadSectorCount = 0; _bytesPerSecond = 0; _bytesRead = 0; _totalBytes = 0;
         _speedClock.Reset();
-        _mapScannedTo = 0; _mapCurrent = -1; _phase = ScanPhase.Blocking;
+        _mapScannedTo = 0; _mapCurrent = -1; _phase = ScanPhase.FileSystem;
         GaugeCaption = "";
         foreach (var c in SectorCells) c.Reset();
         _mapTotal = 0; SelectedSectorCell = null;

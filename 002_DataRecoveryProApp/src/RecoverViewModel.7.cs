@@ -153,13 +153,15 @@ public sealed partial class RecoverViewModel : ObservableObject
 		switch (ConfidenceFilterIndex)
 		{
 		case 1:
-			if (f.Model.Confidence == RecoveryConfidence.Low || f.Model.Confidence == RecoveryConfidence.Uncertain)
+			// "Excellent Or Good".
+			if (f.Model.Confidence == RecoveryConfidence.Excellent || f.Model.Confidence == RecoveryConfidence.Good)
 			{
 				break;
 			}
 			return false;
 		case 2:
-			if (f.Model.Confidence == RecoveryConfidence.HighThroughput)
+			// "Partial Only".
+			if (f.Model.Confidence == RecoveryConfidence.Partial)
 			{
 				break;
 			}

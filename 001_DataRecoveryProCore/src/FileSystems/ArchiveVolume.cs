@@ -169,7 +169,7 @@ public sealed class ArchiveVolume
             {
                 Id = nextId(),
                 Name = slash >= 0 ? entry.Path[(slash + 1)..] : entry.Path,
-                OriginalPath = @"\" + entry.Path,
+                OriginalPath = @"\" + (slash >= 0 ? entry.Path[..slash] : ""),
                 SizeInBytes = entry.Size,
                 DataOffset = entry.Offset,
                 Extents = entry.StoredSize > 0 ? [new DataExtent(entry.Offset, entry.StoredSize)] : [],

@@ -438,7 +438,7 @@ public sealed class EroFsVolume
 
                 // Reports the inode's byte position as progress through the volume.
                 onProgress(_metaStart + (long)nid * 32, Array.Empty<byte>());
-                RecoverableFile? file = Build(segment, childPath, inode, nextId);
+                RecoverableFile? file = Build(segment, path, inode, nextId);
                 if (file is null)
                 {
                     unreadable++;

@@ -163,7 +163,7 @@ public sealed class ExtVolume
                 }
                 if ((mode & 0xF000) != 0x8000 && !(deleted && type == 1)) continue;
                 if (!deleted && !includeExisting) continue;
-                var file = FileOf(child, number, name, childPath, deleted, nextId);
+                var file = FileOf(child, number, name, path, deleted, nextId);
                 if (file is not null) yield return file;
             }
         }

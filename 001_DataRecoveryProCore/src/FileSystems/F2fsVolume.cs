@@ -125,7 +125,7 @@ public sealed class F2fsVolume
                     continue;
                 }
                 if (type != 1) continue;
-                var file = FileOf(child, name, childPath, nextId);
+                var file = FileOf(child, name, path, nextId);
                 if (file is not null) yield return file;
             }
         }

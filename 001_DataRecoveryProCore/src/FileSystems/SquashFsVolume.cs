@@ -431,7 +431,7 @@ public sealed class SquashFsVolume
 
                 // Reports the file's start block with an empty buffer, as progress only.
                 onProgress(inode.StartBlock, []);
-                RecoverableFile? file = Build(safe, entryPath, inode, nextId);
+                RecoverableFile? file = Build(safe, path, inode, nextId);
                 if (file != null) { files++; yield return file; }
                 else unreadable++;
             }

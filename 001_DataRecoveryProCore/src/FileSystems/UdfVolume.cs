@@ -126,7 +126,7 @@ public sealed class UdfVolume
                     continue;
                 }
                 if (!deleted && !includeExisting) continue;
-                var file = FileOf(childIcb, name, childPath, deleted, nextId);
+                var file = FileOf(childIcb, name, path, deleted, nextId);
                 if (file is not null) yield return file;
             }
         }

@@ -135,7 +135,7 @@ public static class ReportWriter
                 sizeBytes     = x.Source.SizeInBytes,
                 modified      = x.Source.Modified,
                 foundBy       = x.Source.Method.ToString(),
-                confidence    = x.Source.Confidence.ToString(),
+                confidence    = ConfidenceText(x.Source.Confidence),
                 condition     = x.Source.Condition.ToString(),
                 systemFile    = x.Source.IsSystemFile,
                 outcome       = x.Outcome.ToString(),
@@ -169,7 +169,7 @@ public static class ReportWriter
                 row.Source.SizeInBytes.ToString(CultureInfo.InvariantCulture),
                 Csv(row.Source.Modified?.ToString("yyyy-MM-dd HH:mm:ss") ?? ""),
                 Csv(row.Source.Method.ToString()),
-                Csv(row.Source.Confidence.ToString()),
+                Csv(ConfidenceText(row.Source.Confidence)),
                 Csv(row.Outcome.ToString()),
                 row.BytesWritten.ToString(CultureInfo.InvariantCulture),
                 Csv(row.Sha256 ?? ""),
@@ -183,6 +183,19 @@ public static class ReportWriter
         // writes the file.
         return csv.ToString();
     }
+
+    /// <summary>
+    /// The confidence by its own name: the grade has other names too, and the name an enum value
+    /// prints as is not fixed among them.
+    /// </summary>
+    internal static string ConfidenceText(RecoveryConfidence confidence) => confidence switch
+    {
+        RecoveryConfidence.Excellent => "Excellent",
+        RecoveryConfidence.Good      => "Good",
+        RecoveryConfidence.Partial   => "Partial",
+        RecoveryConfidence.None      => "None",
+        _                            => "Unknown",
+    };
 
     /// <summary>
     /// What the drive actually gave up, in its own word.
@@ -390,8 +403,8 @@ public static class ReportWriter
                 $"<td class=\"muted\">{H(row.Source.Modified?.ToString("dd MMM yyyy HH:mm") ?? "—")}</td>" +
                 $"<td class=\"muted\">{(row.Source.Method == DiscoveryMethod.FileSystemRecord ? "File System" : "Signature")}</td>" +
                 $"<td>{H(row.Source.Condition != FileCondition.Recoverable || row.Source.IsSystemFile
-                    ? row.Source.Confidence + " · " + ConditionText(row.Source)
-                    : row.Source.Confidence.ToString())}</td>" +
+                    ? ConfidenceText(row.Source.Confidence) + " · " + ConditionText(row.Source)
+                    : ConfidenceText(row.Source.Confidence))}</td>" +
                 $"<td class=\"{outcomeClass}\">{H(row.Outcome.ToString())}</td>" +
                 // What the file contains once it is written out — the per-file
                 // column, not just the destination check, because one of forty

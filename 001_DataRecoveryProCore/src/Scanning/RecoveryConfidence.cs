@@ -13,7 +13,6 @@ public enum RecoveryConfidence
 
     // The same grades under the names the repairers, readers and carvers give them.
     High = Excellent,
-    Strong = Excellent,
     Verified = Excellent,
     Exact = Excellent,
     Complete = Excellent,

@@ -73,15 +73,14 @@ public static class VideoReassembler
             mdatHeader = 16;
         }
         var mediaEnd = ftyp + mdatSize;
-        var firstPiece = video.SizeInBytes - video.SizeInBytes % Sector;
-        if (mdatSize < 16 || firstPiece <= ftyp || firstPiece >= mediaEnd)
+        if (mdatSize < 16 || video.DataOffset % Sector != 0)
             return null;
 
-        var missing = mediaEnd - firstPiece;
-        var from = video.DataOffset + firstPiece + missing;
+        // The movie box that closes the second piece stands where the media data, counted back
+        // from it, reaches a sector boundary: the second piece begins on one.
         var to = reader.Length > 0 ? Math.Min(reader.Length, searchEnd) : searchEnd;
         const int Window = 4 << 20;
-        for (var at = from - from % Sector; at < to; at += Window - Sector)
+        for (var at = video.DataOffset + Sector; at < to; at += Window - Sector)
         {
             cancellation.ThrowIfCancellationRequested();
             var data = reader.Read(at, (int)Math.Min(Window, to - at));
@@ -92,28 +91,31 @@ public static class VideoReassembler
                 if (data[i + 4] != 'm' || !data.AsSpan(i + 4, 4).SequenceEqual("moov"u8) || !data.AsSpan(i + 12, 4).SequenceEqual("mvhd"u8))
                     continue;
                 var moovAt = at + i;
-                var secondStart = moovAt - missing;
-                // The second piece begins on a sector boundary past the first.
-                if (secondStart % Sector != 0 || secondStart < video.DataOffset + firstPiece)
+                var shift = moovAt - mediaEnd;
+                if (shift % Sector != 0 || shift <= video.DataOffset)
                     continue;
                 var moovSize = BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(i));
                 if (moovSize is < 16 or > MaxMovieBox)
                     continue;
                 var moov = reader.Read(moovAt, (int)moovSize);
-                if (moov.Length < moovSize || !SamplesFit(moov, ftyp + mdatHeader, mediaEnd))
+                if (moov.Length < moovSize || VideoSamples(moov) is not { Count: >= 2 } samples
+                    || samples.Any(x => x.Offset < ftyp + mdatHeader || x.Offset + x.Size > mediaEnd))
                     continue;
+                if (Split(reader, video.DataOffset, shift, samples) is not { } firstPiece)
+                    continue;
+                var secondStart = shift + firstPiece;
                 return video with
                 {
                     Id = nextId(),
                     SizeInBytes = mediaEnd + moovSize,
-                    Extents = [new DataExtent(video.DataOffset, firstPiece), new DataExtent(secondStart, missing + moovSize)],
+                    Extents = [new DataExtent(video.DataOffset, firstPiece), new DataExtent(secondStart, mediaEnd - firstPiece + moovSize)],
                     Confidence = RecoveryConfidence.Good,
                     IsDamaged = false,
                     RepairNote = "Reassembled From Two Pieces",
                     ConfidenceReasons =
                     [
-                        "This video was stored in two pieces; its start and the movie box that indexes it were found apart and joined.",
-                        "Every sample its movie box lists lies inside its media data, so the pieces fit.",
+                        "This video was stored in two pieces; its start and the rest of its pictures, with the movie box that indexes them, were found apart and joined.",
+                        "Every picture its movie box lists was found where the joined pieces put it.",
                     ],
                 };
             }
@@ -121,28 +123,121 @@ public static class VideoReassembler
         return null;
     }
 
-    /// <summary>Whether every chunk offset of every track (stco or co64) lies inside the media data.</summary>
-    private static bool SamplesFit(byte[] moov, long dataStart, long dataEnd)
+    /// <summary>
+    /// How long the first piece is: the sector boundary between the last picture found in place
+    /// after the start and the first found in place before the movie box. Null when the pictures
+    /// do not divide so, or all of them are in the first piece already.
+    /// </summary>
+    private static long? Split(ISectorReader reader, long start, long shift, List<(long Offset, long Size)> samples)
     {
-        var tables = 0;
-        for (var i = 8; i + 16 <= moov.Length; i++)
+        var first = samples.Select(x => Fits(reader, start + x.Offset, x.Size)).ToArray();
+        var second = samples.Select(x => Fits(reader, shift + x.Offset, x.Size)).ToArray();
+        // The division that agrees with the most pictures: those before it in the first piece, the rest in the second.
+        int best = -1, bestScore = -1;
+        var before = 0;
+        var after = second.Count(f => f);
+        for (var k = 0; k <= samples.Count; k++)
         {
-            var wide = moov[i] == 'c' && moov.AsSpan(i, 4).SequenceEqual("co64"u8);
-            if (!wide && !(moov[i] == 's' && moov.AsSpan(i, 4).SequenceEqual("stco"u8)))
-                continue;
-            var count = BinaryPrimitives.ReadUInt32BigEndian(moov.AsSpan(i + 8));
-            var unit = wide ? 8 : 4;
-            if (count == 0 || i + 12 + (long)count * unit > moov.Length)
-                continue;
-            for (var k = 0; k < count; k++)
+            if (before + after > bestScore)
             {
-                var at = i + 12 + k * unit;
-                var offset = wide ? (long)BinaryPrimitives.ReadUInt64BigEndian(moov.AsSpan(at)) : BinaryPrimitives.ReadUInt32BigEndian(moov.AsSpan(at));
-                if (offset < dataStart || offset >= dataEnd)
-                    return false;
+                bestScore = before + after;
+                best = k;
             }
-            tables++;
+            if (k < samples.Count)
+            {
+                before += first[k] ? 1 : 0;
+                after -= second[k] ? 1 : 0;
+            }
         }
-        return tables > 0;
+        if (best <= 0 || best >= samples.Count || bestScore < samples.Count)
+            return null;
+        var lastEnd = samples[best - 1].Offset + samples[best - 1].Size;
+        var boundary = (lastEnd + Sector - 1) / Sector * Sector;
+        return boundary <= samples[best].Offset ? boundary : null;
+    }
+
+    /// <summary>Whether a length-prefixed picture (H.264 or H.265) begins at the offset: a first unit that fits the sample, with its forbidden bit clear.</summary>
+    private static bool Fits(ISectorReader reader, long at, long size)
+    {
+        var prefix = reader.Read(at, 5);
+        if (prefix.Length < 5 || size < 5)
+            return false;
+        var length = BinaryPrimitives.ReadUInt32BigEndian(prefix);
+        return length > 0 && length <= size - 4 && (prefix[4] & 0x80) == 0;
+    }
+
+    /// <summary>
+    /// Where each sample of the movie's video track lies in the file and how long it is, from its
+    /// chunk offsets (stco or co64), samples per chunk (stsc) and sample sizes (stsz); sorted by
+    /// offset. Null when the movie has no video track that says so.
+    /// </summary>
+    private static List<(long Offset, long Size)>? VideoSamples(byte[] moov)
+    {
+        foreach (var trak in Children(moov, 8, moov.Length, "trak"u8))
+        {
+            var mdia = Children(moov, trak.Start, trak.End, "mdia"u8).FirstOrDefault();
+            if (mdia.End == 0)
+                continue;
+            var hdlr = Children(moov, mdia.Start, mdia.End, "hdlr"u8).FirstOrDefault();
+            if (hdlr.End == 0 || hdlr.Start + 12 > hdlr.End || !moov.AsSpan(hdlr.Start + 8, 4).SequenceEqual("vide"u8))
+                continue;
+            var minf = Children(moov, mdia.Start, mdia.End, "minf"u8).FirstOrDefault();
+            var stbl = minf.End == 0 ? default : Children(moov, minf.Start, minf.End, "stbl"u8).FirstOrDefault();
+            if (stbl.End == 0)
+                continue;
+            var stsz = Children(moov, stbl.Start, stbl.End, "stsz"u8).FirstOrDefault();
+            var stsc = Children(moov, stbl.Start, stbl.End, "stsc"u8).FirstOrDefault();
+            var stco = Children(moov, stbl.Start, stbl.End, "stco"u8).FirstOrDefault();
+            var co64 = Children(moov, stbl.Start, stbl.End, "co64"u8).FirstOrDefault();
+            if (stsz.End == 0 || stsc.End == 0 || stco.End == 0 && co64.End == 0)
+                continue;
+
+            uint U32(int at) => BinaryPrimitives.ReadUInt32BigEndian(moov.AsSpan(at));
+            var fixedSize = U32(stsz.Start + 4);
+            var sampleCount = (int)U32(stsz.Start + 8);
+            var wide = co64.End != 0;
+            var table = wide ? co64 : stco;
+            var chunkCount = (int)U32(table.Start + 4);
+            var entries = (int)U32(stsc.Start + 4);
+            if (sampleCount <= 0 || chunkCount <= 0 || entries <= 0 || stsc.Start + 8 + 12L * entries > stsc.End
+                || table.Start + 8 + (long)chunkCount * (wide ? 8 : 4) > table.End || fixedSize == 0 && stsz.Start + 12 + 4L * sampleCount > stsz.End)
+                return null;
+            var samples = new List<(long, long)>(sampleCount);
+            var sample = 0;
+            for (var chunk = 0; chunk < chunkCount && sample < sampleCount; chunk++)
+            {
+                // The samples in this chunk: the last stsc entry whose first chunk (counted from 1) is at or before it.
+                var perChunk = 0u;
+                for (var e = 0; e < entries; e++)
+                {
+                    if (U32(stsc.Start + 8 + 12 * e) <= chunk + 1)
+                        perChunk = U32(stsc.Start + 8 + 12 * e + 4);
+                }
+                long offset = wide ? (long)BinaryPrimitives.ReadUInt64BigEndian(moov.AsSpan(table.Start + 8 + 8 * chunk)) : U32(table.Start + 8 + 4 * chunk);
+                for (var k = 0; k < perChunk && sample < sampleCount; k++, sample++)
+                {
+                    long size = fixedSize != 0 ? fixedSize : U32(stsz.Start + 12 + 4 * sample);
+                    samples.Add((offset, size));
+                    offset += size;
+                }
+            }
+            samples.Sort();
+            return samples;
+        }
+        return null;
+    }
+
+    /// <summary>The boxes of the given type directly inside the range, as the ranges of their contents.</summary>
+    private static IEnumerable<(int Start, int End)> Children(byte[] data, int from, int to, byte[] type)
+    {
+        for (var at = from; at + 8 <= to;)
+        {
+            var size = BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(at));
+            if (size < 8 || at + size > to)
+                yield break;
+            if (data.AsSpan(at + 4, 4).SequenceEqual(type))
+                yield return (at + 8, at + (int)size);
+            at += (int)size;
+        }
     }
 }

@@ -24,12 +24,18 @@ public static class ThemeManager
     private static void Apply(AppTheme theme, bool raiseEvent)
     {
         var uri = new Uri(theme == AppTheme.Dark ? DarkUri : LightUri, UriKind.Relative);
-        var dictionary = new ResourceDictionary { Source = uri };
 
         var merged = Application.Current.Resources.MergedDictionaries;
         var existing = merged.FirstOrDefault(d =>
             d.Source is not null &&
             (d.Source.OriginalString.Contains("Colors.Dark") || d.Source.OriginalString.Contains("Colors.Light")));
+
+        // The relative path is resolved where App.xaml's own dictionaries are, so it finds the
+        // colour dictionaries wherever the build puts the markup.
+        var dictionary = new ResourceDictionary();
+        if (Application.Current.Resources is System.Windows.Markup.IUriContext { BaseUri: { } baseUri })
+            ((System.Windows.Markup.IUriContext)dictionary).BaseUri = baseUri;
+        dictionary.Source = uri;
 
         if (existing is not null)
         {

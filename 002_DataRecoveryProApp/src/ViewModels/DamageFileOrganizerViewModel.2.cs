@@ -16,9 +16,9 @@ public sealed class OrganizerRow : ObservableObject
     public OrganizerRow(FileInspection file)
     {
         File = file;
-        // Files whose status is anything but OK start ticked, so a fresh scan selects every
+        // Files whose condition is anything but healthy start ticked, so a fresh scan selects every
         // damaged file and leaves sound ones out.
-        _isTicked = file.Status != DamageKind.OK;
+        _isTicked = file.Damage != DamageKind.Healthy;
     }
 
     public FileInspection File { get; }
@@ -43,10 +43,10 @@ public sealed class OrganizerRow : ObservableObject
 
     public Tone StatusTone => File.Damage switch
     {
-        DamageKind.OK => Tone.Success,
-        DamageKind.CorruptHeader or DamageKind.Fragmented or DamageKind.Malformed => Tone.Danger,
-        DamageKind.Truncated => Tone.Warning,
-        DamageKind.WrongName => Tone.Caution,
+        DamageKind.Healthy => Tone.Success,
+        DamageKind.StartDamaged or DamageKind.PartlyDamaged => Tone.Danger,
+        DamageKind.EndMissing => Tone.Warning,
+        DamageKind.WrongExtension => Tone.Caution,
         DamageKind.Unreadable => Tone.Info,
         _ => Tone.Neutral,
     };

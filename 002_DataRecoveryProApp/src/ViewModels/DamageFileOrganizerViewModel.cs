@@ -103,7 +103,7 @@ public sealed class DamageFileOrganizerViewModel : ObservableObject
         filters.Add(new OrganizerFilter("All Files", kind => true));
 // This assumes Filters[0] is "Files Looked For" and Filters[1] is "All Files". ShowAll and
 // ShowAllCommand rely on that order by index.
-filters.AddRange(Enum.GetValues<DamageKind>().Select(k => new OrganizerFilter(ConditionName(k), x => x == k)));
+filters.AddRange(Enum.GetValues<DamageKind>().Distinct().Select(k => new OrganizerFilter(ConditionName(k), x => x == k)));
 
         Filters = filters;
         _filter = Filters[0];
@@ -198,6 +198,13 @@ filters.AddRange(Enum.GetValues<DamageKind>().Select(k => new OrganizerFilter(Co
             AddFolder(folder);
         }
     }
+
+    /// <summary>The drives that are ready to be read, offered to <see cref="AddDriveCommand"/> to add whole.</summary>
+    public IReadOnlyList<OrganizerDrive> Drives => DriveInfo.GetDrives()
+        .Where(d => d.IsReady && d.DriveType is DriveType.Fixed or DriveType.Removable or DriveType.Network)
+        .Select(d => new OrganizerDrive(d.RootDirectory.FullName,
+            d.VolumeLabel.Length > 0 ? $"{d.VolumeLabel} ({d.Name.TrimEnd('\\')})" : d.Name.TrimEnd('\\')))
+        .ToList();
 
     /// <summary>
     /// Adds a folder, unless it is inside one already listed, and drops the listed
@@ -575,7 +582,7 @@ filters.AddRange(Enum.GetValues<DamageKind>().Select(k => new OrganizerFilter(Co
     public string EmptyText => Count(kind => kind == DamageKind.Empty).ToString("N0");
     public string UnreadableText => Count(kind => kind == DamageKind.Unreadable).ToString("N0");
     public string WrongExtensionText => Count(kind => kind == DamageKind.WrongExtension).ToString("N0");
-    public string UnknownText => Count(kind => kind == DamageKind.Unknown).ToString("N0");
+    public string UnknownText => Count(kind => kind == DamageKind.NotJudged).ToString("N0");
     /// <summary>
     /// The ticked count walks every row. It is raised once per batch or bulk tick, never per row
     /// while _bulkTick is set.

@@ -303,6 +303,7 @@ public sealed class DeviceFeedbackViewModel : ObservableObject
             // The collector reports 0–100, and the progress bar takes 0–1. For example, 40 percent
             // becomes 0.4.
             Progress = p.Percent / 100.0;
+            ProgressText = Loc.S(p.Step);
             // StatusText is computed from ProgressText, so it needs its own change notification.
             Raise(nameof(StatusText));
         });
@@ -445,6 +446,7 @@ public sealed class DeviceFeedbackViewModel : ObservableObject
         var progress = new Progress<UploadProgress>(u =>
         {
             Progress = u.Percent / 100.0;
+            ProgressText = Loc.S(u.Step);
             Raise(nameof(StatusText));
         });
         try

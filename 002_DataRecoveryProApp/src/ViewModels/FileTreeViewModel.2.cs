@@ -75,7 +75,7 @@ public sealed class FileTreeRow : ObservableObject
     /// Drives, volumes, partitions and folders go through DriveDescription.PartitionName, while
     /// file names are shown unchanged.
     /// </summary>
-    public string Name => Node.Kind != FileTreeNodeKind.File
+    public string Name => Node.IsDirectory
         ? DriveDescription.PartitionName(Node.Name)
         : Node.Name;
 
@@ -87,7 +87,7 @@ public sealed class FileTreeRow : ObservableObject
     {
         FileTreeNodeKind.Device => "Harddisk",
         FileTreeNodeKind.Volume => "Harddisk",
-        FileTreeNodeKind.MalwareFolder => "FolderAlertOutline",
+        FileTreeNodeKind.LostAndFound => "FolderAlertOutline",
         FileTreeNodeKind.Partition => Unread?.Diagnosis.Reason switch
         {
             FileTreeUnreadReason.Locked => "LockOutline",
@@ -105,7 +105,7 @@ public sealed class FileTreeRow : ObservableObject
     public string GlyphBrushKey => Node.Kind switch
     {
         FileTreeNodeKind.Device or FileTreeNodeKind.Volume => "PrimaryBrush",
-        FileTreeNodeKind.MalwareFolder => "WarningBrush",
+        FileTreeNodeKind.LostAndFound => "WarningBrush",
         FileTreeNodeKind.Partition => ToneBrushes.Foreground(BadgeTone),
         _ when Node.IsDeleted => "DangerBrush",
         _ when Node.IsDirectory => "WarningBrush",
@@ -246,7 +246,7 @@ public sealed class FileTreeRow : ObservableObject
         : "—";
 
     public string StatusText => IsUnread ? Loc.T("Not Read")
-        : Node.Kind == FileTreeNodeKind.File ? Loc.T(Node.IsDeleted ? "Deleted" : "Live") : "—";
+        : !Node.IsDirectory ? Loc.T(Node.IsDeleted ? "Deleted" : "Live") : "—";
 
     /// <summary>
     /// Folders and drives that are not deleted also take the success tone here, even though their
@@ -257,7 +257,7 @@ public sealed class FileTreeRow : ObservableObject
 
     public string RecoveryDetail => Unread is { } unread
         ? $"{Loc.T(UnreadWord(unread.Diagnosis.Reason))} · {Exact(unread.Diagnosis.FileSystem)}"
-        : Node.Kind == FileTreeNodeKind.File ? Loc.T(RecoveryWord(Node.Recovery))
+        : !Node.IsDirectory ? Loc.T(RecoveryWord(Node.Recovery))
         : "—";
 
     /// <summary>The callout under the status, in the badge's tone.</summary>

@@ -275,7 +275,7 @@ public sealed class FileTreeViewModel : ObservableObject
             if (tree is not null)
             {
                 AddDeviceDetails(tree, source, scheme);
-                await ShowTreeAsync(tree, sourceDisk);
+                await ShowTreeAsync(tree, sourceDisk, source.RecoverySource);
             }
             // Status is kept as a function, not a string, so a language change can re-render it.
             // The diagnosis is non-null exactly when the tree is null.
@@ -306,13 +306,13 @@ public sealed class FileTreeViewModel : ObservableObject
         }
     }
 
-    public async Task ShowTreeAsync(FileTree tree, int sourceDisk)
+    public async Task ShowTreeAsync(FileTree tree, int sourceDisk, RecoverySource? source = null)
     {
         _sourceDisk = sourceDisk;
         _unlockable = sourceDisk >= 0;
         // A negative disk number means an image or folder. _unlockable stays false and no
         // BitLocker hint is offered on unread partitions.
-        _source = RecoverySource.Disk(sourceDisk);
+        _source = source ?? RecoverySource.Disk(sourceDisk);
         // Expanded state belongs to the previous tree's nodes; because the set compares by
         // reference, old entries would never match again anyway.
         _expanded.Clear();
@@ -516,7 +516,7 @@ public sealed class FileTreeViewModel : ObservableObject
     /// Folders always pass the row filter; only files are tested. An empty folder is hidden through
     /// HasVisibleChildren instead.
     /// </summary>
-    private bool Visible(FileTreeNode node) => node.Kind != FileTreeNodeKind.File || Matches(node, Filter);
+    private bool Visible(FileTreeNode node) => node.IsDirectory || Matches(node, Filter);
 
     private static bool Matches(FileTreeNode node, FileTreeFilter filter) => filter switch
     {
@@ -532,11 +532,11 @@ public sealed class FileTreeViewModel : ObservableObject
         var children = folder.Children;
         return Sort switch
         {
-            "Size" => children.OrderBy(c => c.Kind == FileTreeNodeKind.Folder).ThenByDescending(c => c.TotalSize),
-            "Date Created" => children.OrderBy(c => c.Kind == FileTreeNodeKind.Folder).ThenByDescending(c => c.Created ?? DateTime.MinValue),
-            "Date Modified" => children.OrderBy(c => c.Kind == FileTreeNodeKind.Folder).ThenByDescending(c => c.Modified ?? DateTime.MinValue),
-            "Recovery Status" => children.OrderBy(c => c.Kind == FileTreeNodeKind.Folder).ThenBy(RecoveryRank),
-            "Record Number" => children.OrderBy(c => c.Kind == FileTreeNodeKind.Folder).ThenBy(c => c.RecordNumber),
+            "Size" => children.OrderBy(c => c.IsDirectory).ThenByDescending(c => c.TotalSize),
+            "Date Created" => children.OrderBy(c => c.IsDirectory).ThenByDescending(c => c.Created ?? DateTime.MinValue),
+            "Date Modified" => children.OrderBy(c => c.IsDirectory).ThenByDescending(c => c.Modified ?? DateTime.MinValue),
+            "Recovery Status" => children.OrderBy(c => c.IsDirectory).ThenBy(RecoveryRank),
+            "Record Number" => children.OrderBy(c => c.IsDirectory).ThenBy(c => c.RecordNumber),
             _ => children,
         };
     }
@@ -629,7 +629,7 @@ public sealed class FileTreeViewModel : ObservableObject
                     if ((examined++ & 0x3FFF) == 0) cancellation.Token.ThrowIfCancellationRequested();
                     // Only files are search results. The parent path is passed lazily, so it is
                     // built only when the query needs it.
-                    if (node.Kind != FileTreeNodeKind.File
+                    if (node.IsDirectory
                         || !parsed.Matches(node.Name, () => node.Parent?.Path))
                         continue;
                     if (filter == FileTreeFilter.LiveOnly && node.IsDeleted) continue;

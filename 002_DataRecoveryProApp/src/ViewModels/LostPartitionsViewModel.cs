@@ -395,7 +395,7 @@ public sealed class LostPartitionsViewModel : ObservableObject
             return;
         }
         // A disk with no model name is titled by its type instead.
-        var title = !string.IsNullOrWhiteSpace(disk.Model.Model) ? disk.Model.Model! : DriveIcon.TypeText(disk.Model);
+        var title = !string.IsNullOrWhiteSpace(disk.Model.Model) ? disk.Model.Model! : DriveDescription.TypeText(disk.Model);
 
         var dialog = new SaveFileDialog
         {

@@ -173,17 +173,17 @@ public sealed class RaidAssemblyTests
             offset < 0 || count <= 0 || offset >= bytes.Length ? [] : bytes[(int)offset..(int)Math.Min(bytes.Length, offset + count)];
     }
 
-    /// <summary>An md version-1 superblock (as md writes it 4 KiB into a 1.2 member) for RAID-5, left-symmetric.</summary>
-    private static byte[] MdSuperblock(int role, int disks, int dataBytes)
+    /// <summary>An md version-1 superblock as md writes it 4 KiB into a 1.2 member, its data 8 KiB in.</summary>
+    private static byte[] MdSuperblock(int role, int disks, int dataBytes, int level = 5, int layout = 2, long usedBytes = -1)
     {
         var sb = new byte[4096];
         BinaryPrimitives.WriteUInt32LittleEndian(sb, 0xA92B4EFC);
         BinaryPrimitives.WriteUInt32LittleEndian(sb.AsSpan(4), 1);
-        for (int i = 0; i < 16; i++) sb[16 + i] = (byte)(0x40 + i);          // set uuid
+        for (int i = 0; i < 16; i++) sb[16 + i] = (byte)(0x40 + i + level);  // set uuid
         "test:0"u8.CopyTo(sb.AsSpan(32));
-        BinaryPrimitives.WriteUInt32LittleEndian(sb.AsSpan(72), 5);           // level
-        BinaryPrimitives.WriteUInt32LittleEndian(sb.AsSpan(76), 2);           // left-symmetric
-        BinaryPrimitives.WriteUInt64LittleEndian(sb.AsSpan(80), (ulong)dataBytes / 512);
+        BinaryPrimitives.WriteInt32LittleEndian(sb.AsSpan(72), level);
+        BinaryPrimitives.WriteUInt32LittleEndian(sb.AsSpan(76), (uint)layout);
+        BinaryPrimitives.WriteUInt64LittleEndian(sb.AsSpan(80), (ulong)(usedBytes < 0 ? dataBytes : usedBytes) / 512);
         BinaryPrimitives.WriteUInt32LittleEndian(sb.AsSpan(88), Chunk / 512);
         BinaryPrimitives.WriteUInt32LittleEndian(sb.AsSpan(92), (uint)disks);
         BinaryPrimitives.WriteUInt64LittleEndian(sb.AsSpan(128), 16);         // data offset, sectors
@@ -199,6 +199,57 @@ public sealed class RaidAssemblyTests
         if ((256 + 2 * disks) % 4 == 2) sum += BinaryPrimitives.ReadUInt16LittleEndian(sb.AsSpan(256 + 2 * disks - 2));
         BinaryPrimitives.WriteUInt32LittleEndian(sb.AsSpan(216), (uint)((sum & 0xFFFFFFFF) + (sum >> 32)));
         return sb;
+    }
+
+    /// <summary>A member image: the superblock 4 KiB in, the member's data from 8 KiB on.</summary>
+    private static byte[] MdMember(byte[] superblock, byte[] data)
+    {
+        var image = new byte[8192 + data.Length];
+        superblock.CopyTo(image, 4096);
+        data.CopyTo(image, 8192);
+        return image;
+    }
+
+    [Theory]
+    [InlineData(-1, 0, 2)]      // linear
+    [InlineData(0, 0, 3)]       // striped
+    [InlineData(1, 0, 2)]       // mirrored
+    [InlineData(10, 0x102, 4)]  // RAID-10, near 2
+    public void Md_volume_sets_on_member_images_are_found_and_read_as_the_original_bytes(int level, int layout, int disks)
+    {
+        using var temp = new TempFolder();
+        const int perMember = 8 * Chunk;
+        int dataMembers = level switch { 1 => 1, 10 => disks / 2, _ => disks };
+        var original = TempFolder.Pattern(perMember * dataMembers, 10 + level);
+        var members = Enumerable.Range(0, disks).Select(_ => new byte[perMember]).ToArray();
+        for (int c = 0; c < original.Length / Chunk; c++)
+        {
+            var chunk = original.AsSpan(c * Chunk, Chunk);
+            switch (level)
+            {
+                case -1: chunk.CopyTo(members[c / 8].AsSpan(c % 8 * Chunk)); break;
+                case 0: chunk.CopyTo(members[c % disks].AsSpan(c / disks * Chunk)); break;
+                case 1: foreach (var m in members) chunk.CopyTo(m.AsSpan(c * Chunk)); break;
+                default:
+                    // Near 2: logical chunk c is RAID-0 blocks 2c and 2c + 1.
+                    for (int copy = 0; copy < 2; copy++)
+                    {
+                        int block = 2 * c + copy;
+                        chunk.CopyTo(members[block % disks].AsSpan(block / disks * Chunk));
+                    }
+                    break;
+            }
+        }
+        var paths = members.Select((data, role) => temp.Write($"md{role}.img",
+            MdMember(MdSuperblock(role, disks, perMember, level, layout, level == 1 ? perMember : 0), data))).ToList();
+
+        // As the RAID And Volume Sets list opens them: the images searched, the sets put together.
+        using var host = VirtualVolumeHost.Open(Array.Empty<PhysicalDisk>(), paths);
+        var volume = Assert.Single(host.Volumes, v => v.Technology == VolumeTechnology.LinuxMdRaid);
+        Assert.Equal(disks, volume.MembersFound);
+        Assert.NotNull(volume.Reader);
+        Assert.Equal(original.Length, volume.Reader.Length);
+        Assert.Equal(original, volume.Reader.Read(0, original.Length));
     }
 
     /// <summary>

@@ -52,6 +52,82 @@ public sealed class EncryptedVolumeTests
         }
     }
 
+    [Fact]
+    public void Unlocks_a_VeraCrypt_volume_only_with_its_password_and_keyfile()
+    {
+        var image = new FatImage();
+        var hello = ScratchFolder.Pattern(800, 61);
+        image.Add(null, "HELLO   TXT", hello);
+        var plain = image.Build();
+        var keyfile = ScratchFolder.Pattern(3000, 62);
+        const int pim = 1;
+
+        using var folder = new ScratchFolder();
+        var path = folder.Write("volume.hc", VeraCrypt(plain, VeraCryptKeyfiles.Apply("open sesame"u8, [keyfile]), pim));
+        using var reader = ImageFileReader.Open(path, out var refusal);
+        Assert.True(reader is not null, refusal);
+        var options = new VeraCryptOptions { Pim = pim, Hash = "SHA-512", TrueCrypt = false, Keyfiles = [keyfile] };
+        try
+        {
+            Assert.Null(VeraCryptVolume.TryUnlock(reader, "open sesame", options with { Keyfiles = [] }));
+            using var unlocked = VeraCryptVolume.TryUnlock(reader, "open sesame", options);
+            Assert.NotNull(unlocked);
+            Assert.Equal(UnlockedWith.PasswordAndKeyFile, unlocked.Unlock.How);
+            Assert.Equal(plain.Length, unlocked.Length);
+            var files = VolumeReadingTests.Scan(unlocked, expectedReader: "FAT12");
+            Assert.Equal(hello, VolumeReadingTests.Content(unlocked, VolumeReadingTests.Single(files, "HELLO.TXT", exists: true)));
+        }
+        finally
+        {
+            KeyRing.Forget(VeraCryptVolume.KeyRingId(reader));
+        }
+    }
+
+    /// <summary>
+    /// A VeraCrypt container from the volume format specification: a 64-byte salt, the 448-byte
+    /// header encrypted with AES-XTS under PBKDF2-HMAC-SHA-512 of the password, and the data area at
+    /// 128 KiB encrypted with the header's master key, each sector's tweak its offset / 512.
+    /// </summary>
+    private static byte[] VeraCrypt(byte[] payload, byte[] secret, int pim)
+    {
+        const int dataOffset = 131072;
+        var salt = ScratchFolder.Pattern(64, 63);
+        var masterKey = ScratchFolder.Pattern(64, 64);
+        var body = new byte[448];
+        "VERA"u8.CopyTo(body);
+        BinaryPrimitives.WriteUInt16BigEndian(body.AsSpan(4), 5);
+        BinaryPrimitives.WriteUInt16BigEndian(body.AsSpan(6), 0x010B);
+        BinaryPrimitives.WriteUInt64BigEndian(body.AsSpan(100 - 64), (ulong)payload.Length);
+        BinaryPrimitives.WriteUInt64BigEndian(body.AsSpan(108 - 64), dataOffset);
+        BinaryPrimitives.WriteUInt64BigEndian(body.AsSpan(116 - 64), (ulong)payload.Length);
+        BinaryPrimitives.WriteUInt32BigEndian(body.AsSpan(128 - 64), Sector);
+        masterKey.CopyTo(body, 256 - 64);
+        BinaryPrimitives.WriteUInt32BigEndian(body.AsSpan(72 - 64), Crc32(body.AsSpan(256 - 64, 256)));
+        BinaryPrimitives.WriteUInt32BigEndian(body.AsSpan(252 - 64), Crc32(body.AsSpan(0, 252 - 64)));
+        var headerKey = Rfc2898DeriveBytes.Pbkdf2(secret, salt, 15000 + pim * 1000, HashAlgorithmName.SHA512, 192);
+        using (var xts = new XtsMode(new AesBlockCipher(headerKey[..32]), new AesBlockCipher(headerKey[32..64])))
+            xts.Encrypt(body, 0);
+
+        var data = (byte[])payload.Clone();
+        Encrypt(data, masterKey, firstSector: dataOffset / Sector);
+        var container = new byte[dataOffset + data.Length + dataOffset];
+        salt.CopyTo(container, 0);
+        body.CopyTo(container, 64);
+        data.CopyTo(container, dataOffset);
+        return container;
+    }
+
+    private static uint Crc32(ReadOnlySpan<byte> data)
+    {
+        uint crc = uint.MaxValue;
+        foreach (var b in data)
+        {
+            crc ^= b;
+            for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320u ^ (crc >> 1) : crc >> 1;
+        }
+        return ~crc;
+    }
+
     /// <summary>Published test vectors for the primitives the volume formats are built on.</summary>
     [Fact]
     public void Hashes_and_ciphers_match_their_published_test_vectors()

@@ -65,8 +65,125 @@ public sealed class VolumeReadingTests
 
         Assert.Equal(kept, Content(reader, Single(files, "kept.txt", exists: true)));
         var deleted = Single(files, "gone.bin", exists: false);
-        Assert.Equal(@"\sub\gone.bin", deleted.OriginalPath);
+        Assert.Equal(@"\sub", deleted.OriginalPath);
         Assert.Equal(gone, Content(reader, deleted));
+    }
+
+    [Fact]
+    public void Reads_resident_and_non_resident_files_of_an_NTFS_volume()
+    {
+        using var folder = new ScratchFolder();
+        var path = Path.Combine(folder.Path, "ntfs.img");
+        using (var image = File.Create(path)) image.SetLength(16L * 1024 * 1024);
+        Run("mkntfs", $"-q -F -f -L DATA \"{path}\"");
+        var large = ScratchFolder.Pattern(20_000, 8);
+        var tiny = "kept inside its MFT record"u8.ToArray();
+        Run("ntfscp", $"-f \"{path}\" \"{folder.Write("large.bin", large)}\" large.bin");
+        Run("ntfscp", $"-f \"{path}\" \"{folder.Write("tiny.txt", tiny)}\" tiny.txt");
+
+        using var reader = ImageFileReader.Open(path, out var refusal);
+        Assert.True(reader is not null, refusal);
+        Assert.Equal("NTFS", VolumeProbe.Identify(reader).FileSystem);
+        var files = Scan(reader, expectedReader: "NTFS");
+
+        Assert.Equal(large, Content(reader, Single(files, "large.bin", exists: true)));
+        Assert.Equal(tiny, Content(reader, Single(files, "tiny.txt", exists: true)));
+    }
+
+    [Fact]
+    public void Names_an_ext_volume_whose_start_is_gone_from_its_backup_superblock()
+    {
+        using var folder = new ScratchFolder();
+        var path = Path.Combine(folder.Path, "damaged.img");
+        Run("mke2fs", $"-q -F -t ext4 -b 1024 -L RESCUE \"{path}\" 16384");
+        using (var image = File.OpenWrite(path)) image.Write(new byte[64 * 1024]);
+
+        using var reader = ImageFileReader.Open(path, out var refusal);
+        Assert.True(reader is not null, refusal);
+        var identity = VolumeProbe.Identify(reader);
+        Assert.Equal("ext4", identity.FileSystem);
+        Assert.Equal("RESCUE", identity.Label);
+        Assert.Equal(16384L * 1024, identity.DeclaredLength);
+        Assert.Contains("backup superblock in group 1", identity.Detail);
+    }
+
+    [Fact]
+    public void Reads_the_files_of_an_F2FS_volume_through_its_checkpoint_and_node_table()
+    {
+        using var folder = new ScratchFolder();
+        var root = Directory.CreateDirectory(Path.Combine(folder.Path, "root"));
+        Directory.CreateDirectory(Path.Combine(root.FullName, "sub"));
+        var big = ScratchFolder.Pattern(9000, 7);
+        var small = "a few bytes, kept inline in the inode"u8.ToArray();
+        File.WriteAllBytes(Path.Combine(root.FullName, "big.bin"), big);
+        File.WriteAllBytes(Path.Combine(root.FullName, "sub", "small.txt"), small);
+        var path = Path.Combine(folder.Path, "f2fs.img");
+        using (var image = File.Create(path)) image.SetLength(64L * 1024 * 1024);
+        Run("mkfs.f2fs", $"-q -l PHONE \"{path}\"");
+        Run("sload.f2fs", $"-f \"{root.FullName}\" \"{path}\"");
+
+        using var reader = ImageFileReader.Open(path, out var refusal);
+        Assert.True(reader is not null, refusal);
+        var identity = VolumeProbe.Identify(reader);
+        Assert.Equal("F2FS", identity.FileSystem);
+        Assert.Equal("PHONE", identity.Label);
+        var files = Scan(reader, expectedReader: "F2FS");
+
+        Assert.Equal(big, Content(reader, Single(files, "big.bin", exists: true)));
+        var inline = Single(files, "small.txt", exists: true);
+        Assert.Equal(@"\sub", inline.OriginalPath);
+        Assert.Equal(small, Content(reader, inline));
+    }
+
+    /// <summary>Volumes made by each file system's own Linux tool from a folder, read back file by file.</summary>
+    [Theory]
+    [InlineData("squashfs", "SquashFS")]
+    [InlineData("erofs", "EROFS")]
+    [InlineData("btrfs", "Btrfs")]
+    [InlineData("xfs", "XFS")]
+    [InlineData("iso", "ISO 9660")]
+    public void Reads_the_files_of_a_volume_made_by_its_own_tool(string kind, string expected)
+    {
+        using var folder = new ScratchFolder();
+        var root = Directory.CreateDirectory(Path.Combine(folder.Path, "root"));
+        Directory.CreateDirectory(Path.Combine(root.FullName, "sub"));
+        var big = ScratchFolder.Pattern(70_000, 9);
+        var small = "the second file, in a folder"u8.ToArray();
+        var bigPath = Path.Combine(root.FullName, "big.bin");
+        var smallPath = Path.Combine(root.FullName, "sub", "small.txt");
+        File.WriteAllBytes(bigPath, big);
+        File.WriteAllBytes(smallPath, small);
+        var path = Path.Combine(folder.Path, kind + ".img");
+        var at = $"\"{root.FullName}\"";
+        switch (kind)
+        {
+            case "squashfs": Run("mksquashfs", $"{at} \"{path}\" -noappend -quiet"); break;
+            case "erofs": Run("mkfs.erofs", $"\"{path}\" {at}"); break;
+            case "btrfs":
+                using (var image = File.Create(path)) image.SetLength(128L * 1024 * 1024);
+                Run("mkfs.btrfs", $"-q -f --rootdir {at} \"{path}\"");
+                break;
+            case "xfs":
+                using (var image = File.Create(path)) image.SetLength(320L * 1024 * 1024);
+                var proto = Path.Combine(folder.Path, "proto");
+                File.WriteAllText(proto, $"boot\n0 0\nd--755 0 0\nbig.bin ---644 0 0 {bigPath}\nsub d--755 0 0\nsmall.txt ---644 0 0 {smallPath}\n$\n$\n");
+                Run("mkfs.xfs", $"-q -f -p \"{proto}\" \"{path}\"");
+                break;
+            default: Run("genisoimage", $"-quiet -R -J -o \"{path}\" {at}"); break;
+        }
+
+        using var reader = ImageFileReader.Open(path, out var refusal);
+        Assert.True(reader is not null, refusal);
+        var fs = FileSystemReaders.TryOpen(reader);
+        Assert.NotNull(fs);
+        Assert.Contains(expected, fs.Name, StringComparison.OrdinalIgnoreCase);
+        int id = 0;
+        var files = fs.Enumerate(() => ++id, (_, _) => { }, CancellationToken.None, includeExisting: true).ToList();
+
+        Assert.Equal(big, Content(reader, Single(files, "big.bin", exists: true)));
+        var inFolder = Single(files, "small.txt", exists: true);
+        Assert.Equal(@"\sub", inFolder.OriginalPath);
+        Assert.Equal(small, Content(reader, inFolder));
     }
 
     [Fact]
@@ -88,7 +205,7 @@ public sealed class VolumeReadingTests
 
         Assert.Equal(stored, Content(reader, Single(files, "stored.bin", exists: true)));
         var deflated = Single(files, "text.txt", exists: true);
-        Assert.Equal(@"\notes\text.txt", deflated.OriginalPath);
+        Assert.Equal(@"\notes", deflated.OriginalPath);
         Assert.Equal(text, Content(reader, deflated));
     }
 

@@ -56,6 +56,24 @@ public sealed class FileRepairTests
     }
 
     [Fact]
+    public void A_cut_photo_with_a_thumbnail_gets_its_lost_part_from_the_thumbnail()
+    {
+        // Dark on the left, bright on the right, all the way down.
+        (double, double, double) Halves(int x, int y) => (x < 128 ? 50 : 200, 128, 128);
+        var thumbnail = TestFiles.Jpeg(32, 16, (x, y) => Halves(x * 8, y * 8));
+        var jpeg = TestFiles.Jpeg(256, 128, Halves, thumbnail);
+        var cut = jpeg[..(jpeg.Length - (jpeg.Length - JpegFrame.Parse(jpeg)!.ScanStart) / 2)];
+
+        var made = Repair(cut, "beach.jpg", out var drive);
+        var picture = YccPicture.Decode(TestFiles.Content(drive, Assert.Single(made)))!;
+
+        Assert.Contains("Thumbnail", made[0].RepairNote);
+        // The bottom rows, lost from the file, show the thumbnail's halves rather than grey.
+        Assert.InRange(Luma(picture, 30, 120), 30, 80);
+        Assert.InRange(Luma(picture, 220, 120), 170, 220);
+    }
+
+    [Fact]
     public void A_photo_with_a_zeroed_stretch_is_cut_before_it_and_the_rest_written_whole()
     {
         var jpeg = TestFiles.Jpeg(256, 128, Picture);
@@ -195,6 +213,34 @@ public sealed class FileRepairTests
         var inflated = Inflate(bytes[start..end].AsSpan().TrimEnd("\r\n"u8).ToArray());
         Assert.InRange(inflated.Length, 1, text.Length - 1);
         Assert.Equal(text[..inflated.Length], Encoding.ASCII.GetString(inflated));
+    }
+
+    [Fact]
+    public void A_recording_never_closed_gets_sizes_for_the_sound_that_is_there()
+    {
+        // 16-bit stereo at 44.1 kHz whose RIFF and data sizes were never written, and whose last
+        // sample frame is cut in half.
+        var sound = Enumerable.Range(0, 44100).SelectMany(i =>
+        {
+            var v = (short)(8000 * Math.Sin(i * 2 * Math.PI * 440 / 44100));
+            return new[] { (byte)v, (byte)(v >> 8), (byte)v, (byte)(v >> 8) };
+        }).ToArray();
+        var wav = new MemoryStream();
+        void U32(uint v) => wav.Write(BitConverter.GetBytes(v));
+        wav.Write("RIFF"u8); U32(0); wav.Write("WAVEfmt "u8); U32(16);
+        wav.Write([1, 0, 2, 0]); U32(44100); U32(44100 * 4); wav.Write([4, 0, 16, 0]);
+        wav.Write("data"u8); U32(0);
+        wav.Write(sound.AsSpan(0, sound.Length - 2));
+        var damaged = wav.ToArray();
+
+        var made = Repair(damaged, "interview.wav", out var drive);
+        var bytes = TestFiles.Content(drive, Assert.Single(made));
+
+        Assert.Equal((uint)(bytes.Length - 8), BitConverter.ToUInt32(bytes, 4));
+        Assert.Equal("data"u8.ToArray(), bytes[36..40]);
+        var data = BitConverter.ToUInt32(bytes, 40);
+        Assert.Equal((uint)(sound.Length - 4), data);
+        Assert.Equal(sound[..(int)data], bytes[44..(44 + (int)data)]);
     }
 
     private static IEnumerable<(string Type, byte[] Data)> Chunks(byte[] png)

@@ -57,6 +57,8 @@ public sealed class ReportTests
                         break;
                     case ReportFormat.Csv:
                         Assert.Contains("Name,Original folder,Size (bytes)", written);
+                        // The confidence by its own name, whatever other names the grade goes by.
+                        Assert.Contains(",Excellent,", written);
                         break;
                     case ReportFormat.Html:
                         Assert.Contains("<html", written, StringComparison.OrdinalIgnoreCase);
