@@ -822,6 +822,7 @@ public sealed class MainViewModel : ObservableObject
         if (page == "WriteTest") WriteTest.EnsureSelection();
         if (page == "Hash") Hash.EnsureSelection();
         if (page == "WriteBlock") WriteBlock.EnsureSelection();
+        if (page == "DeviceFeedback") _ = DeviceFeedback.OnShownAsync();
     }
 
     public string PageTitle

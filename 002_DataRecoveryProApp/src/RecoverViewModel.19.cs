@@ -260,8 +260,10 @@ public sealed partial class RecoverViewModel : ObservableObject
                     ?? throw new IOException(Loc.F("{0} could not be opened for reading.", volume.CardTitle));
                 try
                 {
-                    return writer.Recover(reader, volume.CardTitle, source, chosen, destination, progress, token,
-                        f => folders.TryGetValue(f, out var where) ? where : null);
+                    // The files are handed over through the pause gate, so Pause holds the writer
+                    // between files, never mid-write.
+                    return writer.Recover(reader, volume.CardTitle, source, new PausedBetween(chosen, pause, token),
+                        destination, progress, token, f => folders.TryGetValue(f, out var where) ? where : null);
                 }
                 finally
                 {

@@ -59,7 +59,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     /// </summary>
     private void AddFound(IEnumerable<RecoverableFile> files)
     {
-        var added = false;
+        var added = new List<FoundFileViewModel>();
         foreach (var file in files)
         {
             if (!_listedIds.Add(file.Id)) continue;
@@ -81,17 +81,19 @@ public sealed partial class RecoverViewModel : ObservableObject
                 _listedStarts.Add((at, file.Category));
             }
             _unlisted.Add(row);
-            added = true;
+            added.Add(row);
 
             AllTile.Add(1, file.SizeInBytes);
             if (_tilesByCategory.TryGetValue(file.Category, out var tile)) tile.Add(1, file.SizeInBytes);
             if (row.FolderKey is { } folder && _foldersSeen.Add(folder)) FoldersFound++;
             if (!HasEcryptfsFiles && Ecryptfs.MayBe(file)) HasEcryptfsFiles = true;
-
-            RecentFinds.Insert(0, row);
-            while (RecentFinds.Count > RecentFindsShown) RecentFinds.RemoveAt(RecentFinds.Count - 1);
         }
-        if (added) RaiseCounts();
+
+        // Only the newest few of a batch reach the recent finds, newest on top. The counts are
+        // raised by the caller's own rhythm (twice a second while scanning), not per batch.
+        foreach (var row in added.Skip(Math.Max(0, added.Count - RecentFindsShown)))
+            RecentFinds.Insert(0, row);
+        while (RecentFinds.Count > RecentFindsShown) RecentFinds.RemoveAt(RecentFinds.Count - 1);
     }
 
     /// <summary>What one file adds to the tallies of the leaves it is filed under.</summary>
@@ -305,11 +307,12 @@ public sealed partial class RecoverViewModel : ObservableObject
                 onBadMap(badMap);
             }
 
-            // A progress file holding this drive's unfinished scan is resumed from; any other is not.
+            // A progress file holding this drive's unfinished scan (the one Resume Scan chose) is
+            // carried on from; a fresh scan's file does not exist yet.
             var statePath = _stateFile;
             ScanCheckpoint? resume = null;
             if (statePath is not null && File.Exists(statePath)
-                && _store.Load(statePath) is { Stopped: true } saved
+                && _store.Load(statePath) is { IsFinished: false } saved
                 && string.Equals(saved.TargetKey, key, StringComparison.OrdinalIgnoreCase))
                 resume = saved;
 
@@ -658,5 +661,38 @@ public sealed partial class RecoverViewModel : ObservableObject
         if (text.Length > 0 && text.All(c => !char.IsControl(c)))
             yield return System.Text.Encoding.UTF8.GetBytes(text);
         yield return keyFile;
+    }
+
+    // ------------------------------------------------------------------------
+    // Recovery: pausing between files
+    // ------------------------------------------------------------------------
+
+    /// <summary>
+    /// The files of a recovery as the writer walks them, held at the pause gate before each one:
+    /// a paused recovery stops between files and goes on where it stopped. Cancelling while paused
+    /// lets the walk go on, so the writer can mark the rest as not reached.
+    /// </summary>
+    private sealed class PausedBetween(IReadOnlyList<RecoverableFile> files, ScanPauseGate? gate, CancellationToken cancellation)
+        : IReadOnlyList<RecoverableFile>
+    {
+        public int Count => files.Count;
+
+        public RecoverableFile this[int index] => files[index];
+
+        public IEnumerator<RecoverableFile> GetEnumerator()
+        {
+            foreach (var file in files)
+            {
+                if (gate is not null && !cancellation.IsCancellationRequested)
+                {
+                    try { gate.WaitWhilePaused(cancellation); }
+                    catch (OperationCanceledException) { }
+                    catch (ObjectDisposedException) { }
+                }
+                yield return file;
+            }
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

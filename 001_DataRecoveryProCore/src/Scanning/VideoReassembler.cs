@@ -80,13 +80,15 @@ public static class VideoReassembler
         // from it, reaches a sector boundary: the second piece begins on one.
         var to = reader.Length > 0 ? Math.Min(reader.Length, searchEnd) : searchEnd;
         const int Window = 4 << 20;
-        for (var at = video.DataOffset + Sector; at < to; at += Window - Sector)
+        var within = (int)(mediaEnd % Sector);
+        for (var at = video.DataOffset + Sector; at < to; at += Window)
         {
             cancellation.ThrowIfCancellationRequested();
-            var data = reader.Read(at, (int)Math.Min(Window, to - at));
+            var data = reader.Read(at, (int)Math.Min(Window + Sector, to - at));
             if (data.Length < 16)
                 break;
-            for (var i = 0; i + 16 <= data.Length; i += 4)
+            // Only a box that stands as far into its sector as the media data ends can be the one.
+            for (var i = within; i + 16 <= data.Length && i < Window; i += Sector)
             {
                 if (data[i + 4] != 'm' || !data.AsSpan(i + 4, 4).SequenceEqual("moov"u8) || !data.AsSpan(i + 12, 4).SequenceEqual("mvhd"u8))
                     continue;
@@ -124,9 +126,10 @@ public static class VideoReassembler
     }
 
     /// <summary>
-    /// How long the first piece is: the sector boundary between the last picture found in place
-    /// after the start and the first found in place before the movie box. Null when the pictures
-    /// do not divide so, or all of them are in the first piece already.
+    /// How long the first piece is: a sector boundary after the start of the last picture found in
+    /// place after the start, and at or before the first found in place before the movie box
+    /// (the last such boundary, where a picture spans several). Null when the pictures do not
+    /// divide so, or all of them are in the first piece already.
     /// </summary>
     private static long? Split(ISectorReader reader, long start, long shift, List<(long Offset, long Size)> samples)
     {
@@ -151,9 +154,9 @@ public static class VideoReassembler
         }
         if (best <= 0 || best >= samples.Count || bestScore < samples.Count)
             return null;
-        var lastEnd = samples[best - 1].Offset + samples[best - 1].Size;
-        var boundary = (lastEnd + Sector - 1) / Sector * Sector;
-        return boundary <= samples[best].Offset ? boundary : null;
+        // The unit prefix of the last picture of the first piece lies in it; that of the next, in the second.
+        var boundary = samples[best].Offset / Sector * Sector;
+        return boundary >= samples[best - 1].Offset + 5 ? boundary : null;
     }
 
     /// <summary>Whether a length-prefixed picture (H.264 or H.265) begins at the offset: a first unit that fits the sample, with its forbidden bit clear.</summary>
@@ -173,22 +176,22 @@ public static class VideoReassembler
     /// </summary>
     private static List<(long Offset, long Size)>? VideoSamples(byte[] moov)
     {
-        foreach (var trak in Children(moov, 8, moov.Length, "trak"u8))
+        foreach (var trak in Children(moov, 8, moov.Length, "trak"))
         {
-            var mdia = Children(moov, trak.Start, trak.End, "mdia"u8).FirstOrDefault();
+            var mdia = Children(moov, trak.Start, trak.End, "mdia").FirstOrDefault();
             if (mdia.End == 0)
                 continue;
-            var hdlr = Children(moov, mdia.Start, mdia.End, "hdlr"u8).FirstOrDefault();
+            var hdlr = Children(moov, mdia.Start, mdia.End, "hdlr").FirstOrDefault();
             if (hdlr.End == 0 || hdlr.Start + 12 > hdlr.End || !moov.AsSpan(hdlr.Start + 8, 4).SequenceEqual("vide"u8))
                 continue;
-            var minf = Children(moov, mdia.Start, mdia.End, "minf"u8).FirstOrDefault();
-            var stbl = minf.End == 0 ? default : Children(moov, minf.Start, minf.End, "stbl"u8).FirstOrDefault();
+            var minf = Children(moov, mdia.Start, mdia.End, "minf").FirstOrDefault();
+            var stbl = minf.End == 0 ? default : Children(moov, minf.Start, minf.End, "stbl").FirstOrDefault();
             if (stbl.End == 0)
                 continue;
-            var stsz = Children(moov, stbl.Start, stbl.End, "stsz"u8).FirstOrDefault();
-            var stsc = Children(moov, stbl.Start, stbl.End, "stsc"u8).FirstOrDefault();
-            var stco = Children(moov, stbl.Start, stbl.End, "stco"u8).FirstOrDefault();
-            var co64 = Children(moov, stbl.Start, stbl.End, "co64"u8).FirstOrDefault();
+            var stsz = Children(moov, stbl.Start, stbl.End, "stsz").FirstOrDefault();
+            var stsc = Children(moov, stbl.Start, stbl.End, "stsc").FirstOrDefault();
+            var stco = Children(moov, stbl.Start, stbl.End, "stco").FirstOrDefault();
+            var co64 = Children(moov, stbl.Start, stbl.End, "co64").FirstOrDefault();
             if (stsz.End == 0 || stsc.End == 0 || stco.End == 0 && co64.End == 0)
                 continue;
 
@@ -228,14 +231,14 @@ public static class VideoReassembler
     }
 
     /// <summary>The boxes of the given type directly inside the range, as the ranges of their contents.</summary>
-    private static IEnumerable<(int Start, int End)> Children(byte[] data, int from, int to, byte[] type)
+    private static IEnumerable<(int Start, int End)> Children(byte[] data, int from, int to, string type)
     {
         for (var at = from; at + 8 <= to;)
         {
             var size = BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(at));
             if (size < 8 || at + size > to)
                 yield break;
-            if (data.AsSpan(at + 4, 4).SequenceEqual(type))
+            if (System.Text.Encoding.ASCII.GetString(data, at + 4, 4) == type)
                 yield return (at + 8, at + (int)size);
             at += (int)size;
         }

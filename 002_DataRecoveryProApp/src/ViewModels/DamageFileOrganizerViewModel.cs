@@ -201,7 +201,7 @@ filters.AddRange(Enum.GetValues<DamageKind>().Distinct().Select(k => new Organiz
 
     /// <summary>The drives that are ready to be read, offered to <see cref="AddDriveCommand"/> to add whole.</summary>
     public IReadOnlyList<OrganizerDrive> Drives => DriveInfo.GetDrives()
-        .Where(d => d.IsReady && d.DriveType is DriveType.Fixed or DriveType.Removable or DriveType.Network)
+        .Where(d => d.IsReady && d.DriveType is DriveType.Fixed or DriveType.Removable)
         .Select(d => new OrganizerDrive(d.RootDirectory.FullName,
             d.VolumeLabel.Length > 0 ? $"{d.VolumeLabel} ({d.Name.TrimEnd('\\')})" : d.Name.TrimEnd('\\')))
         .ToList();

@@ -142,6 +142,7 @@ public sealed class VolumeReadingTests
     [InlineData("btrfs", "Btrfs")]
     [InlineData("xfs", "XFS")]
     [InlineData("iso", "ISO 9660")]
+    [InlineData("udf", "UDF")]
     public void Reads_the_files_of_a_volume_made_by_its_own_tool(string kind, string expected)
     {
         using var folder = new ScratchFolder();
@@ -169,6 +170,7 @@ public sealed class VolumeReadingTests
                 File.WriteAllText(proto, $"boot\n0 0\nd--755 0 0\nbig.bin ---644 0 0 {bigPath}\nsub d--755 0 0\nsmall.txt ---644 0 0 {smallPath}\n$\n$\n");
                 Run("mkfs.xfs", $"-q -f -p \"{proto}\" \"{path}\"");
                 break;
+            case "udf": Run("genisoimage", $"-quiet -udf -R -J -o \"{path}\" {at}"); break;
             default: Run("genisoimage", $"-quiet -R -J -o \"{path}\" {at}"); break;
         }
 

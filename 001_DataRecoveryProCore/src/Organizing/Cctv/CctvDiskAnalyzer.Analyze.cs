@@ -15,7 +15,7 @@ namespace DataRecoveryPro.Core.Organizing.Cctv;
 public static class CctvDiskAnalyzer
 {
     /// <summary>How many samples are taken across the disk.</summary>
-    public const int Samples = 100;
+    public const int Samples = 64;
 
     /// <summary>The size of one sample.</summary>
     public const int SampleBytes = 1024 * 1024;
