@@ -58,7 +58,7 @@ public sealed record ImageFormatChoice(string Group, string Name, string Extensi
     /// </summary>
     public string SplitTag => Format switch
     {
-        ImageFormat.VirtualBoxChunked => "Single File Or 2 GB Files",
+        ImageFormat.Vmdk => "Single File Or 2 GB Files",
         _                              => CanSplit ? "Single File Or Segments" : "Single File Only"
     };
 }

@@ -399,10 +399,10 @@ namespace DataRecoveryPro.App
                 {
                     DeviceHealthState.Healthy => "Healthy",
                     DeviceHealthState.Warning => "Warning",
-                    DeviceHealthState.Unhealthy => "Unhealthy",
+                    DeviceHealthState.Critical => "Unhealthy",
                     _ => "Not Reported"
                 }),
-                health.State == DeviceHealthState.Unhealthy || health.State == DeviceHealthState.Warning));
+                health.State == DeviceHealthState.Critical || health.State == DeviceHealthState.Warning));
 
             // Each optional value gets a row only when the drive reports it. Rows are flagged
             // below 50 % remaining health, at 70 °C or more, at 90 % endurance used, or on any
@@ -436,11 +436,11 @@ namespace DataRecoveryPro.App
             SurfaceStats.Add(new DiagnosisStat("Profile", Localization.Loc.T(surface.Profile.ToString()), false));
             SurfaceStats.Add(new DiagnosisStat("Result", Localization.Loc.T(surface.End switch
             {
-                SurfaceCheckEnd.TimeLimitReached => "Time Limit Reached",
+                SurfaceCheckEnd.TimeLimit => "Time Limit Reached",
                 SurfaceCheckEnd.Cancelled => "Stopped Early",
-                SurfaceCheckEnd.StoppedForSafety => "Stopped To Protect The Drive",
+                SurfaceCheckEnd.Unstable => "Stopped To Protect The Drive",
                 _ => "Complete"
-            }), surface.End == SurfaceCheckEnd.StoppedForSafety));
+            }), surface.End == SurfaceCheckEnd.Unstable));
             SurfaceStats.Add(new DiagnosisStat("Reads", surface.Reads.ToString("N0"), false));
             SurfaceStats.Add(new DiagnosisStat("Failed Reads", surface.FailedReads.ToString("N0"), surface.FailedReads > 0));
             SurfaceStats.Add(new DiagnosisStat("Slow Reads", surface.SlowReads.ToString("N0"), surface.SlowReads > 0));

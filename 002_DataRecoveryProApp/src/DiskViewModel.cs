@@ -31,7 +31,7 @@ namespace DataRecoveryPro.App
 
         public bool IsExternal => Model.IsRemovable
             || Model.Bus is StorageBus.Usb or StorageBus.Thunderbolt
-            || Model.Media == MediaKind.Flash;
+            || Model.Media == MediaKind.RemovableFlash;
 
         /// <summary>
         /// True when any volume on this disk carries the system drive letter, matched without
@@ -98,9 +98,9 @@ namespace DataRecoveryPro.App
 
         public string MediaText => Loc.T(Model.Media switch
         {
-            MediaKind.HardDisk => "Hard Disk",
-            MediaKind.Ssd => "Solid State",
-            MediaKind.Flash => "Removable Flash",
+            MediaKind.RotatingDisk => "Hard Disk",
+            MediaKind.SolidState => "Solid State",
+            MediaKind.RemovableFlash => "Removable Flash",
             MediaKind.Optical => "Optical",
             MediaKind.DiskImage => "Disk Image",
             _ => "Unknown",
@@ -151,7 +151,7 @@ namespace DataRecoveryPro.App
         {
             DeviceHealthState.Healthy => "Healthy",
             DeviceHealthState.Warning => "Warning",
-            DeviceHealthState.Failing => "Failing",
+            DeviceHealthState.Critical => "Failing",
             _ => "Health Unknown",
         });
 
@@ -171,7 +171,7 @@ namespace DataRecoveryPro.App
         {
             DeviceHealthState.Healthy => "HeartPulse",
             DeviceHealthState.Warning => "AlertOutline",
-            DeviceHealthState.Failing => "AlertOctagonOutline",
+            DeviceHealthState.Critical => "AlertOctagonOutline",
             _ => "HelpCircleOutline",
         };
 

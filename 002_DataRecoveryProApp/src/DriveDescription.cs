@@ -24,14 +24,14 @@ public static class DriveDescription
         => d.Media == MediaKind.SolidState || d.Identity?.RotationRate == 1;   // 1 = the ATA word-217 code for "non-rotating"
 
     private static bool IsSpinning(PhysicalDisk d)
-        => d.Media == MediaKind.RotationalDisk || d.Identity?.RotationRate is > 1;
+        => d.Media == MediaKind.RotatingDisk || d.Identity?.RotationRate is > 1;
 
     /// <summary>
     /// The drive's own interface type where its identity names one other than USB; otherwise the bus
     /// the drive is attached by.
     /// </summary>
     public static StorageBus Interface(PhysicalDisk d)
-        => d.Identity?.DriveInterface is { } iface && iface != StorageBus.Null && iface != StorageBus.Usb ? iface : d.Bus;
+        => d.Identity?.DriveInterface is { } iface && iface != StorageBus.Unknown && iface != StorageBus.Usb ? iface : d.Bus;
 
     /// <summary>One drive's type, in a single friendly phrase: "USB SSD", "USB HDD", "RAID Volume".</summary>
     /// <remarks>
@@ -52,7 +52,7 @@ public static class DriveDescription
         // A removable USB device counts as a pen drive unless its identity was read through a
         // bridge. A bridged disk in an enclosure falls through, so it is labelled by its media and
         // inner interface, e.g. "USB SATA SSD".
-        if (usb && (d.Identity?.RemovableMedia == true || d.Media == MediaKind.Removable) && d.Identity?.ReadThroughBridge != true)
+        if (usb && (d.Identity?.RemovableMedia == true || d.Media == MediaKind.RemovableFlash) && d.Identity?.ReadThroughBridge != true)
         {
             return Loc.T("USB Pen Drive");
         }
@@ -60,7 +60,7 @@ public static class DriveDescription
         string base_ = IsSolid(d) ? "SSD" : IsSpinning(d) ? "HDD" : Loc.T("Disk");
         string iface = Interface(d) switch
         {
-            StorageBus.Nvme => "NVMe", StorageBus.Sata => "SATA", StorageBus.Ide => "IDE",
+            StorageBus.Nvme => "NVMe", StorageBus.Sata => "SATA", StorageBus.Pata => "IDE",
             StorageBus.Ata => "ATA", StorageBus.Sas => "SAS", StorageBus.Scsi => "SCSI",
             StorageBus.Ufs => "UFS", _ => "",
         };
@@ -79,10 +79,10 @@ public static class DriveDescription
             StorageBus.Usb => iface.Length > 0 ? "USB " + iface + " " + base_ : "USB " + base_,
             StorageBus.Raid => Loc.T("RAID Volume"),
             StorageBus.Spaces => Loc.T("Storage Space"),
-            StorageBus.VirtualDisk => Loc.T("Virtual Disk"),
+            StorageBus.Virtual => Loc.T("Virtual Disk"),
             StorageBus.Iscsi => Loc.T("iSCSI Disk"),
             StorageBus.FibreChannel => Loc.T("Fibre Channel Disk"),
-            StorageBus.FireWire => "FireWire " + base_,
+            StorageBus.Firewire => "FireWire " + base_,
             _ => iface.Length > 0 ? iface + " " + base_ : base_,
         };
     }
@@ -98,7 +98,7 @@ public static class DriveDescription
         return Interface(d) switch
         {
             StorageBus.Sata => id?.SataGbps is { } g ? g == 6 ? "SATA III (6 Gb/s)" : g == 3 ? "SATA II (3 Gb/s)" : g == 1.5 ? "SATA I (1.5 Gb/s)" : "SATA" : "SATA",
-            StorageBus.Ide => "PATA / IDE",
+            StorageBus.Pata => "PATA / IDE",
             StorageBus.Ata => "ATA",
             StorageBus.Nvme => "NVMe (PCIe)",
             StorageBus.Sas => "SAS",
@@ -108,11 +108,11 @@ public static class DriveDescription
             StorageBus.Mmc => "MMC / eMMC",
             StorageBus.Raid => "RAID",
             StorageBus.Spaces => Loc.T("Storage Spaces"),
-            StorageBus.FireWire => "FireWire (IEEE 1394)",
+            StorageBus.Firewire => "FireWire (IEEE 1394)",
             StorageBus.FibreChannel => "Fibre Channel",
             StorageBus.Iscsi => "iSCSI",
             StorageBus.Ufs => "UFS",
-            StorageBus.VirtualDisk => Loc.T("Virtual"),
+            StorageBus.Virtual => Loc.T("Virtual"),
             _ => "—",
         };
     }

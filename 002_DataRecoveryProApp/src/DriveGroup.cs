@@ -29,12 +29,12 @@ public sealed class DriveGroup : ObservableObject
         Details = disk is null ? null : new DiskViewModel(disk);
         // Only the first whole-device entry is used; the rest of the list is expected to hold
         // partitions.
-        WholeDisk = volumes.FirstOrDefault(v => v.Target.Kind == ScanTargetKind.WholeDevice);
+        WholeDisk = volumes.FirstOrDefault(v => v.Target.Kind == ScanTargetKind.WholeDisk);
         var members = new List<VolumeChoice>();
         // Partitions sort by start offset so the bar reads left to right as on the disk; the card
         // sort key breaks ties between entries at the same offset.
         members.AddRange(volumes
-            .Where(v => v.Target.Kind != ScanTargetKind.WholeDevice)
+            .Where(v => v.Target.Kind != ScanTargetKind.WholeDisk)
             .OrderBy(v => v.Target.StartOffset)
             .ThenBy(v => v.CardSortKey));
         Partitions = new BulkObservableCollection<VolumeChoice>(members);
@@ -201,7 +201,7 @@ public sealed class DriveGroup : ObservableObject
     /// <summary>
     /// Only Caution and Bad count as unhealthy. No disk, or an unknown state, is not flagged.
     /// </summary>
-    public bool IsUnhealthy => Disk?.Health is DeviceHealthState.Caution or DeviceHealthState.Bad;
+    public bool IsUnhealthy => Disk?.Health is DeviceHealthState.Warning or DeviceHealthState.Critical;
 
     public override string ToString() => Title;
 }

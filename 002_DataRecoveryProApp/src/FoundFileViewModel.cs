@@ -247,7 +247,7 @@ public sealed class FoundFileViewModel : ObservableObject
             }
             // Only file-table finds are worded as records. Any other method that is neither
             // repaired nor damaged reads as "Content Signature".
-            return Model.Method != DiscoveryMethod.FileTable
+            return Model.Method != DiscoveryMethod.FileSystemRecord
                 ? "Content Signature"
                 : !Model.Exists ? "Deleted File Record" : "File System Record (Existing File)";
         }
@@ -283,7 +283,7 @@ public sealed class FoundFileViewModel : ObservableObject
         FileCondition.Overwritten => "Overwritten",
         FileCondition.DamagedRecord => "Damaged Record",
         FileCondition.Fragment => "Fragment",
-        FileCondition.RaidMemberMissing => "Partly On Missing RAID Member",
+        FileCondition.PartlyMissing => "Partly On Missing RAID Member",
         _ => Model.IsSystemFile ? "System File" : null,
     };
 
@@ -317,7 +317,7 @@ public sealed class FoundFileViewModel : ObservableObject
             {
                 return "DangerBrush";
             }
-            else if (r == FileCondition.DamagedRecord || r == FileCondition.Fragment || r == FileCondition.RaidMemberMissing)
+            else if (r == FileCondition.DamagedRecord || r == FileCondition.Fragment || r == FileCondition.PartlyMissing)
             {
                 return "WarningBrush";
             }

@@ -49,7 +49,7 @@ public sealed partial class ImagingViewModel : ObservableObject
         // which can filter and sort without changing the list itself.
         var sources = new ListCollectionView(shell.Recover.Volumes)
         {
-            Filter = o => o is VolumeChoice c && c.Target.Kind is ScanTargetKind.Volume or ScanTargetKind.Partition or ScanTargetKind.WholeDisk,
+            Filter = o => o is VolumeChoice c && c.Target.Kind is ScanTargetKind.DriveLetter or ScanTargetKind.DiskPartition or ScanTargetKind.WholeDisk,
         };
         // Sorting primary cards first, then by their own key, keeps the order the same whenever
         // the list is re-read.
@@ -228,8 +228,8 @@ public sealed partial class ImagingViewModel : ObservableObject
     public string SourceKind => SelectedSource?.Target.Kind switch
     {
         ScanTargetKind.WholeDisk => "Whole Disk, Every Sector",
-        ScanTargetKind.Partition => "One Partition",
-        ScanTargetKind.Volume => "Mounted Volume",
+        ScanTargetKind.DiskPartition => "One Partition",
+        ScanTargetKind.DriveLetter => "Mounted Volume",
         _ => "—",
     };
 
@@ -237,7 +237,7 @@ public sealed partial class ImagingViewModel : ObservableObject
     {
         DeviceHealthState.Healthy => "Healthy",
         DeviceHealthState.Warning => "Warning",
-        DeviceHealthState.Failing => "Failing",
+        DeviceHealthState.Critical => "Failing",
         null => "—",
         _ => "Unknown",
     };
@@ -246,7 +246,7 @@ public sealed partial class ImagingViewModel : ObservableObject
     {
         DeviceHealthState.Healthy => "SuccessBrush",
         DeviceHealthState.Warning => "WarningBrush",
-        DeviceHealthState.Failing => "DangerBrush",
+        DeviceHealthState.Critical => "DangerBrush",
         _ => "TextTertiaryBrush",
     };
 
@@ -261,7 +261,7 @@ public sealed partial class ImagingViewModel : ObservableObject
         // A partition is matched within 1 MiB of the given offset, so a small alignment difference
         // between two readings of the table still finds it.
         var choice = partitionOffset is { } offset
-            ? volumes.FirstOrDefault(v => v.DiskNumber == diskNumber && v.Target.Kind == ScanTargetKind.Partition
+            ? volumes.FirstOrDefault(v => v.DiskNumber == diskNumber && v.Target.Kind == ScanTargetKind.DiskPartition
                                           && Math.Abs(v.Target.StartOffset - offset) < 1024 * 1024)
             : null;
         choice ??= volumes.FirstOrDefault(v => v.DiskNumber == diskNumber && v.Target.Kind == ScanTargetKind.WholeDisk);
@@ -421,7 +421,7 @@ public sealed partial class ImagingViewModel : ObservableObject
         {
             // Any failure while checking counts as a block, so Next and Start stay disabled until
             // a check succeeds.
-            check = new DestinationCheck(DestinationVerdict.Block, "The destination could not be checked.", UiError.Text(ex, "app"));
+            check = new DestinationCheck(DestinationVerdict.Blocked, "The destination could not be checked.", UiError.Text(ex, "app"));
         }
 
         // A check that finished after a newer one started is dropped here, so a slow drive cannot
@@ -458,8 +458,8 @@ public sealed partial class ImagingViewModel : ObservableObject
         DestinationBlocked = check.IsBlocked;
         DestinationBrushKey = check.Verdict switch
         {
-            DestinationVerdict.Warning => "WarningBrush",
-            DestinationVerdict.Block => "DangerBrush",
+            DestinationVerdict.Caution => "WarningBrush",
+            DestinationVerdict.Blocked => "DangerBrush",
             _ => "SuccessBrush",
         };
     }
@@ -559,9 +559,9 @@ public sealed partial class ImagingViewModel : ObservableObject
     {
         // Only SHA-256 is open to the demo; turning on any other checksum shows the locked notice
         // and the request is treated as off.
-        if (on && kind != HashKinds.Sha256 && !DemoMode.Allows(ProductFeature.AdvancedChecksums))
+        if (on && kind != HashKinds.Sha256 && !DemoMode.Allows(ProductFeature.Hashing))
         {
-            _ = DemoMode.ShowLockedAsync(ProductFeature.AdvancedChecksums);
+            _ = DemoMode.ShowLockedAsync(ProductFeature.Hashing);
             on = false;
         }
         var next = on ? _hashes | kind : _hashes & ~kind;
@@ -748,7 +748,7 @@ public sealed partial class ImagingViewModel : ObservableObject
         if (!await DemoMode.EnsureAsync(ProductFeature.DiskImaging)) return;
         // A demo that no longer allows extra checksums drops them back to SHA-256 alone before the
         // copy starts, even when they were chosen earlier.
-        if (!DemoMode.Allows(ProductFeature.AdvancedChecksums) && _hashes != HashKinds.Sha256)
+        if (!DemoMode.Allows(ProductFeature.Hashing) && _hashes != HashKinds.Sha256)
         {
             ToggleHashes(HashKinds.Sha256);
         }
@@ -982,7 +982,7 @@ public sealed partial class ImagingViewModel : ObservableObject
     {
         // Image files and virtual disks are not physical media, so no stability monitor is
         // attached to them.
-        if (source.Target.Kind is ScanTargetKind.ImageFile or ScanTargetKind.VirtualDisk) return null;
+        if (source.Target.Kind is ScanTargetKind.ImageFile) return null;
 
         var monitor = new MediaStabilityMonitor(null);
         monitor.BecameUnstable += m =>
@@ -1435,11 +1435,11 @@ public sealed partial class ImagingViewModel : ObservableObject
     private static DestinationCheck? FormatCheck(string folder, ImageLayout layout, long length)
     {
         if (length > 0 && layout.Largest is { } largest && length > largest)
-            return new DestinationCheck(DestinationVerdict.Block,
+            return new DestinationCheck(DestinationVerdict.Blocked,
                 Loc.F("This format holds at most {0}.", DestinationGuard.FormatBytes(largest)),
                 Loc.T("Choose another image format, such as Raw Image or VHDX."));
         if (TooLargeForFat32(folder, layout, length))
-            return new DestinationCheck(DestinationVerdict.Block,
+            return new DestinationCheck(DestinationVerdict.Blocked,
                 Loc.T("The destination drive is FAT32, which holds files of up to 4 GB."),
                 Loc.T("Split the image into pieces of 4 GB, or save it on an NTFS or exFAT drive."));
         return null;
@@ -1473,7 +1473,7 @@ public sealed partial class ImagingViewModel : ObservableObject
     private DestinationCheck? SasCheck(ImageLayout layout)
     {
         if (!KeepsWholeSectors || layout.Format == ImageFormat.Raw) return null;
-        return new DestinationCheck(DestinationVerdict.Block,
+        return new DestinationCheck(DestinationVerdict.Blocked,
             "Whole sectors of this size go only in a raw image.",
             "Choose Raw Image, or choose Host Data Only to save the drive as this format.");
     }

@@ -262,7 +262,7 @@ public sealed class MainViewModel : ObservableObject
             Recover.OpenImageFileCommand.Execute(null);
             // The flow moves to ScanType only if a file target ended up selected. A cancelled
             // picker leaves the current step as it was.
-            if (Recover.SelectedVolume?.Target.Kind == ScanTargetKind.File)
+            if (Recover.SelectedVolume?.Target.Kind == ScanTargetKind.ImageFile)
                 Recover.ShowStep(RecoverFlow.ScanType);
         });
         DeleteDiskImageCommand = new RelayCommand(async p => await DeleteDiskImageAsync(p as Services.DiskImageFile));
@@ -275,7 +275,7 @@ public sealed class MainViewModel : ObservableObject
             if (p is not DiskViewModel disk) return;
             // The disk's own entry on the source list is its full target.
             var whole = Recover.Volumes.FirstOrDefault(v =>
-                v.DiskNumber == disk.Number && v.Target.Kind == ScanTargetKind.Disk);
+                v.DiskNumber == disk.Number && v.Target.Kind == ScanTargetKind.WholeDisk);
             if (whole is null) return;
             Recover.SelectedVolume = whole;
             Recover.IsDeepScan = true;
@@ -1394,12 +1394,12 @@ public sealed class MainViewModel : ObservableObject
                     "Drive disconnected — waiting for it to come back · {0}:{1:00} left. Reconnect it (another USB port or cable if it keeps dropping out); the work resumes where it stopped. Nothing is marked unreadable meanwhile. Stop gives up and keeps what was found.",
                     (int)e.Remaining.TotalMinutes, e.Remaining.Seconds);
                 return;
-            case DriveWatchState.Reconnected:
+            case DriveWatchState.Found:
                 IsWaitingForDrive = false;
                 Services.ToastService.Show("The drive is back. The work resumed where it stopped.",
                     DataRecoveryPro.App.Controls.Tone.Success);
                 return;
-            case DriveWatchState.GaveUp:
+            case DriveWatchState.Lost:
                 IsWaitingForDrive = false;
                 Services.ToastService.Show("The drive did not come back. The work stopped; what was found is kept.",
                     DataRecoveryPro.App.Controls.Tone.Warning);

@@ -193,9 +193,9 @@ public sealed partial class PartitionRow
         : Volume is null ? (DriveLetter.Length > 0 ? "Not Accessible" : "No Letter")
         : Volume.Status switch
         {
-            VolumeStatus.Healthy => "Healthy",
+            VolumeStatus.Mounted => "Healthy",
             VolumeStatus.Raw => "RAW",
-            VolumeStatus.NotAccessible => "Not Accessible",
+            VolumeStatus.Inaccessible => "Not Accessible",
             _ => "Unknown",
         });
 
@@ -208,9 +208,9 @@ public sealed partial class PartitionRow
         : Volume is null ? "TextTertiaryBrush"
         : Volume.Status switch
         {
-            VolumeStatus.Healthy => "SuccessBrush",
+            VolumeStatus.Mounted => "SuccessBrush",
             VolumeStatus.Raw => "DangerBrush",
-            VolumeStatus.NotAccessible => "WarningBrush",
+            VolumeStatus.Inaccessible => "WarningBrush",
             _ => "TextTertiaryBrush",
         };
 

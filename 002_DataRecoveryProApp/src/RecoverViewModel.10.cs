@@ -660,7 +660,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     {
         // The demo check comes first, so a demo user is stopped before the recover check or any
         // writing.
-        if (!await DemoMode.EnsureAsync(ProductFeature.Recovery)) return;
+        if (!await DemoMode.EnsureAsync(ProductFeature.RecoverFiles)) return;
         if (!CanRecover) return;
         await RecoverAsync();
     }

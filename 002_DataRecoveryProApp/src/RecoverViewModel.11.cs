@@ -230,7 +230,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         int recovered = results.Count(r => r.Outcome == DataRecoveryPro.Core.Recovery.RecoveryOutcome.Recovered);
         int partial = results.Count(r => r.Outcome == DataRecoveryPro.Core.Recovery.RecoveryOutcome.Partial);
         int failed = results.Count(r => r.Outcome == DataRecoveryPro.Core.Recovery.RecoveryOutcome.Failed);
-        int cancelled = results.Count(r => r.Outcome == DataRecoveryPro.Core.Recovery.RecoveryOutcome.Cancelled);
+        int cancelled = results.Count(r => r.Outcome == DataRecoveryPro.Core.Recovery.RecoveryOutcome.Skipped);
         // This sums BytesWritten over every outcome, so it can include bytes from files that
         // failed or were cancelled. RecordRecovery, by contrast, sums only Recovered and Partial.
         long usableBytes = results.Sum(r => r.BytesWritten);
@@ -329,7 +329,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     /// </summary>
     private async Task OpenReportAsync()
     {
-        if (!await DemoMode.EnsureAsync(ProductFeature.PdfReports)) return;
+        if (!await DemoMode.EnsureAsync(ProductFeature.ExportListing)) return;
         try
         {
             // The report is written on demand only when none exists yet. If the user declines the
@@ -438,8 +438,8 @@ public sealed partial class RecoverViewModel : ObservableObject
         {
             ScanOutcome.Completed => DataRecoveryPro.Core.Recovery.RecoverySessionStatus.ScanCompleted,
             ScanOutcome.NothingFound => DataRecoveryPro.Core.Recovery.RecoverySessionStatus.ScanCompleted,
-            ScanOutcome.Cancelled => DataRecoveryPro.Core.Recovery.RecoverySessionStatus.ScanInterrupted,
-            _ => DataRecoveryPro.Core.Recovery.RecoverySessionStatus.ScanInterrupted,
+            ScanOutcome.Cancelled => DataRecoveryPro.Core.Recovery.RecoverySessionStatus.ScanCancelled,
+            _ => DataRecoveryPro.Core.Recovery.RecoverySessionStatus.ScanCancelled,
         };
         WriteSession(_session);
     }
@@ -481,14 +481,14 @@ public sealed partial class RecoverViewModel : ObservableObject
                     or DataRecoveryPro.Core.Recovery.RecoveryOutcome.Partial)
                 .Sum(r => r.BytesWritten);
             bool cancelled = results.Any(r =>
-                r.Outcome == DataRecoveryPro.Core.Recovery.RecoveryOutcome.Cancelled);
+                r.Outcome == DataRecoveryPro.Core.Recovery.RecoveryOutcome.Skipped);
             // The same order as the completion screen: cancellation wins, a clean run is
             // completed, anything usable is partial, and nothing usable is failed.
             _session.Status = cancelled ? DataRecoveryPro.Core.Recovery.RecoverySessionStatus.RecoveryCancelled
                 : _session.FilesPartial == 0 && _session.FilesFailed == 0
-                    ? DataRecoveryPro.Core.Recovery.RecoverySessionStatus.RecoveryCompleted
+                    ? DataRecoveryPro.Core.Recovery.RecoverySessionStatus.Recovered
                     : _session.FilesRecovered + _session.FilesPartial > 0
-                        ? DataRecoveryPro.Core.Recovery.RecoverySessionStatus.RecoveryPartial
+                        ? DataRecoveryPro.Core.Recovery.RecoverySessionStatus.PartiallyRecovered
                         : DataRecoveryPro.Core.Recovery.RecoverySessionStatus.RecoveryFailed;
         }
         WriteSession(_session);
@@ -519,8 +519,8 @@ public sealed partial class RecoverViewModel : ObservableObject
                 // the sentence activates when the removed-data engine has something
                 // true to say. Scans that resolve to nothing or are abandoned mid-run
                 // say nothing, so partial results stay put.
-                if (copy.Status is RecoverySessionStatus.RecoveryCompleted
-                    or RecoverySessionStatus.RecoveryPartial
+                if (copy.Status is RecoverySessionStatus.Recovered
+                    or RecoverySessionStatus.PartiallyRecovered
                     or RecoverySessionStatus.RecoveryCancelled
                     or RecoverySessionStatus.RecoveryFailed
                     || copy.FilesFound > 0)

@@ -34,7 +34,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         // drives on disks that carry no lettered volume. The group the service
         // gave each one decides whether it is internal or external.
         var lettered = Volumes
-            .Where(v => v.Target.Kind is not (ScanTargetKind.DiskImage or ScanTargetKind.ResumeFile)
+            .Where(v => v.Target.Kind is not (ScanTargetKind.ImageFile)
                      && v.DriveLetter.Length > 0)
             .OrderBy(v => v.DriveLetter, StringComparer.OrdinalIgnoreCase).ToList();
         // Disks that already show a lettered volume are not listed again as whole drives.
@@ -42,7 +42,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         // Only whole drives with a real disk number qualify; a negative number would be grouped
         // with nothing.
         var unlettered = Volumes
-            .Where(v => v.Target.Kind == ScanTargetKind.WholeDrive
+            .Where(v => v.Target.Kind == ScanTargetKind.WholeDisk
                      && v.DiskNumber >= 0
                      && !letteredDisks.Contains(v.DiskNumber))
             .OrderBy(v => v.DiskNumber).ToList();
@@ -51,7 +51,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         Fill(InternalLocations, local.Where(v => v.Group != "External And Removable"));
         Fill(ExternalLocations, local.Where(v => v.Group == "External And Removable"));
         Fill(OpenedLocations, Volumes.Where(v =>
-            v.Target.Kind is ScanTargetKind.DiskImage or ScanTargetKind.ResumeFile));
+            v.Target.Kind is ScanTargetKind.ImageFile));
 
         // Volume sets, scannable ones first; an array is followed by its
         // partitions in the order they lie on it.

@@ -403,11 +403,11 @@ public sealed partial class RecoverViewModel : ObservableObject
         // leaf.
         for (var i = 0; i < all.Count; i++)
         {
-            if (all[i].Model.Method == DiscoveryMethod.FileSystemScan)
+            if (all[i].Model.Method == DiscoveryMethod.FileSystemRecord)
             {
                 folderFiles.Add(i);
             }
-            else if (all[i].Model.Method == DiscoveryMethod.RawScan)
+            else if (all[i].Model.Method == DiscoveryMethod.Signature)
             {
                 contentFiles.Add(i);
             }
@@ -581,7 +581,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     {
         // The folder tab and the file-type tab carry alike branches, so a node is told
         // apart by which tree it sits in.
-        if (node.InFolderTree ? f.Model.Method != DiscoveryMethod.RawScan : !InTypeTab(f))
+        if (node.InFolderTree ? f.Model.Method != DiscoveryMethod.Signature : !InTypeTab(f))
         {
             return false;
         }
@@ -626,7 +626,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         for (var i = 0; i < input.Files.Count; i++)
         {
             // Files found through the file system join the type tab only when asked to (#L39).
-            if (input.IncludeFileSystemFilesInTypes || input.Files[i].Model.Method == DiscoveryMethod.RawScan)
+            if (input.IncludeFileSystemFilesInTypes || input.Files[i].Model.Method == DiscoveryMethod.Signature)
             {
                 content.Add(i);
             }
@@ -763,7 +763,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     }
 
     private bool InTypeTab(FoundFileViewModel f)
-        => IncludeFileSystemFilesInTypes || f.Model.Method == DiscoveryMethod.RawScan;
+        => IncludeFileSystemFilesInTypes || f.Model.Method == DiscoveryMethod.Signature;
 
     /// <summary>
     /// The leading dot is removed and the result is lower-cased, so "Photo.JPG" gives "jpg" and a
@@ -790,7 +790,7 @@ public sealed partial class RecoverViewModel : ObservableObject
             }
             // Past the content branch, only files found through the file system sit in the
             // folder tree.
-            if (f.Model.Method != DiscoveryMethod.FileSystemScan)
+            if (f.Model.Method != DiscoveryMethod.FileSystemRecord)
             {
                 return false;
             }

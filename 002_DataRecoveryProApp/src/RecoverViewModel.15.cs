@@ -32,9 +32,9 @@ public sealed partial class RecoverViewModel : ObservableObject
         3 => f.Model.Exists,
         4 => f.IsRepaired,
         5 => f.IsDamaged,
-        6 => f.Model.Condition == FileCondition.Intact,
-        7 => f.Model.Condition == FileCondition.Partial,
-        8 => f.Model.Condition == FileCondition.Corrupted,
+        6 => f.Model.Condition == FileCondition.Recoverable,
+        7 => f.Model.Condition == FileCondition.PartlyMissing,
+        8 => f.Model.Condition == FileCondition.DamagedRecord,
         9 => f.Model.Condition == FileCondition.Overwritten,
         10 => f.Model.IsSystemFile,
         11 => f.IsDuplicate,
@@ -50,7 +50,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     /// <summary>Leaves the folder tree when everything found came from the signature pass alone.</summary>
     private void ChooseResultsTab()
     {
-        var hasFolders = Files.Any(f => f.Model.Method == DiscoveryMethod.FileSystem)
+        var hasFolders = Files.Any(f => f.Model.Method == DiscoveryMethod.FileSystemRecord)
                          || _volumes.Any(v => v.Readable);
         var hasSignatures = Files.Any(f => f.Model.Method == DiscoveryMethod.Signature);
 
@@ -109,7 +109,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         var hosts = new List<string>();
         // An image split into segments is guarded by every segment; only an image with no segment
         // list falls back to its single path, and an empty path adds nothing.
-        if (target.Kind == ScanTargetKind.Image)
+        if (target.Kind == ScanTargetKind.ImageFile)
         {
             if (target.ImageSegments is { Count: > 0 } segments)
                 hosts.AddRange(segments);
@@ -119,7 +119,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 
         // An assembled target is built from several images, and each member file is refused as a
         // place to write.
-        if (target.Kind == ScanTargetKind.Assembled)
+        if (target.Kind == ScanTargetKind.VirtualVolume)
             hosts.AddRange(target.MemberImagePaths);
 
         // The vault file for this choice, kept against the object itself.
@@ -257,11 +257,11 @@ public sealed partial class RecoverViewModel : ObservableObject
     /// </summary>
     private bool MayRecover()
     {
-        if (DemoMode.Allows(ProductFeature.Recovery))
+        if (DemoMode.Allows(ProductFeature.RecoverFiles))
             return true;
 
         // The explanation dialog is left to run on its own; the caller only needs the refusal.
-        _ = DemoMode.ShowLockedAsync(ProductFeature.Recovery);
+        _ = DemoMode.ShowLockedAsync(ProductFeature.RecoverFiles);
         return false;
     }
 
@@ -283,7 +283,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         if (_lastScan is not { } scan || IsScanning)
             return;
 
-        if (!await DemoMode.EnsureAsync(ProductFeature.Reports))
+        if (!await DemoMode.EnsureAsync(ProductFeature.ExportListing))
             return;
 
         var title = SelectedVolume?.ReportTitle ?? scan.FileSystem;
@@ -376,8 +376,8 @@ public sealed partial class RecoverViewModel : ObservableObject
         // Health and TRIM warnings come only from what the disk reports about itself.
         if (SelectedVolume?.Disk is { } disk)
         {
-            if (disk.Health is DeviceHealthState.Warning or DeviceHealthState.Failing)
-                warnings.Add(disk.Health == DeviceHealthState.Failing
+            if (disk.Health is DeviceHealthState.Warning or DeviceHealthState.Critical)
+                warnings.Add(disk.Health == DeviceHealthState.Critical
                     ? "The drive reports its own health as critical. Copy what matters off it, or image it, before anything else."
                     : "The drive reports a health warning. Image it before scanning it again.");
 
@@ -596,11 +596,11 @@ public sealed partial class RecoverViewModel : ObservableObject
     private static string SettingName(ResumeSetting setting) => setting switch
     {
         ResumeSetting.Mode => Loc.T("Scan Type"),
-        ResumeSetting.TargetFileTypes => Loc.T("File Types"),
-        ResumeSetting.ListExistingFiles => Loc.T("Existing Files Listed"),
-        ResumeSetting.FullSignatureScan => Loc.T("RAW Scan"),
-        ResumeSetting.ImportantFileTypesOnly => Loc.T("Common File Types Only"),
-        ResumeSetting.CarveSectorAligned => Loc.T("Sector-Aligned Carving"),
+        ResumeSetting.Categories => Loc.T("File Types"),
+        ResumeSetting.IncludeExistingFiles => Loc.T("Existing Files Listed"),
+        ResumeSetting.SignaturesOnly => Loc.T("RAW Scan"),
+        ResumeSetting.CommonTypesOnly => Loc.T("Common File Types Only"),
+        ResumeSetting.SectorAlignedCarving => Loc.T("Sector-Aligned Carving"),
         _ => Loc.T("Folder Scanned"),
     };
 
@@ -609,7 +609,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     {
         ResumeSetting.Mode => Loc.T(value == nameof(ScanMode.Deep) ? "Deep Scan" : "Quick Scan"),
 
-        ResumeSetting.TargetFileTypes => string.Join(", ",
+        ResumeSetting.Categories => string.Join(", ",
             value.Split(", ").Select(
                 category => Loc.T(category switch
                 {
@@ -636,7 +636,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         if (checkpoint is null || checkpoint.IsFinished)
             return;
 
-        if (!await DemoMode.EnsureAsync(ProductFeature.SavedScans))
+        if (!await DemoMode.EnsureAsync(ProductFeature.SaveScanFile))
             return;
 
         // The checkpoint records the drive it was taken on, so that drive is chosen again and the same kind
@@ -707,7 +707,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     /// <summary>Asks for a saved scan file and opens it.</summary>
     private async Task OpenScanFileAsync()
     {
-        if (!await DemoMode.EnsureAsync(ProductFeature.SavedScans))
+        if (!await DemoMode.EnsureAsync(ProductFeature.SaveScanFile))
             return;
 
         var dialog = new OpenFileDialog

@@ -99,7 +99,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     {
         var checkpoint = _lastCheckpoint;
         if (checkpoint is null) return;
-        if (!await DemoMode.EnsureAsync(ProductFeature.ScanState)) return;
+        if (!await DemoMode.EnsureAsync(ProductFeature.SaveScanFile)) return;
         var dialog = new Microsoft.Win32.SaveFileDialog
         {
             Title = "Save This Scan — On A Different Drive From The One Scanned",
@@ -179,7 +179,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     private MediaStabilityMonitor? StabilityMonitorFor(VolumeChoice volume, int session)
     {
         // No monitor is returned for these kinds, so a scan on them is never paused for stability.
-        if (volume.IsFromVault || volume.Target.Kind is ScanTargetKind.File or ScanTargetKind.VolumeSet)
+        if (volume.IsFromVault || volume.Target.Kind is ScanTargetKind.ImageFile or ScanTargetKind.VirtualVolume)
             return null;
         var monitor = new MediaStabilityMonitor();
         // The gate is taken now, so an event from this monitor pauses the scan it was created for,
@@ -271,7 +271,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     /// left out, and a path listed twice is searched once, compared without regard to case.
     /// </summary>
     private List<string> ImagePathsForVolumeSets()
-        => Volumes.Where(v => v.Target.Kind == ScanTargetKind.File
+        => Volumes.Where(v => v.Target.Kind == ScanTargetKind.ImageFile
                   && v.Target.ImageSegments is null && v.Target.ImagePath.Length > 0)
                   .Select(v => v.Target.ImagePath).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
@@ -382,7 +382,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         // The requested array is looked up by the key a volume-set target with that VolumeKey
         // would have, so it matches the key the array was listed under.
         var selected = selectKey is null ? null
-            : FindVolume(ScanTargets.KeyFor(new ScanTarget { Kind = ScanTargetKind.VolumeSet, Title = "", Detail = "", Group = "", VolumeKey = selectKey }));
+            : FindVolume(ScanTargets.KeyFor(new ScanTarget { Kind = ScanTargetKind.VirtualVolume, Title = "", Detail = "", Group = "", VolumeKey = selectKey }));
         if (selected is not null)
             SelectedVolume = selected;
         else if (selectedKey is not null)
@@ -524,7 +524,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 
     private static void LogVolumeSets(IEnumerable<ScanTarget> targets)
     {
-        var sets = targets.Where(t => t.Kind == ScanTargetKind.VolumeSet).ToList();
+        var sets = targets.Where(t => t.Kind == ScanTargetKind.VirtualVolume).ToList();
         // Found saved arrays are not volume sets, so with none of those, nothing is logged.
         if (sets.Count == 0) return;
         AuditLog.Info("volumes", $"{sets.Count} volume set(s) offered as scan targets: "

@@ -68,7 +68,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 
     private async void ScanStandard(object? _)
     {
-        await ScanAsync(ScanMode.Standard);
+        await ScanAsync(ScanMode.Quick);
     }
 
     private bool CanAct(object? _1) => CanScan;
@@ -306,7 +306,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     /// Scans the chosen source, standard or deep as the toggle says.
     /// </summary>
     private async void Scan(object? _)
-        => await ScanAsync(IsStandardScan ? ScanMode.Standard : ScanMode.Deep);
+        => await ScanAsync(IsStandardScan ? ScanMode.Quick : ScanMode.Deep);
 
     private bool CanUseScanAction(object? _1)
         => CanScan;

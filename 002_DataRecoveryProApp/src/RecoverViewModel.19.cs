@@ -126,7 +126,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 
         // If this destination has been written to before, say so and ask what
         // to do with the files already there.
-        var existing = ExistingFiles.Duplicate;
+        var existing = ExistingFiles.KeepBoth;
         // An unfinished copy written on a previous time (a different size) is
         // counted alongside the finished ones, so the question the operator
         // answers and the number on it are about the same files.
@@ -158,7 +158,7 @@ public sealed partial class RecoverViewModel : ObservableObject
             {
                 DialogChoice.Primary => ExistingFiles.Skip,
                 DialogChoice.Tertiary => ExistingFiles.Overwrite,
-                _ => ExistingFiles.Duplicate
+                _ => ExistingFiles.KeepBoth
             };
             AuditLog.Info("recover", $"{copiedBefore.Count:N0} files already copied and {unfinished:N0} of the same name but another size in the destination: {existing} chosen.");
         }
@@ -209,11 +209,11 @@ public sealed partial class RecoverViewModel : ObservableObject
 
         // Recording videos in the selection need their own licence: without it
         // they are withheld before any read starts, never half-copied.
-        if (!DemoMode.Allows(ProductFeature.RecoverCctvRecordings) && chosen.Any(f => Editions.IsCctvRecording(f.Extension)))
+        if (!DemoMode.Allows(ProductFeature.CctvRecovery) && chosen.Any(f => Editions.IsCctvRecording(f.Extension)))
         {
             var withheld = chosen.RemoveAll(f => Editions.IsCctvRecording(f.Extension));
             AuditLog.Info("licence", $"{withheld:N0} CCTV recordings not recovered: the licence does not include them.");
-            await DemoMode.ShowLockedAsync(ProductFeature.RecoverCctvRecordings).ConfigureAwait(true);
+            await DemoMode.ShowLockedAsync(ProductFeature.CctvRecovery).ConfigureAwait(true);
             // If only recordings were chosen, nothing is started.
             if (chosen.Count == 0) return;
         }
@@ -270,7 +270,7 @@ public sealed partial class RecoverViewModel : ObservableObject
                     owned?.Dispose();
                 }
             });
-            var succeeded = results.Count(r => r.Outcome == RecoveryOutcome.Success);
+            var succeeded = results.Count(r => r.Outcome == RecoveryOutcome.Recovered);
             var partial = results.Count(r => r.Outcome == RecoveryOutcome.Partial);
             var failed = results.Count(r => r.Outcome == RecoveryOutcome.Failed);
             // Files already in the destination (same name and size) were left

@@ -362,7 +362,7 @@ public sealed partial class RecoverViewModel : ObservableObject
             3 => f.Model.Category is FileCategory.Audio,
             4 => f.Model.Category is FileCategory.Document,
             5 => f.Model.Category is FileCategory.Archive,
-            6 => f.Model.Category is FileCategory.Ebook,
+            6 => f.Model.Category is FileCategory.Document,
             7 => f.Model.Category is FileCategory.Other,
             _ => true,
         };
@@ -553,10 +553,10 @@ public sealed partial class RecoverViewModel : ObservableObject
 
         return node.Kind switch
         {
-            ResultNodeKind.Device => f.Model.Method is DiscoveryMethod.StructuralScan or DiscoveryMethod.SignatureScan,
-            ResultNodeKind.Volume => f.Model.Method is DiscoveryMethod.StructuralScan
+            ResultNodeKind.Device => f.Model.Method is DiscoveryMethod.FileSystemRecord or DiscoveryMethod.Signature,
+            ResultNodeKind.Volume => f.Model.Method is DiscoveryMethod.FileSystemRecord
                 && string.Equals(f.Model.VolumeKey, node.VolumeKey, StringComparison.Ordinal),
-            ResultNodeKind.Folder => f.Model.Method is DiscoveryMethod.StructuralScan
+            ResultNodeKind.Folder => f.Model.Method is DiscoveryMethod.FileSystemRecord
                 && string.Equals(f.Model.VolumeKey, node.VolumeKey, StringComparison.Ordinal)
                 && f.FolderKey is { } key && (key.Equals(node.Path, StringComparison.OrdinalIgnoreCase)
                     || key.StartsWith(node.Path + "\\", StringComparison.OrdinalIgnoreCase)),
@@ -760,7 +760,7 @@ public sealed partial class RecoverViewModel : ObservableObject
             Destination = destination;
         }
 
-        await ScanAsync(ScanMode.RawCarve, null, true);
+        await ScanAsync(ScanMode.Deep, null, true);
 
         // A second start while this one was running may already have changed which volume this
         // request is about.
@@ -806,5 +806,5 @@ public sealed partial class RecoverViewModel : ObservableObject
         Files.Count(f => f.Cctv is { } r && (r.Start is not null || r.Channel is not null));
 
     /// <summary>The mode the scan completed in (written to the diagnostic report).</summary>
-    internal string LastScanMode => _lastMode == ScanMode.RawCarve && IsCustomScan ? "RAW" : _lastMode.ToString();
+    internal string LastScanMode => _lastMode == ScanMode.Deep && IsCustomScan ? "RAW" : _lastMode.ToString();
 }

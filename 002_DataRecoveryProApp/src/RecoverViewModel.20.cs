@@ -9,7 +9,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     {
         if (encryption is not null)
         {
-            if (choice.Target.Kind == ScanTargetKind.Volume)
+            if (choice.Target.Kind == ScanTargetKind.DriveLetter)
             {
                 await RefreshAfterUnlockAsync(choice.Key);
                 // If the refresh already yields a selected entry flagged as unlocked, it is kept
@@ -43,7 +43,7 @@ public sealed partial class RecoverViewModel : ObservableObject
             return;
         }
 
-        if (choice.Target.Kind == ScanTargetKind.Image)
+        if (choice.Target.Kind == ScanTargetKind.ImageFile)
         {
             var index = Volumes.IndexOf(choice);
             var lockedSuffix = Loc.T("Locked");

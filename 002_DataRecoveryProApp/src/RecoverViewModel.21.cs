@@ -195,12 +195,12 @@ public sealed partial class RecoverViewModel : ObservableObject
         var mapReverse = MapBadSectorsInReverse;
         _driveWasUnstable = false;
         var stability = StabilityMonitorFor(volume, session);
-        var inPlace = mode == ScanMode.Signatures && !browsing;
+        var inPlace = mode == ScanMode.Deep && !browsing;
         var repairMedia = RepairMedia && inPlace;
 
         // Browse mode is capped at 30 seconds; every other scan runs with no limit.
         TimeSpan? gradeFor = browsing ? TimeSpan.FromSeconds(30) : null;
-        var signaturesOnly = IsCustomScan && mode == ScanMode.Signatures && !browsing && scope is null;
+        var signaturesOnly = IsCustomScan && mode == ScanMode.Deep && !browsing && scope is null;
         ChooseTabForScan(signaturesOnly);
         BadSectorMap? badMap = null;
         var wall = System.Diagnostics.Stopwatch.StartNew();
@@ -365,7 +365,7 @@ public sealed partial class RecoverViewModel : ObservableObject
             if (completed)
             {
                 ProgressFraction = 1;
-                if (_lastModeRequested == ScanMode.Signatures && !browsing)
+                if (_lastModeRequested == ScanMode.Deep && !browsing)
                 {
                     CompleteMap();
                 }

@@ -470,7 +470,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         }
 
         // A whole volume with that letter wins over any other entry carrying the same letter.
-        var match = Volumes.FirstOrDefault(v => v.Target.Kind == ScanTargetKind.Volume
+        var match = Volumes.FirstOrDefault(v => v.Target.Kind == ScanTargetKind.DriveLetter
                 && string.Equals(v.DriveLetter, letter, StringComparison.OrdinalIgnoreCase))
             ?? Volumes.FirstOrDefault(v => string.Equals(v.DriveLetter, letter, StringComparison.OrdinalIgnoreCase));
 
@@ -488,7 +488,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         // The offset need only be within 1 MiB of the volume start, so partitions that differ by
         // alignment rounding still match.
         var match = Volumes.FirstOrDefault(v => v.DiskNumber == diskNumber
-            && v.Target.Kind == ScanTargetKind.Volume
+            && v.Target.Kind == ScanTargetKind.DriveLetter
             && Math.Abs(v.Target.StartOffset - offset) < 1024 * 1024);
 
         if (match is null) return false;
@@ -577,7 +577,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 
         var target = new ScanTarget
         {
-            Kind         = ScanTargetKind.DiskImage,
+            Kind         = ScanTargetKind.ImageFile,
             Title        = title,
             Detail       = SealedDetail(
                                Loc.F("Raw Image ({0} Segments)", pieces.Count), sealed_),

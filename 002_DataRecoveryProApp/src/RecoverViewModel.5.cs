@@ -64,7 +64,7 @@ public sealed partial class RecoverViewModel : ObservableObject
             return;
         }
 
-        var existing = Volumes.FirstOrDefault(v => v.Target.Kind == ScanTargetKind.DiskImage
+        var existing = Volumes.FirstOrDefault(v => v.Target.Kind == ScanTargetKind.ImageFile
                                                 && v.Target.StartOffset == 0
                                                 && string.Equals(v.Target.ImagePath, path, StringComparison.OrdinalIgnoreCase));
         if (existing is null)
@@ -83,7 +83,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 
             var target = new ScanTarget
             {
-                Kind = ScanTargetKind.DiskImage,
+                Kind = ScanTargetKind.ImageFile,
                 Title = Path.GetFileName(path),
                 Detail = SealedDetail(description, sealedWith),
                 Encryption = sealedWith?.Encryption,
@@ -107,7 +107,7 @@ public sealed partial class RecoverViewModel : ObservableObject
             {
                 var p = new ScanTarget
                 {
-                    Kind             = ScanTargetKind.DiskImage,
+                    Kind             = ScanTargetKind.ImageFile,
                     Title            = Loc.F("{0} · Partition {1}", Path.GetFileName(path), number),
                     Detail           = SealedDetail(description, s),
                     Encryption       = s.Encryption,
@@ -197,14 +197,14 @@ public sealed partial class RecoverViewModel : ObservableObject
 
             // Choosing a whole disk takes the volumes and partitions on that disk along with it.
             var wholeDiskScan = value?.Target is { } chosen
-                                && chosen.Kind == ScanTargetKind.PhysicalDisk
+                                && chosen.Kind == ScanTargetKind.WholeDisk
                                 && value.DiskNumber >= 0;
 
             foreach (var v in Volumes)
                 v.IsIncludedInSelection = wholeDiskScan && !ReferenceEquals(v, value)
                     && v.DiskNumber == value!.DiskNumber
-                    && v.Target.Kind is ScanTargetKind.Volume
-                                     or ScanTargetKind.PhysicalPartition;
+                    && v.Target.Kind is ScanTargetKind.DriveLetter
+                                     or ScanTargetKind.DiskPartition;
 
             Raise(nameof(CanScan));
             Raise(nameof(SelectedVolumeSummary));
@@ -320,8 +320,7 @@ public sealed partial class RecoverViewModel : ObservableObject
             if (IsScanning || IsRecovering) return;
 
             var previousKey = SelectedVolume?.Key;
-            var kept = Volumes.Where(v => v.Target.Kind is ScanTargetKind.Container
-                                                       or ScanTargetKind.DiskImage).ToList();
+            var kept = Volumes.Where(v => v.Target.Kind is ScanTargetKind.ImageFile).ToList();
             var images = ImagePathsForVolumeSets();
 
             var everything = Task.Run(() => ScanTargets.Enumerate(disks, images, default)
@@ -375,7 +374,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 
             var select = previousKey is null ? null : FindVolume(previousKey);
             select ??= Volumes.FirstOrDefault(v => v.IsRemovableCandidate)
-                    ?? Volumes.FirstOrDefault(v => v.Target.Kind != ScanTargetKind.PhysicalDisk && v.DriveLetter.Length > 0)
+                    ?? Volumes.FirstOrDefault(v => v.Target.Kind != ScanTargetKind.WholeDisk && v.DriveLetter.Length > 0)
                     ?? Volumes.FirstOrDefault();
             SelectedVolume = select;
         }

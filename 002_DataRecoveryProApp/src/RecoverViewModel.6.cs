@@ -168,14 +168,14 @@ public sealed partial class RecoverViewModel : ObservableObject
         PhaseText = progress.Phase switch
         {
             ScanPhase.FileSystem =>
-                _lastModeRequested == ScanMode.Full ? "Step 1 of 2 · Reading the drive's files: each one is checked, and repaired in place if damaged" :
+                _lastModeRequested == ScanMode.Deep ? "Step 1 of 2 · Reading the drive's files: each one is checked, and repaired in place if damaged" :
                 _browseMode ? "Explore · Reading the file tables" :
                 "Quick Scan · Reading the file tables and partitions",
             ScanPhase.Deep =>
                 "Step 2 of 2 · Searching every sector, first to last, for lost files — each is repaired as it is found",
             _ => "Finishing"
         };
-        GaugeCaption = _lastModeRequested == ScanMode.Full && !_browseMode &&
+        GaugeCaption = _lastModeRequested == ScanMode.Deep && !_browseMode &&
                        progress.Phase is ScanPhase.FileSystem or ScanPhase.Deep
             ? Loc.F("Step {0} Of {1}", progress.Phase == ScanPhase.FileSystem ? 1 : 2, 2)
             : "";

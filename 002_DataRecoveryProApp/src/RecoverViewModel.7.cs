@@ -170,7 +170,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 		switch (MethodFilterIndex)
 		{
 		case 1:
-			if (f.Model.Method == DiscoveryMethod.FileSystem)
+			if (f.Model.Method == DiscoveryMethod.FileSystemRecord)
 			{
 				break;
 			}
@@ -448,7 +448,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 		VaultOpenResult vaultOpenResult = VaultSectorReader.Open(path, null);
 		// The passphrase is asked for again after each refusal; cancelling or an empty result
 		// leaves without opening anything.
-		while (vaultOpenResult.Failure == VaultOpenFailure.NeedsPassphrase)
+		while (vaultOpenResult.Failure == VaultOpenFailure.WrongPassphrase)
 		{
 			VaultPassphraseDialog vaultPassphraseDialog = new VaultPassphraseDialog(Path.GetFileName(path))
 			{
@@ -477,7 +477,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 		{
 			VolumeChoice volumeChoice2 = new VolumeChoice(new ScanTarget
 			{
-				Kind = ScanTargetKind.RecoveryVault,
+				Kind = ScanTargetKind.Vault,
 				Title = item.Label,
 				Detail = item.TypeName,
 				SizeInBytes = item.LengthBytes,
@@ -498,7 +498,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 		Stage = "Vault opened. Choose what to scan, then scan it as you would a drive.";
 		// A creation time of DateTime.MinValue means the vault gives no date.
 		string text2 = ((reader.Header.CreatedAtUtc == DateTime.MinValue) ? "Date Not Stated" : reader.Header.CreatedAtUtc.ToLocalTime().ToString("dd MMM yyyy, HH:mm"));
-		ResultSummary = (reader.Header.Flags.HasFlag(RecoveryVaultFormat.VaultFlags.Complete) ? Loc.F("{0} — taken {1}, {2}, {3} volume(s). The drive was read in full when this copy was made.", text, text2, DestinationGuard.FormatBytes(reader.Length), list.Count) : Loc.F("{0} — taken {1}, {2}, {3} volume(s). Warning: {4:N0} block(s) could not be read from the drive when this copy was made, and are empty here. Anything that lived in them is gone.", text, text2, DestinationGuard.FormatBytes(reader.Length), list.Count, reader.Header.UnreadableBlocks));
+		ResultSummary = (reader.Header.Flags.HasFlag(RecoveryVaultFormat.VaultFlags.SourceReadInFull) ? Loc.F("{0} — taken {1}, {2}, {3} volume(s). The drive was read in full when this copy was made.", text, text2, DestinationGuard.FormatBytes(reader.Length), list.Count) : Loc.F("{0} — taken {1}, {2}, {3} volume(s). Warning: {4:N0} block(s) could not be read from the drive when this copy was made, and are empty here. Anything that lived in them is gone.", text, text2, DestinationGuard.FormatBytes(reader.Length), list.Count, reader.Header.UnreadableBlocks));
 		AuditLog.Info("vault", $"Opened {text}: {list.Count} volume(s) offered for scanning.");
 	}
 
@@ -687,7 +687,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 		catch (Exception ex)
 		{
 			// A check that throws is treated as unusable rather than left unanswered.
-			check = new DestinationCheck(DestinationVerdict.Unusable, "The destination could not be checked.", UiError.Text(ex, "app"));
+			check = new DestinationCheck(DestinationVerdict.Blocked, "The destination could not be checked.", UiError.Text(ex, "app"));
 		}
 		if (version != _destinationCheckVersion)
 		{
@@ -699,7 +699,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 		DestinationBlocked = check.IsBlockedForFiles;
 		DestinationBrushKey = (check.ShortOfSpace ? "WarningBrush" : ((check.Verdict switch
 		{
-			DestinationVerdict.Unusable => "DangerBrush", 
+			DestinationVerdict.Blocked => "DangerBrush", 
 			DestinationVerdict.Caution => "WarningBrush", 
 			_ => "SuccessBrush", 
 		})));
@@ -778,7 +778,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 	private async Task ExportReportAsync(ReportFormat format)
 	{
 		// Nothing is written without a report, or when the demo check refuses export.
-		if (_lastReport == null || !(await DemoMode.EnsureAsync(ProductFeature.ExportReport)))
+		if (_lastReport == null || !(await DemoMode.EnsureAsync(ProductFeature.ExportListing)))
 		{
 			return;
 		}
@@ -809,20 +809,20 @@ public sealed partial class RecoverViewModel : ObservableObject
 		// Resuming is asked for first, before the features the kind of source needs.
 		if (resumeFrom != null)
 		{
-			yield return ProductFeature.ResumeScan;
+			yield return ProductFeature.SaveScanFile;
 		}
-		if (target.Kind == ScanTargetKind.ForensicImage)
+		if (target.Kind == ScanTargetKind.ImageFile)
 		{
-			yield return ProductFeature.WholeDeviceScan;
+			yield return ProductFeature.ScanDiskImage;
 			// Forensic inspection is asked for only when the detail names a forensic image format.
 			if (Editions.IsForensicImageFormat(target.Detail))
 			{
-				yield return ProductFeature.InspectForensicImage;
+				yield return ProductFeature.ForensicImages;
 			}
 		}
-		if (target.Kind == ScanTargetKind.RawStream)
+		if (target.Kind == ScanTargetKind.ImageFile)
 		{
-			yield return ProductFeature.ImageSaving;
+			yield return ProductFeature.DiskImaging;
 		}
 	}
 

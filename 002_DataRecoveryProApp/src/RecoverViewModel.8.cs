@@ -68,7 +68,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 
     // The physical drives, by disk number.
     foreach (IGrouping<int, VolumeChoice> g in
-      Volumes.Where(l => l.DiskNumber >= 0 && l.Target.Kind is not (ScanTargetKind.VolumeSet or ScanTargetKind.DiskImage))
+      Volumes.Where(l => l.DiskNumber >= 0 && l.Target.Kind is not (ScanTargetKind.VirtualVolume or ScanTargetKind.ImageFile))
              .GroupBy(p => p.DiskNumber)
              .OrderBy(g => g.Key))
     {
@@ -85,7 +85,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 
     // Disk images form the last group, where there is one.
     List<VolumeChoice> images = Volumes.Where(l => !l.IsVolumeSet
-                                                   && (l.DiskNumber < 0 || l.Target.Kind is ScanTargetKind.VolumeSet or ScanTargetKind.DiskImage)).ToList();
+                                                   && (l.DiskNumber < 0 || l.Target.Kind is ScanTargetKind.VirtualVolume or ScanTargetKind.ImageFile)).ToList();
     if (images.Count > 0)
       groups.Add(new DriveGroup("images", null, images, isVolumeSets: false));
 
@@ -351,7 +351,7 @@ public sealed partial class RecoverViewModel : ObservableObject
       ScanTarget? target = SelectedVolume?.Target;
       // VeraCrypt leaves no signature, so it is offered only for whole drives and images where no
       // other encryption was recognised.
-      return target is { Kind: ScanTargetKind.UsbDevice or ScanTargetKind.Disk or ScanTargetKind.DiskImage }
+      return target is { Kind: ScanTargetKind.WholeDisk or ScanTargetKind.ImageFile }
         && target.Encryption == null;
     }
   }
@@ -506,7 +506,7 @@ public sealed partial class RecoverViewModel : ObservableObject
   private async Task<bool> UnlockWithWindowsAsync(VolumeChoice choice)
   {
     // Windows unlocks BitLocker volumes only: not VeraCrypt, LUKS, an encrypted Mac volume, or a disk image.
-    if (!choice.Target.CanUnlockOnWindows || choice.Target.Kind == ScanTargetKind.DiskImage || !IsElevated)
+    if (!choice.Target.CanUnlockOnWindows || choice.Target.Kind == ScanTargetKind.ImageFile || !IsElevated)
     {
       await ShowCannotUnlockAsync(null);
       return false;

@@ -374,7 +374,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 
         RemoveLocationCommand = new RelayCommand(
             p => RemoveLocation(p as VolumeChoice),
-            p => p is VolumeChoice { Target.Kind: ScanTargetKind.Image or ScanTargetKind.VolumeSet }
+            p => p is VolumeChoice { Target.Kind: ScanTargetKind.ImageFile or ScanTargetKind.VirtualVolume }
                  && CanStartScan());
 
         OpenDriveCommand = new RelayCommand(p =>
@@ -432,7 +432,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         {
             // Any single entry except an image, a location or a volume set can be imaged. A group
             // can be imaged only when it has a whole disk.
-            if (p is VolumeChoice { Target.Kind: not (ScanTargetKind.Image or ScanTargetKind.Location or ScanTargetKind.VolumeSet) })
+            if (p is VolumeChoice { Target.Kind: not (ScanTargetKind.ImageFile or ScanTargetKind.Location or ScanTargetKind.VirtualVolume) })
             {
                 return true;
             }
@@ -501,7 +501,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     private async Task ResumeSavedScanForAsync(object? target)
     {
         // Stops here when the demo gate refuses, before any saved scans are searched.
-        if (!await DemoMode.EnsureAsync(ProductFeature.ResumeScan))
+        if (!await DemoMode.EnsureAsync(ProductFeature.SaveScanFile))
         {
             return;
         }
@@ -624,7 +624,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 
         // A partition holding the letter is preferred. Any other entry with that letter is the
         // fallback. Letters compare without case.
-        var volume = Volumes.FirstOrDefault(v => v.Target.Kind == ScanTargetKind.Partition
+        var volume = Volumes.FirstOrDefault(v => v.Target.Kind == ScanTargetKind.DiskPartition
                 && string.Equals(v.DriveLetter, letter, StringComparison.OrdinalIgnoreCase))
             ?? Volumes.FirstOrDefault(v => string.Equals(v.DriveLetter, letter, StringComparison.OrdinalIgnoreCase));
         if (volume is null)
@@ -662,7 +662,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     {
         // Only image and volume-set entries can be removed. This matches the command's CanExecute,
         // and the check repeats here for direct calls.
-        if (volume is null || volume.Target.Kind is not (ScanTargetKind.Image or ScanTargetKind.VolumeSet))
+        if (volume is null || volume.Target.Kind is not (ScanTargetKind.ImageFile or ScanTargetKind.VirtualVolume))
         {
             return;
         }
@@ -678,7 +678,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         Volumes.Remove(volume);
         // Only a volume set gives its member disks back to the list. Removing an image needs no
         // refresh.
-        if (volume.Target.Kind is ScanTargetKind.VolumeSet)
+        if (volume.Target.Kind is ScanTargetKind.VirtualVolume)
         {
             // A set's remaining disks go back on the list.
             RefreshVolumeSetsAsync();

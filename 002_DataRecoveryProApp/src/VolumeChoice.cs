@@ -32,8 +32,8 @@ namespace DataRecoveryPro.App
         /// The SecureDigital bus counts as a memory card even when the disk itself does not report
         /// being one. Solid-state drives count as flash but not as cards.
         /// </summary>
-        public bool IsFlashMedia => Disk is { } d && (d.IsMemoryCard || d.Media == MediaKind.SolidState || d.Bus == StorageBus.SecureDigital);
-        public bool IsMemoryCard => Disk?.IsMemoryCard == true || Disk?.Bus == StorageBus.SecureDigital;
+        public bool IsFlashMedia => Disk is { } d && (d.IsMemoryCard || d.Media == MediaKind.SolidState || d.Bus == StorageBus.Sd);
+        public bool IsMemoryCard => Disk?.IsMemoryCard == true || Disk?.Bus == StorageBus.Sd;
         public string FlashMediaAdvice => IsMemoryCard
             ? "Was this card formatted in a camera or phone and then used again? A format only clears the index, so a Deep Scan usually finds the old photos. But every new photo taken since has overwritten some of them for good. Stop using the card now, scan it from here, and save what comes back to your computer, never to the card."
             : "Nothing is written to this drive by a scan. If the files were deleted recently, Quick Scan finds them with their names. If the drive was formatted or the files are not listed, run a Deep Scan. Do not copy anything new onto it until you have what you need.";
@@ -90,7 +90,7 @@ namespace DataRecoveryPro.App
         bool IsSystemDrive => Target.DriveLetter.Length > 0
             && string.Equals(Target.DriveLetter, Environment.GetEnvironmentVariable("SystemDrive"), StringComparison.OrdinalIgnoreCase);
 
-        public bool IsVolumeSet => Target.Kind == ScanTargetKind.VolumeSet;
+        public bool IsVolumeSet => Target.Kind == ScanTargetKind.VirtualVolume;
         public bool IsVolumeSetMember => Target.IsVolumeSetMember;
 
         public string VolumeSetSummary
@@ -132,7 +132,7 @@ namespace DataRecoveryPro.App
         {
             ScanTargetKind.Vault => DriveIconKind.Vault,
             ScanTargetKind.ImageFile => DriveIconKind.Image,
-            ScanTargetKind.VolumeSet => DriveIconKind.Hdd,
+            ScanTargetKind.VirtualVolume => DriveIconKind.Hdd,
             _ => Disk != null ? DriveIcon.For(Disk, IsSystemDrive) : (IsSystemDrive ? DriveIconKind.System : DriveIconKind.Hdd),
         };
 
@@ -140,16 +140,16 @@ namespace DataRecoveryPro.App
         {
             ScanTargetKind.Vault => L.T("Vault"),
             ScanTargetKind.ImageFile => L.T("Image"),
-            ScanTargetKind.VolumeSet => Target.VolumeSet?.Technology switch
+            ScanTargetKind.VirtualVolume => Target.VolumeSet?.Technology switch
             {
-                VolumeTechnology.MdRaid => "Linux RAID",
-                VolumeTechnology.Lvm => "LVM",
-                VolumeTechnology.WindowsDynamic => L.T("Dynamic Volume"),
+                VolumeTechnology.LinuxMdRaid => "Linux RAID",
+                VolumeTechnology.LinuxLvm => "LVM",
+                VolumeTechnology.DynamicDisk => L.T("Dynamic Volume"),
                 VolumeTechnology.StorageSpaces => "Storage Spaces",
-                VolumeTechnology.Intel => L.T("Configured RAID"),
+                VolumeTechnology.IntelRst => L.T("Configured RAID"),
                 VolumeTechnology.Btrfs => "Btrfs",
                 VolumeTechnology.Zfs => "ZFS",
-                VolumeTechnology.Ddf => L.T("Hardware RAID (DDF)"),
+                VolumeTechnology.HardwareRaid => L.T("Hardware RAID (DDF)"),
                 _ => L.T("Volume Set"),
             },
             _ => Disk != null ? DriveDescription.TypeText(Disk) : L.T("Disk"),
@@ -159,7 +159,7 @@ namespace DataRecoveryPro.App
         /// Used only for a whole disk with no model name. The size is left out when it is unknown
         /// or zero.
         /// </summary>
-        public string ReportTitle => Target.Kind == ScanTargetKind.PhysicalDisk
+        public string ReportTitle => Target.Kind == ScanTargetKind.WholeDisk
             && Disk is { Model: null or "" }
             ? L.F("Entire Disk · {0}", (Disk.SizeInBytes is > 0 ? DestinationGuard.FormatBytes(Disk.SizeInBytes.Value) + " " : "")
                 + DriveDescription.TypeText(Disk))
@@ -178,13 +178,13 @@ namespace DataRecoveryPro.App
                 && Target.Title.IndexOf(" (", StringComparison.Ordinal) is var p and > 0 && p < i
                 ? Target.Title[(i + " — On ".Length)..] + " · " + DriveDescription.PartitionName(Target.Title[..p])
                 : DriveDescription.TargetTitle(Target.Title),
-            ScanTargetKind.VolumeSet =>
+            ScanTargetKind.VirtualVolume =>
                 Target.Title is var t && t.IndexOf(" — ", StringComparison.Ordinal) is var j and > 0
                     ? t[..j]
                     : t,
-            ScanTargetKind.PhysicalDisk when Disk?.Model is { Length: > 0 } model
+            ScanTargetKind.WholeDisk when Disk?.Model is { Length: > 0 } model
                 => L.F("Entire Disk · {0}", model),
-            ScanTargetKind.PhysicalDisk => Target.Title,
+            ScanTargetKind.WholeDisk => Target.Title,
             _ when Target.DriveLetter.Length > 0 =>
                 (!string.IsNullOrWhiteSpace(Volume?.Label) ? Volume!.Label
                  : IconKind switch {
@@ -248,7 +248,7 @@ namespace DataRecoveryPro.App
 
         public string UsedPercentText => HasUsage ? L.F("{0:0}% Used", UsedFraction * 100) : SizeText;
 
-        public bool IsWholeDisk => Target.Kind == ScanTargetKind.PhysicalDisk;
+        public bool IsWholeDisk => Target.Kind == ScanTargetKind.WholeDisk;
         public bool CanRemove => Target.Kind is ScanTargetKind.Vault or ScanTargetKind.ImageFile;
         public IReadOnlyList<PartitionSegment> ContainedSegments { get; internal set; }
         public bool HasContainedSegments => ContainedSegments.Count > 0;
@@ -276,7 +276,7 @@ namespace DataRecoveryPro.App
             : "";
         public bool HasRowNote => RowNote.Length > 0;
 
-        public bool IsLetterless => Target.Kind == ScanTargetKind.Volume && Target.DriveLetter.Length == 0;
+        public bool IsLetterless => Target.Kind == ScanTargetKind.DriveLetter && Target.DriveLetter.Length == 0;
 
         public string RoleText => L.T(
             IsVolumeSet ? (Target.VolumeSet?.StateText ?? "Volume Set")
@@ -341,10 +341,10 @@ namespace DataRecoveryPro.App
             ? L.F("{0} Free", DestinationGuard.FormatBytes(Volume!.FreeBytes!.Value))
             : Target.Kind switch
             {
-                ScanTargetKind.PhysicalDisk => L.T("Entire Device"),
+                ScanTargetKind.WholeDisk => L.T("Entire Device"),
                 ScanTargetKind.Vault => L.T("Recovery Vault"),
                 ScanTargetKind.ImageFile => L.T("Disk Image File"),
-                ScanTargetKind.VolumeSet => L.T("Assembled Volume Set"),
+                ScanTargetKind.VirtualVolume => L.T("Assembled Volume Set"),
                 _ => Target.DriveLetter.Length == 0 ? L.T("No Drive Letter") : "—",
             };
 
@@ -358,7 +358,7 @@ namespace DataRecoveryPro.App
                 return Target.DriveLetter.Length > 0 ? Target.DriveLetter : "~" + Target.Title;
             }
         }
-        public bool IsPrimaryCard => Target.DriveLetter.Length > 0 || Target.Kind is ScanTargetKind.Vault or ScanTargetKind.ImageFile or ScanTargetKind.VolumeSet;
+        public bool IsPrimaryCard => Target.DriveLetter.Length > 0 || Target.Kind is ScanTargetKind.Vault or ScanTargetKind.ImageFile or ScanTargetKind.VirtualVolume;
 
         public string Key { get; }
 
@@ -383,7 +383,7 @@ namespace DataRecoveryPro.App
         /// never do.
         /// </summary>
         public bool IsRemovableCandidate => Target.Group == "External And Removable"
-            && Target.Kind != ScanTargetKind.PhysicalDisk
+            && Target.Kind != ScanTargetKind.WholeDisk
             && Target.SizeInBytes is > 0;
 
         public string Label => $"{Display}  ·  {FileSystemText}  ·  {SizeText}";

@@ -23,7 +23,7 @@ namespace DataRecoveryPro.App
         /// Removable, USB, Thunderbolt or flash media all count as external; the same rule appears
         /// in DiskViewModel.IsExternal and the two must stay in step.
         /// </summary>
-        private bool IsExternal => _disk.IsRemovable || _disk.Bus is StorageBus.Usb or StorageBus.Thunderbolt || _disk.Media == MediaKind.Flash;
+        private bool IsExternal => _disk.IsRemovable || _disk.Bus is StorageBus.Usb or StorageBus.Thunderbolt || _disk.Media == MediaKind.RemovableFlash;
 
         /// <summary>
         /// Compares the drive letter with the SystemDrive environment variable ignoring case; a
@@ -38,12 +38,12 @@ namespace DataRecoveryPro.App
             {
                 // A blank or whitespace label falls back to a localized kind name; flash media
                 // reads as a USB drive, other external disks as an external drive.
-                string name = !string.IsNullOrWhiteSpace(Volume.Label) ? Volume.Label : Loc.T(IsExternal ? (_disk.Media == MediaKind.Flash ? "USB Drive" : "External Drive") : "Local Disk");
+                string name = !string.IsNullOrWhiteSpace(Volume.Label) ? Volume.Label : Loc.T(IsExternal ? (_disk.Media == MediaKind.RemovableFlash ? "USB Drive" : "External Drive") : "Local Disk");
                 return Volume.DriveLetter is { Length: > 0 } letter ? name + " (" + letter + ")" : name;
             }
         }
 
-        public string Glyph => IsSystemDrive ? "MicrosoftWindows" : IsExternal ? (_disk.Media == MediaKind.Flash ? "UsbFlashDrive" : "HarddiskPlus") : "Harddisk";
+        public string Glyph => IsSystemDrive ? "MicrosoftWindows" : IsExternal ? (_disk.Media == MediaKind.RemovableFlash ? "UsbFlashDrive" : "HarddiskPlus") : "Harddisk";
 
         /// <summary>
         /// The null-forgiving reads depend on HasSpace guaranteeing both sizes; the clamp keeps a

@@ -14,10 +14,4 @@ public enum BootCheckState
 
     /// <summary>Wrong: the disk will not start this way.</summary>
     Bad,
-
-    /// <summary>The same as <see cref="Good"/>, as the Clone screen names it.</summary>
-    Ok = Good,
-
-    /// <summary>The same as <see cref="Bad"/>, as the Clone screen names it.</summary>
-    Error = Bad,
 }

@@ -8,7 +8,4 @@ public enum ExactScope
 
     /// <summary>Sector 0 up to the first partition: what makes the disk start, and nothing else.</summary>
     BootRecords,
-
-    /// <summary>The same as <see cref="BootRecords"/>, as the Clone screen names it.</summary>
-    BootRecordsOnly = BootRecords,
 }

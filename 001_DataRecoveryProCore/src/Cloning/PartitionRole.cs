@@ -23,13 +23,4 @@ public enum PartitionRole
 
     /// <summary>Anything else the table names.</summary>
     Other,
-
-    /// <summary>The same as <see cref="EfiSystem"/>, as the Clone screen names it.</summary>
-    Boot = EfiSystem,
-
-    /// <summary>The same as <see cref="MicrosoftReserved"/>, as the Clone screen names it.</summary>
-    Reserved = MicrosoftReserved,
-
-    /// <summary>The same as <see cref="Windows"/>, as the Clone screen names it.</summary>
-    System = Windows,
 }

@@ -441,7 +441,7 @@ public sealed class DeviceEnumerator
 
                 // A ready drive with no readable file-system name is reported as Raw. This
                 // includes one whose property reads threw, because fileSystem then stays null.
-                status = fileSystem is null ? VolumeStatus.Raw : VolumeStatus.Ok;
+                status = fileSystem is null ? VolumeStatus.Raw : VolumeStatus.Mounted;
             }
             else
             {

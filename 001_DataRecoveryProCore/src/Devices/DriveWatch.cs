@@ -11,12 +11,6 @@ namespace DataRecoveryPro.Core.Devices
 
         /// <summary>It never came back within the wait limit.</summary>
         Lost,
-
-        /// <summary>The same as <see cref="Found"/>: the drive is back.</summary>
-        Reconnected = Found,
-
-        /// <summary>The same as <see cref="Lost"/>: the wait was given up.</summary>
-        GaveUp = Lost,
     }
 
     /// <summary>One thing the watch has to say about a drive.</summary>

@@ -16,15 +16,4 @@ public enum MediaKind
     RemovableFlash,
     Optical,
     DiskImage,
-
-    /// <summary>The same as <see cref="RotatingDisk"/>.</summary>
-    RotationalDisk = RotatingDisk,
-    /// <summary>The same as <see cref="RotatingDisk"/>.</summary>
-    HardDisk = RotatingDisk,
-    /// <summary>The same as <see cref="SolidState"/>.</summary>
-    Ssd = SolidState,
-    /// <summary>The same as <see cref="RemovableFlash"/>.</summary>
-    Flash = RemovableFlash,
-    /// <summary>The same as <see cref="RemovableFlash"/>.</summary>
-    Removable = RemovableFlash,
 }

@@ -96,7 +96,7 @@ namespace DataRecoveryPro.Core.Devices;
 	            Note        = string.Join(" ", noteParts),
 	            Raid        = resolved,
 	            RaidSource  = new RaidScanSource(located, 0, 0),
-	            VolumeSet   = new VolumeSetInfo(VolumeTechnology.Raid, LayoutOf(definition.Level), title, members.Count,
+	            VolumeSet   = new VolumeSetInfo(VolumeTechnology.Configured, LayoutOf(definition.Level), title, members.Count,
 	                definition.MemberCount, resolved.IsDegraded, problem is null,
 	                setMembers,
 	                [$"Layout: {located.Summary}."], [],

@@ -33,17 +33,4 @@ public enum StorageBus
     Nvme,
     Ufs,
     Thunderbolt,
-
-    /// <summary>No bus known; the same as <see cref="Unknown"/>.</summary>
-    Null = Unknown,
-    /// <summary>The same as <see cref="Pata"/>.</summary>
-    Ide = Pata,
-    /// <summary>The same as <see cref="Firewire"/>.</summary>
-    FireWire = Firewire,
-    /// <summary>The same as <see cref="Virtual"/>.</summary>
-    VirtualDisk = Virtual,
-    /// <summary>The same as <see cref="Sd"/>.</summary>
-    SecureDigital = Sd,
-    /// <summary>The same as <see cref="Sd"/>.</summary>
-    SdCard = Sd,
 }

@@ -18,11 +18,4 @@ public enum VolumeStatus
     Inaccessible,
     /// <summary>A volume a local file-system driver claims but cannot read.</summary>
     LocalUnrecognized,
-
-    /// <summary>The same as <see cref="Mounted"/>.</summary>
-    Ok = Mounted,
-    /// <summary>The same as <see cref="Mounted"/>.</summary>
-    Healthy = Mounted,
-    /// <summary>The same as <see cref="Inaccessible"/>.</summary>
-    NotAccessible = Inaccessible,
 }

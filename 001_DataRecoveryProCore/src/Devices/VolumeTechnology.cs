@@ -21,17 +21,4 @@ public enum VolumeTechnology
     HardwareRaid,
     /// <summary>An Intel Rapid Storage Technology (IMSM) array.</summary>
     IntelRst,
-
-    /// <summary>The same as <see cref="LinuxMdRaid"/>.</summary>
-    MdRaid = LinuxMdRaid,
-    /// <summary>The same as <see cref="LinuxLvm"/>.</summary>
-    Lvm = LinuxLvm,
-    /// <summary>The same as <see cref="DynamicDisk"/>.</summary>
-    WindowsDynamic = DynamicDisk,
-    /// <summary>The same as <see cref="Configured"/>: an array listed from a saved definition.</summary>
-    Raid = Configured,
-    /// <summary>The same as <see cref="HardwareRaid"/>.</summary>
-    Ddf = HardwareRaid,
-    /// <summary>The same as <see cref="IntelRst"/>.</summary>
-    Intel = IntelRst,
 }

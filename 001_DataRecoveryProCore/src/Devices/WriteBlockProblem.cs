@@ -20,15 +20,4 @@ public enum WriteBlockProblem
     StillBlocked,
     /// <summary>The block is off, but the drive itself refuses writes (a card's lock switch).</summary>
     DriveRefusesWrites,
-
-    /// <summary>The same as <see cref="VolumeNotPrepared"/>.</summary>
-    Busy = VolumeNotPrepared,
-    /// <summary>The same as <see cref="DiskStillWritable"/>.</summary>
-    NotCertain = DiskStillWritable,
-    /// <summary>The same as <see cref="VolumeStillWritable"/>.</summary>
-    VanishedMidway = VolumeStillWritable,
-    /// <summary>The same as <see cref="StillBlocked"/>.</summary>
-    NotSure = StillBlocked,
-    /// <summary>The same as <see cref="DriveRefusesWrites"/>.</summary>
-    NotWritable = DriveRefusesWrites,
 }

@@ -12,11 +12,4 @@ public enum WriteBlockStatus
     On,
     /// <summary>The attribute is set, but the disk or a volume on it may still be written.</summary>
     NotConfirmed,
-
-    /// <summary>The same as <see cref="Off"/>.</summary>
-    None = Off,
-    /// <summary>The same as <see cref="On"/>.</summary>
-    Blocked = On,
-    /// <summary>The same as <see cref="NotConfirmed"/>.</summary>
-    Partial = NotConfirmed,
 }

@@ -11,15 +11,9 @@ public enum PartitionScheme
     /// </summary>
     None,
 
-    /// <summary>The same as <see cref="None"/>: no table was recognised in the first sectors.</summary>
-    Unrecognised = None,
-
     /// <summary>A classic master boot record table.</summary>
     Mbr,
 
     /// <summary>A GUID partition table behind its protective MBR.</summary>
     Gpt,
-
-    /// <summary>The same as <see cref="Gpt"/>: the table a UEFI system boots from.</summary>
-    GptUefi = Gpt,
 }

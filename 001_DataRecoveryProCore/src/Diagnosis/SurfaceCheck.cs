@@ -16,10 +16,6 @@ public enum SurfaceCheckEnd
     Cancelled,
     /// <summary>The medium stopped answering. Continuing would make it worse, so it stopped.</summary>
     Unstable,
-    /// <summary>The same as <see cref="TimeLimit"/>, as the Diagnose screen names it.</summary>
-    TimeLimitReached = TimeLimit,
-    /// <summary>The same as <see cref="Unstable"/>, as the Diagnose screen names it.</summary>
-    StoppedForSafety = Unstable
 }
 
 /// <summary>What a surface check measured, and where its samples landed.</summary>

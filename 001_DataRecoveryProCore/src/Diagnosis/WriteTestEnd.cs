@@ -14,10 +14,4 @@ public enum WriteTestEnd
 
     /// <summary>It stopped after too many failures, rather than wear the drive further.</summary>
     TooManyErrors,
-
-    /// <summary>The same as <see cref="Cancelled"/>, as the Write Test screen names it.</summary>
-    Stopped = Cancelled,
-
-    /// <summary>The same as <see cref="TooManyErrors"/>, as the Write Test screen names it.</summary>
-    StoppedAtErrorLimit = TooManyErrors,
 }

@@ -10,7 +10,4 @@ public enum WriteTestMode
 
     /// <summary>Every sector is written, then every sector is read back.</summary>
     Full,
-
-    /// <summary>The same as <see cref="Quick"/>, as the Write Test screen names it.</summary>
-    Sample = Quick,
 }

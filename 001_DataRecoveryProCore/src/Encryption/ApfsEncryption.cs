@@ -104,7 +104,7 @@ public sealed class ApfsEncryption
             // Every unlock record is tried in turn. A record that fails to parse or unwrap moves
             // on to the next, and the wrong-password message comes only after all of them have
             // failed.
-            foreach (var (_, tag, blob) in part)
+            foreach (var (record, tag, blob) in part)
             {
                 if (tag != TagUnlockRecords) continue;
                 var kek = ReadKek(blob);
@@ -124,7 +124,9 @@ public sealed class ApfsEncryption
                         if (vek == null) continue;
                         // Only the derived XTS key goes into the ring, never the password. The
                         // local copy is wiped once it has been stored.
-                        KeyRing.Put(KeyRingId(volume), 0, vek, UnlockedWith.Password, "AES-XTS-128");
+                        // The record filed under the recovery UUID is the personal recovery key.
+                        KeyRing.Put(KeyRingId(volume), 0, vek,
+                            record == RecoveryKeyUuid ? UnlockedWith.RecoveryKey : UnlockedWith.Password, "AES-XTS-128");
                         System.Security.Cryptography.CryptographicOperations.ZeroMemory(vek);
                         return null;
                     }
@@ -319,7 +321,7 @@ public sealed class ApfsEncryption
 
 /// <summary>Reads an unlocked APFS device, decrypting blocks as they are read, so the scanners need nothing
 /// encryption-aware.</summary>
-public sealed class ApfsVolumeReader : ISectorReader, IUnlockedVolume
+public sealed class ApfsVolumeReader : ISectorReader, IDisposable, IUnlockedVolume
 {
     private readonly ISectorReader _inner;
     private readonly AesXts _xts;

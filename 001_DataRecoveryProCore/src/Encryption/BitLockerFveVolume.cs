@@ -404,7 +404,7 @@ public sealed class BitLockerFveVolume
         {
             // The reader receives the key and may keep its own copy; the local array is wiped
             // either way.
-            try { return new BitLockerReader(_reader, this, method, volumeKey); }
+            try { return new BitLockerReader(_reader, this, method, volumeKey, how); }
             finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(volumeKey); }
         }
         // A key on the ring for a different method is ignored rather than tried.
@@ -426,7 +426,7 @@ public sealed class BitLockerFveVolume
                 return null;
             try
             {
-                var reader = new BitLockerReader(_reader, this, EncryptionMethod, fvek);
+                var reader = new BitLockerReader(_reader, this, EncryptionMethod, fvek, how);
                 // The key is stored only after the reader is built, so a key rejected by the
                 // reader constructor is never remembered.
                 KeyRing.Put(KeyRingId, EncryptionMethod, fvek, how);

@@ -34,13 +34,15 @@ public sealed class BitLockerReader : ISectorReader, IDisposable, IUnlockedVolum
     private readonly Aes? _sectorKey;
     private readonly AesXts? _xts;
 
-    internal BitLockerReader(ISectorReader inner, BitLockerFveVolume volume, uint method, byte[] fvek)
+    internal BitLockerReader(ISectorReader inner, BitLockerFveVolume volume, uint method, byte[] fvek,
+        UnlockedWith? how = null)
     {
         _inner = inner;
         _volume = volume;
         _method = method;
-        // Read here so Unlock reports how the key was obtained even if the ring changes later.
-        _how = KeyRing.HowUnlocked(volume.KeyRingId);
+        // The mechanism handed in wins, else the ring is read here, so Unlock reports how the key
+        // was obtained even if the ring changes later.
+        _how = how ?? KeyRing.HowUnlocked(volume.KeyRingId);
 
         switch (method)
         {

@@ -10,7 +10,7 @@ namespace DataRecoveryPro.Core.Encryption;
 /// every other source presents, so the recovery pipeline reads a FileVault
 /// volume exactly as it reads a plain one.
 /// </summary>
-public sealed class CoreStorageReader : ISectorReader, IUnlockedVolume
+public sealed class CoreStorageReader : ISectorReader, IDisposable, IUnlockedVolume
 {
     private readonly ISectorReader _inner;
     private readonly CoreStorageVolume _volume;

@@ -26,7 +26,4 @@ public enum ImageFormat
     /// opener's search for the rest of a set.
     /// </summary>
     RawSegmented,
-
-    /// <summary>The 2 GB extent form of <see cref="Vmdk"/>, as the Create Image screen names it.</summary>
-    VirtualBoxChunked = Vmdk,
 }

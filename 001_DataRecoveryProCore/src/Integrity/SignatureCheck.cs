@@ -19,9 +19,6 @@ public enum SignatureState
     /// <see cref="Tampered"/>.
     /// </summary>
     Unsigned,
-
-    /// <summary>The same as <see cref="Valid"/>, as the update and integrity checks name it.</summary>
-    Verified = Valid
 }
 
 /// <summary>

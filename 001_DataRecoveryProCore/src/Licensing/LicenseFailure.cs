@@ -40,17 +40,4 @@ public enum LicenseFailure
 
     // filing and handing over a request or a response file
     FileError,
-
-    // The names the Licence screen gives the same failures; each is the failure above it stands for.
-    KeyNotFound = InvalidKey,
-    Disabled = Suspended,
-    NetworkUnavailable = InternetUnavailable,
-    NetworkTimeout = InternetUnavailable,
-    MalformedKey = InvalidResponseFile,
-    BadSignature = SignatureInvalid,
-    WrongKeyType = WrongKindOfResponse,
-    WrongProduct = WrongKindOfResponse,
-    MachineMismatch = WrongMachine,
-    ClockTampered = ClockAhead,
-    Storage = FileError,
 }

@@ -31,28 +31,4 @@ public enum ProductFeature
     Hashing,
     WriteBlocker,
     DeviceFeedback,
-
-    // The names the screens ask for; each is the feature it stands for, so it needs that
-    // feature's edition.
-    DriveScanning = DamageOrganizer,
-    WholeDeviceScan = ScanDiskImage,
-    FilePreviews = Preview,
-    Recovery = RecoverFiles,
-    ExportRecoveredFiles = RecoverFiles,
-    ScanState = SaveScanFile,
-    SavedScans = SaveScanFile,
-    ResumeScan = SaveScanFile,
-    Reports = ExportListing,
-    ExportReport = ExportListing,
-    SaveReport = ExportListing,
-    PdfReports = ExportListing,
-    FileTreeReport = ExportListing,
-    ImageSaving = DiskImaging,
-    IntegrityDiagnostics = DriveTest,
-    RaidAssembly = Raid,
-    RecoverCctvRecordings = CctvRecovery,
-    InspectForensicImage = ForensicImages,
-    SectorCopy = DiskClone,
-    AdvancedChecksums = Hashing,
-    DiskAssessment = DeviceFeedback,
 }

@@ -12,14 +12,10 @@ public enum DamageKind
     /// </summary>
     None,
 
-    /// <summary>The same as <see cref="None"/>: judged and found in order.</summary>
-    Healthy = None,
     Empty,
     StartDamaged,
     PartlyDamaged,
 
-    /// <summary>The same as <see cref="PartlyDamaged"/>: its start is sound and damage lies further in.</summary>
-    RestDamaged = PartlyDamaged,
     EndMissing,
     WrongExtension,
     Unreadable,

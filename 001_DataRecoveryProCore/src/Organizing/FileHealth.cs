@@ -14,8 +14,6 @@ public enum FileHealth
     WrongExtension,
     Unrecognised,
 
-    /// <summary>The same as <see cref="Unrecognised"/>: of no format that is known, so not judged.</summary>
-    Unknown = Unrecognised,
     NotChecked,
     Unreadable,
 }

@@ -263,7 +263,7 @@ public static class FileOrganizer
                 ? relative + "." + extension
                 : Path.ChangeExtension(relative, extension);
         var parts = new List<string> { options.Destination };
-        if (options.Layout != OrganizeLayout.None)
+        if (options.Layout != OrganizeLayout.SourceTree)
             parts.Add(Safe(options.ConditionFolder(file.Damage)));
         if (options.Layout == OrganizeLayout.ByConditionAndKind)
             parts.Add(Safe(options.TypeFolder(file.Category)));

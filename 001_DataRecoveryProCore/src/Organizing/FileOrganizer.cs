@@ -158,7 +158,7 @@ public static class FileInspector
 		FileHealth.HeaderWiped => DamageKind.StartDamaged,
 		FileHealth.Damaged => reason == ReasonWrongStart
 			? DamageKind.StartDamaged
-			: DamageKind.RestDamaged,
+			: DamageKind.PartlyDamaged,
 		FileHealth.Incomplete => DamageKind.EndMissing,
 		FileHealth.WrongExtension => DamageKind.WrongExtension,
 		FileHealth.Unreadable => DamageKind.Unreadable,

@@ -59,7 +59,7 @@ public static class FileRepairStage
     /// bytes, and the inspection must have found it under the wrong extension, with its header
     /// wiped, damaged or incomplete.</summary>
     /// <remarks>
-    /// <see cref="FileHealth.Healthy"/>, <see cref="FileHealth.Unknown"/> and
+    /// <see cref="FileHealth.Healthy"/>, <see cref="FileHealth.Unrecognised"/> and
     /// <see cref="FileHealth.Empty"/> do not pass. A healthy file needs nothing. A file of no known
     /// format gives the repairers nothing they could prove. An empty file has nothing to rebuild.
     /// </remarks>
@@ -270,7 +270,7 @@ public static class FileRepairStage
         var (stage, note) = checked_.Status switch
         {
             FileHealth.Healthy => (OrganizerStage.Validated, NoteRepaired),
-            FileHealth.Incomplete or FileHealth.Unknown => (OrganizerStage.Repaired, NoteNotCheckable),
+            FileHealth.Incomplete or FileHealth.Unrecognised => (OrganizerStage.Repaired, NoteNotCheckable),
             _ => (OrganizerStage.Repaired, NoteStillDamaged),
         };
 

@@ -17,13 +17,4 @@ public enum OrganizeLayout
 
     /// <summary>By condition, then by kind of picture inside it.</summary>
     ByConditionAndKind = 2,
-
-    /// <summary>The same as <see cref="SourceTree"/>: no condition folders, the tree kept as it was.</summary>
-    None = SourceTree,
-
-    /// <summary>The same as <see cref="SourceTree"/>, as the organizer screen names it.</summary>
-    Preserve = SourceTree,
-
-    /// <summary>The same as <see cref="ByCondition"/>: one folder per condition and nothing nested by kind.</summary>
-    Flat = ByCondition,
 }

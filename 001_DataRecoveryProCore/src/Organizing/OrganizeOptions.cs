@@ -31,7 +31,7 @@ public sealed record OrganizeOptions
 	/// Moving is the default because a move within one volume needs no extra space.
 	/// </summary>
 	public bool Move { get; init; } = true;
-	public OrganizeLayout Layout { get; init; } = OrganizeLayout.Flat;
+	public OrganizeLayout Layout { get; init; } = OrganizeLayout.ByCondition;
 	/// <summary>
 	/// Correcting the extensions files each file under its suggested extension instead of its own
 	/// name.

@@ -21,10 +21,4 @@ public enum OrganizerStage
     Renamed,
     Validated,
     NotRepairable,
-
-    /// <summary>The same as <see cref="Repaired"/>: a copy saved that nothing has confirmed whole.</summary>
-    RepairedPartially = Repaired,
-
-    /// <summary>The same as <see cref="NotRepairable"/>: too damaged for any repair to make a copy.</summary>
-    Corrupted = NotRepairable,
 }

@@ -16,7 +16,4 @@ public enum ExistingFiles
     /// one prompt per file, not a batch setting.
     /// </summary>
     Overwrite,
-
-    /// <summary>The same as <see cref="KeepBoth"/>: the rescued copy is written as a duplicate beside the one there.</summary>
-    Duplicate = KeepBoth,
 }

@@ -20,10 +20,4 @@ public enum RecoveryOutcome
 
     /// <summary>Found, and already at its place in the destination, so not written again.</summary>
     DetectedNotWritten,
-
-    /// <summary>The same as <see cref="Recovered"/>.</summary>
-    Success = Recovered,
-
-    /// <summary>Not attempted because the recovery was stopped.</summary>
-    Cancelled = Skipped,
 }

@@ -21,13 +21,4 @@ public enum RecoverySessionStatus
     PartiallyRecovered,
     RecoveryCancelled,
     RecoveryFailed,
-
-    // The same results under the names the history page gives them.
-    ScanComplete = ScanCompleted,
-    ScanInterrupted = ScanCancelled,
-    ScanStoppedEarly = ScanCancelled,
-    RecoveryCompleted = Recovered,
-    RecoveryPartial = PartiallyRecovered,
-    RecoveredWithWarnings = PartiallyRecovered,
-    RecoveryStoppedEarly = RecoveryCancelled,
 }

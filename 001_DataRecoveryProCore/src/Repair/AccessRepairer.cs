@@ -239,7 +239,7 @@ public sealed class AccessRepairer : IFileRepairer
                 results.Add(Salvage.Made(file, nextId(), Unique(taken,
                     Salvage.SafeName(table.Name) + ".csv"), folder, bytes,
                     table.Damaged || written < table.Rows.Count
-                        ? RecoveryConfidence.Partial : RecoveryConfidence.Probable,
+                        ? RecoveryConfidence.Partial : RecoveryConfidence.Good,
                     "Table Salvaged To CSV", reasons));
             }
 

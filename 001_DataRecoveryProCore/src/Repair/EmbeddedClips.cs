@@ -395,7 +395,7 @@ internal static class EmbeddedClips
             DataOffset = extents.FirstOrDefault(e => e.Offset >= 0).Offset,
             Extents = extents,
             Literals = literals,
-            Confidence = kept >= 0.99 && lostHeader == 0 && !shortClip ? RecoveryConfidence.High : RecoveryConfidence.Medium,
+            Confidence = kept >= 0.99 && lostHeader == 0 && !shortClip ? RecoveryConfidence.Excellent : RecoveryConfidence.Good,
             RepairNote = shortClip
                 ? ShortClipNote
                 : lostHeader > 0

@@ -71,9 +71,9 @@ public static class FileRepairers
         // Only unrepaired sources qualify: a file carrying a repair note or a RepairedFromId is
         // never fed back into repair.
         return file.RepairNote is null && file.RepairedFromId is null
-            && (file.Condition is FileCondition.Whole or FileCondition.Fragment)
+            && (file.Condition is FileCondition.Recoverable or FileCondition.Fragment)
             && file.SizeInBytes > 0
-            && (file.IsDamaged || file.Confidence is RecoveryConfidence.Partial or RecoveryConfidence.Weak)
+            && (file.IsDamaged || file.Confidence is RecoveryConfidence.Partial)
             && !MediaRepairer.Considers(file)
             && For(file).Any();
     }

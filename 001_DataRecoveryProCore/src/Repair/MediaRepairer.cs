@@ -34,7 +34,7 @@ public static partial class MediaRepairer
     /// </summary>
     public static bool IsReference(RecoverableFile file)
         => file.Category == FileCategory.Video && VideoExtensions.Contains(file.Extension)
-           && file.Confidence is RecoveryConfidence.Clean or RecoveryConfidence.Partial
+           && file.Confidence is RecoveryConfidence.Good or RecoveryConfidence.Partial
            && file.Literals.Count == 0 && !file.IsDamaged;
 
     /// <summary>
@@ -68,7 +68,7 @@ public static partial class MediaRepairer
         // whole or partly comes first, then the longest.
         var best = made
             .Where(m => m.RepairNote != "Short Clip Inside This File")
-            .OrderByDescending(m => m.Confidence is RecoveryConfidence.Clean or RecoveryConfidence.Partial)
+            .OrderByDescending(m => m.Confidence is RecoveryConfidence.Good or RecoveryConfidence.Partial)
             .ThenByDescending(m => m.SizeInBytes)
             .FirstOrDefault();
 

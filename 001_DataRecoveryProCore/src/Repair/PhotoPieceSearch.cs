@@ -367,7 +367,7 @@ internal static class PhotoPieceSearch
 
                 // The first base that fails to decode ends the list, so bases are always
                 // contiguous from keep.
-                if (dead || _decoder.Run(_buf, p, ref st, edges) != ScanOutcome.Usable)
+                if (dead || _decoder.Run(_buf, p, ref st, edges) != ScanOutcome.NeedMore)
                     break;
                 _bases.Add(new Base(p, st, edges));
             }

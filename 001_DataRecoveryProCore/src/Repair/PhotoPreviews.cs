@@ -41,7 +41,7 @@ public static class PhotoPreviews
         => file is {Category: FileCategory.Photo, Extension: var e}
            && JpegExtensions.Contains(e)
            && file.SizeInBytes is >= 16 * 1024 and <= MaxPreview
-           && file.Confidence is RecoveryConfidence.High or RecoveryConfidence.Medium
+           && file.Confidence is RecoveryConfidence.Excellent or RecoveryConfidence.Good
            && file.IsDamaged is false
            && file.RepairNote is null
            && file.Literals.Count == 0 && file.Compression is null && file.ResidentData is null;
@@ -172,7 +172,7 @@ public static class PhotoPreviews
         refurbished.IsDamaged = false;
         // Confidence stays Medium only when at least 99% of the picture was the photograph's own;
         // otherwise it is Low.
-        refurbished.Confidence = measured >= 0.99 ? RecoveryConfidence.Medium : RecoveryConfidence.Low;
+        refurbished.Confidence = measured >= 0.99 ? RecoveryConfidence.Good : RecoveryConfidence.Partial;
         refurbished.RepairNote = RebuiltFromPreviewNote;
         refurbished.ConfidenceReasons =
         [

@@ -652,7 +652,7 @@ public static class PhotoReassembler
                 Extents = extents,
                 Literals = literals,
                 IsDamaged = false,
-                Confidence = _complete ? RecoveryConfidence.Likely : RecoveryConfidence.Partial,
+                Confidence = _complete ? RecoveryConfidence.Good : RecoveryConfidence.Partial,
                 RepairNote = "Reassembled From Its Pieces",
                 ConfidenceReasons =
                 [

@@ -596,7 +596,7 @@ internal static class PhotoResync
             Literals = [found.Literal],
             RecipeLiterals = [],
             IsDamaged = false,
-            Confidence = share <= 0.02 ? RecoveryConfidence.Recovered : RecoveryConfidence.Likely,
+            Confidence = share <= 0.02 ? RecoveryConfidence.Excellent : RecoveryConfidence.Good,
             RepairNote = ResyncedNote,
             ConfidenceReasons =
             [

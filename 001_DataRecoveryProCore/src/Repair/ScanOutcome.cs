@@ -18,11 +18,6 @@ internal enum ScanOutcome
     /// </summary>
     NeedMore,
 
-    /// <summary>
-    /// The same as <see cref="NeedMore"/>, as a caller asking whether bytes decoded soundly to their
-    /// end names it: more may follow them.
-    /// </summary>
-    Usable = NeedMore,
     Complete,
     Broken,
 }

@@ -244,7 +244,7 @@ public static partial class VideoRebuilder
             Extents = extents,
             Literals = header,
             IsDamaged = false,
-            Confidence = isEnd && dropped == 0 ? RecoveryConfidence.High : RecoveryConfidence.Low,
+            Confidence = isEnd && dropped == 0 ? RecoveryConfidence.Excellent : RecoveryConfidence.Partial,
             RepairNote = "Start Rebuilt",
             ConfidenceReasons = new[]
             {

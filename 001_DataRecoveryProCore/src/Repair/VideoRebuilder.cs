@@ -273,7 +273,7 @@ public static partial class VideoRebuilder
             SizeInBytes      = head + mdatHeader.Length + size + movie.Length,
             Extents          = extents,
             Literals         = [mdatHeader, movie],
-            Confidence       = frames.Count == walked.Count ? RecoveryConfidence.Medium : RecoveryConfidence.Low,
+            Confidence       = frames.Count == walked.Count ? RecoveryConfidence.Good : RecoveryConfidence.Partial,
             RepairNote       = "Index Rebuilt",
             ConfidenceReasons =
             [

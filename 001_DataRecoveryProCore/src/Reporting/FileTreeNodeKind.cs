@@ -10,8 +10,4 @@ public enum FileTreeNodeKind
     Disk,
     LostAndFound,
     UnreadPartition,
-
-    // The same kinds under the names the folder-tree page gives them.
-    Device = Disk,
-    Partition = UnreadPartition,
 }

@@ -14,8 +14,4 @@ public enum FileTreeRecovery : byte
     PartlyRecoverable,
     Unknown,
     Overwritten,
-
-    // The same conditions under the names the folder-tree page gives them.
-    Full = Recoverable,
-    Partial = PartlyRecoverable,
 }

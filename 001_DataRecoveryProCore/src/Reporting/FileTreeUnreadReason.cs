@@ -13,7 +13,4 @@ public enum FileTreeUnreadReason : byte
     Encrypted,
     Unsupported,
     Damaged,
-
-    /// <summary>The same as <see cref="Encrypted"/>.</summary>
-    Locked = Encrypted,
 }

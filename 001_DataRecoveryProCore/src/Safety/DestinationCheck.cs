@@ -11,23 +11,6 @@ public enum DestinationVerdict
     Caution,
     /// <summary>Unsafe — reject immediately.</summary>
     Blocked,
-
-    // The same three verdicts under the names other callers give them. Safe is the zero value,
-    // so a default verdict permits the destination.
-    /// <summary>The same as <see cref="Safe"/>.</summary>
-    Allowed = Safe,
-    /// <summary>The same as <see cref="Safe"/>.</summary>
-    Acceptable = Safe,
-    /// <summary>The same as <see cref="Caution"/>.</summary>
-    Warn = Caution,
-    /// <summary>The same as <see cref="Caution"/>.</summary>
-    Warning = Caution,
-    /// <summary>The same as <see cref="Caution"/>: the destination could not be checked.</summary>
-    Unverifiable = Caution,
-    /// <summary>The same as <see cref="Blocked"/>.</summary>
-    Block = Blocked,
-    /// <summary>The same as <see cref="Blocked"/>.</summary>
-    Unusable = Blocked,
 }
 
 /// <summary>

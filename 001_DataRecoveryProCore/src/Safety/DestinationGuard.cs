@@ -132,7 +132,7 @@ public sealed class DestinationGuard
           $"The image or vault being read is stored on {share}. Writing recovered files there can " +
           "overwrite the space around it. Choose a different drive or network share.");
 
-      return new DestinationCheck(DestinationVerdict.Warn,
+      return new DestinationCheck(DestinationVerdict.Caution,
         "Recovering to a network location.",
         "The destination is a network share. Recovery will be limited by network speed, and the " +
         "share must stay connected for the whole job.");
@@ -159,7 +159,7 @@ public sealed class DestinationGuard
           "That destination path cannot be used.",
           "The path names a device rather than a folder on a drive. Choose a folder with Browse instead of typing it.");
 
-      return new DestinationCheck(DestinationVerdict.Warn,
+      return new DestinationCheck(DestinationVerdict.Caution,
         "The destination drive could not be identified.",
         "Windows did not report which physical disk this folder is on, so we cannot confirm it is " +
         "different from the drive being recovered. If they are the same disk, recovery may " +
@@ -203,7 +203,7 @@ public sealed class DestinationGuard
     {
       var free = TryGetFreeSpace(root);
       if (free is null)
-        return new DestinationCheck(DestinationVerdict.Warn,
+        return new DestinationCheck(DestinationVerdict.Caution,
           "Free space on the destination could not be checked.",
           $"The drive did not report its free space. Make sure it has room for about {FormatBytes(requiredFreeBytes.Value)} before starting.");
 
@@ -215,7 +215,7 @@ public sealed class DestinationGuard
 
       // Within 10%: allowed, but worth saying — the job could fail part way through.
       if (free < requiredFreeBytes + requiredFreeBytes / 10)
-        return new DestinationCheck(DestinationVerdict.Warn,
+        return new DestinationCheck(DestinationVerdict.Caution,
           "The destination is nearly full.",
           $"About {FormatBytes(requiredFreeBytes.Value)} is needed and only {FormatBytes(free.Value)} is free. The job may not finish.");
     }
@@ -224,11 +224,11 @@ public sealed class DestinationGuard
     // With no source disks, the destination had nothing to collide with. This also covers
     // RecoverySource.None.
     if (src.Disks.Count == 0)
-      return new DestinationCheck(DestinationVerdict.Allowed,
+      return new DestinationCheck(DestinationVerdict.Safe,
         "Destination accepted.",
         $"{target}. The source has no physical disk of its own and is only ever read.");
 
-    return new DestinationCheck(DestinationVerdict.Allowed,
+    return new DestinationCheck(DestinationVerdict.Safe,
       "The destination is on a separate drive.",
       $"{target}, which is not the disk being recovered " +
       $"(disk {string.Join(", ", src.Disks.Order())}).");

@@ -449,8 +449,6 @@ public static class RecoveryVaultFormat
         /// <summary>The data key is wrapped under product key + passphrase rather than product key only.</summary>
         PassphraseRequired = 0x0001,
         SourceReadInFull = 0x0002,
-        /// <summary>The same as <see cref="SourceReadInFull"/>, as the Recover screen names it.</summary>
-        Complete = SourceReadInFull,
     }
 
     /// <summary>

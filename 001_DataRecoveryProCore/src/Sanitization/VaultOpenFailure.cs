@@ -25,10 +25,4 @@ public enum VaultOpenFailure
 
     /// <summary>Opened, but a recorded host file no longer matches its size or content hash.</summary>
     Damaged,
-
-    /// <summary>
-    /// The same as <see cref="WrongPassphrase"/>, as the Recover screen names it: the vault opens
-    /// only with its passphrase, and none given, or the one given, does not open it.
-    /// </summary>
-    NeedsPassphrase = WrongPassphrase,
 }

@@ -7,12 +7,4 @@ public enum DiscoveryMethod
     /// </summary>
     FileSystemRecord,
     Signature,
-
-    // The same methods under the names other readers give them.
-    FileSystem = FileSystemRecord,
-    FileTable = FileSystemRecord,
-    FileSystemScan = FileSystemRecord,
-    SignatureScan = Signature,
-    RawScan = Signature,
-    StructuralScan = FileSystemRecord,
 }

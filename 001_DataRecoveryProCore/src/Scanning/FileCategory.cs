@@ -12,12 +12,4 @@ public enum FileCategory
     Archive,
     Email,
     Other,
-
-    // The same categories under the names the Recover page gives them.
-    Images = Photo,
-    Picture = Photo,
-    Office = Document,
-    Ebook = Document,
-    Archives = Archive,
-    Emails = Email,
 }

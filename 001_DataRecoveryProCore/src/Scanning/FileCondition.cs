@@ -11,12 +11,4 @@ public enum FileCondition
     DamagedRecord,
     Fragment,
     PartlyMissing,
-
-    // The same conditions under the names other readers give them.
-    Intact = Recoverable,
-    Whole = Recoverable,
-    Zeroed = ZeroedByDrive,
-    RaidMemberMissing = PartlyMissing,
-    Partial = PartlyMissing,
-    Corrupted = DamagedRecord,
 }

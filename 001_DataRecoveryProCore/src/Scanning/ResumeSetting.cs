@@ -18,11 +18,4 @@ public enum ResumeSetting
     CommonTypesOnly,
     SectorAlignedCarving,
     PathScope,
-
-    // The same settings under the names the Recover page gives them.
-    ListExistingFiles = IncludeExistingFiles,
-    FullSignatureScan = SignaturesOnly,
-    ImportantFileTypesOnly = CommonTypesOnly,
-    CarveSectorAligned = SectorAlignedCarving,
-    TargetFileTypes = Categories,
 }

@@ -27,10 +27,4 @@ public enum SavedScanCondition
 
     /// <summary>Record or results file not found.</summary>
     Missing,
-
-    // The same conditions under the names the saved-scans list gives them.
-    Checking = Unchecked,
-    Ok = Verified,
-    Legacy = NoChecksum,
-    Modified = Damaged,
 }

@@ -1812,7 +1812,7 @@ public sealed class ScanEngine
                 return repaired;
             }
 
-            if (damaged.Category == FileCategory.Video && damaged.Method == DiscoveryMethod.FileSystem)
+            if (damaged.Category == FileCategory.Video && damaged.Method == DiscoveryMethod.FileSystemRecord)
             {
                 // The size of the settings pool at the time of the failure is recorded.
                 // RebuildLostStarts tries such a video again only once the pool has grown past
@@ -2425,7 +2425,7 @@ public sealed class ScanEngine
             var spans = new List<(long Start, long End)>();
             foreach (var file in Snapshot())
             {
-                if (file.Exists && file.Method == DiscoveryMethod.FileSystem && file.Category == FileCategory.Video)
+                if (file.Exists && file.Method == DiscoveryMethod.FileSystemRecord && file.Category == FileCategory.Video)
                 {
                     AddCovered(spans, file);
                 }

@@ -7,10 +7,4 @@ public enum ScanMode
     /// </summary>
     Quick,
     Deep,
-
-    // The same modes under the names the Recover page gives them.
-    Standard = Quick,
-    Full = Deep,
-    Signatures = Deep,
-    RawCarve = Deep,
 }

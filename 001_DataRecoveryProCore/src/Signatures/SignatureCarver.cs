@@ -289,7 +289,7 @@ public sealed class SignatureCarver
                 DataOffset = absolute,
                 Modified = null,
                 Method = DiscoveryMethod.Signature,
-                Confidence = structural ? RecoveryConfidence.High : RecoveryConfidence.Low,
+                Confidence = structural ? RecoveryConfidence.Excellent : RecoveryConfidence.Partial,
                 ConfidenceReasons =
                 [
                     "Found by its content signature (" + signature.Description + "); the file system no longer holds a record of it.",

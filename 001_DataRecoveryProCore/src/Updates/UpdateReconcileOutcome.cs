@@ -14,10 +14,4 @@ public enum UpdateReconcileOutcome
     /// download and marker are removed, and nothing was installed.
     /// </summary>
     NotInstalled,
-
-    // The names the update screens use for the same outcomes.
-    Updated = Installed,
-    Succeeded = Installed,
-    RolledBack = NotInstalled,
-    Failed = NotInstalled,
 }

@@ -19,7 +19,7 @@ public static class AppIntegrity
     public static string StatusText => Result?.State switch
     {
         null => "Checking…",
-        SignatureState.Verified => Localization.Loc.F("Verified — Signed By {0} On {1}", Result.Trailer!.Signer, Result.Trailer.SignedUtc.ToString("yyyy-MM-dd")),
+        SignatureState.Valid => Localization.Loc.F("Verified — Signed By {0} On {1}", Result.Trailer!.Signer, Result.Trailer.SignedUtc.ToString("yyyy-MM-dd")),
         SignatureState.Unsigned => "Not Signed (Development Build)",
         _ => "Not Valid — This Copy Has Been Changed",
     };

@@ -38,9 +38,9 @@ public static class DriveHealthScale
         // number, so the worse of the two bands wins.
         Band verdict = disk.Health switch
         {
-            DeviceHealthState.OK => Band.Good,
-            DeviceHealthState.Degraded => Band.Fair,
-            DeviceHealthState.Alarm => Band.Critical,
+            DeviceHealthState.Healthy => Band.Good,
+            DeviceHealthState.Warning => Band.Fair,
+            DeviceHealthState.Critical => Band.Critical,
             _ => Band.Unknown
         };
         // Band values rise with severity, so the larger value is the worse one. For example, 90%
@@ -55,9 +55,9 @@ public static class DriveHealthScale
             ? $"{p}% · {Word(BandOf(disk))}"
             : disk.Health switch
             {
-                DeviceHealthState.OK => "Healthy",
-                DeviceHealthState.Degraded => "Warning",
-                DeviceHealthState.Alarm => "Critical",
+                DeviceHealthState.Healthy => "Healthy",
+                DeviceHealthState.Warning => "Warning",
+                DeviceHealthState.Critical => "Critical",
                 _ => "Health N/A"
             };
 
@@ -123,9 +123,9 @@ public static class DriveHealthScale
         }
         var verdict = health.State switch
         {
-            DeviceHealthState.OK => "The drive reports itself healthy",
-            DeviceHealthState.Degraded => "The drive reports problems",
-            DeviceHealthState.Alarm => "The drive reports that it is failing",
+            DeviceHealthState.Healthy => "The drive reports itself healthy",
+            DeviceHealthState.Warning => "The drive reports problems",
+            DeviceHealthState.Critical => "The drive reports that it is failing",
             _ => "The drive gave no overall verdict"
         };
         var first = Exact(verdict);

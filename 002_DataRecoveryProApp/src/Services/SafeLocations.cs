@@ -27,7 +27,7 @@ public static class SafeLocations
             // Any failure becomes an Unverifiable verdict instead of a faulted task, so callers
             // always get a result.
             try { return new DestinationGuard().Check(path, source, requiredBytes); }
-            catch (Exception e) { return new DestinationCheck(DestinationVerdict.Unverifiable,
+            catch (Exception e) { return new DestinationCheck(DestinationVerdict.Caution,
                 "The destination could not be checked.", UiError.Text(e, "app")); }
         });
     }
@@ -36,7 +36,7 @@ public static class SafeLocations
     public static DestinationCheck Check(string path, RecoverySource source, long? requiredBytes = null)
     {
         try { return new DestinationGuard().Check(path, source, requiredBytes); }
-        catch (Exception e) { return new DestinationCheck(DestinationVerdict.Unverifiable,
+        catch (Exception e) { return new DestinationCheck(DestinationVerdict.Caution,
             "The destination could not be checked.", UiError.Text(e, "app")); }
     }
 

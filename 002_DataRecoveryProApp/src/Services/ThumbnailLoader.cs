@@ -59,7 +59,7 @@ internal sealed partial class ThumbnailLoader
         if (file.HasThumbnail || file.ThumbnailTried || !Supports(file.Model)) return;
 
         // Previews are a licensed feature; without it the rows keep their icon.
-        if (!DemoMode.Allows(ProductFeature.FilePreviews)) return;
+        if (!DemoMode.Allows(ProductFeature.Preview)) return;
 
         lock (_gate)
         {

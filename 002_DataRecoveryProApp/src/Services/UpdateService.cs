@@ -244,7 +244,7 @@ public sealed class UpdateService
             // Not just any signed file: the publisher's own key must have signed exactly this
             // version.
             var signature = await Task.Run(() => VerifyPublisher(path, release), cancellation);
-            if (signature.State != SignatureState.Verified)
+            if (signature.State != SignatureState.Valid)
             {
                 AuditLog.Warning("update",
                     $"Update {release.VersionText} refused: {signature.State}. {signature.Detail}");
@@ -278,7 +278,7 @@ public sealed class UpdateService
         using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
         {
             var signature = VerifyPublisher(path, release);
-            if (signature.State != SignatureState.Verified)
+            if (signature.State != SignatureState.Valid)
             {
                 AuditLog.Warning("update",
                     $"Update {release.VersionText} changed after download and was not started: {signature.Detail}");
@@ -354,7 +354,7 @@ public sealed class UpdateService
 
         // Only a kept version that still carries the publisher's signature is offered.
         var check = VerifyKept(previous!);
-        if (check.State != SignatureState.Verified)
+        if (check.State != SignatureState.Valid)
         {
             AuditLog.Warning("update", $"The kept version {previous!.VersionText} is not offered: {check.State}. {check.Detail}");
             return null;
@@ -381,7 +381,7 @@ public sealed class UpdateService
 
         // The kept version must still carry the publisher's signature.
         var check = VerifyKept(previous);
-        if (check.State != SignatureState.Verified)
+        if (check.State != SignatureState.Valid)
         {
             throw new InvalidDataException(
                 $"Version {previous.VersionText} does not carry the publisher's signature, so it was not " +
@@ -401,7 +401,7 @@ public sealed class UpdateService
             // Swapped and restarted on facts from before the swap; if the keeper is missing or
             // altered now, this version stays rather than starting in its place.
             check = VerifyKept(previous with { ExePath = exePath });
-            if (check.State != SignatureState.Verified)
+            if (check.State != SignatureState.Valid)
             {
                 var back = ProgramRollback.Find(exePath);
                 if (back is not null)
@@ -466,12 +466,12 @@ public sealed class UpdateService
         var result = new UpdateJournal(DataFolder).Reconcile(AppInfo.Version);
         switch (result.Outcome)
         {
-            case UpdateReconcileOutcome.Updated:
+            case UpdateReconcileOutcome.Installed:
                 AuditLog.Info("update",
                     $"Updated from {result.Pending!.FromVersion} to {AppInfo.VersionText}." +
                     (result.Restored.Count > 0 ? " Put back from the backup: " + string.Join(", ", result.Restored) + "." : ""));
                 break;
-            case UpdateReconcileOutcome.RolledBack:
+            case UpdateReconcileOutcome.NotInstalled:
                 AuditLog.Warning("update",
                     $"The update to {result.Pending!.ToVersion} did not finish; {AppInfo.VersionText} is still installed.");
                 break;

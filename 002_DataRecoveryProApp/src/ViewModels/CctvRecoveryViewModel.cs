@@ -77,7 +77,7 @@ public sealed class CctvRecoveryViewModel : ObservableObject
             var kind = volume.Target.Kind;
             // Only whole disks and image files are offered; partitions and vault volumes are left
             // out, so the analysis always sees the partition table.
-            if ((kind is ScanTargetKind.WholeDrive or ScanTargetKind.ImageFile)
+            if ((kind is ScanTargetKind.WholeDisk or ScanTargetKind.ImageFile)
                 && !volume.IsFromVault)
             {
                 Sources.Add(volume);
@@ -270,28 +270,28 @@ public sealed class CctvRecoveryViewModel : ObservableObject
     }
 
     public bool UsesFileSystem => Analysis?.Layout == CctvLayout.FileSystem;
-    public bool IsUnrecognised => Analysis?.Layout == CctvLayout.Unknown;
-    public bool IsRecognised => Analysis is not null && Analysis.Layout != CctvLayout.Unknown;
+    public bool IsUnrecognised => Analysis?.Layout == CctvLayout.Unrecognised;
+    public bool IsRecognised => Analysis is not null && Analysis.Layout != CctvLayout.Unrecognised;
     public bool ManyReadErrors => Analysis?.ManyReadErrors ?? false;
 
     public string VerdictText => Analysis switch
     {
         null => "",
         { Layout: CctvLayout.FileSystem } => Loc.T("A file system DRE Pro reads: folders and names are recovered, then recordings are grouped by camera and time."),
-        { Layout: CctvLayout.Streams, HikvisionIndex: { } index }
+        { Layout: CctvLayout.RecorderFormat, HikvisionIndex: { } index }
             => index.FootageStart is { } start && index.FootageEnd is { } end
                 ? Loc.F("A Hikvision recorder disk. Its index was read: {0} cameras, footage from {1} to {2}. Recordings are recovered by their content, and each is given its camera from the index.", index.Channels.Count(), start.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture), end.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture))
                 : Loc.F("A Hikvision recorder disk. Its index was read: {0} cameras. Recordings are recovered by their content, and each is given its camera from the index.", index.Channels.Count()),
-        { Layout: CctvLayout.Streams, Recorder: CctvRecorder.Unknown }
+        { Layout: CctvLayout.RecorderFormat, Recorder: CctvRecorder.Unknown }
             => Loc.T("No file system DRE Pro reads, but recording streams are on the disk: recordings are recovered by their content."),
-        { Layout: CctvLayout.Streams } analysis => Loc.F("A {0} recorder disk format. Its index is not read; recordings are recovered by their content.", analysis.Recorder),
+        { Layout: CctvLayout.RecorderFormat } analysis => Loc.F("A {0} recorder disk format. Its index is not read; recordings are recovered by their content.", analysis.Recorder),
         _ => Loc.T("Neither a file system DRE Pro reads nor any recording stream in the samples taken.")
     };
 
     public string VerdictBrushKey => Analysis?.Layout switch
     {
         CctvLayout.FileSystem => "SuccessBrush",
-        CctvLayout.Streams => "PrimaryBrush",
+        CctvLayout.RecorderFormat => "PrimaryBrush",
         _ => "WarningBrush"
     };
 
@@ -317,7 +317,7 @@ public sealed class CctvRecoveryViewModel : ObservableObject
     public string ScanPlanText => Analysis?.Layout switch
     {
         CctvLayout.FileSystem => Loc.T("Deep Scan, video only: the file system's own folders and names first, then every sector by content."),
-        CctvLayout.Streams => Analysis?.HikvisionIndex is not null
+        CctvLayout.RecorderFormat => Analysis?.HikvisionIndex is not null
             ? Loc.T("RAW scan, video only: every sector read for recordings by their content; then each is given its camera from the recorder's index.")
             : Loc.T("RAW scan, video only: every sector read for recordings by their content, since the recorder's own index is not read."),
         _ => ""
@@ -337,7 +337,7 @@ public sealed class CctvRecoveryViewModel : ObservableObject
     public string DestinationText => _destinationCheck is { } check ? Loc.T(check.Headline) : Loc.T("Choose a folder on a different drive.");
     public string DestinationBrushKey => _destinationCheck?.Verdict switch
     {
-        DestinationVerdict.Acceptable => "SuccessBrush",
+        DestinationVerdict.Safe => "SuccessBrush",
         DestinationVerdict.Caution => "WarningBrush",
         null => "TextSecondaryBrush",
         _ => "DangerBrush"
@@ -346,7 +346,7 @@ public sealed class CctvRecoveryViewModel : ObservableObject
     /// <summary>
     /// Caution still allows a scan; any verdict other than Acceptable or Caution blocks it.
     /// </summary>
-    private bool DestinationOk => _destinationCheck?.Verdict is DestinationVerdict.Acceptable or DestinationVerdict.Caution;
+    private bool DestinationOk => _destinationCheck?.Verdict is DestinationVerdict.Safe or DestinationVerdict.Caution;
 
     private void CheckDestination()
     {

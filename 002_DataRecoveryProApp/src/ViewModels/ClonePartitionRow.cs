@@ -28,8 +28,8 @@ public sealed class ClonePartitionRow : ObservableObject
     public string RoleText => Model.Role switch
     {
         PartitionRole.Windows => "Windows",
-        PartitionRole.Boot => "Boot",
-        PartitionRole.Reserved => "Reserved",
+        PartitionRole.EfiSystem => "Boot",
+        PartitionRole.MicrosoftReserved => "Reserved",
         PartitionRole.Recovery => "Recovery",
         _ => "Data"
     };
@@ -38,7 +38,7 @@ public sealed class ClonePartitionRow : ObservableObject
     /// Every role except the fallback counts as system; a row whose role falls through to "Data" is
     /// never system.
     /// </summary>
-    public bool IsSystem => Model.Role is PartitionRole.Windows or PartitionRole.Boot or PartitionRole.Reserved or PartitionRole.Recovery;
+    public bool IsSystem => Model.Role is PartitionRole.Windows or PartitionRole.EfiSystem or PartitionRole.MicrosoftReserved or PartitionRole.Recovery;
 
     public bool IsIncluded
     {

@@ -152,7 +152,7 @@ public sealed partial class CloneViewModel : ObservableObject
     
     public string SourceSummary => _layout is null ? ""
         : Loc.F("{0} · {1} partitions · {2}",
-            _layout.Scheme == PartitionScheme.GptUefi ? "GPT (UEFI)" : "MBR (BIOS)",
+            _layout.Scheme == PartitionScheme.Gpt ? "GPT (UEFI)" : "MBR (BIOS)",
             _layout.Partitions.Count, DestinationGuard.FormatBytes(_layout.DiskLength));
 
     public ObservableCollection<ClonePartitionRow> Partitions { get; } = new();
@@ -234,7 +234,7 @@ public sealed partial class CloneViewModel : ObservableObject
         }
 
         foreach (var volume in _shell.Recover.Volumes.Where(v =>
-                     v.DiskNumber == disk.Number && v.Target.Kind == ScanTargetKind.Volume && v.DriveLetter.Length > 0))
+                     v.DiskNumber == disk.Number && v.Target.Kind == ScanTargetKind.DriveLetter && v.DriveLetter.Length > 0))
         {
             letters.TryAdd(volume.Target.StartOffset, volume.DriveLetter.TrimEnd('\\'));
         }
@@ -271,7 +271,7 @@ public sealed partial class CloneViewModel : ObservableObject
 
     /// <summary>Windows' own volume on the source, if it has a drive letter.</summary>
     private LayoutPartition? WindowsPartition
-        => _layout?.Partitions.FirstOrDefault(p => p.Role == PartitionRole.System && p.DriveLetter.Length > 0);
+        => _layout?.Partitions.FirstOrDefault(p => p.Role == PartitionRole.Windows && p.DriveLetter.Length > 0);
 
     /// <summary>Asks Windows how small its volume can be made, and how much of
     /// it is in use, once per volume.</summary>
@@ -483,7 +483,7 @@ public sealed partial class CloneViewModel : ObservableObject
 
     private void ApplyModeToPartitions()
     {
-        var isMigrate = Partitions.Any(p => p.Model.Role == PartitionRole.System);
+        var isMigrate = Partitions.Any(p => p.Model.Role == PartitionRole.Windows);
         foreach (var p in Partitions)
         {
             p.IsLocked = Mode == CloneMode.WholeDisk;
@@ -677,7 +677,7 @@ public sealed partial class CloneViewModel : ObservableObject
             // A Windows migration that does not fit can fit once Windows' volume
             // is made smaller with Windows' own Shrink Volume: the job shrinks it
             // first and gives the size back afterwards.
-            if (Mode == CloneMode.MigrateSystem && _plan.Refusal is not null && _layout.Scheme == PartitionScheme.GptUefi
+            if (Mode == CloneMode.MigrateSystem && _plan.Refusal is not null && _layout.Scheme == PartitionScheme.Gpt
                 && WindowsPartition is { } windows && chosen.Any(p => p.Index == windows.Index))
             {
                 long fits = FitWindows(_layout, chosen, windows, tl, RecoveryAtEnd);
@@ -832,7 +832,7 @@ public sealed partial class CloneViewModel : ObservableObject
         => source.Model.Health switch
         {
             DeviceHealthState.Warning => Loc.T("The source disk reports a health warning. If it is failing, image it first with Create Disk Image, which can be stopped and carried on.") + " ",
-            DeviceHealthState.Failing => Loc.T("The source disk reports that it is failing. A clone reads all of it at once; image it first with Create Disk Image, which can be stopped and carried on, and clone from a healthy copy.") + " ",
+            DeviceHealthState.Critical => Loc.T("The source disk reports that it is failing. A clone reads all of it at once; image it first with Create Disk Image, which can be stopped and carried on, and clone from a healthy copy.") + " ",
             _ => ""
         };
 
@@ -926,7 +926,7 @@ public sealed partial class CloneViewModel : ObservableObject
         var layout = _layout;
         if (SourceDisk is not { } source) return;
 
-        if (!await DemoMode.EnsureAsync(ProductFeature.SectorCopy)) return;
+        if (!await DemoMode.EnsureAsync(ProductFeature.DiskClone)) return;
 
         // What the operator is shown a model and serial for: what is about to
         // be written to must still be that disk.
@@ -1542,7 +1542,7 @@ public sealed partial class CloneViewModel : ObservableObject
                     var layout = ClonePlanner.ReadLayout(reader, reader.Length);
                     // Only a GPT image has a sector size of its own; for any
                     // other the target disk's is used.
-                    _restoreSectorSize = layout is { Scheme: PartitionScheme.GptUefi } l ? l.SectorSize : null;
+                    _restoreSectorSize = layout is { Scheme: PartitionScheme.Gpt } l ? l.SectorSize : null;
                     // What the image holds: the whole disk, only its boot
                     // records, or less than its own table describes.
                     _restoreShape = BootRecords.ShapeOf(layout, reader.Length) switch
@@ -1613,9 +1613,9 @@ public sealed partial class CloneViewModel : ObservableObject
         {
             var (tone, glyph) = check.State switch
             {
-                BootCheckState.Ok => (Tone.Success, PackIconMaterialKind.CheckCircle),
+                BootCheckState.Good => (Tone.Success, PackIconMaterialKind.CheckCircle),
                 BootCheckState.Warning => (Tone.Warning, PackIconMaterialKind.AlertCircleOutline),
-                BootCheckState.Error => (Tone.Danger, PackIconMaterialKind.CloseCircle),
+                BootCheckState.Bad => (Tone.Danger, PackIconMaterialKind.CloseCircle),
                 _ => (Tone.Info, PackIconMaterialKind.InformationOutline)
             };
             BootChecks.Add(new BootCheckRow(Loc.F(check.Text, check.Args), tone, glyph));
@@ -1638,7 +1638,7 @@ public sealed partial class CloneViewModel : ObservableObject
     private async Task StartExactAsync()
     {
         // An exact copy is a licensed feature, checked once, up front.
-        if (!await DemoMode.EnsureAsync(ProductFeature.SectorCopy)) return;
+        if (!await DemoMode.EnsureAsync(ProductFeature.DiskClone)) return;
 
         var options = new ExactCopyOptions { OnUnreadable = StopOnUnreadable ? UnreadableSectorPolicy.Stop : UnreadableSectorPolicy.ZeroFill, Verify = Verify };
         var exactMode = Mode;
@@ -1729,7 +1729,7 @@ public sealed partial class CloneViewModel : ObservableObject
         var layout = ExactLayout;
         var imagePath = ExactImagePath.Trim();
         var restorePath = RestoreImagePath;
-        var scope = BootRecordsOnly ? ExactScope.BootRecordsOnly : ExactScope.Whole;
+        var scope = BootRecordsOnly ? ExactScope.BootRecords : ExactScope.Whole;
         var shadows = UseShadowCopy;
         var shadowParts = _layout?.Partitions.Where(p => p.DriveLetter.Length > 0).ToList() ?? [];
         var restore = new RestoreOptions { UseWholeDisk = UseWholeDisk, ExtendLastPartition = ExtendLastPartition };

@@ -18,7 +18,7 @@ public sealed class OrganizerRow : ObservableObject
         File = file;
         // Files whose condition is anything but healthy start ticked, so a fresh scan selects every
         // damaged file and leaves sound ones out.
-        _isTicked = file.Damage != DamageKind.Healthy;
+        _isTicked = file.Damage != DamageKind.None;
     }
 
     public FileInspection File { get; }
@@ -43,7 +43,7 @@ public sealed class OrganizerRow : ObservableObject
 
     public Tone StatusTone => File.Damage switch
     {
-        DamageKind.Healthy => Tone.Success,
+        DamageKind.None => Tone.Success,
         DamageKind.StartDamaged or DamageKind.PartlyDamaged => Tone.Danger,
         DamageKind.EndMissing => Tone.Warning,
         DamageKind.WrongExtension => Tone.Caution,
@@ -59,9 +59,9 @@ public sealed class OrganizerRow : ObservableObject
 
     public string ChanceText => Chance switch
     {
-        RecoveryConfidence.High => "Excellent",
-        RecoveryConfidence.Moderate => "Good",
-        RecoveryConfidence.Low => "Poor",
+        RecoveryConfidence.Excellent => "Excellent",
+        RecoveryConfidence.Good => "Good",
+        RecoveryConfidence.Partial => "Poor",
         RecoveryConfidence.None => "None",
         _ => "Unknown",
     };
@@ -72,17 +72,17 @@ public sealed class OrganizerRow : ObservableObject
     /// </summary>
     public int ChanceRank => Chance switch
     {
-        RecoveryConfidence.High => 0,
-        RecoveryConfidence.Moderate => 1,
-        RecoveryConfidence.Low => 2,
+        RecoveryConfidence.Excellent => 0,
+        RecoveryConfidence.Good => 1,
+        RecoveryConfidence.Partial => 2,
         RecoveryConfidence.None => 4,
         _ => 3,
     };
 
     public Tone ChanceTone => Chance switch
     {
-        RecoveryConfidence.High or RecoveryConfidence.Moderate => Tone.Success,
-        RecoveryConfidence.Low => Tone.Warning,
+        RecoveryConfidence.Excellent or RecoveryConfidence.Good => Tone.Success,
+        RecoveryConfidence.Partial => Tone.Warning,
         RecoveryConfidence.None => Tone.Danger,
         _ => Tone.Neutral,
     };

@@ -103,7 +103,7 @@ public sealed class DamageFileOrganizerViewModel : ObservableObject
         filters.Add(new OrganizerFilter("All Files", kind => true));
 // This assumes Filters[0] is "Files Looked For" and Filters[1] is "All Files". ShowAll and
 // ShowAllCommand rely on that order by index.
-filters.AddRange(Enum.GetValues<DamageKind>().Distinct().Select(k => new OrganizerFilter(ConditionName(k), x => x == k)));
+filters.AddRange(Enum.GetValues<DamageKind>().Select(k => new OrganizerFilter(ConditionName(k), x => x == k)));
 
         Filters = filters;
         _filter = Filters[0];
@@ -353,7 +353,7 @@ filters.AddRange(Enum.GetValues<DamageKind>().Distinct().Select(k => new Organiz
 
     private async Task ScanAsync()
     {
-        if (!await DemoMode.EnsureAsync(ProductFeature.DriveScanning))
+        if (!await DemoMode.EnsureAsync(ProductFeature.DamageOrganizer))
         {
             return;
         }
@@ -405,7 +405,7 @@ filters.AddRange(Enum.GetValues<DamageKind>().Distinct().Select(k => new Organiz
             // reach the grid before the totals are reported.
             Flush();
             Report(Localization.Loc.F("{0:N0} files checked: {1:N0} healthy and {2:N0} with a problem.",
-                Rows.Count, Count(s => s == DamageKind.Healthy), Count(s => s != DamageKind.Healthy)),
+                Rows.Count, Count(s => s == DamageKind.None), Count(s => s != DamageKind.None)),
                 "TextSecondaryBrush");
         }
         catch (OperationCanceledException)
@@ -431,7 +431,7 @@ filters.AddRange(Enum.GetValues<DamageKind>().Distinct().Select(k => new Organiz
             _cancellation = null;
             IsScanning = false;
         }
-        AuditLog.Info("organizer", $"Checked {Rows.Count:N0} files; {Count(s => s != DamageKind.Healthy):N0} have a problem.");
+        AuditLog.Info("organizer", $"Checked {Rows.Count:N0} files; {Count(s => s != DamageKind.None):N0} have a problem.");
     }
 
     /// <summary>Adds what has arrived to the grid, on the UI thread.</summary>
@@ -575,7 +575,7 @@ filters.AddRange(Enum.GetValues<DamageKind>().Distinct().Select(k => new Organiz
     }
 
     public string CheckedText => $"{Rows.Count:N0}";
-    public string HealthyText => Count(kind => kind == DamageKind.Healthy).ToString("N0");
+    public string HealthyText => Count(kind => kind == DamageKind.None).ToString("N0");
     public string StartDamagedText => Count(kind => kind == DamageKind.StartDamaged).ToString("N0");
     public string PartlyDamagedText => Count(kind => kind == DamageKind.PartlyDamaged).ToString("N0");
     public string EndMissingText => Count(kind => kind == DamageKind.EndMissing).ToString("N0");
@@ -787,7 +787,7 @@ filters.AddRange(Enum.GetValues<DamageKind>().Distinct().Select(k => new Organiz
         }
 
         var layout = Layout;
-        bool asTree = layout == OrganizeLayout.Preserve;
+        bool asTree = layout == OrganizeLayout.SourceTree;
         bool confirmed = await DialogService.ConfirmAsync(new ConfirmRequest
         {
             Title = Move ? "Move Files" : "Copy Files",
@@ -1008,8 +1008,8 @@ Glyph = PackIconMaterialKind.ContentCopy,
 
         // Counted from the attempts made, so a stopped run reports only what was done.
         int validated = attempts.Count(a => a.Stage == OrganizerStage.Validated);
-        int saved = attempts.Count(a => a.Stage is OrganizerStage.Repaired or OrganizerStage.RepairedPartially);
-        int unrepairable = attempts.Count(a => a.Stage == OrganizerStage.Corrupted);
+        int saved = attempts.Count(a => a.Stage is OrganizerStage.Repaired);
+        int unrepairable = attempts.Count(a => a.Stage == OrganizerStage.NotRepairable);
         string message = Localization.Loc.F("{0:N0} repaired copies check whole; {1:N0} were saved but still need checking; {2:N0} could not be repaired.", validated, saved, unrepairable);
         // Green only when every ticked file was attempted and every attempt validated. Anything
         // else, including a stop, shows amber.

@@ -277,7 +277,7 @@ public sealed class DeviceFeedbackViewModel : ObservableObject
 
     private async Task CollectAsync()
     {
-        if (!await DemoMode.EnsureAsync(ProductFeature.DiskAssessment)) return;
+        if (!await DemoMode.EnsureAsync(ProductFeature.DeviceFeedback)) return;
         var chosen = Sources.Where(s => s.IsChecked).ToList();
         if (chosen.Count == 0) { ErrorText = Loc.T("Choose at least one drive or disk image."); return; }
         // The form records the category and scan mode as they are at collection time, and the
@@ -423,7 +423,7 @@ public sealed class DeviceFeedbackViewModel : ObservableObject
     private async Task SendAsync()
     {
         if (_package is null || !Consent) return;
-        if (!await DemoMode.EnsureAsync(ProductFeature.DiskAssessment)) return;
+        if (!await DemoMode.EnsureAsync(ProductFeature.DeviceFeedback)) return;
         // Moving to step 4 first disables Back while the upload runs.
         Go(4);
         var result = await UploadAsync(_package);
@@ -493,7 +493,7 @@ public sealed class DeviceFeedbackViewModel : ObservableObject
 
     private async Task SendUnsentAsync()
     {
-        if (!await DemoMode.EnsureAsync(ProductFeature.DiskAssessment)) return;
+        if (!await DemoMode.EnsureAsync(ProductFeature.DeviceFeedback)) return;
         foreach (var package in FeedbackClient.PendingInOutbox())
         {
             // Packages are sent one at a time. The first failure stops the loop, and its message
@@ -510,7 +510,7 @@ public sealed class DeviceFeedbackViewModel : ObservableObject
     {
         // History comes from the server, so it is skipped whenever the feature is unavailable or
         // in demo mode.
-        if (!DemoMode.Allows(ProductFeature.DiskAssessment) || DemoMode.IsDemo) return;
+        if (!DemoMode.Allows(ProductFeature.DeviceFeedback) || DemoMode.IsDemo) return;
         try
         {
             var items = await new FeedbackClient(AppInfo.LicenseServerUrl).HistoryAsync();
@@ -545,7 +545,7 @@ public sealed class DeviceFeedbackViewModel : ObservableObject
     public async Task CheckDefinitionsAsync(bool manual)
     {
         ShowDefinitions();
-        if (!DemoMode.Allows(ProductFeature.DiskAssessment) || DemoMode.IsDemo) return;
+        if (!DemoMode.Allows(ProductFeature.DeviceFeedback) || DemoMode.IsDemo) return;
         try
         {
             // The version before and after the update is compared, so the audit log records only a

@@ -85,12 +85,12 @@ public sealed class FileTreeRow : ObservableObject
 
     public string Glyph => Node.Kind switch
     {
-        FileTreeNodeKind.Device => "Harddisk",
+        FileTreeNodeKind.Disk => "Harddisk",
         FileTreeNodeKind.Volume => "Harddisk",
         FileTreeNodeKind.LostAndFound => "FolderAlertOutline",
-        FileTreeNodeKind.Partition => Unread?.Diagnosis.Reason switch
+        FileTreeNodeKind.UnreadPartition => Unread?.Diagnosis.Reason switch
         {
-            FileTreeUnreadReason.Locked => "LockOutline",
+            FileTreeUnreadReason.Encrypted => "LockOutline",
             FileTreeUnreadReason.Damaged => "HarddiskRemove",
             _ => "HelpCircleOutline",
         },
@@ -104,9 +104,9 @@ public sealed class FileTreeRow : ObservableObject
     /// </summary>
     public string GlyphBrushKey => Node.Kind switch
     {
-        FileTreeNodeKind.Device or FileTreeNodeKind.Volume => "PrimaryBrush",
+        FileTreeNodeKind.Disk or FileTreeNodeKind.Volume => "PrimaryBrush",
         FileTreeNodeKind.LostAndFound => "WarningBrush",
-        FileTreeNodeKind.Partition => ToneBrushes.Foreground(BadgeTone),
+        FileTreeNodeKind.UnreadPartition => ToneBrushes.Foreground(BadgeTone),
         _ when Node.IsDeleted => "DangerBrush",
         _ when Node.IsDirectory => "WarningBrush",
         _ => "TextTertiaryBrush",
@@ -125,7 +125,7 @@ public sealed class FileTreeRow : ObservableObject
     public Tone BadgeTone =>
         Unread is { } unread ? unread.Diagnosis.Reason switch
         {
-            FileTreeUnreadReason.Locked => Tone.Warning,
+            FileTreeUnreadReason.Encrypted => Tone.Warning,
             FileTreeUnreadReason.Damaged => Tone.Danger,
             _ => Tone.Neutral,
         } : RecoveryTone(Node.Recovery);
@@ -135,8 +135,8 @@ public sealed class FileTreeRow : ObservableObject
     /// </summary>
     private static Tone RecoveryTone(FileTreeRecovery recovery) => recovery switch
     {
-        FileTreeRecovery.Full => Tone.Success,
-        FileTreeRecovery.Partial => Tone.Warning,
+        FileTreeRecovery.Recoverable => Tone.Success,
+        FileTreeRecovery.PartlyRecoverable => Tone.Warning,
         FileTreeRecovery.Overwritten => Tone.Danger,
         FileTreeRecovery.Live => Tone.Success,
         _ => Tone.Neutral,
@@ -145,15 +145,15 @@ public sealed class FileTreeRow : ObservableObject
     public static string RecoveryWord(FileTreeRecovery recovery) => recovery switch
     {
         FileTreeRecovery.Live => "Live",
-        FileTreeRecovery.Full => "Recoverable",
-        FileTreeRecovery.Partial => "Partly Recoverable",
+        FileTreeRecovery.Recoverable => "Recoverable",
+        FileTreeRecovery.PartlyRecoverable => "Partly Recoverable",
         FileTreeRecovery.Overwritten => "Overwritten",
         _ => "Unknown",
     };
 
     public static string UnreadWord(FileTreeUnreadReason reason) => reason switch
     {
-        FileTreeUnreadReason.Locked => "Encrypted",
+        FileTreeUnreadReason.Encrypted => "Encrypted",
         FileTreeUnreadReason.Damaged => "Damaged",
         _ => "Unsupported",
     };
@@ -292,8 +292,8 @@ public sealed class FileTreeRow : ObservableObject
 
             string text2 = Node.Recovery switch
             {
-                FileTreeRecovery.Full => "Nothing has taken the space its content occupied, so it should come back whole.",
-                FileTreeRecovery.Partial => "Only part of its content can be expected back: some of its space has been reused, its record is incomplete, or it is encrypted.",
+                FileTreeRecovery.Recoverable => "Nothing has taken the space its content occupied, so it should come back whole.",
+                FileTreeRecovery.PartlyRecoverable => "Only part of its content can be expected back: some of its space has been reused, its record is incomplete, or it is encrypted.",
                 FileTreeRecovery.Overwritten => "All the space its content occupied now belongs to other files. It is listed so you can see it existed.",
                 _ => "Whether its content survives cannot be told from the file system's records.",
             };

@@ -45,8 +45,8 @@ public sealed class FileTreeViewModel : ObservableObject
         Sources = new ListCollectionView(volumes)
         {
             Filter = o => o is VolumeChoice v &&
-                          v.Target.Kind is ScanTargetKind.Volume or ScanTargetKind.Partition or ScanTargetKind.SasVolume
-                              or ScanTargetKind.PhysicalDrive or ScanTargetKind.DiskImage or ScanTargetKind.SasDisk &&
+                          v.Target.Kind is ScanTargetKind.DriveLetter or ScanTargetKind.DiskPartition
+                              or ScanTargetKind.WholeDisk or ScanTargetKind.ImageFile or ScanTargetKind.WholeDisk &&
                           v.Target.CanScan,
         };
         Sources.SortDescriptions.Add(new SortDescription(nameof(VolumeChoice.IsPrimaryCard), ListSortDirection.Descending));
@@ -368,7 +368,7 @@ public sealed class FileTreeViewModel : ObservableObject
         // A drive letter wins even for images that have been mounted.
         if (source.Target.DriveLetter.Length > 0) return source.Target.DriveLetter;
         // An image's own name, never a harness label: the volume line names the source.
-        if (source.Target.Kind == ScanTargetKind.DiskImage)
+        if (source.Target.Kind == ScanTargetKind.ImageFile)
         {
             var fileName = System.IO.Path.GetFileName(source.Target.ImagePath);
             // An empty image path falls back to the display text instead of an empty root name.
@@ -383,7 +383,7 @@ public sealed class FileTreeViewModel : ObservableObject
     /// </summary>
     private static string? PartitionStyleOf(VolumeChoice source)
     {
-        if (source.Target.Kind == ScanTargetKind.SasVolume) return null;
+        if (source.Target.Kind == ScanTargetKind.DiskPartition) return null;
         // Without a disk number, the only way to read the partition table is the pass-through
         // path.
         if (source.DiskNumber < 0 && !source.Target.IsReadByPassThrough) return null; // Windows will not open it
@@ -435,7 +435,7 @@ public sealed class FileTreeViewModel : ObservableObject
             devices.Add(new("Disk Number", disk.Number.ToString(CultureInfo.InvariantCulture), Identifying: true));
         }
         // Where the image itself sits: wrong volume + right file is the exact mistake to catch.
-        if (source.Target.Kind == ScanTargetKind.DiskImage && source.Target.ImagePath.Length > 0)
+        if (source.Target.Kind == ScanTargetKind.ImageFile && source.Target.ImagePath.Length > 0)
         {
             devices.Add(new("Image File", Path.GetFileName(source.Target.ImagePath)));
             devices.Add(new("Image Location", Path.GetDirectoryName(source.Target.ImagePath) ?? "", Identifying: true));
@@ -444,7 +444,7 @@ public sealed class FileTreeViewModel : ObservableObject
         if (partitionStyle is not null && tree.Details.All(d => d.Label != "Partition Style"))
             devices.Add(new("Partition Style", partitionStyle));
         if (source.Target.DriveLetter.Length > 0) devices.Add(new("Drive Letter", source.Target.DriveLetter));
-        if (source.Target.Kind == ScanTargetKind.Partition && source.Target.StartOffset > 0)
+        if (source.Target.Kind == ScanTargetKind.DiskPartition && source.Target.StartOffset > 0)
             devices.Add(new("Partition Starts At", Localization.Loc.F("Sector {0:N0}", source.Target.StartOffset / 512)));
         // The label the folder tree already carries, but stated next to the device facts.
         if (source.Volume is { } volume && !string.IsNullOrWhiteSpace(volume.Label) && tree.Details.All(d => d.Label != "Volume Label"))
@@ -752,7 +752,7 @@ public sealed class FileTreeViewModel : ObservableObject
     private async Task ExportAsync()
     {
         if (Tree is not { } tree) return;
-        if (!await DemoMode.EnsureAsync(ProductFeature.FileTreeReport)) return;
+        if (!await DemoMode.EnsureAsync(ProductFeature.ExportListing)) return;
         var dialog = new Microsoft.Win32.SaveFileDialog
         {
             Title = Localization.Loc.T("Save The Folder Tree As A Web Page — On A Different Drive"),
@@ -781,11 +781,11 @@ public sealed class FileTreeViewModel : ObservableObject
                 return;
             }
             LastExportPath = path;
-            ToastService.Show(Localization.Loc.F("Folder Tree Saved To {0}", path), check.Verdict == DestinationVerdict.Warning ? Tone.Warning : Tone.Success);
-            SetStatus(check.Verdict == DestinationVerdict.Warning
+            ToastService.Show(Localization.Loc.F("Folder Tree Saved To {0}", path), check.Verdict == DestinationVerdict.Caution ? Tone.Warning : Tone.Success);
+            SetStatus(check.Verdict == DestinationVerdict.Caution
                 ? () => Localization.Loc.F("Saved. {0}", Exact(check.Headline))
                 : () => Localization.Loc.F("Saved To {0}", path));
-            StatusBrushKey = check.Verdict == DestinationVerdict.Warning ? "WarningBrush" : "SuccessBrush";
+            StatusBrushKey = check.Verdict == DestinationVerdict.Caution ? "WarningBrush" : "SuccessBrush";
         }
         catch (OperationCanceledException)
         {

@@ -32,7 +32,7 @@ public sealed class HistoryRow
     /// ended at the scan shows an empty cell, not "0 recovered".
     /// </summary>
     public string RecoveredText => Session.Status is RecoverySessionStatus.Recovered
-        or RecoverySessionStatus.RecoveredWithWarnings or RecoverySessionStatus.RecoveryStoppedEarly or RecoverySessionStatus.RecoveryFailed
+        or RecoverySessionStatus.PartiallyRecovered or RecoverySessionStatus.RecoveryCancelled or RecoverySessionStatus.RecoveryFailed
         ? (Session.FilesPartial > 0
             ? Loc.F("{0:N0} recovered, {1:N0} partial", Session.FilesRecovered, Session.FilesPartial)
             : Loc.F("{0:N0} recovered", Session.FilesRecovered))
@@ -46,23 +46,23 @@ public sealed class HistoryRow
     public string StatusText => Session.Status switch
     {
         RecoverySessionStatus.Scanning => Loc.T("Scanning"),
-        RecoverySessionStatus.ScanComplete => Loc.T("Scan Finished"),
+        RecoverySessionStatus.ScanCompleted => Loc.T("Scan Finished"),
         RecoverySessionStatus.NothingFound => Loc.T("Nothing Found"),
-        RecoverySessionStatus.ScanStoppedEarly => Loc.T("Scan Stopped"),
+        RecoverySessionStatus.ScanCancelled => Loc.T("Scan Stopped"),
         RecoverySessionStatus.ScanFailed => Loc.T("Scan Failed"),
         RecoverySessionStatus.Recovered => Loc.T("Recovered"),
-        RecoverySessionStatus.RecoveredWithWarnings => Loc.T("Partly Recovered"),
-        RecoverySessionStatus.RecoveryStoppedEarly => Loc.T("Recovery Stopped"),
+        RecoverySessionStatus.PartiallyRecovered => Loc.T("Partly Recovered"),
+        RecoverySessionStatus.RecoveryCancelled => Loc.T("Recovery Stopped"),
         _ => Loc.T("Recovery Failed"),
     };
 
     public Tone StatusTone => Session.Status switch
     {
         RecoverySessionStatus.Recovered => Tone.Success,
-        RecoverySessionStatus.ScanComplete => Tone.Primary,
-        RecoverySessionStatus.ScanStoppedEarly
-            or RecoverySessionStatus.RecoveredWithWarnings
-            or RecoverySessionStatus.RecoveryStoppedEarly => Tone.Warning,
+        RecoverySessionStatus.ScanCompleted => Tone.Primary,
+        RecoverySessionStatus.ScanCancelled
+            or RecoverySessionStatus.PartiallyRecovered
+            or RecoverySessionStatus.RecoveryCancelled => Tone.Warning,
         RecoverySessionStatus.ScanFailed or RecoverySessionStatus.RecoveryFailed => Tone.Danger,
         _ => Tone.Neutral,
     };

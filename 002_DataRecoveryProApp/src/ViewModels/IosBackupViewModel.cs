@@ -232,7 +232,7 @@ public sealed class IosBackupViewModel : ObservableObject
     {
         var backup = _open;
         if (backup is null) return;
-        if (!await DemoMode.EnsureAsync(ProductFeature.ExportRecoveredFiles)) return;
+        if (!await DemoMode.EnsureAsync(ProductFeature.RecoverFiles)) return;
 
         var parent = await SafeLocations.PickFolderAsync(Loc.T("Choose where to copy the files out to"), RecoverySource.None);
         if (parent is null) return;

@@ -496,10 +496,10 @@ namespace DataRecoveryPro.App.ViewModels
                 var failedAt = result.Success || result.WasAlreadyActive ? Checks.Count
                     : result.Failure switch
                     {
-                        LicenseFailure.MalformedKey or LicenseFailure.BadSignature => 0,
-                        LicenseFailure.WrongProduct or LicenseFailure.WrongKeyType => 1,
-                        LicenseFailure.WrongMachine or LicenseFailure.MachineMismatch => 2,
-                        LicenseFailure.Storage => 4,
+                        LicenseFailure.InvalidResponseFile or LicenseFailure.SignatureInvalid => 0,
+                        LicenseFailure.WrongKindOfResponse => 1,
+                        LicenseFailure.WrongMachine => 2,
+                        LicenseFailure.FileError => 4,
                         _ => 3,
                     };
 
@@ -604,7 +604,7 @@ namespace DataRecoveryPro.App.ViewModels
                 var result = await _licence.DeactivateAsync();
                 if (result.Success)
                     ToastService.Show(Loc.T("Licence deactivated. Its seat is free for another computer."), Tone.Success);
-                else if (result.Failure == LicenseFailure.NetworkUnavailable)
+                else if (result.Failure == LicenseFailure.InternetUnavailable)
                 {
                     // Nothing was changed — say what the operator's two options are.
                     if (await DialogService.ConfirmAsync(new ConfirmRequest
@@ -717,33 +717,33 @@ namespace DataRecoveryPro.App.ViewModels
             _errorBackTo = backTo;
             // Offline is suggested only for reach failures, where the key itself may still be
             // fine.
-            OfferOffline = failure is LicenseFailure.NetworkUnavailable or LicenseFailure.NetworkTimeout;
+            OfferOffline = failure is LicenseFailure.InternetUnavailable;
 
             // Titles and actions are literal keys, translated below with Loc.T. The server message
             // is shown untranslated.
             var (title, glyph, action) = failure switch
             {
-                LicenseFailure.KeyNotFound => ("Licence Key Not Recognised", PackIconMaterialKind.LinkVariantOff,
+                LicenseFailure.InvalidKey => ("Licence Key Not Recognised", PackIconMaterialKind.LinkVariantOff,
                     "Check the key in your purchase email and paste it again. Every character must match."),
                 LicenseFailure.Expired => ("Licence Expired", PackIconMaterialKind.CalendarAlert,
                     "Renew the licence in your account, then activate again."),
-                LicenseFailure.Disabled => ("Licence Unavailable", PackIconMaterialKind.BlockHelper,
+                LicenseFailure.Suspended => ("Licence Unavailable", PackIconMaterialKind.BlockHelper,
                     "This licence has been suspended or revoked. Contact support to find out why and how to restore it."),
                 LicenseFailure.ActivationLimitReached => ("Activation Limit Reached", PackIconMaterialKind.MonitorMultiple,
                     "Deactivate DRE Pro on a computer you no longer use — from its Licence screen, or in your account — then try again."),
                 LicenseFailure.AlreadyActivated => ("Computer Already Activated", PackIconMaterialKind.MonitorLock,
                     "This computer is activated with a different licence. Deactivate that licence first, or activate with that key."),
-                LicenseFailure.NetworkUnavailable => ("Internet Unavailable", PackIconMaterialKind.WifiOff,
+                LicenseFailure.InternetUnavailable => ("Internet Unavailable", PackIconMaterialKind.WifiOff,
                     "Check the network connection and try again, or activate offline with this computer's machine code."),
-                LicenseFailure.MalformedKey or LicenseFailure.BadSignature => ("Activation Key Not Readable", PackIconMaterialKind.FileAlertOutline,
+                LicenseFailure.InvalidResponseFile or LicenseFailure.SignatureInvalid => ("Activation Key Not Readable", PackIconMaterialKind.FileAlertOutline,
                     "Copy the activation key from your account again and paste all of it."),
-                LicenseFailure.WrongProduct or LicenseFailure.WrongKeyType => ("Key Is Not For This Computer", PackIconMaterialKind.KeyRemove,
+                LicenseFailure.WrongKindOfResponse => ("Key Is Not For This Computer", PackIconMaterialKind.KeyRemove,
                     "Paste this computer's machine code into your account — the one shown on this screen — and use the key it gives back."),
-                LicenseFailure.WrongMachine or LicenseFailure.MachineMismatch => ("Key Does Not Match This Machine Code", PackIconMaterialKind.LinkOff,
+                LicenseFailure.WrongMachine => ("Key Does Not Match This Machine Code", PackIconMaterialKind.LinkOff,
                     "Paste this computer's current machine code into your account again and use the new key."),
-                LicenseFailure.ClockTampered => ("Check The Date And Time", PackIconMaterialKind.ClockAlertOutline,
+                LicenseFailure.ClockAhead => ("Check The Date And Time", PackIconMaterialKind.ClockAlertOutline,
                     "Set this computer's date and time correctly, then try again."),
-                LicenseFailure.Storage => ("The Licence Could Not Be Saved", PackIconMaterialKind.HarddiskRemove,
+                LicenseFailure.FileError => ("The Licence Could Not Be Saved", PackIconMaterialKind.HarddiskRemove,
                     "Run DRE Pro as administrator and try again."),
                 _ => ("Activation Could Not Be Completed", PackIconMaterialKind.AlertCircleOutline,
                     "Try again in a few minutes. If it keeps failing, contact support with the time it happened."),
@@ -766,7 +766,7 @@ namespace DataRecoveryPro.App.ViewModels
                 // straight away. The connection indicator is refreshed first, so it is current
                 // when the activation result comes back.
                 case LicenceScreen.Online when KeyInput.Trim().Length > 0 && _failure
-                    is LicenseFailure.NetworkUnavailable or LicenseFailure.NetworkTimeout:
+                    is LicenseFailure.InternetUnavailable:
                     Screen = LicenceScreen.Online;
                     await CheckConnectionAsync();
                     await ActivateOnlineAsync();
@@ -775,7 +775,7 @@ namespace DataRecoveryPro.App.ViewModels
                 // A clock failure can clear once the operator fixes the date, so the same offline
                 // key is re-verified. Every other failure just returns to the page it came from,
                 // with its inputs kept.
-                case LicenceScreen.Offline when ActivationKeyInput.Trim().Length > 0 && _failure is LicenseFailure.ClockTampered:
+                case LicenceScreen.Offline when ActivationKeyInput.Trim().Length > 0 && _failure is LicenseFailure.ClockAhead:
                     await ActivateOfflineAsync();
                     return;
             }

@@ -464,7 +464,7 @@ public sealed class LostPartitionsViewModel : ObservableObject
         var recover = _shell.Recover;
         var target = new ScanTarget
         {
-            Kind = ScanTargetKind.Partition,
+            Kind = ScanTargetKind.DiskPartition,
             Title = Loc.F("{0} ({1}, {2}) — On Disk {3}", row.Name, row.FileSystem, row.SizeText, disk.Number),
             Detail = row.FileSystem,
             SizeInBytes = row.Model.LengthBytes,

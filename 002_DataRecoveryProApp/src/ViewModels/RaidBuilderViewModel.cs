@@ -1044,7 +1044,7 @@ public sealed class RaidBuilderViewModel : ObservableObject
     private async Task AutoBuildAsync()
     {
         // Auto Build may be limited in demo mode; stop if the operator is not allowed.
-        if (!await DemoMode.EnsureAsync(ProductFeature.RaidAssembly))
+        if (!await DemoMode.EnsureAsync(ProductFeature.Raid))
         {
             return;
         }
@@ -1350,7 +1350,7 @@ public sealed class RaidBuilderViewModel : ObservableObject
 
     private async Task DetectAsync()
     {
-        if (!await DemoMode.EnsureAsync(ProductFeature.RaidAssembly))
+        if (!await DemoMode.EnsureAsync(ProductFeature.Raid))
         {
             return;
         }
@@ -1567,12 +1567,12 @@ public sealed class RaidBuilderViewModel : ObservableObject
         null => "",
         RaidPreviewVerdict.NothingFound =>
             Loc.T("No partition table and no file system were found at the start of the assembled array. The layout is most likely wrong: try another member order, stripe size or data offset."),
-        RaidPreviewVerdict.SomethingUnreadable =>
+        RaidPreviewVerdict.NotListable =>
             Loc.T("A volume was recognised, but not one whose files this version can list. A Deep Scan of the array can still find files by their content."),
-        RaidPreviewVerdict.FilesUnreadable =>
+        RaidPreviewVerdict.NoNames =>
             Loc.F("{0}: {1} file system found, but no names could be read from it. The layout may be wrong past its first stripe.",
                 RaidPreviewVolumeRow.Translate(_preview!.FilesFrom), _preview.FileSystem),
-        RaidPreviewVerdict.LooksRight =>
+        RaidPreviewVerdict.NamesRead =>
             Loc.F("{0}: {1} file system found, and its names read correctly. The layout looks right.",
                 RaidPreviewVolumeRow.Translate(_preview!.FilesFrom), _preview.FileSystem),
         _ =>

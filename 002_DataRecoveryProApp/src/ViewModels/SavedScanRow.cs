@@ -164,10 +164,10 @@ public sealed class SavedScanRow : ObservableObject
         ? Loc.T("In Use")
         : Condition switch
           {
-              SavedScanCondition.Checking => Loc.T("Checking…"),
+              SavedScanCondition.Unchecked => Loc.T("Checking…"),
               SavedScanCondition.Verified => Loc.T("Checked"),
-              SavedScanCondition.Legacy => Loc.T("Not Checked"),
-              SavedScanCondition.Modified => Loc.T("Damaged"),
+              SavedScanCondition.NoChecksum => Loc.T("Not Checked"),
+              SavedScanCondition.Damaged => Loc.T("Damaged"),
               SavedScanCondition.NewerVersion => Loc.T("Newer Version"),
               SavedScanCondition.Missing => Loc.T("Missing"),
               _ => Loc.T("Unreadable"),
@@ -178,14 +178,14 @@ public sealed class SavedScanRow : ObservableObject
         ? Loc.T("The scan running now is saving its progress to this file.")
         : Condition switch
           {
-              SavedScanCondition.Checking =>
+              SavedScanCondition.Unchecked =>
                   Loc.T("The file is being compared with its checksum."),
               SavedScanCondition.Verified =>
                   Loc.T("The file matches the checksum saved with it."),
-              SavedScanCondition.Legacy =>
+              SavedScanCondition.NoChecksum =>
                   Loc.T("Saved by an earlier version, before checksums were kept, " +
                         "so it cannot be checked. It opens as usual."),
-              SavedScanCondition.Modified =>
+              SavedScanCondition.Damaged =>
                   Loc.T("The file no longer matches its checksum: it was damaged or " +
                         "changed after it was saved. It cannot be opened; delete it and " +
                         "scan the drive again."),
@@ -201,13 +201,13 @@ public sealed class SavedScanRow : ObservableObject
         : Condition switch
           {
               SavedScanCondition.Verified => Tone.Success,
-              SavedScanCondition.Checking or SavedScanCondition.Legacy => Tone.Neutral,
+              SavedScanCondition.Unchecked or SavedScanCondition.NoChecksum => Tone.Neutral,
               SavedScanCondition.NewerVersion => Tone.Warning,
               _ => Tone.Danger,
           };
 
     /// <summary>Open only when the file has been read and accounted for.</summary>
-    public bool CanOpen => !IsActive && Condition is SavedScanCondition.Verified or SavedScanCondition.Legacy;
+    public bool CanOpen => !IsActive && Condition is SavedScanCondition.Verified or SavedScanCondition.NoChecksum;
 
     /// <summary>
     /// <see cref="CanOpen"/> and the scan is not already done: only then is

@@ -39,7 +39,7 @@ public sealed class SectorViewerViewModel : ObservableObject, IDisposable
         Sources = new ListCollectionView(volumes)
         {
             Filter = o => o is VolumeChoice v
-                         && v.Target.Kind is ScanTargetKind.LogicalDrive or ScanTargetKind.Partition or ScanTargetKind.OpticalDrive or ScanTargetKind.OtherDisk
+                         && v.Target.Kind is ScanTargetKind.DriveLetter or ScanTargetKind.DiskPartition or ScanTargetKind.WholeDisk
                          && v.Target.CanScan,
         };
         Sources.SortDescriptions.Add(new SortDescription(nameof(VolumeChoice.IsPrimaryCard), ListSortDirection.Descending));

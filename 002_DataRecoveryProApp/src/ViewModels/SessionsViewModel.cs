@@ -236,7 +236,7 @@ public sealed class SessionsViewModel : ObservableObject
         try
         {
             var condition = await Task.Run(() => _store.Rename(row.Path, name));
-            if (condition == SavedScanCondition.Ok)
+            if (condition == SavedScanCondition.Verified)
             {
                 _shell.Recover.SavedScanRenamed(row.Path, name);
                 // A row whose summary was never read gets an empty one, so the new name can still
@@ -244,7 +244,7 @@ public sealed class SessionsViewModel : ObservableObject
                 row.Summary = (row.Summary ?? ScanSummary.Of(new ScanCheckpoint()))
                     with { Name = name.Length > 0 ? name : null };
 
-                row.Condition = SavedScanCondition.Ok;
+                row.Condition = SavedScanCondition.Verified;
                 return;
             }
 
@@ -286,7 +286,7 @@ public sealed class SessionsViewModel : ObservableObject
             // Export is static: it reads only the given path, so it does not depend on this page's
             // store.
             var condition = await Task.Run(() => ScanCheckpointStore.Export(row.Path, file));
-            if (condition == SavedScanCondition.Ok)
+            if (condition == SavedScanCondition.Verified)
             {
                 ToastService.Show(Loc.F("Scan exported to {0}, with its checksum beside it.", file), Tone.Success);
                 return;
@@ -311,7 +311,7 @@ public sealed class SessionsViewModel : ObservableObject
         if (row == null || !row.CanOpen)
             return;
 
-        if (!await DemoMode.EnsureAsync(ProductFeature.SaveReport))
+        if (!await DemoMode.EnsureAsync(ProductFeature.ExportListing))
             return;
 
         var dialog = new SaveFileDialog

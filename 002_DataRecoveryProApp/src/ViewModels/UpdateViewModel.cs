@@ -632,11 +632,11 @@ public sealed class UpdateViewModel : ObservableObject
 
         switch (outcome.Outcome)
         {
-            case UpdateReconcileOutcome.Succeeded:
+            case UpdateReconcileOutcome.Installed:
                 ToastService.Show(Loc.F("DRE Pro was updated to {0}. Your licence, settings and scan history were kept.", AppInfo.VersionLabel), Tone.Success);
                 break;
 
-            case UpdateReconcileOutcome.Failed:
+            case UpdateReconcileOutcome.NotInstalled:
                 // Reached only while this build is still the old one, so the copy taken before the
                 // install is what is running, just as it was before the attempt.
                 ToastService.Show(Loc.F("The update to v{0} did not finish. {1} is still installed and working; you can try again from Software Update.", outcome.Pending.ToVersion, AppInfo.VersionLabel), Tone.Warning);

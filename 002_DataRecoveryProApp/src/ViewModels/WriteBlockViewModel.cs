@@ -143,40 +143,40 @@ public sealed class WriteBlockViewModel : ObservableObject
 
     public string StatusLabel => State switch
     {
-        { Status: WriteBlockStatus.Blocked } => "Write-Blocked",
-        { Status: WriteBlockStatus.Partial } => "Not Confirmed",
+        { Status: WriteBlockStatus.On } => "Write-Blocked",
+        { Status: WriteBlockStatus.NotConfirmed } => "Not Confirmed",
         { ProtectedByTheDrive: true } => "Locked By The Drive",
-        { Status: WriteBlockStatus.None } => "Not Blocked",
+        { Status: WriteBlockStatus.Off } => "Not Blocked",
         null => "Reading…",
         _ => "State Not Read",
     };
 
     public string StatusBrushKey => State switch
     {
-        { Status: WriteBlockStatus.Blocked } => "SuccessBrush",
-        { Status: WriteBlockStatus.Partial } => "WarningBrush",
+        { Status: WriteBlockStatus.On } => "SuccessBrush",
+        { Status: WriteBlockStatus.NotConfirmed } => "WarningBrush",
         { ProtectedByTheDrive: true } => "InfoBrush",
         _ => "TextSecondaryBrush",
     };
 
     public string StateText => State switch
     {
-        { Status: WriteBlockStatus.Blocked } blocked => blocked.Volumes.Count == 0
+        { Status: WriteBlockStatus.On } blocked => blocked.Volumes.Count == 0
             ? Localization.Loc.F("Windows refuses every write to Disk {0}, from any program.", blocked.DiskNumber)
             : Localization.Loc.F(
                 "Windows refuses every write to Disk {0}, from any program. Mounted read-only: {1}.",
                 blocked.DiskNumber,
                 VolumeNames(blocked.Volumes.Select(v => v.Name))),
         // The box is set, but Windows still reports the disk writable.
-        { Status: WriteBlockStatus.Partial } @partial when @partial.Writable != false =>
+        { Status: WriteBlockStatus.NotConfirmed } @partial when @partial.Writable != false =>
             Localization.Loc.T("The read-only attribute is set, but the disk still reports itself writable. Do not rely on the block."),
-        { Status: WriteBlockStatus.Partial } @partial =>
+        { Status: WriteBlockStatus.NotConfirmed } @partial =>
             Localization.Loc.F(
                 "The disk refuses writes, but {0} is still mounted writable. Do not rely on the block until it shows read-only.",
                 VolumeNames(@partial.Volumes.Where(v => v.ReadOnly == false).Select(v => v.Name))),
         { ProtectedByTheDrive: true } =>
             Localization.Loc.T("The drive itself refuses writes: a memory card's lock switch does this. DRE Pro's block is not set."),
-        { Status: WriteBlockStatus.None } =>
+        { Status: WriteBlockStatus.Off } =>
             Localization.Loc.T("Programs on this PC, Windows included, can write to this drive."),
         null => "",
         _ => Localization.Loc.T("The drive's state could not be read. Reading it needs administrator rights."),
@@ -234,7 +234,7 @@ public sealed class WriteBlockViewModel : ObservableObject
         && !HasRefusal
         && !IsBusy
         && State is { } s
-        && s.Status != WriteBlockStatus.Blocked;
+        && s.Status != WriteBlockStatus.On;
 
     /// <summary>
     /// The Unblock button's rule. Only a read-only attribute that is
@@ -437,10 +437,10 @@ public sealed class WriteBlockViewModel : ObservableObject
             WriteBlockProblem.InUse => (
                 "Nothing Was Changed",
                 outcome.Problem == WriteBlockProblem.InUse ? "Warning" : "Danger"),
-            WriteBlockProblem.Busy or WriteBlockProblem.Refused => (
+            WriteBlockProblem.VolumeNotPrepared or WriteBlockProblem.Refused => (
                 "Nothing Was Changed",
                 "Danger"),
-            WriteBlockProblem.NotWritable => ("The Block Is Off", "Info"),
+            WriteBlockProblem.DriveRefusesWrites => ("The Block Is Off", "Info"),
             _ => ("Not Confirmed", "Warning"),
         };
         OutcomeText = outcome.Problem switch
@@ -452,16 +452,16 @@ public sealed class WriteBlockViewModel : ObservableObject
             WriteBlockProblem.InUse => Localization.Loc.F(
                 "{0} is in use by another program (an open File Explorer window counts). Close it, then try again, or choose Block Anyway.",
                 volumes),
-            WriteBlockProblem.Busy => Localization.Loc.F(
+            WriteBlockProblem.VolumeNotPrepared => Localization.Loc.F(
                 "{0} could not be prepared. Close any program using it, then try again.",
                 volumes),
             WriteBlockProblem.Refused => Localization.Loc.T("Windows refused the change. Close any program using the drive and try again, or restart the PC and try again."),
-            WriteBlockProblem.NotCertain => Localization.Loc.T("Windows accepted the setting, but the disk still reports itself writable. This drive may not support the block, so do not rely on it."),
-            WriteBlockProblem.VanishedMidway => Localization.Loc.F(
+            WriteBlockProblem.DiskStillWritable => Localization.Loc.T("Windows accepted the setting, but the disk still reports itself writable. This drive may not support the block, so do not rely on it."),
+            WriteBlockProblem.VolumeStillWritable => Localization.Loc.F(
                 "The disk refuses writes, but {0} is still mounted writable. Do not rely on the block until it shows read-only.",
                 volumes),
-            WriteBlockProblem.NotSure => Localization.Loc.T("Windows accepted the change, but the disk still reports itself read-only."),
-            WriteBlockProblem.NotWritable => Localization.Loc.T("The block is off, but the drive itself refuses writes. A memory card's lock switch does this."),
+            WriteBlockProblem.StillBlocked => Localization.Loc.T("Windows accepted the change, but the disk still reports itself read-only."),
+            WriteBlockProblem.DriveRefusesWrites => Localization.Loc.T("The block is off, but the drive itself refuses writes. A memory card's lock switch does this."),
             _ => outcome.Failure ?? "",
         };
         _inUse = outcome.InUse ?? [];

@@ -137,8 +137,8 @@ public sealed class WriteTestViewModel : ObservableObject
 
     public bool IsSample
     {
-        get => Mode == WriteTestMode.Sample;
-        set { if (value) Mode = WriteTestMode.Sample; }
+        get => Mode == WriteTestMode.Quick;
+        set { if (value) Mode = WriteTestMode.Quick; }
     }
 
     public bool IsFull
@@ -215,7 +215,7 @@ public sealed class WriteTestViewModel : ObservableObject
             return;
         }
 
-        if (!await DemoMode.EnsureAsync(ProductFeature.IntegrityDiagnostics))
+        if (!await DemoMode.EnsureAsync(ProductFeature.DriveTest))
         {
             return;
         }
@@ -373,9 +373,9 @@ public sealed class WriteTestViewModel : ObservableObject
             VerdictBrushKey = "DangerBrush";
             Headline = "This Drive Did Not Keep What Was Written To It";
             Verdict = Loc.F("{0:N0} of {1:N0} blocks could not be written, could not be read back, or came back different. Do not trust this drive with data you need.", r.Problems, r.BlocksWritten)
-                      + (r.End == WriteTestEnd.StoppedAtErrorLimit ? " " + Loc.T("The test stopped after repeated errors, rather than wear the drive further.") : "");
+                      + (r.End == WriteTestEnd.TooManyErrors ? " " + Loc.T("The test stopped after repeated errors, rather than wear the drive further.") : "");
         }
-        else if (r.End == WriteTestEnd.Stopped || r.BlocksWritten == 0)
+        else if (r.End == WriteTestEnd.Cancelled || r.BlocksWritten == 0)
         {
             VerdictLabel = "Stopped";
             VerdictBrushKey = "TextSecondaryBrush";
@@ -397,10 +397,10 @@ public sealed class WriteTestViewModel : ObservableObject
         Stats.Add(new DiagnosisStat("Result", Loc.T(r.End switch
         {
             WriteTestEnd.TimeLimit => "Time Limit Reached",
-            WriteTestEnd.Stopped => "Stopped Early",
-            WriteTestEnd.StoppedAtErrorLimit => "Stopped After Repeated Errors",
+            WriteTestEnd.Cancelled => "Stopped Early",
+            WriteTestEnd.TooManyErrors => "Stopped After Repeated Errors",
             _ => "Complete",
-        }), IsConcern: r.End == WriteTestEnd.StoppedAtErrorLimit));
+        }), IsConcern: r.End == WriteTestEnd.TooManyErrors));
         Stats.Add(new DiagnosisStat("Reported Size", size));
         if (r.RealCapacity is { } realSize)
         {

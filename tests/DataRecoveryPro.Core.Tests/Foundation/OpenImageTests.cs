@@ -38,7 +38,7 @@ public sealed class OpenImageTests : IDisposable
 
         var target = new ScanTarget
         {
-            Kind = ScanTargetKind.DiskImage, Title = "card.img", Group = "Disk Images",
+            Kind = ScanTargetKind.ImageFile, Title = "card.img", Group = "Disk Images",
             ImagePath = path, SizeInBytes = length,
         };
         var reader = ScanTargets.Open(target, out var owned);
@@ -64,7 +64,7 @@ public sealed class OpenImageTests : IDisposable
         // As an encrypted partition found inside an image is listed: a window into the same file.
         var target = new ScanTarget
         {
-            Kind = ScanTargetKind.DiskImage, Title = "disk.img · Partition 1", ImagePath = path,
+            Kind = ScanTargetKind.ImageFile, Title = "disk.img · Partition 1", ImagePath = path,
             StartOffset = 8 * Sector, LengthBytes = 16 * Sector, SizeInBytes = 16 * Sector,
         };
         var reader = ScanTargets.Open(target, out var owned);
@@ -91,7 +91,7 @@ public sealed class OpenImageTests : IDisposable
         Assert.Null(refusal);
         Assert.Equal(disk.Length, length);
 
-        var reader = ScanTargets.Open(new ScanTarget { Kind = ScanTargetKind.DiskImage, ImagePath = first }, out var owned);
+        var reader = ScanTargets.Open(new ScanTarget { Kind = ScanTargetKind.ImageFile, ImagePath = first }, out var owned);
         using (owned)
         {
             Assert.NotNull(reader);
@@ -115,7 +115,7 @@ public sealed class OpenImageTests : IDisposable
         Assert.False(string.IsNullOrEmpty(why));
 
         // The scan is handed nothing rather than a reader of nothing.
-        Assert.Null(ScanTargets.Open(new ScanTarget { Kind = ScanTargetKind.DiskImage, ImagePath = missing }, out var owned));
+        Assert.Null(ScanTargets.Open(new ScanTarget { Kind = ScanTargetKind.ImageFile, ImagePath = missing }, out var owned));
         Assert.Null(owned);
     }
 }

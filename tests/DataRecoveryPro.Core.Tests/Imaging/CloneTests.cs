@@ -140,7 +140,7 @@ public sealed class CloneTests
         var path = folder.File("boot.img");
 
         var result = ExactDiskJobs.DiskToImage(source, 0, "Disk 1", -1, path, ImageLayout.Default,
-            ExactScope.BootRecordsOnly, new ExactCopyOptions(), null, CancellationToken.None);
+            ExactScope.BootRecords, new ExactCopyOptions(), null, CancellationToken.None);
 
         Assert.True(result.Completed, result.Failure);
         Assert.True(result.BootRecordsOnly);

@@ -34,7 +34,7 @@ public sealed class SanitizationTests
             Assert.Equal(drive, vault.Read(0, drive.Length));
             Assert.Equal(drive.AsSpan(Block - 100, 300).ToArray(), vault.Read(Block - 100, 300));
             Assert.Empty(vault.Read(drive.Length, 10));
-            Assert.True(vault.Header.Flags.HasFlag(RecoveryVaultFormat.VaultFlags.Complete));
+            Assert.True(vault.Header.Flags.HasFlag(RecoveryVaultFormat.VaultFlags.SourceReadInFull));
 
             var volumes = VaultVolumes.Enumerate(vault);
             Assert.Equal(3, volumes.Count);

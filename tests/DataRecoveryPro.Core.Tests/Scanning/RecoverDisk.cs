@@ -59,7 +59,7 @@ internal sealed class RecoverDisk : IDisposable
     {
         var target = new ScanTarget
         {
-            Kind = ScanTargetKind.DiskImage, Title = "card.img", Group = "Disk Images",
+            Kind = ScanTargetKind.ImageFile, Title = "card.img", Group = "Disk Images",
             ImagePath = Path, SizeInBytes = Image.Length,
         };
         return ScanTargets.Open(target, out owned) ?? throw new InvalidOperationException("The test image did not open.");

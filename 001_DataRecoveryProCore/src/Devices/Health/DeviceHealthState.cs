@@ -10,12 +10,4 @@ public enum DeviceHealthState
     Healthy = 1,
     Warning = 2,
     Critical = 3,
-
-    OK = Healthy,
-    Caution = Warning,
-    Degraded = Warning,
-    Failing = Critical,
-    Unhealthy = Critical,
-    Bad = Critical,
-    Alarm = Critical,
 }

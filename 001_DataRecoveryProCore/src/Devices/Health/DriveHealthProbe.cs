@@ -309,7 +309,7 @@ public sealed partial class DriveHealthProbe
     {
         // USB bridges and card readers block every health interface, so
         // "no data" there is unremarkable. On internal media it is worth saying.
-        if (sourceCount == 0 && bus is StorageBus.Usb or StorageBus.SdCard)
+        if (sourceCount == 0 && bus is StorageBus.Usb or StorageBus.Sd)
             return "Health could not be read. USB adapters and card readers commonly block it — that is not a sign of a fault.";
         if (sourceCount == 0)
             return "Health could not be read from this drive.";

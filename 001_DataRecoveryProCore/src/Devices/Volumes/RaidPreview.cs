@@ -82,11 +82,6 @@ public enum RaidPreviewVerdict
 
     /// <summary>A file system was readable, but many of the names read as garbage.</summary>
     NamesGarbled,
-
-    // The names the RAID builder shows the verdicts under.
-    SomethingUnreadable = NotListable,
-    FilesUnreadable = NoNames,
-    LooksRight = NamesRead,
 }
 
 /// <summary>
@@ -111,7 +106,7 @@ public static class RaidPreview
         var ranges = new List<(string Title, long Start, long Length)>();
 
         var table = PartitionTable.Read(volume);
-        if (table.Scheme != PartitionScheme.Unrecognised)
+        if (table.Scheme != PartitionScheme.None)
         {
             // A partition that starts at offset 0 would overlap its own table, so only those past
             // it count. Taking eight keeps a garbled table with hundreds of entries from slowing
@@ -240,7 +235,7 @@ public static class RaidPreview
         // What `Kind` saw, named so the caller stops re-deciding it from the same two
         // fields rather than reaching past them for the answer.
         var kind = volumes.All(v => v.FileSystem == VolumeIdentity.Unrecognised.FileSystem)
-            && table.Scheme == PartitionScheme.Unrecognised
+            && table.Scheme == PartitionScheme.None
                 ? RaidPreviewVerdict.NothingFound
                 : firstReadable < 0
                     ? RaidPreviewVerdict.NotListable

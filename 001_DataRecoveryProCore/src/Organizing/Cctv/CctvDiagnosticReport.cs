@@ -154,7 +154,7 @@ public static class CctvDiagnosticReport
         CctvLayout.FileSystem => "A file system DRE Pro reads: folders and names are recovered, then recordings are grouped by camera and time.",
         CctvLayout.RecorderFormat when analysis.HikvisionIndex is { } recorderIndex
             => $"A Hikvision recorder disk format. Its index was read ({recorderIndex.Channels.Count()} cameras); recordings are recovered by their content and each is given its camera from the index.",
-        CctvLayout.RecorderFormat => analysis.Recorder != CctvRecorder.None
+        CctvLayout.RecorderFormat => analysis.Recorder != CctvRecorder.Unknown
             ? $"A {analysis.Recorder} recorder disk format. Its index is not read; recordings are recovered by their content."
             : "No file system DRE Pro reads, but recording streams are on the disk: recordings are recovered by their content.",
         _ => "Neither a file system DRE Pro reads nor any recording stream in the samples taken.",

@@ -379,8 +379,8 @@ public static class CctvFootageCarver
             Exists = false,
             Method = DiscoveryMethod.Signature,
             Confidence = clip.StartLost || clip.EndLost
-                ? RecoveryConfidence.Medium
-                : RecoveryConfidence.High,
+                ? RecoveryConfidence.Good
+                : RecoveryConfidence.Excellent,
             ConfidenceReasons = reasons,
         };
     }

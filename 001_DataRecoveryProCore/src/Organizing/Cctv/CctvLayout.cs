@@ -19,10 +19,4 @@ public enum CctvLayout
     FileSystem,
     RecorderFormat,
     Unrecognised,
-
-    /// <summary>The same as <see cref="RecorderFormat"/>: recordings are found as streams in the recorder's container.</summary>
-    Streams = RecorderFormat,
-
-    /// <summary>The same as <see cref="Unrecognised"/>.</summary>
-    Unknown = Unrecognised,
 }

@@ -15,8 +15,6 @@ public enum CctvRecorder
     /// </summary>
     Unknown,
 
-    /// <summary>The same as <see cref="Unknown"/>: no maker's recorder format was recognised.</summary>
-    None = Unknown,
     Hikvision,
     Dahua,
 }

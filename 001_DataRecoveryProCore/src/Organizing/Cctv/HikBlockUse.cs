@@ -23,10 +23,4 @@ public enum HikBlockUse
 
     /// <summary>The frame is one the recorder keeps for itself, not camera footage.</summary>
     RecorderData,
-
-    /// <summary>The same as <see cref="Empty"/>: a divider between footage blocks, with no channel or times.</summary>
-    Divider = Empty,
-
-    /// <summary>The same as <see cref="RecorderData"/>: the recorder's own sub-stream month block.</summary>
-    SubstreamMonth = RecorderData,
 }

@@ -252,8 +252,8 @@ public sealed record HikvisionIndex
         bool substream = (e.Key >> 32) == 0xFBFFFFFFu;
         // A block counts as footage only when it carries the footage flag and at least one
         // recording. Anything else that is not substream is a divider, with no channel or times.
-        HikBlockUse use = substream ? HikBlockUse.SubstreamMonth
-            : e.Flag == FlagFootage && e.Count > 0 ? HikBlockUse.Footage : HikBlockUse.Divider;
+        HikBlockUse use = substream ? HikBlockUse.RecorderData
+            : e.Flag == FlagFootage && e.Count > 0 ? HikBlockUse.Footage : HikBlockUse.Empty;
         return new HikvisionBlock(
             k, offset, blockSize, use,
             use == HikBlockUse.Footage && channel > 0 ? channel : null,

@@ -18,13 +18,4 @@ internal enum ZipEntryState
 
     /// <summary>Decompression failed outright.</summary>
     Damaged,
-
-    /// <summary>The same as <see cref="Verified"/>: whole and confirmed.</summary>
-    Ok = Verified,
-
-    /// <summary>The same as <see cref="Verified"/>: whole and confirmed.</summary>
-    Good = Verified,
-
-    /// <summary>The same as <see cref="Unchecked"/>: its data kept whole, what its header claims about it not confirmed.</summary>
-    GoodFlagsDamaged = Unchecked,
 }

@@ -105,7 +105,7 @@ internal static class ZipPackageRepair
         return [builder.Build(
             nextId,
             note,
-            exact ? RecoveryConfidence.Exact : RecoveryConfidence.Partial,
+            exact ? RecoveryConfidence.Excellent : RecoveryConfidence.Partial,
             reasons)];
     }
 

@@ -8,9 +8,6 @@ internal enum SqlRecordType : byte
     /// <summary>A primary (data) record; 0 is the type of a plain row.</summary>
     Primary = 0,
 
-    /// <summary>The same as <see cref="Primary"/>, as the compressed-row reader names it.</summary>
-    PrimaryRow = Primary,
-
     /// <summary>A forwarded record: a row moved off its home page.</summary>
     Forwarded = 1,
 
@@ -22,9 +19,6 @@ internal enum SqlRecordType : byte
 
     /// <summary>A ghost data record: a deleted row still on its page.</summary>
     GhostData = 6,
-
-    /// <summary>The same as <see cref="GhostData"/>.</summary>
-    Ghost = GhostData,
 
     /// <summary>Type 7, a ghost version record, which is not documented.</summary>
     Undocumented = 7,

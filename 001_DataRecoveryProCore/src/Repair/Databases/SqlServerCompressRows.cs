@@ -41,7 +41,7 @@ internal sealed class SqlCdRecord
 
         var type = (SqlRecordType)((status >> 1) & 7);
 
-        if (type is not (SqlRecordType.PrimaryRow or SqlRecordType.TextPointer or SqlRecordType.GhostData))
+        if (type is not (SqlRecordType.Primary or SqlRecordType.TextPointer or SqlRecordType.GhostData))
         {
             return null;
         }

@@ -131,7 +131,7 @@ internal sealed class SqlRecord
     private int VarTableAt { get; init; }   // one offset per variable-length column
     private int VarDataAt { get; init; }   // the data those offsets end, from the record start
 
-    public bool IsGhost => Type is SqlRecordType.Ghost or SqlRecordType.Undocumented;
+    public bool IsGhost => Type is SqlRecordType.GhostData or SqlRecordType.Undocumented;
     public bool IsData =>
         Type is SqlRecordType.Primary or SqlRecordType.Forwarded or SqlRecordType.GhostData;
 

@@ -222,7 +222,7 @@ internal sealed class OfficeOpenXmlRules(string extension) : PackageRules
         // The package relationships — without them Office cannot find the document inside; they
         // name the main part (the recorded one when there is, else the usual).
         bool relsDamaged = package.Scan.Entries.Any(e => e.Name == "_rels/.rels" &&
-            e.State is not ZipEntryState.Ok and not ZipEntryState.Unchecked);
+            e.State is not ZipEntryState.Verified and not ZipEntryState.Unchecked);
         // Any state but Ok or Unchecked counts as damaged, so a file that is present but broken is
         // written again too.
         if (!package.Has("_rels/.rels") || relsDamaged)
@@ -236,7 +236,7 @@ internal sealed class OfficeOpenXmlRules(string extension) : PackageRules
         // and drawings it names are real; written again from the parts themselves only when it is
         // lost, or when its parts have been rebuilt and no longer match what it names.
         bool typesDamaged = package.Scan.Entries.Any(e => e.Name == "[Content_Types].xml" &&
-            e.State is not ZipEntryState.Ok and not ZipEntryState.Unchecked);
+            e.State is not ZipEntryState.Verified and not ZipEntryState.Unchecked);
         // A list that is there and undamaged is kept unless something above was edited and
         // TypesCover fails. It comes last, after every part above has been put.
         if (!package.Has("[Content_Types].xml") || typesDamaged

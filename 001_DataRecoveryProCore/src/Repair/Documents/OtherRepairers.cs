@@ -108,7 +108,7 @@ namespace DataRecoveryPro.Core.Repair.Documents
 
                 // A manifest that scanned as intact is still rebuilt, so that it lists exactly the
                 // parts this package keeps.
-                bool queuedFresh = package.Scan.Entries.Any(e => e.Name == "META-INF/manifest.xml" && e.State is ZipEntryState.GoodFlagsDamaged or ZipEntryState.Good);
+                bool queuedFresh = package.Scan.Entries.Any(e => e.Name == "META-INF/manifest.xml" && e.State is ZipEntryState.Unchecked or ZipEntryState.Verified);
                 if (!package.Has("META-INF/manifest.xml") || queuedFresh)
                 {
                     package.Put("META-INF/manifest.xml", Manifest(package), store: false, first: false);

@@ -78,7 +78,7 @@ public sealed class PdfRepairer : IFileRepairer
         return new[]
         {
             output.Build(nextId, rebuild.Note,
-                rebuild.Whole ? RecoveryConfidence.Complete : RecoveryConfidence.Partial, reasons,
+                rebuild.Whole ? RecoveryConfidence.Excellent : RecoveryConfidence.Partial, reasons,
                 null)
         };
     }

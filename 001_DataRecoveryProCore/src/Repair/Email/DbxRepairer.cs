@@ -163,7 +163,7 @@ public sealed class DbxRepairer : IFileRepairer
                 cleaned,
                 confidence: message.Whole && !analysis.LostContent
                     ? RecoveryConfidence.Partial
-                    : RecoveryConfidence.Weak,
+                    : RecoveryConfidence.Partial,
                 note: "Messages Salvaged",
                 reasons: notes);
 

@@ -106,7 +106,7 @@ public sealed class EmlRepairer : IFileRepairer
         var name = stripped ? Path.GetFileNameWithoutExtension(file.Name) + ".eml" : file.Name;
         var label = analysis.Changed ? analysis.Note : "Message Taken Out";
         var recovered = Salvage.Spliced(reader, file, nextId(), analysis.Pieces, budget,
-            confidence: analysis.LostContent ? RecoveryConfidence.Weak : RecoveryConfidence.Partial,
+            confidence: analysis.LostContent ? RecoveryConfidence.Partial : RecoveryConfidence.Partial,
             note: label,
             reasons: notes,
             name: name);

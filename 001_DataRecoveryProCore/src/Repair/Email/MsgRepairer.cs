@@ -92,7 +92,7 @@ public sealed class MsgRepairer : IFileRepairer
         return [Salvage.Made(
                 file, nextId(),
                 Salvage.SafeName(stem, 120, "Message") + ".eml", file.OriginalPath, data,
-                mail.Missing.Count == 0 && !attachments ? RecoveryConfidence.Verified : RecoveryConfidence.Partial,
+                mail.Missing.Count == 0 && !attachments ? RecoveryConfidence.Excellent : RecoveryConfidence.Partial,
                 "Message Salvaged From Damaged MSG", notes) with
             { Modified = mail.Date ?? file.Modified }];
     }

@@ -127,7 +127,7 @@ public sealed class PstRepairer : IFileRepairer
             // its attachments.
             var whole = message.Missing.Count == 0 && !message.Deleted && !wasTrimmed && !salvager.FromLooseBlocks;
             var produce = Salvage.Made(file, nextId(), name, Salvage.Folder(file, [.. message.Folder]), bytes,
-                whole ? RecoveryConfidence.High : RecoveryConfidence.Probable,
+                whole ? RecoveryConfidence.Excellent : RecoveryConfidence.Good,
                 message.Deleted ? "Deleted Message Recovered" : "Message Salvaged From Damaged Mail Store",
                 facts) with { Modified = message.Date ?? file.Modified };
             produced.Add(produce);

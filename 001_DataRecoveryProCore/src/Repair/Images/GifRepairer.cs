@@ -94,7 +94,7 @@ public sealed class GifRepairer : IFileRepairer
                 : $"Reconstructed: it holds {intact:N0} whole {(intact == 1 ? "frame" : "frames")} before the damage; the broken frame after them was dropped and the file ended cleanly, so it opens and plays to there.");
             log.Add($"{U16(d, 6):N0} × {U16(d, 8):N0} pixels.");
 
-            return new ImageFix(chosen, clean ? RecoveryConfidence.High : RecoveryConfidence.Probable,
+            return new ImageFix(chosen, clean ? RecoveryConfidence.Excellent : RecoveryConfidence.Good,
                 clean ? "Closed Cleanly" : "Damaged Frames Dropped", log);
         }
 
@@ -143,7 +143,7 @@ public sealed class GifRepairer : IFileRepairer
         log.Add($"{lead.Width:N0} × {lead.Height:N0} pixels.");
 
         // High confidence is given only when at least 99% of the rows decoded.
-        return new ImageFix(chosenP, fraction >= 0.99 ? RecoveryConfidence.High : RecoveryConfidence.Probable,
+        return new ImageFix(chosenP, fraction >= 0.99 ? RecoveryConfidence.Excellent : RecoveryConfidence.Good,
             "Damaged End Cut Cleanly", log);
     }
 

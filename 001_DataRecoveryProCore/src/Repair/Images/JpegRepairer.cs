@@ -34,7 +34,7 @@ public sealed class JpegRepairer : IFileRepairer
         => Extensions.Contains(file.Extension)
             && file.Compression is null && file.ResidentData is null
             && file.SizeInBytes is > 1024 and <= MaxPhoto
-            && (file.IsDamaged || file.Confidence is RecoveryConfidence.Endless or RecoveryConfidence.Partial);
+            && (file.IsDamaged || file.Confidence is RecoveryConfidence.Partial);
 
     /// <summary>
     /// The repaired photograph, or nothing when it cannot be repaired.

@@ -159,7 +159,7 @@ public sealed class TiffRepairer : IFileRepairer
         if (w > 0) repairs.Add($"{w:N0} × {h:N0} pixels{(kept.Count > 1 ? $", {kept.Count:N0} pages" : "")}.");
         // High only when the first page's rows are all kept and no page was dropped; at least 99
         // per cent of rows counts as whole.
-        var confidence = firstDone >= 0.99 && kept.Count == chain.Count ? RecoveryConfidence.High : RecoveryConfidence.Moderate;
+        var confidence = firstDone >= 0.99 && kept.Count == chain.Count ? RecoveryConfidence.Excellent : RecoveryConfidence.Good;
         string how = cut > 0 ? "Cut To The Strips Still There"
             : kept.Count < chain.Count ? "Missing Pages Dropped" : "Page Links Rebuilt";
         return new ImageFix(Splice.Patched(d.Length, patches), confidence, how, repairs);
