@@ -140,12 +140,12 @@ public sealed record ScanTarget
     public bool CanUnlockOnWindows => IsBitLocker && Kind is ScanTargetKind.DiskPartition or ScanTargetKind.DriveLetter;
 
     /// <summary>
-    /// Locked with something DRE Pro or Windows can open with a password or key: BitLocker,
-    /// LUKS, APFS, Core Storage, WD Security, an ATA password or a TCG Opal drive.
+    /// Sealed with something DRE Pro or Windows can open with a password or key: BitLocker,
+    /// LUKS, APFS, Core Storage, WD Security, an ATA password or a TCG Opal drive. It says
+    /// nothing of whether the target is locked now (<see cref="IsLocked"/> does).
     /// </summary>
-    public bool CanUnlock => IsLocked == true
-        && (IsBitLocker || IsLuks || IsApfs || IsCoreStorage || IsWdSecurity || IsWdBareDisk || IsAtaPassword
-            || (IsTcg && !Names("Enterprise")));
+    public bool CanUnlock => IsBitLocker || IsLuks || IsApfs || IsCoreStorage || IsWdSecurity || IsWdBareDisk
+        || IsAtaPassword || (IsTcg && !Names("Enterprise"));
 
     private bool Names(string scheme) => Encryption?.Contains(scheme, StringComparison.OrdinalIgnoreCase) == true;
 }

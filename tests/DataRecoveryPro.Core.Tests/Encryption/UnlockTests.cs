@@ -523,8 +523,8 @@ public sealed class UnlockTests
             Assert.NotNull(volume.Unlock(CoreStoragePassword.ToUpperInvariant()));
             Assert.Null(volume.Unlock(CoreStoragePassword));
 
-            // The scan reopens the image, now read decrypted with the key held.
-            var scanned = ScanTargets.Open(target, out var scanOwned);
+            // The scan reopens the image as the App lists it once unlocked, read decrypted with the key held.
+            var scanned = ScanTargets.Open(target with { IsLocked = false, UnlockedByDrePro = true }, out var scanOwned);
             using var __ = scanOwned;
             var unlocked = Assert.IsType<CoreStorageReader>(scanned);
             Assert.Equal(UnlockedWith.Password, ScanTargets.UnlockOf(target, unlocked)!.How);
