@@ -3,6 +3,7 @@ using System.Diagnostics;
 using DataRecoveryPro.Core.Devices;
 using DataRecoveryPro.Core.Diagnosis;
 using DataRecoveryPro.Core.Diagnostics;
+using DataRecoveryPro.Core.FileSystems;
 using DataRecoveryPro.Core.Integrity;
 
 namespace DataRecoveryPro.Core.Cloning;
@@ -12,8 +13,9 @@ namespace DataRecoveryPro.Core.Cloning;
 /// puts it, the boot sector of a partition that moves is told where it now starts, and the
 /// partition tables are written last — the backup table at the target's end, then the head — so
 /// a clone that stops part-way leaves a target with no table pointing at half-copied data.
-/// Every sector of a planned partition is copied, whatever <see cref="CloneOptions.UsedSpaceOnly"/>
-/// says: nothing here reads a file system's allocation map, and copying free space too is never wrong.
+/// With <see cref="CloneOptions.UsedSpaceOnly"/>, an NTFS partition whose allocation map reads gets
+/// only the clusters the map marks in use and its backup boot sector; every other partition is
+/// copied whole.
 /// </summary>
 public sealed class DiskCloner
 {
@@ -44,27 +46,33 @@ public sealed class DiskCloner
         var disk = options.Stability is { } stability ? new MonitoredSectorReader(source, stability) : source;
         var sector = Math.Max(512, plan.Source.SectorSize);
         var unreadable = new List<(long Offset, long Length)>();
-        var written = new List<(PlannedPartition Partition, IReadOnlyList<HashValue> Hash)>();
+        var written = new List<(PlannedPartition Partition, List<(long Offset, long Length)> Ranges, IReadOnlyList<HashValue> Hash)>();
         long done = 0, lost = 0;
         var sinceReport = Stopwatch.StartNew();
 
         try
         {
+            var parts = plan.Partitions.OrderBy(p => p.TargetOffset).Select(p =>
+            {
+                var from = shadowFor(p) ?? new OffsetReader(disk, p.Source.StartOffset);
+                return (p, from, Ranges: RangesOf(from, p.Source.LengthBytes, options.UsedSpaceOnly));
+            }).ToList();
+            total = parts.Sum(x => x.Ranges.Sum(r => r.Length));
             target.Prepare();
             // The old table goes first, so nothing on the target describes what is being copied
             // until the new one is written at the end.
             var head = ExactCopier.Pad(ClonePlanner.BuildHead(plan), sector);
             target.Write(0, new byte[head.Length]);
 
-            foreach (var p in plan.Partitions.OrderBy(p => p.TargetOffset))
+            foreach (var (p, from, ranges) in parts)
             {
-                var from = shadowFor(p) ?? new OffsetReader(disk, p.Source.StartOffset);
                 using var hash = new MultiHash(HashKinds.Sha256);
-                for (long at = 0; at < p.Source.LengthBytes;)
+                foreach (var (start, length) in ranges)
+                for (long at = start; at < start + length;)
                 {
                     cancellation.ThrowIfCancellationRequested();
                     options.Pause?.WaitWhilePaused(cancellation);
-                    var count = (int)Math.Min(Chunk, p.Source.LengthBytes - at);
+                    var count = (int)Math.Min(Chunk, start + length - at);
                     var block = ReadBlock(from, at, count, sector, p.TargetOffset, unreadable, ref lost);
                     if (p.Moves) PatchWithin(block, at, p, sector);
                     target.Write(p.TargetOffset + at, ExactCopier.Pad(block, sector));
@@ -79,7 +87,7 @@ public sealed class DiskCloner
                             (int)Math.Min(int.MaxValue, lost), seconds > 1 ? done / seconds : 0, clock.Elapsed, false));
                     }
                 }
-                written.Add((p, hash.Finish()));
+                written.Add((p, ranges, hash.Finish()));
             }
 
             var tail = ClonePlanner.BuildTail(plan, out var tailAt);
@@ -91,9 +99,9 @@ public sealed class DiskCloner
             {
                 verified = true;
                 var back = new DiskTargetReader(target);
-                foreach (var (p, expected) in written)
+                foreach (var (p, ranges, expected) in written)
                 {
-                    var actual = ExactCopier.Hash(new OffsetReader(back, p.TargetOffset), p.Source.LengthBytes,
+                    var actual = ExactCopier.Hash(new RangesReader(new OffsetReader(back, p.TargetOffset), ranges), ranges.Sum(r => r.Length),
                         HashKinds.Sha256, progress, cancellation, "Verifying " + p.Source.Description);
                     if (actual is null && cancellation.IsCancellationRequested) { verified = null; break; }
                     if (!ExactCopier.Same(expected, actual)) { verified = false; break; }
@@ -118,6 +126,19 @@ public sealed class DiskCloner
                 $"Writing stopped after {ClonePlanner.Format(done)}: {PlainError.For(failure)}", clock.Elapsed)
                 { UnreadableRegions = lost, Unreadable = unreadable };
         }
+    }
+
+    /// <summary>
+    /// The byte ranges of a partition to copy: with <paramref name="usedOnly"/> and an NTFS volume
+    /// whose allocation map reads, the clusters it marks in use and the backup boot sector in the
+    /// volume's last sector, which lies past them; else the whole partition.
+    /// </summary>
+    private static List<(long Offset, long Length)> RangesOf(ISectorReader from, long length, bool usedOnly)
+    {
+        List<(long Offset, long Length)> ranges = [(0, length)];
+        if (usedOnly && NtfsVolume.TryOpen(from) is { } ntfs && ntfs.UsedRanges() is { } used)
+            ranges = [.. used, (ntfs.TotalSectors * ntfs.BytesPerSector, ntfs.BytesPerSector)];
+        return ranges.Where(r => r.Offset < length).Select(r => (r.Offset, Math.Min(r.Length, length - r.Offset))).ToList();
     }
 
     /// <summary>
@@ -175,5 +196,41 @@ public sealed class DiskCloner
         if (!isNtfs && !isFat) return;
         BinaryPrimitives.WriteUInt32LittleEndian(bootSector.AsSpan(28),
             (uint)Math.Min(uint.MaxValue, p.TargetOffset / sector));
+    }
+
+    /// <summary>The copied ranges of a partition read one after another, so the read-back hashes as the copy did.</summary>
+    private sealed class RangesReader : ISectorReader
+    {
+        private readonly ISectorReader _inner;
+        private readonly List<(long Offset, long Length)> _ranges;
+        private readonly long[] _starts;
+
+        public RangesReader(ISectorReader inner, List<(long Offset, long Length)> ranges)
+        {
+            _inner = inner;
+            _ranges = ranges;
+            // Where each range begins in the joined stream; the last entry is the whole length.
+            _starts = new long[ranges.Count + 1];
+            for (var i = 0; i < ranges.Count; i++) _starts[i + 1] = _starts[i] + ranges[i].Length;
+        }
+
+        public int SectorSize => _inner.SectorSize;
+        public long Length => _starts[^1];
+        public string DevicePath => _inner.DevicePath;
+
+        public byte[] Read(long offset, int count)
+        {
+            var data = new MemoryStream();
+            var i = Array.BinarySearch(_starts, offset);
+            for (i = i < 0 ? ~i - 1 : i; i >= 0 && i < _ranges.Count && data.Length < count; i++)
+            {
+                var within = offset + data.Length - _starts[i];
+                var want = (int)Math.Min(count - data.Length, _ranges[i].Length - within);
+                var piece = _inner.Read(_ranges[i].Offset + within, want);
+                data.Write(piece);
+                if (piece.Length < want) break;
+            }
+            return data.ToArray();
+        }
     }
 }

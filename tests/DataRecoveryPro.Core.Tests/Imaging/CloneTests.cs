@@ -1,8 +1,12 @@
 using System.Buffers.Binary;
+using System.Diagnostics;
 using DataRecoveryPro.Core.Cloning;
 using DataRecoveryPro.Core.Devices;
 using DataRecoveryPro.Core.Diagnosis;
+using DataRecoveryPro.Core.FileSystems;
 using DataRecoveryPro.Core.Imaging;
+using DataRecoveryPro.Core.Sanitization;
+using DataRecoveryPro.Core.Tests.FileSystems;
 
 namespace DataRecoveryPro.Core.Tests.Imaging;
 
@@ -100,6 +104,67 @@ public sealed class CloneTests
     }
 
     /// <summary>
+    /// The Clone screen's "copy only used space": an NTFS partition, moved on the target, gets the
+    /// clusters its allocation map marks in use and its backup boot sector, so the clone reads
+    /// back its file while the free clusters stay zero; without the option it is copied whole.
+    /// </summary>
+    [Fact]
+    public void A_used_space_clone_copies_only_the_clusters_NTFS_uses()
+    {
+        using var folder = new TempFolder();
+        var volumePath = folder.File("ntfs.img");
+        // Free space holds a marker that a copy of it would carry over.
+        File.WriteAllBytes(volumePath, Enumerable.Repeat((byte)0xA5, 16 << 20).ToArray());
+        Run("mkntfs", $"-q -F -f -L DATA \"{volumePath}\"");
+        var content = TestDisks.Pattern(100_000, 3);
+        File.WriteAllBytes(folder.File("file.bin"), content);
+        Run("ntfscp", $"-f \"{volumePath}\" \"{folder.File("file.bin")}\" file.bin");
+        var volume = File.ReadAllBytes(volumePath);
+        var disk = new byte[24 << 20];
+        volume.CopyTo(disk, 4096 * 512);
+        TestDisks.Gpt(disk, (4096, 32768, TestDisks.BasicData, "Basic data partition"));
+        File.WriteAllBytes(folder.File("source.img"), disk);
+
+        using var source = ImageFileReader.Open(folder.File("source.img"))!;
+        var layout = ClonePlanner.ReadLayout(source, source.Length)!;
+        var plan = ClonePlanner.PlanPartitions(layout, layout.Partitions.ToList(), 24 << 20, recoveryAtEnd: false);
+        var p = Assert.Single(plan.Partitions);
+        Assert.True(p.Moves);
+        var ntfs = NtfsVolume.TryOpen(new MemoryDisk(volume))!;
+        var used = ntfs.UsedRanges()!;
+        var free = Enumerable.Range(0, (int)ntfs.TotalClusters).Select(c => (long)c * ntfs.ClusterSize)
+            .Where(at => !used.Any(r => at >= r.Offset && at < r.Offset + r.Length)).ToList();
+        Assert.Contains(free, at => volume.AsSpan((int)at, ntfs.ClusterSize).IndexOfAnyExcept((byte)0xA5) < 0);
+
+        foreach (var usedOnly in new[] { true, false })
+        {
+            var targetPath = folder.File($"clone-{usedOnly}.img");
+            CloneResult result;
+            using (var target = new ImageFileTarget(targetPath, plan.TargetLength, 512, vhd: false))
+                result = new DiskCloner().Run(plan, source, _ => null, target,
+                    new CloneOptions { UsedSpaceOnly = usedOnly, Verify = true }, null, CancellationToken.None);
+
+            Assert.True(result.Completed, result.Failure);
+            Assert.True(result.Verified);
+            var copied = usedOnly ? used.Sum(r => r.Length) + 512 : p.Source.LengthBytes;
+            Assert.Equal(copied, result.BytesCopied);
+            Assert.Equal(copied, result.TotalBytes);
+            var clone = File.ReadAllBytes(targetPath).AsSpan((int)p.TargetOffset, 16 << 20).ToArray();
+            var reader = new SlicedSectorReader(new MemoryDisk(clone), 0, clone.Length, "clone");
+            Assert.Equal("NTFS", VolumeProbe.Identify(reader).FileSystem);
+            Assert.Equal(content, VolumeReadingTests.Content(reader,
+                VolumeReadingTests.Single(VolumeReadingTests.Scan(reader, "NTFS"), "file.bin", exists: true)));
+            // Both boot sectors name the partition's new start.
+            Assert.Equal(p.TargetOffset / 512, BinaryPrimitives.ReadUInt32LittleEndian(clone.AsSpan(28)));
+            Assert.Equal(p.TargetOffset / 512, BinaryPrimitives.ReadUInt32LittleEndian(clone.AsSpan(clone.Length - 512 + 28)));
+            // Free clusters stay zeros after a used-space clone, and carry the marker after a whole one.
+            foreach (var at in free)
+                Assert.Equal(usedOnly ? new byte[ntfs.ClusterSize] : volume[(int)at..(int)(at + ntfs.ClusterSize)],
+                    clone[(int)at..(int)(at + ntfs.ClusterSize)]);
+        }
+    }
+
+    /// <summary>
     /// A sector that will not read stops an exact copy that must skip nothing, and is written as
     /// zeros and counted by one that may.
     /// </summary>
@@ -148,5 +213,15 @@ public sealed class CloneTests
         var image = new MemoryDisk(File.ReadAllBytes(path));
         Assert.Equal(ImageShape.BootRecordsOnly, BootRecords.ShapeOf(ClonePlanner.ReadLayout(image, image.Length), image.Length));
         Assert.Equal(ImageShape.Truncated, BootRecords.ShapeOf(ClonePlanner.ReadLayout(source, source.Length), 8 << 20));
+    }
+
+    private static void Run(string tool, string arguments)
+    {
+        var exe = new[] { "/usr/sbin/", "/sbin/", "/usr/bin/" }.Select(d => d + tool).FirstOrDefault(File.Exists) ?? tool;
+        using var process = Process.Start(new ProcessStartInfo(exe, arguments) { RedirectStandardError = true, RedirectStandardOutput = true })!;
+        var error = process.StandardError.ReadToEnd();
+        process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        Assert.True(process.ExitCode == 0, $"{tool} {arguments}: {error}");
     }
 }
