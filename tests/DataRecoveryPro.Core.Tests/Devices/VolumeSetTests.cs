@@ -194,7 +194,7 @@ public sealed class VolumeSetTests
         LvmLabel(pv[1], uuids[1], peStart, mdaStart, mdaSize);
         LvmMetadata(pv[1], mdaStart, mdaSize, text, wrap: 300);
 
-        // pv0 is a whole disk; pv1 is the second partition's worth of an MBR disk (type 0x8E),
+        // pv0 is a whole disk; pv1 fills the one partition of an MBR disk (type 0x8E) that starts
         // 64 KiB in.
         var disk1 = new byte[65536 + pv[1].Length];
         pv[1].CopyTo(disk1, 65536);
@@ -243,7 +243,9 @@ public sealed class VolumeSetTests
     /// <summary>
     /// LVM on Linux md: a RAID-1 of two members (md 1.2 superblocks, data 8 KiB in) whose array
     /// is an LVM physical volume with one linear volume. The md array is put together first and
-    /// searched again, so the volume is found on it; its footprint reaches both member images.
+    /// searched again, so the volume is found on it. Listed and reopened as the scan targets do
+    /// it: the volume's members are both images, though they share a file name, and an image
+    /// path that does not exist is named in the notes.
     /// </summary>
     [Fact]
     public void Lvm2_volume_on_an_md_mirror_is_found_inside_the_assembled_array()
@@ -355,28 +357,36 @@ public sealed class VolumeSetTests
     // ------------------------------------------------------------------ Intel RST (IMSM)
 
     /// <summary>
-    /// A three-member RST RAID-5 (left-asymmetric, as RST writes it) with the middle member gone.
-    /// The metadata block is 532 bytes, so it spans the anchor two sectors before the end and the
-    /// sector before that. Images carry no drive serial, so members are told apart by their sizes,
-    /// which differ. Both the volume list and Auto Build RAID must read the volume back.
+    /// A three-member RST array of two volumes with the middle member gone: a RAID-5
+    /// (left-asymmetric, as RST writes it) and a RAID-0 after it on the same disks. The metadata
+    /// block is 704 bytes, so it spans the anchor two sectors before the end and the sector before
+    /// that. Images carry no drive serial, so members are told apart by their sizes, which differ.
+    /// Both the volume list and Auto Build RAID must read the RAID-5 back.
     /// </summary>
     [Fact]
-    public void Intel_rst_raid5_with_a_member_missing_is_placed_by_size_and_rebuilt()
+    public void Intel_rst_matrix_array_rebuilds_its_raid5_and_opens_its_raid0_partially()
     {
         using var temp = new TempFolder();
         const int members = 3, chunk = 4096, perMember = 8 * chunk;
         var original = TempFolder.Pattern(perMember * (members - 1), 31);
         var data = Raid5(original, members, chunk, s => members - 1 - s % members, symmetric: false);
 
-        var sizes = Enumerable.Range(0, members).Select(i => 65536 + i * 4096).ToArray();
+        // A second volume on the same disks after the first (a "matrix" array): RAID-0 from
+        // block 64, four strips per member.
+        var striped = TempFolder.Pattern(4 * chunk * members, 32);
+        data = [.. data.Select(d => (byte[])[.. d, .. new byte[4 * chunk]])];
+        for (int c = 0; c < striped.Length / chunk; c++)
+            striped.AsSpan(c * chunk, chunk).CopyTo(data[c % members].AsSpan(perMember + c / members * chunk));
+
+        var sizes = Enumerable.Range(0, members).Select(i => 98304 + i * 4096).ToArray();
         var mpb = new byte[1024];
         "Intel Raid ISM Cfg Sig. 1.3.00"u8.CopyTo(mpb);
-        const int mpbSize = 216 + members * 48 + 80 + 32 + 48 + members * 4;
+        const int devSize = 80 + 32 + 48 + members * 4, mpbSize = 216 + members * 48 + 2 * devSize;
         BinaryPrimitives.WriteUInt32LittleEndian(mpb.AsSpan(36), mpbSize);
         BinaryPrimitives.WriteUInt32LittleEndian(mpb.AsSpan(40), 0x1234ABCD);   // family
         BinaryPrimitives.WriteUInt32LittleEndian(mpb.AsSpan(44), 7);            // generation
         mpb[56] = members;                                                        // num_disks
-        mpb[57] = 1;                                                              // num_raid_devs
+        mpb[57] = 2;                                                              // num_raid_devs
         for (int i = 0; i < members; i++)
         {
             var disk = mpb.AsSpan(216 + i * 48, 48);
@@ -384,19 +394,8 @@ public sealed class VolumeSetTests
             BinaryPrimitives.WriteUInt32LittleEndian(disk[16..], (uint)(sizes[i] / 512));
             BinaryPrimitives.WriteUInt32LittleEndian(disk[24..], 0x0A);         // configured, usable
         }
-        var dev = mpb.AsSpan(216 + members * 48);
-        "Volume0"u8.CopyTo(dev);
-        BinaryPrimitives.WriteUInt32LittleEndian(dev[16..], (uint)(original.Length / 512));
-        var map = dev[(80 + 32)..];
-        BinaryPrimitives.WriteUInt32LittleEndian(map[4..], perMember / 512);   // blocks per member
-        BinaryPrimitives.WriteUInt32LittleEndian(map[8..], perMember / chunk); // data stripes
-        BinaryPrimitives.WriteUInt16LittleEndian(map[12..], chunk / 512);      // blocks per strip
-        map[14] = 2;                                                             // degraded
-        map[15] = 5;
-        map[16] = members;
-        map[17] = 1;
-        map[18] = 1;
-        for (int i = 0; i < members; i++) BinaryPrimitives.WriteUInt32LittleEndian(map[(48 + i * 4)..], (uint)i);
+        Dev(mpb.AsSpan(216 + members * 48), "Volume0", original.Length, lba0: 0, perMember, level: 5);
+        Dev(mpb.AsSpan(216 + members * 48 + devSize), "Volume1", striped.Length, lba0: perMember / 512, 4 * chunk, level: 0);
         uint sum = 0;
         for (int i = 0; i < mpbSize; i += 4) sum += BinaryPrimitives.ReadUInt32LittleEndian(mpb.AsSpan(i));
         BinaryPrimitives.WriteUInt32LittleEndian(mpb.AsSpan(32), sum);
@@ -414,12 +413,23 @@ public sealed class VolumeSetTests
 
         using (var host = VirtualVolumeHost.Open(Array.Empty<PhysicalDisk>(), paths))
         {
-            var volume = OneVolume(host, VolumeTechnology.IntelRst);
-            Assert.Equal("Volume0", volume.Name);
+            var volume = OneVolume(host, VolumeTechnology.IntelRst, "Volume0");
             Assert.True(volume.IsDegraded);
             Assert.DoesNotContain(volume.ConfidenceReasons, r => r.Contains("checksum"));
             Assert.Equal(original.Length, volume.Reader!.Length);
             Assert.Equal(original, volume.Reader.Read(0, original.Length));
+            // The striped volume after it is found from its own record. A RAID-0 with a member gone
+            // has nothing to rebuild it from: it opens partially, the strips of the members found
+            // as they are and the rest as zeros, and says so rather than promising a rebuild.
+            var second = OneVolume(host, VolumeTechnology.IntelRst, "Volume1");
+            Assert.Equal(VolumeLayout.Striped, second.Layout);
+            Assert.Equal(2, second.MembersFound);
+            Assert.True(second.IsPartial);
+            Assert.Equal(2.0 / 3, second.PresentFraction, 3);
+            Assert.DoesNotContain("parity", second.Note);
+            var expected = (byte[])striped.Clone();
+            for (int c = 1; c < striped.Length / chunk; c += members) Array.Clear(expected, c * chunk, chunk);
+            Assert.Equal(expected, second.Reader!.Read(0, striped.Length));
         }
 
         var readers = paths.Select(p => ImageFileReader.Open(p)!).ToList();
@@ -446,24 +456,47 @@ public sealed class VolumeSetTests
         {
             foreach (var r in readers) r.Dispose();
         }
+
+        // An IMSM_DEV: the name, the size in blocks, then the volume state, whose map at 32 gives
+        // where the volume starts on each member, its blocks per member, strip, state, level,
+        // member count and the members' order.
+        static void Dev(Span<byte> dev, string name, int bytes, int lba0, int perMemberBytes, byte level)
+        {
+            Encoding.ASCII.GetBytes(name).CopyTo(dev);
+            BinaryPrimitives.WriteUInt32LittleEndian(dev[16..], (uint)(bytes / 512));
+            var map = dev[(80 + 32)..];
+            BinaryPrimitives.WriteUInt32LittleEndian(map, (uint)lba0);
+            BinaryPrimitives.WriteUInt32LittleEndian(map[4..], (uint)(perMemberBytes / 512));
+            BinaryPrimitives.WriteUInt32LittleEndian(map[8..], (uint)(perMemberBytes / chunk));
+            BinaryPrimitives.WriteUInt16LittleEndian(map[12..], chunk / 512);
+            map[14] = 2;                                                         // degraded
+            map[15] = level;
+            map[16] = members;
+            map[17] = 1;
+            map[18] = 1;
+            for (int i = 0; i < members; i++) BinaryPrimitives.WriteUInt32LittleEndian(map[(48 + i * 4)..], (uint)i);
+        }
     }
 
     // ------------------------------------------------------------------ DDF
 
     /// <summary>
-    /// A SNIA DDF RAID-5 of three members with RAID level qualifier 0 (parity on the first member
-    /// and moving right, data restarting at the first). Each member ends in the anchor header,
-    /// which points at the primary header; the sections are read relative to that header.
+    /// SNIA DDF metadata of two virtual disks: a RAID-5 of three members with RAID level qualifier
+    /// 0 (parity on the first member and moving right, data restarting at the first), and a
+    /// mirror on two of them after it. Each member ends in the anchor header, which points at the
+    /// primary header; the sections are read relative to that header.
     /// The third member's primary header has lost its magic, so its secondary header must be used.
     /// </summary>
     [Fact]
-    public void Ddf_raid5_is_read_from_its_headers_and_virtual_disk_records()
+    public void Ddf_virtual_disks_are_read_from_their_headers_and_configuration_records()
     {
         using var temp = new TempFolder();
-        const int members = 3, chunk = 4096, perMember = 8 * chunk, blocks = 112;
+        const int members = 3, chunk = 4096, perMember = 8 * chunk, blocks = 176;
         var original = TempFolder.Pattern(perMember * (members - 1), 41);
         var data = Raid5(original, members, chunk, s => s % members, symmetric: false);
-        var vdGuid = Encoding.ASCII.GetBytes("VDGUID-TEST-0123456789AB");
+        // A second virtual disk, a mirror on the first and third members, from block 64.
+        var mirrored = TempFolder.Pattern(16 * 512, 42);
+        var vdGuids = new[] { Encoding.ASCII.GetBytes("VDGUID-TEST-0123456789AB"), Encoding.ASCII.GetBytes("VDGUID-TEST-MIRROR-00001") };
         uint[] refs = [0x1001, 0x2002, 0x3003];
 
         var paths = new List<string>();
@@ -471,15 +504,17 @@ public sealed class VolumeSetTests
         {
             var image = new byte[blocks * 512];
             data[i].CopyTo(image, 0);
-            // Headers at block 64 (primary) and 80 (secondary), each followed by its own
-            // sections: data section +1, virtual disk records +2, one configuration record +3.
-            foreach (var (lba, type) in new[] { (64L, (byte)1), (80L, (byte)2) })
+            if (i != 1) mirrored.CopyTo(image, 64 * 512);
+            // Headers at block 128 (primary) and 144 (secondary), each followed by its own
+            // sections: data section +1, virtual disk records +2, and from +3 one configuration
+            // record of two blocks for each virtual disk the member is part of.
+            foreach (var (lba, type) in new[] { (128L, (byte)1), (144L, (byte)2) })
             {
-                var h = Header(type, 64, 80);
+                var h = Header(type, 128, 144);
                 BinaryPrimitives.WriteUInt32BigEndian(h.AsSpan(208), 2);   // virtual disk records
                 BinaryPrimitives.WriteUInt32BigEndian(h.AsSpan(212), 1);
                 BinaryPrimitives.WriteUInt32BigEndian(h.AsSpan(216), 3);   // configuration records
-                BinaryPrimitives.WriteUInt32BigEndian(h.AsSpan(220), 2);
+                BinaryPrimitives.WriteUInt32BigEndian(h.AsSpan(220), 4);
                 BinaryPrimitives.WriteUInt32BigEndian(h.AsSpan(224), 1);   // this disk's data
                 BinaryPrimitives.WriteUInt32BigEndian(h.AsSpan(228), 1);
                 Seal(h);
@@ -492,30 +527,22 @@ public sealed class VolumeSetTests
 
                 var vd = image.AsSpan((int)(lba + 2) * 512, 512);
                 BinaryPrimitives.WriteUInt32BigEndian(vd, 0xDDDDDDDD);
-                BinaryPrimitives.WriteUInt16BigEndian(vd[8..], 1);
-                BinaryPrimitives.WriteUInt16BigEndian(vd[10..], 1);
-                vdGuid.CopyTo(vd[64..]);
+                BinaryPrimitives.WriteUInt16BigEndian(vd[8..], 2);
+                BinaryPrimitives.WriteUInt16BigEndian(vd[10..], 15);
+                vdGuids[0].CopyTo(vd[64..]);
                 "Array01"u8.CopyTo(vd[(64 + 48)..]);
+                vdGuids[1].CopyTo(vd[128..]);
+                "Mirror01"u8.CopyTo(vd[(128 + 48)..]);
 
-                var cfg = image.AsSpan((int)(lba + 3) * 512, 1024);
-                BinaryPrimitives.WriteUInt32BigEndian(cfg, 0xEEEEEEEE);
-                vdGuid.CopyTo(cfg[8..]);
-                BinaryPrimitives.WriteUInt32BigEndian(cfg[36..], 4);       // sequence
-                BinaryPrimitives.WriteUInt16BigEndian(cfg[64..], members);
-                cfg[66] = 3;                                             // 512 << 3 = 4 KiB chunks
-                cfg[67] = 5;                                             // primary RAID level
-                cfg[68] = 0;                                             // rotating parity 0, restart
-                cfg[69] = 1;                                             // one secondary element
-                BinaryPrimitives.WriteUInt64BigEndian(cfg[72..], perMember / 512);
-                BinaryPrimitives.WriteUInt64BigEndian(cfg[80..], (ulong)original.Length / 512);
-                for (int m = 0; m < members; m++)
-                {
-                    BinaryPrimitives.WriteUInt32BigEndian(cfg[(512 + 4 * m)..], refs[m]);
-                    BinaryPrimitives.WriteUInt64BigEndian(cfg[(512 + 4 * 16 + 8 * m)..], 0);
-                }
+                // The RAID-5: rotating parity 0 with data restart (RLQ 0), 512 << 3 = 4 KiB chunks.
+                Config(image.AsSpan((int)(lba + 3) * 512, 1024), vdGuids[0], 5, 0, 3, perMember / 512,
+                    original.Length / 512, [(refs[0], 0), (refs[1], 0), (refs[2], 0)]);
+                if (i != 1)
+                    Config(image.AsSpan((int)(lba + 5) * 512, 1024), vdGuids[1], 1, 0, 7, 16, 16,
+                        [(refs[0], 64), (refs[2], 64)]);
             }
             // The anchor in the last block: type 0, pointing at both headers.
-            var anchor = Header(0, 64, 80);
+            var anchor = Header(0, 128, 144);
             Seal(anchor);
             anchor.CopyTo(image, (blocks - 1) * 512);
             paths.Add(temp.Write($"ddf{i}.img", image));
@@ -523,8 +550,11 @@ public sealed class VolumeSetTests
 
         using (var host = VirtualVolumeHost.Open(Array.Empty<PhysicalDisk>(), paths))
         {
-            var volume = OneVolume(host, VolumeTechnology.HardwareRaid);
-            Assert.Equal("Array01", volume.Name);
+            var mirror = OneVolume(host, VolumeTechnology.HardwareRaid, "Mirror01");
+            Assert.Equal(VolumeLayout.Mirrored, mirror.Layout);
+            Assert.Equal(2, mirror.MembersFound);
+            Assert.Equal(mirrored, mirror.Reader!.Read(0, mirrored.Length));
+            var volume = OneVolume(host, VolumeTechnology.HardwareRaid, "Array01");
             Assert.Equal(VolumeLayout.Raid5, volume.Layout);
             Assert.Equal(members, volume.MembersFound);
             Assert.DoesNotContain(volume.ConfidenceReasons, r => r.Contains("checksum"));
@@ -555,6 +585,29 @@ public sealed class VolumeSetTests
         finally
         {
             foreach (var r in readers) r.Reader.Dispose();
+        }
+
+        // A virtual disk's configuration record: its GUID, sequence, element count, chunk shift,
+        // primary level and qualifier, one secondary element, blocks per member and in all, then
+        // the members' references and, after room for 16 of them, where each member's part starts.
+        static void Config(Span<byte> cfg, byte[] guid, byte level, byte qualifier, byte chunkShift,
+            long blocksPerMember, long blocks, (uint Ref, long Start)[] elements)
+        {
+            BinaryPrimitives.WriteUInt32BigEndian(cfg, 0xEEEEEEEE);
+            guid.CopyTo(cfg[8..]);
+            BinaryPrimitives.WriteUInt32BigEndian(cfg[36..], 4);
+            BinaryPrimitives.WriteUInt16BigEndian(cfg[64..], (ushort)elements.Length);
+            cfg[66] = chunkShift;
+            cfg[67] = level;
+            cfg[68] = qualifier;
+            cfg[69] = 1;
+            BinaryPrimitives.WriteUInt64BigEndian(cfg[72..], (ulong)blocksPerMember);
+            BinaryPrimitives.WriteUInt64BigEndian(cfg[80..], (ulong)blocks);
+            for (int m = 0; m < elements.Length; m++)
+            {
+                BinaryPrimitives.WriteUInt32BigEndian(cfg[(512 + 4 * m)..], elements[m].Ref);
+                BinaryPrimitives.WriteUInt64BigEndian(cfg[(512 + 4 * 16 + 8 * m)..], (ulong)elements[m].Start);
+            }
         }
 
         static byte[] Header(byte type, long primary, long secondary)
@@ -760,15 +813,16 @@ public sealed class VolumeSetTests
     /// A simple (striped) storage space of two columns over two GPT disks, each with a Storage
     /// Spaces partition: the pool header and its database of 64-byte entries (records spanning
     /// several entries), 1 MiB reserved in front of the slabs (as the disk record tells), and
-    /// 1 MiB slabs placed out of order on each disk. A second space, a two-way mirror, has its
-    /// first copy on a third pool disk that is missing and is read from the other copy.
+    /// 1 MiB slabs placed out of order on each disk. A third pool disk is missing: a two-way
+    /// mirror with its first copy there is read from the other copy, and a single-parity space of
+    /// three columns (data rotating across the columns, XOR parity after them) is rebuilt.
     /// </summary>
     [Fact]
-    public void Storage_spaces_simple_and_degraded_mirror_spaces_are_put_together_from_the_slab_map()
+    public void Storage_spaces_simple_mirror_and_parity_spaces_are_put_together_from_the_slab_map()
     {
         using var temp = new TempFolder();
         const int mib = 1 << 20, interleave = 64 * 1024;
-        const long partStart = mib, partLength = 4 * mib, diskLength = 6 * mib;
+        const long partStart = mib, partLength = 5 * mib, diskLength = 7 * mib;
         var original = TempFolder.Pattern(4 * mib, 61);
         var pool = Guid.Parse("11111111-2222-3333-4444-555555555555");
         Guid[] diskGuids = [Guid.Parse("aaaaaaaa-0000-0000-0000-000000000001"), Guid.Parse("aaaaaaaa-0000-0000-0000-000000000002"),
@@ -790,6 +844,24 @@ public sealed class VolumeSetTests
         }
         // The mirror's copy 1: slab 2 of pool disk 1 (copy 0 is slab 0 of the missing disk 3).
         mirror.CopyTo(disks[0], partStart + mib + 2 * mib);
+        // The parity space: columns 0, 1 and 2 are slab 3 of disk 1, slab 2 of disk 2 and slab 0
+        // of the missing disk 3. Stripe p starts its two data interleaves on column (2p) % 3 and
+        // puts their XOR on the column after them.
+        var parityData = TempFolder.Pattern(2 * mib, 63);
+        var parityColumns = new[] { new byte[mib], new byte[mib], new byte[mib] };
+        for (int p = 0; p < mib / interleave; p++)
+        {
+            int start = p % 3 * 2 % 3;
+            var xor = parityColumns[(start + 2) % 3].AsSpan(p * interleave, interleave);
+            for (int i = 0; i < 2; i++)
+            {
+                var chunk = parityData.AsSpan((p * 2 + i) * interleave, interleave);
+                chunk.CopyTo(parityColumns[(start + i) % 3].AsSpan(p * interleave));
+                for (int b = 0; b < interleave; b++) xor[b] ^= chunk[b];
+            }
+        }
+        parityColumns[0].CopyTo(disks[0], partStart + mib + 3 * mib);
+        parityColumns[1].CopyTo(disks[1], partStart + mib + 2 * mib);
 
         var records = new List<(byte Type, byte[] Body)>
         {
@@ -808,6 +880,12 @@ public sealed class VolumeSetTests
             2, .. Num(1), .. Num(2), .. Num(1), .. Num(1), 16]));
         foreach (var (copy, disk, number) in new[] { (0, 3, 0), (1, 1, 2) })
             records.Add((4, [0, 0, 0, 0, 0, .. Num(1), .. Num(2), .. Num(0), .. Num(0), .. Num(copy), .. Num(0),
+                .. Num(disk), .. Num(number)]));
+        records.Add((3, [.. Num(3), .. Num(0), .. Be(Guid.Parse("bbbbbbbb-0000-0000-0000-000000000003")), .. Name("Parity"),
+            0, 0, 0, 0, 2, .. Num(parityData.Length), .. Num(0), 1, .. Num(mib), 0, 0, 0, 0, 0, 0,
+            3, .. Num(1), .. Num(1), .. Num(1), .. Num(3), 16]));
+        foreach (var (column, disk, number) in new[] { (0, 1, 3), (1, 2, 2), (2, 3, 1) })
+            records.Add((4, [0, 0, 0, 0, 0, .. Num(1), .. Num(3), .. Num(0), .. Num(column), .. Num(0), .. Num(0),
                 .. Num(disk), .. Num(number)]));
 
         var paths = new List<string>();
@@ -859,6 +937,11 @@ public sealed class VolumeSetTests
         Assert.Equal(2, copies.MembersNeeded);
         Assert.True(copies.IsDegraded);
         Assert.Equal(mirror, copies.Reader!.Read(0, mirror.Length));
+        var parity = OneVolume(host, VolumeTechnology.StorageSpaces, "Parity");
+        Assert.Equal(VolumeLayout.Raid5, parity.Layout);
+        Assert.Equal(2, parity.MembersFound);
+        Assert.True(parity.IsDegraded);
+        Assert.Equal(parityData, parity.Reader!.Read(0, parityData.Length));
 
         static byte[] Num(long value)
         {
@@ -886,36 +969,57 @@ public sealed class VolumeSetTests
     // ------------------------------------------------------------------ Btrfs multi-device
 
     /// <summary>
-    /// A three-device Btrfs volume with device 2 gone: the system chunk (RAID-1 on devices 1 and
-    /// 2) is in the superblock's chunk array, the chunk tree leaf in it lists a RAID-5 data chunk
-    /// over all three devices, rotating by one device per full stripe. The volume's stream keeps
-    /// its chunks packed as its table at 128 KiB says; the data chunk must read back whole,
-    /// device 2's stripes rebuilt from parity.
+    /// A four-device Btrfs volume with devices 3 and 4 gone: the system chunk (RAID-1 on devices 1
+    /// and 2) is in the superblock's chunk array, and the chunk tree leaf in it lists a RAID-5 data
+    /// chunk over devices 1-3 and a RAID-6 one over all four, each rotating by one device per
+    /// full stripe. In the RAID-6 chunk, stripes lose P and a data stripe, Q and a data stripe,
+    /// or both data stripes. The volume's stream keeps its chunks packed as its table at 128 KiB
+    /// says; both data chunks must read back whole.
     /// </summary>
     [Fact]
-    public void Btrfs_raid5_over_three_devices_reads_its_data_chunk_with_a_device_missing()
+    public void Btrfs_raid5_and_raid6_chunks_read_back_with_two_devices_missing()
     {
         using var temp = new TempFolder();
-        const int node = 4096, stripeLength = 64 * 1024;
-        const ulong sysLogical = 0x100000, sysLength = 0x10000, dataLogical = 0x200000, dataLength = 0x80000;
-        const long devOffset = 0x200000;
-        var original = TempFolder.Pattern((int)dataLength, 71);
+        const int node = 4096, stripeLength = 64 * 1024, devices = 4;
+        const ulong sysLogical = 0x100000, sysLength = 0x10000, chunkLength = 0x80000;
+        const ulong raid5Logical = 0x200000, raid6Logical = 0x300000;
+        const long raid5At = 0x200000, raid6At = 0x240000;
+        var raid5 = TempFolder.Pattern((int)chunkLength, 71);
+        var raid6 = TempFolder.Pattern((int)chunkLength, 72);
         var fsid = Guid.Parse("0f0e0d0c-0b0a-0908-0706-050403020100").ToByteArray();
 
-        var devices = new[] { new byte[devOffset + dataLength / 2], new byte[devOffset + dataLength / 2], new byte[devOffset + dataLength / 2] };
-        for (int full = 0; full < (int)dataLength / (2 * stripeLength); full++)
+        var images = Enumerable.Range(0, devices).Select(_ => new byte[raid6At + chunkLength / 2]).ToArray();
+        // Full stripe s puts data stripe i on the chunk's stripe (s + i) % n, then P, then Q;
+        // Q weights data stripe i by 2^i over GF(2^8) with x^8 + x^4 + x^3 + x^2 + 1.
+        void Place(byte[] data, int n, int parities, long at)
         {
-            var parity = devices[(full + 2) % 3].AsSpan((int)devOffset + full * stripeLength, stripeLength);
-            for (int d = 0; d < 2; d++)
+            int dataStripes = n - parities;
+            for (int full = 0; full < data.Length / (dataStripes * stripeLength); full++)
             {
-                var block = original.AsSpan((full * 2 + d) * stripeLength, stripeLength);
-                block.CopyTo(devices[(full + d) % 3].AsSpan((int)devOffset + full * stripeLength));
-                for (int i = 0; i < stripeLength; i++) parity[i] ^= block[i];
+                var p = images[(full + dataStripes) % n].AsSpan((int)at + full * stripeLength, stripeLength);
+                var q = parities == 2 ? images[(full + dataStripes + 1) % n].AsSpan((int)at + full * stripeLength, stripeLength) : default;
+                for (int d = 0; d < dataStripes; d++)
+                {
+                    var block = data.AsSpan((full * dataStripes + d) * stripeLength, stripeLength);
+                    block.CopyTo(images[(full + d) % n].AsSpan((int)at + full * stripeLength));
+                    for (int i = 0; i < stripeLength; i++)
+                    {
+                        p[i] ^= block[i];
+                        if (parities == 2)
+                        {
+                            byte x = block[i];
+                            for (int k = 0; k < d; k++) x = (byte)((x << 1) ^ ((x & 0x80) != 0 ? 0x1D : 0));
+                            q[i] ^= x;
+                        }
+                    }
+                }
             }
         }
+        Place(raid5, 3, 1, raid5At);
+        Place(raid6, 4, 2, raid6At);
 
         // Chunk items: length, owner, stripe length, type, io align/width, sector size, stripes.
-        static byte[] Chunk(ulong length, ulong type, (ulong Devid, ulong Offset)[] stripes)
+        static byte[] Chunk(ulong length, ulong type, params (ulong Devid, ulong Offset)[] stripes)
         {
             var c = new byte[48 + 32 * stripes.Length];
             BinaryPrimitives.WriteUInt64LittleEndian(c, length);
@@ -933,8 +1037,9 @@ public sealed class VolumeSetTests
             }
             return c;
         }
-        var system = Chunk(sysLength, 0x2 | 0x10, [(1, 0x100000), (2, 0x100000)]);           // SYSTEM | RAID1
-        var data = Chunk(dataLength, 0x1 | 0x80, [(1, devOffset), (2, devOffset), (3, devOffset)]); // DATA | RAID5
+        var system = Chunk(sysLength, 0x2 | 0x10, (1, 0x100000), (2, 0x100000));                          // SYSTEM | RAID1
+        var chunk5 = Chunk(chunkLength, 0x1 | 0x80, (1, raid5At), (2, raid5At), (3, raid5At));              // DATA | RAID5
+        var chunk6 = Chunk(chunkLength, 0x1 | 0x100, (1, raid6At), (2, raid6At), (3, raid6At), (4, raid6At)); // DATA | RAID6
         static byte[] Key(ulong objectId, byte type, ulong offset)
         {
             var k = new byte[17];
@@ -950,9 +1055,9 @@ public sealed class VolumeSetTests
         BinaryPrimitives.WriteUInt64LittleEndian(leaf.AsSpan(48), sysLogical);
         BinaryPrimitives.WriteUInt64LittleEndian(leaf.AsSpan(80), 9);
         BinaryPrimitives.WriteUInt64LittleEndian(leaf.AsSpan(88), 3);   // the chunk tree
-        BinaryPrimitives.WriteUInt32LittleEndian(leaf.AsSpan(96), 2);
+        BinaryPrimitives.WriteUInt32LittleEndian(leaf.AsSpan(96), 3);
         int bodyEnd = node - 101;
-        foreach (var (i, logical, body) in new[] { (0, sysLogical, system), (1, dataLogical, data) })
+        foreach (var (i, logical, body) in new[] { (0, sysLogical, system), (1, raid5Logical, chunk5), (2, raid6Logical, chunk6) })
         {
             bodyEnd -= body.Length;
             Key(256, 228, logical).CopyTo(leaf, 101 + i * 25);
@@ -961,11 +1066,11 @@ public sealed class VolumeSetTests
             body.CopyTo(leaf, 101 + bodyEnd);
         }
         BinaryPrimitives.WriteUInt32LittleEndian(leaf, Crc32C(leaf.AsSpan(32)));
-        leaf.CopyTo(devices[0], 0x100000);
-        leaf.CopyTo(devices[1], 0x100000);
+        leaf.CopyTo(images[0], 0x100000);
+        leaf.CopyTo(images[1], 0x100000);
 
         var paths = new List<string>();
-        foreach (int d in new[] { 0, 2 })
+        foreach (int d in new[] { 0, 1 })
         {
             var sb = new byte[4096];
             fsid.CopyTo(sb, 0x20);
@@ -973,8 +1078,8 @@ public sealed class VolumeSetTests
             "_BHRfS_M"u8.CopyTo(sb.AsSpan(0x40));
             BinaryPrimitives.WriteUInt64LittleEndian(sb.AsSpan(0x48), 9);
             BinaryPrimitives.WriteUInt64LittleEndian(sb.AsSpan(0x58), sysLogical);
-            BinaryPrimitives.WriteUInt64LittleEndian(sb.AsSpan(0x70), 3UL * (ulong)devices[d].Length);
-            BinaryPrimitives.WriteUInt64LittleEndian(sb.AsSpan(0x88), 3);
+            BinaryPrimitives.WriteUInt64LittleEndian(sb.AsSpan(0x70), (ulong)(devices * images[d].Length));
+            BinaryPrimitives.WriteUInt64LittleEndian(sb.AsSpan(0x88), devices);
             BinaryPrimitives.WriteUInt32LittleEndian(sb.AsSpan(0x90), 4096);
             BinaryPrimitives.WriteUInt32LittleEndian(sb.AsSpan(0x94), node);
             BinaryPrimitives.WriteUInt32LittleEndian(sb.AsSpan(0x98), node);
@@ -987,97 +1092,122 @@ public sealed class VolumeSetTests
             Key(256, 228, sysLogical).CopyTo(sb, 0x32B);
             system.CopyTo(sb, 0x32B + 17);
             BinaryPrimitives.WriteUInt32LittleEndian(sb, Crc32C(sb.AsSpan(32)));
-            sb.CopyTo(devices[d], 0x10000);
-            paths.Add(temp.Write($"btrfs{d + 1}.img", devices[d]));
+            sb.CopyTo(images[d], 0x10000);
+            paths.Add(temp.Write($"btrfs{d + 1}.img", images[d]));
         }
 
         using var host = VirtualVolumeHost.Open(Array.Empty<PhysicalDisk>(), paths);
         var volume = OneVolume(host, VolumeTechnology.Btrfs);
         Assert.Equal("pool", volume.Name);
-        Assert.Equal(VolumeLayout.Raid5, volume.Layout);
         Assert.Equal(2, volume.MembersFound);
+        Assert.Equal(devices, volume.MembersNeeded);
         Assert.True(volume.IsDegraded);
-        // Where the data chunk went, from the stream's own table.
-        var table = volume.Reader!.Read(BtrfsArrayReader.TableOffset, 16 + 2 * BtrfsArrayReader.EntrySize);
+        // Where each data chunk went, from the stream's own table.
+        var table = volume.Reader!.Read(BtrfsArrayReader.TableOffset, 16 + 3 * BtrfsArrayReader.EntrySize);
         Assert.Equal("DREBTPK1"u8.ToArray(), table[..8]);
-        var entry = Enumerable.Range(0, 2).Select(i => table.AsSpan(16 + i * BtrfsArrayReader.EntrySize).ToArray())
-            .Single(e => BinaryPrimitives.ReadUInt64LittleEndian(e) == dataLogical);
-        Assert.Equal(dataLength, BinaryPrimitives.ReadUInt64LittleEndian(entry.AsSpan(8)));
-        long packed = (long)BinaryPrimitives.ReadUInt64LittleEndian(entry.AsSpan(16));
-        Assert.Equal(original, volume.Reader.Read(packed, original.Length));
+        foreach (var (logical, data) in new[] { (raid5Logical, raid5), (raid6Logical, raid6) })
+        {
+            var entry = Enumerable.Range(0, 3).Select(i => table.AsSpan(16 + i * BtrfsArrayReader.EntrySize).ToArray())
+                .Single(e => BinaryPrimitives.ReadUInt64LittleEndian(e) == logical);
+            Assert.Equal(chunkLength, BinaryPrimitives.ReadUInt64LittleEndian(entry.AsSpan(8)));
+            long packed = (long)BinaryPrimitives.ReadUInt64LittleEndian(entry.AsSpan(16));
+            Assert.Equal(data, volume.Reader.Read(packed, data.Length));
+        }
+    }
+
+    /// <summary>CRC-32C (Castagnoli, reflected 0x82F63B78), as Btrfs checksums its blocks.</summary>
+    private static uint Crc32C(ReadOnlySpan<byte> data)
+    {
+        uint crc = 0xFFFFFFFF;
+        foreach (byte b in data)
+        {
+            crc ^= b;
+            for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? (crc >> 1) ^ 0x82F63B78 : crc >> 1;
+        }
+        return ~crc;
     }
 
     // ------------------------------------------------------------------ ZFS
 
     /// <summary>
-    /// A ZFS pool of one RAID-Z1 vdev over three disks, the second disk gone. Each disk's GPT
-    /// partition carries the four labels (the XDR-encoded configuration 16 KiB in, an uberblock in the ring at
-    /// 128 KiB), and its data from 4 MiB. Two blocks are laid out as OpenZFS lays RAID-Z
-    /// blocks: one whole-row block at the start, and one of an odd sector count 1 MiB in, where
-    /// the parity and first data column trade disks. Both must read back from the pool's stream.
+    /// Two ZFS pools, each of one RAID-Z vdev, whose disks' GPT partitions carry the four labels
+    /// (the XDR-encoded configuration 16 KiB in, an uberblock in the ring at 128 KiB) and the data
+    /// from 4 MiB. Blocks are laid out as OpenZFS lays RAID-Z blocks; an odd sector count gives
+    /// short columns. "tank" is RAID-Z1 on three disks, the second gone, with a block 1 MiB in
+    /// where parity and the first data column trade disks. "vault" is RAID-Z2 on four disks with
+    /// both data disks of its blocks gone, so they are solved from P and Q together.
     /// </summary>
     [Fact]
-    public void Zfs_raidz1_pool_reads_its_blocks_with_a_disk_missing()
+    public void Zfs_raidz_pools_read_their_blocks_with_disks_missing()
     {
         using var temp = new TempFolder();
-        const int mib = 1 << 20, label = 256 * 1024, disks = 3, ashift = 9;
+        const int mib = 1 << 20, label = 256 * 1024, ashift = 9;
         const long partLength = 5L * mib, dataStart = 4L * mib;
-        ulong poolGuid = 0x1122334455667788, topGuid = 0x0A0B0C0D0E0F1011;
-        ulong[] leafGuids = [0x1001, 0x2002, 0x3003];
-
-        var images = Enumerable.Range(0, disks).Select(_ => new byte[partLength]).ToArray();
-        var blockA = TempFolder.Pattern(128 * 1024, 81);
-        var blockB = TempFolder.Pattern(103 * 512, 82);
-        WriteRaidz(0, blockA);
-        WriteRaidz(mib, blockB);
-
-        // The configuration, as XDR: a raidz top-level vdev of three disk children.
-        var children = Enumerable.Range(0, disks).Select(i => NvList(
-            U64("id", (ulong)i), Str("type", "disk"), U64("guid", leafGuids[i]), Str("path", $"/dev/sd{(char)('a' + i)}"))).ToArray();
-        var tree = NvList(Str("type", "raidz"), U64("id", 0), U64("guid", topGuid), U64("nparity", 1),
-            U64("ashift", ashift), U64("asize", 3 * 512 * 1024), Pair("children", 20, children.Length, [.. children.SelectMany(c => c)]));
         var paths = new List<string>();
-        foreach (int d in new[] { 0, 2 })
-        {
-            byte[] config = [1, 1, 0, 0, .. NvList(U64("version", 5000), Str("name", "tank"), U64("state", 0), U64("txg", 10),
-                U64("pool_guid", poolGuid), U64("top_guid", topGuid), U64("guid", leafGuids[d]), U64("vdev_children", 1),
-                Pair("vdev_tree", 19, 1, tree))];
-            foreach (long at in new[] { 0L, label, partLength - 2 * label, partLength - label })
-            {
-                config.CopyTo(images[d], at + 16 * 1024);
-                var uber = images[d].AsSpan((int)(at + 128 * 1024));
-                BinaryPrimitives.WriteUInt64LittleEndian(uber, 0x00BAB10C);
-                BinaryPrimitives.WriteUInt64LittleEndian(uber[8..], 5000);
-                BinaryPrimitives.WriteUInt64LittleEndian(uber[16..], 10);
-                BinaryPrimitives.WriteUInt64LittleEndian(uber[24..], poolGuid);
-            }
-            // As ZFS lays out a whole disk it is given: a GPT partition from 1 MiB holds the vdev.
-            var disk = new byte[partLength + 2 * mib];
-            images[d].CopyTo(disk, mib);
-            Gpt(disk, Guid.Parse("6a898cc3-1dd2-11b2-99a6-080020736631"), mib, partLength);
-            paths.Add(temp.Write($"zfs{d}.img", disk));
-        }
+
+        var tankBlocks = new[] { (0L, TempFolder.Pattern(128 * 1024, 81)), (mib, TempFolder.Pattern(103 * 512, 82)) };
+        Pool("tank", 0x1122334455667788, nparity: 1, disks: 3, present: [0, 2], tankBlocks);
+        var vaultBlocks = new[] { (0L, TempFolder.Pattern(64 * 1024, 83)), (128L * 1024, TempFolder.Pattern(5 * 512, 84)) };
+        Pool("vault", 0x99AABBCCDDEEFF00, nparity: 2, disks: 4, present: [0, 1], vaultBlocks);
 
         using var host = VirtualVolumeHost.Open(Array.Empty<PhysicalDisk>(), paths);
-        var volume = OneVolume(host, VolumeTechnology.Zfs);
-        Assert.Equal("tank", volume.Name);
-        Assert.Equal(VolumeLayout.Raid5, volume.Layout);
-        Assert.Equal(2, volume.MembersFound);
-        Assert.True(volume.IsDegraded);
-        // The pool's stream puts its one vdev 4 MiB in.
-        Assert.Equal(blockA, volume.Reader!.Read(dataStart, blockA.Length));
-        Assert.Equal(blockB, volume.Reader.Read(dataStart + mib, blockB.Length));
-
-        // OpenZFS's RAID-Z map: the block starts on disk (sector % disks), parity column first;
-        // the first (remainder + parity) columns hold one sector more; columns past the last
-        // disk wrap one sector down; with single parity, a block whose offset has bit 20 set has
-        // its first two columns' disks and offsets swapped (their sizes stay).
-        void WriteRaidz(long offset, byte[] block)
+        foreach (var (name, layout, blocks) in new[] { ("tank", VolumeLayout.Raid5, tankBlocks), ("vault", VolumeLayout.Raid6, vaultBlocks) })
         {
+            var volume = OneVolume(host, VolumeTechnology.Zfs, name);
+            Assert.Equal(layout, volume.Layout);
+            Assert.Equal(2, volume.MembersFound);
+            Assert.True(volume.IsDegraded);
+            // The pool's stream puts its one vdev 4 MiB in.
+            foreach (var (offset, block) in blocks)
+                Assert.Equal(block, volume.Reader!.Read(dataStart + offset, block.Length));
+        }
+
+        void Pool(string name, ulong poolGuid, int nparity, int disks, int[] present, (long Offset, byte[] Block)[] blocks)
+        {
+            ulong topGuid = poolGuid ^ 0xFFFF;
+            var images = Enumerable.Range(0, disks).Select(_ => new byte[partLength]).ToArray();
+            foreach (var (offset, block) in blocks) WriteRaidz(images, nparity, offset, block);
+
+            // The configuration, as XDR: a raidz top-level vdev of disk children.
+            var children = Enumerable.Range(0, disks).Select(i => NvList(
+                U64("id", (ulong)i), Str("type", "disk"), U64("guid", topGuid + 1 + (ulong)i), Str("path", $"/dev/sd{(char)('a' + i)}"))).ToArray();
+            var tree = NvList(Str("type", "raidz"), U64("id", 0), U64("guid", topGuid), U64("nparity", (ulong)nparity),
+                U64("ashift", ashift), U64("asize", (ulong)(disks * 512 * 1024)), Pair("children", 20, children.Length, [.. children.SelectMany(c => c)]));
+            foreach (int d in present)
+            {
+                byte[] config = [1, 1, 0, 0, .. NvList(U64("version", 5000), Str("name", name), U64("state", 0), U64("txg", 10),
+                    U64("pool_guid", poolGuid), U64("top_guid", topGuid), U64("guid", topGuid + 1 + (ulong)d), U64("vdev_children", 1),
+                    Pair("vdev_tree", 19, 1, tree))];
+                foreach (long at in new[] { 0L, label, partLength - 2 * label, partLength - label })
+                {
+                    config.CopyTo(images[d], at + 16 * 1024);
+                    var uber = images[d].AsSpan((int)(at + 128 * 1024));
+                    BinaryPrimitives.WriteUInt64LittleEndian(uber, 0x00BAB10C);
+                    BinaryPrimitives.WriteUInt64LittleEndian(uber[8..], 5000);
+                    BinaryPrimitives.WriteUInt64LittleEndian(uber[16..], 10);
+                    BinaryPrimitives.WriteUInt64LittleEndian(uber[24..], poolGuid);
+                }
+                // As ZFS lays out a whole disk it is given: a GPT partition from 1 MiB holds the vdev.
+                var disk = new byte[partLength + 2 * mib];
+                images[d].CopyTo(disk, mib);
+                Gpt(disk, Guid.Parse("6a898cc3-1dd2-11b2-99a6-080020736631"), mib, partLength);
+                paths.Add(temp.Write($"{name}{d}.img", disk));
+            }
+        }
+
+        // OpenZFS's RAID-Z map: the block starts on disk (sector % disks), parity columns first;
+        // the first (remainder + parity) columns hold one sector more; columns past the last disk
+        // wrap one sector down; with single parity, a block whose offset has bit 20 set has its
+        // first two columns' disks and offsets swapped (their sizes stay). P is the XOR of the
+        // data columns, Q the sum of data column j times 2^(data columns - 1 - j) over GF(2^8)
+        // with x^8 + x^4 + x^3 + x^2 + 1, a short column counting as zeros past its end.
+        static void WriteRaidz(byte[][] images, int nparity, long offset, byte[] block)
+        {
+            int disks = images.Length, dataColumns = disks - nparity;
             long b = offset >> ashift, s = block.Length >> ashift;
             long first = b % disks, o = (b / disks) << ashift;
-            long q = s / (disks - 1), r = s - q * (disks - 1);
-            long bc = r == 0 ? 0 : r + 1;
+            long q = s / dataColumns, r = s - q * dataColumns;
+            long bc = r == 0 ? 0 : r + nparity;
             var device = new long[disks];
             var place = new long[disks];
             var size = new long[disks];
@@ -1089,22 +1219,31 @@ public sealed class VolumeSetTests
                 place[c] = coff;
                 size[c] = (c < bc ? q + 1 : q) << ashift;
             }
-            if ((offset & (1L << 20)) != 0)
+            if (nparity == 1 && (offset & (1L << 20)) != 0)
             {
                 (device[0], device[1]) = (device[1], device[0]);
                 (place[0], place[1]) = (place[1], place[0]);
             }
-            var parity = new byte[size[0]];
+            var p = new byte[size[0]];
+            var qs = new byte[size[0]];
             int taken = 0;
-            for (int c = 1; c < disks; c++)
+            for (int c = nparity; c < disks; c++)
             {
                 var column = block.AsSpan(taken, (int)size[c]);
                 column.CopyTo(images[device[c]].AsSpan((int)(dataStart + place[c])));
-                for (int i = 0; i < column.Length; i++) parity[i] ^= column[i];
+                for (int i = 0; i < p.Length; i++)
+                {
+                    byte value = i < column.Length ? column[i] : (byte)0;
+                    p[i] ^= value;
+                    qs[i] = (byte)(Double(qs[i]) ^ value);
+                }
                 taken += column.Length;
             }
-            parity.CopyTo(images[device[0]], dataStart + place[0]);
+            p.CopyTo(images[device[0]], dataStart + place[0]);
+            if (nparity == 2) qs.CopyTo(images[device[1]], dataStart + place[1]);
         }
+
+        static byte Double(byte x) => (byte)((x << 1) ^ ((x & 0x80) != 0 ? 0x1D : 0));
 
         // XDR nvlists: version and flags, the pairs, then two zero words.
         static byte[] NvList(params byte[][] pairs) => [0, 0, 0, 0, 0, 0, 0, 1, .. pairs.SelectMany(p => p), 0, 0, 0, 0, 0, 0, 0, 0];
@@ -1133,18 +1272,6 @@ public sealed class VolumeSetTests
             BinaryPrimitives.WriteInt32BigEndian(w, value);
             return w;
         }
-    }
-
-    /// <summary>CRC-32C (Castagnoli, reflected 0x82F63B78), as Btrfs checksums its blocks.</summary>
-    private static uint Crc32C(ReadOnlySpan<byte> data)
-    {
-        uint crc = 0xFFFFFFFF;
-        foreach (byte b in data)
-        {
-            crc ^= b;
-            for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? (crc >> 1) ^ 0x82F63B78 : crc >> 1;
-        }
-        return ~crc;
     }
 
     /// <summary>A protective MBR and a GPT (header at LBA 1, 128 entries from LBA 2) of one partition.</summary>

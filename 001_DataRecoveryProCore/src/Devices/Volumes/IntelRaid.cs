@@ -344,7 +344,8 @@ internal static class IntelRaid
                 ISectorReader reader = whole.Length > layout.VolumeBytes && layout.VolumeBytes > 0
                     ? new Sanitization.SlicedSectorReader(whole, 0, layout.VolumeBytes, title)
                     : whole;
-                found.Add(Coming(present < n ? "Members are missing; their data is rebuilt from parity or the mirror as it is read." : "", reader, reader.Length));
+                found.Add(Coming(present == n ? "" : whole is IPartialCoverage partial ? partial.MissingText ?? ""
+                    : "Members are missing; their data is rebuilt from parity or the mirror as it is read.", reader, reader.Length));
             }
             catch (Exception ex) when (ex is InvalidOperationException or ArgumentException)
             {
