@@ -205,22 +205,37 @@ public sealed partial class RecoverViewModel : ObservableObject
     /// <summary>
     /// Reads each candidate recording's stamps (camera, start and end) from the drive, read-only,
     /// reporting how many are done. Runs off the UI thread; a recording that cannot be read is
-    /// left out.
+    /// left out. On a Hikvision recorder's disk the recorder's own index is read first, and gives
+    /// a recording whose stream names no camera the camera that block was written by.
     /// </summary>
     private static List<(FoundFileViewModel, DataRecoveryPro.Core.Organizing.Cctv.CctvRecording)> ReadCctv(
-        VolumeChoice volume, IReadOnlyList<FoundFileViewModel> candidates, IProgress<int> progress, CancellationToken token)
+        VolumeChoice volume, IReadOnlyList<FoundFileViewModel> candidates, IProgress<int> progress,
+        IProgress<string> indexStatus, CancellationToken token, out DataRecoveryPro.Core.Organizing.Cctv.HikvisionIndex? index)
     {
         var read = new List<(FoundFileViewModel, DataRecoveryPro.Core.Organizing.Cctv.CctvRecording)>(candidates.Count);
         var reader = DataRecoveryPro.Core.Devices.ScanTargets.Open(volume.Target, out var owned, token)
             ?? throw new IOException(Loc.F("{0} could not be opened for reading.", volume.CardTitle));
+        index = null;
         try
         {
+            if (DataRecoveryPro.Core.Organizing.Cctv.HikvisionIndex.IsHikvisionDisk(reader))
+            {
+                indexStatus.Report(Loc.T("Reading the recorder's index…"));
+                try { index = DataRecoveryPro.Core.Organizing.Cctv.HikvisionIndex.Read(reader, checkHeaders: true, token); }
+                catch (Exception ex) when (ex is IOException or ArgumentException or IndexOutOfRangeException)
+                {
+                    AuditLog.Debug("cctv", "The recorder's index could not be read: " + ex.Message);
+                }
+            }
             for (var i = 0; i < candidates.Count; i++)
             {
                 token.ThrowIfCancellationRequested();
                 try
                 {
-                    read.Add((candidates[i], DataRecoveryPro.Core.Organizing.Cctv.CctvProbe.Read(reader, candidates[i].Model)));
+                    var recording = DataRecoveryPro.Core.Organizing.Cctv.CctvProbe.Read(reader, candidates[i].Model);
+                    if (index is not null)
+                        recording = DataRecoveryPro.Core.Organizing.Cctv.CctvProbe.WithIndex(recording, candidates[i].Model.DataOffset, index);
+                    read.Add((candidates[i], recording));
                 }
                 catch (Exception ex) when (ex is IOException or InvalidDataException or ArgumentException)
                 {
@@ -316,6 +331,9 @@ public sealed partial class RecoverViewModel : ObservableObject
                 && string.Equals(saved.TargetKey, key, StringComparison.OrdinalIgnoreCase))
                 resume = saved;
 
+            // How the volume was unlocked, where it was, goes into the result and every saved
+            // checkpoint, so the reports can say it.
+            var unlock = ScanTargets.UnlockOf(volume.Target, reader);
             var options = new ScanOptions
             {
                 Pause = pauseGate!,
@@ -323,6 +341,7 @@ public sealed partial class RecoverViewModel : ObservableObject
                 OnCheckpoint = keepCheckpoints
                     ? cp => System.Windows.Application.Current?.Dispatcher.BeginInvoke(() =>
                     {
+                        if (unlock is not null && cp.Unlocks.Count == 0) cp.Unlocks.Add(unlock);
                         // A checkpoint from a run that has since been replaced is not kept.
                         if (session == _scanSession) RecordCheckpoint(cp);
                     })
@@ -347,6 +366,8 @@ public sealed partial class RecoverViewModel : ObservableObject
                 AuditLog.Debug("scan", $"Scanning {volume.Display} (device {deviceIdentity}).");
 
             var result = new ScanEngine().Scan(reader, mode, progress, cancellation, options);
+            if (unlock is not null)
+                result = result with { Unlocks = [unlock] };
             if (saveBadMap && badMap is { IsEmpty: false })
             {
                 try { badMap.Save(BadSectorMap.DefaultFolder); }

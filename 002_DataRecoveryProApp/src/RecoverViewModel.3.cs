@@ -40,7 +40,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         try
         {
             // Each recording is opened and decoded in turn. Nothing written, nothing changed.
-            var read = await Task.Run(() => ReadCctv(volume, candidates, progress, token), token);
+            var read = await Task.Run(() => ReadCctv(volume, candidates, progress, indexStatus, token, out hikIndex), token);
             // This runs after the await, back on the caller's context, so the view models are
             // updated there.
             foreach (var (file, recording) in read)
@@ -53,8 +53,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 
             // "Known" counts recordings with at least one of a start time or a channel.
             var known = read.Count(r => r.Item2.Start is not null || r.Item2.Channel is not null);
-            var matched = read.Count(r => r.Item2.ChannelFrom == DataRecoveryPro.Core.Organizing.Cctv.CctvEvidence.FileName
-                                          || r.Item2.TimeFrom == DataRecoveryPro.Core.Organizing.Cctv.CctvEvidence.FileName);
+            var matched = read.Count(r => r.Item2.ChannelFrom == DataRecoveryPro.Core.Organizing.Cctv.CctvEvidence.RecorderIndex);
             CctvStatus = Localization.Loc.F("{0:N0} of {1:N0} recordings carry a camera or a time.", known, read.Count);
             DataRecoveryPro.Core.Diagnostics.AuditLog.Info("cctv", $"Organized {read.Count:N0} recordings: {known:N0} with a camera or time, "
                                + $"{_cctvCatalog.Duplicates.Count:N0} duplicates, {_cctvCatalog.Damaged.Count:N0} damaged"

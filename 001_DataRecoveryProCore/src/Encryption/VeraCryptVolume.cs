@@ -21,7 +21,7 @@ public static class VeraCryptVolume
 
     /// <summary>The key derivations a volume may have been made with, in the order they are tried.</summary>
     public static IReadOnlyList<string> KeyDerivationNames { get; } =
-        ["SHA-512", "SHA-256", "Whirlpool", "BLAKE2s-256", "Streebog"];
+        ["SHA-512", "SHA-256", "Whirlpool", "BLAKE2s-256", "Streebog", "Argon2"];
 
     /// <summary>The ciphers, each a cascade of block ciphers applied first to last when encrypting.</summary>
     internal static readonly (string Name, string[] Chain)[] Ciphers =
@@ -123,9 +123,17 @@ public static class VeraCryptVolume
         return raw.Length == HeaderSize ? raw : null;
     }
 
-    /// <summary>The 192-byte header key: PBKDF2 with the named hash and VeraCrypt's (or TrueCrypt's) iteration count.</summary>
+    /// <summary>The 192-byte header key: PBKDF2 with the named hash and VeraCrypt's (or TrueCrypt's) iteration count,
+    /// or VeraCrypt's Argon2id with the memory and passes its PIM gives.</summary>
     internal static byte[]? Derive(string name, byte[] password, ReadOnlySpan<byte> salt, int pim, bool trueCrypt)
     {
+        if (name == "Argon2")
+        {
+            if (trueCrypt) return null;
+            // No PIM given (negative) is the default one, which Argon2 takes as zero.
+            var (memoryKiB, passes, lanes) = Argon2.VeraCryptArgon2Parameters(Math.Max(pim, 0));
+            return Argon2.Argon2id(password, salt, memoryKiB, passes, lanes, Argon2.VeraCryptArgon2KeyLength);
+        }
         int iterations = trueCrypt
             ? name switch { "SHA-512" or "Whirlpool" => 1000, _ => 0 }
             : pim > 0 ? 15000 + pim * 1000 : 500000;
@@ -189,16 +197,7 @@ public static class VeraCryptVolume
         return new XtsCascade(stages);
     }
 
-    private static uint Crc32(ReadOnlySpan<byte> data)
-    {
-        uint crc = uint.MaxValue;
-        foreach (var b in data)
-        {
-            crc ^= b;
-            for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320u ^ (crc >> 1) : crc >> 1;
-        }
-        return ~crc;
-    }
+    private static uint Crc32(ReadOnlySpan<byte> data) => Repair.Archives.Crc32.Compute(data);
 
     /// <summary>A chain of XTS stages: encryption ran them first to last, so decryption runs them last to first.</summary>
     internal sealed class XtsCascade(XtsMode[] stages) : IDisposable

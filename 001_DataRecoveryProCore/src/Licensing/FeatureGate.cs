@@ -33,8 +33,9 @@ public sealed class FeatureGate
     public static FeatureGate ForThisMachine { get; } = new FeatureGate(() => LicenseManager.Instance.Current);
 
     /// <summary>The license that counts now, or null when there is not one to count.
-    /// A lookup that throws counts as no license.</summary>
-    private LicenseInfo? Active { get { try { var i = _licence(); return i is { IsActivated: true } ? i : null; } catch { return null; } } }
+    /// A lookup that throws counts as no license, and so does any licence while the program
+    /// file is not the one the publisher signed (<see cref="Integrity.ProgramIntegrity.Untrusted"/>).</summary>
+    private LicenseInfo? Active { get { try { var i = _licence(); return i is { IsActivated: true } && !Integrity.ProgramIntegrity.Untrusted ? i : null; } catch { return null; } } }
 
     /// <summary>True when there is an activated licence.</summary>
     public bool IsLicensed => Active is not null;

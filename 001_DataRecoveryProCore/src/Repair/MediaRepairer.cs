@@ -146,7 +146,7 @@ public static partial class MediaRepairer
 
     /// <summary>
     /// The work of <see cref="RepairAll"/>: each damaged video is cut back to the frames that are
-    /// still where its index says, given a new index from its own frames where the index is
+    /// still where its index says (a carve over the drive, a listed file over its own extents), given a new index from its own frames where the index is
     /// gone, or read with the settings of the recordings found whole where its start is gone;
     /// failing those, the clips inside it are taken out. A damaged photo goes to
     /// <see cref="PhotoRepair"/>. Each repair is added to <paramref name="repaired"/> as it is made.
@@ -179,7 +179,11 @@ public static partial class MediaRepairer
             {
                 pool?.Harvest(reader, file, cancellation);
                 var references = pool is null ? settings : [.. settings, .. pool.Snapshot()];
-                var video = VideoRebuilder.TrimToData(reader, file, nextId, cancellation)
+                // A carve is cut back over the drive from where it was found; a file the file
+                // system lists is cut back over its own extents.
+                var video = (file.Method == DiscoveryMethod.Signature
+                                ? VideoRebuilder.TrimToData(reader, file, nextId, cancellation)
+                                : VideoRebuilder.TrimFileToData(reader, file, nextId, cancellation))
                             ?? VideoRebuilder.RebuildWithoutIndex(reader, file, references, nextId, cancellation)
                             ?? VideoRebuilder.RebuildWithoutStart(reader, file, references, nextId, cancellation);
                 if (video is not null)

@@ -126,28 +126,7 @@ public static partial class FormatWalkers
         => end > 0 ? new MeasuredFile(end, false, extension) : null;
 
     /// <summary>The CRC-32 (IEEE 802.3) of the bytes, as PNG, ZIP and gzip use it.</summary>
-    public static uint Crc32(ReadOnlySpan<byte> data)
-    {
-        var crc = 0xFFFFFFFFu;
-        foreach (var b in data)
-            crc = CrcTable[(crc ^ b) & 0xFF] ^ (crc >> 8);
-        return ~crc;
-    }
-
-    private static readonly uint[] CrcTable = BuildCrcTable();
-
-    private static uint[] BuildCrcTable()
-    {
-        var table = new uint[256];
-        for (uint n = 0; n < 256; n++)
-        {
-            var c = n;
-            for (var k = 0; k < 8; k++)
-                c = (c & 1) != 0 ? 0xEDB88320u ^ (c >> 1) : c >> 1;
-            table[n] = c;
-        }
-        return table;
-    }
+    public static uint Crc32(ReadOnlySpan<byte> data) => Repair.Archives.Crc32.Compute(data);
 
     /// <summary>The extension an ISO base media brand code names, or <see langword="null"/> for one it does not.</summary>
     public static string? ExtensionFor(string brand) => brand switch

@@ -10,7 +10,8 @@ public sealed partial class MediaPreviewServer
 
     /// <summary>
     /// Answers one connection: a GET or HEAD for a published token, whole or from a byte range
-    /// (a <c>Range: bytes=N-</c> header, or the <c>from</c> query parameter the player sends).
+    /// (a <c>Range: bytes=N-</c> header, or the <c>from</c> query parameter the player sends, moved
+    /// on to the next whole DHAV frame when it also asks <c>sync=dhav</c>).
     /// Unknown tokens get 404 and anything unreadable ends the connection; nothing is ever written
     /// to the source.
     /// </summary>
@@ -44,6 +45,10 @@ public sealed partial class MediaPreviewServer
 
                 // A Range header wins over the query parameter; both give the first byte wanted.
                 long start = From(target);
+                // A DHAV recording read from the middle (the player's "sync=dhav") starts on the
+                // next whole frame, so the decoder is not handed half a frame.
+                if (start > 0 && start < source.Length && target.Contains("sync=dhav", StringComparison.Ordinal))
+                    start = DataRecoveryPro.Core.Preview.DirectPlayback.DhavFrameAt(source.Read, start, source.Length);
                 bool ranged = start > 0;
                 foreach (var line in lines)
                 {
