@@ -5,7 +5,7 @@ using DataRecoveryPro.Core.Encryption;
 using DataRecoveryPro.Core.Encryption.Crypto;
 using DataRecoveryPro.Core.Tests.FileSystems;
 
-namespace DataRecoveryPro.Core.Tests.PartQ;
+namespace DataRecoveryPro.Core.Tests.Encryption;
 
 /// <summary>
 /// A VeraCrypt volume whose header key was derived with Argon2id, unlocked as the unlock dialog

@@ -2,9 +2,8 @@ using System.Buffers.Binary;
 using System.Text;
 using DataRecoveryPro.Core.Repair;
 using DataRecoveryPro.Core.Scanning;
-using DataRecoveryPro.Core.Tests.Repair;
 
-namespace DataRecoveryPro.Core.Tests.PartQ;
+namespace DataRecoveryPro.Core.Tests.Repair;
 
 /// <summary>
 /// A deleted MP4 the file system still lists, in two pieces on the drive, whose later part was
