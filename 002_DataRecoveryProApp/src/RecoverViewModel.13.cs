@@ -313,7 +313,7 @@ public sealed partial class RecoverViewModel
                     }
                     break;
 
-                case PreviewKind.Document when result.Bytes is { Length: > 0 } pdfBytes:
+                case PreviewKind.Pdf when result.Bytes is { Length: > 0 } pdfBytes:
                     {
                         var pages = await PdfPages.OpenAsync(pdfBytes, result.PdfPassword);
                         // A document opened for a cancelled load is disposed here, since no other
@@ -330,7 +330,7 @@ public sealed partial class RecoverViewModel
                         }
 
                     _pdf = pages;
-                    CurrentPreviewKind = PreviewKind.Document;
+                    CurrentPreviewKind = PreviewKind.Pdf;
                     PdfPageCount = pages.PageCount;
                     // This replaces the facts set earlier with the page count, and drops the CCTV
                     // facts for PDFs.
