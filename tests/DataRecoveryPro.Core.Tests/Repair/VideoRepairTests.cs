@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Text;
 using DataRecoveryPro.Core.Repair;
+using DataRecoveryPro.Core.Scanning;
 
 namespace DataRecoveryPro.Core.Tests.Repair;
 
@@ -44,6 +45,48 @@ public sealed class VideoRepairTests
             Assert.True(offsets[i] + sizes[i] <= bytes.Length);
             Assert.Equal(FrameBytes - 4, BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan((int)offsets[i])));
             Assert.Equal(i == 0 ? 0x65 : 0x41, bytes[offsets[i] + 4]);
+            Assert.Equal((byte)i, bytes[offsets[i] + 5]);
+        }
+    }
+
+    /// <summary>
+    /// A deleted MP4 the file system still lists, in two pieces on the drive, whose later part was
+    /// written over: the index is cut back over the file's own extents, so the frames of its second
+    /// piece are kept.
+    /// </summary>
+    [Fact]
+    public void A_listed_video_in_two_pieces_is_cut_back_over_its_own_extents()
+    {
+        var mp4 = Mp4();
+        var first = mp4.Length * 4 / 10 / 512 * 512;
+        var gap = 64 * 1024;
+        var over = mp4.Length * 6 / 10;
+        // The drive: the first piece, another file's data, then the second piece, of which the
+        // part past 60 % of the video was written over.
+        var drive = Enumerable.Repeat((byte)0xA7, mp4.Length + gap).ToArray();
+        mp4.AsSpan(0, first).CopyTo(drive);
+        mp4.AsSpan(first, over - first).CopyTo(drive.AsSpan(first + gap));
+        var reader = new TestFiles.Drive(drive);
+        var listed = TestFiles.Found("clip.mp4", mp4.Length) with
+        {
+            Method = DiscoveryMethod.FileSystemRecord,
+            Extents = [new DataExtent(0, first), new DataExtent(first + gap, mp4.Length - first)],
+        };
+        var id = 10;
+
+        var repaired = MediaRepairer.RepairInPlace(reader, listed, [], () => ++id, CancellationToken.None);
+
+        Assert.NotNull(repaired);
+        var bytes = TestFiles.Content(reader, repaired);
+        var top = Boxes(bytes, 0, bytes.Length).ToList();
+        var stbl = Find(bytes, top.First(b => b.Type == "moov"), "trak", "mdia", "minf", "stbl");
+        var sizes = Entries(bytes, Find(bytes, stbl, "stsz"), skip: 8);
+        var offsets = Entries(bytes, Find(bytes, stbl, "stco"), skip: 4);
+        // More frames than the first piece holds: those of the second piece count too.
+        Assert.InRange(sizes.Count, Frames / 2 + 1, Frames * 6 / 10);
+        for (var i = 0; i < sizes.Count; i++)
+        {
+            Assert.Equal(FrameBytes - 4, BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan((int)offsets[i])));
             Assert.Equal((byte)i, bytes[offsets[i] + 5]);
         }
     }
