@@ -129,24 +129,23 @@ public static partial class ScanTargets
         }
     }
 
-    /// <summary>
-    /// SECURITY PROTOCOL IN sent over a SCSI port, for discovery. The port carries no data to
-    /// the drive, so nothing can be sent through it.
-    /// </summary>
-    private sealed class ScsiTrustedPort(IScsiPort port) : ITrustedPort
+    /// <summary>SECURITY PROTOCOL IN and OUT sent over a SCSI port.</summary>
+    private sealed class ScsiTrustedPort(WindowsScsiPort port) : ITrustedPort
     {
         public byte[]? Receive(byte protocol, ushort comId, int length)
         {
             var buffer = new byte[length];
-            byte[] cdb =
-            [
-                0xA2, protocol, (byte)(comId >> 8), (byte)comId, 0, 0,
-                (byte)(length >> 24), (byte)(length >> 16), (byte)(length >> 8), (byte)length, 0, 0,
-            ];
-            var reply = port.Send(cdb, buffer, 10);
+            var reply = port.Send(Cdb(0xA2, protocol, comId, length), buffer, 10);
             return reply.Good ? buffer : null;
         }
 
-        public bool Send(byte protocol, ushort comId, byte[] data) => false;
+        public bool Send(byte protocol, ushort comId, byte[] data) =>
+            port.SendOut(Cdb(0xB5, protocol, comId, data.Length), data, 10).Good;
+
+        private static byte[] Cdb(byte opcode, byte protocol, ushort comId, int length) =>
+        [
+            opcode, protocol, (byte)(comId >> 8), (byte)comId, 0, 0,
+            (byte)(length >> 24), (byte)(length >> 16), (byte)(length >> 8), (byte)length, 0, 0,
+        ];
     }
 }

@@ -1,28 +1,22 @@
-using System.Runtime.InteropServices;
-using Microsoft.Win32.SafeHandles;
+using DataRecoveryPro.Core.Devices.Scsi;
 
 namespace DataRecoveryPro.Core.Devices;
 
 /// <summary>
 /// A numbered disk that vendor SCSI commands are sent to through Windows' pass-through
-/// interface (IOCTL_SCSI_PASS_THROUGH_DIRECT), in both directions: a USB enclosure's own
+/// interface (a <see cref="WindowsScsiPort"/>), in both directions: a USB enclosure's own
 /// security commands carry a password to it as well as status back. Only the commands the
 /// caller names are sent; this class sends nothing of its own beyond an INQUIRY.
 /// </summary>
 public sealed class WindowsScsiDevice : IDisposable
 {
-    private const uint IoctlScsiPassThroughDirect = 0x4D014;
-    private const uint IoctlDiskUpdateProperties = 0x70140;
-    private const byte DataOut = 0, DataIn = 1, DataUnspecified = 2;
-    private const int SenseBytes = 32;
-    private const byte CheckCondition = 0x02;
+    private const int TimeoutSeconds = 30;
 
-    private readonly SafeFileHandle _handle;
-    private readonly object _gate = new();
+    private readonly WindowsScsiPort _port;
 
-    private WindowsScsiDevice(SafeFileHandle handle, int diskNumber)
+    private WindowsScsiDevice(WindowsScsiPort port, int diskNumber)
     {
-        _handle = handle;
+        _port = port;
         DiskNumber = diskNumber;
     }
 
@@ -42,15 +36,8 @@ public sealed class WindowsScsiDevice : IDisposable
     /// </summary>
     public static WindowsScsiDevice? Open(int diskNumber, Func<WindowsScsiDevice, bool>? approve = null)
     {
-        if (!OperatingSystem.IsWindows() || diskNumber < 0) return null;
-        // Pass-through needs write access to the handle even for commands that only read.
-        var handle = CreateFile($@"\\.\PhysicalDrive{diskNumber}", 0xC0000000, 3, IntPtr.Zero, 3, 0, IntPtr.Zero);
-        if (handle.IsInvalid)
-        {
-            handle.Dispose();
-            return null;
-        }
-        var device = new WindowsScsiDevice(handle, diskNumber);
+        if (diskNumber < 0 || WindowsScsiPort.OpenDisk(diskNumber) is not { } port) return null;
+        var device = new WindowsScsiDevice(port, diskNumber);
         var inquiry = new byte[36];
         if (device.Receive([0x12, 0, 0, 0, 36, 0], inquiry, out var got) && got >= 32)
         {
@@ -66,89 +53,21 @@ public sealed class WindowsScsiDevice : IDisposable
     }
 
     /// <summary>Sends <paramref name="cdb"/> and reads its answer into <paramref name="buffer"/>; false where the drive refused it.</summary>
-    public bool Receive(byte[] cdb, byte[] buffer, out int transferred) =>
-        Send(cdb, buffer, buffer.Length > 0 ? DataIn : DataUnspecified, out transferred);
+    public bool Receive(byte[] cdb, byte[] buffer, out int transferred)
+    {
+        var reply = _port.Send(cdb, buffer, TimeoutSeconds);
+        transferred = reply.Good ? reply.Transferred : 0;
+        return reply.Good;
+    }
 
     /// <summary>Sends <paramref name="cdb"/> with <paramref name="data"/> carried to the drive; false where the drive refused it.</summary>
-    public bool Transmit(byte[] cdb, byte[] data) =>
-        Send(cdb, data, data.Length > 0 ? DataOut : DataUnspecified, out _);
+    public bool Transmit(byte[] cdb, byte[] data) => _port.SendOut(cdb, data, TimeoutSeconds).Good;
 
     /// <summary>
     /// Asks Windows to read the disk's size and layout again, as after an enclosure has
     /// unlocked and presents its media.
     /// </summary>
-    public unsafe void RefreshDiskProperties()
-    {
-        lock (_gate)
-            DeviceIoControl(_handle, IoctlDiskUpdateProperties, null, 0, null, 0, out _, IntPtr.Zero);
-    }
+    public void RefreshDiskProperties() => _port.RefreshDiskProperties();
 
-    private unsafe bool Send(byte[] cdb, byte[] buffer, byte direction, out int transferred)
-    {
-        transferred = 0;
-        if (cdb.Length is 0 or > 16 || _handle.IsInvalid || _handle.IsClosed) return false;
-        lock (_gate)
-        {
-            fixed (byte* data = buffer)
-            {
-                var request = new PassThroughWithSense
-                {
-                    Spt = new ScsiPassThroughDirect
-                    {
-                        Length = (ushort)sizeof(ScsiPassThroughDirect),
-                        CdbLength = (byte)cdb.Length,
-                        SenseInfoLength = SenseBytes,
-                        DataIn = direction,
-                        DataTransferLength = (uint)buffer.Length,
-                        TimeOutValue = 30,
-                        DataBuffer = (IntPtr)data,
-                        SenseInfoOffset = (uint)sizeof(ScsiPassThroughDirect),
-                    },
-                };
-                for (int i = 0; i < cdb.Length; i++) request.Spt.Cdb[i] = cdb[i];
-                int size = sizeof(PassThroughWithSense);
-                if (!DeviceIoControl(_handle, IoctlScsiPassThroughDirect, &request, (uint)size, &request, (uint)size, out _, IntPtr.Zero))
-                    return false;
-                if (request.Spt.ScsiStatus == CheckCondition || request.Spt.ScsiStatus != 0)
-                    return false;
-                transferred = (int)Math.Min(request.Spt.DataTransferLength, (uint)buffer.Length);
-                return true;
-            }
-        }
-    }
-
-    public void Dispose() => _handle.Dispose();
-
-    [StructLayout(LayoutKind.Sequential)]
-    private unsafe struct ScsiPassThroughDirect
-    {
-        public ushort Length;
-        public byte ScsiStatus;
-        public byte PathId;
-        public byte TargetId;
-        public byte Lun;
-        public byte CdbLength;
-        public byte SenseInfoLength;
-        public byte DataIn;
-        public uint DataTransferLength;
-        public uint TimeOutValue;
-        public IntPtr DataBuffer;
-        public uint SenseInfoOffset;
-        public fixed byte Cdb[16];
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private unsafe struct PassThroughWithSense
-    {
-        public ScsiPassThroughDirect Spt;
-        public fixed byte Sense[SenseBytes];
-    }
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true, EntryPoint = "CreateFileW")]
-    private static extern SafeFileHandle CreateFile(string name, uint access, uint share, IntPtr security,
-        uint creation, uint flags, IntPtr template);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern unsafe bool DeviceIoControl(SafeFileHandle device, uint code, void* input, uint inputSize,
-        void* output, uint outputSize, out uint returned, IntPtr overlapped);
+    public void Dispose() => _port.Dispose();
 }

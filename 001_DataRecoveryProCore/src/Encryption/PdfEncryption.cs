@@ -61,20 +61,7 @@ public static class PdfEncryption
     public static Handler? Read(byte[] pdf)
     {
         var text = Encoding.Latin1.GetString(pdf);
-        // The trailer (or cross-reference stream) names the dictionary: /Encrypt n g R.
-        var reference = Regex.Matches(text, @"/Encrypt\s+(\d+)\s+(\d+)\s+R").LastOrDefault();
-        string? dictionary = null;
-        if (reference is not null)
-        {
-            var obj = Regex.Match(text, $@"(?<![0-9]){reference.Groups[1].Value}\s+{reference.Groups[2].Value}\s+obj\s*<<");
-            if (obj.Success) dictionary = Dictionary(text, obj.Index + obj.Length - 2);
-        }
-        else
-        {
-            var inline = text.LastIndexOf("/Encrypt", StringComparison.Ordinal);
-            if (inline >= 0 && text.IndexOf("<<", inline, StringComparison.Ordinal) is var open and >= 0)
-                dictionary = Dictionary(text, open);
-        }
+        var dictionary = EncryptDictionary(text, out _);
         if (dictionary is null) return null;
 
         var filter = Regex.Match(dictionary, @"/Filter\s*/(\w+)").Groups[1].Value;
@@ -90,6 +77,26 @@ public static class PdfEncryption
         byte[] id = idMatch is null ? [] : Convert.FromHexString(Regex.Replace(idMatch.Groups[1].Value, @"\s", ""));
         bool metadata = !Regex.IsMatch(dictionary, @"/EncryptMetadata\s+false");
         return new Handler(filter, v, r, length, o, u, p, id, metadata);
+    }
+
+    /// <summary>
+    /// The encryption dictionary of <paramref name="text"/>, and in <paramref name="number"/> the
+    /// object that holds it (-1 where it is written inline); null where there is none.
+    /// </summary>
+    internal static string? EncryptDictionary(string text, out int number)
+    {
+        number = -1;
+        // The trailer (or cross-reference stream) names the dictionary: /Encrypt n g R.
+        var reference = Regex.Matches(text, @"/Encrypt\s+(\d+)\s+(\d+)\s+R").LastOrDefault();
+        if (reference is not null)
+        {
+            number = int.Parse(reference.Groups[1].Value, CultureInfo.InvariantCulture);
+            var obj = Regex.Match(text, $@"(?<![0-9]){reference.Groups[1].Value}\s+{reference.Groups[2].Value}\s+obj\s*<<");
+            return obj.Success ? Dictionary(text, obj.Index + obj.Length - 2) : null;
+        }
+        var inline = text.LastIndexOf("/Encrypt", StringComparison.Ordinal);
+        return inline >= 0 && text.IndexOf("<<", inline, StringComparison.Ordinal) is var open and >= 0
+            ? Dictionary(text, open) : null;
     }
 
     private static bool HasEncrypt(byte[] pdf) => pdf.AsSpan().IndexOf("/Encrypt"u8) >= 0;
@@ -155,7 +162,7 @@ public static class PdfEncryption
     }
 
     /// <summary>Revision 5's SHA-256, or revision 6's hardened hash (algorithm 2.B).</summary>
-    private static byte[] Hash(int revision, byte[] password, ReadOnlySpan<byte> salt, ReadOnlySpan<byte> userKey)
+    internal static byte[] Hash(int revision, byte[] password, ReadOnlySpan<byte> salt, ReadOnlySpan<byte> userKey)
     {
         var k = SHA256.HashData([.. password, .. salt, .. userKey]);
         if (revision == 5) return k;
@@ -183,7 +190,7 @@ public static class PdfEncryption
     }
 
     /// <summary>The dictionary that opens at <paramref name="open"/>, nested dictionaries included.</summary>
-    private static string? Dictionary(string text, int open)
+    internal static string? Dictionary(string text, int open)
     {
         int depth = 0;
         for (int i = open; i + 1 < text.Length; i++)
@@ -206,7 +213,7 @@ public static class PdfEncryption
     }
 
     /// <summary>A string value, written as hex &lt;...&gt; or as a literal (...) with its escapes.</summary>
-    private static byte[]? StringValue(string dictionary, string key)
+    internal static byte[]? StringValue(string dictionary, string key)
     {
         var m = Regex.Match(dictionary, $@"/{key}\s*([<(])");
         if (!m.Success) return null;
@@ -220,16 +227,20 @@ public static class PdfEncryption
             return Convert.FromHexString(hex);
         }
 
-        var bytes = new List<byte>();
-        int depth = 0;
-        for (int i = start; i < dictionary.Length; i++)
+        int close = LiteralEnd(dictionary, start);
+        return close < dictionary.Length ? Unescape(dictionary[(start + 1)..close]) : null;
+    }
+
+    /// <summary>The bytes of a literal string's body, its escapes resolved.</summary>
+    internal static byte[] Unescape(string body)
+    {
+        var bytes = new List<byte>(body.Length);
+        for (int i = 0; i < body.Length; i++)
         {
-            char c = dictionary[i];
-            if (c == '(' && depth++ == 0) continue;
-            if (c == ')' && --depth == 0) return bytes.ToArray();
+            char c = body[i];
             if (c != '\\') { bytes.Add((byte)c); continue; }
-            if (++i >= dictionary.Length) break;
-            c = dictionary[i];
+            if (++i >= body.Length) break;
+            c = body[i];
             switch (c)
             {
                 case 'n': bytes.Add((byte)'\n'); break;
@@ -237,14 +248,14 @@ public static class PdfEncryption
                 case 't': bytes.Add((byte)'\t'); break;
                 case 'b': bytes.Add((byte)'\b'); break;
                 case 'f': bytes.Add((byte)'\f'); break;
-                case '\r': if (i + 1 < dictionary.Length && dictionary[i + 1] == '\n') i++; break;
+                case '\r': if (i + 1 < body.Length && body[i + 1] == '\n') i++; break;
                 case '\n': break;
                 case >= '0' and <= '7':
                 {
                     int value = 0, digits = 0;
-                    while (digits < 3 && i < dictionary.Length && dictionary[i] is >= '0' and <= '7')
+                    while (digits < 3 && i < body.Length && body[i] is >= '0' and <= '7')
                     {
-                        value = value * 8 + (dictionary[i] - '0');
+                        value = value * 8 + (body[i] - '0');
                         i++; digits++;
                     }
                     i--;
@@ -254,10 +265,10 @@ public static class PdfEncryption
                 default: bytes.Add((byte)c); break;
             }
         }
-        return null;
+        return bytes.ToArray();
     }
 
-    private static int LiteralEnd(string text, int open)
+    internal static int LiteralEnd(string text, int open)
     {
         int depth = 0;
         for (int i = open; i < text.Length; i++)

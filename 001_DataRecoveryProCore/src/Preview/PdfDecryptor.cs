@@ -30,18 +30,11 @@ public static partial class PdfDecryptor
         if (handler is null || handler.R < 5 || handler.U.Length < 48 || handler.O.Length < 48)
             return null;
         var text = Encoding.Latin1.GetString(pdf);
-        var encrypt = Regex.Matches(text, @"/Encrypt\s+(\d+)\s+(\d+)\s+R").LastOrDefault();
-        var encryptObject = encrypt is null ? -1 : int.Parse(encrypt.Groups[1].Value, CultureInfo.InvariantCulture);
-        string? dictionary = null;
-        if (encrypt is not null)
-        {
-            var obj = Regex.Match(text, $@"(?<![0-9]){encryptObject}\s+{encrypt.Groups[2].Value}\s+obj\s*<<");
-            if (obj.Success) dictionary = Dictionary(text, obj.Index + obj.Length - 2);
-        }
-        if (dictionary is null)
+        var dictionary = PdfEncryption.EncryptDictionary(text, out var encryptObject);
+        if (dictionary is null || encryptObject < 0)
             return null;
-        var oe = StringValue(dictionary, "OE");
-        var ue = StringValue(dictionary, "UE");
+        var oe = PdfEncryption.StringValue(dictionary, "OE");
+        var ue = PdfEncryption.StringValue(dictionary, "UE");
         if (oe is not { Length: >= 32 } || ue is not { Length: >= 32 })
             return null;
 
@@ -65,14 +58,14 @@ public static partial class PdfDecryptor
         var bytes = Encoding.UTF8.GetBytes(password);
         if (bytes.Length > 127) bytes = bytes[..127];
         byte[] intermediate, wrapped;
-        if (CryptographicOperations.FixedTimeEquals(Hash(h.R, bytes, h.U.AsSpan(32, 8), []), h.U.AsSpan(0, 32)))
+        if (CryptographicOperations.FixedTimeEquals(PdfEncryption.Hash(h.R, bytes, h.U.AsSpan(32, 8), []), h.U.AsSpan(0, 32)))
         {
-            intermediate = Hash(h.R, bytes, h.U.AsSpan(40, 8), []);
+            intermediate = PdfEncryption.Hash(h.R, bytes, h.U.AsSpan(40, 8), []);
             wrapped = ue;
         }
-        else if (CryptographicOperations.FixedTimeEquals(Hash(h.R, bytes, h.O.AsSpan(32, 8), h.U.AsSpan(0, 48)), h.O.AsSpan(0, 32)))
+        else if (CryptographicOperations.FixedTimeEquals(PdfEncryption.Hash(h.R, bytes, h.O.AsSpan(32, 8), h.U.AsSpan(0, 48)), h.O.AsSpan(0, 32)))
         {
-            intermediate = Hash(h.R, bytes, h.O.AsSpan(40, 8), h.U.AsSpan(0, 48));
+            intermediate = PdfEncryption.Hash(h.R, bytes, h.O.AsSpan(40, 8), h.U.AsSpan(0, 48));
             wrapped = oe;
         }
         else
@@ -82,37 +75,6 @@ public static partial class PdfDecryptor
         using var aes = Aes.Create();
         aes.Key = intermediate;
         return aes.DecryptCbc(wrapped.AsSpan(0, 32), new byte[16], PaddingMode.None);
-    }
-
-    /// <summary>Revision 5's SHA-256, or revision 6's hardened hash (algorithm 2.B).</summary>
-    private static byte[] Hash(int revision, byte[] password, ReadOnlySpan<byte> salt, ReadOnlySpan<byte> userKey)
-    {
-        var k = SHA256.HashData([.. password, .. salt, .. userKey]);
-        if (revision == 5)
-            return k;
-        var u = userKey.ToArray();
-        using var aes = Aes.Create();
-        for (var round = 0; ; round++)
-        {
-            var unit = (byte[])[.. password, .. k, .. u];
-            var k1 = new byte[64 * unit.Length];
-            for (var i = 0; i < 64; i++)
-                unit.CopyTo(k1, i * unit.Length);
-            aes.Key = k[..16];
-            var e = aes.EncryptCbc(k1, k.AsSpan(16, 16), PaddingMode.None);
-            var sum = 0;
-            for (var i = 0; i < 16; i++)
-                sum += e[i];
-            k = (sum % 3) switch
-            {
-                0 => SHA256.HashData(e),
-                1 => SHA384.HashData(e),
-                _ => SHA512.HashData(e),
-            };
-            if (round >= 63 && e[^1] <= round - 31)
-                break;
-        }
-        return k[..32];
     }
 
     /// <summary>The document written again from its objects, decrypted, with a classic cross-reference table.</summary>
@@ -202,7 +164,7 @@ public static partial class PdfDecryptor
         for (var i = 0; i + 1 < body.Length; i++)
         {
             var c = body[i];
-            if (c == '(') { i = LiteralEnd(body, i); continue; }
+            if (c == '(') { i = PdfEncryption.LiteralEnd(body, i); continue; }
             if (c == '<' && body[i + 1] == '<') { depth++; i++; continue; }
             if (c == '>' && body[i + 1] == '>') { depth--; i++; continue; }
             if (depth == 0 && c == 's' && string.CompareOrdinal(body, i, "stream", 0, 6) == 0)
@@ -249,8 +211,8 @@ public static partial class PdfDecryptor
             var c = text[i];
             if (c == '(')
             {
-                var end = LiteralEnd(text, i);
-                output.Append(Hex(Aes256(key, Unescape(text[(i + 1)..Math.Min(end, text.Length)]))));
+                var end = PdfEncryption.LiteralEnd(text, i);
+                output.Append(Hex(Aes256(key, PdfEncryption.Unescape(text[(i + 1)..Math.Min(end, text.Length)]))));
                 i = end;
             }
             else if (c == '<' && i + 1 < text.Length && text[i + 1] != '<')
@@ -285,91 +247,5 @@ public static partial class PdfDecryptor
         using var aes = Aes.Create();
         aes.Key = key;
         return aes.DecryptCbc(data.AsSpan(16), data.AsSpan(0, 16), PaddingMode.PKCS7);
-    }
-
-    /// <summary>The bytes of a literal string's body, its escapes resolved.</summary>
-    private static byte[] Unescape(string body)
-    {
-        var bytes = new List<byte>(body.Length);
-        for (var i = 0; i < body.Length; i++)
-        {
-            var c = body[i];
-            if (c != '\\') { bytes.Add((byte)c); continue; }
-            if (++i >= body.Length) break;
-            c = body[i];
-            switch (c)
-            {
-                case 'n': bytes.Add((byte)'\n'); break;
-                case 'r': bytes.Add((byte)'\r'); break;
-                case 't': bytes.Add((byte)'\t'); break;
-                case 'b': bytes.Add((byte)'\b'); break;
-                case 'f': bytes.Add((byte)'\f'); break;
-                case '\r': if (i + 1 < body.Length && body[i + 1] == '\n') i++; break;
-                case '\n': break;
-                case >= '0' and <= '7':
-                    var value = 0;
-                    var digits = 0;
-                    while (digits < 3 && i < body.Length && body[i] is >= '0' and <= '7')
-                    {
-                        value = value * 8 + (body[i] - '0');
-                        i++;
-                        digits++;
-                    }
-                    i--;
-                    bytes.Add((byte)value);
-                    break;
-                default: bytes.Add((byte)c); break;
-            }
-        }
-        return [.. bytes];
-    }
-
-    /// <summary>The dictionary that opens at <paramref name="open"/>, nested dictionaries included.</summary>
-    private static string? Dictionary(string text, int open)
-    {
-        var depth = 0;
-        for (var i = open; i + 1 < text.Length; i++)
-        {
-            if (text[i] == '<' && text[i + 1] == '<') { depth++; i++; }
-            else if (text[i] == '>' && text[i + 1] == '>')
-            {
-                depth--;
-                i++;
-                if (depth == 0) return text[open..(i + 1)];
-            }
-            else if (text[i] == '(') i = LiteralEnd(text, i);
-        }
-        return null;
-    }
-
-    /// <summary>A string value of the dictionary, hex or literal.</summary>
-    private static byte[]? StringValue(string dictionary, string key)
-    {
-        var m = Regex.Match(dictionary, $@"/{key}\s*([<(])");
-        if (!m.Success) return null;
-        var start = m.Groups[1].Index;
-        if (dictionary[start] == '<')
-        {
-            var end = dictionary.IndexOf('>', start);
-            if (end < 0) return null;
-            var hex = Regex.Replace(dictionary[(start + 1)..end], @"\s", "");
-            if (hex.Length % 2 == 1) hex += "0";
-            return Convert.FromHexString(hex);
-        }
-        var close = LiteralEnd(dictionary, start);
-        return Unescape(dictionary[(start + 1)..Math.Min(close, dictionary.Length)]);
-    }
-
-    /// <summary>The index of the parenthesis that closes the literal string opening at <paramref name="open"/>.</summary>
-    private static int LiteralEnd(string text, int open)
-    {
-        var depth = 0;
-        for (var i = open; i < text.Length; i++)
-        {
-            if (text[i] == '\\') { i++; continue; }
-            if (text[i] == '(') depth++;
-            else if (text[i] == ')' && --depth == 0) return i;
-        }
-        return text.Length;
     }
 }

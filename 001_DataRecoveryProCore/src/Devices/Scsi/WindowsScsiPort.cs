@@ -5,13 +5,15 @@ namespace DataRecoveryPro.Core.Devices.Scsi;
 
 /// <summary>
 /// SCSI commands sent through Windows' pass-through interface (IOCTL_SCSI_PASS_THROUGH_DIRECT),
-/// to a numbered disk or to a target behind a host adapter. Only commands that move data from the
-/// drive are sent: the port never carries data to it.
+/// to a numbered disk or to a target behind a host adapter. <see cref="Send"/> moves data from the
+/// drive; <see cref="SendOut"/> carries data to it, for the callers that name such a command.
 /// </summary>
 public sealed class WindowsScsiPort : IScsiPort
 {
     private const uint IoctlScsiPassThroughDirect = 0x4D014;
     private const uint IoctlScsiGetCapabilities = 0x41010;
+    private const uint IoctlDiskUpdateProperties = 0x70140;
+    private const byte DataOut = 0;
     private const byte DataIn = 1;
     private const byte DataUnspecified = 2;
     private const int SenseBytes = 32;
@@ -44,7 +46,7 @@ public sealed class WindowsScsiPort : IScsiPort
     private static WindowsScsiPort? Open(string path, byte pathId, byte targetId, byte lun)
     {
         if (!OperatingSystem.IsWindows()) return null;
-        // Pass-through needs write access to the handle even for reads; no command sent here writes.
+        // Pass-through needs write access to the handle even for reads.
         var handle = CreateFile(path, GenericRead | GenericWrite, FileShareRead | FileShareWrite,
             IntPtr.Zero, OpenExisting, 0, IntPtr.Zero);
         if (handle.IsInvalid)
@@ -55,7 +57,24 @@ public sealed class WindowsScsiPort : IScsiPort
         return new WindowsScsiPort(handle, path, pathId, targetId, lun);
     }
 
-    public unsafe ScsiReply Send(byte[] cdb, Span<byte> buffer, int timeoutSeconds)
+    public ScsiReply Send(byte[] cdb, Span<byte> buffer, int timeoutSeconds) =>
+        Pass(cdb, buffer, buffer.Length > 0 ? DataIn : DataUnspecified, timeoutSeconds);
+
+    /// <summary>Sends <paramref name="cdb"/> with <paramref name="data"/> carried to the drive.</summary>
+    public ScsiReply SendOut(byte[] cdb, byte[] data, int timeoutSeconds) =>
+        Pass(cdb, data, data.Length > 0 ? DataOut : DataUnspecified, timeoutSeconds);
+
+    /// <summary>
+    /// Asks Windows to read the disk's size and layout again, as after an enclosure has
+    /// unlocked and presents its media.
+    /// </summary>
+    public unsafe void RefreshDiskProperties()
+    {
+        lock (_gate)
+            DeviceIoControl(_handle, IoctlDiskUpdateProperties, null, 0, null, 0, out _, IntPtr.Zero);
+    }
+
+    private unsafe ScsiReply Pass(byte[] cdb, Span<byte> buffer, byte direction, int timeoutSeconds)
     {
         if (cdb.Length is 0 or > 16 || _handle.IsInvalid || _handle.IsClosed) return ScsiReply.NotSent;
         lock (_gate)
@@ -72,7 +91,7 @@ public sealed class WindowsScsiPort : IScsiPort
                         Lun = _lun,
                         CdbLength = (byte)cdb.Length,
                         SenseInfoLength = SenseBytes,
-                        DataIn = buffer.Length > 0 ? DataIn : DataUnspecified,
+                        DataIn = direction,
                         DataTransferLength = (uint)buffer.Length,
                         TimeOutValue = (uint)Math.Max(1, timeoutSeconds),
                         DataBuffer = (IntPtr)data,
