@@ -84,11 +84,41 @@ public sealed class EncryptedVolumeTests
     }
 
     /// <summary>
+    /// A VeraCrypt volume whose header key was derived with Argon2id, unlocked as the unlock dialog
+    /// does when no key derivation is chosen: every derivation is tried, Argon2 among them.
+    /// </summary>
+    [Fact]
+    public void Unlocks_a_VeraCrypt_volume_whose_header_key_is_Argon2id()
+    {
+        const int pim = 1;
+        var payload = ScratchFolder.Pattern(8 * Sector, 71);
+        var (memory, passes, lanes) = Argon2.VeraCryptArgon2Parameters(pim);
+        var container = VeraCrypt(payload, [], pim, 0x011A,
+            salt => Argon2.Argon2id(Encoding.UTF8.GetBytes("open sesame"), salt, memory, passes, lanes, 192));
+
+        using var folder = new ScratchFolder();
+        using var reader = ImageFileReader.Open(folder.Write("argon2.hc", container), out var refusal);
+        Assert.True(reader is not null, refusal);
+        try
+        {
+            using var unlocked = VeraCryptVolume.TryUnlock(reader, "open sesame", new VeraCryptOptions { Pim = pim, TrueCrypt = false });
+            Assert.NotNull(unlocked);
+            Assert.Equal(payload, unlocked.Read(0, payload.Length));
+        }
+        finally
+        {
+            KeyRing.Forget(VeraCryptVolume.KeyRingId(reader));
+        }
+    }
+
+    /// <summary>
     /// A VeraCrypt container from the volume format specification: a 64-byte salt, the 448-byte
     /// header encrypted with AES-XTS under PBKDF2-HMAC-SHA-512 of the password, and the data area at
-    /// 128 KiB encrypted with the header's master key, each sector's tweak its offset / 512.
+    /// 128 KiB encrypted with the header's master key, each sector's tweak its offset / 512. A
+    /// volume made with another derivation names it in <paramref name="headerKeyOf"/> (salt to key).
     /// </summary>
-    private static byte[] VeraCrypt(byte[] payload, byte[] secret, int pim)
+    private static byte[] VeraCrypt(byte[] payload, byte[] secret, int pim, ushort version = 0x010B,
+        Func<byte[], byte[]>? headerKeyOf = null)
     {
         const int dataOffset = 131072;
         var salt = ScratchFolder.Pattern(64, 63);
@@ -96,7 +126,7 @@ public sealed class EncryptedVolumeTests
         var body = new byte[448];
         "VERA"u8.CopyTo(body);
         BinaryPrimitives.WriteUInt16BigEndian(body.AsSpan(4), 5);
-        BinaryPrimitives.WriteUInt16BigEndian(body.AsSpan(6), 0x010B);
+        BinaryPrimitives.WriteUInt16BigEndian(body.AsSpan(6), version);
         BinaryPrimitives.WriteUInt64BigEndian(body.AsSpan(100 - 64), (ulong)payload.Length);
         BinaryPrimitives.WriteUInt64BigEndian(body.AsSpan(108 - 64), dataOffset);
         BinaryPrimitives.WriteUInt64BigEndian(body.AsSpan(116 - 64), (ulong)payload.Length);
@@ -104,7 +134,8 @@ public sealed class EncryptedVolumeTests
         masterKey.CopyTo(body, 256 - 64);
         BinaryPrimitives.WriteUInt32BigEndian(body.AsSpan(72 - 64), Crc32(body.AsSpan(256 - 64, 256)));
         BinaryPrimitives.WriteUInt32BigEndian(body.AsSpan(252 - 64), Crc32(body.AsSpan(0, 252 - 64)));
-        var headerKey = Rfc2898DeriveBytes.Pbkdf2(secret, salt, 15000 + pim * 1000, HashAlgorithmName.SHA512, 192);
+        var headerKey = headerKeyOf?.Invoke(salt)
+            ?? Rfc2898DeriveBytes.Pbkdf2(secret, salt, 15000 + pim * 1000, HashAlgorithmName.SHA512, 192);
         using (var xts = new XtsMode(new AesBlockCipher(headerKey[..32]), new AesBlockCipher(headerKey[32..64])))
             xts.Encrypt(body, 0);
 

@@ -5,6 +5,7 @@ using System.Text;
 using DataRecoveryPro.Core.Devices;
 using DataRecoveryPro.Core.Scanning;
 using DataRecoveryPro.Core.Signatures;
+using DataRecoveryPro.Core.Tests.Repair;
 
 namespace DataRecoveryPro.Core.Tests.Scanning;
 
@@ -15,15 +16,6 @@ namespace DataRecoveryPro.Core.Tests.Scanning;
 /// </summary>
 public sealed class CarvingTests
 {
-    private sealed class Memory(byte[] data) : ISectorReader
-    {
-        public int SectorSize => 512;
-        public long Length => data.Length;
-        public string DevicePath => "memory";
-        public byte[] Read(long offset, int count) =>
-            offset < 0 || offset >= data.Length || count <= 0 ? [] : data[(int)offset..(int)Math.Min(data.Length, offset + count)];
-    }
-
     [Fact]
     public void Each_file_in_free_space_is_carved_at_its_own_length()
     {
@@ -41,7 +33,7 @@ public sealed class CarvingTests
             // Zeros to the next sector, then a sector of zeros, as free space between files holds.
             space.Write(new byte[(512 - space.Position % 512) % 512 + 512]);
         }
-        var reader = new Memory(space.ToArray());
+        var reader = new TestFiles.Drive(space.ToArray());
 
         var found = new SignatureCarver(reader).Carve(() => 1, 0, reader.Length, [], _ => { }, CancellationToken.None,
             new CarveHooks { Alignment = 512 }).ToList();
@@ -60,7 +52,7 @@ public sealed class CarvingTests
     public void A_file_cut_short_by_the_end_of_the_drive_is_found_incomplete()
     {
         var zip = Zip();
-        var reader = new Memory(zip[..(zip.Length - 30)]);
+        var reader = new TestFiles.Drive(zip[..(zip.Length - 30)]);
         var file = Assert.Single(new SignatureCarver(reader).Carve(() => 1, 0, reader.Length, [], _ => { }, CancellationToken.None,
             new CarveHooks { Alignment = 512 }));
         Assert.Equal(RecoveryConfidence.Partial, file.Confidence);

@@ -3,6 +3,7 @@ using System.Text;
 using DataRecoveryPro.Core.Devices;
 using DataRecoveryPro.Core.Preview;
 using DataRecoveryPro.Core.Scanning;
+using DataRecoveryPro.Core.Tests.Repair;
 
 namespace DataRecoveryPro.Core.Tests.Scanning;
 
@@ -12,22 +13,13 @@ namespace DataRecoveryPro.Core.Tests.Scanning;
 /// </summary>
 public sealed class ProtectedPdfTests
 {
-    private sealed class Memory(byte[] data) : ISectorReader
-    {
-        public int SectorSize => 512;
-        public long Length => data.Length;
-        public string DevicePath => "memory";
-        public byte[] Read(long offset, int count) =>
-            offset < 0 || offset >= data.Length || count <= 0 ? [] : data[(int)offset..(int)Math.Min(data.Length, offset + count)];
-    }
-
     private const string Page = "BT /F1 24 Tf 72 720 Td (Board minutes, March) Tj ET";
 
     [Fact]
     public void A_password_protected_pdf_previews_its_pages_only_with_its_password()
     {
         var pdf = EncryptedPdf("open sesame", "owner key");
-        var reader = new Memory(pdf);
+        var reader = new TestFiles.Drive(pdf);
         var file = new RecoverableFile
         {
             Id = 1, Name = "minutes.pdf", SizeInBytes = pdf.Length, DataOffset = 0,

@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.Text;
 using DataRecoveryPro.Core.Devices;
 using DataRecoveryPro.Core.Scanning;
+using DataRecoveryPro.Core.Tests.Repair;
 
 namespace DataRecoveryPro.Core.Tests.Scanning;
 
@@ -11,15 +12,6 @@ namespace DataRecoveryPro.Core.Tests.Scanning;
 /// </summary>
 public sealed class ReassemblyTests
 {
-    private sealed class Memory(byte[] data) : ISectorReader
-    {
-        public int SectorSize => 512;
-        public long Length => data.Length;
-        public string DevicePath => "memory";
-        public byte[] Read(long offset, int count) =>
-            offset < 0 || offset >= data.Length || count <= 0 ? [] : data[(int)offset..(int)Math.Min(data.Length, offset + count)];
-    }
-
     [Fact]
     public void A_video_in_two_pieces_is_joined_where_its_pictures_say()
     {
@@ -29,7 +21,7 @@ public sealed class ReassemblyTests
         new Random(3).NextBytes(disk);
         video.AsSpan(0, cut).CopyTo(disk.AsSpan(start));
         video.AsSpan(cut).CopyTo(disk.AsSpan(shift + cut));
-        var reader = new Memory(disk);
+        var reader = new TestFiles.Drive(disk);
 
         // As the sweep by content lists its start: its media data runs on past what is there.
         var found = new RecoverableFile
@@ -47,7 +39,7 @@ public sealed class ReassemblyTests
 
         // Without its second piece there is nothing to join it to.
         new Random(4).NextBytes(disk.AsSpan(shift, disk.Length - shift));
-        Assert.Empty(VideoReassembler.ReassembleAll(new Memory(disk), [found], disk.Length, () => ++id, null, CancellationToken.None));
+        Assert.Empty(VideoReassembler.ReassembleAll(new TestFiles.Drive(disk), [found], disk.Length, () => ++id, null, CancellationToken.None));
     }
 
     /// <summary>

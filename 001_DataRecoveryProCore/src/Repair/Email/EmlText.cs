@@ -121,34 +121,7 @@ internal static class EmlText
     }
 
     /// <summary>The unfolded value of the first header <paramref name="name"/> (any case), or null.</summary>
-    public static string? Header(byte[] eml, string name)
-    {
-        string? found = null;
-        var collecting = false;
-        foreach (var line in Split(eml, 0, eml.Length))
-        {
-            var text = eml.AsSpan(line.Start, line.Length);
-            if (text.Length == 0)
-                break;
-            if (text[0] is (byte)' ' or (byte)'\t')
-            {
-                if (collecting)
-                    found += " " + Encoding.Latin1.GetString(text).Trim();
-                continue;
-            }
-
-            if (collecting)
-                break;
-            var colon = text.IndexOf((byte)':');
-            if (colon > 0 && Encoding.Latin1.GetString(text[..colon]).Trim().Equals(name, StringComparison.OrdinalIgnoreCase))
-            {
-                found = Encoding.Latin1.GetString(text[(colon + 1)..]).Trim();
-                collecting = true;
-            }
-        }
-
-        return found;
-    }
+    public static string? Header(byte[] eml, string name) => HeaderOf(eml, Split(eml, 0, eml.Length), name);
 
     /// <summary>
     /// A header value with its RFC 2047 encoded words (=?charset?B?...?= and =?charset?Q?...?=)
