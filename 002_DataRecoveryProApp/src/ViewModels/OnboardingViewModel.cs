@@ -26,7 +26,8 @@ public sealed class OnboardingViewModel : ObservableObject
 
         StartTourCommand = new RelayCommand(_ => StartTour());
         SkipTourCommand = new RelayCommand(_ => FinishTour());
-        ActivateCommand = new RelayCommand(_ => ShowActivation());
+        // The activation screen is the shell's Licence page, so the overlay closes first.
+        ActivateCommand = new RelayCommand(_ => { Close(); _shell.OpenActivateCommand.Execute(null); });
         NextCommand = new RelayCommand(_ =>
         {
             // Next on the last step finishes the tour instead of advancing, so the same button
