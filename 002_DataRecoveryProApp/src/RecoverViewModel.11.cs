@@ -230,7 +230,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         int recovered = results.Count(r => r.Outcome == DataRecoveryPro.Core.Recovery.RecoveryOutcome.Recovered);
         int partial = results.Count(r => r.Outcome == DataRecoveryPro.Core.Recovery.RecoveryOutcome.Partial);
         int failed = results.Count(r => r.Outcome == DataRecoveryPro.Core.Recovery.RecoveryOutcome.Failed);
-        int cancelled = results.Count(r => r.Outcome == DataRecoveryPro.Core.Recovery.RecoveryOutcome.Skipped);
+        int cancelled = results.Count(r => r.Outcome == DataRecoveryPro.Core.Recovery.RecoveryOutcome.Cancelled);
         // This sums BytesWritten over every outcome, so it can include bytes from files that
         // failed or were cancelled. RecordRecovery, by contrast, sums only Recovered and Partial.
         long usableBytes = results.Sum(r => r.BytesWritten);
@@ -481,7 +481,7 @@ public sealed partial class RecoverViewModel : ObservableObject
                     or DataRecoveryPro.Core.Recovery.RecoveryOutcome.Partial)
                 .Sum(r => r.BytesWritten);
             bool cancelled = results.Any(r =>
-                r.Outcome == DataRecoveryPro.Core.Recovery.RecoveryOutcome.Skipped);
+                r.Outcome == DataRecoveryPro.Core.Recovery.RecoveryOutcome.Cancelled);
             // The same order as the completion screen: cancellation wins, a clean run is
             // completed, anything usable is partial, and nothing usable is failed.
             _session.Status = cancelled ? DataRecoveryPro.Core.Recovery.RecoverySessionStatus.RecoveryCancelled

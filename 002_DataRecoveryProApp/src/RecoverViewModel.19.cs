@@ -247,28 +247,42 @@ public sealed partial class RecoverViewModel : ObservableObject
         var destination = Destination;
         var token = _recoverCancellation.Token;
         var source = SourceOf(volume);
+        // The writer opens the chosen drive or image itself, read-only, for as long as it runs.
+        source = source with { Target = volume.Target };
         var sw = Stopwatch.StartNew();
         try
         {
             // Recovery runs off the UI thread; only the progress callbacks
             // marshal back.
-            var writer = new FileRecoveryWriter { Existing = existing };
+            var writer = new FileRecoveryWriter();
             var results = await Task.Run(() =>
             {
-                // The source is opened read-only for the writer, and let go of once it is done.
-                var reader = ScanTargets.Open(volume.Target, out var owned, token)
-                    ?? throw new IOException(Loc.F("{0} could not be opened for reading.", volume.CardTitle));
-                try
+                // The writer calls this on its own thread and blocks there through GetResult until
+                // the operator answers. The dialog runs inside Task.Run with
+                // ConfigureAwait(false), so its continuation does not queue behind that blocked
+                // thread.
+                return writer.RecoverFiles(source, chosen, destination, progress, token, layout: folders, existing: existing, name: n => Task.Run(async () =>
                 {
-                    // The files are handed over through the pause gate, so Pause holds the writer
-                    // between files, never mid-write.
-                    return writer.Recover(reader, volume.CardTitle, source, new PausedBetween(chosen, pause, token),
-                        destination, progress, token, f => folders.TryGetValue(f, out var where) ? where : null);
-                }
-                finally
+                    var reason = await DialogService.ChooseAsync(new ConfirmRequest
+                    {
+                        Title = "This Name Is Taken", Message = Loc.F("“{0}” is already in the destination with a different kind of content from the file being recovered.", n),
+                        Consequence = Loc.T("The new file cannot both be saved and be the resume marker for the old one, so the name has to change (.2, .3 — the existing file is never touched) or the new bytes go to a file of their own that carries the origin in its name."),
+                        PrimaryText = Loc.T("Save With A New Name"), SecondaryText = Loc.T("Save To A Neutral Folder (ToRecheck)"), CancelText = Loc.T("Cancel This File"), Glyph = PackIconMaterialKind.FileReplaceOutline,
+                    }).ConfigureAwait(false);
+                    return reason switch
+                    {
+                        DialogChoice.Primary => RecoveryNameClash.PickANewName,
+                        DialogChoice.Secondary => RecoveryNameClash.Quarantine,
+                        _ => RecoveryNameClash.Cancel,
+                    };
+                }).GetAwaiter().GetResult(), pauseGate: pause, whileWritePauses: () => Task.Run(async () =>
                 {
-                    owned?.Dispose();
-                }
+                    // The writer stays blocked on .Result until the operator answers. Continue and
+                    // Open The Remote both return true (keep waiting); Cancel returns false.
+                    var c = await DialogService.ChooseAsync(new ConfirmRequest { Title = Loc.T("The Drive Cannot Be Reached Right Now"), Message = Loc.F("The destination has not answered a write for at least {0}.", OperationalPatience.DebounceFor(true).Describe()), Consequence = Loc.T("Open the Remote to watch the fill and what each file is doing, or Cancel to stop after the files already copied. If the drive was badly damaged, its software can cease to refer to the drive — there is nothing DRE Pro can fake-around: be certain of the physical status of the Hard Drive Connection first."), PrimaryText = "Continue Waiting", SecondaryText = "Open The Remote", CancelText = "Cancel", Glyph = PackIconMaterialKind.HarddiskAlert }).ConfigureAwait(false);
+                    if (c == DialogChoice.Secondary) { RemoteControl.Open(); return true; }
+                    return c == DialogChoice.Primary;
+                }).Result);
             });
             var succeeded = results.Count(r => r.Outcome == RecoveryOutcome.Recovered);
             var partial = results.Count(r => r.Outcome == RecoveryOutcome.Partial);
@@ -277,9 +291,8 @@ public sealed partial class RecoverViewModel : ObservableObject
             // as they were, not copied again, so they get their own line rather
             // than being counted as skipped.
             var alreadyThere = results.Count(r => r.Note == "This file was already in the destination folder (same name and size), so it was left as it was and not copied again.");
-            // Skipped results that were not already there are taken as stopped by cancellation: 10
-            // skipped with 4 already there gives 6.
-            var stop = results.Count(r => r.Outcome == RecoveryOutcome.Skipped) - alreadyThere;
+            // Files the writer never reached because the recovery was stopped.
+            var stop = results.Count(r => r.Outcome == RecoveryOutcome.Cancelled);
             // An exact ordinal match on the writer's note, for the same reason as the
             // already-there count.
             var diskFull = results.Any(r => string.Equals(r.Note, "The destination drive is full. Free up space on it or choose another drive, then recover this file again.", StringComparison.Ordinal));

@@ -683,37 +683,4 @@ public sealed partial class RecoverViewModel : ObservableObject
             yield return System.Text.Encoding.UTF8.GetBytes(text);
         yield return keyFile;
     }
-
-    // ------------------------------------------------------------------------
-    // Recovery: pausing between files
-    // ------------------------------------------------------------------------
-
-    /// <summary>
-    /// The files of a recovery as the writer walks them, held at the pause gate before each one:
-    /// a paused recovery stops between files and goes on where it stopped. Cancelling while paused
-    /// lets the walk go on, so the writer can mark the rest as not reached.
-    /// </summary>
-    private sealed class PausedBetween(IReadOnlyList<RecoverableFile> files, ScanPauseGate? gate, CancellationToken cancellation)
-        : IReadOnlyList<RecoverableFile>
-    {
-        public int Count => files.Count;
-
-        public RecoverableFile this[int index] => files[index];
-
-        public IEnumerator<RecoverableFile> GetEnumerator()
-        {
-            foreach (var file in files)
-            {
-                if (gate is not null && !cancellation.IsCancellationRequested)
-                {
-                    try { gate.WaitWhilePaused(cancellation); }
-                    catch (OperationCanceledException) { }
-                    catch (ObjectDisposedException) { }
-                }
-                yield return file;
-            }
-        }
-
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-    }
 }

@@ -24,9 +24,27 @@ public sealed class FileRecoveryWriter
     /// <summary>The note of a file not reached because the recovery was stopped.</summary>
     public const string StoppedNote = "The recovery was stopped before this file was written.";
 
+    /// <summary>The note of a file whose name is taken by other content, and which the operator chose not to save.</summary>
+    public const string NameTakenNote = "A file with other content already has this name in the destination, so this file was not saved.";
+
+    /// <summary>The destination's folder for files whose names were taken by other content.</summary>
+    public const string ToRecheckFolder = "ToRecheck";
+
     private const int ChunkSize = 1 << 20;
 
     private readonly DestinationGuard _guard;
+
+    /// <summary>Asked, with the name, what to do where a file with other content holds a file's name; none keeps <see cref="Existing"/>.</summary>
+    private Func<string, RecoveryNameClash>? _nameClash;
+
+    /// <summary>Held at before each file, so a pause falls between files.</summary>
+    private ScanPauseGate? _pauseGate;
+
+    /// <summary>Asked whether to wait on for a destination that has not answered a write.</summary>
+    private Func<bool>? _whileWritePauses;
+
+    /// <summary>Set once the operator gave up on a destination that stopped answering: no further file is written.</summary>
+    private bool _stopped;
 
     public FileRecoveryWriter() : this(new DestinationGuard())
     {
@@ -73,6 +91,50 @@ public sealed class FileRecoveryWriter
     }
 
     /// <summary>
+    /// Recovers <paramref name="files"/> from the drive or image <paramref name="source"/> names
+    /// (<see cref="RecoverySource.Target"/>), opened read-only for the run and let go of after it.
+    /// </summary>
+    /// <param name="layout">The folders each file is written under, inside the destination.</param>
+    /// <param name="existing">What is done where an earlier copy of a file stands at its planned path.</param>
+    /// <param name="name">
+    /// Asked, with the name, where a file with other content already holds a file's name; none keeps
+    /// <paramref name="existing"/> for those too.
+    /// </param>
+    /// <param name="pauseGate">Held at before each file, so a pause stops the recovery between files.</param>
+    /// <param name="whileWritePauses">
+    /// Asked each time the destination has not answered a write for <see cref="OperationalPatience.DebounceFor"/>:
+    /// true waits on, false stops the recovery, and the files already written stay.
+    /// </param>
+    /// <exception cref="RecoveryRefusedException">The destination is on the source, or cannot take files.</exception>
+    /// <exception cref="IOException">The source could not be opened.</exception>
+    public IReadOnlyList<RecoveredFileResult> RecoverFiles(
+        RecoverySource source,
+        IReadOnlyList<RecoverableFile> files,
+        string destinationFolder,
+        IProgress<RecoveryProgress>? progress,
+        CancellationToken cancellation,
+        IReadOnlyDictionary<RecoverableFile, IReadOnlyList<string>>? layout = null,
+        ExistingFiles existing = ExistingFiles.KeepBoth,
+        Func<string, RecoveryNameClash>? name = null,
+        ScanPauseGate? pauseGate = null,
+        Func<bool>? whileWritePauses = null)
+    {
+        ArgumentNullException.ThrowIfNull(source);
+        var target = source.Target ?? throw new ArgumentException("The source names no drive or image to read from.", nameof(source));
+        var reader = ScanTargets.Open(target, out var owned, cancellation)
+            ?? throw new IOException($"{target.Title} could not be opened for reading.");
+        using (owned)
+        {
+            var run = new FileRecoveryWriter(_guard)
+            {
+                Existing = existing, Verify = Verify, _nameClash = name, _pauseGate = pauseGate, _whileWritePauses = whileWritePauses,
+            };
+            return run.Recover(reader, target.Title, source, files, destinationFolder, progress, cancellation,
+                file => layout?.GetValueOrDefault(file));
+        }
+    }
+
+    /// <summary>
     /// Recovers <paramref name="files"/> from <paramref name="reader"/> into <paramref name="destinationFolder"/>.
     /// </summary>
     /// <param name="reader">The source the files were found on.</param>
@@ -81,7 +143,7 @@ public sealed class FileRecoveryWriter
     /// <param name="files">The files to recover.</param>
     /// <param name="destinationFolder">Where to write them.</param>
     /// <param name="progress">Told of each file started and finished.</param>
-    /// <param name="cancellation">Stops the recovery between files; a file being written is finished first.</param>
+    /// <param name="cancellation">Stops the recovery; the files not reached are <see cref="RecoveryOutcome.Cancelled"/>.</param>
     /// <param name="folderOf">The folders a file is written under, inside the destination; none when not given.</param>
     /// <exception cref="RecoveryRefusedException">The destination is on the source, or cannot take files.</exception>
     public IReadOnlyList<RecoveredFileResult> Recover(
@@ -115,9 +177,15 @@ public sealed class FileRecoveryWriter
         var clock = Stopwatch.StartNew();
         foreach (var file in files)
         {
-            if (cancellation.IsCancellationRequested)
+            // A stop while paused lets the walk go on, so the rest are marked as not reached.
+            if (_pauseGate is not null && !cancellation.IsCancellationRequested)
             {
-                results.Add(new RecoveredFileResult(file, RecoveryOutcome.Skipped, null, 0, null, StoppedNote));
+                try { _pauseGate.WaitWhilePaused(cancellation); }
+                catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException) { }
+            }
+            if (cancellation.IsCancellationRequested || _stopped)
+            {
+                results.Add(new RecoveredFileResult(file, RecoveryOutcome.Cancelled, null, 0, null, StoppedNote));
                 continue;
             }
             progress?.Report(new RecoveryProgress
@@ -137,7 +205,7 @@ public sealed class FileRecoveryWriter
         }
         AuditLog.Info("recover", $"Recovery from {sourceName} finished: {results.Count(r => r.Outcome == RecoveryOutcome.Recovered):N0} recovered, "
             + $"{results.Count(r => r.Outcome == RecoveryOutcome.Partial):N0} partial, {results.Count(r => r.Outcome == RecoveryOutcome.Failed):N0} failed, "
-            + $"{results.Count(r => r.Outcome == RecoveryOutcome.Skipped):N0} skipped; {written:N0} bytes written.");
+            + $"{results.Count(r => r.Outcome == RecoveryOutcome.Skipped):N0} skipped, {results.Count(r => r.Outcome == RecoveryOutcome.Cancelled):N0} not reached; {written:N0} bytes written.");
         return results;
     }
 
@@ -159,13 +227,27 @@ public sealed class FileRecoveryWriter
         {
             if (new FileInfo(path).Length == file.SizeInBytes)
                 return new RecoveredFileResult(file, RecoveryOutcome.Skipped, path, 0, null, AlreadyThereNote);
-            switch (Existing)
+            if (_nameClash is not null && !BeginsAlike(reader, file, path))
+            {
+                switch (_nameClash(Path.GetFileName(path)))
+                {
+                    case RecoveryNameClash.PickANewName:
+                        path = Free(path, ".{0}", 2);
+                        break;
+                    case RecoveryNameClash.Quarantine:
+                        path = Free(Path.Combine(destinationFolder, ToRecheckFolder, SafeName(Path.GetRelativePath(destinationFolder, path))), ".{0}", 2);
+                        break;
+                    default:
+                        return new RecoveredFileResult(file, RecoveryOutcome.Skipped, null, 0, null, NameTakenNote);
+                }
+            }
+            else switch (Existing)
             {
                 case ExistingFiles.Skip:
                     return new RecoveredFileResult(file, RecoveryOutcome.Skipped, path, 0, null,
                         "A different file of the same name is already in the destination, and existing files are left alone.");
                 case ExistingFiles.KeepBoth:
-                    path = Numbered(path);
+                    path = Free(path);
                     break;
             }
         }
@@ -177,13 +259,14 @@ public sealed class FileRecoveryWriter
         string hash;
         try
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             using (var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
             using (var output = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 16))
             {
                 foreach (var chunk in FileContent.ReadChunks(reader, file, ChunkSize))
                 {
                     cancellation.ThrowIfCancellationRequested();
-                    output.Write(chunk);
+                    Write(output, chunk);
                     sha.AppendData(chunk);
                     bytes += chunk.Length;
                 }
@@ -199,7 +282,7 @@ public sealed class FileRecoveryWriter
         catch (OperationCanceledException)
         {
             TryDelete(temporary);
-            return new RecoveredFileResult(file, RecoveryOutcome.Skipped, null, 0, null, StoppedNote);
+            return new RecoveredFileResult(file, RecoveryOutcome.Cancelled, null, 0, null, StoppedNote);
         }
         catch (IOException ex) when (IsDiskFull(ex))
         {
@@ -232,18 +315,63 @@ public sealed class FileRecoveryWriter
         return new RecoveredFileResult(file, outcome, path, bytes, hash, note, verification);
     }
 
-    /// <summary>"Name (1).ext", "Name (2).ext" … the first that is free.</summary>
-    private static string Numbered(string path)
+    /// <summary>
+    /// The path itself when free, otherwise the first free of it numbered from <paramref name="first"/>
+    /// in <paramref name="tag"/>: "Name (1).ext", "Name (2).ext" …, or "Name.2.ext", "Name.3.ext" ….
+    /// </summary>
+    private static string Free(string path, string tag = " ({0})", int first = 1)
     {
         var folder = Path.GetDirectoryName(path)!;
         var stem = Path.GetFileNameWithoutExtension(path);
         var extension = Path.GetExtension(path);
-        for (var n = 1; ; n++)
+        for (var n = first; File.Exists(path); n++)
+            path = Path.Combine(folder, stem + string.Format(System.Globalization.CultureInfo.InvariantCulture, tag, n) + extension);
+        return path;
+    }
+
+    /// <summary>
+    /// Whether the file at <paramref name="path"/> begins as <paramref name="file"/> does, over the
+    /// first 4 KiB both hold: an earlier copy of it rather than another file with its name. One that
+    /// cannot be read is taken as an earlier copy, so the operator's choice for those stands.
+    /// </summary>
+    private static bool BeginsAlike(ISectorReader reader, RecoverableFile file, string path)
+    {
+        try
         {
-            var candidate = Path.Combine(folder, $"{stem} ({n}){extension}");
-            if (!File.Exists(candidate))
-                return candidate;
+            var there = new byte[(int)Math.Min(4096, new FileInfo(path).Length)];
+            using (var existing = File.OpenRead(path))
+                existing.ReadExactly(there);
+            var head = FileContent.ReadHead(reader, file, there.Length);
+            return there.AsSpan(0, head.Length).SequenceEqual(head);
         }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
+        {
+            return true;
+        }
+    }
+
+    /// <summary>
+    /// Writes one chunk. Where the operator is to be asked about a destination that stops answering,
+    /// the write is waited on for the write patience at a time, asking after each whether to wait on.
+    /// </summary>
+    /// <exception cref="OperationCanceledException">The operator chose to stop waiting.</exception>
+    private void Write(FileStream output, byte[] chunk)
+    {
+        if (_whileWritePauses is null)
+        {
+            output.Write(chunk);
+            return;
+        }
+        var write = output.WriteAsync(chunk).AsTask();
+        while (!((IAsyncResult)write).AsyncWaitHandle.WaitOne(OperationalPatience.DebounceFor(true).Wait))
+        {
+            if (_whileWritePauses())
+                continue;
+            _stopped = true;
+            AuditLog.Warning("recover", "The destination stopped answering a write; the recovery was stopped at the operator's choice.");
+            throw new OperationCanceledException("The destination stopped answering.");
+        }
+        write.GetAwaiter().GetResult();
     }
 
     /// <summary>Whether the write failed for want of space: ERROR_DISK_FULL, ERROR_HANDLE_DISK_FULL, or ENOSPC.</summary>

@@ -20,4 +20,7 @@ public enum RecoveryOutcome
 
     /// <summary>Found, and already at its place in the destination, so not written again.</summary>
     DetectedNotWritten,
+
+    /// <summary>Not reached: the recovery was stopped before this file was written.</summary>
+    Cancelled,
 }

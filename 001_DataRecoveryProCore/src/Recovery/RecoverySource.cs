@@ -1,3 +1,5 @@
+using DataRecoveryPro.Core.Devices;
+
 namespace DataRecoveryPro.Core.Safety;
 
 /// <summary>
@@ -17,6 +19,9 @@ public sealed record RecoverySource
 
     /// <summary>The image, segment or vault files the source is read out of.</summary>
     public IReadOnlyList<string> HostFiles { get; init; } = [];
+
+    /// <summary>The drive, volume or image the files are read from, which the writer opens for itself.</summary>
+    public ScanTarget? Target { get; init; }
 
     /// <summary>Whether the source names anything at all to keep a destination off.</summary>
     public bool IsKnown => DiskNumbers.Count > 0 || VolumeRoots.Count > 0 || HostFiles.Count > 0;

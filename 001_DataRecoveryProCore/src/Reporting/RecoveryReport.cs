@@ -102,7 +102,8 @@ public sealed record RecoveryReport
     public int FilesRecovered => Results.Count(r => r.Outcome == RecoveryOutcome.Recovered);
     public int FilesPartial => Results.Count(r => r.Outcome == RecoveryOutcome.Partial);
     public int FilesFailed => Results.Count(r => r.Outcome == RecoveryOutcome.Failed);
-    public int FilesSkipped => Results.Count(r => r.Outcome == RecoveryOutcome.Skipped);
+    /// <summary>Files not attempted: left alone (already there) or not reached (the recovery was stopped).</summary>
+    public int FilesSkipped => Results.Count(r => r.Outcome is RecoveryOutcome.Skipped or RecoveryOutcome.Cancelled);
 
     /// <summary>
     /// How many recovered files read back as structurally intact — not merely copied without a

@@ -54,16 +54,16 @@ internal sealed class RecoverDisk : IDisposable
     /// <summary>Where the PNG begins on the disk.</summary>
     public static long PictureOffset => ((long)FirstData + PictureCluster - 2) * Sector;
 
+    /// <summary>The image as the Recover page lists it.</summary>
+    public ScanTarget Target => new()
+    {
+        Kind = ScanTargetKind.ImageFile, Title = "card.img", Group = "Disk Images",
+        ImagePath = Path, SizeInBytes = Image.Length,
+    };
+
     /// <summary>The image opened the way the Recover page opens a disk image.</summary>
     public ISectorReader Open(out IDisposable? owned)
-    {
-        var target = new ScanTarget
-        {
-            Kind = ScanTargetKind.ImageFile, Title = "card.img", Group = "Disk Images",
-            ImagePath = Path, SizeInBytes = Image.Length,
-        };
-        return ScanTargets.Open(target, out owned) ?? throw new InvalidOperationException("The test image did not open.");
-    }
+        => ScanTargets.Open(Target, out owned) ?? throw new InvalidOperationException("The test image did not open.");
 
     public string Subfolder(string name) => Directory.CreateDirectory(System.IO.Path.Combine(Folder, name)).FullName;
 

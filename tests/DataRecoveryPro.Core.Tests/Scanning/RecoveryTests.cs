@@ -62,4 +62,61 @@ public sealed class RecoveryTests
             Assert.Contains(results[0].Sha256![..16], html);
         }
     }
+
+    [Theory]
+    [InlineData(RecoveryNameClash.PickANewName, "", ".2")]
+    [InlineData(RecoveryNameClash.Quarantine, FileRecoveryWriter.ToRecheckFolder, "")]
+    [InlineData(RecoveryNameClash.Cancel, null, null)]
+    public void A_name_taken_by_other_content_is_asked_about_and_the_file_there_is_never_touched(RecoveryNameClash answer, string? folder, string? tag)
+    {
+        using var disk = new RecoverDisk();
+        var notes = Found(disk, "OTES.TXT");
+        var destination = disk.Subfolder("recovered");
+        var taken = FileRecoveryWriter.PlannedPath(destination, null, notes);
+        File.WriteAllText(taken, "Another file that has this name.");
+
+        var asked = new List<string>();
+        var result = new FileRecoveryWriter().RecoverFiles(new RecoverySource { Target = disk.Target }, [notes], destination, null,
+            CancellationToken.None, name: n => { asked.Add(n); return answer; }).Single();
+
+        Assert.Equal([Path.GetFileName(taken)], asked);
+        Assert.Equal("Another file that has this name.", File.ReadAllText(taken));
+        if (folder is null)
+        {
+            Assert.Equal(RecoveryOutcome.Skipped, result.Outcome);
+            Assert.Single(Directory.EnumerateFiles(destination, "*", SearchOption.AllDirectories));
+            return;
+        }
+        Assert.Equal(RecoveryOutcome.Recovered, result.Outcome);
+        Assert.Equal(Path.Combine(destination, folder, Path.GetFileNameWithoutExtension(taken) + tag + Path.GetExtension(taken)), result.OutputPath);
+        Assert.Equal(disk.Notes, File.ReadAllBytes(result.OutputPath!));
+    }
+
+    [Fact]
+    public void A_stopped_run_marks_the_files_it_never_reached_cancelled_and_the_ones_already_there_skipped()
+    {
+        using var disk = new RecoverDisk();
+        var source = new RecoverySource { Target = disk.Target };
+        var destination = disk.Subfolder("recovered");
+        RecoverableFile[] files = [Found(disk, "OTES.TXT"), Found(disk, "UNCH.EML"), Found(disk, "report.docx")];
+        new FileRecoveryWriter().RecoverFiles(source, files[..1], destination, null, CancellationToken.None);
+
+        // Stopped as soon as the first file is settled.
+        using var stop = new CancellationTokenSource();
+        var results = new FileRecoveryWriter().RecoverFiles(source, files, destination,
+            new ScanTests.Reports<RecoveryProgress>(p => { if (p.Finished is not null) stop.Cancel(); }), stop.Token, existing: ExistingFiles.Skip);
+
+        Assert.Equal([RecoveryOutcome.Skipped, RecoveryOutcome.Cancelled, RecoveryOutcome.Cancelled], results.Select(r => r.Outcome));
+        Assert.Equal(FileRecoveryWriter.AlreadyThereNote, results[0].Note);
+        Assert.Single(Directory.EnumerateFiles(destination));
+    }
+
+    /// <summary>The file a quick scan of the disk finds under a name ending so.</summary>
+    private static RecoverableFile Found(RecoverDisk disk, string nameEnd)
+    {
+        var reader = disk.Open(out var owned);
+        using (owned)
+            return new ScanEngine().Scan(reader, ScanMode.Quick, null, CancellationToken.None, ScanTests.Options(disk))
+                .Files.Single(f => f.Name.EndsWith(nameEnd, StringComparison.OrdinalIgnoreCase));
+    }
 }
