@@ -820,7 +820,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 				yield return ProductFeature.ForensicImages;
 			}
 		}
-		if (target.Kind == ScanTargetKind.ImageFile)
+		if (target.Kind == ScanTargetKind.RawStream)
 		{
 			yield return ProductFeature.DiskImaging;
 		}

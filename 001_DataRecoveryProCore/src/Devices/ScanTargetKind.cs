@@ -22,4 +22,9 @@ public enum ScanTargetKind
     VirtualVolume,
     /// <summary>A folder location, scanned through the file system rather than as sectors.</summary>
     Location,
+    /// <summary>
+    /// A drive's bytes as one raw stream rather than a disk image file: scanning one takes the
+    /// disk-imaging feature, the way saving an image does.
+    /// </summary>
+    RawStream,
 }
