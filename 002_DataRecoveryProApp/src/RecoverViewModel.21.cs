@@ -147,9 +147,11 @@ public sealed partial class RecoverViewModel : ObservableObject
         var reportFrom = System.Diagnostics.Stopwatch.GetTimestamp();
         var progress = new Progress<ScanProgress>(report =>
         {
-            // A report that arrives after the scan was stopped, or from an earlier session, is dropped.
+            // A report that arrives after the scan was stopped, from an earlier session, or for a mode that is not
+            // the one being scanned, is dropped.
             if (!_acceptProgress
-                || session != _scanSession)
+                || session != _scanSession
+                || !ScanEpochIsCurrent(report.Epoch, report.Mode, _lastModeRequested))
             {
                 return;
             }

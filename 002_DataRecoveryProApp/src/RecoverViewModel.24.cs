@@ -255,6 +255,13 @@ public sealed partial class RecoverViewModel : ObservableObject
     // The scan itself
     // ------------------------------------------------------------------------
 
+    /// <summary>
+    /// Whether a scan report belongs to the run now showing: stamped with the current run's number
+    /// and made in the mode that run asked for.
+    /// </summary>
+    private bool ScanEpochIsCurrent(int epoch, ScanMode mode, ScanMode requested)
+        => epoch == _scanSession && mode == requested;
+
     /// <summary>Serialises the writes of saved progress, so a slow save is never overtaken by the next.</summary>
     private readonly SemaphoreSlim _checkpointWrite = new(1, 1);
 
@@ -338,6 +345,7 @@ public sealed partial class RecoverViewModel : ObservableObject
             {
                 Pause = pauseGate!,
                 ResumeFrom = resume!,
+                Epoch = session,
                 OnCheckpoint = keepCheckpoints
                     ? cp => System.Windows.Application.Current?.Dispatcher.BeginInvoke(() =>
                     {

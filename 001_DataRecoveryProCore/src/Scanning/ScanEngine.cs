@@ -2224,6 +2224,8 @@ public sealed class ScanEngine
             progress?.Report(new ScanProgress
             {
                 Stage = phase == ScanPhase.Deep ? "Searching every sector for file signatures" : "Reading the file system",
+                Epoch = options.Epoch,
+                Mode = mode,
                 FilesFound = files.Count,
                 ReadErrors = errors,
                 TotalBytes = deepEnd == long.MaxValue ? 0 : deepEnd,
@@ -2245,6 +2247,8 @@ public sealed class ScanEngine
 
             progress?.Report(p with
             {
+                Epoch = options.Epoch,
+                Mode = mode,
                 FilesFound = files.Count,
                 NewFiles = TakeNew(),
                 TotalBytes = deepEnd == long.MaxValue ? 0 : deepEnd,
@@ -2277,6 +2281,8 @@ public sealed class ScanEngine
             progress.Report(new ScanProgress
             {
                 Stage = stage,
+                Epoch = options.Epoch,
+                Mode = mode,
                 Fraction = fraction,
                 BytesRead = bytesRead,
                 FilesFound = files.Count,
@@ -2352,6 +2358,8 @@ public sealed class ScanEngine
             progress?.Report(new ScanProgress
             {
                 Stage = "Paused",
+                Epoch = options.Epoch,
+                Mode = mode,
                 Fraction = phase != ScanPhase.Deep || deepEnd == long.MaxValue ? null : (double)deepNext / deepEnd,
                 BytesRead = phase == ScanPhase.Deep ? deepNext : 0,
                 FilesFound = files.Count,

@@ -72,4 +72,13 @@ public sealed record ScanProgress
 
     /// <summary>Damaged files that have been repaired.</summary>
     public int FilesRepaired { get; init; }
+
+    /// <summary>
+    /// The run that made this report, as the caller numbers its runs (<see cref="ScanOptions.Epoch"/>),
+    /// so a report that arrives late from an earlier run can be told apart.
+    /// </summary>
+    public int Epoch { get; init; }
+
+    /// <summary>The mode of the scan that made this report.</summary>
+    public ScanMode Mode { get; init; }
 }

@@ -16,6 +16,9 @@ public sealed class ScanOptions
 
     public ScanCheckpoint ResumeFrom { get; init; }
 
+    /// <summary>The caller's number for this run, carried on every report (<see cref="ScanProgress.Epoch"/>).</summary>
+    public int Epoch { get; init; }
+
     public Action<ScanCheckpoint> OnCheckpoint { get; init; }
 
     public IReadOnlyCollection<FileCategory> Categories { get; init; }

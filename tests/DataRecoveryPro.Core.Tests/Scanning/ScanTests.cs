@@ -17,7 +17,7 @@ public sealed class ScanTests
         }
     }
 
-    internal static ScanOptions Options(RecoverDisk disk) => new() { TargetKey = "image:" + disk.Path, TargetTitle = "card.img" };
+    internal static ScanOptions Options(RecoverDisk disk, int epoch = 0) => new() { TargetKey = "image:" + disk.Path, TargetTitle = "card.img", Epoch = epoch };
 
     [Fact]
     public void A_deep_scan_finds_the_deleted_file_and_the_picture_only_its_content_names()
@@ -27,9 +27,11 @@ public sealed class ScanTests
         using (owned)
         {
             var progress = new Reports<ScanProgress>();
-            var result = new ScanEngine().Scan(reader, ScanMode.Deep, progress, CancellationToken.None, Options(disk));
+            var result = new ScanEngine().Scan(reader, ScanMode.Deep, progress, CancellationToken.None, Options(disk, epoch: 4));
 
             Assert.False(result.Cancelled);
+            // Every report says which run and mode made it, so the page can drop a late one from another.
+            Assert.All(progress.All, p => Assert.Equal((4, ScanMode.Deep), (p.Epoch, p.Mode)));
             Assert.Equal(disk.Image.Length, result.BytesScanned);
             Assert.StartsWith("FAT", result.FileSystem);
 
