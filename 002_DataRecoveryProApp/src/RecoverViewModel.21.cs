@@ -200,8 +200,10 @@ public sealed partial class RecoverViewModel : ObservableObject
         var inPlace = mode == ScanMode.Deep && !browsing;
         var repairMedia = RepairMedia && inPlace;
 
-        // Browse mode is capped at 30 seconds; every other scan runs with no limit.
-        TimeSpan? gradeFor = browsing ? TimeSpan.FromSeconds(30) : null;
+        // Browse mode is capped at 30 seconds and a Manifest scan at 60 seconds; every other scan
+        // runs with no limit.
+        TimeSpan? gradeFor = browsing ? TimeSpan.FromSeconds(30)
+            : mode == ScanMode.Manifest ? TimeSpan.FromSeconds(60) : null;
         var signaturesOnly = IsCustomScan && mode == ScanMode.Deep && !browsing && scope is null;
         ChooseTabForScan(signaturesOnly);
         BadSectorMap? badMap = null;

@@ -7,4 +7,10 @@ public enum ScanMode
     /// </summary>
     Quick,
     Deep,
+
+    /// <summary>
+    /// A listing of what the file systems name, read as <see cref="Quick"/> reads them and given a
+    /// minute at most.
+    /// </summary>
+    Manifest,
 }
