@@ -165,8 +165,8 @@ public sealed partial class RecoverViewModel : ObservableObject
                 : TimeSpan.Zero;
             reportFrom = now;
             // Checkpoints do not ride on the reports: the engine hands them to ScanOnce's
-            // OnCheckpoint, which records them here on the UI thread (RecordCheckpoint), with the
-            // elapsed time the engine counts across a resume.
+            // OnCheckpoint, which stamps them with the time counted across a resume and the
+            // progress file, and records them here on the UI thread (RecordCheckpoint).
             // The counts and the note are pulled together once every half second.
             if (_sinceReport.ElapsedMilliseconds >= 500)
             {

@@ -350,6 +350,11 @@ public sealed partial class RecoverViewModel : ObservableObject
                     ? cp => System.Windows.Application.Current?.Dispatcher.BeginInvoke(() =>
                     {
                         if (unlock is not null && cp.Unlocks.Count == 0) cp.Unlocks.Add(unlock);
+                        // Stamped with the time counted across a resume: 10 minutes resumed plus 3
+                        // run gives Elapsed 13 minutes, and Started 13 minutes before now. It is
+                        // recorded with the progress file it is kept in.
+                        cp.StartedUtc = DateTime.UtcNow - cp.Elapsed;
+                        cp.StatePath = statePath;
                         // A checkpoint from a run that has since been replaced is not kept.
                         if (session == _scanSession) RecordCheckpoint(cp);
                     })

@@ -117,6 +117,9 @@ public sealed class ScanCheckpoint
 
     public DateTime StartedUtc { get; set; }
 
+    /// <summary>The progress file the checkpoint is kept in, or null where the caller did not say.</summary>
+    public string StatePath { get; set; }
+
     public DateTime SavedUtc { get; set; }
 
     public bool Stopped { get; set; }
