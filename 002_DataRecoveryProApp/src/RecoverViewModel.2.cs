@@ -361,8 +361,8 @@ public sealed partial class RecoverViewModel : ObservableObject
             2 => f.Model.Category is FileCategory.Video,
             3 => f.Model.Category is FileCategory.Audio,
             4 => f.Model.Category is FileCategory.Document,
-            5 => f.Model.Category is FileCategory.Archive,
-            6 => f.Model.Category is FileCategory.Document,
+            5 => f.Model.Category is FileCategory.Email,
+            6 => f.Model.Category is FileCategory.Archive,
             7 => f.Model.Category is FileCategory.Other,
             _ => true,
         };
