@@ -383,7 +383,7 @@ public sealed class FileTreeViewModel : ObservableObject
     /// </summary>
     private static string? PartitionStyleOf(VolumeChoice source)
     {
-        if (source.Target.Kind == ScanTargetKind.DiskPartition) return null;
+        if (source.Target is { Kind: ScanTargetKind.DiskPartition, IsReadByPassThrough: true }) return null;
         // Without a disk number, the only way to read the partition table is the pass-through
         // path.
         if (source.DiskNumber < 0 && !source.Target.IsReadByPassThrough) return null; // Windows will not open it
