@@ -427,6 +427,9 @@ public sealed partial class RecoverViewModel : ObservableObject
         };
         _session.ScanType = signaturesOnly ? "RAW" : mode.ToString();
         _session.FileSystem = _lastFileSystem ?? "";
+        // Scanned from the CCTV page, or a recorder's disk by its volumes and footage.
+        _session.RecordKind = _cctvPageScan || DataRecoveryPro.Core.Organizing.Cctv.CctvProbe.IsRecorderDisk(_volumes, Files.Select(f => f.Model))
+            ? RecoveryRecordKind.RecordedDrive : RecoveryRecordKind.Drive;
         // The count includes unlisted files, so FilesFound counts every file, not only those in
         // the visible list.
         _session.FilesFound = Files.Count + _unlisted.Count;
@@ -525,8 +528,7 @@ public sealed partial class RecoverViewModel : ObservableObject
                     or RecoverySessionStatus.RecoveryFailed
                     || copy.FilesFound > 0)
                 {
-                    // A drive a CCTV recorder formatted (its own file system) holds recordings.
-                    string verb = copy.FileSystem is "DHFS" or "Hikvision" ? Loc.T("recorded") :
+                    string verb = copy.RecordKind == RecoveryRecordKind.RecordedDrive ? Loc.T("recorded") :
                         copy.FilesRecovered + copy.FilesPartial > 0 ? Loc.T("recovered") : Loc.T("found");
                     FriendlyLog.Log(copy.FilesFound > 0
                         ? Loc.F("The files {0} from {1}.{2}", verb, copy.DriveTitle, RemovedData.EndOfScanNote(copy))

@@ -24,6 +24,9 @@ public sealed class RecoverySession
     /// <summary>Name of the on-disk file system as identified before recovery (e.g. "NTFS", "exFAT").</summary>
     public string FileSystem { get; set; } = "";
 
+    /// <summary>Whether the drive was a recorder's drive, as the scan judged it.</summary>
+    public RecoveryRecordKind RecordKind { get; set; }
+
     /// <summary>UTC timestamp of when the recovery session started.</summary>
     public DateTime StartedUtc { get; set; } = DateTime.UtcNow;
 
