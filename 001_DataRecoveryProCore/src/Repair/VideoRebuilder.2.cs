@@ -345,7 +345,7 @@ public static partial class VideoRebuilder
             SizeInBytes = extents.Sum(e => e.Length),
             Extents = extents,
             Literals = literals,
-            Confidence = share >= CompleteShare ? RecoveryConfidence.Partial : RecoveryConfidence.Partial,
+            Confidence = share >= CompleteShare ? RecoveryConfidence.Good : RecoveryConfidence.Partial,
             RepairNote = "Cut To The Frames Still There",
             ConfidenceReasons =
             [
@@ -385,7 +385,7 @@ public static partial class VideoRebuilder
             Extents = extents,
             Literals = literals,
             IsDamaged = false,
-            Confidence = share >= CompleteShare ? RecoveryConfidence.Partial : RecoveryConfidence.Partial,
+            Confidence = share >= CompleteShare ? RecoveryConfidence.Good : RecoveryConfidence.Partial,
             RepairNote = "Cut To Its Own Frames",
             ConfidenceReasons =
             [
