@@ -84,7 +84,7 @@ public sealed partial class RecoverViewModel : ObservableObject
             // drive itself and the finally block does not dispose it a second time.
             owned?.Dispose();
             owned = null;
-            await RefreshAfterOwnUnlockAsync(choice, format, "A VeraCrypt or TrueCrypt volume, unlocked by DRE Pro with its password. It is read decrypted, read-only.");
+            await ApplyUnlockedVolumeAsync(choice, format, "A VeraCrypt or TrueCrypt volume, unlocked by DRE Pro with its password. It is read decrypted, read-only.");
             return true;
         }
         finally
@@ -156,7 +156,7 @@ public sealed partial class RecoverViewModel : ObservableObject
             // a second open handle to the disk.
             owned?.Dispose();
             owned = null;
-            await RefreshAfterOwnUnlockAsync(choice, "WD Security (No Enclosure)", "A WD disk unlocked by DRE Pro without its enclosure. It is read decrypted, read-only.");
+            await ApplyUnlockedVolumeAsync(choice, "WD Security (No Enclosure)", "A WD disk unlocked by DRE Pro without its enclosure. It is read decrypted, read-only.");
             return true;
         }
         finally

@@ -19,22 +19,6 @@ public sealed partial class RecoverViewModel : ObservableObject
     private bool CanStartScan() => !IsScanning && !_scanStarting && !IsRecovering;
 
     /// <summary>
-    /// After DRE Pro itself unlocked a volume, lists the drives again so the entry reads decrypted,
-    /// and keeps the same entry chosen. Where the caller names how it was unlocked, the status line
-    /// says so.
-    /// </summary>
-    private async Task RefreshAfterOwnUnlockAsync(VolumeChoice choice, string? method = null, string? description = null)
-    {
-        var key = choice.Key;
-        SelectedVolume = choice;
-        if (RequestDeviceRefresh is { } refresh) await refresh();
-        if (FindVolume(key) is { } unlocked) SelectedVolume = unlocked;
-        if (description is not null) Stage = description;
-        if (method is not null) AuditLog.Info("recover", $"{choice.CardTitle}: listed again after being unlocked by DRE Pro ({method}).");
-        CommandManager.InvalidateRequerySuggested();
-    }
-
-    /// <summary>
     /// Where on its device a saved scan's target lies, without which device it is: for a disk
     /// target key (<c>disk|device|kind|start|length</c>) the part after the device, for any other
     /// key the key itself. Two keys with the same place on devices of the same identity are the

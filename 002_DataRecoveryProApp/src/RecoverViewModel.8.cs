@@ -470,7 +470,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         reader.Dispose();
         AuditLog.Info("bitlocker", $"{choice.CardTitle}: BitLocker protection is suspended; opened with the clear key stored on the drive.");
         ToastService.Show("Unlocked automatically: BitLocker protection is suspended on this drive.", Tone.Success);
-        await RefreshAfterOwnUnlockAsync(choice);
+        await ApplyUnlockedVolumeAsync(choice, null, null);
         return true;
       }
     }
@@ -499,7 +499,7 @@ public sealed partial class RecoverViewModel : ObservableObject
 
     AuditLog.Info("bitlocker", $"{choice.CardTitle} unlocked by DRE Pro ({volume.MethodName}) at the operator's request; read-only, key held in memory for this session.");
     ToastService.Show(dialog.ResultMessage, Tone.Success);
-    await RefreshAfterOwnUnlockAsync(choice);
+    await ApplyUnlockedVolumeAsync(choice, null, null);
     return true;
   }
 

@@ -99,7 +99,7 @@ namespace DataRecoveryPro.App
                 if (opened != null)
                 {
                     opened.Dispose();
-                    await RefreshAfterOwnUnlockAsync(choice);
+                    await ApplyUnlockedVolumeAsync(choice, null, null);
                     return true;
                 }
 
@@ -144,7 +144,7 @@ namespace DataRecoveryPro.App
                 // Release the opened source before the devices are re-enumerated and added again.
                 owned?.Dispose();
                 owned = null;
-                await RefreshAfterOwnUnlockAsync(choice);
+                await ApplyUnlockedVolumeAsync(choice, null, null);
                 return true;
             }
             finally
@@ -183,7 +183,7 @@ namespace DataRecoveryPro.App
                 if (opened != null)
                 {
                     opened.Dispose();
-                    await RefreshAfterOwnUnlockAsync(choice);
+                    await ApplyUnlockedVolumeAsync(choice, null, null);
                     return true;
                 }
 
@@ -244,7 +244,7 @@ namespace DataRecoveryPro.App
                 // Release the opened source before the devices are re-enumerated and added again.
                 owned?.Dispose();
                 owned = null;
-                await RefreshAfterOwnUnlockAsync(choice);
+                await ApplyUnlockedVolumeAsync(choice, null, null);
                 return true;
             }
             finally
