@@ -230,7 +230,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         int recovered = results.Count(r => r.Outcome == DataRecoveryPro.Core.Recovery.RecoveryOutcome.Recovered);
         int partial = results.Count(r => r.Outcome == DataRecoveryPro.Core.Recovery.RecoveryOutcome.Partial);
         int failed = results.Count(r => r.Outcome == DataRecoveryPro.Core.Recovery.RecoveryOutcome.Failed);
-        int cancelled = results.Count(r => r.Outcome == DataRecoveryPro.Core.Recovery.RecoveryOutcome.Skipped);
+        int cancelled = results.Count(r => r.Outcome == DataRecoveryPro.Core.Recovery.RecoveryOutcome.Cancelled);
         // This sums BytesWritten over every outcome, so it can include bytes from files that
         // failed or were cancelled. RecordRecovery, by contrast, sums only Recovered and Partial.
         long usableBytes = results.Sum(r => r.BytesWritten);
@@ -427,6 +427,9 @@ public sealed partial class RecoverViewModel : ObservableObject
         };
         _session.ScanType = signaturesOnly ? "RAW" : mode.ToString();
         _session.FileSystem = _lastFileSystem ?? "";
+        // Scanned from the CCTV page, or a recorder's disk by its volumes and footage.
+        _session.RecordKind = _cctvPageScan || DataRecoveryPro.Core.Organizing.Cctv.CctvProbe.IsRecorderDisk(_volumes, Files.Select(f => f.Model))
+            ? RecoveryRecordKind.RecordedDrive : RecoveryRecordKind.Drive;
         // The count includes unlisted files, so FilesFound counts every file, not only those in
         // the visible list.
         _session.FilesFound = Files.Count + _unlisted.Count;
@@ -481,7 +484,7 @@ public sealed partial class RecoverViewModel : ObservableObject
                     or DataRecoveryPro.Core.Recovery.RecoveryOutcome.Partial)
                 .Sum(r => r.BytesWritten);
             bool cancelled = results.Any(r =>
-                r.Outcome == DataRecoveryPro.Core.Recovery.RecoveryOutcome.Skipped);
+                r.Outcome == DataRecoveryPro.Core.Recovery.RecoveryOutcome.Cancelled);
             // The same order as the completion screen: cancellation wins, a clean run is
             // completed, anything usable is partial, and nothing usable is failed.
             _session.Status = cancelled ? DataRecoveryPro.Core.Recovery.RecoverySessionStatus.RecoveryCancelled
@@ -525,8 +528,7 @@ public sealed partial class RecoverViewModel : ObservableObject
                     or RecoverySessionStatus.RecoveryFailed
                     || copy.FilesFound > 0)
                 {
-                    // A drive a CCTV recorder formatted (its own file system) holds recordings.
-                    string verb = copy.FileSystem is "DHFS" or "Hikvision" ? Loc.T("recorded") :
+                    string verb = copy.RecordKind == RecoveryRecordKind.RecordedDrive ? Loc.T("recorded") :
                         copy.FilesRecovered + copy.FilesPartial > 0 ? Loc.T("recovered") : Loc.T("found");
                     FriendlyLog.Log(copy.FilesFound > 0
                         ? Loc.F("The files {0} from {1}.{2}", verb, copy.DriveTitle, RemovedData.EndOfScanNote(copy))

@@ -147,9 +147,11 @@ public sealed partial class RecoverViewModel : ObservableObject
         var reportFrom = System.Diagnostics.Stopwatch.GetTimestamp();
         var progress = new Progress<ScanProgress>(report =>
         {
-            // A report that arrives after the scan was stopped, or from an earlier session, is dropped.
+            // A report that arrives after the scan was stopped, from an earlier session, or for a mode that is not
+            // the one being scanned, is dropped.
             if (!_acceptProgress
-                || session != _scanSession)
+                || session != _scanSession
+                || !ScanEpochIsCurrent(report.Epoch, report.Mode, _lastModeRequested))
             {
                 return;
             }
@@ -163,8 +165,8 @@ public sealed partial class RecoverViewModel : ObservableObject
                 : TimeSpan.Zero;
             reportFrom = now;
             // Checkpoints do not ride on the reports: the engine hands them to ScanOnce's
-            // OnCheckpoint, which records them here on the UI thread (RecordCheckpoint), with the
-            // elapsed time the engine counts across a resume.
+            // OnCheckpoint, which stamps them with the time counted across a resume and the
+            // progress file, and records them here on the UI thread (RecordCheckpoint).
             // The counts and the note are pulled together once every half second.
             if (_sinceReport.ElapsedMilliseconds >= 500)
             {
@@ -198,8 +200,10 @@ public sealed partial class RecoverViewModel : ObservableObject
         var inPlace = mode == ScanMode.Deep && !browsing;
         var repairMedia = RepairMedia && inPlace;
 
-        // Browse mode is capped at 30 seconds; every other scan runs with no limit.
-        TimeSpan? gradeFor = browsing ? TimeSpan.FromSeconds(30) : null;
+        // Browse mode is capped at 30 seconds and a Manifest scan at 60 seconds; every other scan
+        // runs with no limit.
+        TimeSpan? gradeFor = browsing ? TimeSpan.FromSeconds(30)
+            : mode == ScanMode.Manifest ? TimeSpan.FromSeconds(60) : null;
         var signaturesOnly = IsCustomScan && mode == ScanMode.Deep && !browsing && scope is null;
         ChooseTabForScan(signaturesOnly);
         BadSectorMap? badMap = null;

@@ -19,22 +19,6 @@ public sealed partial class RecoverViewModel : ObservableObject
     private bool CanStartScan() => !IsScanning && !_scanStarting && !IsRecovering;
 
     /// <summary>
-    /// After DRE Pro itself unlocked a volume, lists the drives again so the entry reads decrypted,
-    /// and keeps the same entry chosen. Where the caller names how it was unlocked, the status line
-    /// says so.
-    /// </summary>
-    private async Task RefreshAfterOwnUnlockAsync(VolumeChoice choice, string? method = null, string? description = null)
-    {
-        var key = choice.Key;
-        SelectedVolume = choice;
-        if (RequestDeviceRefresh is { } refresh) await refresh();
-        if (FindVolume(key) is { } unlocked) SelectedVolume = unlocked;
-        if (description is not null) Stage = description;
-        if (method is not null) AuditLog.Info("recover", $"{choice.CardTitle}: listed again after being unlocked by DRE Pro ({method}).");
-        CommandManager.InvalidateRequerySuggested();
-    }
-
-    /// <summary>
     /// Where on its device a saved scan's target lies, without which device it is: for a disk
     /// target key (<c>disk|device|kind|start|length</c>) the part after the device, for any other
     /// key the key itself. Two keys with the same place on devices of the same identity are the
@@ -255,6 +239,13 @@ public sealed partial class RecoverViewModel : ObservableObject
     // The scan itself
     // ------------------------------------------------------------------------
 
+    /// <summary>
+    /// Whether a scan report belongs to the run now showing: stamped with the current run's number
+    /// and made in the mode that run asked for.
+    /// </summary>
+    private bool ScanEpochIsCurrent(int epoch, ScanMode mode, ScanMode requested)
+        => epoch == _scanSession && mode == requested;
+
     /// <summary>Serialises the writes of saved progress, so a slow save is never overtaken by the next.</summary>
     private readonly SemaphoreSlim _checkpointWrite = new(1, 1);
 
@@ -338,10 +329,16 @@ public sealed partial class RecoverViewModel : ObservableObject
             {
                 Pause = pauseGate!,
                 ResumeFrom = resume!,
+                Epoch = session,
                 OnCheckpoint = keepCheckpoints
                     ? cp => System.Windows.Application.Current?.Dispatcher.BeginInvoke(() =>
                     {
                         if (unlock is not null && cp.Unlocks.Count == 0) cp.Unlocks.Add(unlock);
+                        // Stamped with the time counted across a resume: 10 minutes resumed plus 3
+                        // run gives Elapsed 13 minutes, and Started 13 minutes before now. It is
+                        // recorded with the progress file it is kept in.
+                        cp.StartedUtc = DateTime.UtcNow - cp.Elapsed;
+                        cp.StatePath = statePath;
                         // A checkpoint from a run that has since been replaced is not kept.
                         if (session == _scanSession) RecordCheckpoint(cp);
                     })
@@ -682,38 +679,5 @@ public sealed partial class RecoverViewModel : ObservableObject
         if (text.Length > 0 && text.All(c => !char.IsControl(c)))
             yield return System.Text.Encoding.UTF8.GetBytes(text);
         yield return keyFile;
-    }
-
-    // ------------------------------------------------------------------------
-    // Recovery: pausing between files
-    // ------------------------------------------------------------------------
-
-    /// <summary>
-    /// The files of a recovery as the writer walks them, held at the pause gate before each one:
-    /// a paused recovery stops between files and goes on where it stopped. Cancelling while paused
-    /// lets the walk go on, so the writer can mark the rest as not reached.
-    /// </summary>
-    private sealed class PausedBetween(IReadOnlyList<RecoverableFile> files, ScanPauseGate? gate, CancellationToken cancellation)
-        : IReadOnlyList<RecoverableFile>
-    {
-        public int Count => files.Count;
-
-        public RecoverableFile this[int index] => files[index];
-
-        public IEnumerator<RecoverableFile> GetEnumerator()
-        {
-            foreach (var file in files)
-            {
-                if (gate is not null && !cancellation.IsCancellationRequested)
-                {
-                    try { gate.WaitWhilePaused(cancellation); }
-                    catch (OperationCanceledException) { }
-                    catch (ObjectDisposedException) { }
-                }
-                yield return file;
-            }
-        }
-
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

@@ -16,6 +16,9 @@ public sealed class ScanOptions
 
     public ScanCheckpoint ResumeFrom { get; init; }
 
+    /// <summary>The caller's number for this run, carried on every report (<see cref="ScanProgress.Epoch"/>).</summary>
+    public int Epoch { get; init; }
+
     public Action<ScanCheckpoint> OnCheckpoint { get; init; }
 
     public IReadOnlyCollection<FileCategory> Categories { get; init; }
@@ -113,6 +116,9 @@ public sealed class ScanCheckpoint
     public TimeSpan Elapsed { get; set; }
 
     public DateTime StartedUtc { get; set; }
+
+    /// <summary>The progress file the checkpoint is kept in, or null where the caller did not say.</summary>
+    public string StatePath { get; set; }
 
     public DateTime SavedUtc { get; set; }
 
