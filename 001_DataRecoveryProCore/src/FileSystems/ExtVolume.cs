@@ -21,6 +21,7 @@ public sealed class ExtVolume
     private const uint IncompatFlexGroups = 0x200;
     private const uint IncompatEncrypt = 0x10000;
     private const uint CompatJournal = 0x4;
+    private const uint RoCompatSparseSuper = 0x1;
     private const uint FlagExtents = 0x80000;
     private const uint FlagInlineData = 0x1000_0000;
     private const uint FlagEncrypted = 0x800;
@@ -32,6 +33,9 @@ public sealed class ExtVolume
     private long[] _inodeTables = [];
     private int _inodeSize;
     private int _inodesPerGroup;
+    private long _blocksPerGroup;
+    private long _firstDataBlock;
+    private bool _sparse;
     private long _visited;
 
     private ExtVolume(ISectorReader reader) => _reader = reader;
@@ -93,6 +97,9 @@ public sealed class ExtVolume
             _inodeTables = inodeTables,
             _inodeSize = inodeSize,
             _inodesPerGroup = (int)inodesPerGroup,
+            _blocksPerGroup = blocksPerGroup,
+            _firstDataBlock = firstDataBlock,
+            _sparse = (U32(sb, 100) & RoCompatSparseSuper) != 0,
         };
     }
 
@@ -121,6 +128,60 @@ public sealed class ExtVolume
             }
         }
         return null;
+    }
+
+    /// <summary>
+    /// Looks for the backup superblocks where this one's group size puts them: in group 1 and the
+    /// powers of 3, 5 and 7 under sparse_super, in every group without it; at most
+    /// <paramref name="most"/> of them, and none past the end of the volume or of the reader.
+    /// </summary>
+    public (int Checked, int Found) CountBackups(int most)
+    {
+        int checkedCount = 0, found = 0;
+        static bool PowerOf(long g, int b) { while (g % b == 0) g /= b; return g == 1; }
+        for (long group = 1; checkedCount < most && group * _blocksPerGroup + _firstDataBlock < BlockCount; group++)
+        {
+            if (_sparse && !PowerOf(group, 3) && !PowerOf(group, 5) && !PowerOf(group, 7)) continue;
+            long offset = (group * _blocksPerGroup + _firstDataBlock) * BlockSize;
+            if (offset + 1024 > _reader.Length) break;
+            var copy = _reader.Read(offset, 1024);
+            checkedCount++;
+            if (copy.Length == 1024 && U16(copy, 56) == Magic && U16(copy, 0x5A) == (ushort)group) found++;
+        }
+        return (checkedCount, found);
+    }
+
+    /// <summary>
+    /// Reads the root folder and the folders under it where their inodes put them, up to
+    /// <paramref name="most"/> inodes and blocks in all: an inode counts when it is a folder's, a
+    /// block when its records run to the block's end, as a folder block's do.
+    /// </summary>
+    public (int Checked, int Found) CountFolderBlocks(int most)
+    {
+        int checkedCount = 0, found = 0;
+        var pending = new Queue<uint>([RootInode]);
+        var seen = new HashSet<uint> { RootInode };
+        while (pending.Count > 0 && checkedCount < most)
+        {
+            var inode = ReadInode(pending.Dequeue());
+            checkedCount++;
+            if (inode is null || (U16(inode, 0) & 0xF000) != 0x4000) continue;
+            found++;
+            foreach (var run in Extents(inode, U32(inode, 4) | (long)U32(inode, 108) << 32).Where(r => !r.IsHole))
+                for (long at = run.Offset; at < run.Offset + run.Length && checkedCount < most; at += BlockSize)
+                {
+                    var block = _reader.Read(at, BlockSize);
+                    checkedCount++;
+                    int end = 0;
+                    while (block.Length == BlockSize && end + 8 <= BlockSize && U16(block, end + 4) is >= 8 and var length && length % 4 == 0)
+                        end += length;
+                    if (end != BlockSize) continue;
+                    found++;
+                    foreach (var (number, name, type, deleted) in Entries(block))
+                        if (!deleted && type == 2 && name is not ("." or "..") && seen.Add(number)) pending.Enqueue(number);
+                }
+        }
+        return (checkedCount, found);
     }
 
     private static string KindOf(uint incompat, uint compat) =>

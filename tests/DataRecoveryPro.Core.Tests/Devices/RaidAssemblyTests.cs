@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using DataRecoveryPro.Core.Devices;
 using DataRecoveryPro.Core.Devices.Volumes;
+using DataRecoveryPro.Core.Tests.FileSystems;
 
 namespace DataRecoveryPro.Core.Tests.Devices;
 
@@ -148,12 +149,7 @@ public sealed class RaidAssemblyTests
         for (int r = 0; r < 16; r++) "FILE"u8.CopyTo(disk.AsSpan(boot + 8192 + r * 1024));
         var images = LeftSymmetric(disk, members, parity: 1, stripe);
 
-        // Handed over in another order than the array's.
-        int[] given = [2, 0, 1];
-        var inputs = given.Select(i => new RaidMemberInput(new MemoryReader(images[i], $"m{i}"),
-            new RaidMemberSource($"Member {i + 1}", ImagePath: $"/images/m{i}.img", Length: images[i].Length))).ToList();
-
-        var detection = RaidDetector.Detect(inputs, new RaidDetectOptions());
+        var detection = RaidDetector.Detect(OutOfOrder(images), new RaidDetectOptions());
 
         Assert.Equal(RaidConfidence.High, detection.Confidence);
         var best = detection.Best!.Definition;
@@ -162,6 +158,79 @@ public sealed class RaidAssemblyTests
         Assert.Equal(RaidParityRotation.LeftSymmetric, best.Rotation);
         Assert.Equal(["Member 1", "Member 2", "Member 3"], best.Members.Select(m => m!.Name));
     }
+
+    /// <summary>
+    /// A new ext4 volume, with no partition table, striped over three members with 64 KiB chunks:
+    /// its superblock at the start, the backups in groups 1, 3, 5, 7 and 9 and its folders place
+    /// the level, order, stripe and rotation.
+    /// </summary>
+    [Theory]
+    [InlineData(RaidLevel.Raid0)]
+    [InlineData(RaidLevel.Raid5)]
+    public void Detection_auto_build_and_check_find_an_ext4_array_given_out_of_order(RaidLevel level)
+    {
+        using var temp = new TempFolder();
+        var path = temp.File("ext4.img");
+        // 4 KiB blocks in groups of 256 rather than 32,768, so that 12 MiB hold five backups.
+        VolumeReadingTests.Run("mke2fs", $"-q -F -t ext4 -b 4096 -g 256 \"{path}\" 3072");
+        var images = LeftSymmetric(File.ReadAllBytes(path), 3, parity: level == RaidLevel.Raid5 ? 1 : 0, 64 * 1024);
+
+        AssertFound(OutOfOrder(images), level);
+    }
+
+    /// <summary>
+    /// A RAID-0 of an MBR disk with an NTFS partition at 1 MiB, 64 KiB chunks: the MFT's mirror
+    /// ranks the 64 KiB layout above the 32 KiB one that places the partition's first 32 KiB,
+    /// boot sector and MFT records included, alike.
+    /// </summary>
+    [Fact]
+    public void Detection_auto_build_and_check_find_a_raid0_of_an_mbr_disk_holding_ntfs()
+    {
+        using var temp = new TempFolder();
+        var path = temp.File("ntfs.img");
+        using (var volume = File.Create(path)) volume.SetLength(5 << 20);
+        VolumeReadingTests.Run("mkntfs", $"-q -F -f -p 2048 -L DATA \"{path}\"");
+        var disk = new byte[6 << 20];
+        File.ReadAllBytes(path).CopyTo(disk, 1 << 20);
+        disk[446 + 4] = 0x07;
+        BinaryPrimitives.WriteUInt32LittleEndian(disk.AsSpan(446 + 8), 2048);
+        BinaryPrimitives.WriteUInt32LittleEndian(disk.AsSpan(446 + 12), 10240);
+        disk[510] = 0x55; disk[511] = 0xAA;
+
+        AssertFound(OutOfOrder(LeftSymmetric(disk, 3, parity: 0, 64 * 1024)), RaidLevel.Raid0);
+    }
+
+    /// <summary>
+    /// Detect ranks first, ahead of every other layout, the one the images were written in (64 KiB
+    /// chunks, left-symmetric, members 1 to 3); Auto Build accepts it; Check scores it in full and
+    /// the same layout with members 2 and 3 swapped lower.
+    /// </summary>
+    private static void AssertFound(List<RaidMemberInput> inputs, RaidLevel level)
+    {
+        var detection = RaidDetector.Detect(inputs, new RaidDetectOptions());
+        Assert.Equal(RaidConfidence.High, detection.Confidence);
+        var best = detection.Best!.Definition;
+        Assert.Equal(level, best.Level);
+        Assert.Equal(64 * 1024, best.StripeBytes);
+        Assert.Equal(RaidParityRotation.LeftSymmetric, best.Rotation);
+        Assert.Equal(["Member 1", "Member 2", "Member 3"], best.Members.Select(m => m!.Name));
+
+        var result = RaidAutoBuilder.Run(inputs);
+        Assert.True(result.Accepted);
+        Assert.Equal(best.Key, result.Definition!.Key);
+
+        var readers = best.Members.Select(m => inputs.Single(i => i.Source == m).Reader).ToArray();
+        var right = RaidDetector.Check(best, readers);
+        var swapped = RaidDetector.Check(best with { Members = [best.Members[0], best.Members[2], best.Members[1]] },
+            [readers[0], readers[2], readers[1]]);
+        Assert.Equal(1, right.Score);
+        Assert.True(swapped.Score < right.Score, $"{swapped.Matched}/{swapped.Checked} with members 2 and 3 swapped");
+    }
+
+    /// <summary>The member images handed over in another order than the array's: 3, 1, 2.</summary>
+    private static List<RaidMemberInput> OutOfOrder(byte[][] images) =>
+        new[] { 2, 0, 1 }.Select(i => new RaidMemberInput(new MemoryReader(images[i], $"m{i}"),
+            new RaidMemberSource($"Member {i + 1}", ImagePath: $"/images/m{i}.img", Length: images[i].Length))).ToList();
 
     /// <summary>A member held in memory.</summary>
     private sealed class MemoryReader(byte[] bytes, string name) : ISectorReader
@@ -255,7 +324,8 @@ public sealed class RaidAssemblyTests
     /// <summary>
     /// Member images of md's left-symmetric layout, written independently of the reader: parity P
     /// rotates down from the last member, Q follows it, and the data starts after them. Q weights
-    /// data chunk d by g^d in GF(2^8) over 0x11D.
+    /// data chunk d by g^d in GF(2^8) over 0x11D. With no parity, the data chunks go to the
+    /// members in turn (RAID-0).
     /// </summary>
     private static byte[][] LeftSymmetric(byte[] data, int n, int parity, int chunk = Chunk)
     {
@@ -263,7 +333,7 @@ public sealed class RaidAssemblyTests
         var members = Enumerable.Range(0, n).Select(_ => new byte[stripes * chunk]).ToArray();
         for (int s = 0; s < stripes; s++)
         {
-            int p = n - 1 - s % n, q = (p + 1) % n;
+            int p = parity == 0 ? 0 : n - 1 - s % n, q = (p + 1) % n;
             var pBlock = members[p].AsSpan(s * chunk, chunk);
             var qBlock = parity == 2 ? members[q].AsSpan(s * chunk, chunk) : default;
             for (int d = 0; d < perStripe; d++)
@@ -274,7 +344,7 @@ public sealed class RaidAssemblyTests
                 byte weight = Power(d);
                 for (int i = 0; i < chunk; i++)
                 {
-                    pBlock[i] ^= block[i];
+                    if (parity > 0) pBlock[i] ^= block[i];
                     if (parity == 2) qBlock[i] ^= Multiply(weight, block[i]);
                 }
             }

@@ -227,7 +227,7 @@ public sealed class VolumeReadingTests
     internal static byte[] Content(ISectorReader reader, RecoverableFile file) =>
         FileContent.ReadChunks(reader, file, 4096).SelectMany(c => c).ToArray();
 
-    private static void Run(string tool, string arguments)
+    internal static void Run(string tool, string arguments)
     {
         // e2fsprogs installs into /sbin, which a non-root PATH may leave out.
         var exe = new[] { "/usr/sbin/", "/sbin/", "/usr/bin/" }.Select(d => d + tool).FirstOrDefault(File.Exists) ?? tool;

@@ -1,4 +1,6 @@
 using System.Buffers.Binary;
+using DataRecoveryPro.Core.Diagnosis;
+using DataRecoveryPro.Core.FileSystems;
 
 namespace DataRecoveryPro.Core.Devices.Volumes;
 
@@ -9,9 +11,12 @@ namespace DataRecoveryPro.Core.Devices.Volumes;
 /// <para>The level comes from the members' own bytes: copies that agree are a mirror, and blocks
 /// whose XOR over all members comes to zero are parity. Then every member order, stripe size and
 /// parity rotation the level allows is assembled and read like a disk: the partition table at the
-/// start, the boot sectors it points to, and, for NTFS, the first records of the master file
-/// table. Each structure that reads where the layout puts it is one match; a wrong order or stripe
-/// puts them on the wrong member or at the wrong offset.</para>
+/// start; the volume <see cref="VolumeProbe"/> reads, or else a boot sector, at the array's start
+/// or at each partition's; and the structures a file system keeps at known offsets across itself:
+/// for ext, the backup superblocks in their groups and the folders from the root down; for NTFS,
+/// the first records of the master file table and their copies in $MFTMirr. Each structure that
+/// reads where the layout puts it is one match; a wrong order or stripe puts them on the wrong
+/// member or at the wrong offset.</para>
 /// <para>Nothing is written, and no member is read past the budget in the options.</para>
 /// </remarks>
 public static class RaidDetector
@@ -83,7 +88,7 @@ public static class RaidDetector
             .ThenBy(c => c.Definition.MissingCount)
             .Take(Listed).ToList();
         var confidence = Confidence(ordered);
-        if (ordered.Count > 0 && ordered[0].Checked == 0)
+        if (ordered.Count > 0 && ordered[0].Matched == 0)
             findings.Add("No partition table or file system was found at the start of any layout tried.");
         return new RaidDetection(ordered, confidence, findings);
     }
@@ -239,30 +244,53 @@ public static class RaidDetector
                 if (starts.Count == 0) starts.Add(0);   // a volume without a partition table
             }
         }
+        else starts.Add(0);   // a file system with no boot sector at its start: ext, XFS, btrfs
 
         foreach (var start in starts.Take(8))
         {
             var boot = array.Read(start, 512);
             checkedCount++;
-            if (boot.Length < 512 || boot[510] != 0x55 || boot[511] != 0xAA) continue;
+            if (boot.Length < 512) continue;
+            // A volume the Core reads from here, or else a boot sector.
+            var volume = new OffsetReader(array, start);
+            var identity = VolumeProbe.Identify(volume);
+            if (!identity.Readable && (boot[510] != 0x55 || boot[511] != 0xAA)) continue;
             matched++;
-            evidence.Add($"Boot sector at {start:N0}");
-            // NTFS: the master file table's first records, each "FILE", a kilobyte apart.
+            evidence.Add(identity.Readable ? $"{identity.FileSystem} at {start:N0}" : $"Boot sector at {start:N0}");
+            // ext: the backup superblocks, one in each group that keeps one, and the folders from
+            // the root down.
+            if (ExtVolume.TryOpen(volume) is { } ext)
+            {
+                var (backups, copies) = ext.CountBackups(8);
+                var (folders, read) = ext.CountFolderBlocks(32);
+                checkedCount += backups + folders;
+                matched += copies + read;
+                evidence.Add($"{copies} of {backups} backup superblocks in their groups; {read} of {folders} folder inodes and blocks");
+            }
+            // NTFS: the master file table's first records, each "FILE", a kilobyte apart, and the
+            // copies of the first four in $MFTMirr, which lies far from them.
             if (boot.AsSpan(3, 8).SequenceEqual("NTFS    "u8))
             {
                 int bytesPerSector = BinaryPrimitives.ReadUInt16LittleEndian(boot.AsSpan(11));
                 int cluster = bytesPerSector * boot[13];
                 long mft = (long)BinaryPrimitives.ReadUInt64LittleEndian(boot.AsSpan(48)) * cluster;
+                long mirror = (long)BinaryPrimitives.ReadUInt64LittleEndian(boot.AsSpan(56)) * cluster;
                 if (cluster <= 0 || mft <= 0) continue;
-                var records = array.Read(start + mft, 16 * 1024);
-                for (int r = 0; r + 4 <= records.Length; r += 1024)
-                {
-                    checkedCount++;
-                    if (records.AsSpan(r, 4).SequenceEqual("FILE"u8)) matched++;
-                }
-                evidence.Add("NTFS master file table checked");
+                Records(start + mft, 16);
+                if (mirror > 0 && mirror < volume.Length) Records(start + mirror, 4);
+                evidence.Add("NTFS master file table and its mirror checked");
             }
         }
         return new RaidCandidate(definition, matched, checkedCount, evidence);
+
+        void Records(long at, int count)
+        {
+            var records = array.Read(at, count * 1024);
+            for (int r = 0; r + 4 <= records.Length; r += 1024)
+            {
+                checkedCount++;
+                if (records.AsSpan(r, 4).SequenceEqual("FILE"u8)) matched++;
+            }
+        }
     }
 }
