@@ -11,7 +11,7 @@ public sealed record OperationalPatience(TimeSpan Wait)
     /// Long enough for a USB drive emptying its cache to finish a write, short enough that a
     /// destination that has gone is noticed while the operator is still there.
     /// </summary>
-    public static TimeSpan WriteWait { get; set; } = TimeSpan.FromSeconds(30);
+    public static TimeSpan WriteWait { get; } = TimeSpan.FromSeconds(30);
 
     /// <summary>The time given to the destination (true) or, as a stalled read, to the source (false).</summary>
     public static OperationalPatience DebounceFor(bool destination)

@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.Diagnostics;
 using DataRecoveryPro.Core.Cloning;
 using DataRecoveryPro.Core.Devices;
 using DataRecoveryPro.Core.Diagnosis;
@@ -115,10 +114,10 @@ public sealed class CloneTests
         var volumePath = folder.File("ntfs.img");
         // Free space holds a marker that a copy of it would carry over.
         File.WriteAllBytes(volumePath, Enumerable.Repeat((byte)0xA5, 16 << 20).ToArray());
-        Run("mkntfs", $"-q -F -f -L DATA \"{volumePath}\"");
+        VolumeReadingTests.Run("mkntfs", $"-q -F -f -L DATA \"{volumePath}\"");
         var content = TestDisks.Pattern(100_000, 3);
         File.WriteAllBytes(folder.File("file.bin"), content);
-        Run("ntfscp", $"-f \"{volumePath}\" \"{folder.File("file.bin")}\" file.bin");
+        VolumeReadingTests.Run("ntfscp", $"-f \"{volumePath}\" \"{folder.File("file.bin")}\" file.bin");
         var volume = File.ReadAllBytes(volumePath);
         var disk = new byte[24 << 20];
         volume.CopyTo(disk, 4096 * 512);
@@ -213,15 +212,5 @@ public sealed class CloneTests
         var image = new MemoryDisk(File.ReadAllBytes(path));
         Assert.Equal(ImageShape.BootRecordsOnly, BootRecords.ShapeOf(ClonePlanner.ReadLayout(image, image.Length), image.Length));
         Assert.Equal(ImageShape.Truncated, BootRecords.ShapeOf(ClonePlanner.ReadLayout(source, source.Length), 8 << 20));
-    }
-
-    private static void Run(string tool, string arguments)
-    {
-        var exe = new[] { "/usr/sbin/", "/sbin/", "/usr/bin/" }.Select(d => d + tool).FirstOrDefault(File.Exists) ?? tool;
-        using var process = Process.Start(new ProcessStartInfo(exe, arguments) { RedirectStandardError = true, RedirectStandardOutput = true })!;
-        var error = process.StandardError.ReadToEnd();
-        process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, $"{tool} {arguments}: {error}");
     }
 }
