@@ -179,6 +179,32 @@ public sealed class RaidAssemblyTests
     }
 
     /// <summary>
+    /// A 16 MiB ext4 volume of 1 KiB blocks on a RAID-0 with 64 KiB chunks: with members 1 and 2
+    /// swapped its superblock is gone from the array's start, and group 1's backup, on the member
+    /// that kept its place, does not make that layout a fit.
+    /// </summary>
+    [Fact]
+    public void Check_does_not_fit_a_layout_that_reads_its_ext_volume_only_from_a_backup_superblock()
+    {
+        using var temp = new TempFolder();
+        var path = temp.File("ext4.img");
+        VolumeReadingTests.Run("mke2fs", $"-q -F -t ext4 -b 1024 \"{path}\" 16384");
+        var images = LeftSymmetric(File.ReadAllBytes(path), 3, parity: 0, 64 * 1024);
+        ISectorReader[] readers = [.. images.Select((m, i) => new MemoryReader(m, $"m{i}"))];
+        var layout = new RaidDefinition
+        {
+            Level = RaidLevel.Raid0,
+            Members = [.. images.Select((m, i) => new RaidMemberSource($"Member {i + 1}", ImagePath: $"/images/m{i}.img", Length: m.Length))],
+            StripeBytes = 64 * 1024,
+        };
+
+        Assert.Equal(1, RaidDetector.Check(layout, readers).Score);
+        var swapped = RaidDetector.Check(layout with { Members = [layout.Members[1], layout.Members[0], layout.Members[2]] },
+            [readers[1], readers[0], readers[2]]);
+        Assert.True(swapped.Score < 0.6, $"{swapped.Matched}/{swapped.Checked} with members 1 and 2 swapped");
+    }
+
+    /// <summary>
     /// A RAID-0 of an MBR disk with an NTFS partition at 1 MiB, 64 KiB chunks: the MFT's mirror
     /// ranks the 64 KiB layout above the 32 KiB one that places the partition's first 32 KiB,
     /// boot sector and MFT records included, alike.

@@ -254,12 +254,16 @@ public static class RaidDetector
             // A volume the Core reads from here, or else a boot sector.
             var volume = new OffsetReader(array, start);
             var identity = VolumeProbe.Identify(volume);
+            var ext = ExtVolume.TryOpen(volume);
+            // An ext volume counts only where it opens from its own superblock; one named only from
+            // a backup superblock has lost its start under this layout: checked, not matched.
+            if (identity.Readable && ext is null && identity.FileSystem is "ext2" or "ext3" or "ext4") continue;
             if (!identity.Readable && (boot[510] != 0x55 || boot[511] != 0xAA)) continue;
             matched++;
             evidence.Add(identity.Readable ? $"{identity.FileSystem} at {start:N0}" : $"Boot sector at {start:N0}");
             // ext: the backup superblocks, one in each group that keeps one, and the folders from
             // the root down.
-            if (ExtVolume.TryOpen(volume) is { } ext)
+            if (ext is not null)
             {
                 var (backups, copies) = ext.CountBackups(8);
                 var (folders, read) = ext.CountFolderBlocks(32);
