@@ -61,7 +61,8 @@ public sealed class ExtVolume
     {
         ArgumentNullException.ThrowIfNull(reader);
         var sb = reader.Read(SuperblockOffset, 1024);
-        if (sb.Length < 1024 || U16(sb, 56) != Magic) return null;
+        // A backup superblock names its group at 0x5A; the primary's is group 0.
+        if (sb.Length < 1024 || U16(sb, 56) != Magic || U16(sb, 0x5A) != 0) return null;
 
         int logBlock = (int)U32(sb, 24);
         if (logBlock > 6) return null;

@@ -5,6 +5,7 @@ using DataRecoveryPro.Core.Diagnosis;
 using DataRecoveryPro.Core.Diagnosis.SectorView;
 using DataRecoveryPro.Core.Recovery;
 using DataRecoveryPro.Core.Safety;
+using DataRecoveryPro.Core.Tests.FileSystems;
 
 namespace DataRecoveryPro.Core.Tests.Imaging;
 
@@ -65,6 +66,28 @@ public sealed class DiagnosisTests
         var listed = new LostPartitionFinder().Search(new MemoryDisk(bytes), bytes.Length, PartitionSearchDepth.Thorough,
             table.Partitions, null, CancellationToken.None);
         Assert.All(listed.Where(f => f.FileSystem == "NTFS"), f => Assert.True(f.InPartitionTable));
+    }
+
+    /// <summary>
+    /// A 32 MiB ext4 of 1 KiB blocks at 232 MiB on a 264 MiB disk with no table: group 3's backup
+    /// superblock, at 256 MiB, is no second partition of its own.
+    /// </summary>
+    [Fact]
+    public void Lost_partitions_do_not_list_an_ext_backup_superblock_as_a_volume()
+    {
+        using var folder = new TempFolder();
+        var root = Directory.CreateDirectory(folder.File("root"));
+        File.WriteAllText(Path.Combine(root.FullName, "note.txt"), "kept");
+        var path = folder.File("fs.img");
+        VolumeReadingTests.Run("mke2fs", $"-q -F -t ext4 -b 1024 -d \"{root.FullName}\" \"{path}\" 32768");
+        var bytes = new byte[264 * 1048576];
+        File.ReadAllBytes(path).CopyTo(bytes, 232 * 1048576);
+
+        var lost = new LostPartitionFinder().Search(new MemoryDisk(bytes), bytes.Length, PartitionSearchDepth.Fast,
+            [], null, CancellationToken.None);
+
+        var ext = Assert.Single(lost);
+        Assert.Equal(("ext4", 232 * 1048576L, 32 * 1048576L), (ext.FileSystem, ext.StartOffset, ext.LengthBytes));
     }
 
     /// <summary>
