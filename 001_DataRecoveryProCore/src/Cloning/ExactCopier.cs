@@ -369,18 +369,21 @@ public sealed class ShadowOverlayReader : ISectorReader
             if (cover.Content is not null)
             {
                 var into = position - cover.Start;
+                // The run also stops where any other overlay starts, so an overlay listed earlier
+                // takes over from its own start.
+                var bound = overlays.Where(o => o.Start > position).Select(o => o.Start).DefaultIfEmpty(long.MaxValue).Min();
                 // A content length of zero is taken to fill the whole overlay.
                 var limit = cover.Content.Length > 0 ? Math.Min(cover.Length, cover.Content.Length) : cover.Length;
                 if (into < limit)
                 {
                     // Within an overlay, bytes up to the content's length come from the
                     // content and the rest from the disk.
-                    take = (int)Math.Min(count - at, limit - into);
+                    take = (int)Math.Min(Math.Min(count - at, limit - into), bound - position);
                     source = cover.Content.Read(into, take);
                 }
                 else
                 {
-                    take = (int)Math.Min(count - at, cover.Length - into);
+                    take = (int)Math.Min(Math.Min(count - at, cover.Length - into), bound - position);
                     source = disk.Read(position, take);
                 }
             }
