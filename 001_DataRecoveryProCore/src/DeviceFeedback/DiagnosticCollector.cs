@@ -70,11 +70,20 @@ public sealed class DiagnosticCollector
         int steps = sources.Count + 2;
         int step = 0;
         var fileSystems = new List<(string fileSystem, bool readable)>();
+        var strained = new HashSet<int>();
         foreach (FeedbackSource source in sources)
         {
             cancellation.ThrowIfCancellationRequested();
             Report(progress, "Reading the layout of drive " + (source.Index + 1), step, steps);
+            bool stoppedBefore = result.StoppedOnReadErrors;
+            result.StoppedOnReadErrors = false;
             CollectDisk(source, category, result, fileSystems, cancellation);
+            if (result.StoppedOnReadErrors)
+            {
+                strained.Add(source.Index);
+            }
+
+            result.StoppedOnReadErrors |= stoppedBefore;
             ++step;
         }
 
@@ -95,6 +104,11 @@ public sealed class DiagnosticCollector
             foreach (FeedbackSource source in sources)
             {
                 cancellation.ThrowIfCancellationRequested();
+                if (strained.Contains(source.Index))
+                {
+                    continue;
+                }
+
                 Report(progress, "Looking for recorder structures on drive " + (source.Index + 1), step, steps);
                 CollectRecorder(source, result, cancellation);
             }
