@@ -146,8 +146,8 @@ public sealed class FeedbackPackage
     /// a Device Feedback package.</summary>
     public static FeedbackPackage? FromSaved(byte[] bytes)
     {
-        // Only JsonException is caught; a "format" or "clientRef" that is not a string throws a
-        // different exception from GetValue and reaches the caller.
+        // Malformed JSON, a root that is not an object, or a "format" or "clientRef" that is not
+        // a string all end in null.
         try
         {
             var n = JsonNode.Parse(bytes);
@@ -159,6 +159,7 @@ public sealed class FeedbackPackage
             return new FeedbackPackage { ClientRef = clientRef!, Bytes = bytes, PreviewJson = "" };
         }
         catch (JsonException) { return null; }
+        catch (InvalidOperationException) { return null; }
     }
 
     /// <summary>
