@@ -39,6 +39,9 @@ internal sealed class Qcow2Image : IImageSource
             return "This QCOW2 disk is encrypted. Decrypt it first (qemu-img convert with its key), then open the result.";
         int compression = CompressionType(h);
         if (compression is not (0 or 1)) return "This QCOW2 disk uses a compression type this version does not know. Convert it to raw (qemu-img convert -O raw) first.";
+        // Incompatible feature bits at 72 (v3): dirty (0), corrupt (1) and compression type (3) are readable here.
+        if (BinaryPrimitives.ReadUInt32BigEndian(h[4..]) >= 3 && h.Length >= 80 && (BinaryPrimitives.ReadUInt64BigEndian(h[72..]) & ~0xBUL) != 0)
+            return "This QCOW2 disk uses features this version does not read, such as an external data file or extended L2 entries. Convert it to raw (qemu-img convert -O raw) first.";
         return null;
     }
 
