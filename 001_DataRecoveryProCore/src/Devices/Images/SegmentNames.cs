@@ -70,7 +70,11 @@ public static class SegmentNames
         if (parted.Success)
         {
             // Counting starts at 1, so name.part1 or name.part2 is the first piece looked for.
-            var set = Numbered(directory, parted.Groups["stem"].Value, parted.Groups["ext"].Value, 0, path, 1);
+            var set = Numbered(directory, parted.Groups["stem"].Value, parted.Groups["ext"].Value,
+                parted.Groups["num"].Value.Length > 1 ? parted.Groups["num"].Value.Length : 0, path, 1);
+            // An unpadded set picked at name.part10 or later is looked for without the padding.
+            if (set.Count < 2)
+                set = Numbered(directory, parted.Groups["stem"].Value, parted.Groups["ext"].Value, 0, path, 1);
             // The set is kept only when the pieces pass the size test; a set that fails falls
             // through to the later forms.
             if (set != null && EqualPieces(set))
@@ -247,7 +251,7 @@ public static class SegmentNames
         // exist, the set is the chosen file alone.
         string extension = Path.GetExtension(path).TrimStart('.');
 
-        if (extension.Length != 3)
+        if (extension.Length != 3 || !char.IsAsciiLetter(extension[0]))
             return new[] { path };
 
         char first = extension[0];
