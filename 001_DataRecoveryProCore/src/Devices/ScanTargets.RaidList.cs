@@ -338,7 +338,12 @@ namespace DataRecoveryPro.Core.Devices;
 	        var members = new List<ISectorReader?>(definition.MemberCount);
 	        foreach (var source in definition.Members)
 	        {
-	            cancellation.ThrowIfCancellationRequested();
+	            if (cancellation.IsCancellationRequested)
+	            {
+	                foreach (var handle in opened) handle.Dispose();
+	                opened.Clear();
+	                cancellation.ThrowIfCancellationRequested();
+	            }
 	            if (source is null)
 	            {
 	                members.Add(null);
