@@ -107,10 +107,11 @@ public static partial class ScanTargets
                     ?.DriveLetter;
 
                 // With a letter, the volume is found by that letter; without one, by size within 8
-                // MiB, which can pick the wrong volume where two partitions are close in size.
+                // MiB, skipping volumes whose letter Windows places at another partition.
                 var matching = windowsLetter is not null
                     ? disk.Volumes.FirstOrDefault(v => string.Equals(v.DriveLetter, windowsLetter, StringComparison.OrdinalIgnoreCase))
-                    : disk.Volumes.FirstOrDefault(v => v.SizeInBytes is { } size && Math.Abs(size - partition.LengthBytes) < 8 * 1024 * 1024);
+                    : disk.Volumes.FirstOrDefault(v => v.SizeInBytes is { } size && Math.Abs(size - partition.LengthBytes) < 8 * 1024 * 1024
+                        && !layout.Any(p => p.DriveLetter is not null && string.Equals(p.DriveLetter, v.DriveLetter, StringComparison.OrdinalIgnoreCase)));
 
                 // An empty string stands for "no letter", and every later check tests Length
                 // rather than null.
