@@ -176,9 +176,9 @@ internal static partial class Raidz
         {
             foreach (int[] combination in Combinations(good, tries))
             {
-                // Combinations made only of parity columns would rebuild the same data that was
-                // already checked.
-                if (!combination.Any(c => c >= nparity)) { continue; }
+                // When no column is missing, combinations made only of parity columns would rebuild
+                // the same data that was already checked.
+                if (bad == 0 && !combination.Any(c => c >= nparity)) { continue; }
 
                 var rebuilt = (byte[][])buffers.Clone();
                 foreach (int c in combination) { rebuilt[c] = null; }
