@@ -85,6 +85,12 @@ public static class SectorSearch
             var data = reader.Read(chunkStart, readLength);
             if (data.Length == 0)
             {
+                // With the length unknown, an empty read is the short read that marks the end.
+                if (length <= 0)
+                {
+                    break;
+                }
+
                 // A whole unreadable chunk on a failing disk must not stop the hunt: the match can
                 // sit past the damage. Retry it in small reads, and step over small reads that fail.
                 if (readCount == Chunk)
