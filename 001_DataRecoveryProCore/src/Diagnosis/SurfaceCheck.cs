@@ -149,6 +149,9 @@ public static class SurfaceCheck
         var speeds = new List<SpeedPoint>();
         var map = new SurfaceMap.Builder(length);
         long bytes = 0;
+        // Bytes the speed samples read, and how many of them the windows read again.
+        var speedRanges = new List<(long From, long To)>();
+        long repeated = 0;
         long reads = 0;
         var end = SurfaceCheckEnd.Complete;
         var reading = TimeSpan.Zero;
@@ -236,8 +239,10 @@ public static class SurfaceCheck
                 // The last chunk is shortened so it ends at the sample's end or the medium's end,
                 // whichever comes first.
                 attempt = (int)Math.Min(SpeedChunk, Math.Min(from + count, length) - offset);
+                var readSoFar = bytes;
                 if (!ReadWindow(offset, attempt))
                     return new SpeedPoint((double)from / length, null);
+                speedRanges.Add((offset, offset + bytes - readSoFar));
                 readBytes += attempt;
             }
 
@@ -254,6 +259,11 @@ public static class SurfaceCheck
 
         var slots = length / windowSize;
         var windows = (int)Math.Min(plannedWindows, slots);
+        // The sequence runs over the smallest power of two that holds every slot, so each value
+        // names a different slot; values past the last slot are passed over.
+        var grid = 1L;
+        while (grid < slots)
+            grid <<= 1;
         var (speedSamples, maximumWindow) = SpeedPlanOf(options.Profile);
         // Each speed sample takes an equal share of the medium, capped at the profile maximum and
         // rounded down to whole sectors. For example, 64 MiB with 8 samples and a 16 MiB cap gives
@@ -280,17 +290,21 @@ public static class SurfaceCheck
 
         // When the speed phase already stopped, `end` is no longer Complete, so no windows are
         // read.
-        for (var i = 0; i < windows && end == SurfaceCheckEnd.Complete; i++)
+        for (int i = 0, n = 0; i < windows && end == SurfaceCheckEnd.Complete; i++, n++)
         {
             if (ShouldStop()) break;
 
             // Offsets come from a low-discrepancy sequence over the slot grid, which stays
             // evenly spread however early the check stops.
-            var slot = (long)(VanDerCorput(i) * slots);
+            var slot = (long)(VanDerCorput(n) * grid);
+            while (slot >= slots)
+                slot = (long)(VanDerCorput(++n) * grid);
             // The clamp keeps the last window inside the medium, and the rounding keeps it on a
             // sector boundary.
             var offset = Math.Min(slot * windowSize, length - windowSize) / sector * sector;
+            var had = bytes;
             ReadWindow(offset, windowSize);
+            repeated += Overlap(offset, offset + bytes - had, speedRanges);
 
             // Progress is reported every eighth window, starting with the first one, so the bar
             // moves without reporting on every read.
@@ -314,7 +328,7 @@ public static class SurfaceCheck
             Duration = clock.Elapsed,
             AverageRead = reads == 0 ? TimeSpan.Zero : reading / reads,
             LongestRead = monitor.LongestRead,
-            CoveredFraction = length <= 0 ? 0 : Math.Min(1, (double)bytes / length),
+            CoveredFraction = length <= 0 ? 0 : Math.Min(1, (double)(bytes - repeated) / length),
             FailedAt = failedAt,
             Map = map.Build(),
             Speeds = speeds,
@@ -322,6 +336,15 @@ public static class SurfaceCheck
             InstabilityReason = monitor.Reason,
             StabilityDetail = monitor.Describe(),
         };
+    }
+
+    /// <summary>How many bytes of [from, to) fall inside the given ranges.</summary>
+    private static long Overlap(long from, long to, List<(long From, long To)> ranges)
+    {
+        long total = 0;
+        foreach (var (start, stop) in ranges)
+            total += Math.Max(0L, Math.Min(to, stop) - Math.Max(from, start));
+        return total;
     }
 
     /// <summary>
