@@ -239,6 +239,7 @@ public static class WriteVerifyTest
                 if (back is null || back.Length < here)
                 {
                     readFailures++;
+                    badOffsets.Add(offset);
                     map.Add(offset, here, bad: true);
                     if (++consecutive >= options.MaxConsecutiveFailures
                         || writeFailures + readFailures >= options.MaxFailures)
@@ -276,7 +277,7 @@ public static class WriteVerifyTest
                     {
                         wrong++;
                         badOffsets.Add(offset);
-                        map.Add(offset, here, bad: false, misplaced: true);
+                        map.Add(offset, here, bad: true);
                     }
                 }
 
