@@ -376,7 +376,7 @@ public sealed class ApfsVolumeReader : ISectorReader, IDisposable, IUnlockedVolu
             }
         }
 
-        var skip = (int)(offset - begin);
+        var skip = (int)Math.Min(offset - begin, data.Length);
         // If the inner reader returned fewer bytes than asked, take shrinks, and it never goes
         // below zero.
         var take = Math.Max(0, Math.Min(count, data.Length - skip));
