@@ -36,7 +36,8 @@ public sealed record BitLockerVolume
     /// cluster that a volume actually covers is not missed by a byte or two.
     /// </remarks>
     public bool Covers(int disk, long offset)
-        => Extents.Any(e => e.Disk == disk && Math.Abs(e.Offset - offset) < 1_048_576);
+        => Extents.Any(e => e.Disk == disk && offset - e.Offset > -1_048_576
+                            && offset - e.Offset < Math.Max(e.Length, 1_048_576));
 
     /// <summary>
     /// The encryptable volume Windows lists under the drive letter of <paramref name="mountRoot"/>
