@@ -134,7 +134,7 @@ public sealed class CoreStorageVolume {
             const int w = 64;
             uint rawSize = BinaryPrimitives.ReadUInt32LittleEndian(metadata.AsSpan(vhb.At+ w + 40));
             uint xmlSize = BinaryPrimitives.ReadUInt32LittleEndian(metadata.AsSpan(vhb.At + w + 44));
-            var raw = BlockPlistBytes(metadata, vhb.At, w + 48);
+            var raw = rawSize != xmlSize ? BlockRawBytes(metadata, vhb.At, w + 48) : BlockPlistBytes(metadata, vhb.At, w + 48);
             // Differing stored and XML sizes mark a zlib-compressed plist. Two bytes or fewer
             // cannot hold a zlib stream.
             if (rawSize != xmlSize && raw.Length > 2) {
@@ -177,6 +177,14 @@ public sealed class CoreStorageVolume {
         if (xmlAt < 64 || xmlSize <= 0 || xmlAt + xmlSize > MetaUnit) return Array.Empty<byte>();
         // Bytes after the first zero are dropped so that padding does not reach the XML parser.
         return metadata.AsSpan(blockAt + xmlAt, xmlSize).ToArray().TakeWhile(b => b != 0).ToArray();
+    }
+
+    /// <summary>A metablock's stored plist bytes in full, zero bytes included.</summary>
+    private static byte[] BlockRawBytes(byte[] metadata, int blockAt, int fieldsAt) {
+        var xmlAt = (int)BinaryPrimitives.ReadUInt32LittleEndian(metadata.AsSpan(blockAt + fieldsAt));
+        var xmlSize = (int)BinaryPrimitives.ReadUInt32LittleEndian(metadata.AsSpan(blockAt + fieldsAt + 4));
+        if (xmlAt < 64 || xmlSize <= 0 || xmlAt + xmlSize > MetaUnit) return Array.Empty<byte>();
+        return metadata.AsSpan(blockAt + xmlAt, xmlSize).ToArray();
     }
 
     /// <summary>Keeps the encryption context, its users' passphrase hints, and whether it
