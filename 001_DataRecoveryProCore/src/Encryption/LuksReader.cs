@@ -62,8 +62,8 @@ public sealed class LuksReader : ISectorReader, IUnlockedVolume, IDisposable
         }
         int start = (int)(offset - first);
         // Never negative, even when the inner read returned fewer bytes than the requested start.
-        int length = Math.Max(0, Math.Min(count, raw.Length - start));
-        return raw.AsSpan(start, length).ToArray();
+        int length = Math.Max(0, Math.Min(count, whole - start));
+        return length == 0 ? [] : raw.AsSpan(start, length).ToArray();
     }
 
     public void Dispose() => _cipher.Dispose();
