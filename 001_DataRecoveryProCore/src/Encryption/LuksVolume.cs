@@ -127,7 +127,8 @@ public sealed class LuksVolume
         {
             if (headerSize < 16384 || headerSize > 4 * 1024 * 1024) break;
             var area = reader.Read(at, (int)headerSize);
-            if (area.Length < headerSize || area[0] != 'L' || area[1] != 'U' || area[2] != 'K' || area[3] != 'S')
+            var magic = at == 0 ? "LUKS" : "SKUL";
+            if (area.Length < headerSize || area[0] != magic[0] || area[1] != magic[1] || area[2] != magic[2] || area[3] != magic[3])
                 continue;
             // The JSON area is NUL-padded to its full size
             var end = Array.IndexOf(area, (byte)0, 4096);
