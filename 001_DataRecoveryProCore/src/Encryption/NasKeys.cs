@@ -180,7 +180,7 @@ public static class NasKeys
         while (end > 0 && file[end - 1] is 0 or 9 or 10 or 13 or 32) end--;
         yield return file[..end];
 
-        byte[]? base64 = FromBase64(file);
+        byte[]? base64 = FromBase64(file[..end]);
         if (base64 is not null) yield return base64;
     }
 }
