@@ -109,7 +109,8 @@ public static class OfficeEncryption
         // or a guessed key.
         catch (Exception ex) when (ex is FormatException or CryptographicException
                                        or ArgumentException or System.Xml.XmlException
-                                       or System.IO.InvalidDataException or IndexOutOfRangeException)
+                                       or System.IO.InvalidDataException or IndexOutOfRangeException
+                                       or NullReferenceException or OverflowException)
         { AuditLog.Debug("office-crypto", $"Encrypted Office package not opened: {ex.GetType().Name}: {ex.Message}"); return null; }
     }
 
