@@ -252,7 +252,8 @@ public sealed class DhfsVolume
             while (next[chain[^1]] >= 0) chain.Add(next[chain[^1]]);
             // A chain whose last cluster carries on may go on into another block, so it is left
             // for the pass over all clusters.
-            if (block[chain[^1]].Continues) continue;
+            if (block[chain[^1]].Continues || block[chain[^1]].HasLast
+                && block[chain[^1]].LastChannel != block[chain[^1]].Channel) continue;
             foreach (int i in chain) listed.Add((block[i].Area, block[i].Index));
             foreach (var file in Recordings(chain, block, names, nextId))
                 yield return file;
