@@ -154,7 +154,7 @@ public sealed class FatVolume
         _cancellation = cancellation;
 
         var fat = ReadFat();
-        var visited = new HashSet<uint>();
+        var visited = new HashSet<(uint, bool)>();
 
         // Breadth-first work queue. A directory is read once when it is reached, so nothing is
         // read twice however many entries point at it and the walk cannot touch the same
@@ -178,8 +178,9 @@ public sealed class FatVolume
             cancellation.ThrowIfCancellationRequested();
             var (cluster, path, deletedRun) = queue.Dequeue();
             // Cluster numbers 0 and 1 are not data clusters. The visited set drops any cluster
-            // already read, which ends loops where a directory points back at an ancestor.
-            if (cluster < 2 || !visited.Add(cluster)) continue;
+            // already read the same way (live or deleted), which ends loops where a directory
+            // points back at an ancestor.
+            if (cluster < 2 || !visited.Add((cluster, deletedRun))) continue;
 
             // A deleted folder's chain has been cleared from the table, so following it would stop
             // after one cluster. Its contiguous free run is read instead.
