@@ -145,7 +145,7 @@ internal static class NtfsRecord
             // The check word is the last two bytes of each sector. With 512-byte sectors, sector 0
             // ends at 510 and sector 1 at 1022.
             var sectorEnd = (i + 1) * sectorSize - 2;
-            if (BitConverter.ToUInt16(buffer, sectorEnd) != signature && i > 0)
+            if (BitConverter.ToUInt16(buffer, sectorEnd) != signature)
             {
                 // A write faulted in the middle of a record. Say so and keep reading, so the
                 // attributes in the sectors that did finish are still here.
