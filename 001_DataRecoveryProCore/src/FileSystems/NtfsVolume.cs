@@ -856,9 +856,10 @@ public sealed class NtfsVolume
                     }
                     while (pass.Ready.TryDequeue(out var ready)) yield return ready;
                 }
-                // The offset always advances a whole block, even after a short read, so its tail
-                // is never read twice.
-                done += blockBytes;
+                // After a short read the offset advances only past the whole records read, so the
+                // rest of the block is read again on the next turn.
+                long wholeRead = data.Length / FileRecordSize * (long)FileRecordSize;
+                done += data.Length > 0 && data.Length < length ? Math.Max(wholeRead, FileRecordSize) : blockBytes;
             }
             number = (uint)(extentFirst + extentRecords);
         }
@@ -1161,8 +1162,6 @@ public sealed class NtfsVolume
                 }
                 else
                 {
-                    // A short read counts the records it left out.
-                    unreadable += (length - data.Length) / FileRecordSize;
                     int at = 0;
                     while (at + FileRecordSize <= data.Length)
                     {
@@ -1178,7 +1177,11 @@ public sealed class NtfsVolume
                     }
                     progress?.Invoke(number);
                 }
-                done += blockBytes;
+                // As in the scan walk, a short read advances only past the whole records read, so
+                // the rest of the block is read again on the next turn.
+                long wholeRead = data.Length / FileRecordSize * (long)FileRecordSize;
+                if (data.Length > 0 && wholeRead == 0) unreadable++;
+                done += data.Length > 0 && data.Length < length ? Math.Max(wholeRead, FileRecordSize) : blockBytes;
             }
             number = (uint)(extentFirst + extentRecords);
         }
