@@ -229,7 +229,8 @@ internal sealed class EwfWriter : IImageWriter
         // those four again, so the two lengths must stay in step.
         int length = compressed ? packed!.Length : maxLength + 4;
 
-        bool fullTable = _chunks.Count - _sectionFirst >= MostPerTable;
+        bool fullTable = _chunks.Count - _sectionFirst >= MostPerTable
+            || (_sectionAt >= 0 && Current.Length - _sectionAt > int.MaxValue);
         // The size test counts the chunk plus the room kept in reserve for the closing sections.
         // An image that is not split never moves to a new segment.
         bool fullSegment = _layout.IsSplit && Current.Length + length + Closing > _layout.SegmentBytes;
