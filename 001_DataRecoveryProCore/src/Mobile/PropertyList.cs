@@ -200,12 +200,14 @@ namespace DataRecoveryPro.Core.Mobile
                 objects[(int)root.Value] is Dictionary<string, object> tree)
             {
                 var resolved = new Dictionary<string, object>(StringComparer.Ordinal);
-                // Only the root's own values are resolved, and only one level deep: references
-                // inside them stay PlistUid values.
+                // The root's values are resolved through every level. A reference back into an
+                // object still being resolved stays a PlistUid value.
+                var done = new Dictionary<long, object>();
+                var open = new HashSet<long> { root.Value };
                 foreach (var (key, v) in tree)
                 {
                     // A UID past the end of the table is kept as the UID rather than resolved.
-                    var item = v is PlistUid u && u.Value < objects.Count ? objects[(int)u.Value] : v;
+                    var item = Resolve(v, objects, done, open, 0);
                     // An archived value is one object holding its encoding under a known key. That is what gives
                     // the tree its depth - and it is the branch Apple buried where none of the keys a caller
                     // looks for are reachable, which is why it is not something the caller is asked for.
@@ -216,6 +218,28 @@ namespace DataRecoveryPro.Core.Mobile
                 return resolved;
             }
             return null;
+        }
+
+        private static object Resolve(object v, List<object> objects, Dictionary<long, object> done, HashSet<long> open, int depth)
+        {
+            if (depth > MaxDepth) return v;
+            if (v is PlistUid u && u.Value < objects.Count)
+            {
+                if (done.TryGetValue(u.Value, out var hit)) return hit;
+                if (!open.Add(u.Value)) return v;
+                var item = Resolve(objects[(int)u.Value], objects, done, open, depth + 1);
+                open.Remove(u.Value);
+                done[u.Value] = item;
+                return item;
+            }
+            if (v is Dictionary<string, object> d)
+            {
+                var copy = new Dictionary<string, object>(StringComparer.Ordinal);
+                foreach (var (key, x) in d) copy[key] = Resolve(x, objects, done, open, depth + 1);
+                return copy.TryGetValue("NS.data", out var bytes) && bytes is byte[] ? bytes : copy;
+            }
+            if (v is List<object> list) return list.Select(x => Resolve(x, objects, done, open, depth + 1)).ToList();
+            return v;
         }
 
         // ------------------------------------------------------------------- binary
