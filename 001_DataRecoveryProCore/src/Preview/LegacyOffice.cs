@@ -158,6 +158,7 @@ public static class LegacyOffice
     {
         var sb = new StringBuilder(raw.Length);
         int skipLevel = 0;                // inside a field's codes, drop until the result
+        var fields = new Stack<bool>();   // per open field: true while still in its codes
 
         foreach (char c in raw)
         {
@@ -175,9 +176,9 @@ public static class LegacyOffice
                 case '\t':
                     sb.Append('\t');
                     break;
-                case (char)0x13: skipLevel++; break;   // field begin
-                case (char)0x14: skipLevel = Math.Max(0, skipLevel - 1); break; // field separator — the result follows
-                case (char)0x15: break;            // field end
+                case (char)0x13: skipLevel++; fields.Push(true); break;   // field begin
+                case (char)0x14: skipLevel = Math.Max(0, skipLevel - 1); if (fields.Count > 0) { fields.Pop(); fields.Push(false); } break; // field separator — the result follows
+                case (char)0x15: if (fields.Count > 0 && fields.Pop()) skipLevel = Math.Max(0, skipLevel - 1); break;            // field end
                 default:
                     if (skipLevel <= 0 && (c >= ' ' || c == '\n'))
                         sb.Append(c);
