@@ -309,10 +309,12 @@ internal static partial class MailPreview
             StringBuilder clean = new(body.Length);
             foreach (char c in body)
                 if (char.IsAsciiLetterOrDigit(c) || c is '+' or '/') clean.Append(c);
-            // Padding and stray characters are removed first. A trailing group of 1–3 characters
-            // is then cut off so that a truncated recovered body still decodes. For example, 10
-            // clean characters become 8, which decode to 6 bytes.
-            clean.Length -= clean.Length % 4;
+            // Padding and stray characters are removed first. A single trailing character is then
+            // cut off so that a truncated recovered body still decodes, and a trailing group of 2–3
+            // characters is padded again. For example, 10 clean characters decode to 7 bytes.
+            int rest = clean.Length % 4;
+            if (rest == 1) clean.Length -= 1;
+            else if (rest > 1) clean.Append('=', 4 - rest);
             try { return Convert.FromBase64String(clean.ToString()); }
             catch (FormatException) { return []; }
         }
