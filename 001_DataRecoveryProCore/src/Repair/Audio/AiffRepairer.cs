@@ -247,8 +247,9 @@ public sealed class AiffRepairer : IFileRepairer
             BinaryPrimitives.WriteUInt32BigEndian(c.AsSpan(2), (uint)Math.Min(realFrames, uint.MaxValue));
             BinaryPrimitives.WriteUInt16BigEndian(c.AsSpan(6), (ushort)bits);
             WriteExtended(rate).CopyTo(c, 8);
-            // A guessed AIFC header is labelled as uncompressed to match the assumed 16-bit PCM.
-            if (aifc && guessed) "NONE"u8.CopyTo(c.AsSpan(18));   // the uncompressed tag
+            // A guessed AIFC header is labelled as uncompressed to match the assumed 16-bit PCM,
+            // unless its samples were checked as little-endian (sowt), which keeps its own tag.
+            if (aifc && guessed && compression != "sowt") "NONE"u8.CopyTo(c.AsSpan(18));   // the uncompressed tag
             // An odd payload gets a pad byte, which the size word below does not count.
             var chunk = new byte[8 + b + (b & 1)];
             "COMM"u8.CopyTo(chunk);
