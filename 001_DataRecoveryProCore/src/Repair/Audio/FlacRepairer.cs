@@ -371,7 +371,7 @@ public sealed class FlacRepairer : IFileRepairer
                        | ((ulong)(bitsDecoded - 1) << 36) | ((ulong)soundSamples & 0xF_FFFF_FFFFUL);
         BinaryPrimitives.WriteUInt64BigEndian(si.AsSpan(10), packed);
         // Bytes 18 to 33 hold the MD5 of the decoded sound; all zeros means no checksum.
-        if (cut || missingInfo) System.Array.Clear(si, 18, 16); // the MD5 of the sound no longer holds
+        if (cut || missingInfo || leadDamage > 0) System.Array.Clear(si, 18, 16); // the MD5 of the sound no longer holds
 
         // === Assemble and grade.
         var output = new Rebuilt();
@@ -419,7 +419,7 @@ public sealed class FlacRepairer : IFileRepairer
         else if (wrongTotal || cut)
             findings.Add(
                 $"Its stream description said {infoTotal:N0} samples; it now says the {soundSamples:N0} really there"
-                + (cut ? ", and its checksum of the whole sound was cleared since sound was lost." : "."));
+                + (cut || leadDamage > 0 ? ", and its checksum of the whole sound was cleared since sound was lost." : "."));
         if (seekMoved && blocks.Any(b => b.Type == 3))
             findings.Add("Its seek table pointed at frames that have moved and was left out; players seek without it.");
         findings.Add(
