@@ -236,7 +236,9 @@ public sealed class WaveRepairer : IFileRepairer
         // The size counts everything after the first eight bytes: "WAVE", the kept chunks without
         // any old ds64, the data header, the sound with its pad, and the appendix. The ds64 is
         // left out because it is rewritten only when RF64 is chosen.
-        long newSize = 4 + chunks.Where(c => c.Id != "ds64").Sum(c => c.End - c.Start) + 8 + used + (used & 1) + appendix.Sum(c => c.End - c.Start);
+        long newSize = 4 + chunks.Where(c => c.Id != "ds64").Sum(c => c.Id == "fmt " && (formatAssumed || formatCorrected) ? FormatChunk(media, c, fmt).Length : c.End - c.Start) + 8 + used + (used & 1) + appendix.Sum(c => c.End - c.Start);
+        // A format chunk that is written new, where none existed, counts toward the size as well.
+        if (formatAssumed && !chunks.Any(c => c.Id == "fmt ")) newSize += FormatChunk(media, null, fmt).Length;
         // Choosing RF64 adds a 36-byte ds64 chunk, so the check adds those bytes to the file size
         // before comparing with the 32-bit limit.
         bool useRf64 = big || newSize + 8 + 28 > uint.MaxValue;
