@@ -178,6 +178,8 @@ public sealed class SqliteRepairer : IFileRepairer
         if (BinaryPrimitives.ReadUInt32BigEndian(mended.AsSpan(96)) == 0) BinaryPrimitives.WriteUInt32BigEndian(mended.AsSpan(96), 3045000u);
         // The mended header and the new freelist pages are laid over the buffer that was read, so
         // the same bytes can be checked again before anything is written.
+        var savedHeader = data[..100].ToArray();
+        var savedPages = pages.ToDictionary(p => p.Key, p => data.AsSpan((int)((p.Key - 1) * pageSize), pageSize).ToArray());
         mended.CopyTo(data, 0);
         foreach (var (page, bytes) in pages) bytes.CopyTo(data, (page - 1) * pageSize);
 
@@ -188,6 +190,9 @@ public sealed class SqliteRepairer : IFileRepairer
         // count would no longer match the database that was checked.
         if (revised is null || !revised.Whole || revised.Image.PageCount != image.PageCount)
         {
+            // The bytes as read are put back, so the rebuild sees the database as found.
+            foreach (var (page, bytes) in savedPages) bytes.CopyTo(data, (page - 1) * pageSize);
+            savedHeader.CopyTo(data, 0);
             AuditLog.Info("repair", $"'{file.Name}': its header was corrected, but the database still does not check whole; it is rebuilt instead.");
             return null;
         }
