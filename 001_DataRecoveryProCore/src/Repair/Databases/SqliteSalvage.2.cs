@@ -198,8 +198,8 @@ internal sealed class SqliteSalvage
             for (long p = 2; p <= pages; p += usable + 1)
             {
                 // A map that would land on the lock-byte page moves one page further on.
-                if (p == lock_page) p++;
-                if (p <= pages) _use[p] = PageUse.PointerMap;
+                long map = p == lock_page ? p + 1 : p;
+                if (map <= pages) _use[map] = PageUse.PointerMap;
             }
         }
 
