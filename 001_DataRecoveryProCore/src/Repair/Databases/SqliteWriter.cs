@@ -238,7 +238,7 @@ internal sealed class SqliteWriter
         var leaves = PackLeaves(cells, capacity);
         // An empty schema still writes page 1 as an empty leaf, so the file always has a valid
         // root.
-        if (leaves.Count <= 1)
+        if (leaves.Count <= 1 && LeafCellPointerArrayStart + cells.Sum(c => c.Cell.Length + CellPointerSize) <= capacity)
         {
             // Everything fits below the header, so page 1 is the only leaf.
             WritePage(1, (byte)BTreePageType.LeafTable, leaves.Count == 0 ? [] : leaves[0].Cells, 0);
@@ -247,7 +247,7 @@ internal sealed class SqliteWriter
         // After the reduced-capacity packing fails, the leaves are repacked at full page size,
         // since none of them will live on page 1.
         leaves = PackLeaves(cells, _usable);
-        if (leaves.Count == 1)
+        if (leaves.Count == 1 && cells.Count > 1)
         {
             // One full-size page would hold them all; split it in two so the root on page 1 has two
             // children.
