@@ -97,15 +97,16 @@ public static class DhavJoiner
       ArgumentNullException.ThrowIfNull(recording);
 
       var start = recording.Extents.Count > 0 ? recording.Extents[0].Offset : recording.DataOffset;
+      var lastStart = recording.Extents.Count > 0 ? recording.Extents[^1].Offset : recording.DataOffset;
       var end = recording.Extents.Count > 0
          ? recording.Extents[^1].Offset + recording.Extents[^1].Length
          : recording.DataOffset + recording.SizeInBytes;
-      if (recording.SizeInBytes <= 32 || end <= start)
+      if (recording.SizeInBytes <= 32 || end <= lastStart)
          return null;
 
       var first = AtEnd(recording, window => FirstPicture(reader.Read(start, window)));
-      // The last window is clamped so it never starts before the recording's first byte.
-      var last = AtEnd(recording, window => LastPicture(reader.Read(Math.Max(start, end - window), (int)Math.Min(window, end - start))));
+      // The last window is clamped so it never starts before the last piece's first byte.
+      var last = AtEnd(recording, window => LastPicture(reader.Read(Math.Max(lastStart, end - window), (int)Math.Min(window, end - lastStart))));
       // A recording whose last picture is earlier than its first gives no times.
       return first is { } Start && last is { } End && End.Time >= Start.Time
          ? (Start.Channel, Start.Time, End.Time)
