@@ -262,22 +262,23 @@ internal static class LegacyOfficeText
     {
         var result = new StringBuilder(raw.Length);
         int fieldDepth = 0;
+        var fields = new Stack<bool>();              // per open field: separator seen
         // \v and \r are line/paragraph breaks, \a a cell mark, \f a page
         // break. \u0013 begins a field, \u0014 separates its code from
         // its result, \u0015 ends it. \u001e is a non-breaking hyphen,
         // \u0008 an object anchor; other controls are dropped.
         foreach (char c in raw)
         {
-            if (c == '\x15') continue;               // field end marker
+            if (c == '\x15') { if (fields.Count > 0 && !fields.Pop()) fieldDepth = Math.Max(0, fieldDepth - 1); continue; }   // field end marker
             if (c is '\x0B' or '\x0D') { result.Append("\r\n"); continue; }
             if (c == '\x07') { result.Append('\t'); continue; }
             if (c == '\f') { result.Append("\r\n\r\n"); continue; }
             if (c == '\t') { result.Append('\t'); continue; }
-            if (c == '\x13') { fieldDepth++; continue; }
+            if (c == '\x13') { fieldDepth++; fields.Push(false); continue; }
             // The separator ends the hidden field code, so result text after it is kept. The end
-            // marker (0x15) is then simply skipped. Depth never goes below zero on unbalanced
-            // marks.
-            if (c == '\x14') { fieldDepth = Math.Max(0, fieldDepth - 1); continue; }
+            // marker (0x15) closes the code of a field that had no separator. Depth never goes
+            // below zero on unbalanced marks.
+            if (c == '\x14') { if (fields.Count > 0 && !fields.Peek()) { fields.Pop(); fields.Push(true); } fieldDepth = Math.Max(0, fieldDepth - 1); continue; }
             if (c == '\x1E') { if (fieldDepth == 0) result.Append('-'); continue; }
             if (c == '\x08') continue;               // object anchor
             // Field codes (depth > 0) and the remaining controls below space are dropped.
