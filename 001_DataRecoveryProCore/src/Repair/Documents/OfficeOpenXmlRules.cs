@@ -221,7 +221,8 @@ internal sealed class OfficeOpenXmlRules(string extension) : PackageRules
             edited = true;
         // The package relationships — without them Office cannot find the document inside; they
         // name the main part (the recorded one when there is, else the usual).
-        bool relsDamaged = package.Scan.Entries.Any(e => e.Name == "_rels/.rels" &&
+        bool relsDamaged = !string.Equals(main, MainPart(package), StringComparison.Ordinal) ||
+            package.Scan.Entries.Any(e => e.Name == "_rels/.rels" &&
             e.State is not ZipEntryState.Verified and not ZipEntryState.Unchecked);
         // Any state but Ok or Unchecked counts as damaged, so a file that is present but broken is
         // written again too.
