@@ -219,10 +219,11 @@ internal sealed class MsgCompoundFile
         var available = intoMiniStream ? _miniStream.Length / 64 : SectorCount;
         // The requested size is cut to what the area can hold, so a damaged size field cannot make
         // the buffer larger than the file.
+        var requested = size;
         size = Math.Min(size, (long)available * unit);
         if (size <= 0)
         {
-            complete = size == 0;
+            complete = requested == 0;
             return [];
         }
         var (units, chainComplete) = Follow(start, size, intoMiniStream ? _miniFat : _fat, available, unit: unit);
@@ -249,7 +250,7 @@ internal sealed class MsgCompoundFile
             }
             written += take;
         }
-        if (written < size) complete = false;
+        if (written < requested) complete = false;
         return data;
     }
 
