@@ -80,22 +80,24 @@ internal static class H26xStream
         // Three bytes after the NAL header are needed to decode the fields. A shorter tail counts
         // as plausible rather than rejected.
         if (at + start + 3 > data.Length) return true;
-        uint bits = ((uint)data[at + start] << 24) | ((uint)data[at + start + 1] << 16) | ((uint)data[at + start + 2] << 8);
+        int avail = 8 * Math.Min(8, data.Length - at - start);
+        ulong bits = 0;
+        for (int i = 0; i < 8; i++) bits = (bits << 8) | (i * 8 < avail ? data[at + start + i] : 0u);
         int used = 0;
         uint Ue()
         {
             int zeros = 0;
-            while (used < 24 && ((bits >> (31 - used)) & 1) == 0) { zeros++; used++; }
+            while (used < avail && ((bits >> (63 - used)) & 1) == 0) { zeros++; used++; }
             used++;
-            // A code longer than 8 zeros, or one that runs past the 24 loaded bits, returns
+            // A code longer than 31 zeros, or one that runs past the loaded bits, returns
             // uint.MaxValue, which fails every `<` check below. A stray run of zeros therefore
             // never passes as a small value.
-            if (zeros > 8 || used + zeros > 24) return uint.MaxValue;
+            if (zeros > 31 || used + zeros > avail) return uint.MaxValue;
             // Takes the `zeros` bits that follow the marker 1. For example, the bits 00101… give
             // zeros=2 and used=3, so rest is 01, and the result is 3 + 1 = 4.
-            uint rest = zeros == 0 ? 0 : bits << used >> (32 - zeros);
+            uint rest = zeros == 0 ? 0 : (uint)(bits << used >> (64 - zeros));
             used += zeros;
-            return (1u << zeros) - 1 + rest;
+            return (uint)((1ul << zeros) - 1 + rest);
         }
         if (codec == VideoCodec.H264)
         {
