@@ -45,6 +45,7 @@ internal sealed class HuffmanTable
 
                 if (length <= FastBits)
                 {
+                    if (index >= values.Length) return null;
                     int pad = FastBits - length;
                     // A short code fills every fast entry that shares its prefix; a 7-bit code
                     // fills 2^(9-7) = 4 entries.
