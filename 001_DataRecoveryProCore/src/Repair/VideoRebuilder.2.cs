@@ -458,11 +458,14 @@ public static partial class VideoRebuilder
 
         long end = Math.Min(limit, mdat.End);
         var first = tracks
-            .FirstOrDefault(t => t.Samples.Count > 0);
+            .Where(t => t.Samples.Count > 0)
+            .OrderBy(t => t.Trak.Find("hdlr") is { } hd && Mp4Boxes.TypeOf(hd.Payload, 8) == "vide" ? 0 : 1)
+            .FirstOrDefault();
         List<Mp4Boxes.Sample>? samples = first.Samples;
         if (samples is not null && samples.Count > 0)
         {
-            // The frame check runs on the first track that has samples. Its codec is taken as
+            // The frame check runs on the first video track that has samples, or else on the first
+            // track that has samples. Its codec is taken as
             // H.265 for hvc1 or hev1 entries and as H.264 for anything else.
             VideoCodec codec = Mp4Boxes.TypeOf(first.Table.Child("stsd")!.Payload, 12) is "hvc1" or "hev1" ? VideoCodec.H265 : VideoCodec.H264;
             int lengthSize = LengthSizeOf(first.Table.Child("stsd")!.Data, codec);
