@@ -274,7 +274,7 @@ public static partial class VideoRebuilder
 
         // Try each deblocking reading at the size just found, over forty pictures. The one with the fewest decoding errors wins.
         var chosen = picture;
-        var chosenErrors = int.MaxValue;
+        var chosenErrors = probe.Decode(Coded(picture.Sps()).Concat(Coded(picture.Pps())).Concat(special).ToArray(), false, cancellation, 0)?.Errors ?? int.MaxValue;
 
         foreach (var reading in headers.Readings.Where(r => r.DeblockingControl))
         {
@@ -441,9 +441,9 @@ public static partial class VideoRebuilder
                     : first;
             }
 
-            // The smallest listed height for the width is used. An unlisted width takes the
-            // decoded rows, so 45 rows give 720.
-            var height = CommonSizes.Where(s => s.Width == width).Select(s => s.Height).DefaultIfEmpty(rows * 16).Min();
+            // The listed height for the width that fills the decoded rows is used. Otherwise the
+            // decoded rows give it, so 45 rows give 720.
+            var height = CommonSizes.Where(s => s.Width == width && (s.Height + 15) / 16 == rows).Select(s => s.Height).DefaultIfEmpty(rows * 16).Min();
             var settings = reading with
                 { Height = height, Transform8x8 = order[0].Item1, PicInitQp = order[0].Item2 };
 
