@@ -283,8 +283,9 @@ body{max-width:none;padding:0}.toolbar,#theme,.more,.tog{display:none}.table{bor
   }
 
   function fill(container, parent, depth, from) {
-    var end = K[parent] + L[parent], frag = document.createDocumentFragment(), made = 0, at = from;
-    for (; at < end && (made < CHUNK || (reveal >= at && reveal < end)); at++) {
+    var end = K[parent] + L[parent], frag = document.createDocumentFragment(), made = 0, at = from, want = -1;
+    for (var t = reveal; t > 0; t = P[t]) if (P[t] === parent) { want = t; break; }
+    for (; at < end && (made < CHUNK || want >= at); at++) {
       if (!visible(at)) continue;
       frag.appendChild(block(at, depth));
       made++;
