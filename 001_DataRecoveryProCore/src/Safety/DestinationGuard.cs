@@ -201,7 +201,7 @@ public sealed class DestinationGuard
     // skips them.
     if (requiredFreeBytes is > 0)
     {
-      var free = TryGetFreeSpace(root);
+      var free = TryGetFreeSpace(full);
       if (free is null)
         return new DestinationCheck(DestinationVerdict.Caution,
           "Free space on the destination could not be checked.",
@@ -606,6 +606,15 @@ public sealed class DestinationGuard
   {
     try
     {
+      // The nearest existing folder is asked, so a volume mounted in a folder reports its own space.
+      var probe = root;
+      while (probe is not null && !Directory.Exists(probe))
+        probe = Path.GetDirectoryName(probe);
+      if (probe is not null)
+        return GetDiskFreeSpaceExW(probe.EndsWith('\\') ? probe : probe + '\\', out var available, out _, out _)
+          ? (long)available
+          : null;
+
       var drive = new DriveInfo(root);
       return drive.IsReady ? drive.AvailableFreeSpace : null;
     }
@@ -614,6 +623,10 @@ public sealed class DestinationGuard
       return null;
     }
   }
+
+  [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+  [return: MarshalAs(UnmanagedType.Bool)]
+  private static extern bool GetDiskFreeSpaceExW(string directoryName, out ulong freeBytesAvailable, out ulong totalBytes, out ulong totalFreeBytes);
 
   public static string FormatBytes(long bytes)
   {
