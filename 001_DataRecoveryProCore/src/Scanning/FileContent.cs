@@ -128,7 +128,7 @@ public static class FileContent
             if (extent.IsLiteral)
             {
                 var literal = file.LiteralBytes(extent.LiteralIndex);
-                for (long done = 0; done < take; done += chunkSize)
+                for (long done = 0; done < Math.Min(take, literal.Length); done += chunkSize)
                 {
                     // The slice stops at the shorter of take and the stored literal, so a literal
                     // shorter than its extent yields fewer bytes than take while remaining still
@@ -262,13 +262,13 @@ public static class FileContent
             {
                 // from is the position of offset inside this chunk; chunks wholly before offset
                 // give a from past their length and are skipped.
-                var from = (int)Math.Max(0, offset - position);
+                var from = Math.Max(0, offset - position);
                 position += chunk.Length;
                 if (from >= chunk.Length)
                 {
                     continue;
                 }
-                window.Write(chunk, from, (int)Math.Min(chunk.Length - from, count - window.Length));
+                window.Write(chunk, (int)from, (int)Math.Min(chunk.Length - from, count - window.Length));
                 if (window.Length >= count)
                 {
                     break;
@@ -305,7 +305,7 @@ public static class FileContent
                 // Literal bytes beyond what is stored stay zero in the buffer, yet filled still
                 // advances by take, matching ReadChunks' length accounting.
                 var copy = (int)Math.Max(0, Math.Min(take, literal.Length - intoExtent));
-                Array.Copy(literal, intoExtent, buffer, filled, copy);
+                Array.Copy(literal, Math.Min(intoExtent, literal.Length), buffer, filled, copy);
                 filled += take;
             }
             else if (extent.IsHole)
