@@ -729,6 +729,11 @@ public sealed class ScanEngine
         {
             // The checks running alongside are stopped before the failure goes on.
             checkQueue.Clear();
+            Volatile.Write(ref sweepAhead, false);
+            lock (waitGate)
+            {
+                waitingForSweep.Clear();
+            }
             Volatile.Write(ref noMoreToCheck, true);
             try { checker.Wait(); } catch (AggregateException) { }
             throw;
@@ -738,6 +743,7 @@ public sealed class ScanEngine
         {
             // Setting the flag lets the checker finish what is queued and then return. Waiting on
             // it here keeps it from running past the result.
+            Volatile.Write(ref sweepAhead, false);
             noMoreToCheck = true;
             try { checker.Wait(); } catch (AggregateException) { }
         }
