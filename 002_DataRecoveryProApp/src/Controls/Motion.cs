@@ -241,7 +241,7 @@ public static class Motion
 
         // Both handlers are attached only while RevealOnShow is true. A change to Stagger re-runs
         // this method but adds nothing unless the reveal is on.
-        if (e.NewValue is bool enabled and true)
+        if (GetRevealOnShow(element))
         {
             element.IsVisibleChanged += OnVisibleChanged;
             element.Loaded += OnLoaded;
