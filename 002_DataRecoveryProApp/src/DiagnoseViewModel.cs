@@ -61,7 +61,7 @@ namespace DataRecoveryPro.App
 
         public DiagnoseViewModel()
         {
-            RefreshCommand = new RelayCommand(async _ => await LoadDisksAsync());
+            RefreshCommand = new RelayCommand(async _ => await LoadDisksAsync(), _ => !IsBusy);
             DiagnoseCommand = new RelayCommand(async _ => await DiagnoseAsync(), _ => CanDiagnose);
             StopCommand = new RelayCommand(_ => _stop?.Cancel(), _ => IsChecking);
             RetryCommand = new RelayCommand(async _ =>
