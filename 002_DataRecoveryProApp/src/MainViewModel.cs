@@ -520,9 +520,9 @@ public sealed class MainViewModel : ObservableObject
     /// The question can be switched off under Settings → General → Behaviour.
     public async Task<bool> ConfirmExitAsync()
     {
-        // Only these jobs count as busy here. Clone, RAID and device feedback do not trigger the
-        // busy warning.
+        // Only these jobs count as busy here. Device feedback does not trigger the busy warning.
         var busy = Recover.IsScanning || Recover.IsRecovering || Imaging.IsRunning
+                 || Clone.IsRunning || Raid.IsBusy
                  || LostPartitions.IsSearching || WriteTest.IsRunning || Hash.IsRunning;
         // When idle, the question is asked only if the setting is on. When busy, it is always
         // asked.
