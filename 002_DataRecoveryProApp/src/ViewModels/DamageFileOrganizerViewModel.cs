@@ -215,7 +215,7 @@ filters.AddRange(Enum.GetValues<DamageKind>().Select(k => new OrganizerFilter(Co
         // The trailing separator makes the prefix tests below match whole folder names only: with
         // "C:\Data\" listed, "C:\Data2\" is not taken to be inside it. A drive root such as "C:\"
         // keeps a single separator.
-        string full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder)) + Path.DirectorySeparatorChar;
+        string full = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
         // Case is ignored because Windows paths are compared without case. An exact duplicate also
         // starts with itself, so it is dropped here.
@@ -917,7 +917,7 @@ Glyph = PackIconMaterialKind.ContentCopy,
     /// <summary>Whether any ticked file already sits inside the destination.</summary>
     private static bool InsideDestination(IEnumerable<FileInspection> files, string destination)
         => files.Any(f => string.Equals(Path.GetDirectoryName(f.Path), destination, StringComparison.OrdinalIgnoreCase)
-                       || f.Path.StartsWith(Path.TrimEndingDirectorySeparator(destination) + Path.DirectorySeparatorChar,
+                       || f.Path.StartsWith(destination.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar,
                                             StringComparison.OrdinalIgnoreCase));
     private async Task RepairAsync()
     {
