@@ -455,8 +455,9 @@ public sealed class LostPartitionsViewModel : ObservableObject
     /// </summary>
     private void Open(FoundPartitionRow? row, PartitionAction action)
     {
-        // A command parameter that is not a row, or no selected disk, does nothing.
-        if (row is null || SelectedDisk is not { } disk)
+        // A command parameter that is not a row, or no searched disk, does nothing. The rows
+        // belong to the disk that was searched, which may differ from the current selection.
+        if (row is null || _searched is not var (disk, _))
         {
             return;
         }
