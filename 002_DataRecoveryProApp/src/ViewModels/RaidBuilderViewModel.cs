@@ -1365,6 +1365,7 @@ public sealed class RaidBuilderViewModel : ObservableObject
         var definition = new RaidDefinition { Level = default, Members = [.. present] };
 
         // The old candidates are dropped before the run so none of them stay on screen.
+        ClearAutoResult();
         Candidates.Clear();
         _detection = null;
         RaiseDetection();
@@ -1778,6 +1779,7 @@ public sealed class RaidBuilderViewModel : ObservableObject
         }
 
         // Candidates found for another array do not apply to the one being edited.
+        ClearAutoResult();
         Candidates.Clear();
         _detection = null;
         RaiseDetection();
