@@ -373,8 +373,9 @@ public sealed class UpdateViewModel : ObservableObject
             UpdateCheckOutcome.Offline => UpdateState.Offline,
             _ => UpdateState.Failed,
         };
-        // The State setter does not raise IsAvailable, so it is raised here after every check.
+        // The State setter does not raise IsAvailable or HasNotes, so they are raised here after every check.
         Raise(nameof(IsAvailable));
+        Raise(nameof(HasNotes));
 
         // Say why nothing is being offered, rather than leaving a skipped version looking identical
         // to a failed check.
