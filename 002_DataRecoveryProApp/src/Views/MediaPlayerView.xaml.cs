@@ -671,6 +671,7 @@ public partial class MediaPlayerView : UserControl
         Player.Volume = e.NewValue;
         // A volume of zero is treated as muted, so the mute icon follows the slider.
         _muted = e.NewValue <= 0;
+        Player.IsMuted = _muted;
         _direct?.SetVolume(e.NewValue, _muted);
         MuteGlyph.Kind = _muted ? PackIconMaterialKind.VolumeOff : PackIconMaterialKind.VolumeHigh;
     }
