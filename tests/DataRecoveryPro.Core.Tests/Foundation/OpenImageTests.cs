@@ -102,6 +102,24 @@ public sealed class OpenImageTests : IDisposable
     }
 
     [Fact]
+    public void Split_images_numbered_with_padding_or_from_zero_are_found_whole()
+    {
+        var disk = Disk(30);
+        for (var i = 0; i < 3; i++)
+        {
+            var piece = disk[(i * 10 * Sector)..((i + 1) * 10 * Sector)];
+            File.WriteAllBytes(Path.Combine(_folder, $"drive.part0{i + 1}.img"), piece);
+            File.WriteAllBytes(Path.Combine(_folder, $"cut.00{i}"), piece);
+        }
+
+        var (_, length, refusal) = ImageFileReader.Inspect(Path.Combine(_folder, "drive.part01.img"));
+        Assert.Null(refusal);
+        Assert.Equal(disk.Length, length);
+        // A raw set counted from .000 is not taken for an EWF set, which would leave out .000.
+        Assert.Equal(3, DataRecoveryPro.Core.Devices.Images.SegmentNames.SetOf(Path.Combine(_folder, "cut.001")).Count);
+    }
+
+    [Fact]
     public void An_image_that_cannot_be_opened_says_why()
     {
         var missing = Path.Combine(_folder, "gone.img");
