@@ -190,6 +190,17 @@ public sealed class DiskImageTests
         Assert.NotNull(missing);
     }
 
+    [Fact]
+    public void A_qcow2_with_extended_l2_entries_is_refused_rather_than_misread()
+    {
+        using var temp = new TempFolder();
+        var image = CompressedQcow2(new byte[64], 0);
+        BinaryPrimitives.WriteUInt64BigEndian(image.AsSpan(72), 1UL << 4);   // incompatible: extended L2 entries
+
+        Assert.Null(ImageFileReader.Open(temp.Write("subclusters.qcow2", image), out var refusal));
+        Assert.Contains("extended L2", refusal);
+    }
+
     // ------------------------------------------------------------------ image builders
 
     private static byte[] VhdFooter(long size, uint diskType, ulong dataOffset)
