@@ -150,6 +150,17 @@ public sealed class DiagnosisTests
         Assert.True(caught.Misplaced > 0);
     }
 
+    /// <summary>A quick write test on a card whose tail fails to read back is caught as fake, with its real size.</summary>
+    [Fact]
+    public void The_write_test_catches_a_fake_capacity_whose_tail_does_not_read_back()
+    {
+        using var fake = new UnreadableTailTarget(8 << 20, 2 << 20);
+        var caught = WriteVerifyTest.Run(fake, new WriteTestOptions { BlockSize = 256 * 1024 });
+        Assert.Equal(WriteTestEnd.Complete, caught.End);
+        Assert.True(caught.LooksFakeCapacity);
+        Assert.Equal(2 << 20, caught.RealCapacity);
+    }
+
     /// <summary>A card that claims more than it holds: writes past its real size land back at its start.</summary>
     private sealed class WrappingTarget(long claimed, int real) : IDiskTarget
     {
@@ -160,6 +171,20 @@ public sealed class DiagnosisTests
         public void Prepare() { }
         public void Write(long offset, ReadOnlySpan<byte> data) => data.CopyTo(_memory.AsSpan((int)(offset % real)));
         public byte[] Read(long offset, int count) => _memory.AsSpan((int)(offset % real), count).ToArray();
+        public void Complete() { }
+        public void Dispose() { }
+    }
+
+    /// <summary>A card that claims more than it holds: writes past its real size are lost and reading there fails.</summary>
+    private sealed class UnreadableTailTarget(long claimed, int real) : IDiskTarget
+    {
+        private readonly byte[] _memory = new byte[real];
+        public string Description => "fake card";
+        public long Length => claimed;
+        public int SectorSize => 512;
+        public void Prepare() { }
+        public void Write(long offset, ReadOnlySpan<byte> data) { if (offset < real) data.CopyTo(_memory.AsSpan((int)offset)); }
+        public byte[] Read(long offset, int count) => offset < real ? _memory.AsSpan((int)offset, count).ToArray() : throw new IOException("The device is not ready.");
         public void Complete() { }
         public void Dispose() { }
     }
