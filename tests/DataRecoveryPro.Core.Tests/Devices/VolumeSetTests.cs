@@ -1149,6 +1149,8 @@ public sealed class VolumeSetTests
         Pool("tank", 0x1122334455667788, nparity: 1, disks: 3, present: [0, 2], tankBlocks);
         var vaultBlocks = new[] { (0L, TempFolder.Pattern(64 * 1024, 83)), (128L * 1024, TempFolder.Pattern(5 * 512, 84)) };
         Pool("vault", 0x99AABBCCDDEEFF00, nparity: 2, disks: 4, present: [0, 1], vaultBlocks);
+        var safeBlock = TempFolder.Pattern(64 * 1024, 85);
+        Pool("safe", 0x5566778899AABBCC, nparity: 2, disks: 4, present: [0, 1, 2], [(0L, safeBlock)], parityDamaged: true);
 
         using var host = VirtualVolumeHost.Open(Array.Empty<PhysicalDisk>(), paths);
         foreach (var (name, layout, blocks) in new[] { ("tank", VolumeLayout.Raid5, tankBlocks), ("vault", VolumeLayout.Raid6, vaultBlocks) })
@@ -1161,12 +1163,17 @@ public sealed class VolumeSetTests
             foreach (var (offset, block) in blocks)
                 Assert.Equal(block, volume.Reader!.Read(dataStart + offset, block.Length));
         }
+        // "safe" is RAID-Z2 with a data disk gone and its P column damaged: a checked read solves it from Q.
+        var pool = ZfsPoolReader.Find(OneVolume(host, VolumeTechnology.Zfs, "safe").Reader!)!;
+        Assert.Equal(safeBlock, pool.ReadVerified(dataStart, safeBlock.Length, d => d.AsSpan().SequenceEqual(safeBlock)));
 
-        void Pool(string name, ulong poolGuid, int nparity, int disks, int[] present, (long Offset, byte[] Block)[] blocks)
+        void Pool(string name, ulong poolGuid, int nparity, int disks, int[] present, (long Offset, byte[] Block)[] blocks, bool parityDamaged = false)
         {
             ulong topGuid = poolGuid ^ 0xFFFF;
             var images = Enumerable.Range(0, disks).Select(_ => new byte[partLength]).ToArray();
             foreach (var (offset, block) in blocks) WriteRaidz(images, nparity, offset, block);
+            // The first block's P column is on the first disk, at the start of the data.
+            if (parityDamaged) images[0].AsSpan((int)dataStart, 512).Fill(0xEE);
 
             // The configuration, as XDR: a raidz top-level vdev of disk children.
             var children = Enumerable.Range(0, disks).Select(i => NvList(
