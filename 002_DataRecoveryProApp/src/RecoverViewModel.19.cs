@@ -180,14 +180,11 @@ public sealed partial class RecoverViewModel : ObservableObject
         long? freeBytes = null;
         try
         {
-            // GetFullPath makes a relative destination absolute before its root is taken, so
-            // DriveInfo sees a drive root.
+            // GetFullPath makes a relative destination absolute before its root is taken. The
+            // folder itself is asked, so a volume mounted in a folder reports its own space.
             var root = Path.GetPathRoot(Path.GetFullPath(target));
             if (!string.IsNullOrEmpty(root))
-            {
-                var driveInfo = new DriveInfo(root);
-                if (driveInfo.IsReady) freeBytes = driveInfo.AvailableFreeSpace;
-            }
+                freeBytes = DestinationGuard.TryGetFreeSpace(Path.GetFullPath(target));
         }
         catch (Exception shortOfSpaceFailure) when (shortOfSpaceFailure is ArgumentException or IOException or NotSupportedException or UnauthorizedAccessException) { }
         // Free space that could not be measured, or a drive that was not ready, counts as enough,

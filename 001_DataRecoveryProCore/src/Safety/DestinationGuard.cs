@@ -602,7 +602,7 @@ public sealed class DestinationGuard
     }
   }
 
-  private static long? TryGetFreeSpace(string root)
+  public static long? TryGetFreeSpace(string root)
   {
     try
     {
