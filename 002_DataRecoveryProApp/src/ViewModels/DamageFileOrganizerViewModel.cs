@@ -1093,9 +1093,9 @@ Glyph = PackIconMaterialKind.ContentCopy,
     {
         try
         {
-            // The free space of the destination's drive root. A path with no root makes DriveInfo
-            // throw ArgumentException, and the result is then null.
-            return new DriveInfo(Path.GetPathRoot(folder)!).AvailableFreeSpace;
+            // The free space of the volume the destination folder is on, a volume mounted in a
+            // folder included; null when it cannot be read.
+            return DestinationGuard.TryGetFreeSpace(folder);
         }
         catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException)
         {
