@@ -129,6 +129,12 @@ public static class WriteVerifyTest
         // end is never tested.
         var tail = (length - slots * blockSize) / sector * sector;
         var positions = slots + (tail > 0 ? 1 : 0);
+        // Outside a full test the sequence runs over the smallest power of two that holds every
+        // position, so each value names a different one; values past the last are passed over.
+        var grid = 1L;
+        while (grid < positions)
+            grid <<= 1;
+        var steps = options.Mode == WriteTestMode.Full ? positions : grid;
 
         var map = new SurfaceMap.Builder(length, 128);
         var written = new List<long>();                  // the block offsets actually written, in order
@@ -158,20 +164,19 @@ public static class WriteVerifyTest
             // reading back.
             var writingBudget = options.Mode == WriteTestMode.Quick ? options.Budget / 2 : Timeout.InfiniteTimeSpan;
 
-            for (long n = 0; n < positions; n++)
+            for (long n = 0; n < steps; n++)
             {
                 if (options.Cancellation.IsCancellationRequested) { end = WriteTestEnd.Cancelled; break; }
                 if (writingBudget != Timeout.InfiniteTimeSpan && clock.Elapsed >= writingBudget)
                 { end = WriteTestEnd.TimeLimit; break; }
 
-                // Outside a full test the fraction in [0, 1) is scaled to a slot and floored, so
-                // several n can land on the same slot. The duplicates are dropped below. n is
-                // capped so the int argument cannot overflow on huge drives.
-                var offset = options.Mode == WriteTestMode.Full ? n * blockSize : (long)(SurfaceCheck.VanDerCorput((int)Math.Min(n, int.MaxValue)) * slots) * blockSize;
+                // Outside a full test the fraction in [0, 1) is scaled to the grid, so each n lands
+                // on its own position. n is capped so the int argument cannot overflow on huge drives.
+                var offset = options.Mode == WriteTestMode.Full ? n * blockSize : (long)(SurfaceCheck.VanDerCorput((int)Math.Min(n, int.MaxValue)) * grid) * blockSize;
                 var here = BlockLength(offset);
                 // writtenSeen makes each block be written, and later read back, only once,
                 // whatever order produced it.
-                if (here <= 0 || !writtenSeen.Add(offset)) continue;
+                if (here <= 0 || offset >= length || !writtenSeen.Add(offset)) continue;
                 Fill(page.AsSpan(0, here), offset, sector, options.Seed);
 
                 var stamp = Stopwatch.GetTimestamp();
@@ -211,8 +216,8 @@ public static class WriteVerifyTest
                     // When the whole drive is being written, the work is known up front; against a time
                     // budget the fraction is whichever of the budget and the work is further along.
                     var fraction = options.Mode == WriteTestMode.Full || writingBudget == Timeout.InfiniteTimeSpan
-                        ? (n + 1.0) / positions
-                        : Math.Max((n + 1.0) / positions, clock.Elapsed / writingBudget);
+                        ? (n + 1.0) / steps
+                        : Math.Max((n + 1.0) / steps, clock.Elapsed / writingBudget);
                     Progress("Writing test data", Math.Clamp(fraction, 0, 1) / 2);
                 }
             }
