@@ -50,8 +50,8 @@ public sealed class VeraCryptReader : ISectorReader, IUnlockedVolume, IDisposabl
                 _xts.Decrypt(raw.AsSpan(i, Unit), (UInt128)((_header.DataOffset + first + i) / Unit));
         }
         int start = (int)(offset - first);
-        int length = Math.Max(0, Math.Min(count, raw.Length - start));
-        return raw.AsSpan(start, length).ToArray();
+        int length = Math.Max(0, Math.Min(count, whole - start));
+        return length == 0 ? [] : raw.AsSpan(start, length).ToArray();
     }
 
     public void Dispose() => _xts.Dispose();
