@@ -359,8 +359,7 @@ public sealed class ApfsVolumeReader : ISectorReader, IDisposable, IUnlockedVolu
         var begin = offset / _block * _block;
         var end = ((offset + count + _block - 1) / _block) * _block;
         var data = _inner.Read(begin, (int)Math.Min(end - begin, Length - begin));
-        // A short final block from the inner reader is not decrypted, and only bytes it actually
-        // returned are sliced out below.
+        // A short final block from the inner reader is not decrypted, and is not handed back.
         var blocks = data.Length / _block * _block;
         // One AesXts instance is shared by all callers, so decryption is serialized.
         lock (_gate)
@@ -376,10 +375,10 @@ public sealed class ApfsVolumeReader : ISectorReader, IDisposable, IUnlockedVolu
             }
         }
 
-        var skip = (int)Math.Min(offset - begin, data.Length);
+        var skip = (int)Math.Min(offset - begin, blocks);
         // If the inner reader returned fewer bytes than asked, take shrinks, and it never goes
         // below zero.
-        var take = Math.Max(0, Math.Min(count, data.Length - skip));
+        var take = Math.Max(0, Math.Min(count, blocks - skip));
         return data.AsSpan(skip, take).ToArray();
     }
 
