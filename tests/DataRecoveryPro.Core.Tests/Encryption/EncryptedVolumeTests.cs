@@ -112,6 +112,31 @@ public sealed class EncryptedVolumeTests
     }
 
     /// <summary>
+    /// A LUKS image cut short partway through the data's last sector, as a copy of a failing drive
+    /// can be: that sector cannot be decrypted, so none of its ciphertext is read back as data.
+    /// </summary>
+    [Fact]
+    public void A_LUKS_image_cut_short_mid_sector_reads_back_no_ciphertext()
+    {
+        var payload = ScratchFolder.Pattern(8 * Sector, 72);
+        using var folder = new ScratchFolder();
+        using var reader = ImageFileReader.Open(folder.Write("cut.img", Luks1(payload, Passphrase)[..^100]), out var refusal);
+        Assert.True(reader is not null, refusal);
+        var luks = LuksVolume.TryOpen(reader);
+        Assert.NotNull(luks);
+        try
+        {
+            using var unlocked = luks.Unlock(Passphrase);
+            Assert.NotNull(unlocked);
+            Assert.Equal(payload[^1024..^512], unlocked.Read(payload.Length - 1024, 1024));
+        }
+        finally
+        {
+            KeyRing.Forget(luks.KeyRingId);
+        }
+    }
+
+    /// <summary>
     /// A VeraCrypt container from the volume format specification: a 64-byte salt, the 448-byte
     /// header encrypted with AES-XTS under PBKDF2-HMAC-SHA-512 of the password, and the data area at
     /// 128 KiB encrypted with the header's master key, each sector's tweak its offset / 512. A
