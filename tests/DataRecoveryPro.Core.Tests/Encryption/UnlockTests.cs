@@ -539,6 +539,20 @@ public sealed class UnlockTests
         }
     }
 
+    /// <summary>The volume header's plist may be stored zlib-compressed; its encryption context is still read.</summary>
+    [Fact]
+    public void Reads_the_encryption_context_of_a_Core_Storage_volume_whose_plist_is_compressed()
+    {
+        var plain = new FatImage().Build();
+        using var folder = new ScratchFolder();
+        var reader = ScanTargets.Open(ImageTarget(folder.Write("corestorage.img", CoreStorage(plain, new Guid(ScratchFolder.Pattern(16, 92)), compressed: true))), out var owned);
+        using var _ = owned;
+        var volume = CoreStorageVolume.TryOpen(reader!);
+        Assert.NotNull(volume);
+        Assert.True(volume.HasContext);
+        Assert.Equal(["my old street"], volume.Hints);
+    }
+
     /// <summary>
     /// A Core Storage physical volume: its header ("CS" at 88) names the metadata at block 1, whose
     /// 8 KiB metablocks hold the logical volume's family (type 26), its one extent (type 773) and the
@@ -546,7 +560,7 @@ public sealed class UnlockTests
     /// wrap) under PBKDF2-SHA-256 of the password, the KEK wraps the volume key; the data is AES-XTS
     /// with the volume key and SHA-256(volume key, family UUID) as tweak key, per logical sector.
     /// </summary>
-    private static byte[] CoreStorage(byte[] plain, Guid family)
+    private static byte[] CoreStorage(byte[] plain, Guid family, bool compressed = false)
     {
         const int unit = 0x2000, iterations = 3000;
         var disk = new byte[CsDataBlock * CsBlock + plain.Length];
@@ -603,9 +617,19 @@ public sealed class UnlockTests
             $"<key>BlockAlgorithm</key><string>AES-XTS</string><key>KEKWrappedVolumeKeyStruct</key><data>{Convert.ToBase64String(wrappedKey)}</data>" +
             "</dict></array></dict></dict></plist>";
         var header = Metablock(2, 25);
-        BinaryPrimitives.WriteInt32LittleEndian(header[(64 + 40)..], Encoding.UTF8.GetByteCount(context));
+        var stored = Encoding.UTF8.GetBytes(context);
+        if (compressed)
+        {
+            using var packed = new MemoryStream();
+            using (var zlib = new System.IO.Compression.ZLibStream(packed, System.IO.Compression.CompressionLevel.Optimal))
+                zlib.Write(stored);
+            stored = packed.ToArray();
+        }
+        BinaryPrimitives.WriteInt32LittleEndian(header[(64 + 40)..], stored.Length);
         BinaryPrimitives.WriteInt32LittleEndian(header[(64 + 44)..], Encoding.UTF8.GetByteCount(context));
-        PlistAt(header, 64 + 48, 512, context);
+        BinaryPrimitives.WriteInt32LittleEndian(header[(64 + 48)..], 512);
+        BinaryPrimitives.WriteInt32LittleEndian(header[(64 + 52)..], stored.Length);
+        stored.CopyTo(header[512..]);
 
         var data = disk.AsSpan(CsDataBlock * CsBlock);
         plain.CopyTo(data);
