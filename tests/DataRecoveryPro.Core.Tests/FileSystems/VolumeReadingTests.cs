@@ -42,6 +42,26 @@ public sealed class VolumeReadingTests
         Assert.Equal(report, Content(reader, deleted));
     }
 
+    [Fact]
+    public void Lists_a_FAT_folder_that_reuses_the_cluster_of_a_deleted_folder_listed_before_it()
+    {
+        var image = new FatImage();
+        var kept = ScratchFolder.Pattern(400, 10);
+        image.Add(null, "OLD", null, deleted: true, directory: true);
+        int fresh = image.Add(null, "NEW", null, directory: true);
+        image.Add(fresh, "KEPT    TXT", kept);
+        var bytes = image.Build();
+        // The deleted folder's entry, first in the root folder, names the cluster the new folder took.
+        bytes[5 * 512 + 26] = (byte)fresh;
+
+        using var folder = new ScratchFolder();
+        using var reader = ImageFileReader.Open(folder.Write("fat.img", bytes), out var refusal);
+        Assert.True(reader is not null, refusal);
+        var file = Single(Scan(reader, expectedReader: "FAT12"), "KEPT.TXT", exists: true);
+        Assert.Equal(@"\NEW", file.OriginalPath);
+        Assert.Equal(kept, Content(reader, file));
+    }
+
     [Theory]
     [InlineData("ext2")]
     [InlineData("ext4")]
