@@ -111,6 +111,39 @@ public sealed class VolumeReadingTests
     }
 
     [Fact]
+    public void Reads_the_NTFS_records_past_a_bad_sector_in_the_record_table()
+    {
+        using var folder = new ScratchFolder();
+        var path = Path.Combine(folder.Path, "ntfs.img");
+        using (var image = File.Create(path)) image.SetLength(16L * 1024 * 1024);
+        Run("mkntfs", $"-q -F -f -L DATA \"{path}\"");
+        var large = ScratchFolder.Pattern(20_000, 11);
+        Run("ntfscp", $"-f \"{path}\" \"{folder.Write("large.bin", large)}\" large.bin");
+
+        using var disk = ImageFileReader.Open(path, out var refusal);
+        Assert.True(disk is not null, refusal);
+        var boot = disk.Read(0, 512);
+        long table = BitConverter.ToInt64(boot, 0x30) * BitConverter.ToUInt16(boot, 0x0B) * boot[0x0D];
+        // The second sector of record 13, reserved and empty, cannot be read.
+        var reader = new BadSectorReader(disk, table + 13 * 1024 + 512);
+        var files = Scan(reader, expectedReader: "NTFS");
+
+        Assert.Equal(large, Content(reader, Single(files, "large.bin", exists: true)));
+    }
+
+    /// <summary>A drive with one bad sector: a read across it returns only the bytes before it.</summary>
+    private sealed class BadSectorReader(ISectorReader drive, long bad) : ISectorReader
+    {
+        public int SectorSize => drive.SectorSize;
+        public long Length => drive.Length;
+        public string DevicePath => drive.DevicePath;
+
+        public byte[] Read(long offset, int count) =>
+            offset >= bad + 512 || offset + count <= bad ? drive.Read(offset, count)
+            : offset >= bad ? [] : drive.Read(offset, (int)(bad - offset));
+    }
+
+    [Fact]
     public void Names_an_ext_volume_whose_start_is_gone_from_its_backup_superblock()
     {
         using var folder = new ScratchFolder();
