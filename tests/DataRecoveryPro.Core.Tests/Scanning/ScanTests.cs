@@ -1,3 +1,4 @@
+using DataRecoveryPro.Core.Devices;
 using DataRecoveryPro.Core.Scanning;
 
 namespace DataRecoveryPro.Core.Tests.Scanning;
@@ -83,5 +84,42 @@ public sealed class ScanTests
             Assert.True(result.Cancelled);
             Assert.Contains(result.Files, f => f.Name.EndsWith("OTES.TXT", StringComparison.OrdinalIgnoreCase));
         }
+    }
+
+    [Fact]
+    public async Task An_in_place_deep_scan_whose_drive_is_disconnected_ends_stopped()
+    {
+        using var disk = new RecoverDisk();
+        var reader = disk.Open(out var owned);
+        using (owned)
+        {
+            var gone = false;
+            var drive = new GoneDrive(reader, () => Volatile.Read(ref gone));
+            var options = new ScanOptions { TargetKey = "image:" + disk.Path, TargetTitle = "card.img", RepairInPlace = true };
+            // The drive goes as the sweep by content begins, while the found files wait for it.
+            var progress = new Reports<ScanProgress>(p =>
+            {
+                if (p.Stage?.Contains("Deep Scan", StringComparison.Ordinal) == true)
+                    Volatile.Write(ref gone, true);
+            });
+            var scan = Task.Run(() => new ScanEngine().Scan(drive, ScanMode.Deep, progress, CancellationToken.None, options));
+
+            Assert.True(await Task.WhenAny(scan, Task.Delay(TimeSpan.FromSeconds(60))) == scan, "The scan never ended.");
+            var result = await scan;
+            Assert.True(result.Cancelled);
+            Assert.Contains(result.Files, f => f.Name.EndsWith("OTES.TXT", StringComparison.OrdinalIgnoreCase));
+        }
+    }
+
+    /// <summary>A drive that is disconnected once <paramref name="gone"/> says so.</summary>
+    private sealed class GoneDrive(ISectorReader drive, Func<bool> gone) : ISectorReader
+    {
+        public int SectorSize => drive.SectorSize;
+        public long Length => drive.Length;
+        public string DevicePath => drive.DevicePath;
+
+        public byte[] Read(long offset, int count) => gone()
+            ? throw new DriveDisconnectedException(DevicePath, "The drive was disconnected.")
+            : drive.Read(offset, count);
     }
 }
