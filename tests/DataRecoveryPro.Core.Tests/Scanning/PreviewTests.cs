@@ -1,5 +1,9 @@
+using System.Buffers.Binary;
+using System.Text;
 using DataRecoveryPro.Core.Preview;
 using DataRecoveryPro.Core.Scanning;
+using DataRecoveryPro.Core.Tests.Encryption;
+using DataRecoveryPro.Core.Tests.Repair;
 
 namespace DataRecoveryPro.Core.Tests.Scanning;
 
@@ -39,4 +43,27 @@ public sealed class PreviewTests
             Assert.Contains("Shall we meet at noon by the station?", mail.Text);
         }
     }
+
+    private static FilePreview Preview(string name, byte[] bytes) =>
+        new PreviewService().Create(new TestFiles.Drive(bytes), TestFiles.Found(name, bytes.Length, damaged: false));
+
+    [Fact]
+    public void A_word_document_shows_its_text_after_an_index_entry_field()
+    {
+        // A Word 97 document in one 8-bit piece; its index entry field (XE) has codes but no result.
+        var text = "Costs rose.\u0013 XE \"Costs\" \u0015 See page \u0013 PAGE \u00143\u0015.\rThe board approved the budget.\r";
+        var table = new byte[64];
+        table[16] = 0x02;
+        BinaryPrimitives.WriteInt32LittleEndian(table.AsSpan(17), 16);
+        BinaryPrimitives.WriteInt32LittleEndian(table.AsSpan(25), text.Length);
+        BinaryPrimitives.WriteInt32LittleEndian(table.AsSpan(31), 0x40000000 | 2048 * 2);
+        var word = new byte[4096];
+        BinaryPrimitives.WriteUInt16LittleEndian(word, 0xA5EC);
+        BinaryPrimitives.WriteInt32LittleEndian(word.AsSpan(418), 16);
+        BinaryPrimitives.WriteInt32LittleEndian(word.AsSpan(422), 21);
+        Encoding.ASCII.GetBytes(text).CopyTo(word, 2048);
+        var document = Preview("minutes.doc", CompoundFileBuilder.Build(("WordDocument", word), ("0Table", table)));
+        Assert.Equal("Costs rose. See page 3.\nThe board approved the budget.", document.Text);
+    }
+
 }
