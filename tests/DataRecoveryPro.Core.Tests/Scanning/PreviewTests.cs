@@ -66,4 +66,12 @@ public sealed class PreviewTests
         Assert.Equal("Costs rose. See page 3.\nThe board approved the budget.", document.Text);
     }
 
+    [Fact]
+    public void A_mail_shows_the_last_bytes_of_a_padded_base64_body()
+    {
+        // A base64 body of 37 bytes, so its last group is padded.
+        var mail = Preview("lunch.eml", Encoding.ASCII.GetBytes("From: Anna <anna@example.com>\r\nSubject: Lunch\r\nContent-Type: text/plain; charset=utf-8\r\n" +
+            "Content-Transfer-Encoding: base64\r\n\r\n" + Convert.ToBase64String("Shall we meet at noon by the station?"u8) + "\r\n"));
+        Assert.Contains("Shall we meet at noon by the station?", mail.Text);
+    }
 }
