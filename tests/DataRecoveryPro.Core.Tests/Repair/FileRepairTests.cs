@@ -243,6 +243,28 @@ public sealed class FileRepairTests
         Assert.Equal(sound[..(int)data], bytes[44..(44 + (int)data)]);
     }
 
+    // One second of a 440 Hz tone, 16-bit stereo, little-endian.
+    private static readonly byte[] Tone = Enumerable.Range(0, 44100).SelectMany(i =>
+    {
+        var v = (short)(8000 * Math.Sin(i * 2 * Math.PI * 440 / 44100));
+        return new[] { (byte)v, (byte)(v >> 8), (byte)v, (byte)(v >> 8) };
+    }).ToArray();
+
+    [Fact]
+    public void A_recording_that_lost_its_format_chunk_gets_a_size_counting_the_new_one()
+    {
+        var wav = new MemoryStream();
+        wav.Write("RIFF"u8); wav.Write(BitConverter.GetBytes(0)); wav.Write("WAVEdata"u8); wav.Write(BitConverter.GetBytes(0));
+        wav.Write(Tone);
+        var damaged = wav.ToArray();
+
+        var made = Repair(damaged, "interview.wav", out var drive);
+        var bytes = TestFiles.Content(drive, Assert.Single(made));
+
+        Assert.Equal("fmt "u8.ToArray(), bytes[12..16]);
+        Assert.Equal((uint)(bytes.Length - 8), BitConverter.ToUInt32(bytes, 4));
+    }
+
     private static IEnumerable<(string Type, byte[] Data)> Chunks(byte[] png)
     {
         for (var at = 8; at + 12 <= png.Length;)
