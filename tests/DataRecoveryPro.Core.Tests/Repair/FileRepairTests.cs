@@ -265,6 +265,25 @@ public sealed class FileRepairTests
         Assert.Equal((uint)(bytes.Length - 8), BitConverter.ToUInt32(bytes, 4));
     }
 
+    [Fact]
+    public void A_little_endian_aifc_that_lost_its_rate_keeps_its_byte_order()
+    {
+        // AIFC with sowt (little-endian) samples, whose COMM rate was zeroed.
+        var aifc = new MemoryStream();
+        void U32(int v) => aifc.Write([(byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v]);
+        aifc.Write("FORM"u8); U32(4 + 12 + 32 + 16 + Tone.Length); aifc.Write("AIFCFVER"u8); U32(4); U32(unchecked((int)0xA2805140));
+        aifc.Write("COMM"u8); U32(24); aifc.Write([0, 2]); U32(Tone.Length / 4); aifc.Write([0, 16]); aifc.Write(new byte[10]); aifc.Write("sowt"u8); aifc.Write([0, 0]);
+        aifc.Write("SSND"u8); U32(8 + Tone.Length); U32(0); U32(0); aifc.Write(Tone);
+        var damaged = aifc.ToArray();
+
+        var made = Repair(damaged, "take.aifc", out var drive);
+        var bytes = TestFiles.Content(drive, Assert.Single(made));
+
+        var comm = bytes.AsSpan().IndexOf("COMM"u8) + 8;
+        Assert.Equal("sowt"u8.ToArray(), bytes[(comm + 18)..(comm + 22)]);
+        Assert.Equal(damaged[^Tone.Length..], bytes[^Tone.Length..]);
+    }
+
     private static IEnumerable<(string Type, byte[] Data)> Chunks(byte[] png)
     {
         for (var at = 8; at + 12 <= png.Length;)
