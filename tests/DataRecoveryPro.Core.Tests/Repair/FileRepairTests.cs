@@ -284,6 +284,34 @@ public sealed class FileRepairTests
         Assert.Equal(damaged[^Tone.Length..], bytes[^Tone.Length..]);
     }
 
+    [Fact]
+    public void A_flac_that_lost_its_first_frame_does_not_keep_the_checksum_of_the_whole_sound()
+    {
+        // Five frames of 4,096 16-bit mono samples at 44.1 kHz, stored verbatim; the first frame is overwritten with zeros.
+        var samples = Enumerable.Range(0, 5 * 4096).Select(i => (short)(8000 * Math.Sin(i * 2 * Math.PI * 440 / 44100))).ToArray();
+        var flac = new MemoryStream();
+        flac.Write("fLaC"u8); flac.Write([0x80, 0, 0, 34, 0x10, 0, 0x10, 0, 0, 0x20, 0x09, 0, 0x20, 0x09]);
+        var packed = new byte[8];
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt64BigEndian(packed, 44100UL << 44 | 15UL << 36 | 5 * 4096);
+        flac.Write(packed);
+        flac.Write(System.Security.Cryptography.MD5.HashData(samples.SelectMany(v => BitConverter.GetBytes(v)).ToArray()));
+        for (var n = 0; n < 5; n++)
+        {
+            byte[] head = [0xFF, 0xF8, 0xC9, 0x08, (byte)n];
+            byte[] frame = [.. head, DataRecoveryPro.Core.Repair.Video.MediaCrc.Crc8(head), 0x02,
+                .. samples.Skip(n * 4096).Take(4096).SelectMany(v => new[] { (byte)(v >> 8), (byte)v })];
+            var crc = DataRecoveryPro.Core.Repair.Video.MediaCrc.Crc16(frame);
+            flac.Write(n == 0 ? new byte[frame.Length + 2] : [.. frame, (byte)(crc >> 8), (byte)crc]);
+        }
+        var damaged = flac.ToArray();
+
+        var made = Repair(damaged, "song.flac", out var drive);
+        var bytes = TestFiles.Content(drive, Assert.Single(made));
+
+        Assert.Equal(4 * 4096, (int)(System.Buffers.Binary.BinaryPrimitives.ReadUInt64BigEndian(bytes.AsSpan(18)) & 0xF_FFFF_FFFF));
+        Assert.Equal(new byte[16], bytes[26..42]);
+    }
+
     private static IEnumerable<(string Type, byte[] Data)> Chunks(byte[] png)
     {
         for (var at = 8; at + 12 <= png.Length;)
