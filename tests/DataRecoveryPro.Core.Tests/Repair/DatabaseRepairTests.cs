@@ -36,24 +36,54 @@ public sealed class DatabaseRepairTests
         Assert.Equal(Fruit.Select(f => f.Name), rows.Select(r => (string)r[1]!).Order());
     }
 
+    [Fact]
+    public void A_cut_database_whose_one_table_has_a_long_definition_is_rebuilt_with_a_sound_first_page()
+    {
+        // The definition, with its many columns, leaves the schema row too long for page 1.
+        var sql = $"CREATE TABLE fruit(id INTEGER PRIMARY KEY, name TEXT, {string.Join(", ", Enumerable.Range(1, 66).Select(i => $"note{i:00} TEXT"))})";
+        var database = Database(sql);
+        // The header counts a fourth page that the file lost, so the database is rebuilt.
+        BinaryPrimitives.WriteUInt32BigEndian(database.AsSpan(28), 4);
+
+        var drive = new TestFiles.Drive(database);
+        var id = 1;
+        var made = FileRepairers.TryRepair(drive, TestFiles.Found("notes.sqlite", database.Length), () => ++id, CancellationToken.None);
+
+        var bytes = TestFiles.Content(drive, made.Single(f => f.Extension is "sqlite" or "db"));
+        var pageSize = BinaryPrimitives.ReadUInt16BigEndian(bytes.AsSpan(16));
+        var table = Rows(bytes, pageSize, 1).Single(r => (string)r[1]! == "fruit");
+        Assert.Equal(sql, (string)table[4]!);
+        Assert.Equal(Fruit.Select(f => f.Name), Rows(bytes, pageSize, (long)table[3]!).Select(r => (string)r[1]!).Order());
+    }
+
     // ---------------------------------------------------------------- a database written by hand
 
-    private static byte[] Database()
+    private static byte[] Database(string sql = "CREATE TABLE fruit(id INTEGER PRIMARY KEY, name TEXT)")
     {
-        var file = new byte[2 * PageSize];
+        // A schema row too long for the first page goes to a leaf of its own on page 3, under an
+        // interior first page with no cells, as SQLite itself lays it out.
+        var schema = Cell(1, Record("table", "fruit", "fruit", 2L, sql));
+        var pages = schema.Length + 10 <= PageSize - 100 ? 2 : 3;
+        var file = new byte[pages * PageSize];
         "SQLite format 3\0"u8.CopyTo(file);
         BinaryPrimitives.WriteUInt16BigEndian(file.AsSpan(16), PageSize);
         file[18] = 1; file[19] = 1; file[21] = 64; file[22] = 32; file[23] = 32;
         BinaryPrimitives.WriteUInt32BigEndian(file.AsSpan(24), 1);
-        BinaryPrimitives.WriteUInt32BigEndian(file.AsSpan(28), 2);
+        BinaryPrimitives.WriteUInt32BigEndian(file.AsSpan(28), (uint)pages);
         BinaryPrimitives.WriteUInt32BigEndian(file.AsSpan(40), 1);
         BinaryPrimitives.WriteUInt32BigEndian(file.AsSpan(44), 4);
         BinaryPrimitives.WriteUInt32BigEndian(file.AsSpan(56), 1);
         BinaryPrimitives.WriteUInt32BigEndian(file.AsSpan(92), 1);
         BinaryPrimitives.WriteUInt32BigEndian(file.AsSpan(96), 3045000);
 
-        const string sql = "CREATE TABLE fruit(id INTEGER PRIMARY KEY, name TEXT)";
-        Leaf(file.AsSpan(0, PageSize), 100, [Cell(1, Record("table", "fruit", "fruit", 2L, sql))]);
+        if (pages == 2) Leaf(file.AsSpan(0, PageSize), 100, [schema]);
+        else
+        {
+            file[100] = 0x05;
+            BinaryPrimitives.WriteUInt16BigEndian(file.AsSpan(105), PageSize);
+            BinaryPrimitives.WriteUInt32BigEndian(file.AsSpan(108), 3);
+            Leaf(file.AsSpan(2 * PageSize, PageSize), 0, [schema]);
+        }
         Leaf(file.AsSpan(PageSize, PageSize), 0, [.. Fruit.Select(f => Cell(f.Id, Record(null, f.Name)))]);
         return file;
     }
@@ -163,6 +193,7 @@ public sealed class DatabaseRepairTests
             rows.Add(values);
         }
 
+        if (type == 0x05) rows.AddRange(Rows(file, pageSize, BinaryPrimitives.ReadUInt32BigEndian(file.AsSpan(header + 8))));
         return rows;
     }
 
