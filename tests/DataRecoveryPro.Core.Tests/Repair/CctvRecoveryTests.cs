@@ -1,5 +1,7 @@
 using System.Buffers.Binary;
 using DataRecoveryPro.Core.Organizing.Cctv;
+using DataRecoveryPro.Core.Repair;
+using DataRecoveryPro.Core.Scanning;
 
 namespace DataRecoveryPro.Core.Tests.Repair;
 
@@ -55,6 +57,38 @@ public sealed class CctvRecoveryTests
         Assert.Equal(CctvLayout.Unrecognised, analysis.Layout);
         Assert.Null(analysis.HikvisionIndex);
         Assert.Empty(analysis.RecorderSignatures);
+    }
+
+    /// <summary>
+    /// A Dahua recording the recorder went on writing into cleared clusters lower on the disk: its
+    /// two pieces are joined, and the joined recording still gives its first and last picture's times.
+    /// </summary>
+    [Fact]
+    public void A_dahua_recording_whose_second_piece_lies_lower_on_the_disk_keeps_its_times()
+    {
+        const int frame = 1000;
+        var disk = new byte[Mib];
+        for (var n = 0; n < 20; n++)
+        {
+            // Frames 0-9 at 512 KiB, frames 10-19 at the disk's start, one second apart.
+            var at = disk.AsSpan((n < 10 ? Mib / 2 : 0) + n % 10 * frame, frame);
+            "DHAV"u8.CopyTo(at);
+            at[4] = 0xFD;
+            at[6] = 3;
+            BinaryPrimitives.WriteUInt32LittleEndian(at[8..], (uint)n);
+            BinaryPrimitives.WriteUInt32LittleEndian(at[12..], frame);
+            var time = First.AddSeconds(n);
+            BinaryPrimitives.WriteUInt32LittleEndian(at[16..], (uint)(time.Second | time.Minute << 6 | time.Hour << 12 | time.Day << 17 | time.Month << 22 | (time.Year - 2000) << 26));
+            "dhav"u8.CopyTo(at[^8..]);
+            BinaryPrimitives.WriteUInt32LittleEndian(at[^4..], frame);
+        }
+        var reader = new TestFiles.Drive(disk);
+        RecoverableFile Piece(long offset) => TestFiles.Found("piece.dav", 10 * frame, damaged: false) with { DataOffset = offset, Extents = [] };
+        var id = 0;
+
+        var joined = Assert.Single(DhavJoiner.JoinAll(reader, [Piece(Mib / 2), Piece(0)], () => ++id, null, CancellationToken.None));
+
+        Assert.Equal((3, First, First.AddSeconds(19)), DhavJoiner.Times(reader, joined.Recording));
     }
 
     private static byte[] RecorderDisk()
