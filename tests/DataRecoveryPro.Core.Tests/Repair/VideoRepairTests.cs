@@ -14,6 +14,8 @@ public sealed class VideoRepairTests
 {
     private const int Frames = 90;
     private const int FrameBytes = 2000;
+    private const int SoundSamples = 20;
+    private const int SoundBytes = 300;
 
     [Fact]
     public void A_video_cut_short_gets_an_index_of_the_frames_still_there()
@@ -91,9 +93,33 @@ public sealed class VideoRepairTests
         }
     }
 
+    /// <summary>
+    /// The same cut in a video whose sound track is listed before its picture track: the index is
+    /// cut back to the pictures still there, and the sound before the cut is kept.
+    /// </summary>
+    [Fact]
+    public void A_video_cut_short_whose_sound_track_comes_first_is_cut_to_its_pictures()
+    {
+        var mp4 = Mp4(sound: true);
+        var cut = mp4.Length * 6 / 10;
+        var drive = mp4[..cut].Concat(Enumerable.Repeat((byte)0xA7, mp4.Length - cut)).ToArray();
+        var reader = new TestFiles.Drive(drive);
+        var id = 10;
+
+        var repaired = MediaRepairer.RepairInPlace(reader, TestFiles.Found("clip.mp4", mp4.Length), [], () => ++id, CancellationToken.None);
+
+        Assert.NotNull(repaired);
+        Assert.Equal("Cut To The Frames Still There", repaired.RepairNote);
+        var bytes = TestFiles.Content(reader, repaired);
+        var moov = Boxes(bytes, 0, bytes.Length).First(b => b.Type == "moov");
+        var traks = Boxes(bytes, moov.Start + 8, moov.Start + moov.Size).Where(b => b.Type == "trak").ToList();
+        Assert.Equal(SoundSamples, Entries(bytes, Find(bytes, traks[0], "mdia", "minf", "stbl", "stsz"), skip: 8).Count);
+        Assert.InRange(Entries(bytes, Find(bytes, traks[1], "mdia", "minf", "stbl", "stsz"), skip: 8).Count, 30, Frames * 6 / 10);
+    }
+
     // ---------------------------------------------------------------- an MP4 of H.264 frames
 
-    private static byte[] Mp4()
+    private static byte[] Mp4(bool sound = false)
     {
         var ftyp = Box("ftyp", Encoding.ASCII.GetBytes("isom"), U32(0x200), Encoding.ASCII.GetBytes("isomavc1"));
         byte[] Moov(long firstFrame)
@@ -108,8 +134,21 @@ public sealed class VideoRepairTests
                 Full("stsc", U32(1), U32(1), U32(1), U32(1)),
                 Full("stco", [U32(Frames), .. Enumerable.Range(0, Frames).Select(i => U32((uint)(firstFrame + i * FrameBytes)))]));
             var duration = (uint)(Frames * 1001);
+            // An AAC sound track, listed first, whose samples lie before the pictures.
+            var soundTrak = Box("trak",
+                Full("tkhd", U32(0), U32(0), U32(2), U32(0), U32(duration), new byte[8], U16(0), U16(0), U16(0x100), U16(0), Matrix(), U32(0), U32(0)),
+                Box("mdia",
+                    Full("mdhd", U32(0), U32(0), U32(48000), U32(SoundSamples * 7200), U16(0x55C4), U16(0)),
+                    Full("hdlr", U32(0), Encoding.ASCII.GetBytes("soun"), new byte[12], Encoding.ASCII.GetBytes("Sound\0")),
+                    Box("minf", Full("smhd", new byte[4]), Box("stbl",
+                        Full("stsd", U32(1), Box("mp4a", new byte[6], U16(1), new byte[8], U16(2), U16(16), new byte[4], U32(48000u << 16))),
+                        Full("stts", U32(1), U32(SoundSamples), U32(7200)),
+                        Full("stsz", [U32(0), U32(SoundSamples), .. Enumerable.Repeat(U32(SoundBytes), SoundSamples)]),
+                        Full("stsc", U32(1), U32(1), U32(SoundSamples), U32(1)),
+                        Full("stco", U32(1), U32((uint)(firstFrame - SoundSamples * SoundBytes)))))));
             return Box("moov",
                 Full("mvhd", U32(0), U32(0), U32(30000), U32(duration), U32(0x10000), U16(0x100), new byte[10], Matrix(), new byte[24], U32(2)),
+                sound ? soundTrak : [],
                 Box("trak",
                     Full("tkhd", U32(0), U32(0), U32(1), U32(0), U32(duration), new byte[8], U16(0), U16(0), U16(0), U16(0), Matrix(), U32(320 << 16), U32(240 << 16)),
                     Box("mdia",
@@ -119,8 +158,12 @@ public sealed class VideoRepairTests
         }
 
         var size = Moov(0).Length;
-        var moov = Moov(ftyp.Length + size + 8);
+        var soundBytes = sound ? SoundSamples * SoundBytes : 0;
+        var moov = Moov(ftyp.Length + size + 8 + soundBytes);
         var frames = new MemoryStream();
+        // AAC frames open with a channel element: 0x21, then coded sound.
+        for (var i = 0; i < soundBytes; i++)
+            frames.WriteByte(i % SoundBytes == 0 ? (byte)0x21 : (byte)(i * 13 | 1));
         for (var i = 0; i < Frames; i++)
         {
             frames.Write(U32(FrameBytes - 4));
