@@ -215,7 +215,7 @@ filters.AddRange(Enum.GetValues<DamageKind>().Select(k => new OrganizerFilter(Co
         // The trailing separator makes the prefix tests below match whole folder names only: with
         // "C:\Data\" listed, "C:\Data2\" is not taken to be inside it. A drive root such as "C:\"
         // keeps a single separator.
-        string full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder)) + Path.DirectorySeparatorChar;
+        string full = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
         // Case is ignored because Windows paths are compared without case. An exact duplicate also
         // starts with itself, so it is dropped here.
@@ -917,7 +917,7 @@ Glyph = PackIconMaterialKind.ContentCopy,
     /// <summary>Whether any ticked file already sits inside the destination.</summary>
     private static bool InsideDestination(IEnumerable<FileInspection> files, string destination)
         => files.Any(f => string.Equals(Path.GetDirectoryName(f.Path), destination, StringComparison.OrdinalIgnoreCase)
-                       || f.Path.StartsWith(Path.TrimEndingDirectorySeparator(destination) + Path.DirectorySeparatorChar,
+                       || f.Path.StartsWith(destination.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar,
                                             StringComparison.OrdinalIgnoreCase));
     private async Task RepairAsync()
     {
@@ -1093,9 +1093,9 @@ Glyph = PackIconMaterialKind.ContentCopy,
     {
         try
         {
-            // The free space of the destination's drive root. A path with no root makes DriveInfo
-            // throw ArgumentException, and the result is then null.
-            return new DriveInfo(Path.GetPathRoot(folder)!).AvailableFreeSpace;
+            // The free space of the volume the destination folder is on, a volume mounted in a
+            // folder included; null when it cannot be read.
+            return DestinationGuard.TryGetFreeSpace(folder);
         }
         catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException)
         {

@@ -42,6 +42,26 @@ public sealed class VolumeReadingTests
         Assert.Equal(report, Content(reader, deleted));
     }
 
+    [Fact]
+    public void Lists_a_FAT_folder_that_reuses_the_cluster_of_a_deleted_folder_listed_before_it()
+    {
+        var image = new FatImage();
+        var kept = ScratchFolder.Pattern(400, 10);
+        image.Add(null, "OLD", null, deleted: true, directory: true);
+        int fresh = image.Add(null, "NEW", null, directory: true);
+        image.Add(fresh, "KEPT    TXT", kept);
+        var bytes = image.Build();
+        // The deleted folder's entry, first in the root folder, names the cluster the new folder took.
+        bytes[5 * 512 + 26] = (byte)fresh;
+
+        using var folder = new ScratchFolder();
+        using var reader = ImageFileReader.Open(folder.Write("fat.img", bytes), out var refusal);
+        Assert.True(reader is not null, refusal);
+        var file = Single(Scan(reader, expectedReader: "FAT12"), "KEPT.TXT", exists: true);
+        Assert.Equal(@"\NEW", file.OriginalPath);
+        Assert.Equal(kept, Content(reader, file));
+    }
+
     [Theory]
     [InlineData("ext2")]
     [InlineData("ext4")]
@@ -88,6 +108,39 @@ public sealed class VolumeReadingTests
 
         Assert.Equal(large, Content(reader, Single(files, "large.bin", exists: true)));
         Assert.Equal(tiny, Content(reader, Single(files, "tiny.txt", exists: true)));
+    }
+
+    [Fact]
+    public void Reads_the_NTFS_records_past_a_bad_sector_in_the_record_table()
+    {
+        using var folder = new ScratchFolder();
+        var path = Path.Combine(folder.Path, "ntfs.img");
+        using (var image = File.Create(path)) image.SetLength(16L * 1024 * 1024);
+        Run("mkntfs", $"-q -F -f -L DATA \"{path}\"");
+        var large = ScratchFolder.Pattern(20_000, 11);
+        Run("ntfscp", $"-f \"{path}\" \"{folder.Write("large.bin", large)}\" large.bin");
+
+        using var disk = ImageFileReader.Open(path, out var refusal);
+        Assert.True(disk is not null, refusal);
+        var boot = disk.Read(0, 512);
+        long table = BitConverter.ToInt64(boot, 0x30) * BitConverter.ToUInt16(boot, 0x0B) * boot[0x0D];
+        // The second sector of record 13, reserved and empty, cannot be read.
+        var reader = new BadSectorReader(disk, table + 13 * 1024 + 512);
+        var files = Scan(reader, expectedReader: "NTFS");
+
+        Assert.Equal(large, Content(reader, Single(files, "large.bin", exists: true)));
+    }
+
+    /// <summary>A drive with one bad sector: a read across it returns only the bytes before it.</summary>
+    private sealed class BadSectorReader(ISectorReader drive, long bad) : ISectorReader
+    {
+        public int SectorSize => drive.SectorSize;
+        public long Length => drive.Length;
+        public string DevicePath => drive.DevicePath;
+
+        public byte[] Read(long offset, int count) =>
+            offset >= bad + 512 || offset + count <= bad ? drive.Read(offset, count)
+            : offset >= bad ? [] : drive.Read(offset, (int)(bad - offset));
     }
 
     [Fact]
