@@ -1,500 +1,351 @@
-using DataRecoveryPro.Core.Recovery;
-using DataRecoveryPro.Core.Repair;
-using DataRecoveryPro.Core.Scanning;
-using DataRecoveryPro.Core.Signatures;
-
 namespace DataRecoveryPro.Core.Organizing;
 
-/// <summary>
-/// 	What was found out about one file, by opening it and looking. This is the portion
-/// 	of an organise before anything is done about it: a file can be put into a folder
-/// 	without knowing any of this, and with no other code knowing any of it either.
-/// </summary>
-/// <param name="Root">
-/// 	The directory the scan was made in, so that what was under it can keep being set
-/// 	down there. Empty when the scan was not over a directory; there is then nothing
-/// 	there to put it under, and anything set down for it is set down under the
-/// 	destination directly.
-/// </param>
-/// <param name="Extension">The extension as the file named itself.</param>
-/// <param name="Content">What the bytes say the file is; null when they say nothing.</param>
-/// <param name="SuggestedExtension">
-/// 	The extension the file should have, if what it is called is not what its bytes
-/// 	say; null when there is no such mistake to put right.
-/// </param>
-/// <param name="Status">The judgement.</param>
-/// <param name="Reason">
-/// 	The judgement in a sentence. Constant per kind and not the file's, so counting
-/// 	what is put where keys on these and means the same for every file that got there
-/// 	the same way.
-/// </param>
-public sealed record FileInspection
+using System.Globalization;
+using System.IO;
+using System.Text;
+using Reporting;
+using Scanning;
+
+/// <summary>Finds files to check, and copies or moves them into folders by condition and kind.</summary>
+/// <remarks>Folders that cannot be read, links and the system's own folders are skipped. A file that cannot be copied or moved is recorded in the report with the reason, and the rest go on.</remarks>
+public static class FileOrganizer
 {
-	/// <summary>The file itself.</summary>
-	public required string Path { get; init; }
-
-	/// <summary>The directory the scan was made in.</summary>
-	public string Root { get; init; } = "";
-
-	/// <summary>The size, in bytes.</summary>
-	public required long Size { get; init; }
-
-	/// <summary>The extension as the file named itself.</summary>
-	public required string Extension { get; init; }
-
-	/// <summary>The judgement.</summary>
-	public required FileHealth Status { get; init; }
-
-	/// <summary>What the bytes say the file is.</summary>
-	public IdentifiedContent? Content { get; init; }
-
-	/// <summary>The extension the file should have.</summary>
-	public string? SuggestedExtension { get; init; }
-
-	/// <summary>The judgement in a sentence.</summary>
-	public required string Reason { get; init; }
-
-	/// <summary>The file name, without its folder.</summary>
-	public string Name => System.IO.Path.GetFileName(Path);
-
-	/// <summary>What is wrong with the file.</summary>
-	public DamageKind Damage => FileInspector.DamageOf(Status, Reason);
-
-	/// <summary>What kind of file this is, taking a suggested correction into account.</summary>
-	public FileCategory Category => RecoverableFile.CategoryOf(SuggestedExtension ?? Content?.Extension ?? Extension);
-}
-
-public static class FileInspector
-{
-	/// <summary>The judgement <see cref="FileHealth.Healthy"/> is given for.</summary>
-	public const string ReasonHealthy =
-		"Its structure holds together from start to end.";
-
-	/// <summary>The judgement given for text that reads from start to end.</summary>
-	public const string ReasonHealthyText =
-		"It reads as text from start to end.";
-
-	/// <summary>The judgement given for a file with nothing in it.</summary>
-	public const string ReasonZeroBytes =
-		"The file has no bytes at all.";
-
-	/// <summary>The judgement given for a file whose every read byte is the same.</summary>
-	public const string ReasonAllBlank =
-		"Every part of it that was read is blank (all zeros or all FF): its data never " +
-		"reached the drive or was erased.";
-
-	/// <summary>The judgement given for a file whose beginning is blank while the rest is not.</summary>
-	public const string ReasonHeaderWiped =
-		"Its first sector is blank but the rest is not: the start of the file, which says " +
-		"what it is, was erased or never written.";
-
-	/// <summary>The judgement given for a file whose recognisable start is not where it should be.</summary>
-	public const string ReasonWrongStart =
-		"Its first bytes are not what a file of its type begins with: its start was " +
-		"overwritten or belongs to another file.";
-
-	/// <summary>The judgement given for a file whose structure does not hold together.</summary>
-	public const string ReasonBroken =
-		"Its structure does not hold together; it is likely to open wrongly or not at all.";
-
-	/// <summary>The judgement given for a file that ends before its structure says it should.</summary>
-	public const string ReasonTruncated =
-		"Its structure is sound as far as it goes, but it declares more than is there: " +
-		"the end is missing.";
-
-	/// <summary>The judgement given for a file whose frames are not where its index says they are.</summary>
-	public const string ReasonFrames =
-		"Its structure holds together, but partway through its frames are not where its " +
-		"index says, so it stops or breaks up there.";
-
-	/// <summary>The judgement given for a photo that stops before its end.</summary>
-	public const string ReasonPhotoCut =
-		"The picture data stops before its end marker: the lower part of the photo is missing.";
-
-	/// <summary>The judgement given for a photo whose picture data breaks off partway down.</summary>
-	public const string ReasonPhotoBroken =
-		"The picture data breaks off partway: the lower part of the photo shows grey, " +
-		"smeared or another picture.";
-
-	/// <summary>The judgement given for a photo whose lower part is not the same picture as its upper part.</summary>
-	public const string ReasonPhotoNotOwn =
-		"Every marker is in place, but partway down its picture data is another photo's: " +
-		"below that line it shows someone else's picture, shifted or in the wrong colours.";
-
-	/// <summary>The judgement given for a file with a stretch of blank bytes in it.</summary>
-	public const string ReasonBlankGap =
-		"Part of it is blank (all zeros or all FF): a stretch of its data never reached " +
-		"the drive or was erased.";
-
-	/// <summary>The judgement given for a file whose contents are a different type.</summary>
-	public const string ReasonWrongExtension =
-		"Its contents are a different type from its extension; give it the suggested " +
-		"extension and it will open.";
-
-	/// <summary>The judgement given for a file whose type is not recognised.</summary>
-	public const string ReasonUnrecognised =
-		"Its contents are not a format this checks, so it could not be judged.";
-
-	/// <summary>The judgement given for a file whose recognised format is not checked.</summary>
-	public const string ReasonNotChecked =
-		"Its type was recognised, but that format has no structural check.";
-
-	/// <summary>The judgement given for a file that could not be opened.</summary>
-	public const string ReasonCannotOpen =
-		"Windows would not open it for reading.";
-
-	/// <summary>The judgement given for a file that could not be read to the end.</summary>
-	public const string ReasonReadError =
-		"Part of it cannot be read: the drive gave a read error.";
-
-	/// <summary>
-	/// 	Which kind of damage a file is judged to have. Lives next to the judgement so
-	/// 	that everything that sorts or counts by damage does it the same way.
-	/// </summary>
-	public static DamageKind DamageOf(FileHealth status, string reason) => status switch
-	{
-		FileHealth.Healthy => DamageKind.None,
-		FileHealth.Empty => DamageKind.Empty,
-		FileHealth.HeaderWiped => DamageKind.StartDamaged,
-		FileHealth.Damaged => reason == ReasonWrongStart
-			? DamageKind.StartDamaged
-			: DamageKind.PartlyDamaged,
-		FileHealth.Incomplete => DamageKind.EndMissing,
-		FileHealth.WrongExtension => DamageKind.WrongExtension,
-		FileHealth.Unreadable => DamageKind.Unreadable,
-		_ => DamageKind.NotJudged,
-	};
-
-	/// <summary>
-	/// 	Judges one file. Never throws: a file that cannot be opened is
-	/// 	<see cref="FileHealth.Unreadable"/>, a file without a check is
-	/// 	<see cref="FileHealth.NotChecked"/>, and only the caller's cancellation gets out.
-	/// </summary>
-	public static FileInspection Inspect(string path,
-		CancellationToken cancellation = default) => Inspect(path, false, cancellation);
-
-	/// <summary>
-	/// 	Judges one file. When <paramref name="readEverything"/> is set, a large file is
-	/// 	read in full for blank stretches rather than sampled.
-	/// </summary>
-	public static FileInspection Inspect(string path, bool readEverything,
-		CancellationToken cancellation = default)
-	{
-		// The extension is lower-cased without its dot, so the set lookups and the switch on
-		// literals match. A path with no extension gives "".
-		string extension = Path.GetExtension(path).TrimStart('.').ToLowerInvariant();
-
-		FileVerifier.FileReader reader;
-		try
-		{
-			reader = new FileVerifier.FileReader(path);
-		}
-		catch (Exception error) when (error is IOException or
-			UnauthorizedAccessException or System.Security.SecurityException)
-		{
-			// When the file cannot be opened there is no reader to ask for its length, so the size
-			// comes from the file system. It is 0 if that fails too.
-			return new FileInspection
-			{
-				Path = path,
-				Size = SizeOrZero(path),
-				Extension = extension,
-				Status = FileHealth.Unreadable,
-				Reason = ReasonCannotOpen,
-			};
-		}
-
-		using (reader)
-		{
-			long size = reader.Length;
-
-			// Only an IOException raised while reading becomes a read error. Cancellation and
-			// other exceptions pass through to the caller.
-			try
-			{
-				return Inspect(reader, path, extension, size, readEverything, cancellation);
-			}
-			catch (IOException)
-			{
-				return new FileInspection
-				{
-					Path = path,
-					Size = size,
-					Extension = extension,
-					Status = FileHealth.Unreadable,
-					Reason = ReasonReadError,
-				};
-			}
-		}
-	}
-
-	/// <summary>
-	/// Order matters: zero bytes, then all blank, then a wiped first sector, then identification,
-	/// then the structural grade. Each step settles only what the steps before it left open, so an
-	/// empty file is never called unrecognised and a blanked header is never called a wrong start.
-	/// </summary>
-	private static FileInspection Inspect(FileVerifier.FileReader reader, string path,
-		string extension, long size, bool readEverything,
-		CancellationToken cancellation)
-	{
-		FileInspection Made(FileHealth status, string reason, IdentifiedContent? content = null,
-			string? suggested = null) =>
-			new()
-			{
-				Path = path,
-				Size = size,
-				Extension = extension,
-				Status = status,
-				Reason = reason,
-				Content = content,
-				SuggestedExtension = suggested,
-			};
-
-		if (size == 0)
-			return Made(FileHealth.Empty, ReasonZeroBytes);
-
-		(bool AllBlank, bool WithGap) sample = SampleBlank(reader, size, readEverything, cancellation);
-		if (sample.AllBlank)
-			return Made(FileHealth.Empty, ReasonAllBlank);
-
-		// Enough of the start to tell what it is and to check where that is
-		byte[] start = reader.Read(0, (int)Math.Min(size, 36 * 1024));
-
-		// A starting sector that is blank while the rest of the file is not is the start
-		// being what was wiped.
-		int firstSector = Math.Min(start.Length, 512);
-		// A blank first sector counts as a wiped header only for formats expected to open with
-		// content. Disk images often start blank, so they are exempt.
-		if (IsBlank(start.AsSpan(0, firstSector)) && !MayBeginBlank.Contains(extension) &&
-			(ContentIdentifier.Knows(extension) || ContentIdentifier.HasFixedStart(extension)))
-			return Made(FileHealth.HeaderWiped, ReasonHeaderWiped);
-
-		IdentifiedContent? content = ContentIdentifier.Identify(start, extension);
-
-		// Unidentified content counts as a damaged start only for extensions whose format has a
-		// fixed opening. For any other extension it is simply unrecognised.
-		if (content is null)
-			return ContentIdentifier.HasFixedStart(extension)
-				? Made(FileHealth.Damaged, ReasonWrongStart)
-				: Made(FileHealth.Unrecognised, ReasonUnrecognised);
-
-		// What the file is called is not what its bytes are: found by looking at the
-		// bytes, so that a Word file renamed to .jpg is a wrong extension and not a
-		// damaged photo. The suggestion is only put in front when the file would
-		// otherwise have been judged fine: if the structure is broken too, the judgement
-		// that matters is the damage, and the rename alone will not open it.
-		string? suggested = null;
-		if (!ContentIdentifier.Agrees(extension, content))
-		{
-			string? name = ContentIdentifier.SuggestedExtension(content, start);
-			// The suggestion is dropped when it names the extension the file already has, compared
-			// without regard to case. This covers a disagreement that is only about letter case or
-			// spelling variants.
-			if (!string.Equals(name, extension, StringComparison.OrdinalIgnoreCase))
-				suggested = name;
-		}
-
-		(FileHealth status, string reason) = Grade(reader, content, size, sample.WithGap, cancellation);
-
-		// The wrong extension replaces only a clean or unchecked judgement. Real damage keeps its
-		// own status, but the suggestion is still recorded.
-		if (suggested is not null && status is FileHealth.Healthy or FileHealth.NotChecked)
-		{
-			status = FileHealth.WrongExtension;
-			reason = ReasonWrongExtension;
-		}
-
-		return Made(status, reason, content, suggested);
-	}
-
-	/// <summary>Judges a file whose kind and its whole start are known.</summary>
-	private static (FileHealth Status, string Reason) Grade(FileVerifier.FileReader reader,
-		IdentifiedContent content, long size, bool gap,
-		CancellationToken cancellation)
-	{
-		// Words made of letters explain themselves: there is nothing to open further.
-		bool prose = content.Signature is null && content.Extension is "txt" or "xml" or "svg"
-			or "vcf" or "ics" or "eml" or "html" or "json";
-
-		// A stretch of only zeros or only FF in it is a stretch the drive never had or
-		// lost: for a gap-free format that is the whole kind of damage, and for these it
-		// beats everything that was read clear.
-		if (gap && (prose || GapsAreDamage.Contains(content.Extension)))
-			return (FileHealth.Damaged, ReasonBlankGap);
-
-		if (prose)
-			return (FileHealth.Healthy, ReasonHealthyText);
-
-		FileSignature? signature = content.Signature;
-
-		if (signature is null || signature.Measure is null)
-			return (FileHealth.NotChecked, ReasonNotChecked);
-
-		FileVerification verification =
-			FileVerifier.CheckStructure(reader, signature, cancellation);
-
-		(FileHealth Status, string Reason) judgement = verification.Outcome switch
-		{
-			VerifyOutcome.Intact => (FileHealth.Healthy, ReasonHealthy),
-			VerifyOutcome.Truncated => (FileHealth.Incomplete, ReasonTruncated),
-			VerifyOutcome.Damaged => (FileHealth.Damaged,
-				verification.Detail.Contains("frames", StringComparison.Ordinal)
-					? ReasonFrames
-					: ReasonBroken),
-			_ => (FileHealth.NotChecked, ReasonNotChecked),
-		};
-
-		(FileHealth status, string reason) = judgement;
-
-		// A JPEG whose structure is sound can still not be a whole picture: its picture
-		// data may stop short, or break off partway and carry on as another picture.
-		if (signature.Extension == "jpg" && status is FileHealth.Healthy or FileHealth.Incomplete
-			&& size <= MaxPhotoCheck)
-		{
-			cancellation.ThrowIfCancellationRequested();
-			// This read is bounded by MaxPhotoCheck, so the int cast cannot overflow.
-			byte[] whole = reader.Read(0, (int)size);
-
-			PhotoRepair.JpegCheck check = PhotoRepair.Check(whole);
-			// The picture data starts but is not whole. If it ends before the file does, something
-			// else follows it, which means damage. If it runs to the end, the photo was cut short.
-			if (!check.Whole && check.ScanStart > 0)
-				return check.End < whole.Length
-					? (FileHealth.Damaged, ReasonPhotoBroken)
-					: (FileHealth.Incomplete, ReasonPhotoCut);
-
-			PhotoPicture.Inspection? picture = PhotoPicture.Inspect(whole, cancellation);
-			if (picture?.Break is { } @break)
-				return @break.Truncated
-					? (FileHealth.Incomplete, ReasonPhotoCut)
-					: (BlankSectorAfter(whole, check.ScanStart)
-						? (FileHealth.Damaged, ReasonBlankGap)
-						: (FileHealth.Damaged, ReasonPhotoNotOwn));
-		}
-
-		// A gap-free format with a stretch of blank bytes in it is damaged even though
-		// its structure is the right sort of thing.
-		if (gap && GapsAreDamage.Contains(signature.Extension))
-			return (FileHealth.Damaged, ReasonBlankGap);
-
-		return (status, reason);
-	}
-
-	// Formats in which a stretch of blank bytes is damage
-	private static readonly HashSet<string> GapsAreDamage = new(StringComparer.OrdinalIgnoreCase)
-	{
-		"heic", "heif", "hif", "avif", "ts", "mts", "m2ts", "m2t", "tod",
-	};
-
-	/// <summary>Read whole below this size, and sampled above it.</summary>
-	private const long ReadWholeBelow = 8 * 1024 * 1024;
-	private const int Block = 4096;
-
-	/// <summary>The largest photo that is read whole to check its picture data.</summary>
-	private const int MaxPhotoCheck = 64 * 1024 * 1024;
-
-	/// <summary>
-	/// 	Kinds of file that may well begin with a blank sector, such as drive and disk
-	/// 	images.
-	/// </summary>
-	private static readonly HashSet<string> MayBeginBlank = new(StringComparer.OrdinalIgnoreCase)
-	{
-		"iso", "img", "ima", "vhd", "vmdk", "dmg", "dd", "flp", "sys",
-	};
-
-	/// <summary>Blank at every byte read, and blank anywhere at all, which is different.</summary>
-	private static (bool AllBlank, bool WithGap) SampleBlank(FileVerifier.FileReader reader,
-		long size, bool readEverything, CancellationToken cancellation)
-	{
-		bool allBlank = true;
-		bool gap = false;
-
-		if (size < ReadWholeBelow || readEverything)
-		{
-			// Small enough, or asked not to stop at the samples: see all of it
-
-			int chunk = size < ReadWholeBelow ? 64 * 1024 : 1024 * 1024;
-			for (long at = 0; at < size; at += chunk)
-			{
-				cancellation.ThrowIfCancellationRequested();
-				byte[] piece = reader.Read(at, (int)Math.Min(chunk, size - at));
-				// An empty read before reaching the stated size would otherwise loop forever. It
-				// is raised as an IOException, which the caller turns into ReasonReadError.
-				if (piece.Length == 0)
-					throw new IOException("Short read.");
-				for (int inner = 0; inner < piece.Length; inner += Block)
-					Judge(at + inner, piece.AsSpan(inner, Math.Min(Block, piece.Length - inner)),
-						ref allBlank, ref gap);
-			}
-
-			return (allBlank, gap);
-		}
-
-		// Big: one block every two-thousandth of the file, at least every 256 KiB,
-		// and the last whole block as well
-		long sample = Math.Max(256 * 1024, size / 2000) / Block * Block;
-
-		// The loop covers only blocks that fit wholly inside the file. The block read after it
-		// catches the tail the stride skips. Example: a 100 MiB file gives a stride of 256 KiB, so
-		// about 400 blocks are read, plus the last one.
-		for (long at = 0; at + Block <= size; at += sample)
-		{
-			cancellation.ThrowIfCancellationRequested();
-			Judge(at, reader.Read(at, Block), ref allBlank, ref gap);
-		}
-
-		// This rounds down to a multiple of Block, so the last sampled block is whole. On a
-		// 10,000-byte file that would be 4096, but files this size are never sampled. Only files
-		// of at least 8 MiB get here, so the subtraction cannot go below zero.
-		long last = (size - Block) / Block * Block;
-		Judge(last, reader.Read(last, Block), ref allBlank, ref gap);
-
-		return (allBlank, gap);
-	}
-
-	private static bool BlankSectorAfter(byte[] data, int from)
-	{
-		// The walk starts at the first sector boundary at or after the picture data and stops
-		// short of the last two bytes. Those two bytes are presumably the end marker, so a blank
-		// tail right before them still counts as a sector.
-		for (int at = ((from + 511) / 512) * 512; at + 512 <= data.Length - 2; at += 512)
-			if (IsBlank(data.AsSpan(at, 512)))
-				return true;
-		return false;
-	}
-
-	private static bool IsBlank(ReadOnlySpan<byte> bytes)
-	{
-		// An empty span counts as blank, so a zero-length read never clears allBlank on its own.
-		if (bytes.Length == 0)
-			return true;
-		byte first = bytes[0];
-		// Only a run of all 0x00 or all 0xFF counts as blank. A span of any other repeated byte is
-		// not blank.
-		return first is 0x00 or 0xFF && bytes.IndexOfAnyExcept(first) < 0;
-	}
-
-	private static long SizeOrZero(string path)
-	{
-		try
-		{
-			return new FileInfo(path).Length;
-		}
-		catch (Exception error) when (error is IOException or
-			UnauthorizedAccessException or System.Security.SecurityException)
-		{
-			return 0;
-		}
-	}
-
-	private static void Judge(long at, ReadOnlySpan<byte> bytes, ref bool allBlank, ref bool gap)
-	{
-		bool blank = IsBlank(bytes);
-		allBlank &= blank;
-		// Offset zero is left out, because a blank start is judged as a wiped header instead. A
-		// short final piece is left out too, so padding at the tail does not count as a gap. It
-		// still clears allBlank, though.
-		if (blank && at > 0 && bytes.Length == Block)
-			gap = true;
-	}
+    /// <summary>The reason given when a file in Windows' or a program's own folders is not moved.</summary>
+    public const string ErrorSystemFile = "A file in Windows' or a program's own folders is not moved, as Windows or the program may stop working without it. Copy it instead.";
+
+    /// <summary>
+    /// True for a path under the Windows, program or shared program-data folders, or for one of the
+    /// skipped system files sitting directly at the base of its drive. The path is made full first,
+    /// so a relative path is judged by where it resolves to.
+    /// </summary>
+    public static bool IsSystemFile(string path)
+    {
+        string full = Path.GetFullPath(path);
+        // A separator is added after each folder so that a sibling such as "Program Files Extra"
+        // does not match "Program Files". An empty folder path, as on a system without that
+        // folder, is passed over.
+        foreach (string folder in new[] { Environment.GetFolderPath(Environment.SpecialFolder.Windows),
+                                          Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+                                          Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
+                                          Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) })
+            if (folder.Length > 0 && full.StartsWith(Path.TrimEndingDirectorySeparator(folder) + Path.DirectorySeparatorChar,
+                                                     StringComparison.OrdinalIgnoreCase))
+                return true;
+        // Only recognised at the base level of its drive.
+        return SkippedFiles.Contains(Path.GetFileName(full))
+            && string.Equals(Path.GetDirectoryName(full), Path.GetPathRoot(full), StringComparison.OrdinalIgnoreCase);
+    }
+    /// <summary>Folders the system keeps for itself, skipped on every drive.</summary>
+    private static readonly HashSet<string> SkippedFolders = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "$RECYCLE.BIN", "System Volume Information", "$WINDOWS.~BT", "$WinREAgent", "Config.Msi", "Recovery"
+    };
+
+    /// <summary>Folders that Windows and its programs own, skipped on the drive Windows is installed on.</summary>
+    private static readonly HashSet<string> SystemDriveFolders = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "Windows", "Windows.old", "Program Files", "Program Files (x86)", "ProgramData", "PerfLogs",
+        "AppData", "$Windows.~WS", "$SysReset", "$GetCurrent", "OneDriveTemp"
+    };
+
+    /// <summary>System files that are never anyone's own files.</summary>
+    private static readonly HashSet<string> SkippedFiles = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "pagefile.sys", "hiberfil.sys", "swapfile.sys", "DumpStack.log", "DumpStack.log.tmp"
+    };
+
+    /// <summary>
+    /// Compares only drive roots, without regard to case; false when the system directory gives no
+    /// root.
+    /// </summary>
+    internal static bool OnSystemDrive(string path)
+    {
+        string drive = Path.GetPathRoot(Environment.SystemDirectory);
+        return drive is { Length: > 0 } && string.Equals(Path.GetPathRoot(Path.GetFullPath(path)),
+                                                         drive, StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>Yields every file's path under <paramref name="root"/>, without the skipped folders and files and without <paramref name="exclude"/>.</summary>
+    public static IEnumerable<string> EnumerateFiles(string root, string exclude,
+                                                     CancellationToken cancellation = default)
+    {
+        // On the drive Windows is installed on, its own folders are skipped as well.
+        bool systemDrive = OnSystemDrive(root);
+        // Links are skipped so that a junction cannot lead the walk back into a folder already
+        // walked, or out of the root. Recursion is done by hand, so that each child folder can be
+        // checked against the skip lists before it is entered.
+        var options = new EnumerationOptions
+        {
+            IgnoreInaccessible = true,
+            RecurseSubdirectories = false,
+            AttributesToSkip = FileAttributes.ReparsePoint,
+            ReturnSpecialDirectories = false
+        };
+        // Trimmed and made full in the same way as each child below, so that the excluded folder
+        // matches whether or not it was given with a trailing separator. A null exclude skips
+        // nothing.
+        string? skip = exclude is null ? null : Path.TrimEndingDirectorySeparator(Path.GetFullPath(exclude));
+        var folders = new Stack<string>();
+        folders.Push(root);
+        while (folders.Count > 0)
+        {
+            // Checked once per folder, so a cancelled walk stops before the next folder is listed.
+            cancellation.ThrowIfCancellationRequested();
+            string folder = folders.Pop();
+            List<string> files, subfolders;
+            // Both lists are read in full inside the try, since an iterator cannot yield inside a
+            // try with a catch. A folder that fails partway gives none of its files.
+            try { files = Directory.EnumerateFiles(folder, "*", options).ToList(); subfolders = Directory.EnumerateDirectories(folder, "*", options).ToList(); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Security.SecurityException)
+            { continue; }      // a folder that cannot be read is skipped
+
+            foreach (string file in files)
+                if (!SkippedFiles.Contains(Path.GetFileName(file))) yield return file;
+
+            // Reversed, so that they come off the stack, and out, in the order the folders are listed.
+            foreach (string child in subfolders.AsEnumerable().Reverse())
+                if (!SkippedFolders.Contains(Path.GetFileName(child))
+                    && !(systemDrive && SystemDriveFolders.Contains(Path.GetFileName(child)))
+                    && (skip is null || !string.Equals(Path.TrimEndingDirectorySeparator(child), skip,
+                                                       StringComparison.OrdinalIgnoreCase)))
+                    folders.Push(child);
+        }
+    }
+
+    /// <summary>Checks every file under the roots, handing each one on as soon as it has been checked.</summary>
+    public static Task ScanAsync(IReadOnlyList<string> roots, string? exclude,
+                                 Action<FileInspection> found,
+                                 CancellationToken cancellation = default) => ScanAsync(roots, exclude, false, found, cancellation);
+
+    /// <param name="readEverything">Passed on to the check of each file.</param>
+    public static async Task ScanAsync(IReadOnlyList<string> roots, string? exclude, bool readEverything,
+                                       Action<FileInspection> found,
+                                       CancellationToken cancellation = default)
+    {
+        // Two files are checked at a time.
+        Func<ValueTuple<string, string>, CancellationToken, ValueTask> work = (item, ct) =>
+        {
+            // The root is stamped onto the result, so that later steps know which starting place
+            // the file was found under.
+            found(FileInspector.Inspect(item.Item2, readEverything, ct) with { Root = item.Item1 });
+            return ValueTask.CompletedTask;
+        };
+        // The callback runs on pool threads, up to two at once, so it must be safe to call
+        // concurrently.
+        await Parallel.ForEachAsync(items(), new ParallelOptions { MaxDegreeOfParallelism = 2, CancellationToken = cancellation }, work)
+                      .ConfigureAwait(false);
+
+        // Files are listed as they are needed, rather than every folder being listed first.
+        IEnumerable<(string Root, string File)> items()
+        {
+            // Roots are walked in the order given; a file reached from two overlapping roots is
+            // yielded once for each.
+            foreach (string root in roots)
+                foreach (string file in EnumerateFiles(root, exclude, cancellation))
+                    yield return (root, file);
+        }
+    }
+
+    /// <summary>The folder name for a starting place: its own name, or for a drive its letter, so that two unnamed drives do not share a folder.</summary>
+    public static string RootName(string root)
+    {
+        string trimmed = Path.TrimEndingDirectorySeparator(root);
+        string name = Path.GetFileName(trimmed);
+        // A drive root has no file name: "D:\" trims to "D", giving "D Drive".
+        if (name.Length > 0) return name;
+        string drive = trimmed.TrimEnd(':', '\\', '/');
+        return drive.Length > 0 ? drive + " Drive" : "Drive";
+    }
+
+    /// <summary>Copies or moves each file into the destination, sorted by condition and kind, and writes a report there.</summary>
+    /// <remarks>A failure of one file is recorded against the file and the rest go on. Files in Windows' or a program's own folders are not moved. The report path is null when the report could not be written.</remarks>
+    public static (IReadOnlyList<OrganizedFile> Files, string? ReportPath) Organize(IReadOnlyList<FileInspection> files,
+                                                                                    OrganizeOptions options,
+                                                                                    IProgress<int>? progress = null,
+                                                                                    CancellationToken cancellation = default)
+    {
+        Directory.CreateDirectory(options.Destination);
+        // Names are settled once for the whole batch, so every file from the same starting place
+        // goes into the same folder.
+        Dictionary<string, string> startNames = StartFolderNames(files);
+        var done = new List<OrganizedFile>(files.Count);
+        foreach (FileInspection file in files)
+        {
+            cancellation.ThrowIfCancellationRequested();
+            try
+            {
+                // Moving is refused for system files, while copying is still allowed.
+                if (options.Move && IsSystemFile(file.Path))
+                { done.Add(new OrganizedFile(file, null, ErrorSystemFile)); continue; }
+                // The key is trimmed in the same way StartFolderNames trims it, or the lookup
+                // would miss. Unique checks and then the copy or move writes, so another writer in
+                // between can still raise an IOException, which is recorded as a failure.
+                string target = Unique(TargetPath(file, options, startNames[Path.TrimEndingDirectorySeparator(StartFolder(file))]));
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                if (options.Move)
+                    File.Move(file.Path, target);
+                else
+                {
+                    // Copy never overwrites, relying on Unique to have found a free name.
+                    File.Copy(file.Path, target);
+                    KeepDates(file.Path, target);
+                }
+                done.Add(new OrganizedFile(file, target, null));
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException
+                                      or System.Security.SecurityException
+                                      or ArgumentException or NotSupportedException)
+            { done.Add(new OrganizedFile(file, null, Diagnostics.PlainError.For(e))); }
+            // Reports the count handled so far, failures included.
+            progress?.Report(done.Count);
+        }
+
+        // Time is local and written to the second, so two runs in the same second would share one
+        // name.
+        string? report = Path.Combine(options.Destination,
+                                      $"Damage File Report {DateTime.Now:yyyy-MM-dd HHmmss}.csv");
+        try { WriteReport(report, done, options.ConditionFolder, options.Move); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { report = null; }
+        return (done, report);
+    }
+
+    /// <summary>Gives a copy the creation and last-write times of its source.</summary>
+    /// <remarks>A failure here is ignored, as a copy made without the dates is still a copy.</remarks>
+    private static void KeepDates(string source, string target)
+    {
+        try
+        {
+            // UTC is used so that a change of zone or of daylight saving does not shift the times.
+            File.SetCreationTimeUtc(target, File.GetCreationTimeUtc(source));
+            File.SetLastWriteTimeUtc(target, File.GetLastWriteTimeUtc(source));
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException) { }
+    }
+
+    /// <summary>The place a file was found under: its root, or where it has none, its own folder.</summary>
+    private static string StartFolder(FileInspection file) => file.Root is { Length: > 0 } root
+        ? root
+        : Path.GetDirectoryName(file.Path)!;
+
+    /// <summary>Assigns each distinct starting place one folder name, numbered where two names would clash.</summary>
+    private static Dictionary<string, string> StartFolderNames(IEnumerable<FileInspection> files)
+    {
+        // Starting places are trimmed of a trailing separator, so the same place keys alike.
+        var names = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (string file in files.Select(f => Path.TrimEndingDirectorySeparator(StartFolder(f))).Distinct(StringComparer.OrdinalIgnoreCase))
+        {
+            string name = Safe(RootName(file));
+            string chosen = name;
+            // The first place keeps the plain name, and later clashes become "D Drive (2)", "D
+            // Drive (3)" and so on. The set is not case sensitive, matching Windows paths.
+            for (int clash = 2; !taken.Add(chosen); clash++)
+                chosen = $"{name} ({clash})";
+            names[file] = chosen;
+        }
+        return names;
+    }
+
+    /// <summary>The path a file goes to.</summary>
+    /// <remarks>Its place relative to the place it was found at is kept, so that a folder keeps its files together, and each starting place is kept apart from every other.</remarks>
+    public static string TargetPath(FileInspection file, OrganizeOptions options, string? startName = null)
+    {
+        string start = StartFolder(file);
+        string relative = Path.GetRelativePath(start, file.Path);
+        // A file outside its starting place would climb out of the destination, so it keeps only
+        // its own name.
+        if (relative.StartsWith("..", StringComparison.Ordinal) || Path.IsPathRooted(relative))
+            relative = file.Name;
+        // A name with no extension has one added, since ChangeExtension would do the same but is
+        // written out for clarity of intent: "photo" becomes "photo.jpg".
+        if (options.CorrectExtensions && file.SuggestedExtension is { } extension)
+            relative = file.Extension.Length == 0
+                ? relative + "." + extension
+                : Path.ChangeExtension(relative, extension);
+        var parts = new List<string> { options.Destination };
+        if (options.Layout != OrganizeLayout.SourceTree)
+            parts.Add(Safe(options.ConditionFolder(file.Damage)));
+        if (options.Layout == OrganizeLayout.ByConditionAndKind)
+            parts.Add(Safe(options.TypeFolder(file.Category)));
+        // Without a name from the batch, the name is worked out from this file alone and may clash
+        // with another place's.
+        parts.Add(startName ?? Safe(RootName(start)));
+        parts.Add(relative);
+        return Path.Combine(parts.ToArray());
+    }
+
+    /// <summary>The path itself if it is free, otherwise the first free one with a number added to the name.</summary>
+    internal static string Unique(string path)
+    {
+        if (!File.Exists(path) && !Directory.Exists(path)) return path;
+        string folder = Path.GetDirectoryName(path)!;
+        string name = Path.GetFileNameWithoutExtension(path);
+        string extension = Path.GetExtension(path);
+        // Endless until a free name is found: "a.txt" becomes "a (2).txt", then "a (3).txt".
+        for (int clash = 2; ; clash++)
+        {
+            string candidate = Path.Combine(folder, $"{name} ({clash}){extension}");
+            if (!File.Exists(candidate) && !Directory.Exists(candidate)) return candidate;
+        }
+    }
+
+    /// <summary>A name with characters a file name cannot have replaced, and no empty names.</summary>
+    internal static string Safe(string name)
+    {
+        var invalid = Path.GetInvalidFileNameChars();
+        string cleaned = new(name.Select(c => Array.IndexOf(invalid, c) >= 0 ? '_' : c).ToArray());
+        // Windows drops trailing dots and spaces from names, so they are trimmed; a name left
+        // empty becomes "_".
+        return cleaned.Trim().TrimEnd('.') is { Length: > 0 } ok ? ok : "_";
+    }
+    public static string EnglishStatusFolder(FileHealth status) => status switch
+    {
+        FileHealth.Healthy => "Healthy", FileHealth.Empty => "Empty", FileHealth.HeaderWiped => "Header Wiped",
+        FileHealth.Damaged => "Damaged", FileHealth.Incomplete => "Incomplete",
+        FileHealth.WrongExtension => "Wrong Extension", FileHealth.Unrecognised => "Unrecognised",
+        FileHealth.NotChecked => "Not Checked", _ => "Unreadable"
+    };
+
+    public static string EnglishConditionName(DamageKind damage) => damage switch
+    {
+        DamageKind.None => "Healthy", DamageKind.Empty => "Empty", DamageKind.StartDamaged => "Start Damaged",
+        DamageKind.PartlyDamaged => "Partly Damaged", DamageKind.EndMissing => "End Missing",
+        DamageKind.WrongExtension => "Wrong Extension", DamageKind.Unreadable => "Unreadable",
+        _ => "Not Judged"
+    };
+
+    public static string EnglishTypeFolder(FileCategory category) => category switch
+    {
+        FileCategory.Photo => "Photos", FileCategory.Video => "Videos", FileCategory.Audio => "Audio",
+        FileCategory.Document => "Documents", FileCategory.Archive => "Archives", FileCategory.Email => "E-mail",
+        _ => "Other"
+    };
+
+    /// <summary>Writes a CSV report with a heading line and one line per file: its condition and details, what was done with it, where it went, and what went wrong where it failed.</summary>
+    public static void WriteReport(string path, IEnumerable<OrganizedFile> files,
+                                   Func<DamageKind, string>? conditionName = null,
+                                   bool moved = true)
+    {
+        conditionName ??= EnglishConditionName;
+        var csv = new StringBuilder();
+        csv.AppendLine("Condition,Name,Original path,Size (bytes),Extension,Contents,Suggested extension,Reason,Action,New path,Error");
+        foreach (OrganizedFile organized in files)
+        {
+            FileInspection file = organized.File;
+            csv.AppendLine(string.Join(',',
+                Reporting.ReportWriter.Csv(conditionName(file.Damage)),
+                Reporting.ReportWriter.Csv(file.Name),
+                Reporting.ReportWriter.Csv(file.Path),
+                file.Size.ToString(CultureInfo.InvariantCulture),
+                Reporting.ReportWriter.Csv(file.Extension),
+                Reporting.ReportWriter.Csv(file.Content?.Description ?? ""),
+                Reporting.ReportWriter.Csv(file.SuggestedExtension ?? ""),
+                Reporting.ReportWriter.Csv(file.Reason),
+                organized.NewPath is null && organized.Error is null ? "" : organized.Done ? (moved ? "Moved" : "Copied") : "Failed",
+                Reporting.ReportWriter.Csv(organized.NewPath ?? ""),
+                Reporting.ReportWriter.Csv(organized.Error ?? "")));
+        }
+        // A byte order mark is written so that spreadsheet programs read the file as UTF-8.
+        File.WriteAllText(path, csv.ToString(), new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
+    }
 }
