@@ -478,7 +478,7 @@ public sealed class MainViewModel : ObservableObject
     public ICommand ScanWholeDiskCommand { get; }
 
     /// "No Drives Detected" once enumeration has finished and nothing was
-    /// found; the prompt to refresh and elevate before that (issue #39).
+    /// found; the prompt to refresh and elevate before that.
     public bool ShowNoDrives => !IsLoadingDevices && Disks.Count == 0;
 
     /// The disk shown on Drive Health; the first disk when none is picked.
@@ -781,8 +781,8 @@ public sealed class MainViewModel : ObservableObject
 
     /// Runs whenever a page becomes current — from the sidebar, from the home
     /// tiles, or from a command — so lazily-loaded pages need no wiring at the
-    /// navigation call site (issue #46: Clone never loaded because only
-    /// ShowPage knew).
+    /// navigation call site (Clone never loaded while only ShowPage knew of
+    /// it).
     public void OnPageShown(string page)
     {
         // Every page switch runs these checks, whatever started it. Each loader is responsible for
@@ -893,7 +893,7 @@ public sealed class MainViewModel : ObservableObject
         _ => ""
     };
 
-    /// The group above the current page (issue #55). The page title already
+    /// The group above the current page. The page title already
     /// names where the operator is, so this is a plain label, not a link, and
     /// is empty when it would only repeat the title.
     public string Breadcrumb
@@ -1901,7 +1901,7 @@ public sealed class MainViewModel : ObservableObject
         };
 
         // Scanning a doomed drive first usually ends in a ten-minute pause;
-        // the health view is the place to make that decision (issue #37).
+        // the health view is the place to make that decision.
         Recover.RequestDriveHealth = number =>
         {
             CurrentPage = "Health";
@@ -1985,7 +1985,7 @@ public sealed class MainViewModel : ObservableObject
             return;
         }
 
-        // Then page-to-page history (issue #55).
+        // Then page-to-page history.
         while (_history.Count > 0)
         {
             // Entries equal to the current page are skipped. Popping continues until a different
@@ -2006,7 +2006,7 @@ public sealed class MainViewModel : ObservableObject
         GoHome();
     }
 
-    /// The header's Home button (issue #3): back to the Home dashboard.
+    /// The header's Home button: back to the Home dashboard.
     public void GoHome()
     {
         IsSettingsOpen = false;
@@ -2014,7 +2014,7 @@ public sealed class MainViewModel : ObservableObject
         RaiseNavigation();
     }
 
-    /// Drive switcher (issue #17): back to the disk list without losing scans.
+    /// Drive switcher: back to the disk list without losing scans.
     public void ShowDrives()
     {
         IsSettingsOpen = false;

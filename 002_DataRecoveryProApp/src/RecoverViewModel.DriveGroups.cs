@@ -17,7 +17,7 @@ namespace DataRecoveryPro.App;
 public sealed partial class RecoverViewModel : ObservableObject
 {
   // -------------------------------------------------------------------------------------------------------
-  // 250_161: the volumes card. The flat list of partitions gave no way to tell several passports or two
+  // the volumes card. The flat list of partitions gave no way to tell several passports or two
   // identical laptops apart, so the card now groups what is connected by its DRIVE. Each group is a bordered
   // panel with the drive's own header (its name, size, make and model, and where it is plugged in) followed
   // by the volumes selection cards on it. Virtual drives, disk images and volume sets get groups of their own.
@@ -115,7 +115,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     RefreshDiskSections();
   }
 
-  // 250_161: the card is hidden until there is something to show, so the drives section does not appear
+  // the card is hidden until there is something to show, so the drives section does not appear
   // (and nothing grey-boxed flashes) before the first refresh completes.
   public bool HasDriveGroups => DriveGroups.Count > 0;
 
@@ -144,7 +144,7 @@ public sealed partial class RecoverViewModel : ObservableObject
   }
 
   // --- Duplicate files ------------------------------------------------------------------------------------
-  // 250_164: heavily duplicated media (a camera card or phone backup) recovers the same picture many times
+  // heavily duplicated media (a camera card or phone backup) recovers the same picture many times
   // under different inodes. The scan keeps them ALL (they can be genuinely independent pictures of the same
   // thing), so the choice is the operator's: GROUP and say, and LEAVE THE DUPLICATES UNTICKED, so recovery
   // copies one of each. Files speaks to the whole library, not the visible filter.
@@ -230,7 +230,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         return;
       }
 
-      // 250_164: START CLEAN. Showing someone's earlier comparison as though it were the one just asked
+      // START CLEAN. Showing someone's earlier comparison as though it were the one just asked
       // for, with no mark of which is which, would be worse than none, so any earlier duplicate marking
       // (and whatever the operator changed while it was on) is put back first; then this comparison is
       // applied to a fresh slate.
@@ -260,7 +260,7 @@ public sealed partial class RecoverViewModel : ObservableObject
           extras++;
           bytes += extra.SizeInBytes;
 
-          // 250_164: the recommendation is that the copies are NOT recovered, so an extra copy that was
+          // the recommendation is that the copies are NOT recovered, so an extra copy that was
           // ticked is put back, quietly: the summary that follows accounts for them.
           if (row.IsSelected)
           {
@@ -278,7 +278,7 @@ public sealed partial class RecoverViewModel : ObservableObject
       // list here.
       RefreshFilter();
 
-      // 250_164: the outcome of the comparison is logged.
+      // the outcome of the comparison is logged.
       AuditLog.Info("recover", $"Duplicate search: {extras:N0} extra copies of {things.Count:N0} files "
         + $"({DestinationGuard.FormatBytes(bytes)}), {untickedThatWasTicked:N0} unticked.");
 
@@ -289,7 +289,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         return;
       }
 
-      // 250_164: said plainly that the extra copies are not ticked but can be seen and ticked, which is
+      // said plainly that the extra copies are not ticked but can be seen and ticked, which is
       // the whole point of the recommendation; the numbers are the operator's to weigh up.
       ToastService.Show(Loc.F(
         "{0} extra copies of {1} files were found ({2}). The best copy of each stays ticked and the extra "
@@ -475,7 +475,7 @@ public sealed partial class RecoverViewModel : ObservableObject
       }
     }
 
-    // 250_419: no protector DRE Pro can use (startup key, recovery password or password). Such a volume is
+    // no protector DRE Pro can use (startup key, recovery password or password). Such a volume is
     // unlocked by the security chip of its own PC, so a dialog asking for a password would be the wrong message.
     if (!volume.Protectors.Any(p => p.Kind is BitLockerProtector.StartupKey or BitLockerProtector.RecoveryPassword or BitLockerProtector.Password))
     {
@@ -519,7 +519,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     {
       volume = await Task.Run(() =>
       {
-        // 220_108: a BitLocker signature without a readable BitLocker header means Windows has no
+        // a BitLocker signature without a readable BitLocker header means Windows has no
         // protectors to offer either.
         try { return BitLockerVolume.TryOpen(choice.Target.MountRoot); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

@@ -32,8 +32,8 @@ public sealed partial class RecoverViewModel : ObservableObject
         Raise(nameof(HasEncryptedVolumeNote));
     }
 
-    /// <summary>"16 partitions" — the Select Files headline counts what the scan found by number
-    /// (#-XXXVII-1, NA27-6): how many partitions and volumes there are.</summary>
+    /// <summary>"16 partitions" — the Select Files headline counts what the scan found by number:
+    /// how many partitions and volumes there are.</summary>
     public string VolumesSummaryText => ScanVolumes.Count switch
     {
         0 => "No Partitions Identified Yet",
@@ -42,7 +42,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     };
 
     /// <summary>An encrypted volume that could not be read is not empty — it holds files that
-    /// nothing here can list (NA7-44, NA7-47). Saying "nothing found" would be wrong.</summary>
+    /// nothing here can list. Saying "nothing found" would be wrong.</summary>
     public string EncryptedVolumeNote
     {
         get
@@ -63,7 +63,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     public bool HasEncryptedVolumeNote => EncryptedVolumeNote.Length > 0;
 
     /// <summary>The found files grouped by kind, then by extension
-    /// — the tree the Select Files type list walks (#-XXXVI-5, NA26-5-1).</summary>
+    /// — the tree the Select Files type list walks.</summary>
     public ObservableCollection<FolderNode> TypeRoots { get; } = [];
 
     public bool ShowRawEmptyNote => ShowTypeList && TypeRoots.Count == 0 && !IsScanning;
@@ -135,7 +135,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     public bool HasExistingFiles => Files.Any(f => f.Model.Exists || f.IsRepaired || f.IsDamaged || !f.Model.SelectedByDefault);
 
     /// <summary>The drive whose details should be shown on Select Files — the volume node
-    /// open in the folder tree — row #37 / NXXXVIII-16 / NA28-16-2.</summary>
+    /// open in the folder tree.</summary>
     public VolumeRow SelectedVolumeRow
     {
         get
@@ -645,8 +645,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         trees.TypeRoots.Add(root);
     }
 
-    /// <summary>Per-node counts follow the "show" boxes, so the tree and the pane never disagree
-    /// (NA26-1, NA26-2).</summary>
+    /// <summary>Per-node counts follow the "show" boxes, so the tree and the pane never disagree.</summary>
     private void RecountTrees()
     {
         // The rows are copied to an array so the tally works on a fixed list of rows.
@@ -697,7 +696,7 @@ public sealed partial class RecoverViewModel : ObservableObject
                     return;
                 }
                 // A file named by the file system is counted once, under the branch that knows
-                // its name (NA28-5-3).
+                // its name.
                 if (f.TreeLeaf != null && leaf != f.TreeLeaf && !leaf.IsCctvBranch && f.TreeLeaf.IsInPath(leaf))
                 {
                     return;

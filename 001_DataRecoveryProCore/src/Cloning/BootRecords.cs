@@ -9,7 +9,7 @@ namespace DataRecoveryPro.Core.Cloning;
 /// <summary>
 /// Where the part of a disk that makes it bootable lives, and whether an image
 /// of it holds more than just that. When the table puts the first partition a
-/// mebibyte in, sector 0 through that point is all a boot can be made of. (#268)
+/// mebibyte in, sector 0 through that point is all a boot can be made of.
 /// </summary>
 public static class BootRecords
 {
@@ -19,7 +19,7 @@ public static class BootRecords
     /// The length that holds everything a bootable disk is made of: from sector 0
     /// up to where the first partition starts, or a mebibyte when there is no
     /// table. It is at least one sector, at most 256 MiB and never more than the
-    /// disk, rounded down to whole sectors. (#268)
+    /// disk, rounded down to whole sectors.
     /// </summary>
     public static long BootAreaLength(ISectorReader disk, long length)
     {

@@ -5,7 +5,7 @@ using DataRecoveryPro.Core.Diagnosis;
 
 namespace DataRecoveryPro.Core.Cloning;
 
-/// <summary>One partition, which is what a recovered copy is made from. (#268)</summary>
+/// <summary>One partition, which is what a recovered copy is made from.</summary>
 public sealed record LayoutPartition
 {
     public required int Index { get; init; }

@@ -3,8 +3,8 @@ using System.Text.RegularExpressions;
 namespace DataRecoveryPro.Core.Reporting;
 
 /// <summary>
-/// Privacy helpers for anything that leaves the machine with the user — bundle reports (#63) and
-/// send-for-analysis (#74): paths are reduced to a meaningful-but-not-identifying form, and
+/// Privacy helpers for anything that leaves the machine with the user — bundle reports and
+/// send-for-analysis: paths are reduced to a meaningful-but-not-identifying form, and
 /// khôi phục's own source/destination folders are replaced by a role ("source folder" /
 /// "destination folder") since those can name a person.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace DataRecoveryPro.Core.Repair.Documents;
 
 /// <summary>
-/// Couche 7 Wave 6 — modèle d'AST PDF partagé par le lexer, le parser et le writeur.
+/// The PDF object model shared by the lexer, the parser and the writer.
 /// </summary>
 internal abstract record PdfValue(long Start, long End);
 
