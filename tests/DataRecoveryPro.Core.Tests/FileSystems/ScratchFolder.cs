@@ -5,7 +5,7 @@ internal sealed class ScratchFolder : IDisposable
 {
     public ScratchFolder()
     {
-        Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "drp-partc-" + Guid.NewGuid().ToString("N"));
+        Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "drp-filesystems-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path);
     }
 

@@ -151,7 +151,7 @@ internal static class TestDisks
 /// <summary>A folder for one test's files, removed afterwards.</summary>
 internal sealed class TempFolder : IDisposable
 {
-    public string Path { get; } = Directory.CreateTempSubdirectory("drp-partF-").FullName;
+    public string Path { get; } = Directory.CreateTempSubdirectory("drp-imaging-").FullName;
     public string File(string name) => System.IO.Path.Combine(Path, name);
     public void Dispose() { try { Directory.Delete(Path, recursive: true); } catch (IOException) { } }
 }

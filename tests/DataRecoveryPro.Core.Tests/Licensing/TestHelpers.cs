@@ -7,7 +7,7 @@ internal sealed class ScratchFolder : IDisposable
 {
     public ScratchFolder()
     {
-        Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "partg-" + Guid.NewGuid().ToString("N"));
+        Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "drp-licensing-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path);
     }
 
