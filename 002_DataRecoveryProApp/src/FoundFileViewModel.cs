@@ -49,11 +49,11 @@ public sealed class FoundFileViewModel : ObservableObject
         // A row only becomes selected if the operator had not selected it and the old file was not
         // chosen by default. A row left unselected on purpose stays unselected unless the new file
         // is chosen by default.
-        var rose = !_isSelected && !Model.SelectedByDefault && corrected.SelectedByDefault;
+        var becameSelected = !_isSelected && !Model.SelectedByDefault && corrected.SelectedByDefault;
         Model = corrected;
         // Set to 0 on every replacement, whatever was recorded before.
         OrderStamp = 0;
-        if (rose)
+        if (becameSelected)
         {
             _isSelected = true;
         }
@@ -64,7 +64,7 @@ public sealed class FoundFileViewModel : ObservableObject
         // Raising with an empty name tells bindings that every property may have changed. Almost
         // every property reads from Model.
         Raise(string.Empty);
-        return rose;
+        return becameSelected;
     }
 
     public string FolderKey

@@ -1334,14 +1334,14 @@ public sealed partial class PreviewService
     /// </summary>
     private static bool CarriesStartCodes(byte[] head, string extension)
     {
-        bool erect =
+        bool startCodes =
             (head.Length >= 4 && head[0] == 0x00 && head[1] == 0x00 && (head[2] == 0x01 || (head[2] == 0x00 && head[3] == 0x01))) ||
             (head.Length >= 189 && head[0] == 0x47 && head[188] == 0x47) ||
             (head.Length >= 197 && head[4] == 0x47 && head[196] == 0x47) ||     // a camera's 192-byte TS
             (head.Length >= 4 && ((head[0] == 0x44 && head[1] == 0x48 && head[2] == 0x41 && head[3] == 0x56) ||
                                   (head[0] == 0x49 && head[1] == 0x4D && head[2] == 0x4B && head[3] == 0x48)));
 
-        return erect || extension == "dav";
+        return startCodes || extension == "dav";
     }
 
     /// <summary>Names what a media file's header says it is, or reports that it does not read as one.</summary>

@@ -456,7 +456,7 @@ internal static class PhotoEnhancer
     /// <summary>Separable binary max filter over a float mask.</summary>
     private static float[] Dilate(float[] mask, int w, int h, int radius)
     {
-        var horizonal = new float[mask.Length];
+        var horizontal = new float[mask.Length];
         for (var y = 0; y < h; y++)
         {
             for (var x = 0; x < w; x++)
@@ -469,7 +469,7 @@ internal static class PhotoEnhancer
                     m = Math.Max(m, mask[y * w + Math.Clamp(x + d, 0, w - 1)]);
                 }
 
-                horizonal[y * w + x] = m;
+                horizontal[y * w + x] = m;
             }
         }
 
@@ -481,7 +481,7 @@ internal static class PhotoEnhancer
                 var m = 0f;
                 for (var d = -radius; d <= radius; d++)
                 {
-                    m = Math.Max(m, horizonal[Math.Clamp(y + d, 0, h - 1) * w + x]);
+                    m = Math.Max(m, horizontal[Math.Clamp(y + d, 0, h - 1) * w + x]);
                 }
 
                 vertical[y * w + x] = m;
@@ -509,7 +509,7 @@ internal static class PhotoEnhancer
             kernel[d + radius] = (float)(Math.Exp(-d * d / (2 * sigma * sigma)) / total);
         }
 
-        var horizonal = new float[plane.Length];
+        var horizontal = new float[plane.Length];
         for (var y = 0; y < h; y++)
         {
             for (var x = 0; x < w; x++)
@@ -520,7 +520,7 @@ internal static class PhotoEnhancer
                     v += plane[y * w + Math.Clamp(x + d, 0, w - 1)] * kernel[d + radius];
                 }
 
-                horizonal[y * w + x] = v;
+                horizontal[y * w + x] = v;
             }
         }
 
@@ -532,7 +532,7 @@ internal static class PhotoEnhancer
                 var v = 0f;
                 for (var d = -radius; d <= radius; d++)
                 {
-                    v += horizonal[Math.Clamp(y + d, 0, h - 1) * w + x] * kernel[d + radius];
+                    v += horizontal[Math.Clamp(y + d, 0, h - 1) * w + x] * kernel[d + radius];
                 }
 
                 vertical[y * w + x] = v;

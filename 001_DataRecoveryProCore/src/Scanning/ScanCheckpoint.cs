@@ -358,9 +358,9 @@ public sealed class ScanCheckpointStore
             return (summary, Verify(entry.Path));
         }
 
-        var spoke = Open(entry.Path);
+        var opened = Open(entry.Path);
         // When the checkpoint could not be opened, only the verdict is returned, with no summary.
-        if (spoke.Checkpoint is not { } read) return (null, spoke.Condition);
+        if (opened.Checkpoint is not { } read) return (null, opened.Condition);
 
         if (mayWrite && IsInFolder(entry.Path))
         {
@@ -372,7 +372,7 @@ public sealed class ScanCheckpointStore
         }
 
         // The summary's Path is set to the entry's own path, as ReadSummary does for companions.
-        return (ScanSummary.Of(read) with { Path = entry.Path }, spoke.Condition);
+        return (ScanSummary.Of(read) with { Path = entry.Path }, opened.Condition);
     }
 
     /// <summary>

@@ -367,15 +367,15 @@ internal sealed class VmdkImage : IImageSource
                 using var z = new System.IO.Compression.ZLibStream(
                     new MemoryStream(FileAt.Read(_file, sector * 512L + 12, size)), System.IO.Compression.CompressionMode.Decompress);
                 // One Read may return less than the grain, so it is repeated until the grain is full or the stream ends; what is left stays zero.
-                var rung = new byte[_grainBytes];
+                var inflated = new byte[_grainBytes];
                 int have = 0;
-                while (have < rung.Length)
+                while (have < inflated.Length)
                 {
-                    int n = z.Read(rung, have, rung.Length - have);
+                    int n = z.Read(inflated, have, inflated.Length - have);
                     if (n <= 0) break;
                     have += n;
                 }
-                return rung;
+                return inflated;
             }
             catch (Exception ex) when (ex is InvalidDataException or IOException or ArgumentException)
             {
