@@ -105,7 +105,7 @@ public sealed partial class RecoverViewModel : ObservableObject
         SectorCells = [];
         RecentFinds = [];
         // The hex feed keeps at most six lines on screen.
-        _hexWindow = new Queue<string>(6);
+        _hexWindow = new Queue<string>(HexWindowLines);
         _hexLines = "";
         _resultSummary = "";
         _sinceReport = new Stopwatch();

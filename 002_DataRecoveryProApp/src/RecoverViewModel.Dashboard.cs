@@ -99,7 +99,7 @@ public sealed partial class RecoverViewModel : ObservableObject
     {
         // The hex preview keeps only the six most recent lines.
         _hexWindow.Enqueue(line);
-        while (_hexWindow.Count > 6) _hexWindow.Dequeue();
+        while (_hexWindow.Count > HexWindowLines) _hexWindow.Dequeue();
         HexLines = string.Join(Environment.NewLine, _hexWindow);
     }
 

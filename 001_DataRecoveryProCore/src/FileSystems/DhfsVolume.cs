@@ -113,8 +113,8 @@ public sealed class DhfsVolume
                 // Entries whose word at offset 8 is not 34 are skipped; up to four 64-byte entries
                 // follow 64 bytes into the sector.
                 if (U32(head, p + 8) != 34) continue;
-                long start = (long)U32(head, p + 36) * 512;
-                long length = (long)U32(head, p + 44) * 512;
+                long start = (long)U32(head, p + 36) * Sector;
+                long length = (long)U32(head, p + 44) * Sector;
                 if (length > 0) tables.Add((start, length));
             }
             // The first sector whose table gives any area wins, so sector 62 is read only when
@@ -158,12 +158,12 @@ public sealed class DhfsVolume
         // every check is used.
         foreach (int rel in new[] { 34, 66 })
         {
-            byte[]? data = TryRead(reader, start + rel * 512L, Sector);
+            byte[]? data = TryRead(reader, start + rel * Sector, Sector);
             if (data is null || data.Length < Sector) continue;
             if (U32(data, 328) != 0x55AA55AA) continue;
-            if (U32(data, 44) != 512) continue;
-            long clusterSize = (long)U32(data, 48) * 512;
-            long firstCluster = (long)U32(data, 72) * 512;
+            if (U32(data, 44) != Sector) continue;
+            long clusterSize = (long)U32(data, 48) * Sector;
+            long firstCluster = (long)U32(data, 72) * Sector;
             long claimed = U32(data, 76);
             if (clusterSize is < 64 * 1024 or > 32 * 1024 * 1024) continue;
             // Only power-of-two cluster sizes between 64 KB and 32 MB are taken.

@@ -103,11 +103,11 @@ internal static class ZipSalvage
     private static ReadOnlySpan<byte> DescriptorSig => "PK\x07\x08"u8;
 
     /// <summary>
-    /// 30 is the size of the fixed part of a local header; 0x04034b50 is LocalSig read
+    /// LocalHeaderLength is the size of the fixed part of a local header; 0x04034b50 is LocalSig read
     /// little-endian.
     /// </summary>
     public static bool StartsLikeZip(SourceBytes source) =>
-        source.Length >= 30 && source.U32(0) == 0x04034b50;
+        source.Length >= LocalHeaderLength && source.U32(0) == 0x04034b50;
 
     public static ZipScan Scan(SourceBytes source, CancellationToken cancellation,
         long budget = DefaultBudget)
@@ -119,7 +119,7 @@ internal static class ZipSalvage
         long directory = ReadDirectory(source, scan);
 
         long offset = 0;
-        while (offset + 30 <= size && scan.Entries.Count < MaxEntries)
+        while (offset + LocalHeaderLength <= size && scan.Entries.Count < MaxEntries)
         {
             cancellation.ThrowIfCancellationRequested();
             uint signature = source.U32(offset);
@@ -216,8 +216,8 @@ internal static class ZipSalvage
 
     private static ZipFound? ParseLocal(SourceBytes source, long pos)
     {
-        byte[] fixedPart = source.ReadArray(pos, 30);
-        if (fixedPart.Length < 30)
+        byte[] fixedPart = source.ReadArray(pos, LocalHeaderLength);
+        if (fixedPart.Length < LocalHeaderLength)
             return null;
         ushort version = BitConverter.ToUInt16(fixedPart, 4);
         ushort flags = BitConverter.ToUInt16(fixedPart, 6);
@@ -235,11 +235,11 @@ internal static class ZipSalvage
         if (version > 100 || nameLength == 0 || nameLength > 4096
             || method is not (0 or 1 or 6 or 8 or 9 or 12 or 14 or 19 or 93 or 95 or 96 or 97 or 98 or 99))
             return null;
-        byte[] name = source.ReadArray(pos + 30, nameLength);
+        byte[] name = source.ReadArray(pos + LocalHeaderLength, nameLength);
         // A zero byte in the name is taken as a sign of a false header.
         if (name.Length < nameLength || name.AsSpan().IndexOf((byte)0) >= 0)
             return null;
-        byte[] extra = source.ReadArray(pos + 30 + nameLength, extraLength);
+        byte[] extra = source.ReadArray(pos + LocalHeaderLength + nameLength, extraLength);
 
         // Zip64 sizes carried in the extra field.
         long cSize = compressed, uSize = uncompressed;
@@ -270,7 +270,7 @@ internal static class ZipSalvage
         return new ZipFound
         {
             HeaderOffset = pos,
-            HeaderLength = 30 + nameLength + extraLength,
+            HeaderLength = LocalHeaderLength + nameLength + extraLength,
             NameBytes = name,
             Name = Decode(name, flags),
             VersionNeeded = version,
