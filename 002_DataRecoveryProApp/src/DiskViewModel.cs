@@ -232,7 +232,7 @@ namespace DataRecoveryPro.App
         /// reads as one day and 23 hours as zero days.
         /// </summary>
         public string PowerOnText => Health.PowerOnHours is { } h && h > 0
-            ? $"{(long)h:N0} h  (" + ((long)h / 24 == 1 ? Loc.T("1 Day") : Loc.F("{0:N0} Days", (long)h / 24)) + ")"
+            ? $"{h:N0} h  (" + (h / 24 == 1 ? Loc.T("1 Day") : Loc.F("{0:N0} Days", h / 24)) + ")"
             : "—";
 
         public string WearText => Health.WearPercent is { } w ? Loc.F("{0}% Used", w) : "—";

@@ -95,7 +95,7 @@ public partial class MainWindow : Window
             // onboarding did not open, so the two never overlap.
             _shell.Onboarding.ShowIfFirstRun();     // before the tour: one walkthrough at a time
             if (!_shell.Onboarding.IsOpen)
-                await Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, (Action)_shell.Tour.ShowOnLaunch);
+                await Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, _shell.Tour.ShowOnLaunch);
 
             // A file handed over on the command line (a double-click on an associated file,
             // `Open with', Recent Files) opens straight into Recover.
@@ -119,7 +119,7 @@ public partial class MainWindow : Window
             // Focus is queued at Input priority, not set at once, because the dialog's buttons
             // only become visible after the binding update that raised this event.
             if (e.PropertyName == nameof(MainViewModel.HasDialog) && _shell.HasDialog)
-                Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, (Action)FocusDialog);
+                Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, FocusDialog);
         };
 
         // These are window shortcuts, not buttons, so they are wired here rather than in XAML.

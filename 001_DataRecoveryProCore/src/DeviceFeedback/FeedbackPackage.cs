@@ -137,8 +137,8 @@ public sealed class FeedbackPackage
 
         // Compact UTF-8 JSON with no indentation; despite the variable name, nothing is
         // compressed.
-        var compressed = JsonSerializer.SerializeToUtf8Bytes((JsonObject)Build(false)!);
-        var preview = ((JsonObject)Build(true)!).ToJsonString(new JsonSerializerOptions { WriteIndented = true });
+        var compressed = JsonSerializer.SerializeToUtf8Bytes(Build(false)!);
+        var preview = Build(true)!.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
         return new FeedbackPackage { ClientRef = clientRef, Bytes = compressed, PreviewJson = preview };
     }
 

@@ -78,7 +78,7 @@ public sealed class BlockCacheReader : DataRecoveryPro.Core.Devices.ISectorReade
                     return _inner.Read(offset, count);
                 }
 
-                var inside = (int)(position - index * (long)BlockSize);
+                var inside = (int)(position - index * BlockSize);
                 if (inside >= block.Length)
                 {
                     break;
@@ -129,7 +129,7 @@ public sealed class BlockCacheReader : DataRecoveryPro.Core.Devices.ISectorReade
                 }
 
                 var block = entry.Value.Data;
-                var inside = (int)(position - index * (long)BlockSize);
+                var inside = (int)(position - index * BlockSize);
                 if (inside >= block.Length)
                 {
                     // The rest of the requested range lies past the end of a short final block.
@@ -202,11 +202,11 @@ public sealed class BlockCacheReader : DataRecoveryPro.Core.Devices.ISectorReade
 
         // Only one read ahead runs at a time, and never past the end, after a short block, or for
         // a block already known.
-        if (consecutive && block.Length == BlockSize && (Length <= 0 || (index + 1) * (long)BlockSize < Length)
+        if (consecutive && block.Length == BlockSize && (Length <= 0 || (index + 1) * BlockSize < Length)
             && _ahead is null && !_kept.ContainsKey(index + 1) && !_unreadable.Contains(index + 1))
         {
             // Start reading the next block in the background.
-            var next = (index + 1) * (long)BlockSize;
+            var next = (index + 1) * BlockSize;
             _ahead = (index + 1, Task.Run(() => _inner.Read(next, BlockSize)));
         }
 
@@ -247,7 +247,7 @@ public sealed class BlockCacheReader : DataRecoveryPro.Core.Devices.ISectorReade
             }
         }
 
-        return _inner.Read(index * (long)BlockSize, BlockSize);
+        return _inner.Read(index * BlockSize, BlockSize);
     }
 
     private void Keep(long index, byte[] data)

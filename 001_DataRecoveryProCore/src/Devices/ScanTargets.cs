@@ -254,7 +254,7 @@ public static partial class ScanTargets
                 IsLocked         = ata is not null ? ata.Locked
                 : tcg is not null ? tcg.Locked || tcg.ShowsShadowMbr
                 : wdKeyBlock is not null ? !openWithStoredPassword
-                : brand is not null ? (bool?)null
+                : brand is not null ? null
                 : wd?.State switch { WdLockState.Unlocked => false, WdLockState.Locked or WdLockState.LockedOut or WdLockState.NoKeys => true, _ => null },
                 UnlockedByDrePro = openWithStoredPassword,
                 EncryptionDetail = wdLocked ? WdDetail(wd!)

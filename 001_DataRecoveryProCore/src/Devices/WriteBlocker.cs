@@ -123,14 +123,14 @@ public static class WriteBlocker
 
         var (problem, failure) = state.Status switch
         {
-            WriteBlockStatus.On => (WriteBlockProblem.None, (string?)null),
-            WriteBlockStatus.Off => (WriteBlockProblem.DiskStillWritable, (string?)
+            WriteBlockStatus.On => (WriteBlockProblem.None, null),
+            WriteBlockStatus.Off => (WriteBlockProblem.DiskStillWritable,
                 "Windows accepted the setting, but the disk does not report it. "
                 + "Its driver may not support it."),
-            _ when state.Writable != false => (WriteBlockProblem.DiskStillWritable, (string?)
+            _ when state.Writable != false => (WriteBlockProblem.DiskStillWritable,
                 "Windows accepted the setting, but the disk still reports itself writable. "
                 + "Its driver may not support it, so do not rely on the block."),
-            _ => (WriteBlockProblem.VolumeStillWritable, (string?)
+            _ => (WriteBlockProblem.VolumeStillWritable,
                 $"The disk refuses writes, but {string.Join(", ", mounted)} is still mounted writable. "
                 + "Do not rely on the block until it shows read-only."),
         };
@@ -183,10 +183,10 @@ public static class WriteBlocker
         var (problem, failure) = state.Status switch
         {
             WriteBlockStatus.Off => state.ProtectedByTheDrive
-                ? (WriteBlockProblem.DriveRefusesWrites, (string?)
+                ? (WriteBlockProblem.DriveRefusesWrites,
                     "The block is off, but the drive itself refuses writes. A memory card's lock switch does this.")
-                : (WriteBlockProblem.None, (string?)null),
-            _ => (WriteBlockProblem.StillBlocked, (string?)
+                : (WriteBlockProblem.None, null),
+            _ => (WriteBlockProblem.StillBlocked,
                 "Windows accepted the change, but the disk still reports the read-only attribute."),
         };
 

@@ -75,7 +75,7 @@ public static class FastPartitionHunt
         for (int s = 0; s < sweepSamples; s++)
         {
             cancellation.ThrowIfCancellationRequested();
-            long off = (long)s * sweepStep;
+            long off = s * sweepStep;
             // The last sample is cut at the disk end, so it may be shorter than 64 KB.
             var chunk = hunt.Read(off, (int)Math.Min(Sample, length - off));
 

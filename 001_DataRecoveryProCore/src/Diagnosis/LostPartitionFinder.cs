@@ -110,7 +110,7 @@ public sealed class LostPartitionFinder
                 onFound?.Invoke(recovered[recovered.Count - 1]);
                 // Jumps past the whole volume so the grids skip its contents; at least one sector,
                 // so a zero length still moves forward.
-                coveredUpTo = offset + Math.Max(found1.LengthBytes, (long)sector);
+                coveredUpTo = offset + Math.Max(found1.LengthBytes, sector);
             }
         }
         

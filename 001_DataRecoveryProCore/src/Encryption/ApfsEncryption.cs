@@ -215,9 +215,9 @@ public sealed class ApfsEncryption
         // this check rejects it. Count is at most 16 and the block size at most 65536, so count *
         // blockSize stays within 1 MiB and fits an int.
         var offset = (long)at * blockSize;
-        if (offset < 0 || offset + count * (long)blockSize > reader.Length) return null;
+        if (offset < 0 || offset + count * blockSize > reader.Length) return null;
         var data = reader.Read(offset, count * (int)blockSize);
-        if (data.Length < count * (long)blockSize) return null;
+        if (data.Length < count * blockSize) return null;
         // The keybag's XTS key is the owner's UUID (big-endian bytes) written twice, giving two
         // 16-byte halves. The container keybag uses the container UUID and a volume keybag uses
         // that volume's UUID.

@@ -394,7 +394,7 @@ public sealed class ApfsContainer
             byte[] data = _reader.Read((long)(start + at) * BlockSize, n * (int)BlockSize);
             // A short read yields only the whole blocks that came back. The rest of that chunk is
             // skipped, not retried.
-            for (int i = 0; i < n && (i + 1) * (long)BlockSize <= data.Length; i++)
+            for (int i = 0; i < n && (i + 1) * BlockSize <= data.Length; i++)
             {
                 yield return (start + at + (ulong)i, data.AsSpan(i * (int)BlockSize, (int)BlockSize).ToArray());
             }
@@ -946,7 +946,7 @@ public sealed class ApfsContainer
             long end = 0;
             foreach (FileExtent x in extents.Values)
             {
-                if (x.Logical <= long.MaxValue && x.Length <= (ulong)long.MaxValue - x.Logical)
+                if (x.Logical <= long.MaxValue && x.Length <= long.MaxValue - x.Logical)
                 {
                     end = Math.Max(end, (long)(x.Logical + x.Length));
                 }

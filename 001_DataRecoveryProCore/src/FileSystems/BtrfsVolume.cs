@@ -410,7 +410,7 @@ public sealed class BtrfsVolume
             var at = logical - packing.Starts[n];
             // On a packed set, the length runs to the end of that member, so one extent never
             // crosses into the next member.
-            return ((long)(packing.Trailer[n] + (long)at), (long)Math.Min(packing.Sizes[n] - at, (ulong)long.MaxValue));
+            return (packing.Trailer[n] + (long)at, (long)Math.Min(packing.Sizes[n] - at, long.MaxValue));
         }
 
         int lo2 = 0, hi2 = _chunks.Count - 1, n2 = -1;
@@ -537,7 +537,7 @@ public sealed class BtrfsVolume
     private byte[]? ReadNode(ulong logical, int expectedLevel)
     {
         var mapped = Map(logical);
-        if (mapped is not (var position, var available) || available < (long)NodeSize)
+        if (mapped is not (var position, var available) || available < NodeSize)
         {
             return null;
         }
@@ -545,7 +545,7 @@ public sealed class BtrfsVolume
         // A node is read whole, and the checksum covers everything after its 32-byte checksum
         // area.
         var node = _reader.Read(position, (int)NodeSize);
-        if (node.Length != (long)NodeSize)
+        if (node.Length != NodeSize)
         {
             return null;
         }

@@ -327,7 +327,7 @@ public sealed class DhfsVolume
 
         // The larger window is half a cluster, at most 128 KB; the first read of each end is at
         // most 32 KB.
-        int window = (int)Math.Min((long)MaxWindow, a.ClusterSize / 2);
+        int window = (int)Math.Min(MaxWindow, a.ClusterSize / 2);
         int shown = Math.Min(QuickWindow, window);
 
         byte[]? head = null;
@@ -415,7 +415,7 @@ public sealed class DhfsVolume
                 if (first >= tailAt) { firstData = tail; firstAt = tailAt; }
                 else
                 {
-                    firstData = read(first, (int)Math.Min((long)MaxWindow,
+                    firstData = read(first, (int)Math.Min(MaxWindow,
                         clusterSize - first)) ?? [];
                     firstAt = first;
                 }
@@ -681,7 +681,7 @@ public sealed class DhfsVolume
             // read as a DHAV time.
             if (s < 32) break;
             if (FormatWalkers.DhavTime(clock) is null) break;
-            entries.Add(((long)pos, s, clock));
+            entries.Add((pos, s, clock));
         }
         if (entries.Count == 0) return (0, 0, 0, 0);
         int onClusters = 0, sameRecording = 0, unmappable = 0;

@@ -78,7 +78,7 @@ public sealed class ExFatVolume
     }
 
     public long OffsetOfCluster(uint cluster) =>
-        (ClusterHeapOffsetSector + (long)(cluster - 2) * SectorsPerCluster) * BytesPerSector;
+        (ClusterHeapOffsetSector + (cluster - 2) * SectorsPerCluster) * BytesPerSector;
 
     public IEnumerable<RecoverableFile> EnumerateDeleted(Func<int> nextId, Action<long, byte[]> onProgress,
         CancellationToken cancellation) => Enumerate(nextId, onProgress, cancellation, includeExisting: false);

@@ -412,7 +412,7 @@ public sealed class ExtVolume
     private void Indirect(uint block, int level, long logical, List<(long, long, long)> into)
     {
         if ((block + 1L) * BlockSize > _reader.Length || into.Count > MaxBlocksPerFile) return;
-        var pointers = _reader.Read((long)block * BlockSize, BlockSize);
+        var pointers = _reader.Read(block * BlockSize, BlockSize);
         long perBlock = BlockSize / 4, span = (long)Math.Pow(perBlock, level - 1);
         for (int i = 0; i + 4 <= pointers.Length; i += 4)
         {

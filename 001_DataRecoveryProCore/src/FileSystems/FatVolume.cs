@@ -80,7 +80,7 @@ public sealed class FatVolume
         if (sectorsPerFat == 0 || totalSectors == 0) return null;
 
         long rootDirSectors = ((long)rootEntries * 32 + bytesPerSector - 1) / bytesPerSector;
-        long firstData = reservedSectors + (long)fatCount * sectorsPerFat + rootDirSectors;
+        long firstData = reservedSectors + fatCount * sectorsPerFat + rootDirSectors;
         if (firstData >= totalSectors) return null;
 
         long dataSectors = totalSectors - firstData;
@@ -102,7 +102,7 @@ public sealed class FatVolume
             FatStartSector = reservedSectors,
             SectorsPerFat = sectorsPerFat,
             RootEntryCount = rootEntries,
-            RootDirSector = reservedSectors + (long)fatCount * sectorsPerFat,
+            RootDirSector = reservedSectors + fatCount * sectorsPerFat,
             FirstDataSector = firstData,
             RootCluster = kind == FatKind.Fat32 ? (rootCluster == 0 ? 2 : rootCluster) : 0,
             TotalSectors = totalSectors,
@@ -124,7 +124,7 @@ public sealed class FatVolume
     }
 
     public long OffsetOfCluster(uint cluster) =>
-        (FirstDataSector + (cluster - 2) * (long)SectorsPerCluster) * BytesPerSector;
+        (FirstDataSector + (cluster - 2) * SectorsPerCluster) * BytesPerSector;
 
     // ------------------------------------------------------------------
 

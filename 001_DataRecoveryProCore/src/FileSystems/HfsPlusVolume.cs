@@ -153,7 +153,7 @@ public sealed class HfsPlusVolume
 
         var catalogHeaderNode = volume.ReadNode(volume._catalog, 0, 512);
         // Node kind 1 marks the header node. Without it there is no catalog B-tree to read.
-        if (catalogHeaderNode is null || (sbyte)catalogHeaderNode[8] != unchecked((sbyte)0x01))
+        if (catalogHeaderNode is null || (sbyte)catalogHeaderNode[8] != 0x01)
             return null;
 
         AuditLog.Info("scan",
@@ -229,7 +229,7 @@ public sealed class HfsPlusVolume
         // The header record lies in the first 512 bytes, which is the smallest node size. That
         // lets the node size be read before it is known.
         var header = ReadNode(tree, 0, 512);
-        if (header is null || (sbyte)header[8] != unchecked((sbyte)0x01)) return null;
+        if (header is null || (sbyte)header[8] != 0x01) return null;
 
         var nodeSize = U16(header, 32);
         if (nodeSize < 512 || (nodeSize & (nodeSize - 1)) != 0) return null;
@@ -281,7 +281,7 @@ public sealed class HfsPlusVolume
     {
         // A fork whose own eight extents already cover its logical size has nothing in the
         // overflow tree. Returning here avoids decoding that tree at all.
-        if (fork.Extents.Sum(e => (long)e.Count) * BlockSize >= fork.LogicalSize) return;
+        if (fork.Extents.Sum(e => e.Count) * BlockSize >= fork.LogicalSize) return;
         // The extents file's own overflow can't be looked up through itself, so it is skipped
         // rather than recursed into.
         if (_extents.Extents.Count == 0 || fileId == ExtentsFileId) return;
@@ -289,7 +289,7 @@ public sealed class HfsPlusVolume
         foreach (var (startBlock, extentRecords) in OverflowFor(fileId, forkType))
         {
             // Only past the blocks of the fork's own eight.
-            if (startBlock != fork.Extents.Sum(e => (long)e.Count)) continue;
+            if (startBlock != fork.Extents.Sum(e => e.Count)) continue;
             fork.Extents.AddRange(extentRecords);
         }
     }
@@ -528,10 +528,10 @@ public sealed class HfsPlusVolume
 
         // Source 2: the whole catalog file, for leaves the chain no longer reaches.
         LoadAllocation();
-        var totalBytes = (long)_catalog.LogicalSize;
+        var totalBytes = _catalog.LogicalSize;
         // Only nodes whose bytes the mapped extents actually hold are scanned. Any tail the
         // extents don't cover can't be read.
-        var covered = Math.Min(totalBytes, _catalog.Extents.Sum(e => (long)e.Count) * BlockSize);
+        var covered = Math.Min(totalBytes, _catalog.Extents.Sum(e => e.Count) * BlockSize);
         // This is the number of whole nodes in the covered bytes. For example, 8 MiB covered with
         // 8 KiB nodes gives 1,024 nodes, further capped at the header's node count. Node 0 is the
         // header, so the scan starts at 1.
@@ -766,7 +766,7 @@ public sealed class HfsPlusVolume
                 // The bitmap is capped at what LoadAllocation read. Blocks past its end are not
                 // counted, and blocksWalked stops the count once as many blocks as the bitmap
                 // holds have been checked.
-                var end = Math.Min(startBlock + blocks, (long)(_allocation.Length * 8L));
+                var end = Math.Min(startBlock + blocks, _allocation.Length * 8L);
                 for (var b = startBlock; b < end && blocksWalked < _allocation.Length * 8L; b++, blocksWalked++)
                 {
                     if (IsBlockInUse(b)) blocksNowUsed++;

@@ -59,7 +59,7 @@ public sealed class HfsVolume
     public uint FolderCount { get; private init; }
 
     /// <summary>Where the filesystem says it ends.</summary>
-    public long DeclaredLength => _firstBlock + (long)TotalBlocks * BlockSize;
+    public long DeclaredLength => _firstBlock + TotalBlocks * BlockSize;
 
     /// <summary>
     /// Whether a Master Directory Block is there at all — HFS has no other signature to find.

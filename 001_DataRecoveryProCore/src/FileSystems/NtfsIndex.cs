@@ -108,7 +108,7 @@ internal static class NtfsIndex
         // The scan runs to whichever of capacity and used size is larger, so slack past the used
         // size is searched too. For example, with used 0x400 and allocated 0xFE8 in a 4096-byte
         // buffer, the scan ends at 0x18 + 0xFE8 = 0x1000.
-        long scanEnd = Math.Min((long)raw.Length, Math.Max(capacity, live));
+        long scanEnd = Math.Min(raw.Length, Math.Max(capacity, live));
         // When both sizes are damaged and end at or before the entry array, the whole buffer is
         // scanned instead of nothing.
         if (scanEnd > raw.Length || scanEnd <= entriesStart)
@@ -152,7 +152,7 @@ internal static class NtfsIndex
 
         // With no fixup array, no sector counts as torn. The 512 sector size is then only a
         // placeholder that the torn check never relies on.
-        ScanEntries(value, (int)entriesStart, value.Length, allStale ? (int)entriesStart : (int)Math.Min(live, (long)value.Length),
+        ScanEntries(value, (int)entriesStart, value.Length, allStale ? (int)entriesStart : (int)Math.Min(live, value.Length),
             directory, recordLimit, null, 512, found);
         return found;
     }

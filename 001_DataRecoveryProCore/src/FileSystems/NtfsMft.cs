@@ -18,7 +18,7 @@ internal sealed record MftRun(long FirstOffset, uint First, uint Last, int Recor
             // Base can be negative when the run's first record is not record 0; unchecked
             // wraparound keeps the arithmetic defined. For example, FirstOffset 0x10000 with First
             // 100 and size 1024 gives a Base of −36864.
-            return unchecked(FirstOffset - ((long)First * RecordSize));
+            return unchecked(FirstOffset - (First * RecordSize));
         }
     }
 }

@@ -149,7 +149,7 @@ internal static class NtfsMftRecords
             MftRun? current = _current;
             // Records belong to the current run only when each one implies the same table base,
             // offset minus number times size, and the same record size.
-            if (current is not null && current.RecordSize == size && offset - (long)number * size == current.Base)
+            if (current is not null && current.RecordSize == size && offset - number * size == current.Base)
             {
                 // A repeated or lower record number with a matching base is absorbed without
                 // growing the run or its count.

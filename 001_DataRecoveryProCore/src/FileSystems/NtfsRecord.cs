@@ -364,7 +364,7 @@ internal static class NtfsRecord
                 at + lengthBytes + lazyOffsetBytes > end)
                 break; // Malformed; keep what we have and stop.
 
-            var length = (long)ReadUnsigned(b, at, lengthBytes);
+            var length = ReadUnsigned(b, at, lengthBytes);
             at += lengthBytes;
 
             // A length wider than 7 bytes can come out negative here, and this check stops on it

@@ -79,7 +79,7 @@ internal static class NtfsUsnJournal
             // A plausible V2/V3 header whose length runs past the end of the buffer is a record
             // split across the fragment boundary; stop here and leave the tail to the caller.
             if (head is >= MinRecordV2 and <= MaxRecord && (head & 7u) == 0 &&
-                position + (long)head > length)
+                position + head > length)
             {
                 ushort splitVersion = BitConverter.ToUInt16(buffer, position + 4);
                 if (splitVersion is 2 or 3)

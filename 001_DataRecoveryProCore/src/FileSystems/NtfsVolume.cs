@@ -252,7 +252,7 @@ public sealed class NtfsVolume
     {
         // The record number is widened before it is multiplied, so a large number times a 64 KiB
         // record cannot overflow 32 bits.
-        long remaining = (long)number * FileRecordSize;
+        long remaining = number * FileRecordSize;
         foreach (var extent in _mftExtents)
         {
             if (remaining < extent.Length) return extent.IsHole ? null : extent.Offset + remaining;
@@ -448,7 +448,7 @@ public sealed class NtfsVolume
             foreach (ulong word in words) inUse += BitOperations.PopCount(word);
             // For example, 13 whole bytes give one word and five leftover bytes, starting at byte
             // index 8.
-            for (int i = words.Length * 8; i < bytes.Length; i++) inUse += BitOperations.PopCount((uint)bytes[i]);
+            for (int i = words.Length * 8; i < bytes.Length; i++) inUse += BitOperations.PopCount(bytes[i]);
             cluster += wholeBytes * 8;
         }
 
@@ -546,7 +546,7 @@ public sealed class NtfsVolume
                 bool inUse = (BinaryPrimitives.ReadUInt16LittleEndian(block.AsSpan(at2 + 22)) & 1) != 0;
                 // A record found is only counted when it lies past the current table or in a slot
                 // the map marks free; a record the current table holds is not.
-                if ((long)number >= RecordCount || IsStale(number, inUse)) stale++; else continue;
+                if (number >= RecordCount || IsStale(number, inUse)) stale++; else continue;
                 // The last counted survivor fixes the former table's end, one record past it.
                 extent = got + at2 + FileRecordSize;
             }
@@ -581,7 +581,7 @@ public sealed class NtfsVolume
         var former = _formattedOver;
         // A slot is the former volume's when it lies past the current table's end, or when the
         // current table's map marks it free.
-        return former != null && ((long)slot >= former.RecordCount || former.IsStale(slot, inUse));
+        return former != null && (slot >= former.RecordCount || former.IsStale(slot, inUse));
     }
 
     /// <summary>

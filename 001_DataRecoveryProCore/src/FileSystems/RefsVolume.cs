@@ -499,7 +499,7 @@ public sealed class RefsVolume
 
         int nodeEnd = start + length;
         uint headerSize = U32(b, start);
-        if (headerSize < 4 || (long)headerSize > length - 32)
+        if (headerSize < 4 || headerSize > length - 32)
         {
             return null;
         }
@@ -1457,7 +1457,7 @@ public sealed class RefsVolume
         }
 
         long perBand = ClustersPerContainer;
-        long bandCount = ((long)TotalClusters + perBand - 1) / perBand;
+        long bandCount = (TotalClusters + perBand - 1) / perBand;
         List<long> bands = _livePages.Select(c => c / perBand).Distinct().OrderBy(c => c).ToList();
 
         // A small volume has all of its bands read. A large one only has the bands of the live

@@ -588,7 +588,7 @@ public sealed class SquashFsVolume
             {
                 // The tail must fit inside the decoded fragment block; otherwise nothing more is
                 // returned.
-                if ((long)fragOffset + left > frag.Length) yield break;
+                if (fragOffset + left > frag.Length) yield break;
                 foreach (byte[] piece in Split(frag.AsSpan((int)fragOffset, (int)left).ToArray(), (int)left, chunkSize)) yield return piece;
             }
         }

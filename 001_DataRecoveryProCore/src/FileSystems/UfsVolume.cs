@@ -593,7 +593,7 @@ public sealed class UfsVolume
                 break;
             }
 
-            var child = IsUfs2 ? I64(block, i * 8) : (long)U32(block, i * 4);
+            var child = IsUfs2 ? I64(block, i * 8) : U32(block, i * 4);
             if (child == 0)
             {
                 continue;
@@ -837,7 +837,7 @@ public sealed class UfsVolume
         var raw = _reader.Read((GroupStart(group) + CgBlockNo) * FragmentSize, CgSize);
         // A group is used only if its magic matches and it names its own group number. Otherwise
         // null is cached, so a bad group is not read again.
-        cached = raw.Length == CgSize && I32(raw, 4) == CgMagic && (long)U32(raw, 12) == group ? raw : null;
+        cached = raw.Length == CgSize && I32(raw, 4) == CgMagic && U32(raw, 12) == group ? raw : null;
         _groups[group] = cached;
         return cached;
     }

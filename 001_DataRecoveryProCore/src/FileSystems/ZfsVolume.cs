@@ -942,7 +942,7 @@ public sealed partial class ZfsVolume
 
         // Leaf blocks are read from 1 up to dn_maxblkid, capped at 65,536. Block 0 is the header
         // and is not read as a leaf.
-        var limit = Math.Min((long)Math.Min(BinaryPrimitives.ReadUInt64LittleEndian(node.AsSpan(16)), (ulong)MaxZapBlocks), MaxZapBlocks);
+        var limit = Math.Min((long)Math.Min(BinaryPrimitives.ReadUInt64LittleEndian(node.AsSpan(16)), MaxZapBlocks), MaxZapBlocks);
         for (long b = 1; b <= limit; b++)
         {
             var leaf = ReadObjectBlock(node, b);
@@ -1090,7 +1090,7 @@ public sealed partial class ZfsVolume
         {
             if (bonus.Length < 128) return null;
             return new Attrs(BinaryPrimitives.ReadUInt64LittleEndian(bonus.AsSpan(72)),                                 // zp_mode
-                (long)Math.Min(BinaryPrimitives.ReadUInt64LittleEndian(bonus.AsSpan(80)), (ulong)long.MaxValue),        // zp_size
+                (long)Math.Min(BinaryPrimitives.ReadUInt64LittleEndian(bonus.AsSpan(80)), long.MaxValue),        // zp_size
                 Time(BinaryPrimitives.ReadUInt64LittleEndian(bonus.AsSpan(16)),                                         // zp_mtime
                      BinaryPrimitives.ReadUInt64LittleEndian(bonus.AsSpan(24))));                                       // nanoseconds
         }
@@ -1139,7 +1139,7 @@ public sealed partial class ZfsVolume
         // Mode and size are required, and a missing time leaves Modified null.
         if (Field("ZPL_MODE") is not { } mode || Field("ZPL_SIZE") is not { } size) return null;
         var modified = Field("ZPL_MTIME", 0) is { } seconds ? Time(seconds, Field("ZPL_MTIME", 1) ?? 0) : null;
-        return new Attrs(mode, (long)Math.Min(size, (ulong)long.MaxValue), modified);
+        return new Attrs(mode, (long)Math.Min(size, long.MaxValue), modified);
     }
 
     /// <summary>A UTC time from seconds since 1970 and nanoseconds.</summary>

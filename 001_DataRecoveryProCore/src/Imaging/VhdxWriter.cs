@@ -114,7 +114,7 @@ internal sealed class VhdxWriter : ExtentWriter
             BinaryPrimitives.WriteUInt16LittleEndian(header.AsSpan(64), 0);          // log version
             BinaryPrimitives.WriteUInt16LittleEndian(header.AsSpan(66), 1);          // version
             BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(68), (uint)LogLength);
-            BinaryPrimitives.WriteUInt64LittleEndian(header.AsSpan(72), (ulong)LogAt);
+            BinaryPrimitives.WriteUInt64LittleEndian(header.AsSpan(72), LogAt);
             // The checksum is taken while its own field is still zero and only then stored, which
             // is the order a reader checks it in.
             BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(4), BtrfsVolume.Crc32C(header));

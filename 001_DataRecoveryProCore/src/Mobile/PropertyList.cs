@@ -154,7 +154,7 @@ namespace DataRecoveryPro.Core.Mobile
 
         /// <summary>The value as an integer - null when it is not there or not that kind of thing.</summary>
         public static long? Long(this IReadOnlyDictionary<string, object> d, string key) =>
-            d.TryGetValue(key, out var v) && v is long n ? n : (long?)null;
+            d.TryGetValue(key, out var v) && v is long n ? n : null;
 
         /// <summary>The value as a boolean - false when it is not there or not that kind of thing.</summary>
         public static bool Bool(this IReadOnlyDictionary<string, object> d, string key) =>
@@ -166,7 +166,7 @@ namespace DataRecoveryPro.Core.Mobile
 
         /// <summary>The value as a date - null when it is not there or not that kind of thing.</summary>
         public static DateTime? Date(this IReadOnlyDictionary<string, object> d, string key) =>
-            d.TryGetValue(key, out var v) && v is DateTime dt ? dt : (DateTime?)null;
+            d.TryGetValue(key, out var v) && v is DateTime dt ? dt : null;
 
         /// <summary>The value as a tree of its own - null when it is not there or not that kind of thing.</summary>
         public static Dictionary<string, object> Dict(this IReadOnlyDictionary<string, object> d, string key) =>

@@ -133,7 +133,7 @@ public sealed class CompoundFile
                 // Version 3 files only use the low 32 bits of the size field, so the high half is
                 // ignored there.
                 var size = sectorShift == 9
-                    ? (long)BinaryPrimitives.ReadUInt32LittleEndian(dirBytes.AsSpan(i + 120))
+                    ? BinaryPrimitives.ReadUInt32LittleEndian(dirBytes.AsSpan(i + 120))
                     : (long)BinaryPrimitives.ReadUInt64LittleEndian(dirBytes.AsSpan(i + 120));
 
                 // Sizes more than 64 times the file length are dropped. The 64 matches the
@@ -148,7 +148,7 @@ public sealed class CompoundFile
             // returns empty.
             var miniStream = root is null ? [] : Chain(data, fatArray, root.Start, sectorSize, root.Size);
 
-            var miniFatBytes = Chain(data, fatArray, firstMiniFatSector, sectorSize, (long)miniFatSectors * sectorSize);
+            var miniFatBytes = Chain(data, fatArray, firstMiniFatSector, sectorSize, miniFatSectors * sectorSize);
             var miniFat = new uint[miniFatBytes.Length / 4];
             for (var i = 0; i < miniFat.Length; i++)
                 miniFat[i] = BinaryPrimitives.ReadUInt32LittleEndian(miniFatBytes.AsSpan(i * 4));
@@ -245,7 +245,7 @@ public sealed class CompoundFile
 
             // Mini sectors are 64-byte slices of the mini stream, so mini sector 3 starts at byte
             // 192.
-            var offset = (long)sector * _miniSectorSize;
+            var offset = sector * _miniSectorSize;
             if (offset + _miniSectorSize > _miniStream.Length) break;
 
             output.Write(_miniStream, (int)offset, (int)Math.Min(_miniSectorSize, size - output.Length));

@@ -190,7 +190,7 @@ public static partial class PdfDecryptor
         var count = int.Parse(Regex.Match(head, @"/N\s+(\d+)").Groups[1].Value, CultureInfo.InvariantCulture);
         var first = int.Parse(Regex.Match(head, @"/First\s+(\d+)").Groups[1].Value, CultureInfo.InvariantCulture);
         var text = Encoding.Latin1.GetString(data);
-        var numbers = text[..first].Split((char[])[' ', '\r', '\n', '\t'], StringSplitOptions.RemoveEmptyEntries)
+        var numbers = text[..first].Split([' ', '\r', '\n', '\t'], StringSplitOptions.RemoveEmptyEntries)
             .Select(s => int.Parse(s, CultureInfo.InvariantCulture)).ToArray();
         var list = new List<(int, string)>();
         for (var k = 0; k < count && 2 * k + 1 < numbers.Length; k++)

@@ -15,8 +15,8 @@ public sealed class CopiedBefore
     /// <summary>
     /// Keyed by reference, so two scan entries that compare equal still each get their own result.
     /// </summary>
-    private readonly Dictionary<RecoverableFile, string> _copied = new((IEqualityComparer<RecoverableFile>)ReferenceEqualityComparer.Instance);
-    private readonly Dictionary<RecoverableFile, string> _unfinished = new((IEqualityComparer<RecoverableFile>)ReferenceEqualityComparer.Instance);
+    private readonly Dictionary<RecoverableFile, string> _copied = new(ReferenceEqualityComparer.Instance);
+    private readonly Dictionary<RecoverableFile, string> _unfinished = new(ReferenceEqualityComparer.Instance);
 
     public int Count => _copied.Count;
 

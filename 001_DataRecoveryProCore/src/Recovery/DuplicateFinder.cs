@@ -105,7 +105,7 @@ public static class DuplicateFinder
         long read = 0;
         // Counts only the head of each file in a size group of two or more. Example: three 200 KiB
         // files give 3 × 64 KiB, and two 10 KiB files give 2 × 10 KiB.
-        var toRead = candidates.Sum(g => g.Count() * Math.Min(g.Key, (long)HeadBytes));
+        var toRead = candidates.Sum(g => g.Count() * Math.Min(g.Key, HeadBytes));
         progress?.Report(new DuplicateProgress(read, toRead));
 
         var headGroups = new List<List<(RecoverableFile File, string Hash)>>();
@@ -151,7 +151,7 @@ public static class DuplicateFinder
         // group at or under HeadBytes adds nothing, because its head was the whole file.
         toRead += headGroups
             .Where(g => g[0].File.SizeInBytes > HeadBytes)
-            .Sum(g => (long)g.Count * g[0].File.SizeInBytes);
+            .Sum(g => g.Count * g[0].File.SizeInBytes);
 
         var duplicates = new List<DuplicateGroup>();
         foreach (var headGroup in headGroups)

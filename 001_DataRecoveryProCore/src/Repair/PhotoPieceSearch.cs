@@ -311,7 +311,7 @@ internal static class PhotoPieceSearch
                     {
                         var px = (j % _f.McusWide + 0.5) * blockW;
                         var py = (j / _f.McusWide + 0.5) * blockH;
-                        _expect[j] = (float)(cal.Gain[0] * thumb.Sample(0, cal.X + px * cal.W / _f.Width - 0.5, cal.Y + py * cal.H / _f.Height - 0.5) + cal.Offset[0]);
+                        _expect[j] = cal.Gain[0] * thumb.Sample(0, cal.X + px * cal.W / _f.Width - 0.5, cal.Y + py * cal.H / _f.Height - 0.5) + cal.Offset[0];
                     }
                 }
             }

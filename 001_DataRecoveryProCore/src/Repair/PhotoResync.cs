@@ -625,7 +625,7 @@ internal static class PhotoResync
     private static List<DataExtent> Slice(RecoverableFile file, long from, long length)
     {
         // A file with no extents is treated as one contiguous stretch at its data offset.
-        var extents = file.Extents.Count > 0 ? (IReadOnlyList<DataExtent>)file.Extents
+        var extents = file.Extents.Count > 0 ? file.Extents
             : [new DataExtent(file.DataOffset, file.SizeInBytes)];
 
         var slices = new List<DataExtent>();

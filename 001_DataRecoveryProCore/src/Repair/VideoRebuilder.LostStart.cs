@@ -292,8 +292,8 @@ public static partial class VideoRebuilder
     {
         uint timescale = stream.MediaTimescale;
         // The frame durations are summed in 64 bits and capped to the 32-bit field.
-        uint duration = (uint)Math.Min((ulong)samples.Sum(s => (long)s.Duration), uint.MaxValue);
-        uint editLength = (uint)(delayFrames * (long)stream.FrameDuration);
+        uint duration = (uint)Math.Min((ulong)samples.Sum(s => s.Duration), uint.MaxValue);
+        uint editLength = (uint)(delayFrames * stream.FrameDuration);
         // The last field is the next free track ID: 2 with the video alone, 3 when the sound track
         // takes ID 2.
         var header = Mp4Boxes.MakeFull("mvhd", 0, 0, Mp4Boxes.U32(0), Mp4Boxes.U32(0), Mp4Boxes.U32(timescale),

@@ -216,7 +216,7 @@ public static partial class VideoRebuilder
             // The length covers the whole box from its length field: a marker at 100 with length
             // 40 spans 96 to 135.
             uint length = BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(type - 4));
-            if (length < 16 || length > 1024 || (long)(type - 4) + length > data.Length) return null;
+            if (length < 16 || length > 1024 || type - 4 + length > data.Length) return null;
             int at = type + 4, end = type - 4 + (int)length;
             // Only the first SPS and the first PPS are taken.
             if (data[at] != 1 || (data[at + 5] & 0x1F) == 0) return null;        // version, and one SPS at least

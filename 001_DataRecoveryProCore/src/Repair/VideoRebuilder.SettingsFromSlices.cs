@@ -137,7 +137,7 @@ public static partial class VideoRebuilder
                     // frame_num steps by one after each reference picture and wraps at 2^width, so
                     // at width 4 a previous 15 expects 0. A repeat of the previous value earns
                     // half a point.
-                    score += (uint)hv.FrameNum == (previous + 1) % mask ? 1 : (uint)hv.FrameNum == previous ? 0.5 : 0;
+                    score += hv.FrameNum == (previous + 1) % mask ? 1 : hv.FrameNum == previous ? 0.5 : 0;
                 }
                 // Only reference pictures move the expected frame_num on.
                 if (s.Reference) previous = hv.FrameNum;

@@ -539,7 +539,7 @@ public static partial class VideoRebuilder
             {
                 // Which frames are kept is decided on the unshifted offsets, so both passes keep
                 // the same set; only the offsets written into the tables move by delta.
-                var pictures = t.Samples.Where(s => start + (long) s.Offset + s.Size <= end).Select(s => s with { Offset = s.Offset + delta }).ToList();
+                var pictures = t.Samples.Where(s => start + s.Offset + s.Size <= end).Select(s => s with { Offset = s.Offset + delta }).ToList();
                 kept += pictures.Count;
                 total += t.Samples.Count;
                 edits[t.Table] = t.PcmBytes > 0
@@ -548,7 +548,7 @@ public static partial class VideoRebuilder
 
                 // The kept frames' length in the track's own timescale, and the same in the
                 // movie's timescale for the track header and the movie header.
-                ulong dataDuration = (ulong) pictures.Sum(s => (long) s.Duration);
+                ulong dataDuration = (ulong) pictures.Sum(s => s.Duration);
                 uint timescale = TimescaleOf(t.Trak.Child("mdia")?.Child("mdhd"));
                 // The track's length is converted to the movie's timescale for the headers, e.g.
                 // 900,000 ticks at 90,000 per second with a movie timescale of 600 gives 6,000.

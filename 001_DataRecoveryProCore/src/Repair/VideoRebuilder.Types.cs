@@ -147,8 +147,8 @@ public static partial class VideoRebuilder
             // otherwise repeats or follows the last reference frame's.
             if (!_sps.FrameNumGapsAllowed)
                 ok &= idr ? first.FrameNum == 0
-                    : _lastReference < 0 || (long)first.FrameNum == _lastReference
-                                         || (long)first.FrameNum == (_lastReference + 1) % (long)_maxFrameNum;
+                    : _lastReference < 0 || first.FrameNum == _lastReference
+                                         || first.FrameNum == (_lastReference + 1) % _maxFrameNum;
 
             // Two IDRs in a row have to carry different IDR_pic_id values.
             if (idr)

@@ -62,7 +62,7 @@ public sealed class SlicedSectorReader : ISectorReader
 
         // Bounded to the window so a scanner that reads past its own end cannot wander into the next
         // volume and report a match that belongs to a file it was never shown.
-        int wanted = (int)Math.Min((long)count, Length - offset);
+        int wanted = (int)Math.Min(count, Length - offset);
         // The inner reader may still return fewer bytes than asked; that short result is passed
         // through unchanged.
         return _inner.Read(_startOffset + offset, wanted);

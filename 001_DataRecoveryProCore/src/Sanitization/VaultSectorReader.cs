@@ -249,7 +249,7 @@ public sealed class VaultSectorReader : ISectorReader, IDisposable
         }
         // Clamped to the device length. For example, Length 1000, offset 900 and count 512 give
         // 100 bytes.
-        int wanted = (int)Math.Min((long)count, Length - offset);
+        int wanted = (int)Math.Min(count, Length - offset);
         byte[] result = new byte[wanted];
 
         int produced = 0;

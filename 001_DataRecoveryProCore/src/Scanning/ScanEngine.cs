@@ -2205,7 +2205,7 @@ public sealed class ScanEngine
         }
 
         TimeSpan CheckpointInterval()
-            => options.CheckpointInterval + TimeSpan.FromSeconds((long)Math.Min(300, files.Count / 50000 * 30));
+            => options.CheckpointInterval + TimeSpan.FromSeconds(Math.Min(300, files.Count / 50000 * 30));
 
         void OnDirectoryProgress(long offset, byte[] sample, double? fraction = null, string? stage = null)
         {

@@ -378,7 +378,7 @@ public static partial class FormatWalkers
         // The page count is valid only while the change counter matches the version-valid-for number.
         if (c.U32(28, true) is not { } pages || pages == 0 || c.U32(24, true) != c.U32(92, true))
             return null;
-        return Ends(c, (long)pages * page);
+        return Ends(c, pages * page);
     }
 
     /// <summary>An Outlook store (PST or OST): the end of file its root structure records.</summary>

@@ -183,7 +183,7 @@ public static partial class FormatWalkers
                 var unit = type switch { 1 or 2 or 6 or 7 => 1, 3 or 8 => 2, 4 or 9 or 11 or 13 => 4, 5 or 10 or 12 => 8, _ => 0 };
                 if (unit == 0)
                     continue;
-                var bytes = (long)unit * n;
+                var bytes = unit * n;
                 if (bytes > 4)
                     end = Math.Max(end, value + bytes);
                 IReadOnlyList<long> Values()

@@ -416,7 +416,7 @@ public sealed class SignatureCarver
                 {
                     if (!deep || deepestCategory != FileCategory.Video)
                     {
-                        i = Skip(Math.Min((long)window.Length, deepest - position), windowStart) - step;
+                        i = Skip(Math.Min(window.Length, deepest - position), windowStart) - step;
                         continue;
                     }
                     // Inside a recovered video a deep scan only looks for recordings and photos.
@@ -456,7 +456,7 @@ public sealed class SignatureCarver
                     }
                     if (regionIndex < regions.Length && absolute >= regions[regionIndex].Start)
                     {
-                        i = Skip(Math.Min((long)window.Length, regions[regionIndex].End - position), windowStart)
+                        i = Skip(Math.Min(window.Length, regions[regionIndex].End - position), windowStart)
                             - step;
                         continue;
                     }

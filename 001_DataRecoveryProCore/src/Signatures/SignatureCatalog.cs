@@ -1205,7 +1205,7 @@ public static class SignatureCatalog
                 uint offset = BitConverter.ToUInt32(b, 60);
                 // The e_lfanew offset is checked against the buffer before "PE\0\0" is read at
                 // that offset, so an offset past the sample rejects the header.
-                return (long)offset <= b.Length - 4 && b[offset] == 0x50 && b[offset + 1] == 0x45
+                return offset <= b.Length - 4 && b[offset] == 0x50 && b[offset + 1] == 0x45
                        && b[offset + 2] == 0 && b[offset + 3] == 0;
             }
         };

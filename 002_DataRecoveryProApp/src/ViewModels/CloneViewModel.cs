@@ -853,7 +853,7 @@ public sealed partial class CloneViewModel : ObservableObject
     /// unstable, and asks the operator what to do.</summary>
     private MediaStabilityMonitor StabilityMonitorFor(ScanPauseGate? gate)
     {
-        var monitor = new MediaStabilityMonitor((MediaStabilityLimits?)null);
+        var monitor = new MediaStabilityMonitor(null);
         monitor.BecameUnstable += m =>
         {
             gate?.Pause();
@@ -1591,7 +1591,7 @@ public sealed partial class CloneViewModel : ObservableObject
         if (result.FailureFormat is null) return result.Failure;
         // String arguments are translated on their own before being placed into the translated
         // format.
-        var args = ((object[])result.FailureArgs).Select(a => a is string s ? Loc.S(s) : a).ToArray();
+        var args = result.FailureArgs.Select(a => a is string s ? Loc.S(s) : a).ToArray();
         try
         {
             // A translation whose placeholders do not fit falls back to the

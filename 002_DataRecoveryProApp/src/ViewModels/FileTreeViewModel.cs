@@ -266,7 +266,7 @@ public sealed class FileTreeViewModel : ObservableObject
                     // while the sectors are still open, and the partition style is not looked up.
                     // A tree that was read gets the style and no diagnosis.
                     return tree is null
-                        ? (tree, (string?)null, FileTreeBuilder.Diagnose(sectors))
+                        ? (tree, null, FileTreeBuilder.Diagnose(sectors))
                         : (tree, PartitionStyleOf(source), (FileTreeDiagnosis?)null);
                 }
             }, cancellation.Token);

@@ -241,7 +241,7 @@ public sealed partial class HashViewModel : ObservableObject
         bool contents = IsContainer && HashContents;
         var path = FilePath;
         var disk = SelectedDisk;
-        var stored = HasStoredHashes ? _stored : (IReadOnlyList<HashValue>)Array.Empty<HashValue>();
+        var stored = HasStoredHashes ? _stored : Array.Empty<HashValue>();
 
         // Source text and report source are fixed at start, so a later change of disk or file does
         // not relabel the result being shown or saved.

@@ -121,10 +121,10 @@ public sealed partial class DriveHealthProbe
                 // 40,000,000 units gives 20,480,000,000,000 bytes. A product above long.MaxValue
                 // is clamped to it.
                 dataWritten = wrote <= 0 ? null
-                    : (long)Math.Min(wrote * 512_000ul, (ulong)long.MaxValue);
+                    : (long)Math.Min(wrote * 512_000ul, long.MaxValue);
                 var read = Low64(log, 32);
                 dataRead = read <= 0 ? null
-                    : (long)Math.Min(read * 512_000ul, (ulong)long.MaxValue);
+                    : (long)Math.Min(read * 512_000ul, long.MaxValue);
                 // Only the low 8 bytes of each counter are read. Low64 returns 0 when the page is
                 // too short to hold the field.
                 cycles = (long)Low64(log, 112);

@@ -280,7 +280,7 @@ public static class DriveIdentifier
 
             // The copy is capped at the buffer size, so a larger returned count cannot read past
             // the allocation.
-            var bytes = new byte[(int)Math.Min(returned, (uint)bufferSize)];
+            var bytes = new byte[(int)Math.Min(returned, bufferSize)];
             Marshal.Copy(buffer, bytes, 0, bytes.Length);
 
             // STORAGE_DEVICE_DESCRIPTOR: RemovableMedia at 10, string offsets at 12, 16, 20 and 24

@@ -128,7 +128,7 @@ internal static partial class Bzip2
             {
                 // After four equal bytes the next byte is a repeat count of 0 to 255, not data;
                 // the run is cut short when the output fills.
-                int run = Math.Min((int)b, output.Length - produced);
+                int run = Math.Min(b, output.Length - produced);
                 output.Slice(produced, run).Fill((byte)repeat);
                 produced += run;
                 repeating = false;

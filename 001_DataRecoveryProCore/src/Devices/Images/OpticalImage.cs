@@ -270,7 +270,7 @@ internal sealed class OpticalImage : IImageSource, IDisposable
             // one at bytes 8–11. A value too large for a long is clamped, and the loop test then
             // stops at once.
             long cursor = trailer.AsSpan(0, 4).SequenceEqual("NER5"u8)
-                ? (long)Math.Min(BinaryPrimitives.ReadUInt64BigEndian(trailer.AsSpan(4)), (ulong)long.MaxValue)
+                ? (long)Math.Min(BinaryPrimitives.ReadUInt64BigEndian(trailer.AsSpan(4)), long.MaxValue)
                 : BinaryPrimitives.ReadUInt32BigEndian(trailer.AsSpan(8));
 
             var indexByTrack = new Dictionary<int, long>();
@@ -401,7 +401,7 @@ internal sealed class OpticalImage : IImageSource, IDisposable
     }
 
     private static long Clamp64(ReadOnlySpan<byte> b) =>
-        (long)Math.Min(BinaryPrimitives.ReadUInt64BigEndian(b), (ulong)long.MaxValue);
+        (long)Math.Min(BinaryPrimitives.ReadUInt64BigEndian(b), long.MaxValue);
 
     private static int? Bcd(byte b) => (b >> 4) <= 9 && (b & 0xF) <= 9 ? (b >> 4) * 10 + (b & 0xF) : null;
 
@@ -471,7 +471,7 @@ internal sealed class OpticalImage : IImageSource, IDisposable
                     int mode = head[tp];
                     int form = BinaryPrimitives.ReadUInt16LittleEndian(head.AsSpan((int)tp + 16));
                     long sector = BinaryPrimitives.ReadUInt32LittleEndian(head.AsSpan((int)tp + 36));
-                    long offset = (long)Math.Min(BinaryPrimitives.ReadUInt64LittleEndian(head.AsSpan((int)tp + 40)), (ulong)long.MaxValue);
+                    long offset = (long)Math.Min(BinaryPrimitives.ReadUInt64LittleEndian(head.AsSpan((int)tp + 40)), long.MaxValue);
                     // the extra block's second field holds the track's length in sectors; -1 where there is none
                     long extra = BinaryPrimitives.ReadUInt32LittleEndian(head.AsSpan((int)tp + 12));
                     // The value kept is used as a sector count; it is -1 when there is no extra
@@ -580,7 +580,7 @@ internal sealed class OpticalImage : IImageSource, IDisposable
             // At most 256 sectors are read at once, which caps the staging buffer at 256 × 2,448
             // bytes.
             sectorsHere = Math.Min(sectorsHere, 256);
-            int toCopy = (int)Math.Min(target - done, sectorsHere * UserBytes - within);
+            int toCopy = Math.Min(target - done, sectorsHere * UserBytes - within);
 
             if (run.Layout == Layout.Cooked && run.RawSize == UserBytes)
                 // straight copy — read into the destination, no staging buffer

@@ -78,7 +78,7 @@ internal sealed class Qcow2Image : IImageSource
             var l1 = FileAt.Read(_file, l1Offset, (int)Math.Min(Math.Min(l1Entries, l1Needed) * 8, (1L << 30) - 1));
             _l1 = new ulong[l1.Length / 8];
             for (var i = 0; i < _l1.Length; i++) _l1[i] = BinaryPrimitives.ReadUInt64BigEndian(l1.AsSpan(i * 8));
-            long bfOffset = (long)Math.Min(BinaryPrimitives.ReadUInt64BigEndian(h.AsSpan(8)), unchecked((ulong)long.MaxValue));
+            long bfOffset = (long)Math.Min(BinaryPrimitives.ReadUInt64BigEndian(h.AsSpan(8)), long.MaxValue);
             // Capped at 1023 bytes so a damaged length cannot force a large read.
             int bfSize = (int)Math.Min(BinaryPrimitives.ReadUInt32BigEndian(h.AsSpan(16)), 1023u);
             if (bfOffset != 0)

@@ -57,7 +57,7 @@ public static class SegmentNames
                 {
                     string candidate = Path.Combine(directory, $"{stem}.{a}{b}");
                     if (!File.Exists(candidate))
-                        return pieces.Count > 1 ? pieces : (IReadOnlyList<string>)new[] { path };
+                        return pieces.Count > 1 ? pieces : new[] { path };
                     pieces.Add(candidate);
                 }
             return pieces;
@@ -269,7 +269,7 @@ public static class SegmentNames
                 break;
             pieces.Add(candidate);
         }
-        return pieces.Count > 0 ? pieces : (IReadOnlyList<string>)new[] { path };
+        return pieces.Count > 0 ? pieces : new[] { path };
     }
 
     /// <summary>

@@ -72,7 +72,7 @@ internal sealed class VdiImage : IImageSource
                 _map[i] = BinaryPrimitives.ReadUInt32LittleEndian(map.AsSpan(i * 4));
 
             // A header whose size exceeds what the map can address is cut to the blocks it lists.
-            Length = Math.Min(diskSize, (long)blocks * _blockSize);
+            Length = Math.Min(diskSize, blocks * _blockSize);
             string kind = type switch { 1 => "Dynamic", 2 => "Fixed", 3 => "Undo", 4 => "Differencing", _ => $"Type {type}" };
 
             if (type is 3 or 4) // Undo / Differencing
@@ -188,7 +188,7 @@ internal sealed class VdiImage : IImageSource
             if (entry == BlockFree)
                 ParentAt.Read(_parent, pos, buffer, at, chunk);   // left for the parent; zero with none
             else if (entry != BlockZero)
-                FileAt.ReadInto(_file, _dataAt + (long)entry * _blockStride + within, buffer, at, chunk);
+                FileAt.ReadInto(_file, _dataAt + entry * _blockStride + within, buffer, at, chunk);
             // zero blocks stay zero
             at += chunk;
         }

@@ -146,14 +146,14 @@ internal sealed class BtrfsArrayReader : AssembledReader
 				// Internal node pointers are 33 bytes each (17-byte key, 8-byte block pointer,
 				// 8-byte generation) after the 101-byte header. A count larger than fits in the
 				// node is clamped.
-				n = Math.Min(n, (int)(((uint)nodeSize - 101) / 33));
+				n = Math.Min(n, (int)((nodeSize - 101) / 33));
 				for (int i = 0; i < n; i++)
 					pending.Push((BtrfsDevices.U64(page, 101 + i * 33 + 17), level - 1));
 				continue;
 			}
 			// Leaf items are 25 bytes each (17-byte key, 4-byte data offset, 4-byte size). The
 			// offset is counted from the end of the header, hence 101 + offset.
-			n = Math.Min(n, (int)(((uint)nodeSize - 101) / 25));
+			n = Math.Min(n, (int)((nodeSize - 101) / 25));
 			for (int i = 0; i < n; i++)
 			{
 				int keyAt = 101 + i * 25;
@@ -261,7 +261,7 @@ internal sealed class BtrfsArrayReader : AssembledReader
 		{
 			var types = _chunks.Where(c => (c.Type & mask) != 0)
 				.GroupBy(c => c.Type & BTRFS_BLOCK_GROUP_PROFILE_MASK)
-				.Select(g => (g.Key, Bytes: (decimal)g.Sum(c => (decimal)c.Length)))
+				.Select(g => (g.Key, Bytes: g.Sum(c => (decimal)c.Length)))
 				.OrderByDescending(g => g.Bytes).ToList();
 			return types.Count == 0 ? "" : name + " " + string.Join(" + ", types.Select(l => ProfileName(l.Key)));
 		}
@@ -288,7 +288,7 @@ internal sealed class BtrfsArrayReader : AssembledReader
 		foreach (var c in _chunks)
 		{
 			if (Readable(c)) continue;
-			long len = (long)Math.Min(c.Length, (ulong)long.MaxValue);
+			long len = (long)Math.Min(c.Length, long.MaxValue);
 			// Mixed chunks, which carry both data and metadata bits, count as metadata.
 			if ((c.Type & BTRFS_BLOCK_GROUP_DATA) != 0 && (c.Type & (BTRFS_BLOCK_GROUP_METADATA | BTRFS_BLOCK_GROUP_SYSTEM)) == 0)
 				UnreadableData += len;
@@ -430,7 +430,7 @@ internal sealed class BtrfsArrayReader : AssembledReader
 	private ISectorReader? Device(Chunk c, int stripe)
 		=> _devices.TryGetValue(c.Stripes[stripe].Devid, out var d) ? d : null;
 	private bool ReadAt(Chunk c, int stripe, ulong deviceOffset, Span<byte> destination)
-		=> c.Stripes[stripe].Offset > (ulong)long.MaxValue - deviceOffset ? false : ReadExact(Device(c, stripe), (long)(c.Stripes[stripe].Offset + deviceOffset), destination);
+		=> c.Stripes[stripe].Offset > long.MaxValue - deviceOffset ? false : ReadExact(Device(c, stripe), (long)(c.Stripes[stripe].Offset + deviceOffset), destination);
 
 	/// <summary>
 	/// The copies a chunk's profile keeps, read in order until one gives the bytes.
@@ -503,7 +503,7 @@ internal sealed class BtrfsArrayReader : AssembledReader
 		ulong deviceOffset = checked(fullStripe * stripeLength + intoFull % stripeLength);
 		// Each full stripe rotates by one: position y of full stripe s (the data
 		// first, then P and Q) is on stripe (s + y) mod n.
-		int Stripe(int y) => (int)(((ulong)fullStripe + (ulong)y) % (ulong)n);
+		int Stripe(int y) => (int)((fullStripe + (ulong)y) % (ulong)n);
 
 		// The direct read is tried first. Parity is read only when the data stripe's device fails.
 		if (ReadAt(c, Stripe(dataIndex), deviceOffset, destination))

@@ -210,7 +210,7 @@ internal static class DdfRaid
                     layouts.Add(Describe("RAID-0", RaidLevel.Raid0, RaidParityRotation.LeftSymmetric,
                         Enumerable.Range(0, first.SecondaryCount)
                             .Select(seq => parts.FirstOrDefault(p => p.SecondarySeq == seq) is { } q
-                                ? Slot(q, 0) : ((DdfMember?)null, 0L))));
+                                ? Slot(q, 0) : (null, 0L))));
                 else if (complete && first.Srl == 0 && first.Prl == 5 && first.Rlq is 0 or 2 or 3)
                     layouts.Add(Describe("RAID-50", RaidLevel.Raid50,
                         Raid5Rotation(first.Rlq), sp, null, parts.Count));

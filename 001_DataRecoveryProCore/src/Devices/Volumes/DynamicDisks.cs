@@ -276,8 +276,8 @@ internal static class DynamicDisks
                     long id = cur.Number();
                     string name = cur.Text();
                     cur.Skip(12);
-                    long start = (long)cur.U64();
-                    long vstart = (long)cur.U64();
+                    long start = cur.U64();
+                    long vstart = cur.U64();
                     long size = cur.Number();
                     long parent = cur.Number();
                     long diskId = cur.Number();
@@ -498,7 +498,7 @@ internal static class DynamicDisks
             if (members.Count == 0)
             {
                 refusal ??= "A component of the volume has no partitions in the database.";
-                return (Reader: (ISectorReader?)null, Length: 0L);
+                return (Reader: null, Length: 0L);
             }
 
             ISectorReader? MemberReader(LdmPartition p)
@@ -520,18 +520,18 @@ internal static class DynamicDisks
                 if (sorted.Select(p => p.Index).Distinct().Count() != sorted.Count)
                 {
                     refusal ??= "Two partitions claim the same stripe column.";
-                    return (Reader: (ISectorReader?)null, Length: 0L);
+                    return (Reader: null, Length: 0L);
                 }
                 if (!VolumeMath.TryMultiply(comp.StripeSectors, sectorSize, out long stripe) ||
                     stripe <= 0 || stripe > 1024L * 1024 * 1024)
                 {
                     refusal ??= "The stripe size in the database is not credible.";
-                    return (Reader: (ISectorReader?)null, Length: 0L);
+                    return (Reader: null, Length: 0L);
                 }
                 if (!VolumeMath.TryMultiply(sorted.Min(p => p.Size), sectorSize, out long unitByteSize))
                 {
                     refusal ??= "A partition record's size is not credible.";
-                    return (Reader: (ISectorReader?)null, Length: 0L);
+                    return (Reader: null, Length: 0L);
                 }
                 // Each column is cut to the smallest member, rounded down to whole stripes.
                 // Example: a 1000-sector smallest member with 128-sector stripes gives 896 sectors
@@ -554,7 +554,7 @@ internal static class DynamicDisks
                 if (sorted.Count < 3)
                 {
                     refusal ??= "A RAID-5 volume needs at least three columns.";
-                    return (Reader: (ISectorReader?)null, Length: 0L);
+                    return (Reader: null, Length: 0L);
                 }
                 // One missing RAID-5 column is rebuilt from parity, and two or more are not. The
                 // data length is one column short of the count, because parity takes one column's
@@ -578,7 +578,7 @@ internal static class DynamicDisks
                     !VolumeMath.TryAdd(logical, extentLength, out long end))
                 {
                     refusal ??= "A partition record's offsets are not credible.";
-                    return (Reader: (ISectorReader?)null, Length: 0L);
+                    return (Reader: null, Length: 0L);
                 }
                 extents.Add(new VolumeExtent(logical, extentLength, MemberReader(p), 0));
                 // The component length is the furthest extent end, so gaps between offsets count

@@ -696,7 +696,7 @@ public sealed record RaidDefinition
         }
 
         string name = label ?? (Name.Length > 0 ? Name : LevelText);
-        List<long?> lengths = readers.Select(r => (long?)r?.Length).ToList();
+        List<long?> lengths = readers.Select(r => r?.Length).ToList();
 
         if (Level == RaidLevel.Span)
         {

@@ -71,7 +71,7 @@ internal sealed class SpacesWriteCache
             (slotSize & (slotSize - 1)) != 0 || slotStart < HeaderBytes ||
             slotEnd <= slotStart || slotEnd - slotStart > 256 * 1024 * 1024L || (slotEnd - slotStart) % slotSize != 0 ||
             lineSize < HeaderBytes || lineSize > 64 * 1024 * 1024L || lineSize % HeaderBytes != 0 ||
-            dataStart < slotEnd || slotCount == 0 || dataStart + (long)slotCount * lineSize > cache.Length)
+            dataStart < slotEnd || slotCount == 0 || dataStart + slotCount * lineSize > cache.Length)
         {
             problem = "the cache header's layout is not one seen before";
             return null;

@@ -70,7 +70,7 @@ internal sealed class ZfsPoolReader : ISectorReader
             var kind = vdev.IsRaidz ? VdevKind.Raidz : vdev.IsMirror ? VdevKind.Mirror : VdevKind.Disk;
             // the smallest member's capacity minus the header regions; raidz
             // scales it by the child count
-            long childCap = data.Where(d => d is not null).Select(d => (long)d.Length - HeaderSize - TableOffset).DefaultIfEmpty(0).Min();
+            long childCap = data.Where(d => d is not null).Select(d => d.Length - HeaderSize - TableOffset).DefaultIfEmpty(0).Min();
             // For raidz the smallest child's capacity is multiplied by the child count, parity
             // columns included; if that product overflows, the single-child capacity is kept.
             long length = kind == VdevKind.Raidz && VolumeMath.TryMultiply(Math.Max(0, childCap), data.Length, out var q)

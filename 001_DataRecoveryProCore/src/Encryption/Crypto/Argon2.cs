@@ -284,7 +284,7 @@ public static partial class Argon2
 
         // Squaring and taking the high halves biases the choice toward recently written blocks: x
         // = j1^2 / 2^32, y = area * x / 2^32, position = area - 1 - y.
-        ulong x = (ulong)j1 * (ulong)j1 >> 32;
+        ulong x = j1 * (ulong)j1 >> 32;
         ulong y = (ulong)referenceAreaSize * x >> 32;
         long relativePosition = referenceAreaSize - 1 - (long)y;
 

@@ -100,7 +100,7 @@ internal static class HikvisionRecordDatabase
             var recordings = Recordings(db);
             if (recordings.Count > 0)
                 return new HikRecordDatabase(at,
-                    (IReadOnlyDictionary<ulong, List<HikRecording>>)recordings);
+                    recordings);
         }
         return null;
     }

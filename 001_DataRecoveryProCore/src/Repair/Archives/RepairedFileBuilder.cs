@@ -79,7 +79,7 @@ internal sealed class RepairedFileBuilder
         // runs would fall out of order.
         Flush();
         var runs = _source.Extents.Count > 0
-            ? (IReadOnlyList<DataExtent>)_source.Extents
+            ? _source.Extents
             : [new DataExtent(_source.DataOffset, _source.SizeInBytes)];
         long cursor = 0, end = offset + length;
         foreach (var extent in runs)

@@ -89,7 +89,7 @@ internal static class ZipWriter
         }
 
         // The central directory, then (above the 32-bit limits) ZIP64 records and locator.
-        var centralOffset = (long)output.Length;
+        var centralOffset = output.Length;
         using var central = new MemoryStream();
         foreach (var record in written)
         {

@@ -329,7 +329,7 @@ public sealed class AiffRepairer : IFileRepairer
         // Already right, in the ways that matter: the header's overall size was right, the
         // sound's length was right, the format description was there and said what the
         // samples are, and nothing was lost or left off.
-        bool headerIntact = started && formSize == (long)BinaryPrimitives.ReadUInt32BigEndian(head.AsSpan(4));
+        bool headerIntact = started && formSize == BinaryPrimitives.ReadUInt32BigEndian(head.AsSpan(4));
         // Returning null leaves a file that is already right untouched.
         if (headerIntact && lengthTrusted && !soundShort && !guessed && frames == realFrames && lost == 0 && strayEnd == 0)
             return null;
@@ -421,7 +421,7 @@ internal static class AudioTags
             long size = version == 2
                 ? f[3] << 16 | f[4] << 8 | f[5]
                 : version == 3
-                    ? (long)BinaryPrimitives.ReadUInt32BigEndian(f.AsSpan(4))
+                    ? BinaryPrimitives.ReadUInt32BigEndian(f.AsSpan(4))
                     : (f[4] | f[5] | f[6] | f[7]) < 128
                         ? (long)((ulong)f[4] << 21 | (ulong)f[5] << 14 | (ulong)f[6] << 7 | f[7])
                         : BinaryPrimitives.ReadUInt32BigEndian(f.AsSpan(4));

@@ -164,7 +164,7 @@ public sealed class WaveRepairer : IFileRepairer
         long claimed = data.Value.Size;
         // In RF64 the data size field holds 0xFFFFFFFF, and the real length is the 64-bit value
         // read from ds64, which is capped so the cast to long cannot overflow.
-        if (big && claimed == uint.MaxValue && directSize > 0) claimed = (long)Math.Min(directSize, (ulong)long.MaxValue);
+        if (big && claimed == uint.MaxValue && directSize > 0) claimed = (long)Math.Min(directSize, long.MaxValue);
         // A claim is believed only if it is non-zero and fits in what is readable. Plain RIFF
         // never has a 0xFFFFFFFF size, so there that value marks an unclosed recording, not a
         // length.

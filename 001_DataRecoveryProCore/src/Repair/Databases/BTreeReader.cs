@@ -159,7 +159,7 @@ internal sealed class SqliteImage
 			var end = plen + rlen + localT + (localT < size ? 4 : 0);
 			if (offset + end > usable)
 				return null;
-			var overT = (uint)(localT < size ? BinaryPrimitives.ReadUInt32BigEndian(page[(offset + plen + rlen + localT)..]) : 0);
+			var overT = localT < size ? BinaryPrimitives.ReadUInt32BigEndian(page[(offset + plen + rlen + localT)..]) : 0;
 			// Cells are counted as at least 4 bytes, so a short cell still takes up the space
 			// SpaceAddsUp expects.
 			return new BTreeCell(offset, Math.Max(4, end), 0, rowid, size, offset + plen + rlen, localT, overT);
@@ -184,7 +184,7 @@ internal sealed class SqliteImage
 			var endI = at - offset + plenI + localI + (localI < pay ? 4 : 0);
 			if (offset + endI > usable)
 				return null;
-			var overI = (uint)(localI < pay ? BinaryPrimitives.ReadUInt32BigEndian(page[(at + plenI + localI)..]) : 0);
+			var overI = localI < pay ? BinaryPrimitives.ReadUInt32BigEndian(page[(at + plenI + localI)..]) : 0;
 			return new BTreeCell(offset, Math.Max(4, endI), leftChild, 0, pay, at + plenI, localI, overI);
 		default:
 			return null;

@@ -63,7 +63,7 @@ internal sealed class SqlLobReader(
 
             // The id is 48 bits here: four bytes at 6 form the low part and two bytes at 10 the
             // high part.
-            Follow(links, (ulong)BinaryPrimitives.ReadUInt32LittleEndian(pointer[6..])
+            Follow(links, BinaryPrimitives.ReadUInt32LittleEndian(pointer[6..])
                         | (ulong)BinaryPrimitives.ReadUInt16LittleEndian(pointer[10..]) << 32, state, 0);
 
             // No bytes against a positive declared length means no link could be read at all,

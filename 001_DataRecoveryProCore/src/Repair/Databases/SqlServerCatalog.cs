@@ -280,7 +280,7 @@ internal sealed class SqlServerCatalog
             {
                 byte type = (byte)(r.Ti & 0xFF);
                 column = new SqlColumn($"(hidden {r.ColId})", type, r.MaxInRow,
-                    (byte)0, (byte)0, 0, r.Offset, r.NullBit, r.BitPos, true, 0);
+                    0, 0, 0, r.Offset, r.NullBit, r.BitPos, true, 0);
             }
             else
             {

@@ -261,7 +261,7 @@ internal static class SqlServerClr
             var points = (properties & SinglePoint) != 0 ? 1 : 2;
             // The length must match exactly; a single point with Z and M is 6 + 1 * 8 * 4 = 38
             // bytes.
-            if (v.Length != (long)6 + ((long)points * 8 * (2 + (z ? 1 : 0) + (m ? 1 : 0))))
+            if (v.Length != 6 + ((long)points * 8 * (2 + (z ? 1 : 0) + (m ? 1 : 0))))
             {
                 return null;
             }

@@ -495,7 +495,7 @@ internal sealed class SqliteSalvage
                 }
                 // The right child takes the keys above the last separator, up to the parent's own
                 // upper bound.
-                children.Add(((long)h.RightChild, bound, high));
+                children.Add((h.RightChild, bound, high));
                 // The children are pushed in reverse, so the leftmost one is popped first and the
                 // tree is read in key order.
                 for (int i = children.Count - 1; i >= 0; i--)

@@ -109,7 +109,7 @@ internal sealed class SqliteWriter
         BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(60), userVersion);
         BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(68), applicationId);
         BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(92), 1);    // version-valid-for == change counter
-        BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(96), (uint)WriterVersion);
+        BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(96), WriterVersion);
 
         var file = new byte[(long)_pages.Count * _pageSize];
         for (var i = 0; i < _pages.Count; i++)

@@ -196,7 +196,7 @@ internal sealed class CompoundFileScan
     {
         var perSector = SectorSize / 4;
         // Sized by what the file can hold, not by the number of table sectors it records.
-        var entries = Math.Min((long)perFatSector.Count * perSector, Math.Min((long)MaxFatEntries, _fileSectors * 4 + perSector));
+        var entries = Math.Min((long)perFatSector.Count * perSector, Math.Min(MaxFatEntries, _fileSectors * 4 + perSector));
         _fat = new uint[entries]; _known = new bool[entries];
         // Entries that stay unknown read as Free, and _known tells them apart from real Free
         // entries.
@@ -371,7 +371,7 @@ internal sealed class CompoundFileScan
         var sectors = new List<long>();
         var visited = new HashSet<long>();
         // 8 MiB at 512-byte sectors is 16384 sectors, 65536 entries, which matches MaxEntries.
-        var cap = (int)(8388608 / SectorSize);
+        var cap = 8388608 / SectorSize;
         long sector = start;
         var chainCut = false;
         while (sectors.Count < cap)
@@ -424,7 +424,7 @@ internal sealed class CompoundFileScan
                 // For 512-byte sectors only the low 32 bits of the size are read, since the high
                 // half may hold leftover bytes there.
                 var size = SectorSize == 512 ? U32(e + 120)
-                    : (long)Math.Min(BinaryPrimitives.ReadUInt64LittleEndian(_data.AsSpan((int)e + 120)), (ulong)long.MaxValue);
+                    : (long)Math.Min(BinaryPrimitives.ReadUInt64LittleEndian(_data.AsSpan((int)e + 120)), long.MaxValue);
                 Entries.Add(new CompoundEntry
                 {
                     Index = Entries.Count,
@@ -653,7 +653,7 @@ internal sealed class CompoundFileScan
             if (_known[i] && _fat[i] < limit) elsewhere.Add(_fat[i]);
         // Chains that already belong to the root or to a large stream are not offered as the mini
         // table.
-        var anchored = new HashSet<long>(streams.Where(e => e.Size >= MiniCutoff).Select(e => (long)e.Start)) { (long)Entries[0].Start };
+        var anchored = new HashSet<long>(streams.Where(e => e.Size >= MiniCutoff).Select(e => (long)e.Start)) { Entries[0].Start };
         for (long s = 0; s < limit && found.Count < 16; s++)
         {
             if (!_known[s] || _fat[s] is DifSect or FatSect or uint.MaxValue || _structure.Contains(s)

@@ -417,7 +417,7 @@ internal static class PdfXrefCheck
                     int marker = lexer.Peek(lexer.Position);
                     // The marker must be a lone f or n followed by a delimiter, which rejects
                     // tokens such as "fn" or "free".
-                    if (marker is not ((int)'f' or (int)'n') || !PdfLexer.Ends(lexer.Peek(lexer.Position + 1)))
+                    if (marker is not ('f' or 'n') || !PdfLexer.Ends(lexer.Peek(lexer.Position + 1)))
                     {
                         return null;
                     }

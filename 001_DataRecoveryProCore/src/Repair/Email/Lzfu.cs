@@ -35,8 +35,8 @@ internal static class Lzfu
         whole = false;
         if (data.Length < 16) return null;
 
-        var compSize = (int)BinaryPrimitives.ReadInt32LittleEndian(data);
-        var rawSize = (int)BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(4));
+        var compSize = BinaryPrimitives.ReadInt32LittleEndian(data);
+        var rawSize = BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(4));
         var sig = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(8));
         var expected = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(12));
         // Raw size bounds the output buffer and every loop below, so a corrupt header cannot make

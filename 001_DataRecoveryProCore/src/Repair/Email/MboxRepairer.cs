@@ -302,7 +302,7 @@ public sealed class MboxRepairer : IFileRepairer
 
         for (var read = first.Length; read < count; read += 4096)
         {
-            var n = (int)Math.Min(4096, count - read);
+            var n = Math.Min(4096, count - read);
             var next = FileContent.ReadRange(reader, file, offset + read, n);
             Array.Copy(next, 0, result, read, next.Length);
             if (next.Length < n) unreadable = true;

@@ -161,7 +161,7 @@ internal sealed class MsgCompoundFile
         var first = U32(60);
         var count = U32(64);
         if (first >= SectorCount || count == 0) return;
-        var read = ReadChain(first, Math.Min((long)count, SectorCount) * _sectorSize, intoMiniStream: false, out var complete);
+        var read = ReadChain(first, Math.Min(count, SectorCount) * _sectorSize, intoMiniStream: false, out var complete);
         if (!complete) Problems.Add("its small-stream table is damaged");
         _miniFat = new uint[read.Length / 4];
         for (var i = 0; i < _miniFat.Length; i++) _miniFat[i] = BinaryPrimitives.ReadUInt32LittleEndian(read.AsSpan(i * 4));

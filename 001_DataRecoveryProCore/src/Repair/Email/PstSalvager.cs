@@ -304,7 +304,7 @@ sealed partial class PstSalvager
             {
                 // A missing or out-of-range recipient type falls back to 1, so every recipient is
                 // filed as a main recipient.
-                var type = row.TryGetValue(0x0C15, out var recipientType) ? (int)(recipientType.AsInt32() ?? 1) : 1;
+                var type = row.TryGetValue(0x0C15, out var recipientType) ? recipientType.AsInt32() ?? 1 : 1;
                 var name = Str(row, 0x3001, codepage) ?? Str(row, 0x5FF6, codepage);
                 var address = Smtp(Str(row, 0x39FE, codepage), Str(row, 0x3003, codepage), Str(row, 0x3002, codepage));
                 // A row with neither a name nor an address is dropped.

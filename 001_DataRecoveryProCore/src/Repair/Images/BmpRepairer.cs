@@ -132,11 +132,11 @@ public sealed class BmpRepairer : IFileRepairer
             // field, which is what is being replaced
             uint hiddenHeader = (uint)Math.Max(0L, claimedOffset - 14u - paletteEntries * entryBytes);
             uint withoutMasks = (uint)Math.Max(0L, hiddenHeader - maskBytes);
-            uint added = length >= 74 ? (uint)ImageRepair.U32LE(d, 70) : 0; // 108+ headers claim a colour space
+            uint added = length >= 74 ? ImageRepair.U32LE(d, 70) : 0; // 108+ headers claim a colour space
             bool knownSpace = added is 0 or 0x73524742 /*sRGB*/ or 0x57696E20 /*Win */ or 0x4C494E4B /*LINK*/ or 0x4D424544 /*MBED*/;
             // Only sizes of 40 and up are taken from the offset, so a guess never lands on the
             // 12-byte OS/2 header, whose fields sit elsewhere.
-            unhead = HeaderSizes.Contains(hiddenHeader) && hiddenHeader >= 40 ? (uint)hiddenHeader
+            unhead = HeaderSizes.Contains(hiddenHeader) && hiddenHeader >= 40 ? hiddenHeader
                 : HeaderSizes.Contains(withoutMasks) && withoutMasks >= 40 ? withoutMasks
                 : knownSpace && added != 0 ? claimedOffset >= 124 + 14 ? 124u : 108u
                 : 40u;
@@ -150,7 +150,7 @@ public sealed class BmpRepairer : IFileRepairer
         long pixelsAt = 14 + unhead + masks + paletteEntries * entryBytes;
         // Rows are padded to a whole 4-byte word: a 3-pixel 24-bit row is 72 bits, (72 + 31) / 32
         // * 4 = 12 bytes, not 9.
-        long rowBytes = ((long)signedWidth * bits + 31) / 32 * 4;
+        long rowBytes = (signedWidth * bits + 31) / 32 * 4;
         long rows = Math.Abs(signedHeight);
         long needed = rowBytes * rows;
 
