@@ -530,7 +530,7 @@ public sealed class NtfsVolume
         // A table of at most one block is scanned from its start; a larger one from just past its
         // last record, because everything before is the current table.
         long from = RecordCount > RecordsPerBlock ? at + RecordCount * FileRecordSize : at;
-        long survivors = 0, stale = 0, extent = at;
+        long stale = 0, extent = at;
         for (long got = from; got < end;)
         {
             var block = _reader.Read(got, (int)Math.Min(chunk, end - got));

@@ -406,7 +406,7 @@ internal sealed class AccessFormat
         var fields = new Field[table.Columns.Count];
         // Only the first cols - varCount fixed columns of the definition exist in this row; later
         // ones were added after it was written.
-        int fix = 0, varSeen = 0, fixColumns = cols - varCount;
+        int fix = 0, fixColumns = cols - varCount;
         for (var i = 0; i < fields.Length; i++)
         {
             var col = table.Columns[i];
