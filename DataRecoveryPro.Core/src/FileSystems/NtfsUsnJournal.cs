@@ -50,10 +50,9 @@ internal static class NtfsUsnJournal
     /// <param name="length">Valid bytes in <paramref name="buffer"/>.</param>
     /// <param name="recordLimit">MFT record count; rejects references past it.</param>
     /// <param name="onEntry">Invoked once per decoded record, in file order.</param>
-    /// <returns>Count of bytes of <paramref name="buffer"/> that looked like a record, from the
-    /// first such byte to the end of the last. Bytes the decoder could not place (a record
-    /// split across a fragment boundary, or a tail the decoder ran out of body to prove) are
-    /// the caller's to attribute; the count does not include them.</returns>
+    /// <returns>The offset in <paramref name="buffer"/> where parsing stopped: the start of a
+    /// record split across the fragment boundary, or else the end of the valid bytes. The bytes
+    /// from there on are the caller's to carry into the next fragment.</returns>
     public static int Parse(byte[] buffer, int length, uint recordLimit, Action<NtfsUsnEntry> onEntry)
     {
         // Clamping keeps every later bounds check against the real array even if the caller
