@@ -36,7 +36,8 @@ public sealed record WriteBlockState(
         }
     }
 
-    /// <summary>Whether the drive refuses writes, which is what an acquisition relies on.</summary>
+    /// <summary>Whether the drive itself refuses writes with the attribute off, as a memory card's
+    /// lock switch makes it do; an acquisition can rely on that.</summary>
     public bool ProtectedByTheDrive => Attribute == false && Writable == false;
 }
 
