@@ -241,7 +241,7 @@ internal sealed class OfficeOpenXmlRules(string extension) : PackageRules
         // A list that is there and undamaged is kept unless something above was edited and
         // TypesCover fails. It comes last, after every part above has been put.
         if (!package.Has("[Content_Types].xml") || typesDamaged
-            || (edited && !TypesCover(package)))
+            || (edited && !TypesCover(package, main)))
         {
             package.Put("[Content_Types].xml", ContentTypes(package, main), true, false);
             package.Notes.Add("Its list of parts ('[Content_Types].xml'), without which Office will not open " +
@@ -506,13 +506,15 @@ internal sealed class OfficeOpenXmlRules(string extension) : PackageRules
     }
 
     /// <summary>The list speaks for the main part — the check is for not leaving one that does not.</summary>
-    private static bool TypesCover(PackageContext package)
+    private static bool TypesCover(PackageContext package, string main)
     {
-        // Any main+xml anywhere in the text passes. The part it is declared for is not compared
-        // with the main part.
+        // A main+xml entry must be there, and the main part must be named, so a list kept from a
+        // main part under another name is written again.
         byte[]? bytes = package.Read("[Content_Types].xml");
-        return bytes is not null
-               && Encoding.UTF8.GetString(bytes).Contains("main+xml", StringComparison.Ordinal);
+        if (bytes is null) return false;
+        var text = Encoding.UTF8.GetString(bytes);
+        return text.Contains("main+xml", StringComparison.Ordinal)
+               && text.Contains("/" + main, StringComparison.Ordinal);
     }
 
     private static XDocument? Parse(byte[] xml)
