@@ -20,14 +20,7 @@ public sealed class VideoRepairTests
     [Fact]
     public void A_video_cut_short_gets_an_index_of_the_frames_still_there()
     {
-        var mp4 = Mp4();
-        // Past the cut the drive holds other data.
-        var cut = mp4.Length * 6 / 10;
-        var drive = mp4[..cut].Concat(Enumerable.Repeat((byte)0xA7, mp4.Length - cut)).ToArray();
-        var reader = new TestFiles.Drive(drive);
-        var id = 10;
-
-        var repaired = MediaRepairer.RepairInPlace(reader, TestFiles.Found("clip.mp4", mp4.Length), [], () => ++id, CancellationToken.None);
+        var (repaired, reader) = CutShort(Mp4());
 
         Assert.NotNull(repaired);
         var bytes = TestFiles.Content(reader, repaired);
@@ -100,13 +93,7 @@ public sealed class VideoRepairTests
     [Fact]
     public void A_video_cut_short_whose_sound_track_comes_first_is_cut_to_its_pictures()
     {
-        var mp4 = Mp4(sound: true);
-        var cut = mp4.Length * 6 / 10;
-        var drive = mp4[..cut].Concat(Enumerable.Repeat((byte)0xA7, mp4.Length - cut)).ToArray();
-        var reader = new TestFiles.Drive(drive);
-        var id = 10;
-
-        var repaired = MediaRepairer.RepairInPlace(reader, TestFiles.Found("clip.mp4", mp4.Length), [], () => ++id, CancellationToken.None);
+        var (repaired, reader) = CutShort(Mp4(sound: true));
 
         Assert.NotNull(repaired);
         Assert.Equal("Cut To The Frames Still There", repaired.RepairNote);
@@ -115,6 +102,15 @@ public sealed class VideoRepairTests
         var traks = Boxes(bytes, moov.Start + 8, moov.Start + moov.Size).Where(b => b.Type == "trak").ToList();
         Assert.Equal(SoundSamples, Entries(bytes, Find(bytes, traks[0], "mdia", "minf", "stbl", "stsz"), skip: 8).Count);
         Assert.InRange(Entries(bytes, Find(bytes, traks[1], "mdia", "minf", "stbl", "stsz"), skip: 8).Count, 30, Frames * 6 / 10);
+    }
+
+    /// <summary>The video cut at six tenths of its length, past which the drive holds other data, repaired in place.</summary>
+    private static (RecoverableFile Repaired, TestFiles.Drive Reader) CutShort(byte[] mp4)
+    {
+        var cut = mp4.Length * 6 / 10;
+        var reader = new TestFiles.Drive(mp4[..cut].Concat(Enumerable.Repeat((byte)0xA7, mp4.Length - cut)).ToArray());
+        var id = 10;
+        return (MediaRepairer.RepairInPlace(reader, TestFiles.Found("clip.mp4", mp4.Length), [], () => ++id, CancellationToken.None), reader);
     }
 
     // ---------------------------------------------------------------- an MP4 of H.264 frames
