@@ -602,12 +602,12 @@ public sealed class DestinationGuard
     }
   }
 
-  public static long? TryGetFreeSpace(string root)
+  public static long? TryGetFreeSpace(string folder)
   {
     try
     {
       // The nearest existing folder is asked, so a volume mounted in a folder reports its own space.
-      var probe = root;
+      var probe = folder;
       while (probe is not null && !Directory.Exists(probe))
         probe = Path.GetDirectoryName(probe);
       if (probe is not null)
@@ -615,7 +615,7 @@ public sealed class DestinationGuard
           ? (long)available
           : null;
 
-      var drive = new DriveInfo(root);
+      var drive = new DriveInfo(folder);
       return drive.IsReady ? drive.AvailableFreeSpace : null;
     }
     catch (Exception ex) when (ex is ArgumentException or IOException or UnauthorizedAccessException)
