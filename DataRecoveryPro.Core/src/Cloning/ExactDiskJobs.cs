@@ -109,7 +109,9 @@ public static partial class ExactDiskJobs
             w.Dispose();
         }
 
-        string imagePath2 = complete ? imagePath : DiskImager.IncompletePathFor(imagePath);
+        // The first piece the writer made names the image: a set of more than 999 pieces numbers
+        // it with four digits, where the chosen name has three.
+        string imagePath2 = complete ? pieces[0] : DiskImager.IncompletePathFor(pieces[0]);
         try
         {
             foreach (var file in pieces)
@@ -130,7 +132,7 @@ public static partial class ExactDiskJobs
                 : result with { Completed = false };
             // When a rename fails, the result points at the working name, where the bytes actually
             // are.
-            imagePath2 = ImageWriters.Working(imagePath);
+            imagePath2 = ImageWriters.Working(pieces[0]);
         }
 
         bool? verified = null;

@@ -195,6 +195,26 @@ public sealed class CloneTests
         Assert.Equal(source.AsImaged(), File.ReadAllBytes(folder.File("zero.img")));
     }
 
+    /// <summary>
+    /// An exact image split into more than 999 pieces, saved under the name the Clone screen gives
+    /// it: the result names the first piece as written, four digits wide, and it reads back whole.
+    /// </summary>
+    [Fact]
+    public void An_exact_image_split_into_a_thousand_pieces_names_and_verifies_its_first_piece()
+    {
+        using var folder = new TempFolder();
+        var source = new MemoryDisk(Enumerable.Range(0, 1000 * 512).Select(i => (byte)(i / 512 + i)).ToArray());
+        var layout = new ImageLayout { SegmentBytes = 512 };
+        var imagePath = layout.PathFor(folder.Path, "disk");
+
+        var imaged = ExactDiskJobs.DiskToImage(source, 0, "Disk 1", -1, imagePath, layout,
+            ExactScope.Whole, new ExactCopyOptions { Verify = true }, null, CancellationToken.None);
+
+        Assert.True(imaged.Completed, imaged.Failure);
+        Assert.Equal(folder.File("disk.img.0001"), imaged.ImagePath);
+        Assert.True(imaged.Verified);
+    }
+
     /// <summary>A boot-records image stops where the first partition starts, and says so.</summary>
     [Fact]
     public void A_boot_records_image_holds_the_disk_up_to_its_first_partition()
