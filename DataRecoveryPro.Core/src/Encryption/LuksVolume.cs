@@ -295,29 +295,32 @@ public sealed class LuksVolume
     internal static byte[] AfMerge(ReadOnlySpan<byte> split, int keyBytes, int stripes, string hash)
     {
         var name = HashName(hash);
-        if (name is null) throw new NotSupportedException($"The LUKS AF hash '{hash}' is not supported.");
+        // A hash .NET lacks is the one the library's own PBKDF2 port derives the slot key with.
+        var spec = name is null ? Crypto.Pbkdf2.Spec(hash.ToLowerInvariant()) : null;
+        if (name is null && spec is null) throw new NotSupportedException($"The LUKS AF hash '{hash}' is not supported.");
         var d = new byte[keyBytes];
         for (var s = 0; s < stripes - 1; s++)
         {
             var block = split.Slice(s * keyBytes, keyBytes);
             for (var i = 0; i < keyBytes; i++) d[i] ^= block[i];
-            Diffuse(d, name.Value);
+            Diffuse(d, name, spec);
         }
         var tail = split.Slice((stripes - 1) * keyBytes, keyBytes);
         for (var i = 0; i < keyBytes; i++) d[i] ^= tail[i];
         return d;
     }
 
-    private static void Diffuse(byte[] d, HashAlgorithmName name)
+    private static void Diffuse(byte[] d, HashAlgorithmName? name, Crypto.HashAlgorithmSpec? spec)
     {
-        using var hash = IncrementalHash.CreateHash(name);
-        var hl = hash.HashLengthInBytes;
+        using var hash = name is { } n ? IncrementalHash.CreateHash(n) : null;
+        var hl = hash?.HashLengthInBytes ?? spec!.OutputSize;
         Span<byte> ctr = stackalloc byte[4];
         var blocks = 0;
         for (var at = 0; at < d.Length; at += hl, blocks++)
         {
             var chunk = Math.Min(hl, d.Length - at);
             System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(ctr, (uint)blocks);
+            if (hash is null) { Array.Copy(spec!.Hash([.. ctr, .. d.AsSpan(at, chunk)]), 0, d, at, chunk); continue; }
             hash.AppendData(ctr);
             hash.AppendData(d, at, chunk);
             Array.Copy(hash.GetHashAndReset(), 0, d, at, chunk);

@@ -19,8 +19,10 @@ public sealed class EncryptedVolumeTests
     private const int Sector = 512;
     private const string Passphrase = "correct horse battery";
 
-    [Fact]
-    public void Unlocks_a_LUKS_volume_with_its_passphrase_and_refuses_a_wrong_one()
+    [Theory]
+    [InlineData("sha256")]
+    [InlineData("ripemd160")]
+    public void Unlocks_a_LUKS_volume_with_its_passphrase_and_refuses_a_wrong_one(string hash)
     {
         var image = new FatImage();
         var hello = ScratchFolder.Pattern(900, 11);
@@ -28,7 +30,7 @@ public sealed class EncryptedVolumeTests
         var plain = image.Build();
 
         using var folder = new ScratchFolder();
-        using var reader = ImageFileReader.Open(folder.Write("luks.img", Luks1(plain, Passphrase)), out var refusal);
+        using var reader = ImageFileReader.Open(folder.Write("luks.img", Luks1(plain, Passphrase, hash)), out var refusal);
         Assert.True(reader is not null, refusal);
 
         Assert.Equal(EncryptionScheme.Luks, VolumeProbe.Identify(reader).Encryption);
@@ -227,9 +229,10 @@ public sealed class EncryptedVolumeTests
 
     /// <summary>
     /// A LUKS1 volume built from the specification: aes-xts-plain64 with a 512-bit key, SHA-256
-    /// PBKDF2, one key slot whose key is split into 4 anti-forensic stripes.
+    /// PBKDF2 (or the PBKDF2 of another <paramref name="hash"/>), one key slot whose key is split
+    /// into 4 anti-forensic stripes.
     /// </summary>
-    private static byte[] Luks1(byte[] payload, string passphrase)
+    private static byte[] Luks1(byte[] payload, string passphrase, string hash = "sha256")
     {
         const int keyBytes = 64, stripes = 4, iterations = 1000, slotSector = 8, payloadSector = 16;
         var masterKey = ScratchFolder.Pattern(keyBytes, 21);
@@ -242,10 +245,10 @@ public sealed class EncryptedVolumeTests
         BinaryPrimitives.WriteUInt16BigEndian(header.AsSpan(6), 1);
         Encoding.ASCII.GetBytes("aes").CopyTo(header, 8);
         Encoding.ASCII.GetBytes("xts-plain64").CopyTo(header, 40);
-        Encoding.ASCII.GetBytes("sha256").CopyTo(header, 72);
+        Encoding.ASCII.GetBytes(hash).CopyTo(header, 72);
         BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(104), payloadSector);
         BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(108), keyBytes);
-        Rfc2898DeriveBytes.Pbkdf2(masterKey, digestSalt, iterations, HashAlgorithmName.SHA256, 20).CopyTo(header, 112);
+        Kdf(hash, masterKey, digestSalt, iterations, 20).CopyTo(header, 112);
         digestSalt.CopyTo(header, 132);
         BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(164), iterations);
         Encoding.ASCII.GetBytes("1b4e28ba-2fa1-11d2-883f-0016d3cca427").CopyTo(header, 168);
@@ -265,10 +268,10 @@ public sealed class EncryptedVolumeTests
             var stripe = ScratchFolder.Pattern(keyBytes, 30 + s);
             stripe.CopyTo(area, s * keyBytes);
             for (int i = 0; i < keyBytes; i++) d[i] ^= stripe[i];
-            Diffuse(d);
+            Diffuse(d, hash);
         }
         for (int i = 0; i < keyBytes; i++) area[(stripes - 1) * keyBytes + i] = (byte)(d[i] ^ masterKey[i]);
-        var slotKey = Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(passphrase), slotSalt, iterations, HashAlgorithmName.SHA256, keyBytes);
+        var slotKey = Kdf(hash, Encoding.UTF8.GetBytes(passphrase), slotSalt, iterations, keyBytes);
         Encrypt(area, slotKey, firstSector: 0);
         area.CopyTo(header, slotSector * Sector);
 
@@ -277,16 +280,22 @@ public sealed class EncryptedVolumeTests
         return [.. header, .. data];
     }
 
-    /// <summary>LUKS's diffuser: each hash-sized chunk replaced by SHA-256 of its index (big-endian) and itself.</summary>
-    private static void Diffuse(byte[] d)
+    private static byte[] Kdf(string hash, byte[] password, byte[] salt, int iterations, int length) => hash == "sha256"
+        ? Rfc2898DeriveBytes.Pbkdf2(password, salt, iterations, HashAlgorithmName.SHA256, length)
+        : Pbkdf2.Derive(hash, password, salt, iterations, length);
+
+    /// <summary>LUKS's diffuser: each hash-sized chunk replaced by the hash of its index (big-endian) and itself.</summary>
+    private static void Diffuse(byte[] d, string hash)
     {
-        for (int at = 0, block = 0; at < d.Length; at += 32, block++)
+        Func<byte[], byte[]> digest = hash == "sha256" ? SHA256.HashData : input => Pbkdf2.Spec(hash)!.Hash(input);
+        int size = digest([]).Length;
+        for (int at = 0, block = 0; at < d.Length; at += size, block++)
         {
-            int chunk = Math.Min(32, d.Length - at);
+            int chunk = Math.Min(size, d.Length - at);
             var input = new byte[4 + chunk];
             BinaryPrimitives.WriteUInt32BigEndian(input, (uint)block);
             Array.Copy(d, at, input, 4, chunk);
-            Array.Copy(SHA256.HashData(input), 0, d, at, chunk);
+            Array.Copy(digest(input), 0, d, at, chunk);
         }
     }
 
