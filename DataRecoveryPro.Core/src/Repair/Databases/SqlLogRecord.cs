@@ -38,7 +38,7 @@ internal sealed class SqlLogRecord
     public string Lsn => string.Create(CultureInfo.InvariantCulture, $"{Vlf:X8}:{Block:X8}:{Slot:X4}");
 
     /// <summary>A single ordinal for ordering records within a file: VLF high, block low, slot last.</summary>
-    public ulong Order => ((ulong)Vlf << 40) | ((ulong)Block << 16) | (uint)Slot;
+    public UInt128 Order => ((UInt128)Vlf << 48) | ((UInt128)Block << 16) | (uint)Slot;
 
     /// <summary>
     /// The fixed part's length lies at offset 2 and tells where the variable-length fields begin.
