@@ -295,7 +295,7 @@ public sealed class LuksVolume
     internal static byte[] AfMerge(ReadOnlySpan<byte> split, int keyBytes, int stripes, string hash)
     {
         var name = HashName(hash);
-        // A hash .NET lacks is the one the library's own PBKDF2 port derives the slot key with.
+        // A hash .NET lacks comes from Crypto's own ports, as it did for the slot key's PBKDF2.
         var spec = name is null ? Crypto.Pbkdf2.Spec(hash.ToLowerInvariant()) : null;
         if (name is null && spec is null) throw new NotSupportedException($"The LUKS AF hash '{hash}' is not supported.");
         var d = new byte[keyBytes];
